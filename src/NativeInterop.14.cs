@@ -1,0 +1,1480 @@
+using System;
+
+public sealed partial class NativeInterop
+{
+    /// <summary>
+    /// Every wrapper in this class follows the same pattern. It forwards to the native call, passes
+    /// any nonzero return code to ThrowIfError, and returns the code. A caller that gets past the
+    /// call without an exception sees zero, or a nonzero code if ThrowIfError returned without
+    /// throwing.
+    /// </summary>
+    public static int CallWithStringsOutChecked(string first, string second, out NativeResult result)
+    {
+        // The native call assigns result because it is an out parameter. The wrapper does not
+        // reset it, so on failure it holds whatever the native layer wrote.
+        int rc = CallWithStringsOut(first, second, out result);
+        // Zero is the only value treated as success. Any other code, negative or positive, goes to
+        // ThrowIfError.
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The code and the two flags pass through unchanged. Their valid ranges are enforced only by
+    /// the native layer, through its return code.
+    /// </summary>
+    public static int CallWithTimestampChecked(int code, string first, string second, string third, bool firstFlag, bool secondFlag, out NativeResult result)
+    {
+        int rc = CallWithTimestamp(code, first, second, third, firstFlag, secondFlag, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload returns the text form of the output. The byte slot still has to be supplied by
+    /// ref, so a local placeholder is passed and discarded afterwards.
+    /// </summary>
+    public static int CallWithFlagChecked(bool flag, string text, out string output)
+    {
+        int rc;
+        // The discarded byte slot starts as null, so the native side receives no buffer for the
+        // form this overload does not return.
+        byte[] bytes = null;
+        // output is set before the call because a ref argument must be definitely assigned. If the
+        // native layer leaves it untouched, the caller gets an empty string rather than null.
+        output = string.Empty;
+        // The text input goes in its own slot with null for the byte input. Only one input form
+        // ever reaches the native side from this overload.
+        rc = CallWithFlagAndOutputs(flag, text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This is the byte-output twin of the overload above. The text slot is the discarded one here.
+    /// </summary>
+    public static int CallWithFlagChecked(bool flag, string text, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        // A zero-length array, not null, is the value a caller sees if the native layer writes
+        // nothing to the byte output.
+        output = new byte[0];
+        rc = CallWithFlagAndOutputs(flag, text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload takes a byte input and returns bytes. The text input slot is null.
+    /// </summary>
+    public static int CallWithFlagChecked(bool flag, byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = CallWithFlagAndOutputs(flag, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload takes a byte input and returns text.
+    /// </summary>
+    public static int CallWithFlagChecked(bool flag, byte[] data, out string output)
+    {
+        int rc;
+        // The unused byte slot here starts as a zero-length array instead of null. The native side
+        // therefore receives an empty buffer rather than no buffer in this one overload.
+        byte[] bytes = new byte[0];
+        output = string.Empty;
+        rc = CallWithFlagAndOutputs(flag, null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The text and byte inputs share one native entry point. The slot this overload does not use
+    /// is passed as null, so exactly one input form is set.
+    /// </summary>
+    public static int CallWithBytesOutChecked(string text, out byte[] output, out NativeResult result)
+    {
+        // output and result are both out parameters filled by the native call. Neither is preset
+        // here.
+        int rc = CallWithBytesOut(text, null, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This is the byte-input counterpart of the text overload above. The text slot is null.
+    /// </summary>
+    public static int CallWithBytesOutChecked(byte[] data, out byte[] output, out NativeResult result)
+    {
+        int rc = CallWithBytesOut(null, data, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// code, name and both flags pass through unchanged. Only the data goes into the text slot,
+    /// with null in the byte slot.
+    /// </summary>
+    public static int CallWithFullOutputChecked(int code, string text, string name, bool firstFlag, bool secondFlag, out byte[] output, out NativeResult result)
+    {
+        int rc = CallWithFullOutput(code, text, null, name, firstFlag, secondFlag, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The data goes into the byte slot, with null in the text slot. name stays a string in both
+    /// overloads.
+    /// </summary>
+    public static int CallWithFullOutputChecked(int code, byte[] data, string name, bool firstFlag, bool secondFlag, out byte[] output, out NativeResult result)
+    {
+        int rc = CallWithFullOutput(code, null, data, name, firstFlag, secondFlag, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// extra and extraFlag are forwarded as given. extra is not checked for null or length on this
+    /// side.
+    /// </summary>
+    public static int CallWithExtendedOutputChecked(int code, string text, string name, bool firstFlag, bool secondFlag, byte[] extra, bool extraFlag, out byte[] output, out NativeResult result)
+    {
+        int rc = CallWithExtendedOutput(code, text, null, name, firstFlag, secondFlag, extra, extraFlag, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This is the byte-input counterpart of the extended call above.
+    /// </summary>
+    public static int CallWithExtendedOutputChecked(int code, byte[] data, string name, bool firstFlag, bool secondFlag, byte[] extra, bool extraFlag, out byte[] output, out NativeResult result)
+    {
+        int rc = CallWithExtendedOutput(code, null, data, name, firstFlag, secondFlag, extra, extraFlag, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The Execute, ExecuteAndReturn, RunTextOrBytes, RunOnTextOrBytes and FetchText families share
+    /// one shape. Each has an input and an output, both either text or bytes. The input goes into
+    /// its matching slot with null in the other, and the output form not requested is a throwaway
+    /// local.
+    /// </summary>
+    public static int ExecuteWithOutputsChecked(string text, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        // The requested output is seeded before the call. When the native layer leaves it
+        // unchanged, the caller gets an empty value instead of null.
+        output = string.Empty;
+        rc = ExecuteWithOutputs(text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteWithOutputsChecked(string text, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ExecuteWithOutputs(text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteWithOutputsChecked(byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ExecuteWithOutputs(null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteWithOutputsChecked(byte[] data, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ExecuteWithOutputs(null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The key and the data can each be text or bytes. Of the four input slots, exactly two are set
+    /// and the other two are null. Each of the four overloads covers one combination.
+    /// </summary>
+    public static int DispatchWithKeyAndDataChecked(string keyText, string dataText, out NativeResult result)
+    {
+        // The slot order is key text, key bytes, data text, data bytes. Swapping two nulls
+        // compiles silently but sends input to the wrong slot.
+        int rc = DispatchWithKeyAndData(keyText, null, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int DispatchWithKeyAndDataChecked(string keyText, byte[] data, out NativeResult result)
+    {
+        // This passes a text key with byte data.
+        int rc = DispatchWithKeyAndData(keyText, null, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int DispatchWithKeyAndDataChecked(byte[] key, byte[] data, out NativeResult result)
+    {
+        // This passes a byte key with byte data. Both text slots are null.
+        int rc = DispatchWithKeyAndData(null, key, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int DispatchWithKeyAndDataChecked(byte[] key, string dataText, out NativeResult result)
+    {
+        // This passes a byte key with text data.
+        int rc = DispatchWithKeyAndData(null, key, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The slot order here is key text, key bytes, code, data text, data bytes, then name and
+    /// flags. The code sits between the key and data pairs.
+    /// </summary>
+    public static int DispatchWithOptionsChecked(string keyText, int code, string dataText, string name, bool firstFlag, bool secondFlag, out NativeResult result)
+    {
+        // The slot order here is key text, key bytes, code, data text, data bytes, then name and
+        // flags. The code sits between the key and data pairs.
+        int rc = DispatchWithOptions(keyText, null, code, dataText, null, name, firstFlag, secondFlag, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int DispatchWithOptionsChecked(string keyText, int code, byte[] data, string name, bool firstFlag, bool secondFlag, out NativeResult result)
+    {
+        // This passes a text key with byte data. Only the data slots differ from the overload
+        // above.
+        int rc = DispatchWithOptions(keyText, null, code, null, data, name, firstFlag, secondFlag, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int DispatchWithOptionsChecked(byte[] key, int code, byte[] data, string name, bool firstFlag, bool secondFlag, out NativeResult result)
+    {
+        // This passes a byte key with byte data.
+        int rc = DispatchWithOptions(null, key, code, null, data, name, firstFlag, secondFlag, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int DispatchWithOptionsChecked(byte[] key, int code, string dataText, string name, bool firstFlag, bool secondFlag, out NativeResult result)
+    {
+        // This passes a byte key with text data.
+        int rc = DispatchWithOptions(null, key, code, dataText, null, name, firstFlag, secondFlag, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteAndReturnOutputsChecked(string text, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ExecuteAndReturnOutputs(text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteAndReturnOutputsChecked(string text, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ExecuteAndReturnOutputs(text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteAndReturnOutputsChecked(byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ExecuteAndReturnOutputs(null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteAndReturnOutputsChecked(byte[] data, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ExecuteAndReturnOutputs(null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This is the same four-way key and data layout as the Dispatch family, forwarded to a
+    /// different native entry point.
+    /// </summary>
+    public static int ExecuteWithKeyAndDataChecked(string keyText, string dataText, out NativeResult result)
+    {
+        int rc = ExecuteWithKeyAndData(keyText, null, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteWithKeyAndDataChecked(string keyText, byte[] data, out NativeResult result)
+    {
+        int rc = ExecuteWithKeyAndData(keyText, null, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteWithKeyAndDataChecked(byte[] key, byte[] data, out NativeResult result)
+    {
+        int rc = ExecuteWithKeyAndData(null, key, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExecuteWithKeyAndDataChecked(byte[] key, string dataText, out NativeResult result)
+    {
+        int rc = ExecuteWithKeyAndData(null, key, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// source is passed first and unchanged in all four overloads. Only the key and data slots
+    /// after it vary between text and bytes.
+    /// </summary>
+    public static int CallWithByteArraysChecked(byte[] source, string keyText, string dataText, out NativeResult result)
+    {
+        // The slot order here is source, key text, key bytes, data text, data bytes.
+        int rc = CallWithByteArrays(source, keyText, null, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CallWithByteArraysChecked(byte[] source, string keyText, byte[] data, out NativeResult result)
+    {
+        int rc = CallWithByteArrays(source, keyText, null, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CallWithByteArraysChecked(byte[] source, byte[] key, byte[] data, out NativeResult result)
+    {
+        int rc = CallWithByteArrays(source, null, key, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CallWithByteArraysChecked(byte[] source, byte[] key, string dataText, out NativeResult result)
+    {
+        int rc = CallWithByteArrays(source, null, key, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunTextOrBytesWithOutputsChecked(string text, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunTextOrBytesWithOutputs(text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunTextOrBytesWithOutputsChecked(string text, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunTextOrBytesWithOutputs(text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunTextOrBytesWithOutputsChecked(byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunTextOrBytesWithOutputs(null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunTextOrBytesWithOutputsChecked(byte[] data, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunTextOrBytesWithOutputs(null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This is the same four-way key and data layout, forwarded to ProcessWithResult.
+    /// </summary>
+    public static int ProcessWithResultChecked(string keyText, string dataText, out NativeResult result)
+    {
+        int rc = ProcessWithResult(keyText, null, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithResultChecked(string keyText, byte[] data, out NativeResult result)
+    {
+        int rc = ProcessWithResult(keyText, null, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithResultChecked(byte[] key, byte[] data, out NativeResult result)
+    {
+        int rc = ProcessWithResult(null, key, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithResultChecked(byte[] key, string dataText, out NativeResult result)
+    {
+        int rc = ProcessWithResult(null, key, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This call has no output. Only its return code is meaningful, and any nonzero code goes to
+    /// ThrowIfError.
+    /// </summary>
+    public static int ValidateTextPairChecked(string first, string second)
+    {
+        int rc = ValidateTextPair(first, second);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultFromTextsChecked(string first, string second, out NativeResult result)
+    {
+        int rc = CreateResultFromTexts(first, second, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// flag is an out parameter filled by the native call. On failure it holds whatever the native
+    /// layer wrote, because it is not reset here.
+    /// </summary>
+    public static int ReadFlagFromTextOrBytesChecked(string text, out bool flag)
+    {
+        int rc = ReadFlagFromTextOrBytes(text, null, out flag);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ReadFlagFromTextOrBytesChecked(byte[] data, out bool flag)
+    {
+        int rc = ReadFlagFromTextOrBytes(null, data, out flag);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ReadFlagFromTextChecked(string text, out bool flag)
+    {
+        int rc = ReadFlagFromText(text, out flag);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload exposes every slot. The caller chooses which inputs are null and keeps both
+    /// ref outputs, and any prior values in them are passed to the native side as given.
+    /// </summary>
+    public static int RunWithOptionalOutputsChecked(string keyText, byte[] key, string dataText, byte[] data, ref string outputText, ref byte[] output)
+    {
+        int rc = RunWithOptionalOutputs(keyText, key, dataText, data, ref outputText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// Although output is ref, it is overwritten with an empty string before the call. Whatever the
+    /// caller passed in is never seen by the native layer.
+    /// </summary>
+    public static int RunWithOptionalOutputChecked(string keyText, string dataText, ref string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithOptionalOutputs(keyText, null, dataText, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The byte output is reset to a zero-length array before the call, so the caller's incoming
+    /// array is discarded.
+    /// </summary>
+    public static int RunWithOptionalOutputChecked(string keyText, byte[] data, ref byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithOptionalOutputs(keyText, null, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// Both inputs are bytes, so both text slots are null.
+    /// </summary>
+    public static int RunWithOptionalOutputChecked(byte[] key, byte[] data, ref byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithOptionalOutputs(null, key, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This takes a byte key and text data and returns text. The caller's output is discarded
+    /// before the call.
+    /// </summary>
+    public static int RunWithOptionalOutputChecked(byte[] key, string dataText, ref string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithOptionalOutputs(null, key, dataText, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload exposes all slots. Both outputs keep their caller values going into the native
+    /// call.
+    /// </summary>
+    public static int RunWithFlagAndOutputsChecked(bool flag, string text, byte[] data, ref string outputText, ref byte[] output)
+    {
+        int rc = RunWithFlagAndOutputs(flag, text, data, ref outputText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The ref output is reset before the call, as in the RunWithOptionalOutput overloads.
+    /// </summary>
+    public static int RunWithFlagAndOutputChecked(bool flag, string text, ref string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithFlagAndOutputs(flag, text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithFlagAndOutputChecked(bool flag, string text, ref byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithFlagAndOutputs(flag, text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithFlagAndOutputChecked(bool flag, byte[] data, ref byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithFlagAndOutputs(flag, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithFlagAndOutputChecked(bool flag, byte[] data, ref string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithFlagAndOutputs(flag, null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload exposes all slots. The caller may pass both text and bytes, which the narrower
+    /// overloads below never do.
+    /// </summary>
+    public static int RunWithCodeAndOutputsChecked(int code, string text, byte[] data, ref string outputText, ref byte[] output)
+    {
+        int rc = RunWithCodeAndOutputs(code, text, data, ref outputText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The narrower overloads below set exactly one input slot and seed the output they return.
+    /// </summary>
+    public static int RunWithCodeAndOutputChecked(int code, string text, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithCodeAndOutputs(code, text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithCodeAndOutputChecked(int code, string text, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithCodeAndOutputs(code, text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithCodeAndOutputChecked(int code, byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithCodeAndOutputs(code, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithCodeAndOutputChecked(int code, byte[] data, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithCodeAndOutputs(code, null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateWithCodeChecked(int code, string first, string second)
+    {
+        int rc = ValidateWithCode(code, first, second);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload exposes all five inputs. The narrower overloads below set one key slot and one
+    /// data slot.
+    /// </summary>
+    public static int CreateResultWithCodeChecked(string keyText, byte[] key, int code, string dataText, byte[] data, out NativeResult result)
+    {
+        int rc = CreateResultWithCode(keyText, key, code, dataText, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultWithCodeChecked(string keyText, int code, string dataText, out NativeResult result)
+    {
+        int rc = CreateResultWithCode(keyText, null, code, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultWithCodeChecked(string keyText, int code, byte[] data, out NativeResult result)
+    {
+        int rc = CreateResultWithCode(keyText, null, code, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultWithCodeChecked(byte[] key, int code, byte[] data, out NativeResult result)
+    {
+        int rc = CreateResultWithCode(null, key, code, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultWithCodeChecked(byte[] key, int code, string dataText, out NativeResult result)
+    {
+        int rc = CreateResultWithCode(null, key, code, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// text and data can both be passed here. The two overloads below set exactly one of them.
+    /// </summary>
+    public static int ExtractBytesAndResultChecked(int code, string text, byte[] data, out byte[] output, out NativeResult result)
+    {
+        int rc = ExtractBytesAndResult(code, text, data, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExtractBytesAndResultChecked(int code, string text, out byte[] output, out NativeResult result)
+    {
+        int rc = ExtractBytesAndResult(code, text, null, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ExtractBytesAndResultChecked(int code, byte[] data, out byte[] output, out NativeResult result)
+    {
+        int rc = ExtractBytesAndResult(code, null, data, out output, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateTextOrBytesChecked(string text)
+    {
+        int rc = ValidateTextOrBytes(text, null);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateTextOrBytesChecked(byte[] data)
+    {
+        int rc = ValidateTextOrBytes(null, data);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateWithCodeAndBytesChecked(int code, string text)
+    {
+        int rc = ValidateWithCodeAndBytes(code, text, null);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateWithCodeAndBytesChecked(int code, byte[] data)
+    {
+        int rc = ValidateWithCodeAndBytes(code, null, data);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// flag is forwarded as given. All three strings go to the native side without null checks.
+    /// </summary>
+    public static int ValidateTextTripleChecked(string first, string second, string third, bool flag)
+    {
+        int rc = ValidateTextTriple(first, second, third, flag);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultFromStringsChecked(int code, string first, string second, out NativeResult result)
+    {
+        int rc = CreateResultFromStrings(code, first, second, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload exposes every slot. Only two narrower forms exist, text with text and bytes
+    /// with bytes, so mixed key and data types need this overload.
+    /// </summary>
+    public static int RunWithTextAndBytesOutputsChecked(string keyText, byte[] key, string dataText, byte[] data, ref string outputText, ref byte[] output)
+    {
+        int rc = RunWithTextAndBytesOutputs(keyText, key, dataText, data, ref outputText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithTextAndBytesOutputChecked(string keyText, string dataText, ref string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithTextAndBytesOutputs(keyText, null, dataText, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithTextAndBytesOutputChecked(byte[] key, byte[] data, ref byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithTextAndBytesOutputs(null, key, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// Mixed key and data combinations need this all-slots overload. The narrower forms cover only
+    /// text with text and bytes with bytes.
+    /// </summary>
+    public static int CreateResultFromMixedInputsChecked(string keyText, byte[] key, int code, string dataText, byte[] data, out NativeResult result)
+    {
+        int rc = CreateResultFromMixedInputs(keyText, key, code, dataText, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultFromMixedInputsChecked(string keyText, int code, string dataText, out NativeResult result)
+    {
+        int rc = CreateResultFromMixedInputs(keyText, null, code, dataText, null, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CreateResultFromMixedInputsChecked(byte[] key, int code, byte[] data, out NativeResult result)
+    {
+        int rc = CreateResultFromMixedInputs(null, key, code, null, data, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This call takes only a byte input. The output form not requested is discarded as usual.
+    /// </summary>
+    public static int ReadTextAndBytesChecked(byte[] data, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ReadTextAndBytes(data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ReadTextAndBytesChecked(byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ReadTextAndBytes(data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// Both outputs are out parameters assigned by the native call. Neither is preset here.
+    /// </summary>
+    public static int ProcessBytePairOutChecked(byte[] first, byte[] second, out byte[] firstOutput, out byte[] secondOutput)
+    {
+        int rc = ProcessBytePairOut(first, second, out firstOutput, out secondOutput);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessBytePairFlagsChecked(byte[] first, byte[] second, bool firstFlag, bool secondFlag, out byte[] firstOutput, out byte[] secondOutput)
+    {
+        int rc = ProcessBytePairFlags(first, second, firstFlag, secondFlag, out firstOutput, out secondOutput);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessBytesOutChecked(byte[] first, byte[] second, out byte[] output)
+    {
+        int rc = ProcessBytesOut(first, second, out output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunOnTextOrBytesOutChecked(string text, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunOnTextOrBytesOut(text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunOnTextOrBytesOutChecked(byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunOnTextOrBytesOut(null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// flag and code come after the input pair and are forwarded unchanged.
+    /// </summary>
+    public static int RunWithFlagCodeOutputsChecked(string text, bool flag, int code, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithFlagCodeOutputs(text, null, flag, code, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithFlagCodeOutputsChecked(byte[] data, bool flag, int code, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithFlagCodeOutputs(null, data, flag, code, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The slot order here is key text, key bytes, extra, data text, data bytes. extra sits between
+    /// the key and data pairs.
+    /// </summary>
+    public static int RunWithFullOutputsChecked(string keyText, byte[] key, byte[] extra, string dataText, byte[] data, ref string outputText, ref byte[] output)
+    {
+        int rc = RunWithFullOutputs(keyText, key, extra, dataText, data, ref outputText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// This overload uses a text key and text data, so both byte slots for key and data are null.
+    /// </summary>
+    public static int RunWithFullOutputChecked(string keyText, byte[] extra, string dataText, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithFullOutputs(keyText, null, extra, dataText, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithFullOutputChecked(byte[] key, byte[] extra, byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithFullOutputs(null, key, extra, null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithBytesAndOutputsChecked(string text, byte[] extra, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunWithBytesAndOutputs(text, null, extra, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunWithBytesAndOutputsChecked(byte[] data, byte[] extra, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunWithBytesAndOutputs(null, data, extra, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// extra and code are forwarded unchanged. Only the input form and the returned output form
+    /// differ between the two overloads.
+    /// </summary>
+    public static int RunCipherTextChecked(string text, byte[] extra, int code, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunCipherText(text, null, extra, code, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int RunCipherTextChecked(byte[] data, byte[] extra, int code, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunCipherText(null, data, extra, code, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The key is bytes and the data is text, but the output is bytes. The input and output forms
+    /// are not tied together here.
+    /// </summary>
+    public static int RunCipherTextPairChecked(byte[] key, string dataText, byte[] extra, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = RunCipherTextPair(null, key, dataText, extra, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// The key and data are both text, and the output is text.
+    /// </summary>
+    public static int RunCipherTextPairChecked(string keyText, string dataText, byte[] extra, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = RunCipherTextPair(keyText, null, dataText, extra, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// chunks is forwarded as a jagged array without checks. Null entries or an empty outer array
+    /// reach the native side as given.
+    /// </summary>
+    public static int ExportChunksChecked(int code, byte[][] chunks, out byte[] firstOutput, out byte[] secondOutput)
+    {
+        int rc = ExportChunks(code, chunks, out firstOutput, out secondOutput);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ImportChunksChecked(byte[][] chunks, out byte[] firstOutput, out byte[] secondOutput)
+    {
+        int rc = ImportChunks(chunks, out firstOutput, out secondOutput);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// handle is ref, so its incoming value reaches the native call and may be replaced by it. The
+    /// caller keeps ownership of whatever handle comes back.
+    /// </summary>
+    public static int OpenHandleFromBytesChecked(ref IntPtr handle, string text)
+    {
+        int rc = OpenHandleFromBytes(ref handle, text, null);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int OpenHandleFromBytesChecked(ref IntPtr handle, byte[] data)
+    {
+        int rc = OpenHandleFromBytes(ref handle, null, data);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// handle is passed by value. This call cannot replace it, and the caller must keep it valid
+    /// for the duration of the call.
+    /// </summary>
+    public static int QueryFlaggedValueChecked(IntPtr handle, bool flag, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = QueryFlaggedValue(handle, flag, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int QueryFlaggedValueChecked(IntPtr handle, bool flag, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = QueryFlaggedValue(handle, flag, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// handle is an out parameter assigned by the native call. On failure it holds whatever the
+    /// native layer wrote.
+    /// </summary>
+    public static int GetHandleFromTextChecked(string text, out IntPtr handle)
+    {
+        int rc = GetHandleFromText(text, null, out handle);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int GetHandleFromTextChecked(byte[] data, out IntPtr handle)
+    {
+        int rc = GetHandleFromText(null, data, out handle);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// text or data is forwarded alongside the handle, with the unused slot null. The handle value
+    /// itself is passed through untouched.
+    /// </summary>
+    public static int CloseHandleTextChecked(IntPtr handle, string text)
+    {
+        int rc = CloseHandleText(handle, text, null);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int CloseHandleTextChecked(IntPtr handle, byte[] data)
+    {
+        int rc = CloseHandleText(handle, null, data);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ReadResultInfoChecked(IntPtr handle, out NativeResult result)
+    {
+        int rc = ReadResultInfo(handle, out result);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int FetchTextChecked(string text, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = FetchText(text, null, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int FetchTextChecked(string text, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = FetchText(text, null, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int FetchTextChecked(byte[] data, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = FetchText(null, data, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int FetchTextChecked(byte[] data, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = FetchText(null, data, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithFlagsChecked(string text, bool firstFlag, bool secondFlag, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithFlagsChecked(string text, bool firstFlag, bool secondFlag, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithFlagsChecked(byte[] data, bool firstFlag, bool secondFlag, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ProcessWithFlagsChecked(byte[] data, bool firstFlag, bool secondFlag, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateTextInputChecked(string text)
+    {
+        int rc = ValidateTextInput(text, null);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ValidateTextInputChecked(byte[] data)
+    {
+        int rc = ValidateTextInput(null, data);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ReadFlaggedPayloadChecked(bool flag, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = ReadFlaggedPayload(flag, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int ReadFlaggedPayloadChecked(bool flag, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = ReadFlaggedPayload(flag, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// As with OpenHandleFromBytes, the caller's incoming handle value is visible to the native
+    /// layer.
+    /// </summary>
+    public static int AcquireHandleChecked(ref IntPtr handle, string text)
+    {
+        int rc = AcquireHandle(ref handle, text, null);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int AcquireHandleChecked(ref IntPtr handle, byte[] data)
+    {
+        int rc = AcquireHandle(ref handle, null, data);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int QueryFlaggedPayloadChecked(IntPtr handle, bool flag, out string output)
+    {
+        int rc;
+        byte[] bytes = null;
+        output = string.Empty;
+        rc = QueryFlaggedPayload(handle, flag, ref output, ref bytes);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int QueryFlaggedPayloadChecked(IntPtr handle, bool flag, out byte[] output)
+    {
+        int rc;
+        string outText = null;
+        output = new byte[0];
+        rc = QueryFlaggedPayload(handle, flag, ref outText, ref output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// flag is forwarded as given. A nonzero result is treated as a failure code, not as a
+    /// comparison outcome.
+    /// </summary>
+    public static int CompareNamesChecked(string first, string second, bool flag)
+    {
+        int rc = CompareNames(first, second, flag);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// enabled is an out parameter from the native call. It is meaningful only when the return code
+    /// is zero.
+    /// </summary>
+    public static int TestBytesEnabledChecked(string text, out bool enabled)
+    {
+        int rc = TestBytesEnabled(text, null, out enabled);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int TestBytesEnabledChecked(byte[] data, out bool enabled)
+    {
+        int rc = TestBytesEnabled(null, data, out enabled);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    public static int TestNameEnabledChecked(string name, out bool enabled)
+    {
+        int rc = TestNameEnabled(name, out enabled);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+
+    /// <summary>
+    /// input and code go to the native call unchanged. output is assigned by the native layer, and
+    /// its length is not checked against the input here.
+    /// </summary>
+    public static int TransformBlockChecked(IntPtr handle, int code, byte[] input, out byte[] output)
+    {
+        int rc = TransformBlock(handle, code, input, out output);
+        if (rc != 0)
+            ThrowIfError(rc);
+        return rc;
+    }
+}

@@ -1,0 +1,1359 @@
+using System;
+using System.Runtime.InteropServices;
+
+public sealed partial class NativeInterop {
+
+  /// <summary>
+  /// Changes the password of a named private key on the given media. Returns 0 on success,
+  /// otherwise the library's code. 65535 is the single code for any non-library exception.
+  /// </summary>
+  private static int CallWithSourceAndStrings(IntPtr context, ContextData key_media, string key_name, string old_password, string new_password) {
+    NativeBuffer media_pass = null;
+    NativeBuffer name_pass = null;
+    NativeBuffer old_password_pass = null;
+    NativeBuffer new_password_pass = null;
+
+    try {
+      media_pass = new NativeBuffer(key_media);
+      name_pass = new NativeBuffer(key_name, true);
+      old_password_pass = new NativeBuffer(old_password, true);
+      new_password_pass = new NativeBuffer(new_password, true);
+
+      // Key name and both passwords go through NativeBuffer's string-with-flag constructor, while
+      // the media goes through its ContextData constructor.
+      int output = EUCtxChangeNamedPrivateKeyPassword(context, media_pass.GetPointer(), name_pass.GetPointer(),
+        old_password_pass.GetPointer(), new_password_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      // Each buffer is checked for null because construction can throw partway, leaving later
+      // buffers unassigned.
+      if (media_pass != null) media_pass.Dispose();
+      if (name_pass != null) name_pass.Dispose();
+      if (old_password_pass != null) old_password_pass.Dispose();
+      if (new_password_pass != null) new_password_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Reads the details of a named private key. key_info starts as an empty array, so a caller never
+  /// sees null, even on failure.
+  /// </summary>
+  private static int CallWithSourceAndOutBytes(IntPtr context, ContextData key_media, string key_name, string password, out byte[] key_info) {
+    NativeBuffer media_pass = null;
+    NativeBuffer name_pass = null;
+    NativeBuffer password_pass = null;
+    NativeBuffer info_pass = null;
+    key_info = new byte[0];
+
+    try {
+      media_pass = new NativeBuffer(key_media);
+      name_pass = new NativeBuffer(key_name, true);
+      password_pass = new NativeBuffer(password, true);
+      // The output buffer is tied to the context, and the library fills both the pointer and the
+      // size slot.
+      info_pass = new NativeBuffer(true, context);
+
+      int output = EUCtxGetNamedPrivateKeyInfo(context, media_pass.GetPointer(), name_pass.GetPointer(),
+        password_pass.GetPointer(), info_pass.GetPointer(), info_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+      // Bytes are read only after a zero result, so a failed call leaves key_info empty.
+      key_info = info_pass.ReadBytes();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (media_pass != null) media_pass.Dispose();
+      if (name_pass != null) name_pass.Dispose();
+      if (password_pass != null) password_pass.Dispose();
+      if (info_pass != null) info_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Returns the key name at the given index on the media. The caller steps index upward and stops
+  /// on a non-zero code.
+  /// </summary>
+  private static int CallWithSourceAndOutString(IntPtr context, ContextData key_media, int index, out string key_name) {
+    NativeBuffer media_pass = null;
+    NativeBuffer name_pass = null;
+    key_name = string.Empty;
+
+    try {
+      media_pass = new NativeBuffer(key_media);
+      // The name buffer is a fixed 64 bytes that the library writes into.
+      name_pass = new NativeBuffer(64);
+
+      int output = EUCtxEnumNamedPrivateKeys(context, media_pass.GetPointer(), index, name_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      key_name = name_pass.ReadString();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (media_pass != null) media_pass.Dispose();
+      if (name_pass != null) name_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// One-shot hash of text or bytes. If both are given, text wins. The output form follows the
+  /// caller: non-null hash_text asks for a string, otherwise non-null hash asks for bytes, and if
+  /// both are null nothing is read back.
+  /// </summary>
+  private static int CallWithOptionalBuffers(string text, byte[] data, ref string hash_text, ref byte[] hash) {
+    NativeBuffer input_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      // The placeholders made here are handed to the library whenever no input or output of that
+      // kind is chosen.
+      input_pass = new NativeBuffer();
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      // Text goes in without the flag that the key-name and password strings use.
+      if (text != null) {
+        input_pass = new NativeBuffer(text, false);
+      } else if (data != null) {
+        input_pass = new NativeBuffer(data);
+      }
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUHashData(input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
+        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      // Only the output form that was requested is overwritten. The other ref argument keeps the
+      // caller's value.
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (input_pass != null) input_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Adds a block of text or bytes to the library's own pending hash, with no handle. This works
+  /// only between the non-context begin and end calls.
+  /// </summary>
+  private static int ProbeStringOrBytes(string text, byte[] data) {
+    NativeBuffer input_pass = null;
+
+    try {
+      input_pass = new NativeBuffer();
+      if (text != null) {
+        input_pass = new NativeBuffer(text, false);
+      } else if (data != null) {
+        input_pass = new NativeBuffer(data);
+      }
+
+      int output = EUHashDataContinue(input_pass.GetPointer(), input_pass.GetSize());
+      if (output != 0) {
+        return output;
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (input_pass != null) input_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Ends the pending non-context hash and returns the result in the form the caller chose.
+  /// </summary>
+  private static int ProbeRefStringOrBytes(ref string hash_text, ref byte[] hash) {
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUHashDataEnd(text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Hashes a file by name. The output form follows the same rule as the data hash: string if
+  /// hash_text is non-null, otherwise bytes.
+  /// </summary>
+  private static int ReadStringAndBytes(string file_name, ref string hash_text, ref byte[] hash) {
+    NativeBuffer file_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUHashFile(file_pass.GetPointer(), text_out_pass.GetPointer(),
+        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// One-shot hash of text or bytes using parameters taken from the given certificate.
+  /// </summary>
+  private static int ExchangeBytesAndStrings(byte[] certificate, string text, byte[] data, ref string hash_text, ref byte[] hash) {
+    NativeBuffer input_pass = null;
+    NativeBuffer certificate_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      input_pass = new NativeBuffer();
+      // The certificate is wrapped with no null check, so the caller must supply one here.
+      certificate_pass = new NativeBuffer(certificate);
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (text != null) {
+        input_pass = new NativeBuffer(text, false);
+      } else if (data != null) {
+        input_pass = new NativeBuffer(data);
+      }
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUHashDataWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(),
+        input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
+        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (input_pass != null) input_pass.Dispose();
+      if (certificate_pass != null) certificate_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Starts a pending non-context hash with certificate parameters. Data is added with
+  /// ProbeStringOrBytes and the result is collected with ProbeRefStringOrBytes.
+  /// </summary>
+  private static int ValidateBytes(byte[] certificate) {
+    NativeBuffer certificate_pass = null;
+
+    try {
+      certificate_pass = new NativeBuffer(certificate);
+
+      int output = EUHashDataBeginWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize());
+      if (output != 0) {
+        return output;
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (certificate_pass != null) certificate_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Hashes a file by name using certificate parameters.
+  /// </summary>
+  private static int ExchangeBytesWithString(byte[] certificate, string file_name, ref string hash_text, ref byte[] hash) {
+    NativeBuffer certificate_pass = null;
+    NativeBuffer file_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      certificate_pass = new NativeBuffer(certificate);
+      file_pass = new NativeBuffer(file_name);
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUHashFileWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(), file_pass.GetPointer(),
+        text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (certificate_pass != null) certificate_pass.Dispose();
+      if (file_pass != null) file_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Starts a hash with certificate parameters and hands back a handle. The library writes the
+  /// handle into a pointer-sized slot, which is read only on success, so a failure leaves
+  /// IntPtr.Zero.
+  /// </summary>
+  private static int GetPointerFromBytes(byte[] certificate, out IntPtr hash_context) {
+    NativeBuffer certificate_pass = null;
+    NativeBuffer context_pass = null;
+    hash_context = IntPtr.Zero;
+
+    try {
+      certificate_pass = new NativeBuffer(certificate);
+      context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+
+      int output = EUHashDataBeginWithParamsCtx(certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      hash_context = context_pass.ReadIntPtr();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (certificate_pass != null) certificate_pass.Dispose();
+      if (context_pass != null) context_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Adds data to the hash identified by hash_context.
+  /// </summary>
+  private static int UpdatePointerHandle(ref IntPtr hash_context, byte[] data, string text) {
+    NativeBuffer input_pass = null;
+    NativeBuffer context_pass = null;
+
+    try {
+      input_pass = new NativeBuffer();
+      context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+
+      if (text != null) {
+        input_pass = new NativeBuffer(text, false);
+      } else if (data != null) {
+        input_pass = new NativeBuffer(data);
+      }
+
+      // The slot carries the caller's current handle into the call, because the library takes the
+      // handle by address here.
+      Marshal.WriteIntPtr(context_pass.GetPointer(), hash_context);
+
+      int output = EUHashDataContinueCtx(context_pass.GetPointer(), input_pass.GetPointer(), input_pass.GetSize());
+      if (output != 0) {
+        return output;
+      }
+
+      // The handle is read back only when the caller passed zero, so an existing handle is never
+      // replaced.
+      if (hash_context == IntPtr.Zero) {
+        hash_context = context_pass.ReadIntPtr();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (input_pass != null) input_pass.Dispose();
+      if (context_pass != null) context_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Finishes the hash for the handle and returns the result in the chosen form. Freeing the handle
+  /// is left to the caller.
+  /// </summary>
+  private static int ReadHandleStringAndBytes(IntPtr hash_context, ref string hash_text, ref byte[] hash) {
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUHashDataEndCtx(hash_context, text_out_pass.GetPointer(),
+        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// One-shot hash in a library context with the given algorithm. The certificate is optional: if
+  /// it is null, the placeholder buffer is passed instead. Text wins over data.
+  /// </summary>
+  private static int ExecuteWithOutputBytes(IntPtr context, int algorithm, byte[] certificate, string text, byte[] data, out byte[] hash) {
+    NativeBuffer certificate_pass = null;
+    NativeBuffer input_pass = null;
+    NativeBuffer output_pass = null;
+    // hash is null, not empty, whenever a non-zero code is returned.
+    hash = null;
+
+    try {
+      certificate_pass = new NativeBuffer();
+      input_pass = new NativeBuffer();
+      output_pass = new NativeBuffer(true, context);
+
+      if (certificate != null) {
+        certificate_pass = new NativeBuffer(certificate);
+      }
+
+      if (text != null) {
+        input_pass = new NativeBuffer(text, false);
+      } else if (data != null) {
+        input_pass = new NativeBuffer(data);
+      }
+
+      int output = EUCtxHashData(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
+        input_pass.GetPointer(), input_pass.GetSize(), output_pass.GetPointer(), output_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+      hash = output_pass.ReadBytes();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (certificate_pass != null) certificate_pass.Dispose();
+      if (input_pass != null) input_pass.Dispose();
+      if (output_pass != null) output_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Same as ExecuteWithOutputBytes, but the input is a file name.
+  /// </summary>
+  private static int ExecuteWithSingleOutputBytes(IntPtr context, int algorithm, byte[] certificate, string file_name, out byte[] hash) {
+    NativeBuffer certificate_pass = null;
+    NativeBuffer output_pass = null;
+    NativeBuffer file_pass = null;
+    hash = null;
+
+    try {
+      certificate_pass = new NativeBuffer();
+      file_pass = new NativeBuffer(file_name);
+
+      if (certificate != null) {
+        certificate_pass = new NativeBuffer(certificate);
+      }
+
+      // The output buffer is built after the certificate, so an exception while wrapping the
+      // certificate leaves it null and the finally block skips it.
+      output_pass = new NativeBuffer(true, context);
+
+      int output = EUCtxHashFile(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
+        file_pass.GetPointer(), output_pass.GetPointer(), output_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+      hash = output_pass.ReadBytes();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (certificate_pass != null) certificate_pass.Dispose();
+      if (file_pass != null) file_pass.Dispose();
+      if (output_pass != null) output_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Starts a context hash and returns its handle through a pointer-sized slot. The sequence is
+  /// begin, then continue any number of times, then end, then ReleaseHandleCode.
+  /// </summary>
+  private static int ExecuteWithOutPointer(IntPtr context, int algorithm, byte[] certificate, out IntPtr hash_context) {
+    NativeBuffer certificate_pass = null;
+    NativeBuffer context_pass = null;
+    hash_context = IntPtr.Zero;
+
+    try {
+      certificate_pass = new NativeBuffer();
+      context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+
+      if (certificate != null) {
+        certificate_pass = new NativeBuffer(certificate);
+      }
+
+      int output = EUCtxHashDataBegin(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      hash_context = context_pass.ReadIntPtr();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (certificate_pass != null) certificate_pass.Dispose();
+      if (context_pass != null) context_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Adds text or bytes to a context hash. If both are null, the placeholder buffer is passed.
+  /// </summary>
+  private static int ApplyHandleStringBytes(IntPtr hash_context, string text, byte[] data) {
+    NativeBuffer input_pass = null;
+
+    try {
+      input_pass = new NativeBuffer();
+      if (text != null) {
+        input_pass = new NativeBuffer(text, false);
+      } else if (data != null) {
+        input_pass = new NativeBuffer(data);
+      }
+
+      int output = EUCtxHashDataContinue(hash_context, input_pass.GetPointer(), input_pass.GetSize());
+      if (output != 0) {
+        return output;
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (input_pass != null) input_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Ends a context hash. The output buffer is tied to the hash handle rather than to the library
+  /// context.
+  /// </summary>
+  private static int FetchHandleBytes(IntPtr hash_context, out byte[] hash) {
+    NativeBuffer output_pass = null;
+    hash = null;
+
+    try {
+      output_pass = new NativeBuffer(true, hash_context);
+
+      int output = EUCtxHashDataEnd(hash_context, output_pass.GetPointer(), output_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+      hash = output_pass.ReadBytes();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (output_pass != null) output_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Frees a context hash handle. Any exception becomes 65535, with no separate NativeException
+  /// branch.
+  /// </summary>
+  private static int ReleaseHandleCode(IntPtr hash_context) {
+    try {
+      int output = EUCtxFreeHash(hash_context);
+      if (output != 0) {
+        return output;
+      }
+    } catch (Exception) {
+      return 65535;
+    }
+    return 0;
+  }
+
+  /// <summary>
+  /// Returns 0 without a call when the result did not succeed. Otherwise it passes the handle to
+  /// the library's show routine.
+  /// </summary>
+  private static int ReleaseState(NativeResult result) {
+    try {
+      if (!result.Succeeded) {
+        return 0;
+      }
+      EUShowSignInfo(result.Handle);
+    } catch (Exception) {
+      return 65535;
+    }
+    return 0;
+  }
+
+  /// <summary>
+  /// Frees a sign-info buffer through the context routine when a context is given, otherwise
+  /// through the global routine, and then disposes the wrapper. All exceptions are swallowed,
+  /// because this runs inside finally blocks.
+  /// </summary>
+  private static void ReleaseBuffer2(NativeBuffer buffer, IntPtr context) {
+    try {
+      // A buffer with no pointer is left alone and is not disposed.
+      if (buffer.GetPointer() == IntPtr.Zero) {
+        return;
+      }
+
+      if (context != IntPtr.Zero) {
+        EUCtxFreeSignInfo(context, buffer.GetPointer());
+      } else {
+        EUFreeSignInfo(buffer.GetPointer());
+      }
+      buffer.Dispose();
+    } catch (Exception) {
+    }
+  }
+
+  /// <summary>
+  /// Uses the global free routine, with no context.
+  /// </summary>
+  private static void ReleaseBufferDefault(NativeBuffer buffer) {
+    ReleaseBuffer2(buffer, IntPtr.Zero);
+  }
+
+  /// <summary>
+  /// Releases the result's buffer once and clears all three fields, so a second call returns early
+  /// at the guard.
+  /// </summary>
+  private static int ResetState(ref NativeResult result, IntPtr context) {
+    try {
+      if (!result.Succeeded || result.Handle == IntPtr.Zero) {
+        return 0;
+      }
+
+      ReleaseBuffer2(result.Buffer, context);
+      result.Succeeded = false;
+      result.Handle = IntPtr.Zero;
+      result.Buffer = null;
+    } catch (Exception) {
+      return 65535;
+    }
+    return 0;
+  }
+
+  /// <summary>
+  /// Reports whether data is signed. A non-zero library answer means true. The return value is not
+  /// an error code, so this returns 0 unless an exception occurs.
+  /// </summary>
+  private static int TestBytesFlag(byte[] data, out bool is_signed) {
+    NativeBuffer data_pass = null;
+    is_signed = false;
+
+    try {
+      data_pass = new NativeBuffer(data);
+      is_signed = EUIsSignedData(data_pass.GetPointer(), data_pass.GetSize()) != 0;
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (data_pass != null) data_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// File version of TestBytesFlag. It follows the same rule: the flag comes from the call's return
+  /// value, and the method returns 0 unless an exception occurs.
+  /// </summary>
+  private static int TestStringFlag(string file_name, out bool is_signed) {
+    NativeBuffer file_pass = null;
+    is_signed = false;
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      is_signed = EUIsSignedFile(file_pass.GetPointer()) != 0;
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the sign type at sign_index from text or bytes, with text winning.
+  /// </summary>
+  private static int QueryIntWithBytes(int sign_index, string text, byte[] data, out int sign_type) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer type_pass = null;
+    sign_type = 0;
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      // The type slot is sized with NativeBuffer.LongSize and read back as a long, while counts
+      // elsewhere use DwordSize.
+      type_pass = new NativeBuffer(NativeBuffer.LongSize);
+
+      if (text != null) {
+        // Here text uses the one-argument string constructor and travels in its own parameter, not
+        // in the data pointer.
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      int output = EUGetSignType(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), type_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      sign_type = type_pass.ReadLongValue();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      if (type_pass != null) type_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the sign type at sign_index from a signed file.
+  /// </summary>
+  private static int QueryIntFromString(int sign_index, string file_name, out int sign_type) {
+    NativeBuffer file_pass = null;
+    NativeBuffer type_pass = null;
+    sign_type = 0;
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      type_pass = new NativeBuffer(NativeBuffer.LongSize);
+
+      int output = EUGetFileSignType(sign_index, file_pass.GetPointer(), type_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      sign_type = type_pass.ReadLongValue();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      if (type_pass != null) type_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Counts the signatures in text or bytes. count stays 0 on failure.
+  /// </summary>
+  private static int QueryIntFromStringOrBytes(string text, byte[] data, out int count) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer count_pass = null;
+    count = 0;
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      count_pass = new NativeBuffer(NativeBuffer.DwordSize);
+
+      if (text != null) {
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      int output = EUGetSignsCount(text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), count_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      count = count_pass.ReadDword();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      if (count_pass != null) count_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the signer certificate at sign_index. Non-null certificate_text asks for a string,
+  /// otherwise non-null certificate asks for bytes.
+  /// </summary>
+  private static int ExchangeIntStringAndBytes(int sign_index, string text, byte[] data, ref string certificate_text, ref byte[] certificate) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (text != null) {
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      if (certificate_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (certificate != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUGetSigner(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+        text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (certificate_text != null) {
+        certificate_text = text_out_pass.ReadString();
+      } else if (certificate != null) {
+        certificate = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the signer details, plus the certificate bytes when certificate is non-null.
+  /// </summary>
+  private static int CreateValueHandleWithBytes(int sign_index, string text, byte[] data, out DetailedRecord signer_info, ref byte[] certificate) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer info_pass = null;
+    NativeBuffer certificate_pass = null;
+    signer_info = default(DetailedRecord);
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      // The slot is zeroed before the call, so the value read later is zero unless the library
+      // stored a pointer.
+      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+      certificate_pass = new NativeBuffer();
+
+      if (text != null) {
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      if (certificate != null) {
+        certificate_pass = new NativeBuffer(true);
+      }
+
+      int output = EUGetSignerInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+        info_pass.GetPointer(), certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      // The record is built from the pointer the library stored in the slot, before the finally
+      // block frees the native sign info.
+      signer_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
+      if (certificate != null) {
+        certificate = certificate_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      // Freed through ReleaseBuffer2, not Dispose, so the library releases the sign info it
+      // allocated.
+      ReleaseBuffer2(info_pass, IntPtr.Zero);
+      if (certificate_pass != null) certificate_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the certificate details and bytes at sign_index. certificate is always requested here,
+  /// unlike the optional form above.
+  /// </summary>
+  private static int CreateValueHandleOutBytes(int sign_index, string text, byte[] data, out DetailedRecord certificate_info, out byte[] certificate) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer info_pass = null;
+    NativeBuffer certificate_pass = null;
+    certificate_info = default(DetailedRecord);
+    certificate = null;
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+      certificate_pass = new NativeBuffer(true);
+
+      if (text != null) {
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      int output = EUGetCertificateFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+        info_pass.GetPointer(), certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      certificate_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
+      certificate = certificate_pass.ReadBytes();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      ReleaseBuffer2(info_pass, IntPtr.Zero);
+      if (certificate_pass != null) certificate_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Frees time info through the library, using the pointer stored in the buffer's slot, then
+  /// disposes the wrapper. A null buffer or a buffer with no pointer returns 0.
+  /// </summary>
+  private static int ReleaseNativeBuffer(NativeBuffer buffer) {
+    if (buffer == null) {
+      return 0;
+    }
+
+    try {
+      if (buffer.GetPointer() == IntPtr.Zero) {
+        return 0;
+      }
+      EUFreeTimeInfo(buffer.ReadStoredPointer(false));
+      buffer.Dispose();
+    } catch (Exception) {
+      return 65535;
+    }
+    return 0;
+  }
+
+  /// <summary>
+  /// Gets the signing time details at sign_index from text or bytes. The native time info is freed
+  /// in the finally block after the Descriptor has been built.
+  /// </summary>
+  private static int CreateIntHandle(int sign_index, string text, byte[] data, out Descriptor time_info) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer info_pass = null;
+    time_info = default(Descriptor);
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+
+      if (text != null) {
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      int output = EUGetSignTimeInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), info_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      time_info = new Descriptor(info_pass.ReadStoredPointer(false));
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      ReleaseNativeBuffer(info_pass);
+    }
+  }
+
+  /// <summary>
+  /// Counts the signatures in a signed file.
+  /// </summary>
+  private static int QueryIntByString(string file_name, out int count) {
+    NativeBuffer file_pass = null;
+    NativeBuffer count_pass = null;
+    count = 0;
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      count_pass = new NativeBuffer(NativeBuffer.DwordSize);
+
+      int output = EUGetFileSignsCount(file_pass.GetPointer(), count_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      count = count_pass.ReadDword();
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      if (count_pass != null) count_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the signer certificate at sign_index from a signed file, in the form the caller chose.
+  /// </summary>
+  private static int ExchangeStringAndBytesWithCode(int sign_index, string file_name, ref string certificate_text, ref byte[] certificate) {
+    NativeBuffer file_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (certificate_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (certificate != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUGetFileSigner(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
+        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (certificate_text != null) {
+        certificate_text = text_out_pass.ReadString();
+      } else if (certificate != null) {
+        certificate = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the signer details from a file, plus the certificate bytes only if certificate is
+  /// non-null.
+  /// </summary>
+  private static int CreateValueHandleRefBytes(int sign_index, string file_name, out DetailedRecord signer_info, ref byte[] certificate) {
+    NativeBuffer file_pass = null;
+    NativeBuffer info_pass = null;
+    NativeBuffer certificate_pass = null;
+    signer_info = default(DetailedRecord);
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+      certificate_pass = new NativeBuffer();
+
+      if (certificate != null) {
+        certificate_pass = new NativeBuffer(true);
+      }
+
+      int output = EUGetFileSignerInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer(),
+        certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      signer_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
+      if (certificate != null) {
+        certificate = certificate_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      ReleaseBuffer2(info_pass, IntPtr.Zero);
+      if (certificate_pass != null) certificate_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Gets the signing time details at sign_index from a signed file.
+  /// </summary>
+  private static int CreateIntHandleByString(int sign_index, string file_name, out Descriptor time_info) {
+    NativeBuffer file_pass = null;
+    NativeBuffer info_pass = null;
+    time_info = default(Descriptor);
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+
+      int output = EUGetFileSignTimeInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer());
+      if (output != 0) {
+        return output;
+      }
+      time_info = new Descriptor(info_pass.ReadStoredPointer(false));
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      ReleaseNativeBuffer(info_pass);
+    }
+  }
+
+  /// <summary>
+  /// Reads the data hash stored in the signature at sign_index, from text or bytes, in the form the
+  /// caller chose.
+  /// </summary>
+  private static int ProbeStringAndBytesWithCode(int sign_index, string text, byte[] data, ref string hash_text, ref byte[] hash) {
+    NativeBuffer text_pass = null;
+    NativeBuffer data_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      text_pass = new NativeBuffer();
+      data_pass = new NativeBuffer();
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (text != null) {
+        text_pass = new NativeBuffer(text);
+      } else if (data != null) {
+        data_pass = new NativeBuffer(data);
+      }
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUGetDataHashFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+        text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (text_pass != null) text_pass.Dispose();
+      if (data_pass != null) data_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+
+  /// <summary>
+  /// Reads the data hash stored in the signature at sign_index of a signed file.
+  /// </summary>
+  private static int ProbeStringRefBytesWithCode(int sign_index, string file_name, ref string hash_text, ref byte[] hash) {
+    NativeBuffer file_pass = null;
+    NativeBuffer text_out_pass = null;
+    NativeBuffer bytes_out_pass = null;
+
+    try {
+      file_pass = new NativeBuffer(file_name);
+      text_out_pass = new NativeBuffer();
+      bytes_out_pass = new NativeBuffer();
+
+      if (hash_text != null) {
+        text_out_pass = new NativeBuffer(false);
+      } else if (hash != null) {
+        bytes_out_pass = new NativeBuffer(true);
+      }
+
+      int output = EUGetDataHashFromSignedFile(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
+        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (output != 0) {
+        return output;
+      }
+
+      if (hash_text != null) {
+        hash_text = text_out_pass.ReadString();
+      } else if (hash != null) {
+        hash = bytes_out_pass.ReadBytes();
+      }
+      return 0;
+    } catch (NativeException exception_raised) {
+      return exception_raised.GetErrorCode();
+    } catch (Exception) {
+      return 65535;
+    } finally {
+      if (file_pass != null) file_pass.Dispose();
+      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+    }
+  }
+}

@@ -1,0 +1,1840 @@
+using System;
+using System.Collections.Concurrent;
+using System.Data.SQLite;
+using System.IO.Pipes;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Runtime;
+using System.Runtime.CompilerServices;
+using System.Runtime.InteropServices;
+using System.Runtime.Versioning;
+using System.Security;
+using System.Security.Cryptography;
+using System.Security.Principal;
+using System.ServiceProcess;
+using System.Xml.XPath;
+
+public sealed partial class NativeInterop
+{
+	/// <summary>
+	/// Appends validation data to a signer at the given index. Of each text/data pair only one
+	/// input is used, with text preferred. The output form follows whichever ref argument is
+	/// non-null on entry, with outText checked first.
+	/// </summary>
+	private static int RunCipherText(string text, byte[] data, byte[] extra, int index, ref string outText, ref byte[] outData)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		NativeBuffer extraBuffer = null;
+		NativeBuffer outTextBuffer = null;
+		NativeBuffer outDataBuffer = null;
+		try
+		{
+			// Every buffer starts empty so each native pointer argument is valid, or
+			// null-equivalent, even when its input is absent. Reassigning below drops the empty
+			// one without disposing it.
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			extraBuffer = new NativeBuffer();
+			outTextBuffer = new NativeBuffer();
+			outDataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(text);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(data);
+			}
+			if (extra != null)
+			{
+				extraBuffer = new NativeBuffer(extra);
+			}
+			// The caller picks the output form by passing a non-null placeholder. If both are
+			// null, nothing is returned, even on success.
+			if (outText != null)
+			{
+				outTextBuffer = new NativeBuffer(false);
+			}
+			else if (outData != null)
+			{
+				outDataBuffer = new NativeBuffer(true);
+			}
+			int num = EUAppendValidationDataToSignerEx(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), extraBuffer.GetPointer(), extraBuffer.GetSize(), index, outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (outText != null)
+			{
+				outText = outTextBuffer.ToText();
+			}
+			else if (outData != null)
+			{
+				outData = outDataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			// Unexpected managed exceptions map to the generic failure code 65535. Native failures
+			// keep their own codes.
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+			if (extraBuffer != null)
+			{
+				extraBuffer.Dispose();
+			}
+			if (outTextBuffer != null)
+			{
+				outTextBuffer.Dispose();
+			}
+			if (outDataBuffer != null)
+			{
+				outDataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Adds an unsigned attribute to a signer. Name and value are always wrapped, so a null name or
+	/// value reaches NativeBuffer's constructors as is.
+	/// </summary>
+	private static int RunCipherTextPair(string text, byte[] data, string name, byte[] value, ref string outText, ref byte[] outData)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		NativeBuffer nameBuffer = null;
+		NativeBuffer valueBuffer = null;
+		NativeBuffer outTextBuffer = null;
+		NativeBuffer outDataBuffer = null;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			nameBuffer = new NativeBuffer(name, true);
+			valueBuffer = new NativeBuffer(value);
+			outTextBuffer = new NativeBuffer();
+			outDataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(text);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(data);
+			}
+			if (outText != null)
+			{
+				outTextBuffer = new NativeBuffer(false);
+			}
+			else if (outData != null)
+			{
+				outDataBuffer = new NativeBuffer(true);
+			}
+			int num = EUAppendSignerUnsignedAttribute(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), nameBuffer.GetPointer(), valueBuffer.GetPointer(), valueBuffer.GetSize(), outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (outText != null)
+			{
+				outText = outTextBuffer.ToText();
+			}
+			else if (outData != null)
+			{
+				outData = outDataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+			if (nameBuffer != null)
+			{
+				nameBuffer.Dispose();
+			}
+			if (valueBuffer != null)
+			{
+				valueBuffer.Dispose();
+			}
+			if (outTextBuffer != null)
+			{
+				outTextBuffer.Dispose();
+			}
+			if (outDataBuffer != null)
+			{
+				outDataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Builds two revocation attribute blobs from an array of chunks. The pointer and size arrays
+	/// are allocated to match chunks.Length and are freed with that same count.
+	/// </summary>
+	private static int ExportChunks(int mode, byte[][] chunks, out byte[] first, out byte[] second)
+	{
+		NativeBuffer firstBuffer = null;
+		NativeBuffer secondBuffer = null;
+		IntPtr pointers = IntPtr.Zero;
+		IntPtr sizes = IntPtr.Zero;
+		first = null;
+		second = null;
+		try
+		{
+			NativeBuffer.AllocateArrays(chunks, ref pointers, ref sizes);
+			firstBuffer = new NativeBuffer(true);
+			secondBuffer = new NativeBuffer(true);
+			int num = EUCreateRevocationInfoAttributes(mode, chunks.Length, pointers, sizes, firstBuffer.GetPointer(), firstBuffer.GetSizePointer(), secondBuffer.GetPointer(), secondBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			first = firstBuffer.ToBytes();
+			second = secondBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			// Runs even when allocation failed part way. A null chunks array throws here, inside
+			// finally, and escapes past the catch blocks.
+			NativeBuffer.FreeArrays(chunks.Length, pointers, sizes);
+			if (firstBuffer != null)
+			{
+				firstBuffer.Dispose();
+			}
+			if (secondBuffer != null)
+			{
+				secondBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Same marshaling as ExportChunks, for CA certificate info attributes, with no mode argument.
+	/// </summary>
+	private static int ImportChunks(byte[][] chunks, out byte[] first, out byte[] second)
+	{
+		NativeBuffer firstBuffer = null;
+		NativeBuffer secondBuffer = null;
+		IntPtr pointers = IntPtr.Zero;
+		IntPtr sizes = IntPtr.Zero;
+		first = null;
+		second = null;
+		try
+		{
+			NativeBuffer.AllocateArrays(chunks, ref pointers, ref sizes);
+			firstBuffer = new NativeBuffer(true);
+			secondBuffer = new NativeBuffer(true);
+			int num = EUCreateCACertificateInfoAttributes(chunks.Length, pointers, sizes, firstBuffer.GetPointer(), firstBuffer.GetSizePointer(), secondBuffer.GetPointer(), secondBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			first = firstBuffer.ToBytes();
+			second = secondBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			NativeBuffer.FreeArrays(chunks.Length, pointers, sizes);
+			if (firstBuffer != null)
+			{
+				firstBuffer.Dispose();
+			}
+			if (secondBuffer != null)
+			{
+				secondBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Continues a signing context. A zero handle asks the library to create a context, and the new
+	/// handle is written back only in that case. A nonzero handle is passed through unchanged.
+	/// </summary>
+	private static int OpenHandleFromBytes(ref IntPtr handle, string text, byte[] data)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer handleBuffer = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			// The current handle is stored in a pointer-sized slot, because the native call takes
+			// the address of the handle and may replace it.
+			Marshal.WriteIntPtr(handleBuffer.GetPointer(), handle);
+			int num = EUSignDataContinueCtx(handleBuffer.GetPointer(), inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (num != 0)
+			{
+				return num;
+			}
+			// An existing context keeps its handle even if the slot changed; only a newly created
+			// one is read back.
+			if (handle == IntPtr.Zero)
+			{
+				handle = handleBuffer.ReadPointer();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (handleBuffer != null)
+			{
+				handleBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Ends a context-based signing operation and returns the signature in the form picked by the
+	/// non-null ref argument.
+	/// </summary>
+	private static int QueryFlaggedValue(IntPtr handle, bool flag, ref string text, ref byte[] data)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(false);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(true);
+			}
+			int num = EUSignDataEndCtx(handle, flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (text != null)
+			{
+				text = textBuffer.ToText();
+			}
+			else if (data != null)
+			{
+				data = dataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Starts a verification context from a signature given as text or bytes; handle stays zero
+	/// unless the call succeeds.
+	/// </summary>
+	private static int GetHandleFromText(string text, byte[] data, out IntPtr handle)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		NativeBuffer handleBuffer = null;
+		handle = IntPtr.Zero;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(text);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(data);
+			}
+			int num = EUVerifyDataBeginCtx(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), handleBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			handle = handleBuffer.ReadPointer();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+			if (handleBuffer != null)
+			{
+				handleBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Feeds more data into an open verification context; text is encoded without the flag-true
+	/// form used for names.
+	/// </summary>
+	private static int CloseHandleText(IntPtr handle, string text, byte[] data)
+	{
+		NativeBuffer inputBuffer = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			int num = EUVerifyDataContinueCtx(handle, inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (num != 0)
+			{
+				return num;
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Ends a verification context and reads a 164-byte result record. On success the NativeResult
+	/// may take over the buffer, and then it must not be freed here.
+	/// </summary>
+	private static int ReadResultInfo(IntPtr handle, out NativeResult result)
+	{
+		NativeBuffer infoBuffer = null;
+		result = default(NativeResult);
+		result.Succeeded = false;
+		result.Handle = IntPtr.Zero;
+		try
+		{
+			// The block must be at least as large as the native result record; a smaller size
+			// would let the library write past it.
+			infoBuffer = new NativeBuffer(164);
+			// Zeroes the first int so the native side sees a cleared record before it fills it in.
+			Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+			int num = EUVerifyDataEndCtx(handle, infoBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			result = new NativeResult(infoBuffer);
+			// Ownership passes to result once it holds the buffer. Clearing the local stops
+			// finally from releasing memory that result still refers to.
+			if (result.Buffer != null)
+			{
+				infoBuffer = null;
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (infoBuffer != null)
+			{
+				// A buffer that is not handed over goes through ReleaseBufferDefault rather than a
+				// plain Dispose, because the library may have put allocations inside the record.
+				ReleaseBufferDefault(infoBuffer);
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Signs a hash with RSA; the input and output selection rules match RunCipherText.
+	/// </summary>
+	private static int FetchText(string text, byte[] data, ref string outText, ref byte[] outData)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		NativeBuffer outTextBuffer = null;
+		NativeBuffer outDataBuffer = null;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			outTextBuffer = new NativeBuffer();
+			outDataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(text);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(data);
+			}
+			if (outText != null)
+			{
+				outTextBuffer = new NativeBuffer(false);
+			}
+			else if (outData != null)
+			{
+				outDataBuffer = new NativeBuffer(true);
+			}
+			int num = EUSignHashRSA(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (outText != null)
+			{
+				outText = outTextBuffer.ToText();
+			}
+			else if (outData != null)
+			{
+				outData = outDataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+			if (outTextBuffer != null)
+			{
+				outTextBuffer.Dispose();
+			}
+			if (outDataBuffer != null)
+			{
+				outDataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// One-shot RSA data signing. Only one input buffer is used, and text wins over data.
+	/// </summary>
+	private static int ProcessWithFlags(string text, byte[] data, bool first, bool second, ref string outText, ref byte[] outData)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outTextBuffer = null;
+		NativeBuffer outDataBuffer = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			outTextBuffer = new NativeBuffer();
+			outDataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			if (outText != null)
+			{
+				outTextBuffer = new NativeBuffer(false);
+			}
+			else if (outData != null)
+			{
+				outDataBuffer = new NativeBuffer(true);
+			}
+			int num = EUSignDataRSA(inputBuffer.GetPointer(), inputBuffer.GetSize(), first ? 1 : 0, second ? 1 : 0, outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (outText != null)
+			{
+				outText = outTextBuffer.ToText();
+			}
+			else if (outData != null)
+			{
+				outData = outDataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outTextBuffer != null)
+			{
+				outTextBuffer.Dispose();
+			}
+			if (outDataBuffer != null)
+			{
+				outDataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Feeds one more piece of input into the global RSA signing stream. Pieces must come in order
+	/// between the start and end calls.
+	/// </summary>
+	private static int ValidateTextInput(string text, byte[] data)
+	{
+		NativeBuffer inputBuffer = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			int num = EUSignDataRSAContinue(inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (num != 0)
+			{
+				return num;
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Ends the non-context RSA signing stream started through ValidateTextInput. The flag is
+	/// passed to the native call as 1 or 0.
+	/// </summary>
+	private static int ReadFlaggedPayload(bool flag, ref string text, ref byte[] data)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(false);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(true);
+			}
+			int num = EUSignDataRSAEnd(flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (text != null)
+			{
+				text = textBuffer.ToText();
+			}
+			else if (data != null)
+			{
+				data = dataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Works the same way as OpenHandleFromBytes but for the RSA signing context: a zero handle is
+	/// created and returned, and a nonzero one is reused.
+	/// </summary>
+	private static int AcquireHandle(ref IntPtr handle, string text, byte[] data)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer handleBuffer = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			Marshal.WriteIntPtr(handleBuffer.GetPointer(), handle);
+			int num = EUSignDataRSAContinueCtx(handleBuffer.GetPointer(), inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (handle == IntPtr.Zero)
+			{
+				handle = handleBuffer.ReadPointer();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (handleBuffer != null)
+			{
+				handleBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	private static int QueryFlaggedPayload(IntPtr handle, bool flag, ref string text, ref byte[] data)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(false);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(true);
+			}
+			int num = EUSignDataRSAEndCtx(handle, flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			if (text != null)
+			{
+				text = textBuffer.ToText();
+			}
+			else if (data != null)
+			{
+				data = dataBuffer.ToBytes();
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Signs a file into an output file; both names are required, and only the error code comes
+	/// back.
+	/// </summary>
+	private static int CompareNames(string fileName, string outFileName, bool flag)
+	{
+		NativeBuffer fileNameBuffer = null;
+		NativeBuffer outFileNameBuffer = null;
+		try
+		{
+			fileNameBuffer = new NativeBuffer(fileName);
+			outFileNameBuffer = new NativeBuffer(outFileName);
+			int num = EUSignFileRSA(fileNameBuffer.GetPointer(), outFileNameBuffer.GetPointer(), flag ? 1 : 0);
+			if (num != 0)
+			{
+				return num;
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (fileNameBuffer != null)
+			{
+				fileNameBuffer.Dispose();
+			}
+			if (outFileNameBuffer != null)
+			{
+				outFileNameBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Reports whether a signature is in the old format. The flag slot is zeroed first so a call
+	/// that writes nothing reads back as false.
+	/// </summary>
+	private static int TestBytesEnabled(string text, byte[] data, out bool value)
+	{
+		NativeBuffer textBuffer = null;
+		NativeBuffer dataBuffer = null;
+		NativeBuffer flagBuffer = null;
+		value = false;
+		try
+		{
+			textBuffer = new NativeBuffer();
+			dataBuffer = new NativeBuffer();
+			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+			if (text != null)
+			{
+				textBuffer = new NativeBuffer(text);
+			}
+			else if (data != null)
+			{
+				dataBuffer = new NativeBuffer(data);
+			}
+			Marshal.WriteInt32(flagBuffer.GetPointer(), 0);
+			int num = EUIsOldFormatSign(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), flagBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			value = flagBuffer.ReadBool();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (textBuffer != null)
+			{
+				textBuffer.Dispose();
+			}
+			if (dataBuffer != null)
+			{
+				dataBuffer.Dispose();
+			}
+			if (flagBuffer != null)
+			{
+				flagBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// File version of TestBytesEnabled; value is false unless the call succeeds.
+	/// </summary>
+	private static int TestNameEnabled(string fileName, out bool value)
+	{
+		NativeBuffer fileNameBuffer = null;
+		NativeBuffer flagBuffer = null;
+		value = false;
+		try
+		{
+			fileNameBuffer = new NativeBuffer(fileName);
+			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+			Marshal.WriteInt32(flagBuffer.GetPointer(), 0);
+			int num = EUIsOldFormatSignFile(fileNameBuffer.GetPointer(), flagBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			value = flagBuffer.ReadBool();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (fileNameBuffer != null)
+			{
+				fileNameBuffer.Dispose();
+			}
+			if (flagBuffer != null)
+			{
+				flagBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Gets a signature value from data under a context and mode; the output is read only when the
+	/// native call returns 0, so output stays null on any failure.
+	/// </summary>
+	private static int TransformBlock(IntPtr context, int mode, byte[] data, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			inputBuffer = new NativeBuffer(data);
+			// Context-bound output buffer: the size pointer is filled in by the native call, and
+			// the bytes are copied out before Dispose in finally.
+			outputBuffer = new NativeBuffer(true, context);
+			int num = EUCtxGetSignValue(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Signs an existing hash handle under the context; the output buffer is tied to the context,
+	/// so the native side allocates it against that context.
+	/// </summary>
+	private static int TransformHandle(IntPtr context, int mode, IntPtr hash, bool flag, out byte[] output)
+	{
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			outputBuffer = new NativeBuffer(true, context);
+			// The bool is passed as 1 or 0 because the native parameter is an int.
+			int num = EUCtxSignHash(context, mode, hash, flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Signs a precomputed hash value. When text is given it is decoded by ReadData and replaces
+	/// any data argument, so text takes priority over data.
+	/// </summary>
+	private static int SignHashValue(IntPtr context, int mode, string text, byte[] data, bool flag, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (text != null)
+			{
+				// A decoding failure returns ReadData's own code before any native buffer is
+				// created, so the finally block only has nulls to skip.
+				num = ReadData(text, out data);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			// Data is wrapped directly, even when it is null, unlike the text/data methods that
+			// start from an empty buffer.
+			inputBuffer = new NativeBuffer(data);
+			outputBuffer = new NativeBuffer(true, context);
+			num = EUCtxSignHashValue(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	private static int TransformNamedBlock(IntPtr context, int mode, string text, byte[] data, bool first, bool second, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			outputBuffer = new NativeBuffer(true, context);
+			int num = EUCtxSignData(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), first ? 1 : 0, second ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Context form of file signing; the two bools become 1 or 0 in the same order as in the native
+	/// signature.
+	/// </summary>
+	private static int ValidateNamedFlags(IntPtr context, int mode, string fileName, bool first, bool second, string outFileName)
+	{
+		NativeBuffer fileNameBuffer = null;
+		NativeBuffer outFileNameBuffer = null;
+		try
+		{
+			fileNameBuffer = new NativeBuffer(fileName);
+			outFileNameBuffer = new NativeBuffer(outFileName);
+			int num = EUCtxSignFile(context, mode, fileNameBuffer.GetPointer(), first ? 1 : 0, second ? 1 : 0, outFileNameBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (fileNameBuffer != null)
+			{
+				fileNameBuffer.Dispose();
+			}
+			if (outFileNameBuffer != null)
+			{
+				outFileNameBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Raw-signs a hash; text is decoded into bytes first, and a decoding error returns ReadData's
+	/// code.
+	/// </summary>
+	private static int RawSignHash(IntPtr context, string text, byte[] data, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (text != null)
+			{
+				num = ReadData(text, out data);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			inputBuffer = new NativeBuffer(data);
+			outputBuffer = new NativeBuffer(true, context);
+			num = EUCtxRawSignHash(context, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Raw-signs data given as text or bytes. Text is encoded directly rather than decoded.
+	/// </summary>
+	private static int RawSignData(IntPtr context, string text, byte[] data, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			outputBuffer = new NativeBuffer(true, context);
+			int num = EUCtxRawSignData(context, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Asks whether the data is already signed under the context. Text is decoded with ReadData
+	/// first and takes priority over data.
+	/// </summary>
+	private static int IsAlreadySigned(IntPtr context, int mode, string text, byte[] data, out bool value)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer flagBuffer = null;
+		value = false;
+		try
+		{
+			int num;
+			if (text != null)
+			{
+				num = ReadData(text, out data);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			inputBuffer = new NativeBuffer(data);
+			// A DWORD slot receives the native boolean; ReadBool turns it into a bool only after
+			// success.
+			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+			num = EUCtxIsAlreadySigned(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flagBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			value = flagBuffer.ReadBool();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (flagBuffer != null)
+			{
+				flagBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	private static int IsFileAlreadySigned(IntPtr context, int mode, string fileName, out bool value)
+	{
+		NativeBuffer fileNameBuffer = null;
+		NativeBuffer flagBuffer = null;
+		value = false;
+		try
+		{
+			fileNameBuffer = new NativeBuffer(fileName);
+			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+			int num = EUCtxIsFileAlreadySigned(context, mode, fileNameBuffer.GetPointer(), flagBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			value = flagBuffer.ReadBool();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (fileNameBuffer != null)
+			{
+				fileNameBuffer.Dispose();
+			}
+			if (flagBuffer != null)
+			{
+				flagBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	private static int AppendSignHash(IntPtr context, int mode, IntPtr hash, string text, byte[] data, bool flag, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (text != null)
+			{
+				num = ReadData(text, out data);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			inputBuffer = new NativeBuffer(data);
+			outputBuffer = new NativeBuffer(true, context);
+			num = EUCtxAppendSignHash(context, mode, hash, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Appends a signature built from a hash and a signature value. Either may come as text, which
+	/// is decoded first, and the first decoding failure returns at once.
+	/// </summary>
+	private static int TransformNamedPair(IntPtr context, int mode, string hashText, byte[] hash, string signText, byte[] sign, bool flag, out byte[] output)
+	{
+		NativeBuffer hashBuffer = null;
+		NativeBuffer signBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (hashText != null)
+			{
+				num = ReadData(hashText, out hash);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			if (signText != null)
+			{
+				num = ReadData(signText, out sign);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			hashBuffer = new NativeBuffer(hash);
+			signBuffer = new NativeBuffer(sign);
+			outputBuffer = new NativeBuffer(true, context);
+			num = EUCtxAppendSignHashValue(context, mode, hashBuffer.GetPointer(), hashBuffer.GetSize(), signBuffer.GetPointer(), signBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (hashBuffer != null)
+			{
+				hashBuffer.Dispose();
+			}
+			if (signBuffer != null)
+			{
+				signBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Appends to an existing signature, given as text or bytes. The signed data is raw text or
+	/// bytes, not decoded, while the signature text is decoded.
+	/// </summary>
+	private static int TransformNamedPairSecondary(IntPtr context, int mode, string text, byte[] data, string signText, byte[] sign, bool flag, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer signBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (signText != null)
+			{
+				num = ReadData(signText, out sign);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			inputBuffer = new NativeBuffer();
+			signBuffer = new NativeBuffer(sign);
+			outputBuffer = new NativeBuffer(true, context);
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			num = EUCtxAppendSign(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), signBuffer.GetPointer(), signBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (signBuffer != null)
+			{
+				signBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// A null fileName leaves an empty buffer, so the native call gets a null-equivalent data path.
+	/// The signature and output names are always required.
+	/// </summary>
+	private static int ValidateNamedTransform(IntPtr context, int mode, string fileName, string signFileName, bool flag, string outFileName)
+	{
+		NativeBuffer fileNameBuffer = null;
+		NativeBuffer signFileNameBuffer = null;
+		NativeBuffer outFileNameBuffer = null;
+		try
+		{
+			fileNameBuffer = new NativeBuffer();
+			signFileNameBuffer = new NativeBuffer(signFileName);
+			outFileNameBuffer = new NativeBuffer(outFileName);
+			if (fileName != null)
+			{
+				fileNameBuffer = new NativeBuffer(fileName);
+			}
+			int num = EUCtxAppendSignFile(context, mode, fileNameBuffer.GetPointer(), signFileNameBuffer.GetPointer(), flag ? 1 : 0, outFileNameBuffer.GetPointer());
+			if (num != 0)
+			{
+				return num;
+			}
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (fileNameBuffer != null)
+			{
+				fileNameBuffer.Dispose();
+			}
+			if (signFileNameBuffer != null)
+			{
+				signFileNameBuffer.Dispose();
+			}
+			if (outFileNameBuffer != null)
+			{
+				outFileNameBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Creates a signature with no signer for the data and certificate. The certificate is always
+	/// wrapped, even when it is null.
+	/// </summary>
+	private static int CreateEmptySign(IntPtr context, int mode, string text, byte[] data, byte[] certificate, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer certificateBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			inputBuffer = new NativeBuffer();
+			certificateBuffer = new NativeBuffer(certificate);
+			outputBuffer = new NativeBuffer(true, context);
+			if (text != null)
+			{
+				inputBuffer = new NativeBuffer(text, false);
+			}
+			else if (data != null)
+			{
+				inputBuffer = new NativeBuffer(data);
+			}
+			int num = EUCtxCreateEmptySign(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), certificateBuffer.GetPointer(), certificateBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (certificateBuffer != null)
+			{
+				certificateBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Creates a signer from a hash value, with text decoded first as in SignHashValue.
+	/// </summary>
+	private static int ResolveNamedBlock(IntPtr context, int mode, string text, byte[] data, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (text != null)
+			{
+				num = ReadData(text, out data);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			inputBuffer = new NativeBuffer(data);
+			outputBuffer = new NativeBuffer(true, context);
+			num = EUCtxCreateSigner(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+
+	/// <summary>
+	/// Like ResolveNamedBlock, plus a flag and an integer option passed through unchanged.
+	/// </summary>
+	private static int CreateSignerWithOptions(IntPtr context, int mode, string text, byte[] data, bool flag, int option, out byte[] output)
+	{
+		NativeBuffer inputBuffer = null;
+		NativeBuffer outputBuffer = null;
+		output = null;
+		try
+		{
+			int num;
+			if (text != null)
+			{
+				num = ReadData(text, out data);
+				if (num != 0)
+				{
+					return num;
+				}
+			}
+			inputBuffer = new NativeBuffer(data);
+			outputBuffer = new NativeBuffer(true, context);
+			num = EUCtxCreateSignerEx(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, option, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (num != 0)
+			{
+				return num;
+			}
+			output = outputBuffer.ToBytes();
+		}
+		catch (NativeException ex)
+		{
+			return ex.GetErrorCode();
+		}
+		catch (Exception)
+		{
+			return 65535;
+		}
+		finally
+		{
+			if (inputBuffer != null)
+			{
+				inputBuffer.Dispose();
+			}
+			if (outputBuffer != null)
+			{
+				outputBuffer.Dispose();
+			}
+		}
+		return 0;
+	}
+}

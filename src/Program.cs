@@ -1,0 +1,1215 @@
+using System;
+
+public sealed partial class NativeInterop
+{
+    /// <summary>
+    /// Reads one storage parameter into a 32768-unit buffer. It returns 0 on success, the library's
+    /// code on failure, the exception's code for NativeException, and 65535 for any other
+    /// exception. On failure the value stays empty.
+    /// </summary>
+    private static int ExecuteFlaggedOutput(bool flag, string name, out string value) {
+        NativeBuffer nameBuffer = null;
+        NativeBuffer valueBuffer = null;
+        value = string.Empty;
+        try {
+            nameBuffer = new NativeBuffer(name);
+            valueBuffer = new NativeBuffer(32768);
+            // The bool is passed as 1 or 0 because the native side takes an integer.
+            int result = EUGetStorageParameter(flag ? 1 : 0, nameBuffer.age(), valueBuffer.age());
+            if (result != 0) { return result; }
+            value = valueBuffer.bax();
+        } catch (NativeException error) {
+            // This catch must precede the general one, or every library exception would collapse
+            // into 65535.
+            return error.aiy();
+        } catch (Exception) {
+            // 65535 is the catch-all code for managed failures, such as allocation or marshaling
+            // errors.
+            return 65535;
+        } finally {
+            if (nameBuffer != null) { nameBuffer.Dispose(); }
+            if (valueBuffer != null) { valueBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Writes one storage parameter. The length check runs before allocation, so an oversize value
+    /// costs no native memory.
+    /// </summary>
+    private static int ExecuteFlaggedPair(bool flag, string name, string value) {
+        // The bound keeps a stored value below the 32768-unit buffer that ExecuteFlaggedOutput
+        // reads into. Too-long input returns 2 before any native memory is allocated.
+        if (value.Length >= 32767) { return 2; }
+        NativeBuffer nameBuffer = null;
+        NativeBuffer valueBuffer = null;
+        try {
+            nameBuffer = new NativeBuffer(name);
+            valueBuffer = new NativeBuffer(value);
+            int result = EUSetStorageParameter(flag ? 1 : 0, nameBuffer.age(), valueBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (nameBuffer != null) { nameBuffer.Dispose(); }
+            if (valueBuffer != null) { valueBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// On any failure, enabled stays false because it is set before the try.
+    /// </summary>
+    private static int QueryFlag(out bool enabled) {
+        NativeBuffer buffer = null;
+        enabled = false;
+        try {
+            buffer = new NativeBuffer(NativeBuffer.DwordSize);
+            int result = EUGetOCSPAccessInfoModeSettings(buffer.age());
+            if (result != 0) { return result; }
+            enabled = buffer.bbc();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (buffer != null) { buffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Only a general catch is present, so any exception from this call yields 65535.
+    /// </summary>
+    private static int ApplyFlag(bool enabled) {
+        try {
+            int result = EUSetOCSPAccessInfoModeSettings(enabled ? 1 : 0);
+            if (result != 0) { return result; }
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Reads the entry at the given index. On failure all three outputs stay empty because they are
+    /// set before the try.
+    /// </summary>
+    private static int ReadThreeStrings(int index, out string issuerName, out string address, out string port) {
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer addressBuffer = null;
+        NativeBuffer portBuffer = null;
+        address = port = issuerName = string.Empty;
+        try {
+            // Each size is one more than the limit enforced at line 133: 64 + 1 = 65, 256 + 1 =
+            // 257 and 5 + 1 = 6. The extra unit leaves room for the terminator.
+            issuerBuffer = new NativeBuffer(65);
+            addressBuffer = new NativeBuffer(257);
+            portBuffer = new NativeBuffer(6);
+            int result = EUEnumOCSPAccessInfoSettings(index, issuerBuffer.age(), addressBuffer.age(), portBuffer.age());
+            if (result != 0) { return result; }
+            issuerName = issuerBuffer.bax();
+            address = addressBuffer.bax();
+            port = portBuffer.bax();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (addressBuffer != null) { addressBuffer.Dispose(); }
+            if (portBuffer != null) { portBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ReadTwoStrings(string issuerName, out string address, out string port) {
+        NativeBuffer addressBuffer;
+        NativeBuffer portBuffer;
+        NativeBuffer issuerBuffer = null;
+        addressBuffer = null;
+        portBuffer = null;
+        address = port = string.Empty;
+        // Longer names return 2 before allocation, matching the 64-character limit used when
+        // settings are written.
+        if (issuerName.Length > 64) { return 2; }
+        try {
+            issuerBuffer = new NativeBuffer(issuerName);
+            addressBuffer = new NativeBuffer(257);
+            portBuffer = new NativeBuffer(6);
+            int result = EUGetOCSPAccessInfoSettings(issuerBuffer.age(), addressBuffer.age(), portBuffer.age());
+            if (result != 0) { return result; }
+            address = addressBuffer.bax();
+            port = portBuffer.bax();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (addressBuffer != null) { addressBuffer.Dispose(); }
+            if (portBuffer != null) { portBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ExecuteTripleArguments(string issuerName, string address, string port) {
+        // All three lengths are checked before any allocation. Exceeding any one returns 2, and
+        // nothing is sent to the library.
+        if (issuerName.Length > 64 || address.Length > 256 || port.Length > 5) { return 2; }
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer addressBuffer = null;
+        NativeBuffer portBuffer = null;
+        try {
+            issuerBuffer = new NativeBuffer(issuerName);
+            addressBuffer = new NativeBuffer(address);
+            portBuffer = new NativeBuffer(port);
+            int result = EUSetOCSPAccessInfoSettings(issuerBuffer.age(), addressBuffer.age(), portBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (addressBuffer != null) { addressBuffer.Dispose(); }
+            if (portBuffer != null) { portBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ExecuteNamed(string issuerName) {
+        // Uses the same 64-character issuer limit as the get and set paths, so a name that could
+        // be stored can also be deleted.
+        if (issuerName.Length > 64) { return 2; }
+        NativeBuffer issuerBuffer = null;
+        try {
+            issuerBuffer = new NativeBuffer(issuerName);
+            int result = EUDeleteOCSPAccessInfoSettings(issuerBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The expire time is passed through unchecked. The library's code is returned as is.
+    /// </summary>
+    private static int ApplyCode(int expireTime) {
+        try {
+            int result = EUSetOCSPResponseExpireTime(expireTime);
+            if (result != 0) { return result; }
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Both integers go to the library unvalidated. Any range rules are enforced only by the
+    /// nonzero code it returns.
+    /// </summary>
+    private static int ApplyIntPair(int first, int second) {
+        try {
+            int result = EUInitializeCertificateStatusCache(first, second);
+            if (result != 0) { return result; }
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    private static int ApplyBoolFlag(bool reload) {
+        try {
+            int result = EURefreshFileStore(reload ? 1 : 0);
+            if (result != 0) { return result; }
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    private static int ApplyBytes(string caption, byte[] certificate) {
+        NativeBuffer captionBuffer = null;
+        NativeBuffer certificateBuffer = null;
+        try {
+            // A null caption becomes an empty buffer instead of an exception from wrapping null.
+            captionBuffer = caption != null ? new NativeBuffer(caption) : new NativeBuffer();
+            certificateBuffer = new NativeBuffer(certificate);
+            // No result code is taken from this call, so the method returns 0 unless an exception
+            // is thrown.
+            EUShowCertificate(captionBuffer.age(), certificateBuffer.age(), certificateBuffer.bau());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (captionBuffer != null) { captionBuffer.Dispose(); }
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int RunDefault() {
+        try {
+            // No result code is checked here, so 0 only means no exception was thrown.
+            EUShowCertificates();
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// A null wrapper or null address is a no-op that returns 0. This lets the finally blocks call
+    /// it unconditionally, even when construction threw.
+    /// </summary>
+    private static int FreeCertOwnerInfo(NativeBuffer info, nint context) {
+        // This check is needed because the buffer variable may still be null if construction
+        // failed before assignment.
+        if (info == null) { return 0; }
+        try {
+            if (info.age() != IntPtr.Zero) {
+                if (context != IntPtr.Zero) {
+                    EUCtxFreeCertOwnerInfo(context, info.age());
+                } else {
+                    EUFreeCertOwnerInfo(info.age());
+                }
+            }
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    private static int SelectCertificateInfo(out ContextHandle info) {
+        NativeBuffer buffer = null;
+        info = default(ContextHandle);
+        try {
+            buffer = new NativeBuffer(140);
+            // The first 32-bit field is zeroed before the call so the 140-byte block starts in a
+            // known state even if the library fails before writing it.
+            System.Runtime.InteropServices.Marshal.WriteInt32(buffer.age(), 0);
+            int result = EUSelectCertificateInfo(buffer.age());
+            if (result != 0) { return result; }
+            // This must stay inside the try so it runs before the finally block frees the buffer's
+            // native contents.
+            info = new ContextHandle(buffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            // This runs on success as well as on failure. It frees the owner info only after line
+            // 253 has built the ContextHandle from it, so ContextHandle must take what it needs
+            // before this point. Moving the construction below the finally would read freed
+            // memory.
+            FreeCertOwnerInfo(buffer, IntPtr.Zero);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// count stays 0 on failure. Kind and flags are passed as their integer values.
+    /// </summary>
+    private static int GetCertificatesCount(HandleKind kind, HandleFlags flags, out int count) {
+        NativeBuffer countBuffer = null;
+        count = 0;
+        try {
+            countBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+            int result = EUGetCertificatesCount((int)kind, (int)flags, countBuffer.age());
+            if (result != 0) { return result; }
+            count = countBuffer.bbb();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (countBuffer != null) { countBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Uses the same 140-byte layout and free path as SelectCertificateInfo. The index is passed
+    /// through without a range check.
+    /// </summary>
+    private static int EnumCertificates(HandleKind kind, HandleFlags flags, int index, out ContextHandle info) {
+        NativeBuffer buffer = null;
+        info = default(ContextHandle);
+        try {
+            buffer = new NativeBuffer(140);
+            System.Runtime.InteropServices.Marshal.WriteInt32(buffer.age(), 0);
+            int result = EUEnumCertificates((int)kind, (int)flags, index, buffer.age());
+            if (result != 0) { return result; }
+            info = new ContextHandle(buffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            FreeCertOwnerInfo(buffer, IntPtr.Zero);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Returns 0 for null so that callers' finally blocks can pass a buffer that was never created.
+    /// </summary>
+    private static int FreeCertificateInfo(NativeBuffer info) {
+        if (info == null) { return 0; }
+        try {
+            if (info.age() != IntPtr.Zero) {
+                EUFreeCertificateInfo(info.age());
+            }
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            // Dispose sits in finally so the managed wrapper is released even if the native free
+            // throws and 65535 is returned.
+            info.Dispose();
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Fills a 368-byte block. DescriptorInfo is built from it before FreeCertificateInfo in the
+    /// finally block releases it.
+    /// </summary>
+    private static int GetCertificateInfo(string issuer, string serial, out DescriptorInfo info) {
+        NativeBuffer infoBuffer;
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        infoBuffer = null;
+        info = default(DescriptorInfo);
+        try {
+            issuerBuffer = new NativeBuffer(issuer);
+            serialBuffer = new NativeBuffer(serial);
+            infoBuffer = new NativeBuffer(368);
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
+            int result = EUGetCertificateInfo(issuerBuffer.age(), serialBuffer.age(), infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DescriptorInfo(infoBuffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+            // This runs on every path, including early returns with a nonzero result, so the info
+            // block is never left allocated.
+            FreeCertificateInfo(infoBuffer);
+        }
+        return 0;
+    }
+
+    private static int ReleaseBuffer(NativeBuffer info, nint context) {
+        if (info == null) { return 0; }
+        try {
+            // Returning here still runs the finally block, so the buffer is disposed even when
+            // there is nothing native to free.
+            if (info.age() == IntPtr.Zero) { return 0; }
+            // The pointer stored in the buffer, not the buffer's own address, is what the library
+            // frees.
+            nint pointer = info.bbg(false);
+            // A nonzero context selects the context-bound free. It must match the context used to
+            // allocate, which is why ParseCertificateEx passes its context through at line 625.
+            if (context != IntPtr.Zero) {
+                EUCtxFreeCertificateInfoEx(context, pointer);
+            } else {
+                EUFreeCertificateInfoEx(pointer);
+            }
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            info.Dispose();
+        }
+        return 0;
+    }
+
+    private static int GetCertificateInfoEx(string issuer, string serial, out DetailedRecord info) {
+        NativeBuffer infoBuffer;
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        infoBuffer = null;
+        info = default(DetailedRecord);
+        try {
+            issuerBuffer = new NativeBuffer(issuer);
+            serialBuffer = new NativeBuffer(serial);
+            infoBuffer = new NativeBuffer(IntPtr.Size);
+            // The pointer-sized slot is set to null so that, if the library fails without writing
+            // it, the release in the finally block reads a null pointer rather than leftover
+            // bytes.
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
+            int result = EUGetCertificateInfoEx(issuerBuffer.age(), serialBuffer.age(), infoBuffer.age());
+            if (result != 0) { return result; }
+            // The record is built from the stored pointer before ReleaseBuffer in the finally
+            // block frees it. The same order holds at lines 596, 618 and 741.
+            info = new DetailedRecord(infoBuffer.bbg(false));
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+            ReleaseBuffer(infoBuffer, IntPtr.Zero);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The ref parameters act as selectors: a non-null text or data requests that form and receives
+    /// the result. Null leaves the value unchanged.
+    /// </summary>
+    private static int ExchangeText(string issuer, string serial, ref string text, ref byte[] data) {
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        NativeBuffer textBuffer = null;
+        NativeBuffer dataBuffer = null;
+        try {
+            issuerBuffer = new NativeBuffer(issuer);
+            serialBuffer = new NativeBuffer(serial);
+            textBuffer = new NativeBuffer();
+            dataBuffer = new NativeBuffer();
+            // Only one output form is requested. When both text and data are non-null, text wins
+            // and data is left untouched. When both are null, the two empty buffers from lines 393
+            // and 394 are passed.
+            if (text != null) {
+                textBuffer = new NativeBuffer(false);
+            } else if (data != null) {
+                dataBuffer = new NativeBuffer(true);
+            }
+            // The data length pointer is passed alongside the data buffer so the library can
+            // report how many bytes it wrote.
+            int result = EUGetCertificate(issuerBuffer.age(), serialBuffer.age(), textBuffer.age(), dataBuffer.age(), dataBuffer.agf());
+            if (result != 0) { return result; }
+            // This branch mirrors the choice made at line 395, so the value read back matches the
+            // buffer the library filled.
+            if (text != null) {
+                text = textBuffer.bax();
+            } else if (data != null) {
+                data = dataBuffer.baw();
+            }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+            if (textBuffer != null) { textBuffer.Dispose(); }
+            if (dataBuffer != null) { dataBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Returns 0 only when the library reports success for the encoded certificate.
+    /// </summary>
+    private static int ApplyEncodedBytes(byte[] certificate) {
+        NativeBuffer certificateBuffer = null;
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            int result = EUCheckCertificate(certificateBuffer.age(), certificateBuffer.bau());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ApplyByteBlock(byte[] certificate) {
+        NativeBuffer certificateBuffer = null;
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            int result = EUCheckCertificateByOCSP(certificateBuffer.age(), certificateBuffer.bau());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// response stays null on any failure. Address and port are passed without the length limits
+    /// applied to stored settings.
+    /// </summary>
+    private static int ExchangeBytes(byte[] certificate, string address, string port, out byte[] response) {
+        NativeBuffer certificateBuffer = null;
+        NativeBuffer addressBuffer = null;
+        NativeBuffer portBuffer = null;
+        NativeBuffer responseBuffer = null;
+        response = null;
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            addressBuffer = new NativeBuffer(address);
+            portBuffer = new NativeBuffer(port);
+            responseBuffer = new NativeBuffer(true);
+            int result = EUGetOCSPResponseByAccessInfo(certificateBuffer.age(), certificateBuffer.bau(), addressBuffer.age(), portBuffer.age(), responseBuffer.age(), responseBuffer.agf());
+            if (result != 0) { return result; }
+            response = responseBuffer.baw();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+            if (addressBuffer != null) { addressBuffer.Dispose(); }
+            if (portBuffer != null) { portBuffer.Dispose(); }
+            if (responseBuffer != null) { responseBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The time is copied into native memory for the duration of the call and released in finally.
+    /// </summary>
+    private static int ApplyTimestamp(byte[] response, SYSTEMTIME time) {
+        NativeBuffer responseBuffer = null;
+        NativeBuffer timeBuffer = null;
+        try {
+            responseBuffer = new NativeBuffer(response);
+            timeBuffer = new NativeBuffer(time);
+            int result = EUCheckOCSPResponse(responseBuffer.age(), responseBuffer.bau(), timeBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (responseBuffer != null) { responseBuffer.Dispose(); }
+            if (timeBuffer != null) { timeBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// All three buffers are disposed in finally, whichever of them was created before a failure.
+    /// </summary>
+    private static int ApplyTimestampPair(byte[] certificate, byte[] response, SYSTEMTIME time) {
+        NativeBuffer certificateBuffer = null;
+        NativeBuffer responseBuffer = null;
+        NativeBuffer timeBuffer = null;
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            responseBuffer = new NativeBuffer(response);
+            timeBuffer = new NativeBuffer(time);
+            int result = EUCheckCertificateByOCSPResponse(certificateBuffer.age(), certificateBuffer.bau(), responseBuffer.age(), responseBuffer.bau(), timeBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+            if (responseBuffer != null) { responseBuffer.Dispose(); }
+            if (timeBuffer != null) { timeBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// status starts at 0 and is overwritten only after the native call returns a result.
+    /// </summary>
+    private static int ExchangeTextWithCode(string issuer, string serial, ref string text, ref byte[] data, out int status) {
+        NativeBuffer dataBuffer, statusBuffer, textBuffer;
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        statusBuffer = null;
+        textBuffer = null;
+        dataBuffer = null;
+        status = 0;
+        try {
+            issuerBuffer = new NativeBuffer(issuer);
+            serialBuffer = new NativeBuffer(serial);
+            statusBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+            textBuffer = new NativeBuffer();
+            dataBuffer = new NativeBuffer();
+            if (text != null) {
+                textBuffer = new NativeBuffer(false);
+            } else if (data != null) {
+                dataBuffer = new NativeBuffer(true);
+            }
+            int result = EUCheckCertificateByIssuerAndSerialEx(issuerBuffer.age(), serialBuffer.age(), textBuffer.age(), dataBuffer.age(), dataBuffer.agf(), statusBuffer.age());
+            // The status is read even when the call fails, so callers receive both the error code
+            // and whatever status the library wrote.
+            if (result != 0) {
+                // Without this read, status would stay 0 on failure.
+                status = statusBuffer.bbb();
+                return result;
+            }
+            status = statusBuffer.bbb();
+            if (text != null) {
+                text = textBuffer.bax();
+            } else if (data != null) {
+                data = dataBuffer.baw();
+            }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+            if (statusBuffer != null) { statusBuffer.Dispose(); }
+            if (textBuffer != null) { textBuffer.Dispose(); }
+            if (dataBuffer != null) { dataBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Same layout and cleanup as GetCertificateInfo, but it parses the given bytes rather than
+    /// looking up by issuer and serial.
+    /// </summary>
+    private static int ParseCertificate(byte[] certificate, out DescriptorInfo info) {
+        NativeBuffer certificateBuffer = null;
+        NativeBuffer infoBuffer = null;
+        info = default(DescriptorInfo);
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            infoBuffer = new NativeBuffer(368);
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
+            int result = EUParseCertificate(certificateBuffer.age(), certificateBuffer.bau(), infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DescriptorInfo(infoBuffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+            FreeCertificateInfo(infoBuffer);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Pairs with ReleaseBuffer using a zero context, so the non-context free is used.
+    /// </summary>
+    private static int ParseCertificateEx(byte[] certificate, out DetailedRecord info) {
+        NativeBuffer certificateBuffer = null;
+        NativeBuffer infoBuffer = null;
+        info = default(DetailedRecord);
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            infoBuffer = new NativeBuffer(IntPtr.Size);
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
+            int result = EUParseCertificateEx(certificateBuffer.age(), certificateBuffer.bau(), infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DetailedRecord(infoBuffer.bbg(false));
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+            ReleaseBuffer(infoBuffer, IntPtr.Zero);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The context passed here must also reach ReleaseBuffer so that allocation and free use the
+    /// same context.
+    /// </summary>
+    private static int ParseCertificateEx(nint context, byte[] certificate, out DetailedRecord info) {
+        NativeBuffer certificateBuffer = null;
+        NativeBuffer infoBuffer = null;
+        info = default(DetailedRecord);
+        try {
+            certificateBuffer = new NativeBuffer(certificate);
+            infoBuffer = new NativeBuffer(IntPtr.Size);
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
+            int result = EUCtxParseCertificateEx(context, certificateBuffer.age(), certificateBuffer.bau(), infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DetailedRecord(infoBuffer.bbg(false));
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificateBuffer != null) { certificateBuffer.Dispose(); }
+            ReleaseBuffer(infoBuffer, context);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The flag chooses between the multi-certificate and single-certificate save. The same bytes
+    /// are passed either way.
+    /// </summary>
+    private static int ApplyModeBytes(byte[] certificates, bool several) {
+        NativeBuffer certificatesBuffer = null;
+        try {
+            certificatesBuffer = new NativeBuffer(certificates);
+            int result;
+            if (several) {
+                result = EUSaveCertificates(certificatesBuffer.age(), certificatesBuffer.bau());
+            } else {
+                result = EUSaveCertificate(certificatesBuffer.age(), certificatesBuffer.bau());
+            }
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (certificatesBuffer != null) { certificatesBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ApplyPairBytes(byte[] first, byte[] second) {
+        NativeBuffer firstBuffer = null;
+        NativeBuffer secondBuffer = null;
+        try {
+            // This defaults to an empty buffer so a null second argument still passes a valid
+            // pointer and length pair.
+            secondBuffer = new NativeBuffer();
+            firstBuffer = new NativeBuffer(first);
+            // Only a non-null second array replaces the empty default.
+            if (second != null) {
+                secondBuffer = new NativeBuffer(second);
+            }
+            int result = EUSaveCertificatesEx(firstBuffer.age(), firstBuffer.bau(), secondBuffer.age(), secondBuffer.bau());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (firstBuffer != null) { firstBuffer.Dispose(); }
+            if (secondBuffer != null) { secondBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ApplyTextPair(string issuer, string serial) {
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        try {
+            issuerBuffer = new NativeBuffer(issuer);
+            serialBuffer = new NativeBuffer(serial);
+            int result = EUDeleteCertificate(issuerBuffer.age(), serialBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The result code is the answer itself: 0 means the library accepted the data.
+    /// </summary>
+    private static int ApplyByteSlice(byte[] data) {
+        NativeBuffer dataBuffer = null;
+        try {
+            dataBuffer = new NativeBuffer(data);
+            int result = EUIsCertificates(dataBuffer.age(), dataBuffer.bau());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (dataBuffer != null) { dataBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ApplyText(string fileName) {
+        NativeBuffer fileNameBuffer = null;
+        try {
+            fileNameBuffer = new NativeBuffer(fileName);
+            int result = EUIsCertificatesFile(fileNameBuffer.age());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (fileNameBuffer != null) { fileNameBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int RunNoArguments() {
+        try {
+            EUShowOwnCertificate();
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    private static int EnumOwnCertificates(int index, out DetailedRecord info) {
+        NativeBuffer infoBuffer = null;
+        info = default(DetailedRecord);
+        try {
+            infoBuffer = new NativeBuffer(IntPtr.Size);
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
+            int result = EUEnumOwnCertificates(index, infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DetailedRecord(infoBuffer.bbg(false));
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            ReleaseBuffer(infoBuffer, IntPtr.Zero);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Follows the same selector rule as ExchangeText: text has priority, and neither being set
+    /// requests nothing.
+    /// </summary>
+    private static int ExchangeOptionalData(ref string text, ref byte[] data) {
+        NativeBuffer textBuffer = null;
+        NativeBuffer dataBuffer = null;
+        try {
+            dataBuffer = new NativeBuffer();
+            textBuffer = new NativeBuffer();
+            if (text != null) {
+                textBuffer = new NativeBuffer(false);
+            } else if (data != null) {
+                dataBuffer = new NativeBuffer(true);
+            }
+            int result = EUGetOwnCertificate(textBuffer.age(), dataBuffer.age(), dataBuffer.agf());
+            if (result != 0) { return result; }
+            if (text != null) {
+                text = textBuffer.bax();
+            } else if (data != null) {
+                data = dataBuffer.baw();
+            }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (textBuffer != null) { textBuffer.Dispose(); }
+            if (dataBuffer != null) { dataBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int RunDefaultAlternate() {
+        try {
+            EUShowCRLs();
+        } catch (Exception) {
+            return 65535;
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// count stays 0 unless the library call succeeds.
+    /// </summary>
+    private static int QueryInt(out int count) {
+        NativeBuffer countBuffer = null;
+        count = 0;
+        try {
+            countBuffer = new NativeBuffer(NativeBuffer.DwordSize);
+            int result = EUGetCRLsCount(countBuffer.age());
+            if (result != 0) { return result; }
+            count = countBuffer.bbb();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (countBuffer != null) { countBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int FreeCRLInfo(NativeBuffer info) {
+        if (info == null) { return 0; }
+        try {
+            if (info.age() != IntPtr.Zero) {
+                EUFreeCRLInfo(info.age());
+            }
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            info.Dispose();
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Uses a 60-byte block whose first field is zeroed. LinkInfo is built before FreeCRLInfo
+    /// releases the block.
+    /// </summary>
+    private static int EnumCRLs(int index, out LinkInfo info) {
+        NativeBuffer infoBuffer = null;
+        info = default(LinkInfo);
+        try {
+            infoBuffer = new NativeBuffer(60);
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
+            int result = EUEnumCRLs(index, infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new LinkInfo(infoBuffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            FreeCRLInfo(infoBuffer);
+        }
+        return 0;
+    }
+
+    private static int FreeCRLDetailedInfo(NativeBuffer info) {
+        if (info == null) { return 0; }
+        try {
+            if (info.age() != IntPtr.Zero) {
+                EUFreeCRLDetailedInfo(info.age());
+            }
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            info.Dispose();
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Uses an 84-byte block that is freed through FreeCRLDetailedInfo on every path. ParseCRL uses
+    /// the same size and free.
+    /// </summary>
+    private static int GetCRLDetailedInfo(string fileName, int index, out DeviceRecord info) {
+        NativeBuffer fileNameBuffer = null;
+        NativeBuffer infoBuffer = null;
+        info = default(DeviceRecord);
+        try {
+            fileNameBuffer = new NativeBuffer(fileName);
+            infoBuffer = new NativeBuffer(84);
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
+            int result = EUGetCRLDetailedInfo(fileNameBuffer.age(), index, infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DeviceRecord(infoBuffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (fileNameBuffer != null) { fileNameBuffer.Dispose(); }
+            FreeCRLDetailedInfo(infoBuffer);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The bool is passed as 1 or 0 alongside the raw CRL bytes.
+    /// </summary>
+    private static int ApplyFlaggedBytes(bool flag, byte[] crl) {
+        NativeBuffer crlBuffer = null;
+        try {
+            crlBuffer = new NativeBuffer(crl);
+            int result = EUSaveCRL(flag ? 1 : 0, crlBuffer.age(), crlBuffer.bau());
+            if (result != 0) { return result; }
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (crlBuffer != null) { crlBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    private static int ParseCRL(byte[] crl, out DeviceRecord info) {
+        NativeBuffer crlBuffer = null;
+        NativeBuffer infoBuffer = null;
+        info = default(DeviceRecord);
+        try {
+            crlBuffer = new NativeBuffer(crl);
+            infoBuffer = new NativeBuffer(84);
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
+            int result = EUParseCRL(crlBuffer.age(), crlBuffer.bau(), infoBuffer.age());
+            if (result != 0) { return result; }
+            info = new DeviceRecord(infoBuffer.age());
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (crlBuffer != null) { crlBuffer.Dispose(); }
+            FreeCRLDetailedInfo(infoBuffer);
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The issuer buffer is 1025 units and the serial buffer 65. Both outputs stay null, not empty,
+    /// on failure, unlike the settings readers.
+    /// </summary>
+    private static int ExchangeTimedText(string email, int keyType, int keyUsage, SYSTEMTIME time, out string issuer, out string serial) {
+        NativeBuffer emailBuffer = null;
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        NativeBuffer timeBuffer = null;
+        issuer = null;
+        serial = null;
+        try {
+            emailBuffer = new NativeBuffer(email);
+            issuerBuffer = new NativeBuffer(1025);
+            serialBuffer = new NativeBuffer(65);
+            timeBuffer = new NativeBuffer(time);
+            int result = EUGetCertificateByEMail(emailBuffer.age(), keyType, keyUsage, timeBuffer.age(), issuerBuffer.age(), serialBuffer.age());
+            if (result != 0) { return result; }
+            issuer = issuerBuffer.bax();
+            serial = serialBuffer.bax();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (emailBuffer != null) { emailBuffer.Dispose(); }
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+            if (timeBuffer != null) { timeBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Same buffers and null-on-failure rule as ExchangeTimedText. Only the lookup key differs.
+    /// </summary>
+    private static int ExchangeTimedTextAlternate(string code, int keyType, int keyUsage, SYSTEMTIME time, out string issuer, out string serial) {
+        NativeBuffer codeBuffer = null;
+        NativeBuffer issuerBuffer = null;
+        NativeBuffer serialBuffer = null;
+        NativeBuffer timeBuffer = null;
+        issuer = null;
+        serial = null;
+        try {
+            codeBuffer = new NativeBuffer(code);
+            issuerBuffer = new NativeBuffer(1025);
+            serialBuffer = new NativeBuffer(65);
+            timeBuffer = new NativeBuffer(time);
+            int result = EUGetCertificateByNBUCode(codeBuffer.age(), keyType, keyUsage, timeBuffer.age(), issuerBuffer.age(), serialBuffer.age());
+            if (result != 0) { return result; }
+            issuer = issuerBuffer.bax();
+            serial = serialBuffer.bax();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (codeBuffer != null) { codeBuffer.Dispose(); }
+            if (issuerBuffer != null) { issuerBuffer.Dispose(); }
+            if (serialBuffer != null) { serialBuffer.Dispose(); }
+            if (timeBuffer != null) { timeBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// The string arrays are marshaled as whole buffers. certificates stays null on any failure.
+    /// </summary>
+    private static int ExchangeArrays(byte[] keyInfo, string[] addresses, string[] ports, out byte[] certificates) {
+        NativeBuffer keyInfoBuffer = null;
+        NativeBuffer addressesBuffer = null;
+        NativeBuffer portsBuffer = null;
+        NativeBuffer certificatesBuffer = null;
+        certificates = null;
+        try {
+            keyInfoBuffer = new NativeBuffer(keyInfo);
+            addressesBuffer = new NativeBuffer(addresses);
+            portsBuffer = new NativeBuffer(ports);
+            certificatesBuffer = new NativeBuffer(true);
+            int result = EUGetCertificatesByKeyInfo(keyInfoBuffer.age(), keyInfoBuffer.bau(), addressesBuffer.age(), portsBuffer.age(), certificatesBuffer.age(), certificatesBuffer.agf());
+            if (result != 0) { return result; }
+            certificates = certificatesBuffer.baw();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (keyInfoBuffer != null) { keyInfoBuffer.Dispose(); }
+            if (addressesBuffer != null) { addressesBuffer.Dispose(); }
+            if (portsBuffer != null) { portsBuffer.Dispose(); }
+            if (certificatesBuffer != null) { certificatesBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Same output rules as ExchangeArrays. The certificates output is filled only on success.
+    /// </summary>
+    private static int ExchangeArraysWithKey(string code, int keyType, int keyUsage, string[] addresses, string[] ports, out byte[] certificates) {
+        NativeBuffer codeBuffer = null;
+        NativeBuffer addressesBuffer = null;
+        NativeBuffer portsBuffer = null;
+        NativeBuffer certificatesBuffer = null;
+        certificates = null;
+        try {
+            codeBuffer = new NativeBuffer(code);
+            addressesBuffer = new NativeBuffer(addresses);
+            portsBuffer = new NativeBuffer(ports);
+            certificatesBuffer = new NativeBuffer(true);
+            int result = EUGetCertificatesFromLDAPByEDRPOUCode(codeBuffer.age(), keyType, keyUsage, addressesBuffer.age(), portsBuffer.age(), certificatesBuffer.age(), certificatesBuffer.agf());
+            if (result != 0) { return result; }
+            certificates = certificatesBuffer.baw();
+        } catch (NativeException error) {
+            return error.aiy();
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            if (codeBuffer != null) { codeBuffer.Dispose(); }
+            if (addressesBuffer != null) { addressesBuffer.Dispose(); }
+            if (portsBuffer != null) { portsBuffer.Dispose(); }
+            if (certificatesBuffer != null) { certificatesBuffer.Dispose(); }
+        }
+        return 0;
+    }
+
+    /// <summary>
+    /// Mirrors ReleaseBuffer. A null wrapper or address is a no-op, and a nonzero context selects
+    /// the context-bound free.
+    /// </summary>
+    private static int FreeCRInfo(NativeBuffer info, nint context) {
+        if (info == null) { return 0; }
+        try {
+            if (info.age() == IntPtr.Zero) { return 0; }
+            nint pointer = info.bbg(false);
+            if (context != IntPtr.Zero) {
+                EUCtxFreeCRInfo(context, pointer);
+            } else {
+                EUFreeCRInfo(pointer);
+            }
+        } catch (Exception) {
+            return 65535;
+        } finally {
+            // Dispose runs even after the early return at line 1030.
+            info.Dispose();
+        }
+        return 0;
+    }
+}
