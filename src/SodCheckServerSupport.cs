@@ -19,6 +19,9 @@ internal sealed class Snapshot {
     public readonly List<ServiceOptions> Items = new List<ServiceOptions>();
 }
 
+internal sealed class ServiceOptions {
+}
+
 internal sealed class Options {
     public string Name;
     public string Title;

@@ -93,7 +93,8 @@ internal sealed partial class Throttler {
         var any = false;
         foreach(var pair in states) {
             var state = pair.Value;
-            if(!state.Covered(clock)) continue;
+            // A key reset during its lock still holds it, but has no open outage to describe.
+            if(!state.Covered(clock) || !state.FirstAttempt.HasValue) continue;
             faulted.Add(StatusMapper.NormalizeStatus(pair.Key));
             if(!firstAt.HasValue || (state.FirstAttempt.HasValue && state.FirstAttempt.Value < firstAt.Value))
                 firstAt = state.FirstAttempt;
@@ -245,5 +246,10 @@ internal sealed partial class Throttler {
         public DateTime LockedUntil;
         public string Source;
         public bool IsPermanent;
+
+        /// <summary>
+        /// The lock holds until LockedUntil, whatever Reset did to the attempts since.
+        /// </summary>
+        public bool Covered(DateTime at) { return at < LockedUntil; }
     }
 }

@@ -1,0 +1,14 @@
+# make test: builds everything and runs the tests; make run: starts the service.
+NUGET_ROOT := $(or $(NUGET_PACKAGES),$(HOME)/.nuget/packages)
+OUT := src/bin/Debug/net48
+TESTS := tests/SodCheckServer.Tests/bin/Debug/net48
+
+.PHONY: build test run
+build:
+	dotnet build tests/SodCheckServer.Tests/SodCheckServer.Tests.csproj
+
+test: build
+	mono $(NUGET_ROOT)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe $(TESTS)/SodCheckServer.Tests.dll
+
+run: build
+	mono $(OUT)/SodCheckServer.exe $(OUT)/settings.json
