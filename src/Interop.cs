@@ -463,6 +463,21 @@ public sealed partial class NativeInterop
     protected NativeException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
     {
     }
+
+    public int GetErrorCode()
+    {
+    return errorCode;
+    }
+
+    public int ErrorCode()
+    {
+    return errorCode;
+    }
+
+    public int aiy()
+    {
+    return errorCode;
+    }
   }
 
   public struct ContextHandle
@@ -1439,6 +1454,15 @@ public sealed partial class NativeInterop
     public ObjectPtr Handle;
 
     public NativeBuffer Buffer;
+
+    /// <summary>
+    /// The record's own pointer, the same as Handle.
+    /// </summary>
+    public ObjectPtr Pointer
+    {
+      get { return Handle; }
+      set { Handle = value; }
+    }
 
     public NativeResult2(NativeBuffer buffer)
     {

@@ -1386,7 +1386,7 @@ public sealed partial class NativeInterop
         {
             // Called even when allocation failed, so the release routine is given a possibly null
             // buffer.
-            ReleaseInfoBuffer(infoBuffer);
+            FreeCertificateInfo(infoBuffer);
         }
     }
 

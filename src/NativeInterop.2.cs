@@ -292,7 +292,7 @@ public sealed partial class NativeInterop
 
     }
 
-    static Int32 TryLoadString(byte[] data, out String text)
+    static Int32 ReadText(byte[] data, out String text)
     {
         NativeBuffer phData = null;
         NativeBuffer phText = null;
@@ -337,7 +337,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryLoadBytes(string text, out byte[] data)
+    static Int32 ReadData(string text, out byte[] data)
     {
         NativeBuffer phText = null;
         NativeBuffer phData = null;

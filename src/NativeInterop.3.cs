@@ -49,7 +49,7 @@ public sealed partial class NativeInterop
             }
             // Always runs, even on failure, so that whatever the library put in pointerBuffer is
             // released along with the buffer.
-            ReleasePointerBuffer(pointerBuffer, IntPtr.Zero);
+            FreeCRInfo(pointerBuffer, IntPtr.Zero);
         }
         return result;
     }
@@ -93,7 +93,7 @@ public sealed partial class NativeInterop
             {
                 dataBuffer.Dispose();
             }
-            ReleasePointerBuffer(pointerBuffer, IntPtr.Zero);
+            FreeCRInfo(pointerBuffer, IntPtr.Zero);
         }
         return result;
     }
@@ -597,7 +597,7 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// The key info goes into a 140-byte buffer whose first int is cleared first.
-    /// ReleaseHandleBuffer runs in finally on every path, with IntPtr.Zero because there is no
+    /// FreeCertOwnerInfo runs in finally on every path, with IntPtr.Zero because there is no
     /// context.
     /// </summary>
     private static int ReadResultFromRange(ContextData range, out ContextHandle handle)
@@ -638,7 +638,7 @@ public sealed partial class NativeInterop
             {
                 rangeBuffer.Dispose();
             }
-            ReleaseHandleBuffer(infoBuffer, IntPtr.Zero);
+            FreeCertOwnerInfo(infoBuffer, IntPtr.Zero);
         }
         return result;
     }
@@ -689,7 +689,7 @@ public sealed partial class NativeInterop
             {
                 passwordBuffer.Dispose();
             }
-            ReleaseHandleBuffer(infoBuffer, IntPtr.Zero);
+            FreeCertOwnerInfo(infoBuffer, IntPtr.Zero);
         }
         return result;
     }
@@ -739,7 +739,7 @@ public sealed partial class NativeInterop
             {
                 passwordBuffer.Dispose();
             }
-            ReleaseHandleBuffer(infoBuffer, IntPtr.Zero);
+            FreeCertOwnerInfo(infoBuffer, IntPtr.Zero);
         }
         return result;
     }
@@ -777,7 +777,7 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            ReleaseHandleBuffer(infoBuffer, IntPtr.Zero);
+            FreeCertOwnerInfo(infoBuffer, IntPtr.Zero);
         }
         return result;
     }
@@ -849,7 +849,7 @@ public sealed partial class NativeInterop
             {
                 handleBuffer.Dispose();
             }
-            ReleaseHandleBuffer(infoBuffer, context);
+            FreeCertOwnerInfo(infoBuffer, context);
         }
         return result;
     }
@@ -908,7 +908,7 @@ public sealed partial class NativeInterop
             {
                 handleBuffer.Dispose();
             }
-            ReleaseHandleBuffer(infoBuffer, context);
+            FreeCertOwnerInfo(infoBuffer, context);
         }
         return result;
     }
@@ -966,7 +966,7 @@ public sealed partial class NativeInterop
             {
                 handleBuffer.Dispose();
             }
-            ReleaseHandleBuffer(infoBuffer, context);
+            FreeCertOwnerInfo(infoBuffer, context);
         }
         return result;
     }

@@ -1390,7 +1390,7 @@ public sealed partial class NativeInterop
             {
                 fourthNameBuffer = new NativeBuffer(1041);
             }
-            int error = GenerateNamedKeyWithHandle(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), flag ? 1 : 0, keyType, keyLength, keyParameter, parameterPathBuffer.GetPointer(), secondKeyType, secondKeyLength, secondParameterPathBuffer.GetPointer(), option, optionTextBuffer.GetPointer(), dataBuffer.GetPointer(), labelBuffer.GetPointer(), handleBuffer.GetPointer(), firstRequestBuffer.GetPointer(), firstRequestBuffer.GetSizePointer(), firstNameBuffer.GetPointer(), secondRequestBuffer.GetPointer(), secondRequestBuffer.GetSizePointer(), secondNameBuffer.GetPointer(), thirdRequestBuffer.GetPointer(), thirdRequestBuffer.GetSizePointer(), thirdNameBuffer.GetPointer(), fourthRequestBuffer.GetPointer(), fourthRequestBuffer.GetSizePointer(), fourthNameBuffer.GetPointer());
+            int error = EUCtxGenerateNamedPrivateKey2Ex(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), flag ? 1 : 0, keyType, keyLength, keyParameter, parameterPathBuffer.GetPointer(), secondKeyType, secondKeyLength, secondParameterPathBuffer.GetPointer(), option, optionTextBuffer.GetPointer(), dataBuffer.GetPointer(), labelBuffer.GetPointer(), handleBuffer.GetPointer(), firstRequestBuffer.GetPointer(), firstRequestBuffer.GetSizePointer(), firstNameBuffer.GetPointer(), secondRequestBuffer.GetPointer(), secondRequestBuffer.GetSizePointer(), secondNameBuffer.GetPointer(), thirdRequestBuffer.GetPointer(), thirdRequestBuffer.GetSizePointer(), thirdNameBuffer.GetPointer(), fourthRequestBuffer.GetPointer(), fourthRequestBuffer.GetSizePointer(), fourthNameBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1662,7 +1662,7 @@ public sealed partial class NativeInterop
                 return error;
             }
             handle = handleBuffer.ToIntPtr();
-            // ContextHandle is built from the buffer while it still exists. ReleaseHandleInfo in
+            // ContextHandle is built from the buffer while it still exists. FreeCertOwnerInfo in
             // finally runs afterwards on every path.
             info = new ContextHandle(infoBuffer.GetPointer());
         }
@@ -1692,7 +1692,7 @@ public sealed partial class NativeInterop
             {
                 handleBuffer.Dispose();
             }
-            ReleaseHandleInfo(infoBuffer, context);
+            FreeCertOwnerInfo(infoBuffer, context);
         }
         return 0;
     }

@@ -1127,7 +1127,7 @@ public sealed partial class NativeInterop
 	/// Signs a precomputed hash value. When text is given it is decoded by ReadData and replaces
 	/// any data argument, so text takes priority over data.
 	/// </summary>
-	private static int SignHashValue(IntPtr context, int mode, string text, byte[] data, bool flag, out byte[] output)
+	private static int TransformNamedData(IntPtr context, int mode, string text, byte[] data, bool flag, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1268,7 +1268,7 @@ public sealed partial class NativeInterop
 	/// Raw-signs a hash; text is decoded into bytes first, and a decoding error returns ReadData's
 	/// code.
 	/// </summary>
-	private static int RawSignHash(IntPtr context, string text, byte[] data, out byte[] output)
+	private static int ProcessNamedBuffer(IntPtr context, string text, byte[] data, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1318,7 +1318,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Raw-signs data given as text or bytes. Text is encoded directly rather than decoded.
 	/// </summary>
-	private static int RawSignData(IntPtr context, string text, byte[] data, out byte[] output)
+	private static int ConvertNamedBuffer(IntPtr context, string text, byte[] data, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1368,7 +1368,7 @@ public sealed partial class NativeInterop
 	/// Asks whether the data is already signed under the context. Text is decoded with ReadData
 	/// first and takes priority over data.
 	/// </summary>
-	private static int IsAlreadySigned(IntPtr context, int mode, string text, byte[] data, out bool value)
+	private static int ResolveNamedFlag(IntPtr context, int mode, string text, byte[] data, out bool value)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer flagBuffer = null;
@@ -1417,7 +1417,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int IsFileAlreadySigned(IntPtr context, int mode, string fileName, out bool value)
+	private static int ReadNamedFlag(IntPtr context, int mode, string fileName, out bool value)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer flagBuffer = null;
@@ -1455,7 +1455,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int AppendSignHash(IntPtr context, int mode, IntPtr hash, string text, byte[] data, bool flag, out byte[] output)
+	private static int TransformHandleData(IntPtr context, int mode, IntPtr hash, string text, byte[] data, bool flag, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1686,7 +1686,7 @@ public sealed partial class NativeInterop
 	/// Creates a signature with no signer for the data and certificate. The certificate is always
 	/// wrapped, even when it is null.
 	/// </summary>
-	private static int CreateEmptySign(IntPtr context, int mode, string text, byte[] data, byte[] certificate, out byte[] output)
+	private static int ProcessPayloadPair(IntPtr context, int mode, string text, byte[] data, byte[] certificate, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer certificateBuffer = null;
@@ -1791,7 +1791,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Like ResolveNamedBlock, plus a flag and an integer option passed through unchanged.
 	/// </summary>
-	private static int CreateSignerWithOptions(IntPtr context, int mode, string text, byte[] data, bool flag, int option, out byte[] output)
+	private static int TransformNamedDataWithCount(IntPtr context, int mode, string text, byte[] data, bool flag, int option, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;

@@ -869,7 +869,7 @@ public sealed partial class NativeInterop
     );
     [DllImport(EUSignCP_DLL)]
     private static extern int EUCtxGetFileSignsCount(
-        IntPtr hCtx, IntPtr pszSignedDataFileName, IntPtr pszDataFileName, IntPtr pnSignsCount
+        IntPtr hCtx, IntPtr pszSignedDataFileName, IntPtr pnSignsCount
     );
     [DllImport(EUSignCP_DLL)]
     private static extern int EUCtxGetSignerInfo(
@@ -1294,7 +1294,7 @@ public sealed partial class NativeInterop
             int nCreateDataType, IntPtr pSignedData, IntPtr pnSignedDataLength,
             int nFlags, IntPtr pOriginalData,  int nOriginalDataSize, int nIndex,
             IntPtr pSignInfo, int nSignInfoSize, int bDetached, IntPtr pOriginalData_2,
-            IntPtr pHashValue, int nHashValueSize 
+            IntPtr pHashValue, IntPtr pSignerInfo
     );
     [DllImport(EUSignCP_DLL)]
     private static extern int EUCtxGetNamedPrivateKeyInfo(
