@@ -5,10 +5,11 @@ TESTS := tests/SodCheckServer.Tests/bin/Debug/net48
 
 .PHONY: build test run
 build:
+	$(MAKE) -C stubs
 	dotnet build tests/SodCheckServer.Tests/SodCheckServer.Tests.csproj
 
 test: build
-	mono $(NUGET_ROOT)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe $(TESTS)/SodCheckServer.Tests.dll
+	mono $(NUGET_ROOT)/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe $(TESTS)/SodCheckServer.Tests.dll -noshadow
 
 run: build
 	mono $(OUT)/SodCheckServer.exe $(OUT)/settings.json
