@@ -15,6 +15,7 @@ internal sealed class SodCheckServer : IDisposable {
     private readonly FileLogger log;
     private readonly EntryLoader checks;
     private readonly Throttler throttler;
+    private readonly RecordService records;
 
     public readonly int Port;
 
@@ -35,6 +36,7 @@ internal sealed class SodCheckServer : IDisposable {
         checks.Load(Path.Combine(folder, (string) settings["checksFile"]));
         throttler = new Throttler(log);
         throttler.Subscribe(banner => log.Log("Banner: " + banner));
+        records = new RecordService(new SqliteStore(Path.Combine(folder, (string) settings["database"])), new EngineHost());
         listener.Prefixes.Add("http://127.0.0.1:" + Port + "/");
         listener.Start();
         log.Log("Service listening on port " + Port);
@@ -65,17 +67,18 @@ internal sealed class SodCheckServer : IDisposable {
         try {
             string text;
             using(var reader = new StreamReader(context.Request.InputStream, Encoding.UTF8)) text = reader.ReadToEnd();
-            var input = string.IsNullOrWhiteSpace(text) ? new Dictionary<string, object>() : JsonCodec.Parse(text) as Dictionary<string, object>;
-            if(input == null) throw new Failure(400, "bad_request", "the body must be a JSON object");
+            object input;
+            try {
+                input = string.IsNullOrWhiteSpace(text) ? new Dictionary<string, object>() : JsonCodec.Parse(text);
+            } catch(FormatException ex) {
+                throw new ServiceException("bad_request", 400, ex.Message);
+            }
             var path = context.Request.Url.AbsolutePath.Trim('/').Split('/');
             for(var i = 0; i < path.Length; i++) path[i] = Uri.UnescapeDataString(path[i]);
             body = Route(context.Request.HttpMethod, path, input);
-        } catch(Failure failure) {
-            status = failure.Status;
-            body = new Dictionary<string, object> { ["error"] = failure.Code, ["message"] = failure.Message };
-        } catch(FormatException ex) {
-            status = 400;
-            body = new Dictionary<string, object> { ["error"] = "bad_request", ["message"] = ex.Message };
+        } catch(ServiceException failure) {
+            status = failure.StatusCode();
+            body = new Dictionary<string, object> { ["error"] = failure.ErrorCode(), ["message"] = failure.Message };
         } catch(Exception ex) {
             log.Log("Request failed: " + ex);
             status = 500;
@@ -93,12 +96,14 @@ internal sealed class SodCheckServer : IDisposable {
         }
     }
 
-    private object Route(string method, string[] path, Dictionary<string, object> input) {
+    private object Route(string method, string[] path, object body) {
+        if(path[0] == "grants" || path[0] == "subscriptions") return RouteRecords(method, path, body);
+        var input = Object(body);
         var route = method + " " + path[0];
         if(route == "GET checks" && path.Length == 1) return checks.GetItems();
         if(route == "GET checks" && path.Length == 2) {
             var entry = checks.FindByTag(path[1]);
-            if(entry == null) throw new Failure(404, "not_found", "no scheduled check has the tag " + path[1]);
+            if(entry == null) throw new ServiceException("not_found", 404, "no scheduled check has the tag " + path[1]);
             return entry;
         }
         if(route == "GET webhook-health" && path.Length == 1) return throttler.GetStatus();
@@ -121,7 +126,93 @@ internal sealed class SodCheckServer : IDisposable {
                     return Blocked();
             }
         }
-        throw new Failure(404, "not_found", "no route " + method + " /" + string.Join("/", path));
+        throw NoRoute(method, path);
+    }
+
+    /// <summary>
+    /// Grants, subscriptions, their members and their sync target: one route per public method of
+    /// RecordService.
+    /// </summary>
+    private object RouteRecords(string method, string[] path, object body) {
+        var route = method + " /" + path[0] + (path.Length > 1 ? "/{id}" : "") + (path.Length > 2 ? "/" + path[2] : "") + (path.Length > 3 ? "/{key}" : "") + (path.Length > 4 ? "/" + path[4] : "");
+        var id = path.Length > 1 ? path[1] : null;
+        var key = path.Length > 3 ? path[3] : null;
+        var done = new Dictionary<string, object> { ["done"] = true };
+        switch(route) {
+            case "GET /grants": return records.ListGrants();
+            case "POST /grants": {
+                var input = Object(body);
+                return records.UpsertGrant(Text(input, "login"), Text(input, "password"), Optional(input, "description"), Optional(input, "title"), Optional(input, "author"));
+            }
+            case "POST /grants/{id}" when id == "login": {
+                var input = Object(body);
+                return records.GetGrant(Text(input, "login"), Text(input, "password"));
+            }
+            case "PUT /grants/{id}": {
+                var input = Object(body);
+                return records.UpdateGrant(id, Optional(input, "login"), Optional(input, "password"), Optional(input, "description"));
+            }
+            case "DELETE /grants/{id}": records.DeleteGrant(id); return done;
+            case "GET /subscriptions": return records.ListSubscriptions();
+            case "POST /subscriptions": {
+                var input = Object(body);
+                return records.CreateSubscription(Optional(input, "title"), Optional(input, "author"), Optional(input, "grant"), Texts(input, "languages"), Flag(input, "published") ?? true);
+            }
+            case "POST /subscriptions/{id}" when id == "import": {
+                var items = body as List<object>;
+                if(items == null) throw new ServiceException("bad_request", 400, "the body must be a JSON array");
+                return records.ImportSubscriptions(items);
+            }
+            case "PUT /subscriptions/{id}": {
+                var input = Object(body);
+                return records.UpdateSubscription(id, Optional(input, "title"), Optional(input, "author"), Optional(input, "grant"), Texts(input, "languages"), Flag(input, "published"), Optional(input, "status"), Optional(input, "start"));
+            }
+            case "DELETE /subscriptions/{id}": records.RequireSubscription(id); return done;
+            case "GET /subscriptions/{id}/members": return records.GetMemberSummary(id);
+            case "POST /subscriptions/{id}/members": records.SetContactNumber(id, Optional(Object(body), "number")); return done;
+            case "DELETE /subscriptions/{id}/members/{key}": records.RequireMembership(id, key); return done;
+            case "DELETE /subscriptions/{id}/members/{key}/flag": records.RequireOwnership(id, key); return done;
+            case "PUT /subscriptions/{id}/members/{key}": records.SetDescription(id, key, Optional(Object(body), "description")); return done;
+            case "POST /subscriptions/{id}/sync": {
+                var target = new SyncState();
+                records.FillExportTarget(target, id);
+                return target;
+            }
+            case "DELETE /subscriptions/{id}/sync": {
+                var input = Object(body);
+                records.RemoveExportTarget(new SyncState { deviceId = id, primaryStatus = Optional(input, "status"), cursorToken = Optional(input, "cursor") });
+                return done;
+            }
+        }
+        throw NoRoute(method, path);
+    }
+
+    private static ServiceException NoRoute(string method, string[] path) {
+        return new ServiceException("not_found", 404, "no route " + method + " /" + string.Join("/", path));
+    }
+
+    private static Dictionary<string, object> Object(object body) {
+        var input = body as Dictionary<string, object>;
+        if(input == null) throw new ServiceException("bad_request", 400, "the body must be a JSON object");
+        return input;
+    }
+
+    private static string Optional(Dictionary<string, object> input, string name) {
+        object value;
+        return input.TryGetValue(name, out value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : null;
+    }
+
+    private static bool? Flag(Dictionary<string, object> input, string name) {
+        object value;
+        return input.TryGetValue(name, out value) && value != null ? Convert.ToBoolean(value, CultureInfo.InvariantCulture) : (bool?) null;
+    }
+
+    private static List<string> Texts(Dictionary<string, object> input, string name) {
+        object value;
+        if(!input.TryGetValue(name, out value) || value == null) return null;
+        var items = value as List<object>;
+        if(items == null) throw new ServiceException("bad_request", 400, "'" + name + "' must be a JSON array");
+        return items.ConvertAll(item => Convert.ToString(item, CultureInfo.InvariantCulture));
     }
 
     private Dictionary<string, object> Blocked() {
@@ -130,17 +221,7 @@ internal sealed class SodCheckServer : IDisposable {
 
     private static string Text(Dictionary<string, object> input, string name) {
         object value;
-        if(!input.TryGetValue(name, out value) || value == null) throw new Failure(400, "bad_request", "'" + name + "' is required");
+        if(!input.TryGetValue(name, out value) || value == null) throw new ServiceException("bad_request", 400, "'" + name + "' is required");
         return Convert.ToString(value, CultureInfo.InvariantCulture);
-    }
-
-    /// <summary>
-    /// A request that is answered with an error status and a JSON body.
-    /// </summary>
-    private sealed class Failure : Exception {
-        public readonly int Status;
-        public readonly string Code;
-
-        public Failure(int status, string code, string message) : base(message) { Status = status; Code = code; }
     }
 }

@@ -22,7 +22,7 @@ internal sealed class ServiceHost : IDisposable {
         probe.Stop();
         File.WriteAllText(Path.Combine(Folder, "checks.json"), checks);
         var settings = Path.Combine(Folder, "settings.json");
-        File.WriteAllText(settings, "{\"port\": " + port + ", \"logFile\": \"service.log\", \"checksFile\": \"checks.json\"}");
+        File.WriteAllText(settings, "{\"port\": " + port + ", \"logFile\": \"service.log\", \"checksFile\": \"checks.json\", \"database\": \"records.db\"}");
         server = new SodCheckServer(settings);
         new Thread(server.Serve) { IsBackground = true }.Start();
     }
