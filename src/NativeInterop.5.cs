@@ -996,7 +996,7 @@ public sealed partial class NativeInterop {
       }
 
       // The record is built from the pointer the library stored in the slot, before the finally
-      // block frees the native sign info.
+      // block frees the native certificate info.
       signer_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
       if (certificate != null) {
         certificate = certificate_pass.ReadBytes();
@@ -1009,9 +1009,9 @@ public sealed partial class NativeInterop {
     } finally {
       if (text_pass != null) text_pass.Dispose();
       if (data_pass != null) data_pass.Dispose();
-      // Freed through ReleaseBuffer2, not Dispose, so the library releases the sign info it
-      // allocated.
-      ReleaseBuffer2(info_pass, IntPtr.Zero);
+      // Freed through ReleaseBuffer, not Dispose, so the library releases the certificate info
+      // it allocated.
+      ReleaseBuffer(info_pass, IntPtr.Zero);
       if (certificate_pass != null) certificate_pass.Dispose();
     }
   }
@@ -1057,7 +1057,7 @@ public sealed partial class NativeInterop {
     } finally {
       if (text_pass != null) text_pass.Dispose();
       if (data_pass != null) data_pass.Dispose();
-      ReleaseBuffer2(info_pass, IntPtr.Zero);
+      ReleaseBuffer(info_pass, IntPtr.Zero);
       if (certificate_pass != null) certificate_pass.Dispose();
     }
   }
@@ -1229,7 +1229,7 @@ public sealed partial class NativeInterop {
       return 65535;
     } finally {
       if (file_pass != null) file_pass.Dispose();
-      ReleaseBuffer2(info_pass, IntPtr.Zero);
+      ReleaseBuffer(info_pass, IntPtr.Zero);
       if (certificate_pass != null) certificate_pass.Dispose();
     }
   }
