@@ -13,3 +13,12 @@ test: build
 
 run: build
 	mono $(OUT)/SodCheckServer.exe $(OUT)/settings.json
+
+# make example: builds example/Example.cs with Mono's mcs against the program and runs it beside
+# a copy of the program and the stand-in, with its named key in example/keys.
+.PHONY: example
+example: build
+	mkdir -p example/bin
+	cp $(OUT)/SodCheckServer.exe $(OUT)/SodCheckServer.exe.config $(OUT)/libEUSignCP.so example/bin/
+	mcs -nologo -out:example/bin/Example.exe -r:example/bin/SodCheckServer.exe example/Example.cs
+	cd example/bin && EU_STANDIN_KEYS=$(CURDIR)/example/keys mono Example.exe
