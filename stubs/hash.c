@@ -146,17 +146,7 @@ EU_EXPORT int EUHashDataEnd(char **ppszHash, void *ppHash, int *pnHashLength)
 
 /* ---- hash handles ---------------------------------------------------------------------------- */
 
-/* Starts the digest of a handle that runs no stream yet. */
-static int handle_begin(eu_ctx *ctx)
-{
-    if (ctx->hash || ctx->pending.len)
-        return EU_ERR_BAD_STATE;
-    if (!(ctx->hash = eu_hash_begin()))
-        return EU_ERR_MEMORY;
-    ctx->pending_index = HASH_SESSION;
-    return EU_OK;
-}
-
+/* A new hash handle, its digest running. */
 static int handle_new(void **phHash)
 {
     if (!phHash)
@@ -164,11 +154,11 @@ static int handle_new(void **phHash)
     eu_ctx *ctx = eu_ctx_new();
     if (!ctx)
         return EU_ERR_MEMORY;
-    int rc = handle_begin(ctx);
-    if (rc) {
+    if (!(ctx->hash = eu_hash_begin())) {
         eu_ctx_free(ctx);
-        return rc;
+        return EU_ERR_MEMORY;
     }
+    ctx->pending_index = HASH_SESSION;
     *phHash = ctx;
     return EU_OK;
 }
@@ -177,15 +167,10 @@ static int handle_update(eu_ctx *ctx, const void *pData, int nDataLength)
 {
     if (!ctx)
         return EU_ERR_BAD_HANDLE;
+    if (!ctx->hash || ctx->pending_index != HASH_SESSION)
+        return EU_ERR_BAD_STATE;
     if (!pData || nDataLength < 0)
         return EU_ERR_BAD_PARAMETER;
-    if (!ctx->hash && !ctx->pending.len) {
-        int rc = handle_begin(ctx);
-        if (rc)
-            return rc;
-    }
-    if (ctx->pending_index != HASH_SESSION || !ctx->hash)
-        return EU_ERR_BAD_STATE;
     return eu_hash_update(ctx->hash, pData, (size_t)nDataLength);
 }
 
@@ -223,8 +208,6 @@ EU_EXPORT int EUHashDataContinueCtx(void **phHash, const void *pData, int nDataL
         return EU_ERR_BAD_PARAMETER;
     if (*phHash)
         return handle_update(eu_ctx_get(*phHash), pData, nDataLength);
-    if (!pData || nDataLength < 0)
-        return EU_ERR_BAD_PARAMETER;
     void *handle;
     int rc = handle_new(&handle);
     if (!rc && (rc = handle_update(handle, pData, nDataLength)))
