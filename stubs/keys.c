@@ -148,6 +148,12 @@ EU_EXPORT void EUCtxFreePrivateKey(void *hKey)
         eu_ctx_free(ctx);
 }
 
+/* A named key opened with its password, for a call in the context hCtx. */
+static int open_in(void *hCtx, const char *name, const char *password, eu_key *key)
+{
+    return eu_ctx_get(hCtx) ? eu_key_open(name, password, key) : EU_ERR_BAD_HANDLE;
+}
+
 EU_EXPORT int EUCtxIsNamedPrivateKeyExists(void *hCtx, const void *pMedia, const char *pszKeyName,
                                            const char *pszPassword, int *pbExists)
 {
@@ -172,10 +178,8 @@ EU_EXPORT int EUCtxEnumNamedPrivateKeys(void *hCtx, const void *pMedia, int nInd
 EU_EXPORT int EUCtxGetNamedPrivateKeyInfo(void *hCtx, const void *pMedia, const char *pszKeyName,
                                           const char *pszPassword, void *ppInfo, int *pnInfoLength)
 {
-    if (!eu_ctx_get(hCtx))
-        return EU_ERR_BAD_HANDLE;
     eu_key key;
-    int rc = eu_key_open(pszKeyName, pszPassword, &key);
+    int rc = open_in(hCtx, pszKeyName, pszPassword, &key);
     if (rc)
         return rc;
     eu_buf cert;
@@ -189,12 +193,10 @@ EU_EXPORT int EUCtxGetNamedPrivateKeyInfo(void *hCtx, const void *pMedia, const 
 EU_EXPORT int EUCtxChangeNamedPrivateKeyPassword(void *hCtx, const void *pMedia, const char *pszKeyName,
                                                  const char *pszOldPassword, const char *pszNewPassword)
 {
-    if (!eu_ctx_get(hCtx))
-        return EU_ERR_BAD_HANDLE;
     if (!pszNewPassword)
         return EU_ERR_BAD_PARAMETER;
     eu_key key;
-    int rc = eu_key_open(pszKeyName, pszOldPassword, &key);
+    int rc = open_in(hCtx, pszKeyName, pszOldPassword, &key);
     if (rc)
         return rc;
     rc = eu_key_set_password(&key, pszNewPassword);
@@ -208,10 +210,8 @@ EU_EXPORT int EUCtxChangeNamedPrivateKeyPassword(void *hCtx, const void *pMedia,
 EU_EXPORT int EUCtxDestroyNamedPrivateKey(void *hCtx, const void *pMedia, const char *pszKeyName,
                                           const char *pszPassword)
 {
-    if (!eu_ctx_get(hCtx))
-        return EU_ERR_BAD_HANDLE;
     eu_key key;
-    int rc = eu_key_open(pszKeyName, pszPassword, &key);
+    int rc = open_in(hCtx, pszKeyName, pszPassword, &key);
     if (rc)
         return rc;
     eu_key_free(&key);

@@ -55,6 +55,14 @@
 
 #define SIGN_SESSION (-1)
 
+/* Hands bytes out as base64 text or as bytes, and frees them. */
+static int hand_out(eu_buf *bytes, void *ppszText, void *ppData, void *pnLength)
+{
+    int rc = eu_out_text_or_bytes(ppszText, ppData, pnLength, bytes->data, bytes->len);
+    eu_buf_free(bytes);
+    return rc;
+}
+
 /* Signs data with the context's key into a new container, handed out as text or bytes. */
 static int sign_out(eu_ctx *ctx, const void *pData, int nDataLength, int internal,
                     void *ppszSign, void *ppSign, void *pnSignLength)
@@ -68,9 +76,7 @@ static int sign_out(eu_ctx *ctx, const void *pData, int nDataLength, int interna
     eu_buf signed_data;
     if ((rc = eu_sign(key, pData, (size_t)nDataLength, internal, &signed_data)))
         return rc;
-    rc = eu_out_text_or_bytes(ppszSign, ppSign, pnSignLength, signed_data.data, signed_data.len);
-    eu_buf_free(&signed_data);
-    return rc;
+    return hand_out(&signed_data, ppszSign, ppSign, pnSignLength);
 }
 
 /* A digest given as base64 text or bytes: 32 bytes, else EU_ERR_BAD_HASH. */
@@ -102,9 +108,7 @@ static int sign_hash(eu_ctx *ctx, const char *pszHash, const void *pHash, int nH
     eu_buf signed_data;
     if ((rc = eu_sign_hash(key, digest, &signed_data)))
         return rc;
-    rc = eu_out_text_or_bytes(ppszSign, ppSign, pnSignLength, signed_data.data, signed_data.len);
-    eu_buf_free(&signed_data);
-    return rc;
+    return hand_out(&signed_data, ppszSign, ppSign, pnSignLength);
 }
 
 static int sign_file(eu_ctx *ctx, const char *pszFileName, const char *pszSignedFileName, int internal)
@@ -238,10 +242,7 @@ static int sign_stream_end(eu_ctx *ctx, int internal, void *ppszSign, void *ppSi
     }
     eu_buf_free(&group);
     eu_buf_free(&data);
-    if (!rc)
-        rc = eu_out_text_or_bytes(ppszSign, ppSign, pnSignLength, signed_data.data, signed_data.len);
-    eu_buf_free(&signed_data);
-    return rc;
+    return rc ? rc : hand_out(&signed_data, ppszSign, ppSign, pnSignLength);
 }
 
 /* The stream's context from a handle given by address: a null one is made with a copy of the
@@ -375,9 +376,7 @@ static int raw_out(eu_ctx *ctx, const uint8_t digest[EU_HASH_SIZE], void *ppszSi
     eu_buf sig;
     if ((rc = sign_digest(key, digest, &sig)))
         return rc;
-    rc = eu_out_text_or_bytes(ppszSign, ppSign, pnSignLength, sig.data, sig.len);
-    eu_buf_free(&sig);
-    return rc;
+    return hand_out(&sig, ppszSign, ppSign, pnSignLength);
 }
 
 /*
