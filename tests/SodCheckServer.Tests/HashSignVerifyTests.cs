@@ -346,7 +346,7 @@ public class HashSignVerifyTests {
     // ---- verifying --------------------------------------------------------------------------
 
     [Fact]
-    public void VerifyingGivesTheSignerAndFailsOnAChangedByte() {
+    public void VerifyingGivesTheSignerInEveryFormAndRefusesABadIndex() {
         string name;
         Signer("Verify Signer", out name);
         string text;
