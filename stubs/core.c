@@ -1079,6 +1079,7 @@ void eu_ctx_free(eu_ctx *ctx)
         eu_key_free(&ctx->key);
     eu_hash_abort(ctx->hash);
     eu_buf_free(&ctx->pending);
+    eu_buf_free(&ctx->target);
     ctx->magic = 0;
     free(ctx);
 }

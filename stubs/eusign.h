@@ -287,6 +287,7 @@ typedef struct eu_ctx {
     eu_buf pending;           /* a container being verified in steps */
     int pending_index;
     int internal;
+    eu_buf target;            /* a container that the signing stream's sign is appended to */
 } eu_ctx;
 
 /* NULL means the default context; anything else must be a handle of ours. */
@@ -296,5 +297,11 @@ void eu_ctx_free(eu_ctx *ctx);
 /* The key that signs in this context: EU_ERR_NO_KEY when none is read. */
 int eu_ctx_key(eu_ctx *ctx, const eu_key **key);
 int eu_ctx_set_key(eu_ctx *ctx, const eu_key *key);
+
+/* The digest of a hash handle (hash.c): its running digest is finished, and stays. */
+int eu_hash_handle_digest(void *hHash, uint8_t digest[EU_HASH_SIZE]);
+/* Appends a sign of the context's key over digest to its target container, which it ends
+ * (signed.c). */
+int eu_append_stream_sign(eu_ctx *ctx, const uint8_t digest[EU_HASH_SIZE], eu_buf *out);
 
 #endif

@@ -175,7 +175,7 @@ static int handle_update(eu_ctx *ctx, const void *pData, int nDataLength)
 }
 
 /* The handle's digest: its running digest is finished into pending, where it stays. */
-static int handle_digest(void *hHash, uint8_t digest[EU_HASH_SIZE])
+int eu_hash_handle_digest(void *hHash, uint8_t digest[EU_HASH_SIZE])
 {
     eu_ctx *ctx = hHash ? eu_ctx_get(hHash) : NULL;
     if (!ctx)
@@ -220,7 +220,7 @@ EU_EXPORT int EUHashDataContinueCtx(void **phHash, const void *pData, int nDataL
 EU_EXPORT int EUHashDataEndCtx(void *hHash, char **ppszHash, void *ppHash, int *pnHashLength)
 {
     uint8_t digest[EU_HASH_SIZE];
-    int rc = handle_digest(hHash, digest);
+    int rc = eu_hash_handle_digest(hHash, digest);
     return rc ? rc : eu_out_text_or_bytes(ppszHash, ppHash, pnHashLength, digest, EU_HASH_SIZE);
 }
 
@@ -240,7 +240,7 @@ EU_EXPORT int EUCtxHashDataContinue(void *hHash, const void *pData, int nDataLen
 EU_EXPORT int EUCtxHashDataEnd(void *hHash, void *ppHash, int *pnHashLength)
 {
     uint8_t digest[EU_HASH_SIZE];
-    int rc = handle_digest(hHash, digest);
+    int rc = eu_hash_handle_digest(hHash, digest);
     return rc ? rc : eu_out_bytes(ppHash, pnHashLength, digest, EU_HASH_SIZE);
 }
 
@@ -265,7 +265,7 @@ EU_EXPORT int EUCtxSignHash(void *hCtx, int nAlgorithm, void *hHash, int bAddCer
     uint8_t digest[EU_HASH_SIZE];
     int rc = eu_ctx_key(eu_ctx_get(hCtx), &key);
     if (!rc)
-        rc = handle_digest(hHash, digest);
+        rc = eu_hash_handle_digest(hHash, digest);
     if (rc)
         return rc;
     eu_buf signed_data;
@@ -280,7 +280,7 @@ EU_EXPORT int EUCtxSignHash(void *hCtx, int nAlgorithm, void *hHash, int bAddCer
 EU_EXPORT int EUCtxVerifyHash(void *hHash, int nIndex, const void *pSign, int nSignLength, void *pSignInfo)
 {
     uint8_t digest[EU_HASH_SIZE];
-    int rc = handle_digest(hHash, digest);
+    int rc = eu_hash_handle_digest(hHash, digest);
     if (rc)
         return rc;
     if (!pSign || nSignLength <= 0)

@@ -232,11 +232,11 @@ static int sign_stream_end(eu_ctx *ctx, int internal, void *ppszSign, void *ppSi
     ctx->pending_index = 0;
     const eu_key *key;
     eu_buf group = { 0 }, signed_data = { 0 };
-    if (!rc)
-        rc = eu_ctx_key(ctx, &key);
-    if (!rc)
+    if (!rc && ctx->target.len)
+        rc = eu_append_stream_sign(ctx, digest, &signed_data);
+    else if (!rc && !(rc = eu_ctx_key(ctx, &key)))
         rc = eu_signer_build(key, digest, eu_now(), &group);
-    if (!rc) {
+    if (!rc && !signed_data.len) {
         eu_span span = { group.data, group.len };
         rc = eu_signed_build(internal ? data.data : NULL, data.len, &span, 1, &signed_data);
     }

@@ -1104,8 +1104,8 @@ EU_EXPORT int EUAppendSignFile(const char *pszDataFileName, const char *pszSigne
     return rc;
 }
 
-/* Only starts: the default context keeps the container, its data digest begun, for the sign that
- * the signing calls' continue and end steps make and append. */
+/* Only starts: the default context keeps the container for the sign that the signing calls'
+ * continue and end steps make, which their end appends to it. */
 EU_EXPORT int EUAppendSignBegin(const char *pszSign, const void *pSign, int nSignLength)
 {
     const eu_key *key;
@@ -1114,16 +1114,24 @@ EU_EXPORT int EUAppendSignBegin(const char *pszSign, const void *pSign, int nSig
     int rc = ctx_key(NULL, &key);
     if (rc || (rc = container_from(0, pszSign, pSign, nSignLength, &c)))
         return rc;
-    eu_hash_abort(ctx->hash);
-    if (!(ctx->hash = eu_hash_begin())) {
-        container_free(&c);
-        return EU_ERR_MEMORY;
-    }
-    eu_buf_free(&ctx->pending);
-    ctx->pending = c.bytes;
-    ctx->pending_index = c.sd.count;
-    ctx->internal = c.sd.has_data;
+    eu_buf_free(&ctx->target);
+    ctx->target = c.bytes;
     return EU_OK;
+}
+
+int eu_append_stream_sign(eu_ctx *ctx, const uint8_t digest[EU_HASH_SIZE], eu_buf *out)
+{
+    const eu_key *key;
+    container c;
+    eu_buf target = ctx->target;
+    memset(&ctx->target, 0, sizeof(ctx->target));
+    int rc = eu_ctx_key(ctx, &key);
+    if (!rc && !(rc = container_from(0, NULL, target.data, (int)target.len, &c))) {
+        rc = append_sign(&c, key, NULL, 0, digest, held(&c), c.sd.data.len, out);
+        container_free(&c);
+    }
+    eu_buf_free(&target);
+    return rc;
 }
 
 static int hash_in(const char *text, const void *data, int len, uint8_t hash[EU_HASH_SIZE])
@@ -1172,21 +1180,12 @@ EU_EXPORT int EUCtxAppendSignFile(void *hCtx, int nFlags, const char *pszDataFil
     return rc;
 }
 
-/*
- * A hash handle is a context whose digest is running (begun and continued by the hashing calls);
- * the sign ends it.
- */
+/* A hash handle of the hashing calls gives the digest that the sign is over. */
 EU_EXPORT int EUCtxAppendSignHash(void *hCtx, int nFlags, void *hHash, const void *pSign, int nSignLength,
                                   int bAddCertificate, void *ppNewSign, int *pnNewSignLength)
 {
     uint8_t hash[EU_HASH_SIZE];
-    eu_ctx *hashing = eu_ctx_get(hHash);
-    if (!hHash || !hashing)
-        return EU_ERR_BAD_HANDLE;
-    if (!hashing->hash)
-        return EU_ERR_BAD_STATE;
-    int rc = eu_hash_end(hashing->hash, hash);
-    hashing->hash = NULL;
+    int rc = eu_hash_handle_digest(hHash, hash);
     return rc ? rc : append_sign_out(hCtx, 0, NULL, pSign, nSignLength, NULL, 0, hash, NULL, NULL, ppNewSign,
                                      pnNewSignLength);
 }

@@ -240,6 +240,11 @@ public class SignedDataTests {
         Assert.Equal(0, NativeInterop.OpenStreamBytePair(null, File.ReadAllBytes(rest), out result));
         Assert.Equal("Olena Koval", result.Version);
         Assert.Equal(0, NativeInterop.ValidateTextOrBytesChecked(File.ReadAllBytes(rest)));
+        Assert.Equal(0, NativeInterop.ReadBytesRaw(Data));
+        byte[] appended;
+        Assert.Equal(0, NativeInterop.ReadOutBytes(out appended));
+        Assert.Equal(0, NativeInterop.ReadIntFromTextOut(TempFile(appended), out count));
+        Assert.Equal(3, count);
     }
 
     [Fact]
