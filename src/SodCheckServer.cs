@@ -220,8 +220,8 @@ internal sealed class SodCheckServer : IDisposable {
     }
 
     private static string Text(Dictionary<string, object> input, string name) {
-        object value;
-        if(!input.TryGetValue(name, out value) || value == null) throw new ServiceException("bad_request", 400, "'" + name + "' is required");
-        return Convert.ToString(value, CultureInfo.InvariantCulture);
+        var value = Optional(input, name);
+        if(value == null) throw new ServiceException("bad_request", 400, "'" + name + "' is required");
+        return value;
     }
 }
