@@ -299,22 +299,9 @@ static int begun_cert(const void *pCert, int nCertLength, eu_span *cert)
 static int group_signer_info(eu_span group, void *ppInfo, void *ppCert, void *pnCert)
 {
     eu_span bytes;
-    eu_cert cert;
     if (eu_tlv_find(group, "CERT", 0, &bytes))
         return EU_ERR_BAD_FORMAT;
-    int rc = eu_cert_parse(bytes.p, bytes.len, &cert);
-    if (rc)
-        return rc;
-    EU_CERT_INFO_EX *info = eu_cert_info_ex(&cert);
-    eu_cert_free(&cert);
-    if (!info)
-        return EU_ERR_MEMORY;
-    if ((rc = eu_out_bytes(ppCert, pnCert, bytes.p, bytes.len)) || !ppInfo) {
-        eu_free_cert_info_ex(info);
-        return rc;
-    }
-    *(EU_CERT_INFO_EX **)ppInfo = info;
-    return EU_OK;
+    return eu_out_cert_info(bytes, ppInfo, ppCert, pnCert);
 }
 
 static int group_time_info(eu_span group, void *ppInfo)
@@ -1123,19 +1110,12 @@ static int xades_group(const xades_sig *s, eu_buf *group)
     if (!(rc = span_base64(s->value, &value))) {
         rc = eu_buf_i64(&time, seconds);
         if (!rc)
-            rc = eu_buf_field(group, "CERT", cert.data, cert.len);
-        if (!rc)
-            rc = eu_buf_field(group, "HASH", hash, EU_HASH_SIZE);
-        if (!rc)
-            rc = eu_buf_field(group, "TIME", time.data, time.len);
-        if (!rc)
-            rc = eu_buf_field(group, "SIGV", value.data, value.len);
+            rc = eu_signer_group((eu_span){ cert.data, cert.len }, hash, (eu_span){ time.data, time.len },
+                                 (eu_span){ value.data, value.len }, group);
         eu_buf_free(&value);
     }
     eu_buf_free(&time);
     eu_buf_free(&cert);
-    if (rc)
-        eu_buf_free(group);
     return rc;
 }
 

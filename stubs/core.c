@@ -322,6 +322,17 @@ int eu_hash(const uint8_t *data, size_t len, uint8_t out[EU_HASH_SIZE])
     return EVP_Digest(data, len, out, &n, EVP_sha256(), NULL) == 1 ? EU_OK : EU_ERR_UNKNOWN;
 }
 
+int eu_hash_file(const char *path, uint8_t out[EU_HASH_SIZE])
+{
+    eu_buf file;
+    int rc = eu_read_file(path, &file);
+    if (rc)
+        return rc;
+    rc = eu_hash(file.data, file.len, out);
+    eu_buf_free(&file);
+    return rc;
+}
+
 struct eu_hash_state { EVP_MD_CTX *md; };
 
 eu_hash_state *eu_hash_begin(void)
@@ -888,6 +899,24 @@ EU_TIME_INFO *eu_time_info(int64_t time)
     return info;
 }
 
+int eu_out_cert_info(eu_span cert, void *ppInfo, void *ppCert, void *pnCert)
+{
+    eu_cert parsed;
+    int rc = eu_cert_parse(cert.p, cert.len, &parsed);
+    if (rc)
+        return rc;
+    EU_CERT_INFO_EX *info = eu_cert_info_ex(&parsed);
+    eu_cert_free(&parsed);
+    if (!info)
+        return EU_ERR_MEMORY;
+    rc = eu_out_bytes(ppCert, pnCert, cert.p, cert.len);
+    if (rc || !ppInfo)
+        eu_free_cert_info_ex(info);
+    else
+        *(EU_CERT_INFO_EX **)ppInfo = info;
+    return rc;
+}
+
 EU_EXPORT void EUFreeSignInfo(void *p) { eu_free_sign_info(p); }
 EU_EXPORT void EUCtxFreeSignInfo(void *ctx, void *p) { (void)ctx; eu_free_sign_info(p); }
 EU_EXPORT void EUFreeCertOwnerInfo(void *p) { eu_free_owner_info(p); }
@@ -931,6 +960,21 @@ static int signed_message(eu_span hash, eu_span time, eu_span cert, eu_buf *msg)
     return rc;
 }
 
+int eu_signer_group(eu_span cert, const uint8_t hash[EU_HASH_SIZE], eu_span time, eu_span sig, eu_buf *group)
+{
+    memset(group, 0, sizeof(*group));
+    int rc = eu_buf_field(group, "CERT", cert.p, cert.len);
+    if (!rc)
+        rc = eu_buf_field(group, "HASH", hash, EU_HASH_SIZE);
+    if (!rc)
+        rc = eu_buf_field(group, "TIME", time.p, time.len);
+    if (!rc)
+        rc = eu_buf_field(group, "SIGV", sig.p, sig.len);
+    if (rc)
+        eu_buf_free(group);
+    return rc;
+}
+
 int eu_signer_build(const eu_key *key, const uint8_t hash[EU_HASH_SIZE], int64_t time, eu_buf *group)
 {
     memset(group, 0, sizeof(*group));
@@ -941,25 +985,17 @@ int eu_signer_build(const eu_key *key, const uint8_t hash[EU_HASH_SIZE], int64_t
     if (rc)
         return rc;
     eu_buf_i64(&times, time);
-    rc = signed_message((eu_span){ hash, EU_HASH_SIZE }, (eu_span){ times.data, times.len },
-                        (eu_span){ cert.data, cert.len }, &msg);
+    eu_span cert_span = { cert.data, cert.len }, time_span = { times.data, times.len };
+    rc = signed_message((eu_span){ hash, EU_HASH_SIZE }, time_span, cert_span, &msg);
     if (!rc)
         rc = eu_key_sign(key, msg.data, msg.len, &sig);
     if (!rc) {
-        rc = eu_buf_field(group, "CERT", cert.data, cert.len);
-        if (!rc)
-            rc = eu_buf_field(group, "HASH", hash, EU_HASH_SIZE);
-        if (!rc)
-            rc = eu_buf_field(group, "TIME", times.data, times.len);
-        if (!rc)
-            rc = eu_buf_field(group, "SIGV", sig.data, sig.len);
+        rc = eu_signer_group(cert_span, hash, time_span, (eu_span){ sig.data, sig.len }, group);
         eu_buf_free(&sig);
     }
     eu_buf_free(&msg);
     eu_buf_free(&times);
     eu_buf_free(&cert);
-    if (rc)
-        eu_buf_free(group);
     return rc;
 }
 

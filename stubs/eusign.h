@@ -170,6 +170,8 @@ int eu_write_file(const char *path, const uint8_t *data, size_t len);
 
 #define EU_HASH_SIZE 32
 int eu_hash(const uint8_t *data, size_t len, uint8_t out[EU_HASH_SIZE]);
+/* The digest of a file's content. */
+int eu_hash_file(const char *path, uint8_t out[EU_HASH_SIZE]);
 /* Streaming digest state, for the begin/continue/end calls. */
 typedef struct eu_hash_state eu_hash_state;
 eu_hash_state *eu_hash_begin(void);
@@ -238,6 +240,8 @@ void eu_free_owner_info(void *pOwnerInfo);
 EU_CERT_INFO_EX *eu_cert_info_ex(const eu_cert *cert);
 void eu_free_cert_info_ex(EU_CERT_INFO_EX *info);
 EU_TIME_INFO *eu_time_info(int64_t time);
+/* A certificate's details (allocated, into the caller's slot when asked) and its bytes. */
+int eu_out_cert_info(eu_span cert, void *ppInfo, void *ppCert, void *pnCert);
 
 /* ---- signed data ------------------------------------------------------------------------- */
 
@@ -259,6 +263,8 @@ typedef struct {
 int eu_signed_parse(const uint8_t *bytes, size_t len, eu_signed *sd);
 /* One SIGN group's value: the key's certificate, the digest, the time and the signature. */
 int eu_signer_build(const eu_key *key, const uint8_t hash[EU_HASH_SIZE], int64_t time, eu_buf *group);
+/* A SIGN group's value from its four fields. */
+int eu_signer_group(eu_span cert, const uint8_t hash[EU_HASH_SIZE], eu_span time, eu_span sig, eu_buf *group);
 /* A container with data (NULL for external) and the SIGN groups given. */
 int eu_signed_build(const uint8_t *data, size_t len, const eu_span *groups, int count, eu_buf *out);
 /* Signs data with key: a new container, internal or external. */

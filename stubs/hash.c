@@ -43,17 +43,6 @@ static int hash_data(const void *pData, int nDataLength, uint8_t digest[EU_HASH_
     return eu_hash(pData, (size_t)nDataLength, digest);
 }
 
-static int hash_file(const char *pszFileName, uint8_t digest[EU_HASH_SIZE])
-{
-    eu_buf file;
-    int rc = eu_read_file(pszFileName, &file);
-    if (rc)
-        return rc;
-    rc = eu_hash(file.data, file.len, digest);
-    eu_buf_free(&file);
-    return rc;
-}
-
 /* ---- one-shot digests ---------------------------------------------------------------------- */
 
 EU_EXPORT int EUHashData(const void *pData, int nDataLength, char **ppszHash, void *ppHash, int *pnHashLength)
@@ -66,7 +55,7 @@ EU_EXPORT int EUHashData(const void *pData, int nDataLength, char **ppszHash, vo
 EU_EXPORT int EUHashFile(const char *pszFileName, char **ppszHash, void *ppHash, int *pnHashLength)
 {
     uint8_t digest[EU_HASH_SIZE];
-    int rc = hash_file(pszFileName, digest);
+    int rc = eu_hash_file(pszFileName, digest);
     return rc ? rc : eu_out_text_or_bytes(ppszHash, ppHash, pnHashLength, digest, EU_HASH_SIZE);
 }
 
@@ -86,7 +75,7 @@ EU_EXPORT int EUHashFileWithParams(const void *pCert, int nCertLength, const cha
     uint8_t digest[EU_HASH_SIZE];
     int rc = check_params(pCert, nCertLength, 0);
     if (!rc)
-        rc = hash_file(pszFileName, digest);
+        rc = eu_hash_file(pszFileName, digest);
     return rc ? rc : eu_out_text_or_bytes(ppszHash, ppHash, pnHashLength, digest, EU_HASH_SIZE);
 }
 
@@ -110,7 +99,7 @@ EU_EXPORT int EUCtxHashFile(void *hCtx, int nAlgorithm, const void *pCert, int n
         return EU_ERR_BAD_HANDLE;
     int rc = check_params(pCert, nCertLength, 1);
     if (!rc)
-        rc = hash_file(pszFileName, digest);
+        rc = eu_hash_file(pszFileName, digest);
     return rc ? rc : eu_out_bytes(ppHash, pnHashLength, digest, EU_HASH_SIZE);
 }
 

@@ -356,17 +356,6 @@ static int digest_of(const void *pData, int nDataLength, uint8_t digest[EU_HASH_
     return eu_hash(pData, (size_t)nDataLength, digest);
 }
 
-static int file_digest(const char *pszFileName, uint8_t digest[EU_HASH_SIZE])
-{
-    eu_buf data;
-    int rc = eu_read_file(pszFileName, &data);
-    if (rc)
-        return rc;
-    rc = eu_hash(data.data, data.len, digest);
-    eu_buf_free(&data);
-    return rc;
-}
-
 static int raw_out(eu_ctx *ctx, const uint8_t digest[EU_HASH_SIZE], void *ppszSign, void *ppSign, void *pnSignLength)
 {
     const eu_key *key;
@@ -439,7 +428,7 @@ EU_EXPORT int EURawSignFile(const char *pszFileName, const char *pszSignatureFil
         return EU_ERR_BAD_PARAMETER;
     int rc = eu_ctx_key(eu_ctx_get(NULL), &key);
     if (!rc)
-        rc = file_digest(pszFileName, digest);
+        rc = eu_hash_file(pszFileName, digest);
     if (!rc && !(rc = sign_digest(key, digest, &sig))) {
         rc = eu_write_file(pszSignatureFileName, sig.data, sig.len);
         eu_buf_free(&sig);
@@ -491,7 +480,7 @@ EU_EXPORT int EURawVerifyFile(const char *pszFileName, const char *pszSignatureF
 {
     uint8_t digest[EU_HASH_SIZE];
     eu_buf sig;
-    int rc = file_digest(pszFileName, digest);
+    int rc = eu_hash_file(pszFileName, digest);
     if (!rc && !(rc = eu_read_file(pszSignatureFileName, &sig))) {
         rc = raw_verify(NULL, 0, digest, NULL, sig.data, (int)sig.len, pSignInfo);
         eu_buf_free(&sig);

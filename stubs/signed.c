@@ -199,25 +199,6 @@ static int signed_by(const container *c, const eu_key *key, int *found)
     return rc;
 }
 
-/* A certificate's details (a record allocated into the slot) and, when asked, its bytes. */
-static int cert_out(eu_span bytes, void *ppInfo, void *ppCert, int *pnCert)
-{
-    eu_cert cert;
-    int rc = eu_cert_parse(bytes.p, bytes.len, &cert);
-    if (rc)
-        return rc;
-    EU_CERT_INFO_EX *info = eu_cert_info_ex(&cert);
-    eu_cert_free(&cert);
-    if (!info)
-        return EU_ERR_MEMORY;
-    rc = eu_out_bytes(ppCert, pnCert, bytes.p, bytes.len);
-    if (rc || !ppInfo)
-        eu_free_cert_info_ex(info);
-    else
-        *(EU_CERT_INFO_EX **)ppInfo = info;
-    return rc;
-}
-
 /* ---- reading signed data --------------------------------------------------------------------- */
 
 static int signs_count(int from_file, const char *text, const void *data, int len, int *pnCount)
@@ -268,7 +249,7 @@ static int read_sign(int what, int from_file, const char *text, const void *data
         eu_span field;
         switch (what) {
         case READ_INFO:
-            rc = cert_out(s->cert, ppOut, ppData, pnLength);
+            rc = eu_out_cert_info(s->cert, ppOut, ppData, pnLength);
             break;
         case READ_CERT:
             rc = eu_out_text_or_bytes(ppOut, ppData, pnLength, s->cert.p, s->cert.len);
@@ -385,7 +366,7 @@ EU_EXPORT int EUGetCertificateFromSignedData(int nIndex, const char *pszSign, co
     else
         rc = EU_ERR_BAD_INDEX;
     if (!rc)
-        rc = cert_out(cert, ppInfo, ppCertificate, pnCertificateLength);
+        rc = eu_out_cert_info(cert, ppInfo, ppCertificate, pnCertificateLength);
     container_free(&c);
     return rc;
 }
