@@ -100,8 +100,6 @@ internal sealed partial class Throttler {
                 firstAt = state.FirstAttempt;
             if(!untilAt.HasValue || state.LockedUntil < untilAt.Value)
                 untilAt = state.LockedUntil;
-            // A single permanent locked key switches the whole banner to the recovered wording.
-            any |= state.IsPermanent;
         }
         if(faulted.Count == 0) return null;
         var culture = CultureInfo.InvariantCulture;

@@ -30,7 +30,7 @@ public class ThrottlerRuleTests {
         Assert.False(throttler.IsKeyLocked("a"));
         throttler.RecordFailure("a", "y", true);
         Assert.True(throttler.IsKeyLocked("a"));
-        Assert.StartsWith("Webhook recovered", throttler.Describe());
+        Assert.StartsWith("Webhook unreachable since A", throttler.Describe());
     }
 
     [Fact]
