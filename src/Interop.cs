@@ -457,11 +457,19 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// The serialization constructor does not chain to the base constructor and does not restore
-    /// errorCode, so a deserialized instance carries neither the base state nor the code.
+    /// The serialization constructor restores the base state and errorCode, which GetObjectData
+    /// stores.
     /// </summary>
     protected NativeException(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+      : base(info, context)
     {
+    this.errorCode = info.GetInt32("errorCode");
+    }
+
+    public override void GetObjectData(System.Runtime.Serialization.SerializationInfo info, System.Runtime.Serialization.StreamingContext context)
+    {
+    base.GetObjectData(info, context);
+    info.AddValue("errorCode", this.errorCode);
     }
 
     public int GetErrorCode()

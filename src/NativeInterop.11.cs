@@ -449,6 +449,10 @@ public sealed partial class NativeInterop
             {
                 recipientDataBuffer.Dispose();
             }
+            if (passwordBuffer != null)
+            {
+                passwordBuffer.Dispose();
+            }
             if (infoBuffer != null)
             {
                 // Context-free release matching the context-free native call above.
@@ -1702,13 +1706,13 @@ public sealed partial class NativeInterop
         NativeBuffer firstBuffer = new NativeBuffer();
         NativeBuffer secondBuffer = new NativeBuffer();
         NativeBuffer thirdBuffer = new NativeBuffer();
-        NativeBuffer headerBuffer = new NativeBuffer(header);
-        NativeBuffer dataBuffer = new NativeBuffer(data);
+        NativeBuffer headerBuffer = null;
+        NativeBuffer dataBuffer = null;
         outputBuffer = null;
         output = null;
         try
         {
-            // The buffers are rebuilt here, replacing those made at declaration, and only these
+            // The buffers are made here, replacing the empty ones made at declaration, and only these
             // later instances reach the finally block.
             firstBuffer = new NativeBuffer();
             secondBuffer = new NativeBuffer();

@@ -19,8 +19,8 @@ public sealed partial class NativeInterop
             dataBuffer = new NativeBuffer(data);
             pointerBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
             // Clears the pointer slot before the call so the read on success starts from a known
-            // value. Only the first 4 bytes are written.
-            Marshal.WriteInt32(pointerBuffer.Address(), 0);
+            // value.
+            Marshal.WriteIntPtr(pointerBuffer.Address(), IntPtr.Zero);
             int num = EUGetCRInfo(dataBuffer.Address(), dataBuffer.Length(), pointerBuffer.Address());
             if (num != 0)
             {
@@ -55,7 +55,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Context-scoped form of ReadBlob. Result handling and cleanup are the same.
+    /// Context-scoped form of ReadBlob. Result handling is the same; the info is freed through the
+    /// context that made it.
     /// </summary>
     private static int ReadBlobFromHandle(IntPtr context, byte[] data, out CodeInfo info)
     {
@@ -67,7 +68,7 @@ public sealed partial class NativeInterop
         {
             dataBuffer = new NativeBuffer(data);
             pointerBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-            Marshal.WriteInt32(pointerBuffer.Address(), 0);
+            Marshal.WriteIntPtr(pointerBuffer.Address(), IntPtr.Zero);
             int num = EUCtxGetCRInfo(context, dataBuffer.Address(), dataBuffer.Length(), pointerBuffer.Address());
             if (num != 0)
             {
@@ -93,7 +94,7 @@ public sealed partial class NativeInterop
             {
                 dataBuffer.Dispose();
             }
-            FreeCRInfo(pointerBuffer, IntPtr.Zero);
+            FreeCRInfo(pointerBuffer, context);
         }
         return result;
     }

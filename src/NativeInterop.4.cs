@@ -485,7 +485,7 @@ public sealed partial class NativeInterop
             infoBuffer = new NativeBuffer(NativeBuffer.PointerSize);
             // The slot is cleared before the call so it holds no stale value if the call fails
             // before writing.
-            Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+            Marshal.WriteIntPtr(infoBuffer.GetPointer(), IntPtr.Zero);
             int error = EUGetKeyMediaDeviceInfo(materialBuffer.GetPointer(), infoBuffer.GetPointer());
             if (error != 0)
             {

@@ -902,6 +902,8 @@ public sealed partial class NativeInterop
     }
     finally
     {
+      if (bBuf != null) bBuf.Dispose();
+      if (bbBuf != null) bbBuf.Dispose();
       if (oBuf != null) oBuf.Dispose();
       if (ooBuf != null) ooBuf.Dispose();
     }
@@ -940,6 +942,8 @@ public sealed partial class NativeInterop
     }
     finally
     {
+      if (bBuf != null) bBuf.Dispose();
+      if (bbBuf != null) bbBuf.Dispose();
       if (cBuf != null) cBuf.Dispose();
       if (ccBuf != null) ccBuf.Dispose();
     }
@@ -1188,6 +1192,7 @@ public sealed partial class NativeInterop
     finally
     {
       if (textBuf != null) textBuf.Dispose();
+      if (dataBuf != null) dataBuf.Dispose();
       if (extraBuf != null) extraBuf.Dispose();
       if (outTextBuf != null) outTextBuf.Dispose();
       if (outDataBuf != null) outDataBuf.Dispose();
