@@ -751,6 +751,21 @@ int eu_cert_build(const eu_key *key, eu_buf *out)
     return rc;
 }
 
+int eu_fill_request(const eu_key *key, int index, void *ppRequest, void *pnRequest, void *pszName)
+{
+    if (!ppRequest && !pszName)
+        return EU_OK;
+    eu_buf cert;
+    int rc = eu_cert_build(key, &cert);
+    if (!rc)
+        rc = eu_out_bytes(ppRequest, pnRequest, cert.data, cert.len);
+    eu_buf_free(&cert);
+    char name[EU_REQUEST_NAME_SIZE];
+    snprintf(name, sizeof(name), "%s-%d.p10", key->name, index);
+    eu_out_text_fixed(pszName, EU_REQUEST_NAME_SIZE, name);
+    return rc;
+}
+
 int eu_cert_parse(const uint8_t *data, size_t len, eu_cert *cert)
 {
     memset(cert, 0, sizeof(*cert));

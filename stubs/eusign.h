@@ -225,6 +225,10 @@ typedef struct {
 int eu_cert_build(const eu_key *key, eu_buf *out);
 int eu_cert_parse(const uint8_t *data, size_t len, eu_cert *cert); /* EU_ERR_BAD_FORMAT */
 void eu_cert_free(eu_cert *cert);
+/* A key's certificate request and its file name "<key>-<index>.p10", each written only where the
+   caller asked for it; the name is a fixed-size text output. */
+#define EU_REQUEST_NAME_SIZE 1041
+int eu_fill_request(const eu_key *key, int index, void *ppRequest, void *pnRequest, void *pszName);
 
 /* ECDSA over SHA-256 of the message. */
 int eu_key_sign(const eu_key *key, const uint8_t *msg, size_t len, eu_buf *sig);

@@ -30,21 +30,6 @@ typedef struct {
 } EU_OWNER_BLOCK;
 #pragma pack(pop)
 
-static int fill_request(const eu_key *key, int index, void *ppRequest, void *pnRequest, void *pszName)
-{
-    if (!ppRequest && !pszName)
-        return EU_OK;
-    eu_buf cert;
-    int rc = eu_cert_build(key, &cert);
-    if (!rc)
-        rc = eu_out_bytes(ppRequest, pnRequest, cert.data, cert.len);
-    eu_buf_free(&cert);
-    char name[1041];
-    snprintf(name, sizeof(name), "%s-%d.p10", key->name, index);
-    eu_out_text_fixed(pszName, 1041, name);
-    return rc;
-}
-
 EU_EXPORT int EUCtxGenerateNamedPrivateKeyEx(void *hCtx, void *pMedia, const char *pszKeyName,
     const char *pszPassword, int nKeyType, int nKeyLength, int nKeyParameter, const char *pszParameterPath,
     int nSecondKeyType, int nSecondKeyLength, const char *pszSecondParameterPath, const EU_OWNER_BLOCK *pOwner,
@@ -67,11 +52,11 @@ EU_EXPORT int EUCtxGenerateNamedPrivateKeyEx(void *hCtx, void *pMedia, const cha
     if (!rc)
         rc = eu_key_save(&key);
     if (!rc)
-        rc = fill_request(&key, 1, ppFirstRequest, pnFirstRequest, pszFirstName);
+        rc = eu_fill_request(&key, 1, ppFirstRequest, pnFirstRequest, pszFirstName);
     if (!rc)
-        rc = fill_request(&key, 2, ppSecondRequest, pnSecondRequest, pszSecondName);
+        rc = eu_fill_request(&key, 2, ppSecondRequest, pnSecondRequest, pszSecondName);
     if (!rc)
-        rc = fill_request(&key, 3, ppThirdRequest, pnThirdRequest, pszThirdName);
+        rc = eu_fill_request(&key, 3, ppThirdRequest, pnThirdRequest, pszThirdName);
     eu_key_free(&key);
     return rc;
 }

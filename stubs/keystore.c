@@ -45,7 +45,6 @@
 #define TAG_SIZE 16
 #define SECRET_SIZE 32
 #define MEDIA_KEY_FOLDER 0
-#define REQUEST_NAME_SIZE 1041
 
 enum { STATUS_ACTIVE, STATUS_SUSPENDED, STATUS_REVOKED };
 static const char *const STATUS_TEXT[] = { "active", "suspended", "revoked" };
@@ -1134,21 +1133,6 @@ EU_EXPORT int EUSetKeyMediaPassword(const void *pMedia)
 
 /* ---- keys generated with a handle ---------------------------------------------------------- */
 
-static int fill_request(const eu_key *key, int index, void *ppRequest, void *pnRequest, void *pszName)
-{
-    if (!ppRequest && !pszName)
-        return EU_OK;
-    eu_buf cert;
-    int rc = eu_cert_build(key, &cert);
-    if (!rc)
-        rc = eu_out_bytes(ppRequest, pnRequest, cert.data, cert.len);
-    eu_buf_free(&cert);
-    char name[REQUEST_NAME_SIZE];
-    snprintf(name, sizeof(name), "%s-%d.p10", key->name, index);
-    eu_out_text_fixed(pszName, REQUEST_NAME_SIZE, name);
-    return rc;
-}
-
 /*
  * As EUCtxGenerateNamedPrivateKeyEx, with four requests and a handle of the new key (freed by
  * EUCtxFreePrivateKey); nDays is the certificate's validity (0: a year), the option text its
@@ -1190,7 +1174,7 @@ EU_EXPORT int EUCtxGenerateNamedPrivateKey2Ex(void *hCtx, void *pMedia, const ch
                              { ppThirdRequest, pnThirdRequest, pszThirdName },
                              { ppFourthRequest, pnFourthRequest, pszFourthName } };
     for (int i = 0; !rc && i < 4; i++)
-        rc = fill_request(&key, i + 1, requests[i][0], requests[i][1], requests[i][2]);
+        rc = eu_fill_request(&key, i + 1, requests[i][0], requests[i][1], requests[i][2]);
     eu_key_free(&key);
     if (rc) {
         eu_ctx_free(handle);
