@@ -327,24 +327,33 @@ EU_EXPORT int EUCtxServerCreateCoupleSignStep1(void *hCtx, int nMode, const void
     return EU_OK;
 }
 
+/* Opens a second step: the handle of this role, not yet done, and the peer's message under its
+   magic; the curve is open on success. */
+static int step_open(void *handle, int role, const void *pInfo, int nInfoLength, const char *magic, couple **c,
+                     curve *cv)
+{
+    if (!(*c = couple_get(handle, role)))
+        return EU_ERR_BAD_HANDLE;
+    if ((*c)->done)
+        return EU_ERR_BAD_STATE;
+    if (!pInfo || nInfoLength < 8)
+        return EU_ERR_BAD_PARAMETER;
+    if (memcmp(pInfo, magic, 8) != 0)
+        return EU_ERR_BAD_FORMAT;
+    int rc = curve_open(cv);
+    if (rc)
+        curve_close(cv);
+    return rc;
+}
+
 EU_EXPORT int EUCtxClientCreateCoupleSignStep2(void *hCoupleSign, const void *pServerInfo, int nServerInfoLength,
                                                void *ppClientInfo, int *pnClientInfoLength)
 {
-    couple *c = couple_get(hCoupleSign, CLIENT);
-    if (!c)
-        return EU_ERR_BAD_HANDLE;
-    if (c->done)
-        return EU_ERR_BAD_STATE;
-    if (!pServerInfo || nServerInfoLength < 8)
-        return EU_ERR_BAD_PARAMETER;
-    if (memcmp(pServerInfo, SERVER_MAGIC_1, 8) != 0)
-        return EU_ERR_BAD_FORMAT;
+    couple *c;
     curve cv = { 0 };
-    int rc = curve_open(&cv);
-    if (rc) {
-        curve_close(&cv);
+    int rc = step_open(hCoupleSign, CLIENT, pServerInfo, nServerInfoLength, SERVER_MAGIC_1, &c, &cv);
+    if (rc)
         return rc;
-    }
     eu_span all = { (const uint8_t *)pServerInfo + 8, (size_t)nServerInfoLength - 8 }, hash, time, cert, sig;
     eu_cert server = { 0 };
     eu_buf msg = { 0 }, info = { 0 };
@@ -385,21 +394,11 @@ EU_EXPORT int EUCtxClientCreateCoupleSignStep2(void *hCoupleSign, const void *pS
 EU_EXPORT int EUCtxServerCreateCoupleSignStep2(void *hCoupleSign, const void *pClientInfo, int nClientInfoLength,
                                                void *ppSign, int *pnSignLength)
 {
-    couple *c = couple_get(hCoupleSign, SERVER);
-    if (!c)
-        return EU_ERR_BAD_HANDLE;
-    if (c->done)
-        return EU_ERR_BAD_STATE;
-    if (!pClientInfo || nClientInfoLength < 8)
-        return EU_ERR_BAD_PARAMETER;
-    if (memcmp(pClientInfo, CLIENT_MAGIC_2, 8) != 0)
-        return EU_ERR_BAD_FORMAT;
+    couple *c;
     curve cv = { 0 };
-    int rc = curve_open(&cv);
-    if (rc) {
-        curve_close(&cv);
+    int rc = step_open(hCoupleSign, SERVER, pClientInfo, nClientInfoLength, CLIENT_MAGIC_2, &c, &cv);
+    if (rc)
         return rc;
-    }
     eu_span all = { (const uint8_t *)pClientInfo + 8, (size_t)nClientInfoLength - 8 };
     BIGNUM *s = scalar_from(all, "SVAL", &cv), *inverse = BN_new(), *r = BN_dup(c->r);
     ECDSA_SIG *ecdsa = ECDSA_SIG_new();
