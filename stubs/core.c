@@ -692,25 +692,33 @@ static EVP_PKEY *key_private(const eu_key *key)
     return d2i_AutoPrivateKey(NULL, &der, (long)key->private_len);
 }
 
-int eu_key_sign(const eu_key *key, const uint8_t *msg, size_t len, eu_buf *sig)
+int eu_key_sign_digest(const eu_key *key, const uint8_t digest[EU_HASH_SIZE], eu_buf *sig)
 {
     memset(sig, 0, sizeof(*sig));
     EVP_PKEY *pkey = key_private(key);
     if (!pkey)
         return EU_ERR_BAD_FORMAT;
-    EVP_MD_CTX *md = EVP_MD_CTX_new();
+    EVP_PKEY_CTX *pctx = EVP_PKEY_CTX_new(pkey, NULL);
     size_t n = 0;
     int rc = EU_ERR_UNKNOWN;
-    if (md && EVP_DigestSignInit(md, NULL, EVP_sha256(), NULL, pkey) == 1
-        && EVP_DigestSign(md, NULL, &n, msg, len) == 1) {
+    if (pctx && EVP_PKEY_sign_init(pctx) == 1 && EVP_PKEY_CTX_set_signature_md(pctx, EVP_sha256()) == 1
+        && EVP_PKEY_sign(pctx, NULL, &n, digest, EU_HASH_SIZE) == 1) {
         uint8_t *bytes = malloc(n);
-        if (bytes && EVP_DigestSign(md, bytes, &n, msg, len) == 1)
+        if (bytes && EVP_PKEY_sign(pctx, bytes, &n, digest, EU_HASH_SIZE) == 1)
             rc = eu_buf_put(sig, bytes, n);
         free(bytes);
     }
-    EVP_MD_CTX_free(md);
+    EVP_PKEY_CTX_free(pctx);
     EVP_PKEY_free(pkey);
     return rc;
+}
+
+int eu_key_sign(const eu_key *key, const uint8_t *msg, size_t len, eu_buf *sig)
+{
+    memset(sig, 0, sizeof(*sig));
+    uint8_t digest[EU_HASH_SIZE];
+    int rc = eu_hash(msg, len, digest);
+    return rc ? rc : eu_key_sign_digest(key, digest, sig);
 }
 
 /* ---- certificates ---------------------------------------------------------------------------- */
@@ -790,18 +798,25 @@ void eu_cert_free(eu_cert *cert)
     memset(cert, 0, sizeof(*cert));
 }
 
-int eu_cert_verify(const eu_cert *cert, const uint8_t *msg, size_t len, const uint8_t *sig, size_t slen)
+int eu_cert_verify_digest(const eu_cert *cert, const uint8_t digest[EU_HASH_SIZE], const uint8_t *sig, size_t slen)
 {
     const unsigned char *der = cert->public_der.p;
     EVP_PKEY *pkey = d2i_PUBKEY(NULL, &der, (long)cert->public_der.len);
     if (!pkey)
         return EU_ERR_BAD_FORMAT;
-    EVP_MD_CTX *md = EVP_MD_CTX_new();
-    int ok = md && EVP_DigestVerifyInit(md, NULL, EVP_sha256(), NULL, pkey) == 1
-             && EVP_DigestVerify(md, sig, slen, msg, len) == 1;
-    EVP_MD_CTX_free(md);
+    EVP_PKEY_CTX *pctx = EVP_PKEY_CTX_new(pkey, NULL);
+    int ok = pctx && EVP_PKEY_verify_init(pctx) == 1 && EVP_PKEY_CTX_set_signature_md(pctx, EVP_sha256()) == 1
+             && EVP_PKEY_verify(pctx, sig, slen, digest, EU_HASH_SIZE) == 1;
+    EVP_PKEY_CTX_free(pctx);
     EVP_PKEY_free(pkey);
     return ok ? EU_OK : EU_ERR_BAD_SIGNATURE;
+}
+
+int eu_cert_verify(const eu_cert *cert, const uint8_t *msg, size_t len, const uint8_t *sig, size_t slen)
+{
+    uint8_t digest[EU_HASH_SIZE];
+    int rc = eu_hash(msg, len, digest);
+    return rc ? rc : eu_cert_verify_digest(cert, digest, sig, slen);
 }
 
 /* ---- info records ---------------------------------------------------------------------------- */

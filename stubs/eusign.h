@@ -230,9 +230,11 @@ void eu_cert_free(eu_cert *cert);
 #define EU_REQUEST_NAME_SIZE 1041
 int eu_fill_request(const eu_key *key, int index, void *ppRequest, void *pnRequest, void *pszName);
 
-/* ECDSA over SHA-256 of the message. */
+/* ECDSA over SHA-256 of the message, or over a digest already taken. */
 int eu_key_sign(const eu_key *key, const uint8_t *msg, size_t len, eu_buf *sig);
 int eu_cert_verify(const eu_cert *cert, const uint8_t *msg, size_t len, const uint8_t *sig, size_t slen);
+int eu_key_sign_digest(const eu_key *key, const uint8_t digest[EU_HASH_SIZE], eu_buf *sig);
+int eu_cert_verify_digest(const eu_cert *cert, const uint8_t digest[EU_HASH_SIZE], const uint8_t *sig, size_t slen);
 
 /* ---- info records -------------------------------------------------------------------------- */
 

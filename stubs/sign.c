@@ -313,42 +313,6 @@ EU_EXPORT int EUSignDataRSAEndCtx(void *hCtx, int bInternal, char **ppszSign, vo
 
 /* ---- raw signatures ------------------------------------------------------------------------ */
 
-static int sign_digest(const eu_key *key, const uint8_t digest[EU_HASH_SIZE], eu_buf *sig)
-{
-    memset(sig, 0, sizeof(*sig));
-    const unsigned char *der = key->private_der;
-    EVP_PKEY *pkey = d2i_AutoPrivateKey(NULL, &der, (long)key->private_len);
-    if (!pkey)
-        return EU_ERR_BAD_FORMAT;
-    EVP_PKEY_CTX *pctx = EVP_PKEY_CTX_new(pkey, NULL);
-    size_t n = 0;
-    int rc = EU_ERR_UNKNOWN;
-    if (pctx && EVP_PKEY_sign_init(pctx) == 1 && EVP_PKEY_CTX_set_signature_md(pctx, EVP_sha256()) == 1
-        && EVP_PKEY_sign(pctx, NULL, &n, digest, EU_HASH_SIZE) == 1) {
-        uint8_t *bytes = malloc(n);
-        if (bytes && EVP_PKEY_sign(pctx, bytes, &n, digest, EU_HASH_SIZE) == 1)
-            rc = eu_buf_put(sig, bytes, n);
-        free(bytes);
-    }
-    EVP_PKEY_CTX_free(pctx);
-    EVP_PKEY_free(pkey);
-    return rc;
-}
-
-static int verify_digest(const eu_cert *cert, const uint8_t digest[EU_HASH_SIZE], const eu_buf *sig)
-{
-    const unsigned char *der = cert->public_der.p;
-    EVP_PKEY *pkey = d2i_PUBKEY(NULL, &der, (long)cert->public_der.len);
-    if (!pkey)
-        return EU_ERR_BAD_FORMAT;
-    EVP_PKEY_CTX *pctx = EVP_PKEY_CTX_new(pkey, NULL);
-    int ok = pctx && EVP_PKEY_verify_init(pctx) == 1 && EVP_PKEY_CTX_set_signature_md(pctx, EVP_sha256()) == 1
-             && EVP_PKEY_verify(pctx, sig->data, sig->len, digest, EU_HASH_SIZE) == 1;
-    EVP_PKEY_CTX_free(pctx);
-    EVP_PKEY_free(pkey);
-    return ok ? EU_OK : EU_ERR_BAD_SIGNATURE;
-}
-
 static int digest_of(const void *pData, int nDataLength, uint8_t digest[EU_HASH_SIZE])
 {
     if (!pData || nDataLength <= 0)
@@ -363,7 +327,7 @@ static int raw_out(eu_ctx *ctx, const uint8_t digest[EU_HASH_SIZE], void *ppszSi
     if (rc)
         return rc;
     eu_buf sig;
-    if ((rc = sign_digest(key, digest, &sig)))
+    if ((rc = eu_key_sign_digest(key, digest, &sig)))
         return rc;
     return hand_out(&sig, ppszSign, ppSign, pnSignLength);
 }
@@ -389,7 +353,7 @@ static int raw_verify(const void *pCert, int nCertLength, const uint8_t digest[E
     if (!rc && !(rc = eu_cert_parse(cert_bytes.data, cert_bytes.len, &cert))) {
         eu_buf sig;
         if (!(rc = eu_in_text_or_bytes(pszSign, pSign, nSignLength, &sig))) {
-            rc = verify_digest(&cert, digest, &sig);
+            rc = eu_cert_verify_digest(&cert, digest, sig.data, sig.len);
             eu_buf_free(&sig);
         }
         if (!rc && pSignInfo) {
@@ -429,7 +393,7 @@ EU_EXPORT int EURawSignFile(const char *pszFileName, const char *pszSignatureFil
     int rc = eu_ctx_key(eu_ctx_get(NULL), &key);
     if (!rc)
         rc = eu_hash_file(pszFileName, digest);
-    if (!rc && !(rc = sign_digest(key, digest, &sig))) {
+    if (!rc && !(rc = eu_key_sign_digest(key, digest, &sig))) {
         rc = eu_write_file(pszSignatureFileName, sig.data, sig.len);
         eu_buf_free(&sig);
     }
