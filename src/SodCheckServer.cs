@@ -110,7 +110,7 @@ internal sealed class SodCheckServer : IDisposable {
         if(method == "POST" && path[0] == "webhook-health" && path.Length == 2) {
             switch(path[1]) {
                 case "failures":
-                    throttler.RecordFailure(Text(input, "key"), Text(input, "reason"), input.ContainsKey("permanent") && Convert.ToBoolean(input["permanent"], CultureInfo.InvariantCulture));
+                    throttler.RecordFailure(Text(input, "key"), Text(input, "reason"), Flag(input, "permanent") ?? false);
                     return throttler.GetStatus();
                 case "reset":
                     throttler.Reset(Text(input, "key"));
