@@ -759,15 +759,29 @@ int eu_cert_build(const eu_key *key, eu_buf *out)
     return rc;
 }
 
+int eu_key_cert(const eu_key *key, eu_buf *bytes, eu_cert *cert)
+{
+    int rc = eu_cert_build(key, bytes);
+    if (!rc && (rc = eu_cert_parse(bytes->data, bytes->len, cert)))
+        eu_buf_free(bytes);
+    return rc;
+}
+
+int eu_key_cert_out(const eu_key *key, void *ppCert, void *pnCert)
+{
+    eu_buf cert;
+    int rc = eu_cert_build(key, &cert);
+    if (!rc)
+        rc = eu_out_bytes(ppCert, pnCert, cert.data, cert.len);
+    eu_buf_free(&cert);
+    return rc;
+}
+
 int eu_fill_request(const eu_key *key, int index, void *ppRequest, void *pnRequest, void *pszName)
 {
     if (!ppRequest && !pszName)
         return EU_OK;
-    eu_buf cert;
-    int rc = eu_cert_build(key, &cert);
-    if (!rc)
-        rc = eu_out_bytes(ppRequest, pnRequest, cert.data, cert.len);
-    eu_buf_free(&cert);
+    int rc = eu_key_cert_out(key, ppRequest, pnRequest);
     char name[EU_REQUEST_NAME_SIZE];
     snprintf(name, sizeof(name), "%s-%d.p10", key->name, index);
     eu_out_text_fixed(pszName, EU_REQUEST_NAME_SIZE, name);

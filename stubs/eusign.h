@@ -223,6 +223,10 @@ typedef struct {
 } eu_cert;
 
 int eu_cert_build(const eu_key *key, eu_buf *out);
+/* The certificate of key, as bytes and parsed (cert points into bytes). */
+int eu_key_cert(const eu_key *key, eu_buf *bytes, eu_cert *cert);
+/* The certificate of key, handed out as bytes. */
+int eu_key_cert_out(const eu_key *key, void *ppCert, void *pnCert);
 int eu_cert_parse(const uint8_t *data, size_t len, eu_cert *cert); /* EU_ERR_BAD_FORMAT */
 void eu_cert_free(eu_cert *cert);
 /* A key's certificate request and its file name "<key>-<index>.p10", each written only where the

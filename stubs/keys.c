@@ -79,15 +79,6 @@ static int name_at(int index, char *name, size_t cap)
     return rc;
 }
 
-/* The certificate of key, as bytes and parsed (cert points into bytes). */
-static int key_cert(const eu_key *key, eu_buf *bytes, eu_cert *cert)
-{
-    int rc = eu_cert_build(key, bytes);
-    if (!rc && (rc = eu_cert_parse(bytes->data, bytes->len, cert)))
-        eu_buf_free(bytes);
-    return rc;
-}
-
 /* Opens a key with its password: it signs in the context from now on, and a handle of its own
  * (freed by EUCtxFreePrivateKey) is returned, with the owner's info when asked for. */
 static int use_key(eu_ctx *ctx, const char *name, const char *password, void **phKey, void *pOwnerInfo)
@@ -102,7 +93,7 @@ static int use_key(eu_ctx *ctx, const char *name, const char *password, void **p
         rc = eu_ctx_set_key(ctx, &key);
     eu_buf cert;
     eu_cert parsed;
-    if (!rc && pOwnerInfo && !(rc = key_cert(&key, &cert, &parsed))) {
+    if (!rc && pOwnerInfo && !(rc = eu_key_cert(&key, &cert, &parsed))) {
         eu_fill_owner_info(pOwnerInfo, &parsed);
         eu_cert_free(&parsed);
         eu_buf_free(&cert);
@@ -167,10 +158,7 @@ EU_EXPORT int EUCtxGetNamedPrivateKeyInfo(void *hCtx, const void *pMedia, const 
     int rc = open_in(hCtx, pszKeyName, pszPassword, &key);
     if (rc)
         return rc;
-    eu_buf cert;
-    if (!(rc = eu_cert_build(&key, &cert)))
-        rc = eu_out_bytes(ppInfo, pnInfoLength, cert.data, cert.len);
-    eu_buf_free(&cert);
+    rc = eu_key_cert_out(&key, ppInfo, pnInfoLength);
     eu_key_free(&key);
     return rc;
 }
@@ -274,7 +262,7 @@ EU_EXPORT int EUCtxGetOwnCertificate(void *hCtx, int nIndex, int nKeyType, void 
         return EU_ERR_BAD_INDEX;
     eu_buf bytes;
     eu_cert cert;
-    if ((rc = key_cert(key, &bytes, &cert)))
+    if ((rc = eu_key_cert(key, &bytes, &cert)))
         return rc;
     EU_CERT_INFO_EX *info = NULL;
     if (ppInfo && !(info = eu_cert_info_ex(&cert)))

@@ -212,13 +212,9 @@ static int cert_out(const eu_key *key, void *ppInfo, void *ppCert, void *pnCert)
 {
     eu_buf cert;
     eu_cert parsed;
-    int rc = eu_cert_build(key, &cert);
+    int rc = eu_key_cert(key, &cert, &parsed);
     if (rc)
         return rc;
-    if ((rc = eu_cert_parse(cert.data, cert.len, &parsed))) {
-        eu_buf_free(&cert);
-        return rc;
-    }
     EU_CERT_INFO_EX *info = ppInfo ? eu_cert_info_ex(&parsed) : NULL;
     if (ppInfo && !info)
         rc = EU_ERR_MEMORY;
@@ -387,16 +383,6 @@ static int container_open(const void *data, size_t len, const char *password, eu
     return rc;
 }
 
-static int key_info_out(const eu_key *key, void *ppInfo, void *pnInfo)
-{
-    eu_buf cert;
-    int rc = eu_cert_build(key, &cert);
-    if (!rc)
-        rc = eu_out_bytes(ppInfo, pnInfo, cert.data, cert.len);
-    eu_buf_free(&cert);
-    return rc;
-}
-
 /* The key read into the context. */
 static int context_key(void *hCtx, const eu_key **key)
 {
@@ -501,7 +487,7 @@ EU_EXPORT int EUGetKeyInfo(const void *pMedia, void *ppInfo, int *pnInfoLength)
     int rc = media_key(pMedia, &key);
     if (rc)
         return rc;
-    rc = key_info_out(&key, ppInfo, pnInfoLength);
+    rc = eu_key_cert_out(&key, ppInfo, pnInfoLength);
     eu_key_free(&key);
     return rc;
 }
@@ -515,7 +501,7 @@ EU_EXPORT int EUGetKeyInfoBinary(const void *pKey, int nKeyLength, const char *p
     int rc = container_open(pKey, (size_t)nKeyLength, pszPassword, &key);
     if (rc)
         return rc;
-    rc = key_info_out(&key, ppInfo, pnInfoLength);
+    rc = eu_key_cert_out(&key, ppInfo, pnInfoLength);
     eu_key_free(&key);
     return rc;
 }
@@ -535,7 +521,7 @@ EU_EXPORT int EUCtxGetPrivateKeyInfo(void *hCtx, void *ppInfo, int *pnInfoLength
 {
     const eu_key *key;
     int rc = context_key(hCtx, &key);
-    return rc ? rc : key_info_out(key, ppInfo, pnInfoLength);
+    return rc ? rc : eu_key_cert_out(key, ppInfo, pnInfoLength);
 }
 
 /* The context's key has one entry (index 0): its type, its bits and its names (the key's name,
@@ -1027,13 +1013,11 @@ static int request_key(const void *pRequest, int nLength, eu_key *key, eu_cert *
     eu_cert own;
     if (!request->key_name || eu_key_load(request->key_name, key))
         rc = EU_ERR_KEY_NOT_FOUND;
-    else if (!(rc = eu_cert_build(key, &cert))) {
-        if (!(rc = eu_cert_parse(cert.data, cert.len, &own))) {
-            if (own.public_der.len != request->public_der.len
-                || memcmp(own.public_der.p, request->public_der.p, own.public_der.len) != 0)
-                rc = EU_ERR_KEY_NOT_FOUND;
-            eu_cert_free(&own);
-        }
+    else if (!(rc = eu_key_cert(key, &cert, &own))) {
+        if (own.public_der.len != request->public_der.len
+            || memcmp(own.public_der.p, request->public_der.p, own.public_der.len) != 0)
+            rc = EU_ERR_KEY_NOT_FOUND;
+        eu_cert_free(&own);
         eu_buf_free(&cert);
     }
     if (rc) {

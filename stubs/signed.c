@@ -180,21 +180,19 @@ static int signed_by(const container *c, const eu_key *key, int *found)
     eu_buf own;
     eu_cert mine;
     *found = 0;
-    int rc = eu_cert_build(key, &own);
+    int rc = eu_key_cert(key, &own, &mine);
     if (rc)
         return rc;
-    if (!(rc = eu_cert_parse(own.data, own.len, &mine))) {
-        for (int i = 0; i < c->sd.count && !*found; i++) {
-            eu_cert theirs;
-            const eu_signer *s = &c->sd.signers[i];
-            if (eu_cert_parse(s->cert.p, s->cert.len, &theirs) != EU_OK)
-                continue;
-            *found = theirs.public_der.len == mine.public_der.len
-                     && memcmp(theirs.public_der.p, mine.public_der.p, mine.public_der.len) == 0;
-            eu_cert_free(&theirs);
-        }
-        eu_cert_free(&mine);
+    for (int i = 0; i < c->sd.count && !*found; i++) {
+        eu_cert theirs;
+        const eu_signer *s = &c->sd.signers[i];
+        if (eu_cert_parse(s->cert.p, s->cert.len, &theirs) != EU_OK)
+            continue;
+        *found = theirs.public_der.len == mine.public_der.len
+                 && memcmp(theirs.public_der.p, mine.public_der.p, mine.public_der.len) == 0;
+        eu_cert_free(&theirs);
     }
+    eu_cert_free(&mine);
     eu_buf_free(&own);
     return rc;
 }
