@@ -90,6 +90,7 @@ internal sealed partial class Throttler {
         var clock = DateTime.UtcNow;
         var faulted = new List<string>();
         DateTime? firstAt = null, untilAt = null;
+        var any = false;
         foreach(var pair in states) {
             var state = pair.Value;
             // A key reset during its lock still holds it, but has no open outage to describe.
@@ -102,7 +103,9 @@ internal sealed partial class Throttler {
         }
         if(faulted.Count == 0) return null;
         var culture = CultureInfo.InvariantCulture;
-        var head = "Webhook unreachable since " + string.Join(", ", faulted) + " (since " + firstAt.Value.ToLocalTime().ToString("HH:mm dd/MM/yyyy", culture) + ") - alerts are muted";
+        string head;
+        if(!any) head = "Webhook unreachable since " + string.Join(", ", faulted) + " (since " + firstAt.Value.ToLocalTime().ToString("HH:mm dd/MM/yyyy", culture) + ") - alerts are muted";
+        else head = "Webhook recovered - alerts are live again (outage from " + firstAt.Value.ToLocalTime().ToString("HH:mm dd/MM/yyyy", culture) + ")";
         if(!withExpiry) return head;
         return head + "; until " + untilAt.Value.ToLocalTime().ToString("HH:mm dd/MM/yyyy", culture);
     }
