@@ -1712,8 +1712,8 @@ public sealed partial class NativeInterop
         output = null;
         try
         {
-            // The buffers are made here, replacing the empty ones made at declaration, and only these
-            // later instances reach the finally block.
+            // The buffers are made here, the first three replacing the empty ones made at
+            // declaration, and only these later instances reach the finally block.
             firstBuffer = new NativeBuffer();
             secondBuffer = new NativeBuffer();
             thirdBuffer = new NativeBuffer();
