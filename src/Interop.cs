@@ -4,15 +4,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 
-using ExitCode = System.Int32;
-using ErrorCode = System.Int32;
-using InterfaceId = System.Int32;
-using Handle = System.Int32;
-using PropertyId = System.Int32;
-using StringListId = System.Int32;
-using ObjectPtr = System.IntPtr;
-using TransactionId = System.Int32;
-using ProjectProperties = System.String;
 using System.Security;
 using System.Collections;
 using System.Data.SQLite;
@@ -21,7 +12,6 @@ using Microsoft.Win32;
 using System.Text;
 using System.Globalization;
 using System.ComponentModel.Design;
-using CertificateThumbprint = System.String;
 using System.ServiceProcess;
 
 public sealed partial class NativeInterop
@@ -180,13 +170,13 @@ public sealed partial class NativeInterop
     /// Reads a flat native record field by field, with each read returning the cursor advanced past
     /// the value it consumed.
     /// </summary>
-    public DescriptorInfo(ObjectPtr pointer)
+    public DescriptorInfo(IntPtr pointer)
     {
       try
       {
     // The leading flag is read first; when it is false nothing else in the record is read and
     // every field takes its empty default.
-    ObjectPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
+    IntPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
     if (Succeeded == false) 
     {
       throw new Exception(string.Empty);
@@ -268,11 +258,11 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Layout is two ints followed by an encoded string.
     /// </summary>
-    public ContextData(ObjectPtr pointer)
+    public ContextData(IntPtr pointer)
     {
       try
       {
-    ObjectPtr cursor = pointer;
+    IntPtr cursor = pointer;
     // Major and Minor must be read before the string, because the string starts right after them.
     cursor = NativeBuffer.ReadInt(cursor, out Major);
     cursor = NativeBuffer.ReadInt(cursor, out Minor);
@@ -306,11 +296,11 @@ public sealed partial class NativeInterop
     /// The trailing pair of fields is present only when Count is greater than 1; otherwise the
     /// cursor stops after Stamp.
     /// </summary>
-    public Descriptor(ObjectPtr pointer)
+    public Descriptor(IntPtr pointer)
     {
       try
       {
-    ObjectPtr cursor = pointer;
+    IntPtr cursor = pointer;
     cursor = NativeBuffer.ReadInt(cursor, out Count);
     cursor = NativeBuffer.Read(cursor, out IsFirst);
     cursor = NativeBuffer.Read(cursor, out IsSecond);
@@ -360,13 +350,13 @@ public sealed partial class NativeInterop
 
     public int Revision;
 
-    public DeviceRecord(ObjectPtr pointer)
+    public DeviceRecord(IntPtr pointer)
     {
       try
       {
     // The same rule applies as in the other records: a false leading flag aborts the read and the
     // catch block fills in the defaults.
-    ObjectPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
+    IntPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
     if (Succeeded == false) 
     {
       throw new Exception(string.Empty);
@@ -403,7 +393,7 @@ public sealed partial class NativeInterop
 
     public ulong Reserved;
 
-    public MemoryStatus(ObjectPtr pointer)
+    public MemoryStatus(IntPtr pointer)
     {
       try
       {
@@ -526,11 +516,11 @@ public sealed partial class NativeInterop
 
     public string Build;
 
-    public ContextHandle(ObjectPtr pointer)
+    public ContextHandle(IntPtr pointer)
     {
       try
       {
-    ObjectPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
+    IntPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
     if (Succeeded == false) 
     {
       throw new Exception(string.Empty);
@@ -685,11 +675,11 @@ public sealed partial class NativeInterop
     /// The data array is stored as given, and only after every read succeeds. On failure Data
     /// becomes an empty array rather than null.
     /// </summary>
-    public CodeInfo(ObjectPtr pointer, byte[] data)
+    public CodeInfo(IntPtr pointer, byte[] data)
     {
       try
       {
-    ObjectPtr cursor = pointer;
+    IntPtr cursor = pointer;
     cursor = NativeBuffer.Read(cursor, out Succeeded);
     if (Succeeded == false) 
     {
@@ -838,7 +828,7 @@ public sealed partial class NativeInterop
 
     public string ServiceName;
 
-    public EntryInfo(ObjectPtr pointer)
+    public EntryInfo(IntPtr pointer)
     {
       try
       {
@@ -874,12 +864,12 @@ public sealed partial class NativeInterop
     // One int-sized buffer plus two pointer-sized buffers, each presumably released when the
     // registration is disposed.
     intBuffer = new NativeBuffer(Marshal.SizeOf(typeof(int)));
-    handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(ObjectPtr)));
+    handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
     // Both pointer slots start at zero, so a read taken before the native side writes to them sees
     // a null handle rather than garbage.
-    Marshal.WriteIntPtr(handleBuffer.GetPointer(), ObjectPtr.Zero);
-    contextBuffer = new NativeBuffer(Marshal.SizeOf(typeof(ObjectPtr)));
-    Marshal.WriteIntPtr(contextBuffer.GetPointer(), ObjectPtr.Zero);
+    Marshal.WriteIntPtr(handleBuffer.GetPointer(), IntPtr.Zero);
+    contextBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+    Marshal.WriteIntPtr(contextBuffer.GetPointer(), IntPtr.Zero);
     // Holding the delegate in a field keeps it reachable for as long as the registration lives.
     this.callback = callback;
     }
@@ -896,7 +886,7 @@ public sealed partial class NativeInterop
     Dispose(false);
     }
 
-    public delegate void AllocateDelegate(ExitCode code, ObjectPtr first, ObjectPtr second);
+    public delegate void AllocateDelegate(int count, IntPtr items, IntPtr sizes);
   }
 
   public struct DetailedRecord
@@ -1023,11 +1013,11 @@ public sealed partial class NativeInterop
 
     public MethodType Method;
 
-    public DetailedRecord(ObjectPtr pointer)
+    public DetailedRecord(IntPtr pointer)
     {
       try
       {
-    ObjectPtr cursor = pointer;
+    IntPtr cursor = pointer;
     cursor = NativeBuffer.Read(cursor, out this.Succeeded);
     if (this.Succeeded == false) 
     {
@@ -1234,7 +1224,7 @@ public sealed partial class NativeInterop
 
     public string Name;
 
-    public InfoBlock(ObjectPtr pointer)
+    public InfoBlock(IntPtr pointer)
     {
       try
       {
@@ -1324,7 +1314,7 @@ public sealed partial class NativeInterop
 
     public SYSTEMTIME Stamp;
 
-    public ObjectPtr Handle;
+    public IntPtr Handle;
 
     public NativeBuffer Buffer;
 
@@ -1333,8 +1323,8 @@ public sealed partial class NativeInterop
       try
       {
     // Handle keeps the buffer's own base pointer rather than the advanced cursor.
-    ObjectPtr pointer = buffer.GetPointer();
-    ObjectPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
+    IntPtr pointer = buffer.GetPointer();
+    IntPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
     if (Succeeded == false) 
     {
       throw new Exception(string.Empty);
@@ -1391,11 +1381,11 @@ public sealed partial class NativeInterop
 
     public SYSTEMTIME EndTime;
 
-    public LinkInfo(ObjectPtr pointer)
+    public LinkInfo(IntPtr pointer)
     {
       try
       {
-    ObjectPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
+    IntPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
     if (Succeeded == false) 
     {
       throw new Exception(string.Empty);
@@ -1459,14 +1449,14 @@ public sealed partial class NativeInterop
 
     public SYSTEMTIME Stamp;
 
-    public ObjectPtr Handle;
+    public IntPtr Handle;
 
     public NativeBuffer Buffer;
 
     /// <summary>
     /// The record's own pointer, the same as Handle.
     /// </summary>
-    public ObjectPtr Pointer
+    public IntPtr Pointer
     {
       get { return Handle; }
       set { Handle = value; }
@@ -1476,9 +1466,9 @@ public sealed partial class NativeInterop
     {
       try
       {
-    ObjectPtr pointer = buffer.GetPointer();
+    IntPtr pointer = buffer.GetPointer();
     // The layout is identical to NativeResult; the two must be changed together.
-    ObjectPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
+    IntPtr cursor = NativeBuffer.Read(pointer, out Succeeded);
     if (Succeeded == false) 
     {
       throw new Exception(string.Empty);
