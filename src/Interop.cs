@@ -851,25 +851,25 @@ public sealed partial class NativeInterop
   {
     private bool disposed;
 
-    private NativeBuffer intBuffer;
+    private NativeBuffer countBuffer;
 
-    private NativeBuffer handleBuffer;
+    private NativeBuffer itemsBuffer;
 
-    private NativeBuffer contextBuffer;
+    private NativeBuffer sizesBuffer;
 
     private AllocateDelegate callback;
 
     public CallbackRegistration(AllocateDelegate callback)
     {
-    // One int-sized buffer plus two pointer-sized buffers, each presumably released when the
+    // One int-sized buffer plus two pointer-sized buffers, each released when the
     // registration is disposed.
-    intBuffer = new NativeBuffer(Marshal.SizeOf(typeof(int)));
-    handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+    countBuffer = new NativeBuffer(Marshal.SizeOf(typeof(int)));
+    itemsBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
     // Both pointer slots start at zero, so a read taken before the native side writes to them sees
     // a null handle rather than garbage.
-    Marshal.WriteIntPtr(handleBuffer.GetPointer(), IntPtr.Zero);
-    contextBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-    Marshal.WriteIntPtr(contextBuffer.GetPointer(), IntPtr.Zero);
+    Marshal.WriteIntPtr(itemsBuffer.GetPointer(), IntPtr.Zero);
+    sizesBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+    Marshal.WriteIntPtr(sizesBuffer.GetPointer(), IntPtr.Zero);
     // Holding the delegate in a field keeps it reachable for as long as the registration lives.
     this.callback = callback;
     }

@@ -414,12 +414,12 @@ public sealed partial class NativeInterop
 
   private sealed partial class CallbackRegistration
   {
-    // intBuffer holds the count, handleBuffer the items array and contextBuffer the sizes array
-    // that the library writes; the callback hands all three back to the library's free.
+    // The three buffers receive the count, the items array and the sizes array that the library
+    // writes; the callback hands all three back to the library's free.
 
-    public IntPtr GetItemsPointer() { return handleBuffer.GetPointer(); }
-    public IntPtr GetSizesPointer() { return contextBuffer.GetPointer(); }
-    public IntPtr GetCountPointer() { return intBuffer.GetPointer(); }
+    public IntPtr GetItemsPointer() { return itemsBuffer.GetPointer(); }
+    public IntPtr GetSizesPointer() { return sizesBuffer.GetPointer(); }
+    public IntPtr GetCountPointer() { return countBuffer.GetPointer(); }
     public IntPtr ItemsAddress() { return GetItemsPointer(); }
     public IntPtr LengthsAddress() { return GetSizesPointer(); }
     public IntPtr CountAddress() { return GetCountPointer(); }
@@ -429,9 +429,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public byte[][] ToByteArrays(bool release)
     {
-      int count = intBuffer.ReadInt32();
-      IntPtr items = handleBuffer.ReadIntPtr();
-      IntPtr sizes = contextBuffer.ReadIntPtr();
+      int count = countBuffer.ReadInt32();
+      IntPtr items = itemsBuffer.ReadIntPtr();
+      IntPtr sizes = sizesBuffer.ReadIntPtr();
       byte[][] result = new byte[items == IntPtr.Zero ? 0 : count][];
       for (int i = 0; i < result.Length; i++)
       {
@@ -447,9 +447,9 @@ public sealed partial class NativeInterop
 
     private void Release()
     {
-      IntPtr items = handleBuffer.ReadPointer(true);
+      IntPtr items = itemsBuffer.ReadPointer(true);
       if (items != IntPtr.Zero)
-        callback(intBuffer.ReadInt32(), items, contextBuffer.ReadPointer(true));
+        callback(countBuffer.ReadInt32(), items, sizesBuffer.ReadPointer(true));
     }
 
     private void Dispose(bool disposing)
@@ -460,9 +460,9 @@ public sealed partial class NativeInterop
       Release();
       if (disposing)
       {
-        intBuffer.Dispose();
-        handleBuffer.Dispose();
-        contextBuffer.Dispose();
+        countBuffer.Dispose();
+        itemsBuffer.Dispose();
+        sizesBuffer.Dispose();
       }
     }
   }
