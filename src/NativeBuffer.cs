@@ -19,7 +19,7 @@ public sealed partial class NativeInterop
     public const int LongSize = 4;
     public static readonly int PointerSize = IntPtr.Size;
 
-    private static readonly Encoding Text = new UTF8Encoding(false);
+    private static readonly Encoding Utf8 = new UTF8Encoding(false);
 
     private IntPtr block;
     private int length;
@@ -53,14 +53,14 @@ public sealed partial class NativeInterop
     /// <summary>
     /// A secret string (a password) is wiped before its block is released.
     /// </summary>
-    public NativeBuffer(string text, bool secret) : this(text == null ? null : Text.GetBytes(text + "\0"))
+    public NativeBuffer(string text, bool secret) : this(text == null ? null : Utf8.GetBytes(text + "\0"))
     {
       this.secret = secret;
       if (text != null)
         length--;
     }
 
-    public NativeBuffer(string[] items) : this(items == null ? null : Text.GetBytes(string.Concat(Array.ConvertAll(items, item => item + "\0")) + "\0"))
+    public NativeBuffer(string[] items) : this(items == null ? null : Utf8.GetBytes(string.Concat(Array.ConvertAll(items, item => item + "\0")) + "\0"))
     {
     }
 
@@ -84,7 +84,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public NativeBuffer(ContextData data)
     {
-      byte[] text = Text.GetBytes((data.Text ?? string.Empty) + "\0");
+      byte[] text = Utf8.GetBytes((data.Text ?? string.Empty) + "\0");
       Allocate(2 * DwordSize + Math.Max(text.Length, 65));
       Marshal.WriteInt32(block, data.Major);
       Marshal.WriteInt32(block, DwordSize, data.Minor);
@@ -104,7 +104,7 @@ public sealed partial class NativeInterop
         IntPtr text = IntPtr.Zero;
         if (texts[i] != null)
         {
-          byte[] bytes = Text.GetBytes(texts[i] + "\0");
+          byte[] bytes = Utf8.GetBytes(texts[i] + "\0");
           text = Marshal.AllocHGlobal(bytes.Length);
           Marshal.Copy(bytes, 0, text, bytes.Length);
           owned.Add(text);
@@ -262,7 +262,7 @@ public sealed partial class NativeInterop
       {
         string item = ReadText(cursor);
         items.Add(item);
-        cursor += Text.GetByteCount(item) + 1;
+        cursor += Utf8.GetByteCount(item) + 1;
       }
       return items.ToArray();
     }
@@ -303,7 +303,7 @@ public sealed partial class NativeInterop
         size++;
       byte[] bytes = new byte[size];
       Marshal.Copy(text, bytes, 0, size);
-      return Text.GetString(bytes);
+      return Utf8.GetString(bytes);
     }
 
     // The cursor readers of the record structs: each reads one field of the packed layout and
