@@ -274,12 +274,12 @@ public sealed partial class NativeInterop
 
     }
 
-    static String GetMessageForCategory(Int32 iResult, Context levelCode)
+    static String GetMessageForCategory(Int32 iResult, Context language)
     {
         try
         {
-            // The context value is passed as an integer language or level selector.
-            IntPtr str = EUGetErrorLangDesc(iResult, (Int32)levelCode);
+            // The context is passed as the library's integer language id.
+            IntPtr str = EUGetErrorLangDesc(iResult, (Int32)language);
             if (str == IntPtr.Zero)
                 return String.Empty;
 
@@ -393,24 +393,24 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryCombineToBytes(String first, String second, out Byte[] data)
+    static Int32 TryCombineToBytes(String fileUrl, String fileName, out Byte[] data)
     {
 
 
         NativeBuffer phOutput = null;
-        NativeBuffer phFirst = null;
-        NativeBuffer phSecond = null;
+        NativeBuffer phFileUrl = null;
+        NativeBuffer phFileName = null;
         data = null;
 
         try
         {
-            phFirst = new NativeBuffer(first);
-            phSecond = new NativeBuffer(second);
+            phFileUrl = new NativeBuffer(fileUrl);
+            phFileName = new NativeBuffer(fileName);
             phOutput = new NativeBuffer(true);
 
             // The output buffer and its length are filled by the library. data stays null unless
             // the result is 0.
-            Int32 result = EUDownloadFileViaHTTP(phFirst.GetHandle(), phSecond.GetHandle(), phOutput.GetHandle(), phOutput.GetLengthPointer());
+            Int32 result = EUDownloadFileViaHTTP(phFileUrl.GetHandle(), phFileName.GetHandle(), phOutput.GetHandle(), phOutput.GetLengthPointer());
             if (result != 0)
             {
                 return result;
@@ -431,11 +431,11 @@ public sealed partial class NativeInterop
             if (phOutput != null)
                 phOutput.Dispose();
 
-            if (phFirst != null)
-                phFirst.Dispose();
+            if (phFileUrl != null)
+                phFileUrl.Dispose();
 
-            if (phSecond != null)
-                phSecond.Dispose();
+            if (phFileName != null)
+                phFileName.Dispose();
         }
         return 0;
     }
@@ -480,31 +480,31 @@ public sealed partial class NativeInterop
     /// This returns a bool, not a status code. Any exception, or a library result of 0, gives
     /// false.
     /// </summary>
-    static Boolean TryVerifyStrings(String first, String second, String third)
+    static Boolean TryVerifyStrings(String title, String text, String dialog)
     {
 
-        NativeBuffer phFirst = null;
-        NativeBuffer phSecond = null;
-        NativeBuffer phThird = null;
+        NativeBuffer phTitle = null;
+        NativeBuffer phText = null;
+        NativeBuffer phDialog = null;
 
         try
         {
-            phFirst = new NativeBuffer();
-            phSecond = new NativeBuffer();
-            phThird = new NativeBuffer();
+            phTitle = new NativeBuffer();
+            phText = new NativeBuffer();
+            phDialog = new NativeBuffer();
 
             // A null argument is passed as the handle of an empty buffer, not as a missing string.
-            if (first != null)
-                phFirst = new NativeBuffer(first);
+            if (title != null)
+                phTitle = new NativeBuffer(title);
 
-            if (second != null)
-                phSecond = new NativeBuffer(second);
+            if (text != null)
+                phText = new NativeBuffer(text);
 
-            if (third != null)
-                phThird = new NativeBuffer(third);
+            if (dialog != null)
+                phDialog = new NativeBuffer(dialog);
 
 
-            return EUShowSecureConfirmDialog(phFirst.GetHandle(), phSecond.GetHandle(), phThird.GetHandle()) != 0;
+            return EUShowSecureConfirmDialog(phTitle.GetHandle(), phText.GetHandle(), phDialog.GetHandle()) != 0;
         }
         catch (Exception)
         {
@@ -512,14 +512,14 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phFirst != null)
-                phFirst.Dispose();
+            if (phTitle != null)
+                phTitle.Dispose();
 
-            if (phSecond != null)
-                phSecond.Dispose();
+            if (phText != null)
+                phText.Dispose();
 
-            if (phThird != null)
-                phThird.Dispose();
+            if (phDialog != null)
+                phDialog.Dispose();
         }
     }
 
@@ -654,21 +654,21 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetValue(String path, Int32 mode, String name)
+    static Int32 TrySetValue(String path, Int32 mode, String password)
     {
         NativeBuffer phPath = null;
-        NativeBuffer phName = null;
+        NativeBuffer phPassword = null;
 
         try
         {
             phPath = new NativeBuffer(path);
-            // A null name is passed as the handle of an empty buffer.
-            phName = new NativeBuffer();
+            // A null password is passed as the handle of an empty buffer.
+            phPassword = new NativeBuffer();
 
-            if (name != null)
-                phName = new NativeBuffer(name);
+            if (password != null)
+                phPassword = new NativeBuffer(password);
 
-            Int32 result = EUSetSettingsFilePathEx(phPath.GetHandle(), mode, phName.GetHandle());
+            Int32 result = EUSetSettingsFilePathEx(phPath.GetHandle(), mode, phPassword.GetHandle());
             if (result != 0)
             {
                 return result;
@@ -687,8 +687,8 @@ public sealed partial class NativeInterop
             if (phPath != null)
                 phPath.Dispose();
 
-            if (phName != null)
-                phName.Dispose();
+            if (phPassword != null)
+                phPassword.Dispose();
         }
 
         return 0;
@@ -797,54 +797,54 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetRecordSet(out String path, out Boolean flag1, out Boolean flag2, out Boolean flag3,
-                                 out Boolean flag4, out Boolean flag5, out Boolean flag6, out Int32 value)
+    static Int32 TryGetRecordSet(out String path, out Boolean checkCRLs, out Boolean autoRefresh, out Boolean ownCRLsOnly,
+                                 out Boolean fullAndDeltaCRLs, out Boolean autoDownloadCRLs, out Boolean saveLoadedCerts, out Int32 expireTime)
     {
         NativeBuffer phPath = null;
-        NativeBuffer phFlag1 = null;
-        NativeBuffer phFlag2 = null;
-        NativeBuffer phFlag3 = null;
-        NativeBuffer phFlag4 = null;
-        NativeBuffer phFlag5 = null;
-        NativeBuffer phFlag6 = null;
-        NativeBuffer phValue = null;
+        NativeBuffer phCheckCRLs = null;
+        NativeBuffer phAutoRefresh = null;
+        NativeBuffer phOwnCRLsOnly = null;
+        NativeBuffer phFullAndDeltaCRLs = null;
+        NativeBuffer phAutoDownloadCRLs = null;
+        NativeBuffer phSaveLoadedCerts = null;
+        NativeBuffer phExpireTime = null;
 
         path = null;
-        flag1 = flag2 = flag3 = flag4 = flag5 = flag6 = false;
-        value = 0;
+        checkCRLs = autoRefresh = ownCRLsOnly = fullAndDeltaCRLs = autoDownloadCRLs = saveLoadedCerts = false;
+        expireTime = 0;
 
         try
         {
             // 1041 bytes hold up to 1040 characters plus the terminator, matching the check in
             // TrySetRecord.
             phPath = new NativeBuffer(1041);
-            phFlag1 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag2 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag3 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag4 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag5 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag6 = new NativeBuffer(NativeBuffer.DwordSize);
-            // The numeric value gets a LongSize buffer but is read back with GetInt32.
-            phValue = new NativeBuffer(NativeBuffer.LongSize);
+            phCheckCRLs = new NativeBuffer(NativeBuffer.DwordSize);
+            phAutoRefresh = new NativeBuffer(NativeBuffer.DwordSize);
+            phOwnCRLsOnly = new NativeBuffer(NativeBuffer.DwordSize);
+            phFullAndDeltaCRLs = new NativeBuffer(NativeBuffer.DwordSize);
+            phAutoDownloadCRLs = new NativeBuffer(NativeBuffer.DwordSize);
+            phSaveLoadedCerts = new NativeBuffer(NativeBuffer.DwordSize);
+            // The expire time gets a LongSize buffer but is read back with GetInt32.
+            phExpireTime = new NativeBuffer(NativeBuffer.LongSize);
 
-            Int32 result = EUGetFileStoreSettings(phPath.GetHandle(), phFlag1.GetHandle(), phFlag2.GetHandle(),
-                                phFlag3.GetHandle(), phFlag4.GetHandle(), phFlag5.GetHandle(), phFlag6.GetHandle(),
-                                phValue.GetHandle());
+            Int32 result = EUGetFileStoreSettings(phPath.GetHandle(), phCheckCRLs.GetHandle(), phAutoRefresh.GetHandle(),
+                                phOwnCRLsOnly.GetHandle(), phFullAndDeltaCRLs.GetHandle(), phAutoDownloadCRLs.GetHandle(), phSaveLoadedCerts.GetHandle(),
+                                phExpireTime.GetHandle());
             if (result != 0)
             {
                 return result;
             }
 
             path = phPath.GetStr();
-            flag1 = phFlag1.GetBool();
-            flag2 = phFlag2.GetBool();
-            flag3 = phFlag3.GetBool();
-            flag4 = phFlag4.GetBool();
-            flag5 = phFlag5.GetBool();
-            flag6 = phFlag6.GetBool();
+            checkCRLs = phCheckCRLs.GetBool();
+            autoRefresh = phAutoRefresh.GetBool();
+            ownCRLsOnly = phOwnCRLsOnly.GetBool();
+            fullAndDeltaCRLs = phFullAndDeltaCRLs.GetBool();
+            autoDownloadCRLs = phAutoDownloadCRLs.GetBool();
+            saveLoadedCerts = phSaveLoadedCerts.GetBool();
             // Out values are assigned only after the library returns 0. Otherwise they keep the
             // defaults set above.
-            value = phValue.GetInt32();
+            expireTime = phExpireTime.GetInt32();
         }
         catch (NativeException exp)
         {
@@ -858,27 +858,27 @@ public sealed partial class NativeInterop
         {
             if (phPath != null)
                 phPath.Dispose();
-            if (phFlag1 != null)
-                phFlag1.Dispose();
-            if (phFlag2 != null)
-                phFlag2.Dispose();
-            if (phFlag3 != null)
-                phFlag3.Dispose();
-            if (phFlag4 != null)
-                phFlag4.Dispose();
-            if (phFlag5 != null)
-                phFlag5.Dispose();
-            if (phFlag6 != null)
-                phFlag6.Dispose();
-            if (phValue != null)
-                phValue.Dispose();
+            if (phCheckCRLs != null)
+                phCheckCRLs.Dispose();
+            if (phAutoRefresh != null)
+                phAutoRefresh.Dispose();
+            if (phOwnCRLsOnly != null)
+                phOwnCRLsOnly.Dispose();
+            if (phFullAndDeltaCRLs != null)
+                phFullAndDeltaCRLs.Dispose();
+            if (phAutoDownloadCRLs != null)
+                phAutoDownloadCRLs.Dispose();
+            if (phSaveLoadedCerts != null)
+                phSaveLoadedCerts.Dispose();
+            if (phExpireTime != null)
+                phExpireTime.Dispose();
         }
 
         return 0;
     }
 
-    static Int32 TrySetRecord(String path, Boolean flag1, Boolean flag2, Boolean flag3,
-                              Boolean flag4, Boolean flag5, Boolean flag6, Int32 value)
+    static Int32 TrySetRecord(String path, Boolean checkCRLs, Boolean autoRefresh, Boolean ownCRLsOnly,
+                              Boolean fullAndDeltaCRLs, Boolean autoDownloadCRLs, Boolean saveLoadedCerts, Int32 expireTime)
     {
         // The length limit is checked before any native buffer is allocated, so an overlong path
         // returns 2 without calling the library. The 1040 characters match the 1041-byte read
@@ -894,8 +894,8 @@ public sealed partial class NativeInterop
         {
             phPath = new NativeBuffer(path);
 
-            Int32 result = EUSetFileStoreSettings(phPath.GetHandle(), flag1 ? 1 : 0, flag2 ? 1 : 0, flag3 ? 1 : 0,
-                                flag4 ? 1 : 0, flag5 ? 1 : 0, flag6 ? 1 : 0, value);
+            Int32 result = EUSetFileStoreSettings(phPath.GetHandle(), checkCRLs ? 1 : 0, autoRefresh ? 1 : 0, ownCRLsOnly ? 1 : 0,
+                                fullAndDeltaCRLs ? 1 : 0, autoDownloadCRLs ? 1 : 0, saveLoadedCerts ? 1 : 0, expireTime);
             if (result != 0)
             {
                 return result;
@@ -918,47 +918,47 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetConfiguration(out Boolean flag1, out Boolean flag2, out String address, out String port,
-                                     out String user, out String password, out Boolean flag3)
+    static Int32 TryGetConfiguration(out Boolean useProxy, out Boolean anonymous, out String address, out String port,
+                                     out String user, out String password, out Boolean savePassword)
     {
-        NativeBuffer phFlag1 = null;
-        NativeBuffer phFlag2 = null;
+        NativeBuffer phUseProxy = null;
+        NativeBuffer phAnonymous = null;
         NativeBuffer phAddress = null;
         NativeBuffer phPort = null;
         NativeBuffer phUser = null;
         NativeBuffer phPassword = null;
-        NativeBuffer phFlag3 = null;
+        NativeBuffer phSavePassword = null;
 
-        flag1 = flag2 = flag3 = false;
+        useProxy = anonymous = savePassword = false;
         // Strings default to empty rather than null, so callers see empty text on any failure.
         address = port = user = password = String.Empty;
 
         try
         {
-            phFlag1 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag2 = new NativeBuffer(NativeBuffer.DwordSize);
+            phUseProxy = new NativeBuffer(NativeBuffer.DwordSize);
+            phAnonymous = new NativeBuffer(NativeBuffer.DwordSize);
             // The sizes 257, 6, 65 and 65 are the limits in TrySetConfiguration plus one
             // terminator byte each.
             phAddress = new NativeBuffer(257);
             phPort = new NativeBuffer(6);
             phUser = new NativeBuffer(65);
             phPassword = new NativeBuffer(65);
-            phFlag3 = new NativeBuffer(NativeBuffer.DwordSize);
+            phSavePassword = new NativeBuffer(NativeBuffer.DwordSize);
 
-            Int32 result = EUGetProxySettings(phFlag1.GetHandle(), phFlag2.GetHandle(), phAddress.GetHandle(),
-                                phPort.GetHandle(), phUser.GetHandle(), phPassword.GetHandle(), phFlag3.GetHandle());
+            Int32 result = EUGetProxySettings(phUseProxy.GetHandle(), phAnonymous.GetHandle(), phAddress.GetHandle(),
+                                phPort.GetHandle(), phUser.GetHandle(), phPassword.GetHandle(), phSavePassword.GetHandle());
             if (result != 0)
             {
                 return result;
             }
 
-            flag1 = phFlag1.GetBool();
-            flag2 = phFlag2.GetBool();
+            useProxy = phUseProxy.GetBool();
+            anonymous = phAnonymous.GetBool();
             address = phAddress.GetStr();
             port = phPort.GetStr();
             user = phUser.GetStr();
             password = phPassword.GetStr();
-            flag3 = phFlag3.GetBool();
+            savePassword = phSavePassword.GetBool();
         }
         catch (NativeException exp)
         {
@@ -970,10 +970,10 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phFlag1 != null)
-                phFlag1.Dispose();
-            if (phFlag2 != null)
-                phFlag2.Dispose();
+            if (phUseProxy != null)
+                phUseProxy.Dispose();
+            if (phAnonymous != null)
+                phAnonymous.Dispose();
             if (phAddress != null)
                 phAddress.Dispose();
             if (phPort != null)
@@ -982,15 +982,15 @@ public sealed partial class NativeInterop
                 phUser.Dispose();
             if (phPassword != null)
                 phPassword.Dispose();
-            if (phFlag3 != null)
-                phFlag3.Dispose();
+            if (phSavePassword != null)
+                phSavePassword.Dispose();
         }
 
         return 0;
     }
 
-    static Int32 TrySetConfiguration(Boolean flag1, Boolean flag2, String address, String port,
-                                     String user, String password, Boolean flag3)
+    static Int32 TrySetConfiguration(Boolean useProxy, Boolean anonymous, String address, String port,
+                                     String user, String password, Boolean savePassword)
     {
         // Each limit is one less than the matching read buffer in TryGetConfiguration (257, 6, 65,
         // 65), so any value accepted here fits when read back with its terminator. For example, a
@@ -1011,8 +1011,8 @@ public sealed partial class NativeInterop
             phUser = new NativeBuffer(user);
             phPassword = new NativeBuffer(password);
 
-            Int32 result = EUSetProxySettings(flag1 ? 1 : 0, flag2 ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle(),
-                                phUser.GetHandle(), phPassword.GetHandle(), flag3 ? 1 : 0);
+            Int32 result = EUSetProxySettings(useProxy ? 1 : 0, anonymous ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle(),
+                                phUser.GetHandle(), phPassword.GetHandle(), savePassword ? 1 : 0);
             if (result != 0)
             {
                 return result;
@@ -1041,31 +1041,31 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetPair(out Boolean flag1, out Boolean flag2, out String address, out String port)
+    static Int32 TryGetPair(out Boolean useOCSP, out Boolean beforeStore, out String address, out String port)
     {
-        NativeBuffer phFlag1 = null;
-        NativeBuffer phFlag2 = null;
+        NativeBuffer phUseOCSP = null;
+        NativeBuffer phBeforeStore = null;
         NativeBuffer phAddress = null;
         NativeBuffer phPort = null;
 
-        flag1 = flag2 = false;
+        useOCSP = beforeStore = false;
         address = port = String.Empty;
 
         try
         {
-            phFlag1 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag2 = new NativeBuffer(NativeBuffer.DwordSize);
+            phUseOCSP = new NativeBuffer(NativeBuffer.DwordSize);
+            phBeforeStore = new NativeBuffer(NativeBuffer.DwordSize);
             phAddress = new NativeBuffer(257);
             phPort = new NativeBuffer(6);
 
-            Int32 result = EUGetOCSPSettings(phFlag1.GetHandle(), phFlag2.GetHandle(), phAddress.GetHandle(), phPort.GetHandle());
+            Int32 result = EUGetOCSPSettings(phUseOCSP.GetHandle(), phBeforeStore.GetHandle(), phAddress.GetHandle(), phPort.GetHandle());
             if (result != 0)
             {
                 return result;
             }
 
-            flag1 = phFlag1.GetBool();
-            flag2 = phFlag2.GetBool();
+            useOCSP = phUseOCSP.GetBool();
+            beforeStore = phBeforeStore.GetBool();
             address = phAddress.GetStr();
             port = phPort.GetStr();
         }
@@ -1079,10 +1079,10 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phFlag1 != null)
-                phFlag1.Dispose();
-            if (phFlag2 != null)
-                phFlag2.Dispose();
+            if (phUseOCSP != null)
+                phUseOCSP.Dispose();
+            if (phBeforeStore != null)
+                phBeforeStore.Dispose();
             if (phAddress != null)
                 phAddress.Dispose();
             if (phPort != null)
@@ -1092,7 +1092,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetPair(Boolean flag1, Boolean flag2, String address, String port)
+    static Int32 TrySetPair(Boolean useOCSP, Boolean beforeStore, String address, String port)
     {
         // The limits match the 257- and 6-byte buffers TryGetPair reads into. A null argument
         // throws here, outside the try block.
@@ -1107,7 +1107,7 @@ public sealed partial class NativeInterop
             phAddress = new NativeBuffer(address);
             phPort = new NativeBuffer(port);
 
-            Int32 result = EUSetOCSPSettings(flag1 ? 1 : 0, flag2 ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle());
+            Int32 result = EUSetOCSPSettings(useOCSP ? 1 : 0, beforeStore ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle());
             if (result != 0)
             {
                 return result;
@@ -1132,28 +1132,28 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetTextPair(out Boolean flag, out String address, out String port)
+    static Int32 TryGetTextPair(out Boolean getStamps, out String address, out String port)
     {
-        NativeBuffer phFlag = null;
+        NativeBuffer phGetStamps = null;
         NativeBuffer phAddress = null;
         NativeBuffer phPort = null;
 
-        flag = false;
+        getStamps = false;
         address = port = String.Empty;
 
         try
         {
-            phFlag = new NativeBuffer(NativeBuffer.DwordSize);
+            phGetStamps = new NativeBuffer(NativeBuffer.DwordSize);
             phAddress = new NativeBuffer(257);
             phPort = new NativeBuffer(6);
 
-            Int32 result = EUGetTSPSettings(phFlag.GetHandle(), phAddress.GetHandle(), phPort.GetHandle());
+            Int32 result = EUGetTSPSettings(phGetStamps.GetHandle(), phAddress.GetHandle(), phPort.GetHandle());
             if (result != 0)
             {
                 return result;
             }
 
-            flag = phFlag.GetBool();
+            getStamps = phGetStamps.GetBool();
             address = phAddress.GetStr();
             port = phPort.GetStr();
         }
@@ -1167,8 +1167,8 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phFlag != null)
-                phFlag.Dispose();
+            if (phGetStamps != null)
+                phGetStamps.Dispose();
             if (phAddress != null)
                 phAddress.Dispose();
             if (phPort != null)
@@ -1178,7 +1178,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetTextPair(Boolean flag, String address, String port)
+    static Int32 TrySetTextPair(Boolean getStamps, String address, String port)
     {
         // The limits match the 257- and 6-byte buffers TryGetTextPair reads into. A null argument
         // throws here, outside the try block.
@@ -1193,7 +1193,7 @@ public sealed partial class NativeInterop
             phAddress = new NativeBuffer(address);
             phPort = new NativeBuffer(port);
 
-            Int32 result = EUSetTSPSettings(flag ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle());
+            Int32 result = EUSetTSPSettings(getStamps ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle());
             if (result != 0)
             {
                 return result;
@@ -1331,30 +1331,30 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetTriple(out Boolean flag, out String address, out String port, out String name)
+    static Int32 TryGetTriple(out Boolean useCMP, out String address, out String port, out String name)
     {
-        flag = false;
+        useCMP = false;
         address = port = name = String.Empty;
 
-        NativeBuffer phFlag = null;
+        NativeBuffer phUseCMP = null;
         NativeBuffer phAddress = null;
         NativeBuffer phPort = null;
         NativeBuffer phName = null;
 
         try
         {
-            phFlag = new NativeBuffer(NativeBuffer.DwordSize);
+            phUseCMP = new NativeBuffer(NativeBuffer.DwordSize);
             phAddress = new NativeBuffer(257);
             phPort = new NativeBuffer(6);
             phName = new NativeBuffer(65);
 
-            Int32 result = EUGetCMPSettings(phFlag.GetHandle(), phAddress.GetHandle(), phPort.GetHandle(), phName.GetHandle());
+            Int32 result = EUGetCMPSettings(phUseCMP.GetHandle(), phAddress.GetHandle(), phPort.GetHandle(), phName.GetHandle());
             if (result != 0)
             {
                 return result;
             }
 
-            flag = phFlag.GetBool();
+            useCMP = phUseCMP.GetBool();
             address = phAddress.GetStr();
             port = phPort.GetStr();
             name = phName.GetStr();
@@ -1369,8 +1369,8 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phFlag != null)
-                phFlag.Dispose();
+            if (phUseCMP != null)
+                phUseCMP.Dispose();
             if (phAddress != null)
                 phAddress.Dispose();
             if (phPort != null)
@@ -1382,7 +1382,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetTriple(Boolean flag, String address, String port, String name)
+    static Int32 TrySetTriple(Boolean useCMP, String address, String port, String name)
     {
         // The limits match the 257-, 6- and 65-byte buffers TryGetTriple reads into. A null
         // argument throws here, outside the try block.
@@ -1399,7 +1399,7 @@ public sealed partial class NativeInterop
             phPort = new NativeBuffer(port);
             phName = new NativeBuffer(name);
 
-            Int32 result = EUSetCMPSettings(flag ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle(), phName.GetHandle());
+            Int32 result = EUSetCMPSettings(useCMP ? 1 : 0, phAddress.GetHandle(), phPort.GetHandle(), phName.GetHandle());
             if (result != 0)
             {
                 return result;
@@ -1526,31 +1526,31 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetSimple(out Boolean flag1, out Boolean flag2, out String address)
+    static Int32 TryGetSimple(out Boolean useTSL, out Boolean useHTTP, out String address)
     {
-        flag1 = false;
-        flag2 = false;
+        useTSL = false;
+        useHTTP = false;
         address = String.Empty;
 
-        NativeBuffer phFlag1 = null;
-        NativeBuffer phFlag2 = null;
+        NativeBuffer phUseTSL = null;
+        NativeBuffer phUseHTTP = null;
         NativeBuffer phAddress = null;
 
         try
         {
-            phFlag1 = new NativeBuffer(NativeBuffer.DwordSize);
-            phFlag2 = new NativeBuffer(NativeBuffer.DwordSize);
+            phUseTSL = new NativeBuffer(NativeBuffer.DwordSize);
+            phUseHTTP = new NativeBuffer(NativeBuffer.DwordSize);
             // 2561 bytes allow 2560 characters plus the terminator, matching TrySetSimple.
             phAddress = new NativeBuffer(2561);
 
-            Int32 result = EUGetTSLSettings(phFlag1.GetHandle(), phFlag2.GetHandle(), phAddress.GetHandle());
+            Int32 result = EUGetTSLSettings(phUseTSL.GetHandle(), phUseHTTP.GetHandle(), phAddress.GetHandle());
             if (result != 0)
             {
                 return result;
             }
 
-            flag1 = phFlag1.GetBool();
-            flag2 = phFlag2.GetBool();
+            useTSL = phUseTSL.GetBool();
+            useHTTP = phUseHTTP.GetBool();
             address = phAddress.GetStr();
         }
         catch (NativeException exp)
@@ -1563,10 +1563,10 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phFlag1 != null)
-                phFlag1.Dispose();
-            if (phFlag2 != null)
-                phFlag2.Dispose();
+            if (phUseTSL != null)
+                phUseTSL.Dispose();
+            if (phUseHTTP != null)
+                phUseHTTP.Dispose();
             if (phAddress != null)
                 phAddress.Dispose();
         }
@@ -1574,7 +1574,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetSimple(Boolean flag1, Boolean flag2, String address)
+    static Int32 TrySetSimple(Boolean useTSL, Boolean useHTTP, String address)
     {
         // The 2560-character limit matches the 2561-byte buffer TryGetSimple reads into, leaving
         // one byte for the terminator.
@@ -1587,7 +1587,7 @@ public sealed partial class NativeInterop
         {
             phAddress = new NativeBuffer(address);
 
-            Int32 result = EUSetTSLSettings(flag1 ? 1 : 0, flag2 ? 1 : 0, phAddress.GetHandle());
+            Int32 result = EUSetTSLSettings(useTSL ? 1 : 0, useHTTP ? 1 : 0, phAddress.GetHandle());
             if (result != 0)
             {
                 return result;
@@ -1748,33 +1748,33 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetValueObject(String sInValName, Object vValue)
+    static Int32 TrySetValueObject(String name, Object value)
     {
 
-        NativeBuffer phInFeatureName = null;
+        NativeBuffer phName = null;
         NativeBuffer phValue = null;
 
         try
         {
-            phInFeatureName = new NativeBuffer(sInValName);
+            phName = new NativeBuffer(name);
             // The value's buffer size follows its type: 4 bytes for bool and Int32, the encoded
             // string for String. That length is passed to the library with the handle.
             phValue = new NativeBuffer();
 
-            if (vValue is Boolean)
+            if (value is Boolean)
             {
                 phValue = new NativeBuffer(NativeBuffer.DwordSize);
                 // A bool is stored as a 4-byte integer, 1 or 0.
-                Marshal.WriteInt32(phValue.GetHandle(), ((Boolean)vValue) ? 1 : 0);
+                Marshal.WriteInt32(phValue.GetHandle(), ((Boolean)value) ? 1 : 0);
             }
-            else if (vValue is Int32)
+            else if (value is Int32)
             {
                 phValue = new NativeBuffer(NativeBuffer.DwordSize);
-                Marshal.WriteInt32(phValue.GetHandle(), (Int32)vValue);
+                Marshal.WriteInt32(phValue.GetHandle(), (Int32)value);
             }
-            else if (vValue is String)
+            else if (value is String)
             {
-                phValue = new NativeBuffer((String)vValue);
+                phValue = new NativeBuffer((String)value);
             }
             else
             {
@@ -1783,7 +1783,7 @@ public sealed partial class NativeInterop
                 return 2;
             }
 
-            Int32 result = EUSetRuntimeParameter(phInFeatureName.GetHandle(), phValue.GetHandle(), phValue.GetLength());
+            Int32 result = EUSetRuntimeParameter(phName.GetHandle(), phValue.GetHandle(), phValue.GetLength());
             if (result != 0)
             {
                 return result;
@@ -1800,8 +1800,8 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (phInFeatureName != null)
-                phInFeatureName.Dispose();
+            if (phName != null)
+                phName.Dispose();
 
             if (phValue != null)
                 phValue.Dispose();
