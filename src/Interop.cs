@@ -432,8 +432,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Only the two constructors that take an error code set errorCode; every other constructor
-    /// leaves it at 0.
+    /// Of the public constructors, only the two that take an error code set errorCode; the others
+    /// leave it at 0.
     /// </summary>
     public NativeException(int errorCode)
     {
