@@ -21,10 +21,10 @@ public sealed partial class NativeInterop
             // Clears the pointer slot before the call so the read on success starts from a known
             // value.
             Marshal.WriteIntPtr(pointerBuffer.Address(), IntPtr.Zero);
-            int num = EUGetCRInfo(dataBuffer.Address(), dataBuffer.Length(), pointerBuffer.Address());
-            if (num != 0)
+            int error = EUGetCRInfo(dataBuffer.Address(), dataBuffer.Length(), pointerBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -69,10 +69,10 @@ public sealed partial class NativeInterop
             dataBuffer = new NativeBuffer(data);
             pointerBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
             Marshal.WriteIntPtr(pointerBuffer.Address(), IntPtr.Zero);
-            int num = EUCtxGetCRInfo(context, dataBuffer.Address(), dataBuffer.Length(), pointerBuffer.Address());
-            if (num != 0)
+            int error = EUCtxGetCRInfo(context, dataBuffer.Address(), dataBuffer.Length(), pointerBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -113,10 +113,10 @@ public sealed partial class NativeInterop
         {
             dataBuffer = new NativeBuffer(data);
             registration = new CallbackRegistration(new CallbackRegistration.AllocateDelegate(EUFreeCertificatesArray));
-            int num = EUGetCertificateChain(dataBuffer.Address(), dataBuffer.Length(), registration.ItemsAddress(), registration.LengthsAddress(), registration.CountAddress());
-            if (num != 0)
+            int error = EUGetCertificateChain(dataBuffer.Address(), dataBuffer.Length(), registration.ItemsAddress(), registration.LengthsAddress(), registration.CountAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -175,10 +175,10 @@ public sealed partial class NativeInterop
             {
                 dataBuffer = new NativeBuffer(data);
             }
-            int num = EUGetTSPByAccessInfo(code, textBuffer.Address(), dataBuffer.Address(), dataBuffer.Length(), firstTextBuffer.Address(), secondTextBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
-            if (num != 0)
+            int error = EUGetTSPByAccessInfo(code, textBuffer.Address(), dataBuffer.Address(), dataBuffer.Length(), firstTextBuffer.Address(), secondTextBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -243,10 +243,10 @@ public sealed partial class NativeInterop
             {
                 keyBuffer = new NativeBuffer(key);
             }
-            int num = EUCheckTSP(dataBuffer.Address(), dataBuffer.Length(), code, textBuffer.Address(), keyBuffer.Address(), keyBuffer.Length());
-            if (num != 0)
+            int error = EUCheckTSP(dataBuffer.Address(), dataBuffer.Length(), code, textBuffer.Address(), keyBuffer.Address(), keyBuffer.Length());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -298,10 +298,10 @@ public sealed partial class NativeInterop
             secondBuffer = new NativeBuffer(second);
             firstOutputBuffer = new NativeBuffer(true);
             secondOutputBuffer = new NativeBuffer(true);
-            int num = EUCreateCoupleCRBegin(firstBuffer.Address(), firstBuffer.Length(), secondBuffer.Address(), secondBuffer.Length(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress());
-            if (num != 0)
+            int error = EUCreateCoupleCRBegin(firstBuffer.Address(), firstBuffer.Length(), secondBuffer.Address(), secondBuffer.Length(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -355,10 +355,10 @@ public sealed partial class NativeInterop
             firstBuffer = new NativeBuffer(first);
             secondBuffer = new NativeBuffer(second);
             outputBuffer = new NativeBuffer(true);
-            int num = EUCreateCREnd(firstBuffer.Address(), firstBuffer.Length(), secondBuffer.Address(), secondBuffer.Length(), outputBuffer.Address(), outputBuffer.LengthAddress());
-            if (num != 0)
+            int error = EUCreateCREnd(firstBuffer.Address(), firstBuffer.Length(), secondBuffer.Address(), secondBuffer.Length(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -404,10 +404,10 @@ public sealed partial class NativeInterop
         try
         {
             buffer = new NativeBuffer(range);
-            int num = EUGetPrivateKeyMedia(buffer.Address());
-            if (num != 0)
+            int error = EUGetPrivateKeyMedia(buffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -448,10 +448,10 @@ public sealed partial class NativeInterop
         {
             textBuffer = new NativeBuffer(text);
             rangeBuffer = new NativeBuffer(range);
-            int num = EUGetPrivateKeyMediaEx(textBuffer.Address(), rangeBuffer.Address());
-            if (num != 0)
+            int error = EUGetPrivateKeyMediaEx(textBuffer.Address(), rangeBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -493,10 +493,10 @@ public sealed partial class NativeInterop
         try
         {
             textBuffer = new NativeBuffer(257);
-            int num = EUEnumKeyMediaTypes(id, textBuffer.Address());
-            if (num != 0)
+            int error = EUEnumKeyMediaTypes(id, textBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -533,10 +533,10 @@ public sealed partial class NativeInterop
         try
         {
             textBuffer = new NativeBuffer(257);
-            int num = EUEnumKeyMediaDevices(id, code, textBuffer.Address());
-            if (num != 0)
+            int error = EUEnumKeyMediaDevices(id, code, textBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -612,10 +612,10 @@ public sealed partial class NativeInterop
             rangeBuffer = new NativeBuffer(range);
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUReadPrivateKey(rangeBuffer.Address(), infoBuffer.Address());
-            if (num != 0)
+            int error = EUReadPrivateKey(rangeBuffer.Address(), infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -661,10 +661,10 @@ public sealed partial class NativeInterop
             passwordBuffer = new NativeBuffer(password);
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUReadPrivateKeyBinary(dataBuffer.Address(), dataBuffer.Length(), passwordBuffer.Address(), infoBuffer.Address());
-            if (num != 0)
+            int error = EUReadPrivateKeyBinary(dataBuffer.Address(), dataBuffer.Length(), passwordBuffer.Address(), infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -711,10 +711,10 @@ public sealed partial class NativeInterop
             passwordBuffer = new NativeBuffer(password);
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUReadPrivateKeyFile(pathBuffer.Address(), passwordBuffer.Address(), infoBuffer.Address());
-            if (num != 0)
+            int error = EUReadPrivateKeyFile(pathBuffer.Address(), passwordBuffer.Address(), infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -757,10 +757,10 @@ public sealed partial class NativeInterop
         {
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUReadPrivateKey(IntPtr.Zero, infoBuffer.Address());
-            if (num != 0)
+            int error = EUReadPrivateKey(IntPtr.Zero, infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -818,10 +818,10 @@ public sealed partial class NativeInterop
             handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUCtxReadPrivateKey(context, rangeBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
-            if (num != 0)
+            int error = EUCtxReadPrivateKey(context, rangeBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -875,10 +875,10 @@ public sealed partial class NativeInterop
             handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUCtxReadPrivateKeyBinary(context, dataBuffer.Address(), dataBuffer.Length(), passwordBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
-            if (num != 0)
+            int error = EUCtxReadPrivateKeyBinary(context, dataBuffer.Address(), dataBuffer.Length(), passwordBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -933,10 +933,10 @@ public sealed partial class NativeInterop
             handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int num = EUCtxReadPrivateKeyFile(context, pathBuffer.Address(), passwordBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
-            if (num != 0)
+            int error = EUCtxReadPrivateKeyFile(context, pathBuffer.Address(), passwordBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -993,10 +993,10 @@ public sealed partial class NativeInterop
             {
                 rangeBuffer = new NativeBuffer(range);
             }
-            int num = EUIsHardwareKeyMedia(rangeBuffer.Address(), flagBuffer.Address());
-            if (num != 0)
+            int error = EUIsHardwareKeyMedia(rangeBuffer.Address(), flagBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1046,10 +1046,10 @@ public sealed partial class NativeInterop
             {
                 rangeBuffer = new NativeBuffer(range);
             }
-            int num = EUIsPrivateKeyExists(rangeBuffer.Address(), flagBuffer.Address());
-            if (num != 0)
+            int error = EUIsPrivateKeyExists(rangeBuffer.Address(), flagBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1165,11 +1165,11 @@ public sealed partial class NativeInterop
                 thirdOutputTextBuffer = new NativeBuffer(1041);
             }
             // flag is passed as the integer 1 for true and 0 for false.
-            int num = EUGeneratePrivateKeyEx(rangeBuffer.Address(), (!flag) ? 0 : 1, first, second, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), blockBuffer.Address(), extraTextBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), firstOutputTextBuffer.Address(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress(), secondOutputTextBuffer.Address(), fifthOutputBuffer.Address(), fifthOutputBuffer.LengthAddress(), thirdOutputTextBuffer.Address());
+            int error = EUGeneratePrivateKeyEx(rangeBuffer.Address(), (!flag) ? 0 : 1, first, second, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), blockBuffer.Address(), extraTextBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), firstOutputTextBuffer.Address(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress(), secondOutputTextBuffer.Address(), fifthOutputBuffer.Address(), fifthOutputBuffer.LengthAddress(), thirdOutputTextBuffer.Address());
             // On failure the ref arguments keep whatever the caller passed in.
-            if (num != 0)
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1330,10 +1330,10 @@ public sealed partial class NativeInterop
                     secondRangeBuffer = new NativeBuffer(secondRange);
                 }
             }
-            int num = EUMakeNewCertificate(rangeBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondRangeBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
-            if (num != 0)
+            int error = EUMakeNewCertificate(rangeBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondRangeBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1461,10 +1461,10 @@ public sealed partial class NativeInterop
                     }
                 }
             }
-            int num = EUCtxMakeNewNamedCertificate(context, rangeBuffer.Address(), firstNameBuffer.Address(), secondNameBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondRangeBuffer.Address(), secondFirstNameBuffer.Address(), secondSecondNameBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
-            if (num != 0)
+            int error = EUCtxMakeNewNamedCertificate(context, rangeBuffer.Address(), firstNameBuffer.Address(), secondNameBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondRangeBuffer.Address(), secondFirstNameBuffer.Address(), secondSecondNameBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1613,10 +1613,10 @@ public sealed partial class NativeInterop
             {
                 fourthOutputBuffer = new NativeBuffer(true);
             }
-            int num = NativeConfigureBuffers(context, nameBuffer.Address(), firstBuffer.Address(), firstBuffer.Length(), secondBuffer.Address(), secondBuffer.Length(), thirdBuffer.Address(), thirdBuffer.Length(), fourthBuffer.Address(), fourthBuffer.Length(), firstPasswordBuffer.Address(), secondPasswordBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress());
-            if (num != 0)
+            int error = NativeConfigureBuffers(context, nameBuffer.Address(), firstBuffer.Address(), firstBuffer.Length(), secondBuffer.Address(), secondBuffer.Length(), thirdBuffer.Address(), thirdBuffer.Length(), fourthBuffer.Address(), fourthBuffer.Length(), firstPasswordBuffer.Address(), secondPasswordBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1714,10 +1714,10 @@ public sealed partial class NativeInterop
             {
                 rangeBuffer = new NativeBuffer(range);
             }
-            int num = EUSetKeyMediaPassword(rangeBuffer.Address());
-            if (num != 0)
+            int error = EUSetKeyMediaPassword(rangeBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1759,10 +1759,10 @@ public sealed partial class NativeInterop
                 rangeBuffer = new NativeBuffer(range);
                 passwordBuffer = new NativeBuffer(password);
             }
-            int num = EUChangePrivateKeyPassword(rangeBuffer.Address(), passwordBuffer.Address());
-            if (num != 0)
+            int error = EUChangePrivateKeyPassword(rangeBuffer.Address(), passwordBuffer.Address());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
@@ -1809,10 +1809,10 @@ public sealed partial class NativeInterop
             firstTextBuffer = new NativeBuffer(firstText);
             secondTextBuffer = new NativeBuffer(secondText);
             outputBuffer = new NativeBuffer(true);
-            int num = EUChangeSoftwarePrivateKeyPassword(dataBuffer.Address(), dataBuffer.Length(), firstTextBuffer.Address(), secondTextBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
-            if (num != 0)
+            int error = EUChangeSoftwarePrivateKeyPassword(dataBuffer.Address(), dataBuffer.Length(), firstTextBuffer.Address(), secondTextBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            if (error != 0)
             {
-                result = num;
+                result = error;
             }
             else
             {
