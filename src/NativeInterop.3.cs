@@ -393,28 +393,28 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Fills a media descriptor from the library. range starts as (-1, -1, null) so that a success
-    /// call that leaves the fields untouched can be detected.
+    /// Fills a media descriptor from the library. keyMedia starts as (-1, -1, null) so that a
+    /// success call that leaves the fields untouched can be detected.
     /// </summary>
-    private static int ReadRange(out ContextData range)
+    private static int ReadRange(out ContextData keyMedia)
     {
-        NativeBuffer buffer = null;
-        range = new ContextData(-1, -1, (string)null);
+        NativeBuffer keyMediaBuffer = null;
+        keyMedia = new ContextData(-1, -1, (string)null);
         int result;
         try
         {
-            buffer = new NativeBuffer(range);
-            int error = EUGetPrivateKeyMedia(buffer.Address());
+            keyMediaBuffer = new NativeBuffer(keyMedia);
+            int error = EUGetPrivateKeyMedia(keyMediaBuffer.Address());
             if (error != 0)
             {
                 result = error;
             }
             else
             {
-                range = new ContextData(buffer.Address());
+                keyMedia = new ContextData(keyMediaBuffer.Address());
                 // A zero code with both Major and Minor still at -1 means nothing was selected, so
                 // it is reported as 65535 rather than success.
-                result = ((range.Major != -1 || range.Minor != -1) ? 0 : 65535);
+                result = ((keyMedia.Major != -1 || keyMedia.Minor != -1) ? 0 : 65535);
             }
         }
         catch (NativeException ex)
@@ -427,9 +427,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (buffer != null)
+            if (keyMediaBuffer != null)
             {
-                buffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
         }
         return result;
@@ -438,26 +438,26 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Like ReadRange, but driven by text, with the same -1/-1 check for an untouched result.
     /// </summary>
-    private static int ParseRange(string text, out ContextData range)
+    private static int ParseRange(string text, out ContextData keyMedia)
     {
         NativeBuffer textBuffer = null;
-        NativeBuffer rangeBuffer = null;
-        range = new ContextData(-1, -1, (string)null);
+        NativeBuffer keyMediaBuffer = null;
+        keyMedia = new ContextData(-1, -1, (string)null);
         int result;
         try
         {
             textBuffer = new NativeBuffer(text);
-            rangeBuffer = new NativeBuffer(range);
-            int error = EUGetPrivateKeyMediaEx(textBuffer.Address(), rangeBuffer.Address());
+            keyMediaBuffer = new NativeBuffer(keyMedia);
+            int error = EUGetPrivateKeyMediaEx(textBuffer.Address(), keyMediaBuffer.Address());
             if (error != 0)
             {
                 result = error;
             }
             else
             {
-                range = new ContextData(rangeBuffer.Address());
+                keyMedia = new ContextData(keyMediaBuffer.Address());
                 // Zero from the library with both fields still at -1 is turned into 65535.
-                result = ((range.Major != -1 || range.Minor != -1) ? 0 : 65535);
+                result = ((keyMedia.Major != -1 || keyMedia.Minor != -1) ? 0 : 65535);
             }
         }
         catch (NativeException ex)
@@ -474,9 +474,9 @@ public sealed partial class NativeInterop
             {
                 textBuffer.Dispose();
             }
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
         }
         return result;
@@ -601,27 +601,27 @@ public sealed partial class NativeInterop
     /// FreeCertOwnerInfo runs in finally on every path, with IntPtr.Zero because there is no
     /// context.
     /// </summary>
-    private static int ReadResultFromRange(ContextData range, out ContextHandle handle)
+    private static int ReadResultFromRange(ContextData keyMedia, out ContextHandle info)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer infoBuffer = null;
-        handle = default(ContextHandle);
+        info = default(ContextHandle);
         int result;
         try
         {
-            rangeBuffer = new NativeBuffer(range);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int error = EUReadPrivateKey(rangeBuffer.Address(), infoBuffer.Address());
+            int error = EUReadPrivateKey(keyMediaBuffer.Address(), infoBuffer.Address());
             if (error != 0)
             {
                 result = error;
             }
             else
             {
-                // The handle is built from the buffer contents before finally releases that
+                // info is built from the buffer contents before finally releases that
                 // buffer.
-                handle = new ContextHandle(infoBuffer.Address());
+                info = new ContextHandle(infoBuffer.Address());
                 result = 0;
             }
         }
@@ -635,9 +635,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             FreeCertOwnerInfo(infoBuffer, IntPtr.Zero);
         }
@@ -648,12 +648,12 @@ public sealed partial class NativeInterop
     /// Reads a key from bytes plus a password, with the same 140-byte info buffer and release rule
     /// as ReadResultFromRange.
     /// </summary>
-    private static int ReadResultFromBytesAndName(byte[] data, string password, out ContextHandle handle)
+    private static int ReadResultFromBytesAndName(byte[] data, string password, out ContextHandle info)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer infoBuffer = null;
         NativeBuffer passwordBuffer = null;
-        handle = default(ContextHandle);
+        info = default(ContextHandle);
         int result;
         try
         {
@@ -668,7 +668,7 @@ public sealed partial class NativeInterop
             }
             else
             {
-                handle = new ContextHandle(infoBuffer.Address());
+                info = new ContextHandle(infoBuffer.Address());
                 result = 0;
             }
         }
@@ -698,12 +698,12 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Reads a key from a path plus a password, with the same info buffer handling.
     /// </summary>
-    private static int ReadResultFromNames(string path, string password, out ContextHandle handle)
+    private static int ReadResultFromNames(string path, string password, out ContextHandle info)
     {
         NativeBuffer infoBuffer = null;
         NativeBuffer pathBuffer = null;
         NativeBuffer passwordBuffer = null;
-        handle = default(ContextHandle);
+        info = default(ContextHandle);
         int result;
         try
         {
@@ -718,7 +718,7 @@ public sealed partial class NativeInterop
             }
             else
             {
-                handle = new ContextHandle(infoBuffer.Address());
+                info = new ContextHandle(infoBuffer.Address());
                 result = 0;
             }
         }
@@ -748,10 +748,10 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Passes a null descriptor so the library picks its default source.
     /// </summary>
-    private static int ReadDefaultResult(out ContextHandle handle)
+    private static int ReadDefaultResult(out ContextHandle info)
     {
         NativeBuffer infoBuffer = null;
-        handle = default(ContextHandle);
+        info = default(ContextHandle);
         int result;
         try
         {
@@ -764,7 +764,7 @@ public sealed partial class NativeInterop
             }
             else
             {
-                handle = new ContextHandle(infoBuffer.Address());
+                info = new ContextHandle(infoBuffer.Address());
                 result = 0;
             }
         }
@@ -804,9 +804,9 @@ public sealed partial class NativeInterop
     /// Context-scoped read that also returns a key handle. The info buffer is released with the
     /// same context that filled it.
     /// </summary>
-    private static int OpenHandleWithRange(IntPtr context, ContextData range, out IntPtr keyHandle, out ContextHandle info)
+    private static int OpenHandleWithRange(IntPtr context, ContextData keyMedia, out IntPtr keyHandle, out ContextHandle info)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer handleBuffer = null;
         NativeBuffer infoBuffer = null;
         keyHandle = IntPtr.Zero;
@@ -814,11 +814,11 @@ public sealed partial class NativeInterop
         int result;
         try
         {
-            rangeBuffer = new NativeBuffer(range);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
             infoBuffer = new NativeBuffer(140);
             Marshal.WriteInt32(infoBuffer.Address(), 0);
-            int error = EUCtxReadPrivateKey(context, rangeBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
+            int error = EUCtxReadPrivateKey(context, keyMediaBuffer.Address(), handleBuffer.Address(), infoBuffer.Address());
             if (error != 0)
             {
                 result = error;
@@ -842,9 +842,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (handleBuffer != null)
             {
@@ -973,12 +973,12 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// useDefault sends an empty descriptor and ignores range. The answer is read from a
+    /// useDefault sends an empty descriptor and ignores keyMedia. The answer is read from a
     /// DWORD-sized buffer.
     /// </summary>
-    private static int CheckFlag(bool useDefault, ContextData range, out bool value)
+    private static int CheckFlag(bool useDefault, ContextData keyMedia, out bool value)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer flagBuffer = null;
         value = false;
         int result;
@@ -987,13 +987,13 @@ public sealed partial class NativeInterop
             flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
             if (useDefault)
             {
-                rangeBuffer = new NativeBuffer();
+                keyMediaBuffer = new NativeBuffer();
             }
             else
             {
-                rangeBuffer = new NativeBuffer(range);
+                keyMediaBuffer = new NativeBuffer(keyMedia);
             }
-            int error = EUIsHardwareKeyMedia(rangeBuffer.Address(), flagBuffer.Address());
+            int error = EUIsHardwareKeyMedia(keyMediaBuffer.Address(), flagBuffer.Address());
             if (error != 0)
             {
                 result = error;
@@ -1014,9 +1014,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (flagBuffer != null)
             {
@@ -1029,9 +1029,9 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Same shape as CheckFlag, asking the other native query.
     /// </summary>
-    private static int CheckOptionalFlag(bool useDefault, ContextData range, out bool value)
+    private static int CheckOptionalFlag(bool useDefault, ContextData keyMedia, out bool value)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer flagBuffer = null;
         value = false;
         int result;
@@ -1040,13 +1040,13 @@ public sealed partial class NativeInterop
             flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
             if (useDefault)
             {
-                rangeBuffer = new NativeBuffer();
+                keyMediaBuffer = new NativeBuffer();
             }
             else
             {
-                rangeBuffer = new NativeBuffer(range);
+                keyMediaBuffer = new NativeBuffer(keyMedia);
             }
-            int error = EUIsPrivateKeyExists(rangeBuffer.Address(), flagBuffer.Address());
+            int error = EUIsPrivateKeyExists(keyMediaBuffer.Address(), flagBuffer.Address());
             if (error != 0)
             {
                 result = error;
@@ -1067,9 +1067,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (flagBuffer != null)
             {
@@ -1084,9 +1084,9 @@ public sealed partial class NativeInterop
     /// library to fill it. A null one gets an empty buffer and stays null. The caller's incoming
     /// value is replaced on success and never read.
     /// </summary>
-    private static int ConfigureWithOptions(bool useDefault, bool flag, ContextData range, int first, int second, int third, string firstText, int fourth, int fifth, string secondText, bool hasBlock, DataBlock block, string extraText, ref byte[] firstOutput, ref byte[] secondOutput, ref byte[] thirdOutput, ref string firstOutputText, ref byte[] fourthOutput, ref string secondOutputText, ref byte[] fifthOutput, ref string thirdOutputText)
+    private static int ConfigureWithOptions(bool useDefault, bool flag, ContextData keyMedia, int first, int second, int third, string firstText, int fourth, int fifth, string secondText, bool hasBlock, DataBlock block, string extraText, ref byte[] firstOutput, ref byte[] secondOutput, ref byte[] thirdOutput, ref string firstOutputText, ref byte[] fourthOutput, ref string secondOutputText, ref byte[] fifthOutput, ref string thirdOutputText)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer firstOutputTextBuffer = null;
         NativeBuffer secondOutputTextBuffer = null;
         NativeBuffer thirdOutputTextBuffer = null;
@@ -1102,7 +1102,7 @@ public sealed partial class NativeInterop
         int result;
         try
         {
-            rangeBuffer = new NativeBuffer();
+            keyMediaBuffer = new NativeBuffer();
             firstOutputTextBuffer = new NativeBuffer();
             secondOutputTextBuffer = new NativeBuffer();
             thirdOutputTextBuffer = new NativeBuffer();
@@ -1115,10 +1115,10 @@ public sealed partial class NativeInterop
             thirdOutputBuffer = new NativeBuffer();
             fourthOutputBuffer = new NativeBuffer();
             fifthOutputBuffer = new NativeBuffer();
-            // useDefault leaves the range buffer empty, and range is then ignored.
+            // useDefault leaves the key-media buffer empty, and keyMedia is then ignored.
             if (!useDefault)
             {
-                rangeBuffer = new NativeBuffer(range);
+                keyMediaBuffer = new NativeBuffer(keyMedia);
             }
             // block is sent only when hasBlock is true; otherwise an empty buffer goes in its
             // place.
@@ -1165,7 +1165,7 @@ public sealed partial class NativeInterop
                 thirdOutputTextBuffer = new NativeBuffer(1041);
             }
             // flag is passed as the integer 1 for true and 0 for false.
-            int error = EUGeneratePrivateKeyEx(rangeBuffer.Address(), (!flag) ? 0 : 1, first, second, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), blockBuffer.Address(), extraTextBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), firstOutputTextBuffer.Address(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress(), secondOutputTextBuffer.Address(), fifthOutputBuffer.Address(), fifthOutputBuffer.LengthAddress(), thirdOutputTextBuffer.Address());
+            int error = EUGeneratePrivateKeyEx(keyMediaBuffer.Address(), (!flag) ? 0 : 1, first, second, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), blockBuffer.Address(), extraTextBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), firstOutputTextBuffer.Address(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress(), secondOutputTextBuffer.Address(), fifthOutputBuffer.Address(), fifthOutputBuffer.LengthAddress(), thirdOutputTextBuffer.Address());
             // On failure the ref arguments keep whatever the caller passed in.
             if (error != 0)
             {
@@ -1218,9 +1218,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (firstOutputTextBuffer != null)
             {
@@ -1276,36 +1276,36 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Builds a certificate from one key source and optionally stores the generated key to a second
-    /// target. For the first source, keyData takes precedence over range, and useDefault passes
+    /// target. For the first source, keyData takes precedence over keyMedia, and useDefault passes
     /// neither. For the second target, a non-null output means the result comes back in memory,
-    /// protected by secondPassword. Otherwise it is written to secondRange. skipSecond passes
+    /// protected by secondPassword. Otherwise it is written to secondKeyMedia. skipSecond passes
     /// neither.
     /// </summary>
-    private static int ConfigureWithRange(bool useDefault, ContextData range, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondRange, string secondPassword, ref byte[] output)
+    private static int ConfigureWithRange(bool useDefault, ContextData keyMedia, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondKeyMedia, string secondPassword, ref byte[] output)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyBuffer = null;
         NativeBuffer passwordBuffer = null;
         NativeBuffer firstTextBuffer = null;
         NativeBuffer secondTextBuffer = null;
-        NativeBuffer secondRangeBuffer = null;
+        NativeBuffer secondKeyMediaBuffer = null;
         NativeBuffer secondPasswordBuffer = null;
         NativeBuffer outputBuffer = null;
         int result;
         try
         {
-            rangeBuffer = new NativeBuffer();
+            keyMediaBuffer = new NativeBuffer();
             keyBuffer = new NativeBuffer();
             passwordBuffer = new NativeBuffer();
             firstTextBuffer = new NativeBuffer(firstText);
             secondTextBuffer = new NativeBuffer(secondText);
-            secondRangeBuffer = new NativeBuffer();
+            secondKeyMediaBuffer = new NativeBuffer();
             secondPasswordBuffer = new NativeBuffer();
             outputBuffer = new NativeBuffer();
             if (!useDefault)
             {
-                // When both keyData and range are supplied, only keyData and password reach the
-                // library and range is ignored.
+                // When both keyData and keyMedia are supplied, only keyData and password reach the
+                // library and keyMedia is ignored.
                 if (keyData != null)
                 {
                     keyBuffer = new NativeBuffer(keyData);
@@ -1313,7 +1313,7 @@ public sealed partial class NativeInterop
                 }
                 else
                 {
-                    rangeBuffer = new NativeBuffer(range);
+                    keyMediaBuffer = new NativeBuffer(keyMedia);
                 }
             }
             if (!skipSecond)
@@ -1327,10 +1327,10 @@ public sealed partial class NativeInterop
                 }
                 else
                 {
-                    secondRangeBuffer = new NativeBuffer(secondRange);
+                    secondKeyMediaBuffer = new NativeBuffer(secondKeyMedia);
                 }
             }
-            int error = EUMakeNewCertificate(rangeBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondRangeBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            int error = EUMakeNewCertificate(keyMediaBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondKeyMediaBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
             if (error != 0)
             {
                 result = error;
@@ -1355,9 +1355,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (keyBuffer != null)
             {
@@ -1375,9 +1375,9 @@ public sealed partial class NativeInterop
             {
                 secondTextBuffer.Dispose();
             }
-            if (secondRangeBuffer != null)
+            if (secondKeyMediaBuffer != null)
             {
-                secondRangeBuffer.Dispose();
+                secondKeyMediaBuffer.Dispose();
             }
             if (secondPasswordBuffer != null)
             {
@@ -1393,18 +1393,18 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Same as ConfigureWithRange, but scoped to a context and with optional name pairs for the
-    /// media on each side. A name pair is used only on the range path, not the keyData path.
+    /// media on each side. A name pair is used only on the key-media path, not the keyData path.
     /// </summary>
-    private static int ConfigureHandle(IntPtr context, bool useDefault, ContextData range, string firstName, string secondName, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondRange, string secondFirstName, string secondSecondName, string secondPassword, ref byte[] output)
+    private static int ConfigureHandle(IntPtr context, bool useDefault, ContextData keyMedia, string firstName, string secondName, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondKeyMedia, string secondFirstName, string secondSecondName, string secondPassword, ref byte[] output)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer firstNameBuffer = null;
         NativeBuffer secondNameBuffer = null;
         NativeBuffer keyBuffer = null;
         NativeBuffer passwordBuffer = null;
         NativeBuffer firstTextBuffer = null;
         NativeBuffer secondTextBuffer = null;
-        NativeBuffer secondRangeBuffer = null;
+        NativeBuffer secondKeyMediaBuffer = null;
         NativeBuffer secondFirstNameBuffer = null;
         NativeBuffer secondSecondNameBuffer = null;
         NativeBuffer secondPasswordBuffer = null;
@@ -1412,14 +1412,14 @@ public sealed partial class NativeInterop
         int result;
         try
         {
-            rangeBuffer = new NativeBuffer();
+            keyMediaBuffer = new NativeBuffer();
             firstNameBuffer = new NativeBuffer();
             secondNameBuffer = new NativeBuffer();
             keyBuffer = new NativeBuffer();
             passwordBuffer = new NativeBuffer();
             firstTextBuffer = new NativeBuffer(firstText);
             secondTextBuffer = new NativeBuffer(secondText);
-            secondRangeBuffer = new NativeBuffer();
+            secondKeyMediaBuffer = new NativeBuffer();
             secondFirstNameBuffer = new NativeBuffer();
             secondSecondNameBuffer = new NativeBuffer();
             secondPasswordBuffer = new NativeBuffer();
@@ -1433,7 +1433,7 @@ public sealed partial class NativeInterop
                 }
                 else
                 {
-                    rangeBuffer = new NativeBuffer(range);
+                    keyMediaBuffer = new NativeBuffer(keyMedia);
                     // Names are passed only as a pair. If just one of firstName and secondName is
                     // set, both go as empty buffers.
                     if (firstName != null && secondName != null)
@@ -1452,7 +1452,7 @@ public sealed partial class NativeInterop
                 }
                 else
                 {
-                    secondRangeBuffer = new NativeBuffer(secondRange);
+                    secondKeyMediaBuffer = new NativeBuffer(secondKeyMedia);
                     // Same pairing rule for the second target: one missing name drops both.
                     if (secondFirstName != null && secondSecondName != null)
                     {
@@ -1461,7 +1461,7 @@ public sealed partial class NativeInterop
                     }
                 }
             }
-            int error = EUCtxMakeNewNamedCertificate(context, rangeBuffer.Address(), firstNameBuffer.Address(), secondNameBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondRangeBuffer.Address(), secondFirstNameBuffer.Address(), secondSecondNameBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            int error = EUCtxMakeNewNamedCertificate(context, keyMediaBuffer.Address(), firstNameBuffer.Address(), secondNameBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondKeyMediaBuffer.Address(), secondFirstNameBuffer.Address(), secondSecondNameBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
             if (error != 0)
             {
                 result = error;
@@ -1485,9 +1485,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (firstNameBuffer != null)
             {
@@ -1513,9 +1513,9 @@ public sealed partial class NativeInterop
             {
                 secondTextBuffer.Dispose();
             }
-            if (secondRangeBuffer != null)
+            if (secondKeyMediaBuffer != null)
             {
-                secondRangeBuffer.Dispose();
+                secondKeyMediaBuffer.Dispose();
             }
             if (secondFirstNameBuffer != null)
             {
@@ -1698,23 +1698,23 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// useDefault sends an empty descriptor instead of range.
+    /// useDefault sends an empty descriptor instead of keyMedia.
     /// </summary>
-    private static int ApplyRangeFlag(bool useDefault, ContextData range)
+    private static int ApplyRangeFlag(bool useDefault, ContextData keyMedia)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         int result;
         try
         {
             if (useDefault)
             {
-                rangeBuffer = new NativeBuffer();
+                keyMediaBuffer = new NativeBuffer();
             }
             else
             {
-                rangeBuffer = new NativeBuffer(range);
+                keyMediaBuffer = new NativeBuffer(keyMedia);
             }
-            int error = EUSetKeyMediaPassword(rangeBuffer.Address());
+            int error = EUSetKeyMediaPassword(keyMediaBuffer.Address());
             if (error != 0)
             {
                 result = error;
@@ -1734,32 +1734,32 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
         }
         return result;
     }
 
     /// <summary>
-    /// With useDefault, both range and password go as empty buffers, so password is ignored.
+    /// With useDefault, both keyMedia and password go as empty buffers, so password is ignored.
     /// </summary>
-    private static int ApplyNamedRange(bool useDefault, ContextData range, string password)
+    private static int ApplyNamedRange(bool useDefault, ContextData keyMedia, string password)
     {
-        NativeBuffer rangeBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer passwordBuffer = null;
         int result;
         try
         {
-            rangeBuffer = new NativeBuffer();
+            keyMediaBuffer = new NativeBuffer();
             passwordBuffer = new NativeBuffer();
             if (!useDefault)
             {
-                rangeBuffer = new NativeBuffer(range);
+                keyMediaBuffer = new NativeBuffer(keyMedia);
                 passwordBuffer = new NativeBuffer(password);
             }
-            int error = EUChangePrivateKeyPassword(rangeBuffer.Address(), passwordBuffer.Address());
+            int error = EUChangePrivateKeyPassword(keyMediaBuffer.Address(), passwordBuffer.Address());
             if (error != 0)
             {
                 result = error;
@@ -1779,9 +1779,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (rangeBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                rangeBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (passwordBuffer != null)
             {
