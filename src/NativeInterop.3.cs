@@ -100,8 +100,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Splits data into an array of byte arrays. The registration holds the library's item, length
-    /// and count slots and its free routine.
+    /// Gets the certificate chain of the certificate in data as an array of encoded certificates.
+    /// The registration holds the library's item, length and count slots and its free routine.
     /// </summary>
     private static int ReadArrays(byte[] data, out byte[][] items)
     {
@@ -399,7 +399,7 @@ public sealed partial class NativeInterop
     private static int ReadRange(out ContextData keyMedia)
     {
         NativeBuffer keyMediaBuffer = null;
-        keyMedia = new ContextData(-1, -1, (string)null);
+        keyMedia = new ContextData(-1, -1, null);
         int result;
         try
         {
@@ -442,7 +442,7 @@ public sealed partial class NativeInterop
     {
         NativeBuffer textBuffer = null;
         NativeBuffer keyMediaBuffer = null;
-        keyMedia = new ContextData(-1, -1, (string)null);
+        keyMedia = new ContextData(-1, -1, null);
         int result;
         try
         {
@@ -1165,7 +1165,7 @@ public sealed partial class NativeInterop
                 thirdOutputTextBuffer = new NativeBuffer(1041);
             }
             // flag is passed as the integer 1 for true and 0 for false.
-            int error = EUGeneratePrivateKeyEx(keyMediaBuffer.Address(), (!flag) ? 0 : 1, first, second, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), blockBuffer.Address(), extraTextBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), firstOutputTextBuffer.Address(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress(), secondOutputTextBuffer.Address(), fifthOutputBuffer.Address(), fifthOutputBuffer.LengthAddress(), thirdOutputTextBuffer.Address());
+            int error = EUGeneratePrivateKeyEx(keyMediaBuffer.Address(), flag ? 1 : 0, first, second, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), blockBuffer.Address(), extraTextBuffer.Address(), firstOutputBuffer.Address(), firstOutputBuffer.LengthAddress(), secondOutputBuffer.Address(), secondOutputBuffer.LengthAddress(), thirdOutputBuffer.Address(), thirdOutputBuffer.LengthAddress(), firstOutputTextBuffer.Address(), fourthOutputBuffer.Address(), fourthOutputBuffer.LengthAddress(), secondOutputTextBuffer.Address(), fifthOutputBuffer.Address(), fifthOutputBuffer.LengthAddress(), thirdOutputTextBuffer.Address());
             // On failure the ref arguments keep whatever the caller passed in.
             if (error != 0)
             {
@@ -1330,7 +1330,7 @@ public sealed partial class NativeInterop
                     secondKeyMediaBuffer = new NativeBuffer(secondKeyMedia);
                 }
             }
-            int error = EUMakeNewCertificate(keyMediaBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondKeyMediaBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            int error = EUMakeNewCertificate(keyMediaBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, flag ? 1 : 0, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondKeyMediaBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
             if (error != 0)
             {
                 result = error;
@@ -1461,7 +1461,7 @@ public sealed partial class NativeInterop
                     }
                 }
             }
-            int error = EUCtxMakeNewNamedCertificate(context, keyMediaBuffer.Address(), firstNameBuffer.Address(), secondNameBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, (!flag) ? 0 : 1, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondKeyMediaBuffer.Address(), secondFirstNameBuffer.Address(), secondSecondNameBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            int error = EUCtxMakeNewNamedCertificate(context, keyMediaBuffer.Address(), firstNameBuffer.Address(), secondNameBuffer.Address(), keyBuffer.Address(), keyBuffer.Length(), passwordBuffer.Address(), first, second, flag ? 1 : 0, third, firstTextBuffer.Address(), fourth, fifth, secondTextBuffer.Address(), secondKeyMediaBuffer.Address(), secondFirstNameBuffer.Address(), secondSecondNameBuffer.Address(), secondPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
             if (error != 0)
             {
                 result = error;
@@ -1792,24 +1792,24 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// data is re-protected from one text to the other. The result comes back as new bytes, and
-    /// data itself is not modified here.
+    /// data is re-protected from the old password to the new one. The result comes back as new
+    /// bytes, and data itself is not modified here.
     /// </summary>
-    private static int ReadNamedBuffer(byte[] data, string firstText, string secondText, out byte[] output)
+    private static int ReadNamedBuffer(byte[] data, string oldPassword, string newPassword, out byte[] output)
     {
         NativeBuffer dataBuffer = null;
-        NativeBuffer firstTextBuffer = null;
-        NativeBuffer secondTextBuffer = null;
+        NativeBuffer oldPasswordBuffer = null;
+        NativeBuffer newPasswordBuffer = null;
         NativeBuffer outputBuffer = null;
         output = null;
         int result;
         try
         {
             dataBuffer = new NativeBuffer(data);
-            firstTextBuffer = new NativeBuffer(firstText);
-            secondTextBuffer = new NativeBuffer(secondText);
+            oldPasswordBuffer = new NativeBuffer(oldPassword);
+            newPasswordBuffer = new NativeBuffer(newPassword);
             outputBuffer = new NativeBuffer(true);
-            int error = EUChangeSoftwarePrivateKeyPassword(dataBuffer.Address(), dataBuffer.Length(), firstTextBuffer.Address(), secondTextBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
+            int error = EUChangeSoftwarePrivateKeyPassword(dataBuffer.Address(), dataBuffer.Length(), oldPasswordBuffer.Address(), newPasswordBuffer.Address(), outputBuffer.Address(), outputBuffer.LengthAddress());
             if (error != 0)
             {
                 result = error;
@@ -1834,13 +1834,13 @@ public sealed partial class NativeInterop
             {
                 dataBuffer.Dispose();
             }
-            if (firstTextBuffer != null)
+            if (oldPasswordBuffer != null)
             {
-                firstTextBuffer.Dispose();
+                oldPasswordBuffer.Dispose();
             }
-            if (secondTextBuffer != null)
+            if (newPasswordBuffer != null)
             {
-                secondTextBuffer.Dispose();
+                newPasswordBuffer.Dispose();
             }
             if (outputBuffer != null)
             {
