@@ -56,19 +56,19 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Runs the native private-key destroy on one key. When useDefault is true, the argument-less
-    /// buffer is passed and material is ignored.
+    /// buffer is passed and keyMedia is ignored.
     /// </summary>
-    private static int CheckMaterial(bool useDefault, ContextData material)
+    private static int CheckMaterial(bool useDefault, ContextData keyMedia)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         try
         {
-            materialBuffer = new NativeBuffer();
+            keyMediaBuffer = new NativeBuffer();
             if (!useDefault)
             {
-                materialBuffer = new NativeBuffer(material);
+                keyMediaBuffer = new NativeBuffer(keyMedia);
             }
-            int error = EUDestroyPrivateKey(materialBuffer.GetPointer());
+            int error = EUDestroyPrivateKey(keyMediaBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -84,29 +84,29 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
         }
         return 0;
     }
 
     /// <summary>
-    /// Fetches key info for the given key material. keyInfo stays null on any failure.
+    /// Fetches key info for the key described by keyMedia. keyInfo stays null on any failure.
     /// </summary>
-    private static int ExportBlob(ContextData material, out byte[] keyInfo)
+    private static int ExportBlob(ContextData keyMedia, out byte[] keyInfo)
     {
         NativeBuffer outputBuffer = null;
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         keyInfo = null;
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             // The true argument marks a buffer that receives native output. Its size pointer is
             // handed to the call alongside the data pointer.
             outputBuffer = new NativeBuffer(true);
-            int error = EUGetKeyInfo(materialBuffer.GetPointer(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int error = EUGetKeyInfo(keyMediaBuffer.GetPointer(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             if (error != 0)
             {
                 return error;
@@ -123,9 +123,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (outputBuffer != null)
             {
@@ -470,23 +470,23 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Gets device info for the key media described by material. The returned structure is freed in
+    /// Gets device info for the key media described by keyMedia. The returned structure is freed in
     /// finally.
     /// </summary>
-    private static int OpenOutputHandle(ContextData material, out InfoBlock info)
+    private static int OpenOutputHandle(ContextData keyMedia, out InfoBlock info)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer infoBuffer = null;
         info = default(InfoBlock);
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             // This is a single pointer-sized slot for the address the native call writes back.
             infoBuffer = new NativeBuffer(NativeBuffer.PointerSize);
             // The slot is cleared before the call so it holds no stale value if the call fails
             // before writing.
             Marshal.WriteIntPtr(infoBuffer.GetPointer(), IntPtr.Zero);
-            int error = EUGetKeyMediaDeviceInfo(materialBuffer.GetPointer(), infoBuffer.GetPointer());
+            int error = EUGetKeyMediaDeviceInfo(keyMediaBuffer.GetPointer(), infoBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -505,9 +505,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             // Runs on every path, including failure. On those paths the slot holds only what was
             // written before the call or by the call.
@@ -973,22 +973,23 @@ public sealed partial class NativeInterop
     /// Asks whether a named private key exists on the given media. exists stays false on any
     /// failure, so a false result must be read together with the return code.
     /// </summary>
-    private static int TestMaterialFlag(IntPtr context, ContextData material, string keyName, string password, out bool exists)
+    private static int TestMaterialFlag(IntPtr context, ContextData keyMedia, string keyName, string password, out bool exists)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
         NativeBuffer passwordBuffer = null;
         NativeBuffer existsBuffer = null;
         exists = false;
         try
         {
-            materialBuffer = new NativeBuffer(material);
-            // The key name and password use the (string, bool) constructor. The other text
-            // arguments in this file use the plain string constructor.
+            keyMediaBuffer = new NativeBuffer(keyMedia);
+            // The key name and password use the (string, bool) constructor, as in every
+            // named-key call in this file. The other text arguments use the plain string
+            // constructor.
             keyNameBuffer = new NativeBuffer(keyName, true);
             passwordBuffer = new NativeBuffer(password, true);
             existsBuffer = new NativeBuffer(NativeBuffer.DwordSize);
-            int error = EUCtxIsNamedPrivateKeyExists(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), existsBuffer.GetPointer());
+            int error = EUCtxIsNamedPrivateKeyExists(context, keyMediaBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), existsBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1006,9 +1007,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (keyNameBuffer != null)
             {
@@ -1140,9 +1141,9 @@ public sealed partial class NativeInterop
     /// requested nor touched. Outputs are overwritten only on success. On failure, every ref
     /// argument keeps the caller's value.
     /// </summary>
-    private static int ProcessWithOutputs(IntPtr context, ContextData material, string keyName, string password, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, bool useData, DataBlock data, string label, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName)
+    private static int ProcessWithOutputs(IntPtr context, ContextData keyMedia, string keyName, string password, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, bool useData, DataBlock data, string label, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
         NativeBuffer passwordBuffer = null;
         NativeBuffer dataBuffer = null;
@@ -1157,7 +1158,7 @@ public sealed partial class NativeInterop
         NativeBuffer thirdRequestBuffer = null;
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             keyNameBuffer = new NativeBuffer(keyName, true);
             passwordBuffer = new NativeBuffer(password, true);
             dataBuffer = new NativeBuffer();
@@ -1206,7 +1207,7 @@ public sealed partial class NativeInterop
             {
                 thirdNameBuffer = new NativeBuffer(1041);
             }
-            int error = EUCtxGenerateNamedPrivateKeyEx(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), keyType, keyLength, keyParameter, parameterPathBuffer.GetPointer(), secondKeyType, secondKeyLength, secondParameterPathBuffer.GetPointer(), dataBuffer.GetPointer(), labelBuffer.GetPointer(), firstRequestBuffer.GetPointer(), firstRequestBuffer.GetSizePointer(), firstNameBuffer.GetPointer(), secondRequestBuffer.GetPointer(), secondRequestBuffer.GetSizePointer(), secondNameBuffer.GetPointer(), thirdRequestBuffer.GetPointer(), thirdRequestBuffer.GetSizePointer(), thirdNameBuffer.GetPointer());
+            int error = EUCtxGenerateNamedPrivateKeyEx(context, keyMediaBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), keyType, keyLength, keyParameter, parameterPathBuffer.GetPointer(), secondKeyType, secondKeyLength, secondParameterPathBuffer.GetPointer(), dataBuffer.GetPointer(), labelBuffer.GetPointer(), firstRequestBuffer.GetPointer(), firstRequestBuffer.GetSizePointer(), firstNameBuffer.GetPointer(), secondRequestBuffer.GetPointer(), secondRequestBuffer.GetSizePointer(), secondNameBuffer.GetPointer(), thirdRequestBuffer.GetPointer(), thirdRequestBuffer.GetSizePointer(), thirdNameBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1248,9 +1249,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (keyNameBuffer != null)
             {
@@ -1309,9 +1310,9 @@ public sealed partial class NativeInterop
     /// request and name, and a handle returned through handle. It follows the same ref-as-switch
     /// rule, and handle is assigned only on success.
     /// </summary>
-    private static int ProcessWithHandleOutputs(IntPtr context, ContextData material, string keyName, string password, bool flag, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, int option, string optionText, bool useData, DataBlock data, string label, ref IntPtr handle, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName, ref byte[] fourthRequest, ref string fourthRequestName)
+    private static int ProcessWithHandleOutputs(IntPtr context, ContextData keyMedia, string keyName, string password, bool flag, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, int option, string optionText, bool useData, DataBlock data, string label, ref IntPtr handle, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName, ref byte[] fourthRequest, ref string fourthRequestName)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
         NativeBuffer passwordBuffer = null;
         NativeBuffer dataBuffer = null;
@@ -1330,7 +1331,7 @@ public sealed partial class NativeInterop
         NativeBuffer fourthRequestBuffer = null;
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             keyNameBuffer = new NativeBuffer(keyName, true);
             passwordBuffer = new NativeBuffer(password, true);
             dataBuffer = new NativeBuffer();
@@ -1390,7 +1391,7 @@ public sealed partial class NativeInterop
             {
                 fourthNameBuffer = new NativeBuffer(1041);
             }
-            int error = EUCtxGenerateNamedPrivateKey2Ex(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), flag ? 1 : 0, keyType, keyLength, keyParameter, parameterPathBuffer.GetPointer(), secondKeyType, secondKeyLength, secondParameterPathBuffer.GetPointer(), option, optionTextBuffer.GetPointer(), dataBuffer.GetPointer(), labelBuffer.GetPointer(), handleBuffer.GetPointer(), firstRequestBuffer.GetPointer(), firstRequestBuffer.GetSizePointer(), firstNameBuffer.GetPointer(), secondRequestBuffer.GetPointer(), secondRequestBuffer.GetSizePointer(), secondNameBuffer.GetPointer(), thirdRequestBuffer.GetPointer(), thirdRequestBuffer.GetSizePointer(), thirdNameBuffer.GetPointer(), fourthRequestBuffer.GetPointer(), fourthRequestBuffer.GetSizePointer(), fourthNameBuffer.GetPointer());
+            int error = EUCtxGenerateNamedPrivateKey2Ex(context, keyMediaBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), flag ? 1 : 0, keyType, keyLength, keyParameter, parameterPathBuffer.GetPointer(), secondKeyType, secondKeyLength, secondParameterPathBuffer.GetPointer(), option, optionTextBuffer.GetPointer(), dataBuffer.GetPointer(), labelBuffer.GetPointer(), handleBuffer.GetPointer(), firstRequestBuffer.GetPointer(), firstRequestBuffer.GetSizePointer(), firstNameBuffer.GetPointer(), secondRequestBuffer.GetPointer(), secondRequestBuffer.GetSizePointer(), secondNameBuffer.GetPointer(), thirdRequestBuffer.GetPointer(), thirdRequestBuffer.GetSizePointer(), thirdNameBuffer.GetPointer(), fourthRequestBuffer.GetPointer(), fourthRequestBuffer.GetSizePointer(), fourthNameBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1440,9 +1441,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (keyNameBuffer != null)
             {
@@ -1549,18 +1550,18 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Opens the private key described by material in context. handle stays IntPtr.Zero on failure.
+    /// Opens the private key described by keyMedia in context. handle stays IntPtr.Zero on failure.
     /// </summary>
-    private static int ReadHandle(IntPtr context, ContextData material, out IntPtr handle)
+    private static int ReadHandle(IntPtr context, ContextData keyMedia, out IntPtr handle)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer handleBuffer = null;
         handle = IntPtr.Zero;
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-            int error = EUCtxOpenPrivateKey(context, materialBuffer.GetPointer(), handleBuffer.GetPointer());
+            int error = EUCtxOpenPrivateKey(context, keyMediaBuffer.GetPointer(), handleBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1577,9 +1578,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (handleBuffer != null)
             {
@@ -1637,9 +1638,9 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Reads a named private key and returns its handle plus an info record.
     /// </summary>
-    private static int OpenContextHandle(IntPtr context, ContextData material, string keyName, string password, out IntPtr handle, out ContextHandle info)
+    private static int OpenContextHandle(IntPtr context, ContextData keyMedia, string keyName, string password, out IntPtr handle, out ContextHandle info)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
         NativeBuffer passwordBuffer = null;
         NativeBuffer handleBuffer = null;
@@ -1648,7 +1649,7 @@ public sealed partial class NativeInterop
         info = default(ContextHandle);
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             keyNameBuffer = new NativeBuffer(keyName, true);
             passwordBuffer = new NativeBuffer(password, true);
             handleBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
@@ -1656,7 +1657,7 @@ public sealed partial class NativeInterop
             infoBuffer = new NativeBuffer(140);
             // The first four bytes are cleared before the call.
             Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
-            int error = EUCtxReadNamedPrivateKey(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), handleBuffer.GetPointer(), infoBuffer.GetPointer());
+            int error = EUCtxReadNamedPrivateKey(context, keyMediaBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer(), handleBuffer.GetPointer(), infoBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1676,9 +1677,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (keyNameBuffer != null)
             {
@@ -1700,17 +1701,17 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Destroys the named private key on the given media, opened with keyName and password.
     /// </summary>
-    private static int ExecuteWithMaterial(IntPtr context, ContextData material, string keyName, string password)
+    private static int ExecuteWithMaterial(IntPtr context, ContextData keyMedia, string keyName, string password)
     {
-        NativeBuffer materialBuffer = null;
+        NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
         NativeBuffer passwordBuffer = null;
         try
         {
-            materialBuffer = new NativeBuffer(material);
+            keyMediaBuffer = new NativeBuffer(keyMedia);
             keyNameBuffer = new NativeBuffer(keyName, true);
             passwordBuffer = new NativeBuffer(password, true);
-            int error = EUCtxDestroyNamedPrivateKey(context, materialBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer());
+            int error = EUCtxDestroyNamedPrivateKey(context, keyMediaBuffer.GetPointer(), keyNameBuffer.GetPointer(), passwordBuffer.GetPointer());
             if (error != 0)
             {
                 return error;
@@ -1726,9 +1727,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if (materialBuffer != null)
+            if (keyMediaBuffer != null)
             {
-                materialBuffer.Dispose();
+                keyMediaBuffer.Dispose();
             }
             if (keyNameBuffer != null)
             {
