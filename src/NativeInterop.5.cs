@@ -21,10 +21,10 @@ public sealed partial class NativeInterop {
 
       // Key name and both passwords go through NativeBuffer's string-with-flag constructor, while
       // the media goes through its ContextData constructor.
-      int output = EUCtxChangeNamedPrivateKeyPassword(context, media_pass.GetPointer(), name_pass.GetPointer(),
+      int error_code = EUCtxChangeNamedPrivateKeyPassword(context, media_pass.GetPointer(), name_pass.GetPointer(),
         old_password_pass.GetPointer(), new_password_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -60,10 +60,10 @@ public sealed partial class NativeInterop {
       // size slot.
       info_pass = new NativeBuffer(true, context);
 
-      int output = EUCtxGetNamedPrivateKeyInfo(context, media_pass.GetPointer(), name_pass.GetPointer(),
+      int error_code = EUCtxGetNamedPrivateKeyInfo(context, media_pass.GetPointer(), name_pass.GetPointer(),
         password_pass.GetPointer(), info_pass.GetPointer(), info_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
       // Bytes are read only after a zero result, so a failed call leaves key_info empty.
       key_info = info_pass.ReadBytes();
@@ -94,9 +94,9 @@ public sealed partial class NativeInterop {
       // The name buffer is a fixed 64 bytes that the library writes into.
       name_pass = new NativeBuffer(64);
 
-      int output = EUCtxEnumNamedPrivateKeys(context, media_pass.GetPointer(), index, name_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUCtxEnumNamedPrivateKeys(context, media_pass.GetPointer(), index, name_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       key_name = name_pass.ReadString();
       return 0;
@@ -140,10 +140,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUHashData(input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
+      int error_code = EUHashData(input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
         bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       // Only the output form that was requested is overwritten. The other ref argument keeps the
@@ -180,9 +180,9 @@ public sealed partial class NativeInterop {
         input_pass = new NativeBuffer(data);
       }
 
-      int output = EUHashDataContinue(input_pass.GetPointer(), input_pass.GetSize());
-      if (output != 0) {
-        return output;
+      int error_code = EUHashDataContinue(input_pass.GetPointer(), input_pass.GetSize());
+      if (error_code != 0) {
+        return error_code;
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -211,9 +211,9 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUHashDataEnd(text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUHashDataEnd(text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
@@ -252,10 +252,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUHashFile(file_pass.GetPointer(), text_out_pass.GetPointer(),
+      int error_code = EUHashFile(file_pass.GetPointer(), text_out_pass.GetPointer(),
         bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
@@ -303,11 +303,11 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUHashDataWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(),
+      int error_code = EUHashDataWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(),
         input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
         bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
@@ -338,9 +338,9 @@ public sealed partial class NativeInterop {
     try {
       certificate_pass = new NativeBuffer(certificate);
 
-      int output = EUHashDataBeginWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize());
-      if (output != 0) {
-        return output;
+      int error_code = EUHashDataBeginWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize());
+      if (error_code != 0) {
+        return error_code;
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -373,10 +373,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUHashFileWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(), file_pass.GetPointer(),
+      int error_code = EUHashFileWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(), file_pass.GetPointer(),
         text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
@@ -411,9 +411,9 @@ public sealed partial class NativeInterop {
       certificate_pass = new NativeBuffer(certificate);
       context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
 
-      int output = EUHashDataBeginWithParamsCtx(certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUHashDataBeginWithParamsCtx(certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       hash_context = context_pass.ReadIntPtr();
       return 0;
@@ -448,9 +448,9 @@ public sealed partial class NativeInterop {
       // handle by address here.
       Marshal.WriteIntPtr(context_pass.GetPointer(), hash_context);
 
-      int output = EUHashDataContinueCtx(context_pass.GetPointer(), input_pass.GetPointer(), input_pass.GetSize());
-      if (output != 0) {
-        return output;
+      int error_code = EUHashDataContinueCtx(context_pass.GetPointer(), input_pass.GetPointer(), input_pass.GetSize());
+      if (error_code != 0) {
+        return error_code;
       }
 
       // The handle is read back only when the caller passed zero, so an existing handle is never
@@ -487,10 +487,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUHashDataEndCtx(hash_context, text_out_pass.GetPointer(),
+      int error_code = EUHashDataEndCtx(hash_context, text_out_pass.GetPointer(),
         bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
@@ -535,10 +535,10 @@ public sealed partial class NativeInterop {
         input_pass = new NativeBuffer(data);
       }
 
-      int output = EUCtxHashData(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
+      int error_code = EUCtxHashData(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
         input_pass.GetPointer(), input_pass.GetSize(), output_pass.GetPointer(), output_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
       hash = output_pass.ReadBytes();
       return 0;
@@ -574,10 +574,10 @@ public sealed partial class NativeInterop {
       // certificate leaves it null and the finally block skips it.
       output_pass = new NativeBuffer(true, context);
 
-      int output = EUCtxHashFile(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
+      int error_code = EUCtxHashFile(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
         file_pass.GetPointer(), output_pass.GetPointer(), output_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
       hash = output_pass.ReadBytes();
       return 0;
@@ -609,9 +609,9 @@ public sealed partial class NativeInterop {
         certificate_pass = new NativeBuffer(certificate);
       }
 
-      int output = EUCtxHashDataBegin(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUCtxHashDataBegin(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       hash_context = context_pass.ReadIntPtr();
       return 0;
@@ -639,9 +639,9 @@ public sealed partial class NativeInterop {
         input_pass = new NativeBuffer(data);
       }
 
-      int output = EUCtxHashDataContinue(hash_context, input_pass.GetPointer(), input_pass.GetSize());
-      if (output != 0) {
-        return output;
+      int error_code = EUCtxHashDataContinue(hash_context, input_pass.GetPointer(), input_pass.GetSize());
+      if (error_code != 0) {
+        return error_code;
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -664,9 +664,9 @@ public sealed partial class NativeInterop {
     try {
       output_pass = new NativeBuffer(true, hash_context);
 
-      int output = EUCtxHashDataEnd(hash_context, output_pass.GetPointer(), output_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUCtxHashDataEnd(hash_context, output_pass.GetPointer(), output_pass.GetSizePointer());
+      if (error_code != 0) {
+        return error_code;
       }
       hash = output_pass.ReadBytes();
       return 0;
@@ -685,9 +685,9 @@ public sealed partial class NativeInterop {
   /// </summary>
   private static int ReleaseHandleCode(IntPtr hash_context) {
     try {
-      int output = EUCtxFreeHash(hash_context);
-      if (output != 0) {
-        return output;
+      int error_code = EUCtxFreeHash(hash_context);
+      if (error_code != 0) {
+        return error_code;
       }
     } catch (Exception) {
       return 65535;
@@ -826,9 +826,9 @@ public sealed partial class NativeInterop {
         data_pass = new NativeBuffer(data);
       }
 
-      int output = EUGetSignType(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), type_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUGetSignType(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), type_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       sign_type = type_pass.ReadLongValue();
       return 0;
@@ -855,9 +855,9 @@ public sealed partial class NativeInterop {
       file_pass = new NativeBuffer(file_name);
       type_pass = new NativeBuffer(NativeBuffer.LongSize);
 
-      int output = EUGetFileSignType(sign_index, file_pass.GetPointer(), type_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUGetFileSignType(sign_index, file_pass.GetPointer(), type_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       sign_type = type_pass.ReadLongValue();
       return 0;
@@ -891,9 +891,9 @@ public sealed partial class NativeInterop {
         data_pass = new NativeBuffer(data);
       }
 
-      int output = EUGetSignsCount(text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), count_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUGetSignsCount(text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), count_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       count = count_pass.ReadDword();
       return 0;
@@ -936,10 +936,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUGetSigner(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+      int error_code = EUGetSigner(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
         text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (certificate_text != null) {
@@ -989,10 +989,10 @@ public sealed partial class NativeInterop {
         certificate_pass = new NativeBuffer(true);
       }
 
-      int output = EUGetSignerInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+      int error_code = EUGetSignerInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
         info_pass.GetPointer(), certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       // The record is built from the pointer the library stored in the slot, before the finally
@@ -1041,10 +1041,10 @@ public sealed partial class NativeInterop {
         data_pass = new NativeBuffer(data);
       }
 
-      int output = EUGetCertificateFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+      int error_code = EUGetCertificateFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
         info_pass.GetPointer(), certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       certificate_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
@@ -1105,9 +1105,9 @@ public sealed partial class NativeInterop {
         data_pass = new NativeBuffer(data);
       }
 
-      int output = EUGetSignTimeInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), info_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUGetSignTimeInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), info_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       time_info = new Descriptor(info_pass.ReadStoredPointer(false));
       return 0;
@@ -1134,9 +1134,9 @@ public sealed partial class NativeInterop {
       file_pass = new NativeBuffer(file_name);
       count_pass = new NativeBuffer(NativeBuffer.DwordSize);
 
-      int output = EUGetFileSignsCount(file_pass.GetPointer(), count_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUGetFileSignsCount(file_pass.GetPointer(), count_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       count = count_pass.ReadDword();
       return 0;
@@ -1169,10 +1169,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUGetFileSigner(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
+      int error_code = EUGetFileSigner(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
         bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (certificate_text != null) {
@@ -1212,10 +1212,10 @@ public sealed partial class NativeInterop {
         certificate_pass = new NativeBuffer(true);
       }
 
-      int output = EUGetFileSignerInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer(),
+      int error_code = EUGetFileSignerInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer(),
         certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       signer_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
@@ -1247,9 +1247,9 @@ public sealed partial class NativeInterop {
       info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
       Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
 
-      int output = EUGetFileSignTimeInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer());
-      if (output != 0) {
-        return output;
+      int error_code = EUGetFileSignTimeInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer());
+      if (error_code != 0) {
+        return error_code;
       }
       time_info = new Descriptor(info_pass.ReadStoredPointer(false));
       return 0;
@@ -1291,10 +1291,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUGetDataHashFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
+      int error_code = EUGetDataHashFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
         text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
@@ -1334,10 +1334,10 @@ public sealed partial class NativeInterop {
         bytes_out_pass = new NativeBuffer(true);
       }
 
-      int output = EUGetDataHashFromSignedFile(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
+      int error_code = EUGetDataHashFromSignedFile(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
         bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
-      if (output != 0) {
-        return output;
+      if (error_code != 0) {
+        return error_code;
       }
 
       if (hash_text != null) {
