@@ -8,21 +8,21 @@ public sealed partial class NativeInterop {
   /// otherwise the library's code. 65535 is the single code for any non-library exception.
   /// </summary>
   private static int CallWithSourceAndStrings(IntPtr context, ContextData key_media, string key_name, string old_password, string new_password) {
-    NativeBuffer media_pass = null;
-    NativeBuffer name_pass = null;
-    NativeBuffer old_password_pass = null;
-    NativeBuffer new_password_pass = null;
+    NativeBuffer media_buffer = null;
+    NativeBuffer name_buffer = null;
+    NativeBuffer old_password_buffer = null;
+    NativeBuffer new_password_buffer = null;
 
     try {
-      media_pass = new NativeBuffer(key_media);
-      name_pass = new NativeBuffer(key_name, true);
-      old_password_pass = new NativeBuffer(old_password, true);
-      new_password_pass = new NativeBuffer(new_password, true);
+      media_buffer = new NativeBuffer(key_media);
+      name_buffer = new NativeBuffer(key_name, true);
+      old_password_buffer = new NativeBuffer(old_password, true);
+      new_password_buffer = new NativeBuffer(new_password, true);
 
       // Key name and both passwords go through NativeBuffer's string-with-flag constructor, while
       // the media goes through its ContextData constructor.
-      int error_code = EUCtxChangeNamedPrivateKeyPassword(context, media_pass.GetPointer(), name_pass.GetPointer(),
-        old_password_pass.GetPointer(), new_password_pass.GetPointer());
+      int error_code = EUCtxChangeNamedPrivateKeyPassword(context, media_buffer.GetPointer(), name_buffer.GetPointer(),
+        old_password_buffer.GetPointer(), new_password_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
@@ -34,10 +34,10 @@ public sealed partial class NativeInterop {
     } finally {
       // Each buffer is checked for null because construction can throw partway, leaving later
       // buffers unassigned.
-      if (media_pass != null) media_pass.Dispose();
-      if (name_pass != null) name_pass.Dispose();
-      if (old_password_pass != null) old_password_pass.Dispose();
-      if (new_password_pass != null) new_password_pass.Dispose();
+      if (media_buffer != null) media_buffer.Dispose();
+      if (name_buffer != null) name_buffer.Dispose();
+      if (old_password_buffer != null) old_password_buffer.Dispose();
+      if (new_password_buffer != null) new_password_buffer.Dispose();
     }
   }
 
@@ -46,37 +46,37 @@ public sealed partial class NativeInterop {
   /// sees null, even on failure.
   /// </summary>
   private static int CallWithSourceAndOutBytes(IntPtr context, ContextData key_media, string key_name, string password, out byte[] key_info) {
-    NativeBuffer media_pass = null;
-    NativeBuffer name_pass = null;
-    NativeBuffer password_pass = null;
-    NativeBuffer info_pass = null;
+    NativeBuffer media_buffer = null;
+    NativeBuffer name_buffer = null;
+    NativeBuffer password_buffer = null;
+    NativeBuffer info_buffer = null;
     key_info = new byte[0];
 
     try {
-      media_pass = new NativeBuffer(key_media);
-      name_pass = new NativeBuffer(key_name, true);
-      password_pass = new NativeBuffer(password, true);
+      media_buffer = new NativeBuffer(key_media);
+      name_buffer = new NativeBuffer(key_name, true);
+      password_buffer = new NativeBuffer(password, true);
       // The output buffer is tied to the context, and the library fills both the pointer and the
       // size slot.
-      info_pass = new NativeBuffer(true, context);
+      info_buffer = new NativeBuffer(true, context);
 
-      int error_code = EUCtxGetNamedPrivateKeyInfo(context, media_pass.GetPointer(), name_pass.GetPointer(),
-        password_pass.GetPointer(), info_pass.GetPointer(), info_pass.GetSizePointer());
+      int error_code = EUCtxGetNamedPrivateKeyInfo(context, media_buffer.GetPointer(), name_buffer.GetPointer(),
+        password_buffer.GetPointer(), info_buffer.GetPointer(), info_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
       // Bytes are read only after a zero result, so a failed call leaves key_info empty.
-      key_info = info_pass.ReadBytes();
+      key_info = info_buffer.ReadBytes();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (media_pass != null) media_pass.Dispose();
-      if (name_pass != null) name_pass.Dispose();
-      if (password_pass != null) password_pass.Dispose();
-      if (info_pass != null) info_pass.Dispose();
+      if (media_buffer != null) media_buffer.Dispose();
+      if (name_buffer != null) name_buffer.Dispose();
+      if (password_buffer != null) password_buffer.Dispose();
+      if (info_buffer != null) info_buffer.Dispose();
     }
   }
 
@@ -85,28 +85,28 @@ public sealed partial class NativeInterop {
   /// on a non-zero code.
   /// </summary>
   private static int CallWithSourceAndOutString(IntPtr context, ContextData key_media, int index, out string key_name) {
-    NativeBuffer media_pass = null;
-    NativeBuffer name_pass = null;
+    NativeBuffer media_buffer = null;
+    NativeBuffer name_buffer = null;
     key_name = string.Empty;
 
     try {
-      media_pass = new NativeBuffer(key_media);
+      media_buffer = new NativeBuffer(key_media);
       // The name buffer is a fixed 64 bytes that the library writes into.
-      name_pass = new NativeBuffer(64);
+      name_buffer = new NativeBuffer(64);
 
-      int error_code = EUCtxEnumNamedPrivateKeys(context, media_pass.GetPointer(), index, name_pass.GetPointer());
+      int error_code = EUCtxEnumNamedPrivateKeys(context, media_buffer.GetPointer(), index, name_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      key_name = name_pass.ReadString();
+      key_name = name_buffer.ReadString();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (media_pass != null) media_pass.Dispose();
-      if (name_pass != null) name_pass.Dispose();
+      if (media_buffer != null) media_buffer.Dispose();
+      if (name_buffer != null) name_buffer.Dispose();
     }
   }
 
@@ -116,32 +116,32 @@ public sealed partial class NativeInterop {
   /// both are null nothing is read back.
   /// </summary>
   private static int CallWithOptionalBuffers(string text, byte[] data, ref string hash_text, ref byte[] hash) {
-    NativeBuffer input_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer input_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
       // The placeholders made here are handed to the library whenever no input or output of that
       // kind is chosen.
-      input_pass = new NativeBuffer();
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      input_buffer = new NativeBuffer();
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       // Text goes in without the flag that the key-name and password strings use.
       if (text != null) {
-        input_pass = new NativeBuffer(text, false);
+        input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
-        input_pass = new NativeBuffer(data);
+        input_buffer = new NativeBuffer(data);
       }
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUHashData(input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
-        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUHashData(input_buffer.GetPointer(), input_buffer.GetSize(), text_out_buffer.GetPointer(),
+        bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
@@ -149,9 +149,9 @@ public sealed partial class NativeInterop {
       // Only the output form that was requested is overwritten. The other ref argument keeps the
       // caller's value.
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -159,9 +159,9 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (input_pass != null) input_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (input_buffer != null) input_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -170,17 +170,17 @@ public sealed partial class NativeInterop {
   /// only between the non-context begin and end calls.
   /// </summary>
   private static int ProbeStringOrBytes(string text, byte[] data) {
-    NativeBuffer input_pass = null;
+    NativeBuffer input_buffer = null;
 
     try {
-      input_pass = new NativeBuffer();
+      input_buffer = new NativeBuffer();
       if (text != null) {
-        input_pass = new NativeBuffer(text, false);
+        input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
-        input_pass = new NativeBuffer(data);
+        input_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUHashDataContinue(input_pass.GetPointer(), input_pass.GetSize());
+      int error_code = EUHashDataContinue(input_buffer.GetPointer(), input_buffer.GetSize());
       if (error_code != 0) {
         return error_code;
       }
@@ -190,7 +190,7 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (input_pass != null) input_pass.Dispose();
+      if (input_buffer != null) input_buffer.Dispose();
     }
   }
 
@@ -198,28 +198,28 @@ public sealed partial class NativeInterop {
   /// Ends the pending non-context hash and returns the result in the form the caller chose.
   /// </summary>
   private static int ProbeRefStringOrBytes(ref string hash_text, ref byte[] hash) {
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUHashDataEnd(text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUHashDataEnd(text_out_buffer.GetPointer(), bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -227,8 +227,8 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -237,31 +237,31 @@ public sealed partial class NativeInterop {
   /// hash_text is non-null, otherwise bytes.
   /// </summary>
   private static int ReadStringAndBytes(string file_name, ref string hash_text, ref byte[] hash) {
-    NativeBuffer file_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      file_buffer = new NativeBuffer(file_name);
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUHashFile(file_pass.GetPointer(), text_out_pass.GetPointer(),
-        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUHashFile(file_buffer.GetPointer(), text_out_buffer.GetPointer(),
+        bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -269,9 +269,9 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -279,41 +279,41 @@ public sealed partial class NativeInterop {
   /// One-shot hash of text or bytes using parameters taken from the given certificate.
   /// </summary>
   private static int ExchangeBytesAndStrings(byte[] certificate, string text, byte[] data, ref string hash_text, ref byte[] hash) {
-    NativeBuffer input_pass = null;
-    NativeBuffer certificate_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer input_buffer = null;
+    NativeBuffer certificate_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      input_pass = new NativeBuffer();
+      input_buffer = new NativeBuffer();
       // The certificate is wrapped with no null check, so the caller must supply one here.
-      certificate_pass = new NativeBuffer(certificate);
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      certificate_buffer = new NativeBuffer(certificate);
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (text != null) {
-        input_pass = new NativeBuffer(text, false);
+        input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
-        input_pass = new NativeBuffer(data);
+        input_buffer = new NativeBuffer(data);
       }
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUHashDataWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(),
-        input_pass.GetPointer(), input_pass.GetSize(), text_out_pass.GetPointer(),
-        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUHashDataWithParams(certificate_buffer.GetPointer(), certificate_buffer.GetSize(),
+        input_buffer.GetPointer(), input_buffer.GetSize(), text_out_buffer.GetPointer(),
+        bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -321,10 +321,10 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (input_pass != null) input_pass.Dispose();
-      if (certificate_pass != null) certificate_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (input_buffer != null) input_buffer.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -333,12 +333,12 @@ public sealed partial class NativeInterop {
   /// ProbeStringOrBytes and the result is collected with ProbeRefStringOrBytes.
   /// </summary>
   private static int ValidateBytes(byte[] certificate) {
-    NativeBuffer certificate_pass = null;
+    NativeBuffer certificate_buffer = null;
 
     try {
-      certificate_pass = new NativeBuffer(certificate);
+      certificate_buffer = new NativeBuffer(certificate);
 
-      int error_code = EUHashDataBeginWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize());
+      int error_code = EUHashDataBeginWithParams(certificate_buffer.GetPointer(), certificate_buffer.GetSize());
       if (error_code != 0) {
         return error_code;
       }
@@ -348,7 +348,7 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (certificate_pass != null) certificate_pass.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
     }
   }
 
@@ -356,33 +356,33 @@ public sealed partial class NativeInterop {
   /// Hashes a file by name using certificate parameters.
   /// </summary>
   private static int ExchangeBytesWithString(byte[] certificate, string file_name, ref string hash_text, ref byte[] hash) {
-    NativeBuffer certificate_pass = null;
-    NativeBuffer file_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer certificate_buffer = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      certificate_pass = new NativeBuffer(certificate);
-      file_pass = new NativeBuffer(file_name);
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      certificate_buffer = new NativeBuffer(certificate);
+      file_buffer = new NativeBuffer(file_name);
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUHashFileWithParams(certificate_pass.GetPointer(), certificate_pass.GetSize(), file_pass.GetPointer(),
-        text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUHashFileWithParams(certificate_buffer.GetPointer(), certificate_buffer.GetSize(), file_buffer.GetPointer(),
+        text_out_buffer.GetPointer(), bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -390,10 +390,10 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (certificate_pass != null) certificate_pass.Dispose();
-      if (file_pass != null) file_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -403,27 +403,27 @@ public sealed partial class NativeInterop {
   /// IntPtr.Zero.
   /// </summary>
   private static int GetPointerFromBytes(byte[] certificate, out IntPtr hash_context) {
-    NativeBuffer certificate_pass = null;
-    NativeBuffer context_pass = null;
+    NativeBuffer certificate_buffer = null;
+    NativeBuffer context_buffer = null;
     hash_context = IntPtr.Zero;
 
     try {
-      certificate_pass = new NativeBuffer(certificate);
-      context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      certificate_buffer = new NativeBuffer(certificate);
+      context_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
 
-      int error_code = EUHashDataBeginWithParamsCtx(certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
+      int error_code = EUHashDataBeginWithParamsCtx(certificate_buffer.GetPointer(), certificate_buffer.GetSize(), context_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      hash_context = context_pass.ReadIntPtr();
+      hash_context = context_buffer.ReadIntPtr();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (certificate_pass != null) certificate_pass.Dispose();
-      if (context_pass != null) context_pass.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
+      if (context_buffer != null) context_buffer.Dispose();
     }
   }
 
@@ -431,24 +431,24 @@ public sealed partial class NativeInterop {
   /// Adds data to the hash identified by hash_context.
   /// </summary>
   private static int UpdatePointerHandle(ref IntPtr hash_context, byte[] data, string text) {
-    NativeBuffer input_pass = null;
-    NativeBuffer context_pass = null;
+    NativeBuffer input_buffer = null;
+    NativeBuffer context_buffer = null;
 
     try {
-      input_pass = new NativeBuffer();
-      context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      input_buffer = new NativeBuffer();
+      context_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
 
       if (text != null) {
-        input_pass = new NativeBuffer(text, false);
+        input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
-        input_pass = new NativeBuffer(data);
+        input_buffer = new NativeBuffer(data);
       }
 
       // The slot carries the caller's current handle into the call, because the library takes the
       // handle by address here.
-      Marshal.WriteIntPtr(context_pass.GetPointer(), hash_context);
+      Marshal.WriteIntPtr(context_buffer.GetPointer(), hash_context);
 
-      int error_code = EUHashDataContinueCtx(context_pass.GetPointer(), input_pass.GetPointer(), input_pass.GetSize());
+      int error_code = EUHashDataContinueCtx(context_buffer.GetPointer(), input_buffer.GetPointer(), input_buffer.GetSize());
       if (error_code != 0) {
         return error_code;
       }
@@ -456,7 +456,7 @@ public sealed partial class NativeInterop {
       // The handle is read back only when the caller passed zero, so an existing handle is never
       // replaced.
       if (hash_context == IntPtr.Zero) {
-        hash_context = context_pass.ReadIntPtr();
+        hash_context = context_buffer.ReadIntPtr();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -464,8 +464,8 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (input_pass != null) input_pass.Dispose();
-      if (context_pass != null) context_pass.Dispose();
+      if (input_buffer != null) input_buffer.Dispose();
+      if (context_buffer != null) context_buffer.Dispose();
     }
   }
 
@@ -474,29 +474,29 @@ public sealed partial class NativeInterop {
   /// is left to the caller.
   /// </summary>
   private static int ReadHandleStringAndBytes(IntPtr hash_context, ref string hash_text, ref byte[] hash) {
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUHashDataEndCtx(hash_context, text_out_pass.GetPointer(),
-        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUHashDataEndCtx(hash_context, text_out_buffer.GetPointer(),
+        bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -504,8 +504,8 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
     }
   }
 
@@ -514,42 +514,42 @@ public sealed partial class NativeInterop {
   /// it is null, the placeholder buffer is passed instead. Text wins over data.
   /// </summary>
   private static int ExecuteWithOutputBytes(IntPtr context, int algorithm, byte[] certificate, string text, byte[] data, out byte[] hash) {
-    NativeBuffer certificate_pass = null;
-    NativeBuffer input_pass = null;
-    NativeBuffer output_pass = null;
+    NativeBuffer certificate_buffer = null;
+    NativeBuffer input_buffer = null;
+    NativeBuffer output_buffer = null;
     // hash is null, not empty, whenever a non-zero code is returned.
     hash = null;
 
     try {
-      certificate_pass = new NativeBuffer();
-      input_pass = new NativeBuffer();
-      output_pass = new NativeBuffer(true, context);
+      certificate_buffer = new NativeBuffer();
+      input_buffer = new NativeBuffer();
+      output_buffer = new NativeBuffer(true, context);
 
       if (certificate != null) {
-        certificate_pass = new NativeBuffer(certificate);
+        certificate_buffer = new NativeBuffer(certificate);
       }
 
       if (text != null) {
-        input_pass = new NativeBuffer(text, false);
+        input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
-        input_pass = new NativeBuffer(data);
+        input_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUCtxHashData(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
-        input_pass.GetPointer(), input_pass.GetSize(), output_pass.GetPointer(), output_pass.GetSizePointer());
+      int error_code = EUCtxHashData(context, algorithm, certificate_buffer.GetPointer(), certificate_buffer.GetSize(),
+        input_buffer.GetPointer(), input_buffer.GetSize(), output_buffer.GetPointer(), output_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
-      hash = output_pass.ReadBytes();
+      hash = output_buffer.ReadBytes();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (certificate_pass != null) certificate_pass.Dispose();
-      if (input_pass != null) input_pass.Dispose();
-      if (output_pass != null) output_pass.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
+      if (input_buffer != null) input_buffer.Dispose();
+      if (output_buffer != null) output_buffer.Dispose();
     }
   }
 
@@ -557,38 +557,38 @@ public sealed partial class NativeInterop {
   /// Same as ExecuteWithOutputBytes, but the input is a file name.
   /// </summary>
   private static int ExecuteWithSingleOutputBytes(IntPtr context, int algorithm, byte[] certificate, string file_name, out byte[] hash) {
-    NativeBuffer certificate_pass = null;
-    NativeBuffer output_pass = null;
-    NativeBuffer file_pass = null;
+    NativeBuffer certificate_buffer = null;
+    NativeBuffer output_buffer = null;
+    NativeBuffer file_buffer = null;
     hash = null;
 
     try {
-      certificate_pass = new NativeBuffer();
-      file_pass = new NativeBuffer(file_name);
+      certificate_buffer = new NativeBuffer();
+      file_buffer = new NativeBuffer(file_name);
 
       if (certificate != null) {
-        certificate_pass = new NativeBuffer(certificate);
+        certificate_buffer = new NativeBuffer(certificate);
       }
 
       // The output buffer is built after the certificate, so an exception while wrapping the
       // certificate leaves it null and the finally block skips it.
-      output_pass = new NativeBuffer(true, context);
+      output_buffer = new NativeBuffer(true, context);
 
-      int error_code = EUCtxHashFile(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(),
-        file_pass.GetPointer(), output_pass.GetPointer(), output_pass.GetSizePointer());
+      int error_code = EUCtxHashFile(context, algorithm, certificate_buffer.GetPointer(), certificate_buffer.GetSize(),
+        file_buffer.GetPointer(), output_buffer.GetPointer(), output_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
-      hash = output_pass.ReadBytes();
+      hash = output_buffer.ReadBytes();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (certificate_pass != null) certificate_pass.Dispose();
-      if (file_pass != null) file_pass.Dispose();
-      if (output_pass != null) output_pass.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (output_buffer != null) output_buffer.Dispose();
     }
   }
 
@@ -597,31 +597,31 @@ public sealed partial class NativeInterop {
   /// begin, then continue any number of times, then end, then ReleaseHandleCode.
   /// </summary>
   private static int ExecuteWithOutPointer(IntPtr context, int algorithm, byte[] certificate, out IntPtr hash_context) {
-    NativeBuffer certificate_pass = null;
-    NativeBuffer context_pass = null;
+    NativeBuffer certificate_buffer = null;
+    NativeBuffer context_buffer = null;
     hash_context = IntPtr.Zero;
 
     try {
-      certificate_pass = new NativeBuffer();
-      context_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      certificate_buffer = new NativeBuffer();
+      context_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
 
       if (certificate != null) {
-        certificate_pass = new NativeBuffer(certificate);
+        certificate_buffer = new NativeBuffer(certificate);
       }
 
-      int error_code = EUCtxHashDataBegin(context, algorithm, certificate_pass.GetPointer(), certificate_pass.GetSize(), context_pass.GetPointer());
+      int error_code = EUCtxHashDataBegin(context, algorithm, certificate_buffer.GetPointer(), certificate_buffer.GetSize(), context_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      hash_context = context_pass.ReadIntPtr();
+      hash_context = context_buffer.ReadIntPtr();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (certificate_pass != null) certificate_pass.Dispose();
-      if (context_pass != null) context_pass.Dispose();
+      if (certificate_buffer != null) certificate_buffer.Dispose();
+      if (context_buffer != null) context_buffer.Dispose();
     }
   }
 
@@ -629,17 +629,17 @@ public sealed partial class NativeInterop {
   /// Adds text or bytes to a context hash. If both are null, the placeholder buffer is passed.
   /// </summary>
   private static int ApplyHandleStringBytes(IntPtr hash_context, string text, byte[] data) {
-    NativeBuffer input_pass = null;
+    NativeBuffer input_buffer = null;
 
     try {
-      input_pass = new NativeBuffer();
+      input_buffer = new NativeBuffer();
       if (text != null) {
-        input_pass = new NativeBuffer(text, false);
+        input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
-        input_pass = new NativeBuffer(data);
+        input_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUCtxHashDataContinue(hash_context, input_pass.GetPointer(), input_pass.GetSize());
+      int error_code = EUCtxHashDataContinue(hash_context, input_buffer.GetPointer(), input_buffer.GetSize());
       if (error_code != 0) {
         return error_code;
       }
@@ -649,7 +649,7 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (input_pass != null) input_pass.Dispose();
+      if (input_buffer != null) input_buffer.Dispose();
     }
   }
 
@@ -658,24 +658,24 @@ public sealed partial class NativeInterop {
   /// context.
   /// </summary>
   private static int FetchHandleBytes(IntPtr hash_context, out byte[] hash) {
-    NativeBuffer output_pass = null;
+    NativeBuffer output_buffer = null;
     hash = null;
 
     try {
-      output_pass = new NativeBuffer(true, hash_context);
+      output_buffer = new NativeBuffer(true, hash_context);
 
-      int error_code = EUCtxHashDataEnd(hash_context, output_pass.GetPointer(), output_pass.GetSizePointer());
+      int error_code = EUCtxHashDataEnd(hash_context, output_buffer.GetPointer(), output_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
-      hash = output_pass.ReadBytes();
+      hash = output_buffer.ReadBytes();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (output_pass != null) output_pass.Dispose();
+      if (output_buffer != null) output_buffer.Dispose();
     }
   }
 
@@ -765,19 +765,19 @@ public sealed partial class NativeInterop {
   /// an error code, so this returns 0 unless an exception occurs.
   /// </summary>
   private static int TestBytesFlag(byte[] data, out bool is_signed) {
-    NativeBuffer data_pass = null;
+    NativeBuffer data_buffer = null;
     is_signed = false;
 
     try {
-      data_pass = new NativeBuffer(data);
-      is_signed = EUIsSignedData(data_pass.GetPointer(), data_pass.GetSize()) != 0;
+      data_buffer = new NativeBuffer(data);
+      is_signed = EUIsSignedData(data_buffer.GetPointer(), data_buffer.GetSize()) != 0;
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (data_pass != null) data_pass.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
     }
   }
 
@@ -786,19 +786,19 @@ public sealed partial class NativeInterop {
   /// value, and the method returns 0 unless an exception occurs.
   /// </summary>
   private static int TestStringFlag(string file_name, out bool is_signed) {
-    NativeBuffer file_pass = null;
+    NativeBuffer file_buffer = null;
     is_signed = false;
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      is_signed = EUIsSignedFile(file_pass.GetPointer()) != 0;
+      file_buffer = new NativeBuffer(file_name);
+      is_signed = EUIsSignedFile(file_buffer.GetPointer()) != 0;
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
     }
   }
 
@@ -806,40 +806,40 @@ public sealed partial class NativeInterop {
   /// Gets the sign type at sign_index from text or bytes, with text winning.
   /// </summary>
   private static int QueryIntWithBytes(int sign_index, string text, byte[] data, out int sign_type) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer type_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer type_buffer = null;
     sign_type = 0;
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
       // The type slot is sized with NativeBuffer.LongSize and read back as a long, while counts
       // elsewhere use DwordSize.
-      type_pass = new NativeBuffer(NativeBuffer.LongSize);
+      type_buffer = new NativeBuffer(NativeBuffer.LongSize);
 
       if (text != null) {
         // Here text uses the one-argument string constructor and travels in its own parameter, not
         // in the data pointer.
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUGetSignType(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), type_pass.GetPointer());
+      int error_code = EUGetSignType(sign_index, text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(), type_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      sign_type = type_pass.ReadLongValue();
+      sign_type = type_buffer.ReadLongValue();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
-      if (type_pass != null) type_pass.Dispose();
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
+      if (type_buffer != null) type_buffer.Dispose();
     }
   }
 
@@ -847,27 +847,27 @@ public sealed partial class NativeInterop {
   /// Gets the sign type at sign_index from a signed file.
   /// </summary>
   private static int QueryIntFromString(int sign_index, string file_name, out int sign_type) {
-    NativeBuffer file_pass = null;
-    NativeBuffer type_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer type_buffer = null;
     sign_type = 0;
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      type_pass = new NativeBuffer(NativeBuffer.LongSize);
+      file_buffer = new NativeBuffer(file_name);
+      type_buffer = new NativeBuffer(NativeBuffer.LongSize);
 
-      int error_code = EUGetFileSignType(sign_index, file_pass.GetPointer(), type_pass.GetPointer());
+      int error_code = EUGetFileSignType(sign_index, file_buffer.GetPointer(), type_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      sign_type = type_pass.ReadLongValue();
+      sign_type = type_buffer.ReadLongValue();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      if (type_pass != null) type_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (type_buffer != null) type_buffer.Dispose();
     }
   }
 
@@ -875,36 +875,36 @@ public sealed partial class NativeInterop {
   /// Counts the signatures in text or bytes. count stays 0 on failure.
   /// </summary>
   private static int QueryIntFromStringOrBytes(string text, byte[] data, out int count) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer count_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer count_buffer = null;
     count = 0;
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
-      count_pass = new NativeBuffer(NativeBuffer.DwordSize);
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
+      count_buffer = new NativeBuffer(NativeBuffer.DwordSize);
 
       if (text != null) {
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUGetSignsCount(text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), count_pass.GetPointer());
+      int error_code = EUGetSignsCount(text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(), count_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      count = count_pass.ReadDword();
+      count = count_buffer.ReadDword();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
-      if (count_pass != null) count_pass.Dispose();
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
+      if (count_buffer != null) count_buffer.Dispose();
     }
   }
 
@@ -913,39 +913,39 @@ public sealed partial class NativeInterop {
   /// otherwise non-null certificate asks for bytes.
   /// </summary>
   private static int ExchangeIntStringAndBytes(int sign_index, string text, byte[] data, ref string certificate_text, ref byte[] certificate) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (text != null) {
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
       if (certificate_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (certificate != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUGetSigner(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
-        text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUGetSigner(sign_index, text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(),
+        text_out_buffer.GetPointer(), bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (certificate_text != null) {
-        certificate_text = text_out_pass.ReadString();
+        certificate_text = text_out_buffer.ReadString();
       } else if (certificate != null) {
-        certificate = bytes_out_pass.ReadBytes();
+        certificate = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -953,10 +953,10 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -964,42 +964,42 @@ public sealed partial class NativeInterop {
   /// Gets the signer details, plus the certificate bytes when certificate is non-null.
   /// </summary>
   private static int CreateValueHandleWithBytes(int sign_index, string text, byte[] data, out DetailedRecord signer_info, ref byte[] certificate) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer info_pass = null;
-    NativeBuffer certificate_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer info_buffer = null;
+    NativeBuffer certificate_buffer = null;
     signer_info = default(DetailedRecord);
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
-      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
+      info_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
       // The slot is zeroed before the call, so the value read later is zero unless the library
       // stored a pointer.
-      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
-      certificate_pass = new NativeBuffer();
+      Marshal.WriteIntPtr(info_buffer.GetPointer(), IntPtr.Zero);
+      certificate_buffer = new NativeBuffer();
 
       if (text != null) {
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
       if (certificate != null) {
-        certificate_pass = new NativeBuffer(true);
+        certificate_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUGetSignerInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
-        info_pass.GetPointer(), certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
+      int error_code = EUGetSignerInfo(sign_index, text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(),
+        info_buffer.GetPointer(), certificate_buffer.GetPointer(), certificate_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       // The record is built from the pointer the library stored in the slot, before the finally
       // block frees the native certificate info.
-      signer_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
+      signer_info = new DetailedRecord(info_buffer.ReadStoredPointer(false));
       if (certificate != null) {
-        certificate = certificate_pass.ReadBytes();
+        certificate = certificate_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -1007,12 +1007,12 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
       // Freed through ReleaseBuffer, not Dispose, so the library releases the certificate info
       // it allocated.
-      ReleaseBuffer(info_pass, IntPtr.Zero);
-      if (certificate_pass != null) certificate_pass.Dispose();
+      ReleaseBuffer(info_buffer, IntPtr.Zero);
+      if (certificate_buffer != null) certificate_buffer.Dispose();
     }
   }
 
@@ -1021,44 +1021,44 @@ public sealed partial class NativeInterop {
   /// unlike the optional form above.
   /// </summary>
   private static int CreateValueHandleOutBytes(int sign_index, string text, byte[] data, out DetailedRecord certificate_info, out byte[] certificate) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer info_pass = null;
-    NativeBuffer certificate_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer info_buffer = null;
+    NativeBuffer certificate_buffer = null;
     certificate_info = default(DetailedRecord);
     certificate = null;
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
-      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
-      certificate_pass = new NativeBuffer(true);
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
+      info_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_buffer.GetPointer(), IntPtr.Zero);
+      certificate_buffer = new NativeBuffer(true);
 
       if (text != null) {
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUGetCertificateFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
-        info_pass.GetPointer(), certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
+      int error_code = EUGetCertificateFromSignedData(sign_index, text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(),
+        info_buffer.GetPointer(), certificate_buffer.GetPointer(), certificate_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
-      certificate_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
-      certificate = certificate_pass.ReadBytes();
+      certificate_info = new DetailedRecord(info_buffer.ReadStoredPointer(false));
+      certificate = certificate_buffer.ReadBytes();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
-      ReleaseBuffer(info_pass, IntPtr.Zero);
-      if (certificate_pass != null) certificate_pass.Dispose();
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
+      ReleaseBuffer(info_buffer, IntPtr.Zero);
+      if (certificate_buffer != null) certificate_buffer.Dispose();
     }
   }
 
@@ -1088,37 +1088,37 @@ public sealed partial class NativeInterop {
   /// in the finally block after the Descriptor has been built.
   /// </summary>
   private static int CreateIntHandle(int sign_index, string text, byte[] data, out Descriptor time_info) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer info_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer info_buffer = null;
     time_info = default(Descriptor);
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
-      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
+      info_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_buffer.GetPointer(), IntPtr.Zero);
 
       if (text != null) {
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
-      int error_code = EUGetSignTimeInfo(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(), info_pass.GetPointer());
+      int error_code = EUGetSignTimeInfo(sign_index, text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(), info_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      time_info = new Descriptor(info_pass.ReadStoredPointer(false));
+      time_info = new Descriptor(info_buffer.ReadStoredPointer(false));
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
-      ReleaseNativeBuffer(info_pass);
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
+      ReleaseNativeBuffer(info_buffer);
     }
   }
 
@@ -1126,27 +1126,27 @@ public sealed partial class NativeInterop {
   /// Counts the signatures in a signed file.
   /// </summary>
   private static int QueryIntByString(string file_name, out int count) {
-    NativeBuffer file_pass = null;
-    NativeBuffer count_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer count_buffer = null;
     count = 0;
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      count_pass = new NativeBuffer(NativeBuffer.DwordSize);
+      file_buffer = new NativeBuffer(file_name);
+      count_buffer = new NativeBuffer(NativeBuffer.DwordSize);
 
-      int error_code = EUGetFileSignsCount(file_pass.GetPointer(), count_pass.GetPointer());
+      int error_code = EUGetFileSignsCount(file_buffer.GetPointer(), count_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      count = count_pass.ReadDword();
+      count = count_buffer.ReadDword();
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      if (count_pass != null) count_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (count_buffer != null) count_buffer.Dispose();
     }
   }
 
@@ -1154,31 +1154,31 @@ public sealed partial class NativeInterop {
   /// Gets the signer certificate at sign_index from a signed file, in the form the caller chose.
   /// </summary>
   private static int ExchangeStringAndBytesWithCode(int sign_index, string file_name, ref string certificate_text, ref byte[] certificate) {
-    NativeBuffer file_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      file_buffer = new NativeBuffer(file_name);
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (certificate_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (certificate != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUGetFileSigner(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
-        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUGetFileSigner(sign_index, file_buffer.GetPointer(), text_out_buffer.GetPointer(),
+        bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (certificate_text != null) {
-        certificate_text = text_out_pass.ReadString();
+        certificate_text = text_out_buffer.ReadString();
       } else if (certificate != null) {
-        certificate = bytes_out_pass.ReadBytes();
+        certificate = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -1186,9 +1186,9 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -1197,30 +1197,30 @@ public sealed partial class NativeInterop {
   /// non-null.
   /// </summary>
   private static int CreateValueHandleRefBytes(int sign_index, string file_name, out DetailedRecord signer_info, ref byte[] certificate) {
-    NativeBuffer file_pass = null;
-    NativeBuffer info_pass = null;
-    NativeBuffer certificate_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer info_buffer = null;
+    NativeBuffer certificate_buffer = null;
     signer_info = default(DetailedRecord);
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
-      certificate_pass = new NativeBuffer();
+      file_buffer = new NativeBuffer(file_name);
+      info_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_buffer.GetPointer(), IntPtr.Zero);
+      certificate_buffer = new NativeBuffer();
 
       if (certificate != null) {
-        certificate_pass = new NativeBuffer(true);
+        certificate_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUGetFileSignerInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer(),
-        certificate_pass.GetPointer(), certificate_pass.GetSizePointer());
+      int error_code = EUGetFileSignerInfo(sign_index, file_buffer.GetPointer(), info_buffer.GetPointer(),
+        certificate_buffer.GetPointer(), certificate_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
-      signer_info = new DetailedRecord(info_pass.ReadStoredPointer(false));
+      signer_info = new DetailedRecord(info_buffer.ReadStoredPointer(false));
       if (certificate != null) {
-        certificate = certificate_pass.ReadBytes();
+        certificate = certificate_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -1228,9 +1228,9 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      ReleaseBuffer(info_pass, IntPtr.Zero);
-      if (certificate_pass != null) certificate_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      ReleaseBuffer(info_buffer, IntPtr.Zero);
+      if (certificate_buffer != null) certificate_buffer.Dispose();
     }
   }
 
@@ -1238,28 +1238,28 @@ public sealed partial class NativeInterop {
   /// Gets the signing time details at sign_index from a signed file.
   /// </summary>
   private static int CreateIntHandleByString(int sign_index, string file_name, out Descriptor time_info) {
-    NativeBuffer file_pass = null;
-    NativeBuffer info_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer info_buffer = null;
     time_info = default(Descriptor);
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      info_pass = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
-      Marshal.WriteIntPtr(info_pass.GetPointer(), IntPtr.Zero);
+      file_buffer = new NativeBuffer(file_name);
+      info_buffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
+      Marshal.WriteIntPtr(info_buffer.GetPointer(), IntPtr.Zero);
 
-      int error_code = EUGetFileSignTimeInfo(sign_index, file_pass.GetPointer(), info_pass.GetPointer());
+      int error_code = EUGetFileSignTimeInfo(sign_index, file_buffer.GetPointer(), info_buffer.GetPointer());
       if (error_code != 0) {
         return error_code;
       }
-      time_info = new Descriptor(info_pass.ReadStoredPointer(false));
+      time_info = new Descriptor(info_buffer.ReadStoredPointer(false));
       return 0;
     } catch (NativeException exception_raised) {
       return exception_raised.GetErrorCode();
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      ReleaseNativeBuffer(info_pass);
+      if (file_buffer != null) file_buffer.Dispose();
+      ReleaseNativeBuffer(info_buffer);
     }
   }
 
@@ -1268,39 +1268,39 @@ public sealed partial class NativeInterop {
   /// caller chose.
   /// </summary>
   private static int ProbeStringAndBytesWithCode(int sign_index, string text, byte[] data, ref string hash_text, ref byte[] hash) {
-    NativeBuffer text_pass = null;
-    NativeBuffer data_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer text_buffer = null;
+    NativeBuffer data_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      text_pass = new NativeBuffer();
-      data_pass = new NativeBuffer();
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      text_buffer = new NativeBuffer();
+      data_buffer = new NativeBuffer();
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (text != null) {
-        text_pass = new NativeBuffer(text);
+        text_buffer = new NativeBuffer(text);
       } else if (data != null) {
-        data_pass = new NativeBuffer(data);
+        data_buffer = new NativeBuffer(data);
       }
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUGetDataHashFromSignedData(sign_index, text_pass.GetPointer(), data_pass.GetPointer(), data_pass.GetSize(),
-        text_out_pass.GetPointer(), bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUGetDataHashFromSignedData(sign_index, text_buffer.GetPointer(), data_buffer.GetPointer(), data_buffer.GetSize(),
+        text_out_buffer.GetPointer(), bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -1308,10 +1308,10 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (text_pass != null) text_pass.Dispose();
-      if (data_pass != null) data_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (text_buffer != null) text_buffer.Dispose();
+      if (data_buffer != null) data_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 
@@ -1319,31 +1319,31 @@ public sealed partial class NativeInterop {
   /// Reads the data hash stored in the signature at sign_index of a signed file.
   /// </summary>
   private static int ProbeStringRefBytesWithCode(int sign_index, string file_name, ref string hash_text, ref byte[] hash) {
-    NativeBuffer file_pass = null;
-    NativeBuffer text_out_pass = null;
-    NativeBuffer bytes_out_pass = null;
+    NativeBuffer file_buffer = null;
+    NativeBuffer text_out_buffer = null;
+    NativeBuffer bytes_out_buffer = null;
 
     try {
-      file_pass = new NativeBuffer(file_name);
-      text_out_pass = new NativeBuffer();
-      bytes_out_pass = new NativeBuffer();
+      file_buffer = new NativeBuffer(file_name);
+      text_out_buffer = new NativeBuffer();
+      bytes_out_buffer = new NativeBuffer();
 
       if (hash_text != null) {
-        text_out_pass = new NativeBuffer(false);
+        text_out_buffer = new NativeBuffer(false);
       } else if (hash != null) {
-        bytes_out_pass = new NativeBuffer(true);
+        bytes_out_buffer = new NativeBuffer(true);
       }
 
-      int error_code = EUGetDataHashFromSignedFile(sign_index, file_pass.GetPointer(), text_out_pass.GetPointer(),
-        bytes_out_pass.GetPointer(), bytes_out_pass.GetSizePointer());
+      int error_code = EUGetDataHashFromSignedFile(sign_index, file_buffer.GetPointer(), text_out_buffer.GetPointer(),
+        bytes_out_buffer.GetPointer(), bytes_out_buffer.GetSizePointer());
       if (error_code != 0) {
         return error_code;
       }
 
       if (hash_text != null) {
-        hash_text = text_out_pass.ReadString();
+        hash_text = text_out_buffer.ReadString();
       } else if (hash != null) {
-        hash = bytes_out_pass.ReadBytes();
+        hash = bytes_out_buffer.ReadBytes();
       }
       return 0;
     } catch (NativeException exception_raised) {
@@ -1351,9 +1351,9 @@ public sealed partial class NativeInterop {
     } catch (Exception) {
       return 65535;
     } finally {
-      if (file_pass != null) file_pass.Dispose();
-      if (text_out_pass != null) text_out_pass.Dispose();
-      if (bytes_out_pass != null) bytes_out_pass.Dispose();
+      if (file_buffer != null) file_buffer.Dispose();
+      if (text_out_buffer != null) text_out_buffer.Dispose();
+      if (bytes_out_buffer != null) bytes_out_buffer.Dispose();
     }
   }
 }
