@@ -19,8 +19,8 @@ public sealed partial class NativeInterop {
       old_password_buffer = new NativeBuffer(old_password, true);
       new_password_buffer = new NativeBuffer(new_password, true);
 
-      // Key name and both passwords go through NativeBuffer's string-with-flag constructor, while
-      // the media goes through its ContextData constructor.
+      // Key name and both passwords go through NativeBuffer's string constructor with secret set,
+      // while the media goes through its ContextData constructor.
       int error_code = EUCtxChangeNamedPrivateKeyPassword(context, media_buffer.GetPointer(), name_buffer.GetPointer(),
         old_password_buffer.GetPointer(), new_password_buffer.GetPointer());
       if (error_code != 0) {
@@ -127,7 +127,7 @@ public sealed partial class NativeInterop {
       text_out_buffer = new NativeBuffer();
       bytes_out_buffer = new NativeBuffer();
 
-      // Text goes in without the flag that the key-name and password strings use.
+      // Text goes in with secret unset, unlike the key-name and password strings.
       if (text != null) {
         input_buffer = new NativeBuffer(text, false);
       } else if (data != null) {
@@ -166,8 +166,8 @@ public sealed partial class NativeInterop {
   }
 
   /// <summary>
-  /// Adds a block of text or bytes to the library's own pending hash, with no handle. This works
-  /// only between the non-context begin and end calls.
+  /// Adds a block of text or bytes to the library's own pending hash, with no handle. The first
+  /// block starts the hash unless a begin call already did; ProbeRefStringOrBytes ends it.
   /// </summary>
   private static int ProbeStringOrBytes(string text, byte[] data) {
     NativeBuffer input_buffer = null;
@@ -734,7 +734,7 @@ public sealed partial class NativeInterop {
   }
 
   /// <summary>
-  /// Uses the global free routine, with no context.
+  /// Frees a sign-info buffer through the global free routine, with no context.
   /// </summary>
   private static void ReleaseBufferDefault(NativeBuffer buffer) {
     ReleaseBuffer2(buffer, IntPtr.Zero);
