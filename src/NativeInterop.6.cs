@@ -108,9 +108,8 @@ public sealed partial class NativeInterop
 			dataBuffer = new NativeBuffer();
 			infoBuffer = new NativeBuffer(164);
 
-			// The native call reads the first 32-bit field of the 164-byte info block before
-			// filling it, so it must start at zero; without this write it would see whatever the
-			// allocation left there.
+			// The first 32-bit field of the 164-byte info block says whether the library filled
+			// it, and NativeResult and the free routine both check it, so it starts at zero.
 			Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
 			if (dataText != null)
 			{
@@ -385,8 +384,8 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Feeds one chunk of data into a signing session that EUSignData's begin step opened in the
-	/// library; it must come after that begin and before ExecuteInPlace finishes the session.
+	/// Feeds one chunk of data into the library's chunked signing session; the first chunk opens the
+	/// session and ExecuteInPlace finishes it.
 	/// </summary>
 	private static int ExecuteFromInput(string dataText, byte[] dataBytes)
 	{
@@ -688,8 +687,8 @@ public sealed partial class NativeInterop
 
 	/// <summary>
 	/// Signs the file named fileName into signedFileName; external is passed to the library as 1 or
-	/// 0. Both names are marshalled without a null check, so a null name fails inside NativeBuffer
-	/// and is reported as a return code.
+	/// 0. Both names are marshalled without a null check, so a null name reaches the library as a
+	/// null pointer and comes back as the library's return code.
 	/// </summary>
 	private static int CallWithTwoStrings(string fileName, string signedFileName, bool external)
 	{
