@@ -826,30 +826,30 @@ public sealed partial class NativeInterop
 
   /// <summary>
   /// Creates a signature with no signers. Optional bytes are sent when given, or the empty buffer's
-  /// pointer and length otherwise. Output follows the same o/oo request rule.
+  /// pointer and length otherwise. Output follows the same outText/outData request rule.
   /// </summary>
-  private static int ReadTextAndBytes(byte[] b, ref string o, ref byte[] oo)
+  private static int ReadTextAndBytes(byte[] data, ref string outText, ref byte[] outData)
   {
-    NativeBuffer bBuf = null;
-    NativeBuffer oBuf = null;
-    NativeBuffer ooBuf = null;
+    NativeBuffer dataBuf = null;
+    NativeBuffer outTextBuf = null;
+    NativeBuffer outDataBuf = null;
     try
     {
-      bBuf = new NativeBuffer();
-      if (b != null)
-        bBuf = new NativeBuffer(b);
-      oBuf = new NativeBuffer();
-      ooBuf = new NativeBuffer();
-      if (o != null)
-        oBuf = new NativeBuffer(false);
-      else if (oo != null)
-        ooBuf = new NativeBuffer(true);
-      int err = EUCreateEmptySign(bBuf.GetPointer(), bBuf.GetLength(), oBuf.GetPointer(), ooBuf.GetPointer(), ooBuf.GetSizePointer());
+      dataBuf = new NativeBuffer();
+      if (data != null)
+        dataBuf = new NativeBuffer(data);
+      outTextBuf = new NativeBuffer();
+      outDataBuf = new NativeBuffer();
+      if (outText != null)
+        outTextBuf = new NativeBuffer(false);
+      else if (outData != null)
+        outDataBuf = new NativeBuffer(true);
+      int err = EUCreateEmptySign(dataBuf.GetPointer(), dataBuf.GetLength(), outTextBuf.GetPointer(), outDataBuf.GetPointer(), outDataBuf.GetSizePointer());
       if (err != 0) return err;
-      if (o != null)
-        o = oBuf.ReadString();
-      else if (oo != null)
-        oo = ooBuf.ReadBytes();
+      if (outText != null)
+        outText = outTextBuf.ReadString();
+      else if (outData != null)
+        outData = outDataBuf.ReadBytes();
       return 0;
     }
     catch (NativeException e)
@@ -862,34 +862,34 @@ public sealed partial class NativeInterop
     }
     finally
     {
-      if (bBuf != null) bBuf.Dispose();
-      if (oBuf != null) oBuf.Dispose();
-      if (ooBuf != null) ooBuf.Dispose();
+      if (dataBuf != null) dataBuf.Dispose();
+      if (outTextBuf != null) outTextBuf.Dispose();
+      if (outDataBuf != null) outDataBuf.Dispose();
     }
   }
 
   /// <summary>
-  /// Begins creating a signer from two byte inputs. Both results are always returned as bytes, and
-  /// both out arrays stay null on failure.
+  /// Begins creating a signer from a certificate and a hash. The signer and the bytes its signature
+  /// must cover are always returned as bytes, and both out arrays stay null on failure.
   /// </summary>
-  private static int ProcessBytePairOut(byte[] b, byte[] bb, out byte[] o, out byte[] oo)
+  private static int ProcessBytePairOut(byte[] certificate, byte[] hash, out byte[] signer, out byte[] toSign)
   {
-    NativeBuffer bBuf = null;
-    NativeBuffer bbBuf = null;
-    NativeBuffer oBuf = null;
-    NativeBuffer ooBuf = null;
-    o = null;
-    oo = null;
+    NativeBuffer certificateBuf = null;
+    NativeBuffer hashBuf = null;
+    NativeBuffer signerBuf = null;
+    NativeBuffer toSignBuf = null;
+    signer = null;
+    toSign = null;
     try
     {
-      bBuf = new NativeBuffer(b);
-      bbBuf = new NativeBuffer(bb);
-      oBuf = new NativeBuffer(true);
-      ooBuf = new NativeBuffer(true);
-      int err = EUCreateSignerBegin(bBuf.GetPointer(), bBuf.GetLength(), bbBuf.GetPointer(), bbBuf.GetLength(), oBuf.GetPointer(), oBuf.GetSizePointer(), ooBuf.GetPointer(), ooBuf.GetSizePointer());
+      certificateBuf = new NativeBuffer(certificate);
+      hashBuf = new NativeBuffer(hash);
+      signerBuf = new NativeBuffer(true);
+      toSignBuf = new NativeBuffer(true);
+      int err = EUCreateSignerBegin(certificateBuf.GetPointer(), certificateBuf.GetLength(), hashBuf.GetPointer(), hashBuf.GetLength(), signerBuf.GetPointer(), signerBuf.GetSizePointer(), toSignBuf.GetPointer(), toSignBuf.GetSizePointer());
       if (err != 0) return err;
-      o = oBuf.ReadBytes();
-      oo = ooBuf.ReadBytes();
+      signer = signerBuf.ReadBytes();
+      toSign = toSignBuf.ReadBytes();
       return 0;
     }
     catch (NativeException e)
@@ -902,34 +902,34 @@ public sealed partial class NativeInterop
     }
     finally
     {
-      if (bBuf != null) bBuf.Dispose();
-      if (bbBuf != null) bbBuf.Dispose();
-      if (oBuf != null) oBuf.Dispose();
-      if (ooBuf != null) ooBuf.Dispose();
+      if (certificateBuf != null) certificateBuf.Dispose();
+      if (hashBuf != null) hashBuf.Dispose();
+      if (signerBuf != null) signerBuf.Dispose();
+      if (toSignBuf != null) toSignBuf.Dispose();
     }
   }
 
   /// <summary>
   /// Like ProcessBytePairOut, but with two extra switches, each passed as 1 or 0.
   /// </summary>
-  private static int ProcessBytePairFlags(byte[] b, byte[] bb, bool o, bool oo, out byte[] c, out byte[] cc)
+  private static int ProcessBytePairFlags(byte[] certificate, byte[] input, bool hashGiven, bool addCertificate, out byte[] signer, out byte[] toSign)
   {
-    NativeBuffer bBuf = null;
-    NativeBuffer bbBuf = null;
-    NativeBuffer cBuf = null;
-    NativeBuffer ccBuf = null;
-    c = null;
-    cc = null;
+    NativeBuffer certificateBuf = null;
+    NativeBuffer inputBuf = null;
+    NativeBuffer signerBuf = null;
+    NativeBuffer toSignBuf = null;
+    signer = null;
+    toSign = null;
     try
     {
-      bBuf = new NativeBuffer(b);
-      bbBuf = new NativeBuffer(bb);
-      cBuf = new NativeBuffer(true);
-      ccBuf = new NativeBuffer(true);
-      int err = EUCreateSignerBeginEx(bBuf.GetPointer(), bBuf.GetLength(), bbBuf.GetPointer(), bbBuf.GetLength(), o ? 1 : 0, oo ? 1 : 0, cBuf.GetPointer(), cBuf.GetSizePointer(), ccBuf.GetPointer(), ccBuf.GetSizePointer());
+      certificateBuf = new NativeBuffer(certificate);
+      inputBuf = new NativeBuffer(input);
+      signerBuf = new NativeBuffer(true);
+      toSignBuf = new NativeBuffer(true);
+      int err = EUCreateSignerBeginEx(certificateBuf.GetPointer(), certificateBuf.GetLength(), inputBuf.GetPointer(), inputBuf.GetLength(), hashGiven ? 1 : 0, addCertificate ? 1 : 0, signerBuf.GetPointer(), signerBuf.GetSizePointer(), toSignBuf.GetPointer(), toSignBuf.GetSizePointer());
       if (err != 0) return err;
-      c = cBuf.ReadBytes();
-      cc = ccBuf.ReadBytes();
+      signer = signerBuf.ReadBytes();
+      toSign = toSignBuf.ReadBytes();
       return 0;
     }
     catch (NativeException e)
@@ -942,31 +942,31 @@ public sealed partial class NativeInterop
     }
     finally
     {
-      if (bBuf != null) bBuf.Dispose();
-      if (bbBuf != null) bbBuf.Dispose();
-      if (cBuf != null) cBuf.Dispose();
-      if (ccBuf != null) ccBuf.Dispose();
+      if (certificateBuf != null) certificateBuf.Dispose();
+      if (inputBuf != null) inputBuf.Dispose();
+      if (signerBuf != null) signerBuf.Dispose();
+      if (toSignBuf != null) toSignBuf.Dispose();
     }
   }
 
   /// <summary>
-  /// Finishes creating a signer from the given bytes and returns the resulting bytes. o stays null
-  /// on error.
+  /// Finishes a signer begun by ProcessBytePairOut with its sign value and returns the finished
+  /// signer as bytes. output stays null on error.
   /// </summary>
-  private static int ProcessBytesOut(byte[] b, byte[] s, out byte[] o)
+  private static int ProcessBytesOut(byte[] signer, byte[] signValue, out byte[] output)
   {
-    NativeBuffer bBuf = null;
-    NativeBuffer sBuf = null;
-    NativeBuffer oBuf = null;
-    o = null;
+    NativeBuffer signerBuf = null;
+    NativeBuffer signValueBuf = null;
+    NativeBuffer outputBuf = null;
+    output = null;
     try
     {
-      bBuf = new NativeBuffer(b);
-      sBuf = new NativeBuffer(s);
-      oBuf = new NativeBuffer(true);
-      int err = EUCreateSignerEnd(bBuf.GetPointer(), bBuf.GetLength(), sBuf.GetPointer(), sBuf.GetLength(), oBuf.GetPointer(), oBuf.GetSizePointer());
+      signerBuf = new NativeBuffer(signer);
+      signValueBuf = new NativeBuffer(signValue);
+      outputBuf = new NativeBuffer(true);
+      int err = EUCreateSignerEnd(signerBuf.GetPointer(), signerBuf.GetLength(), signValueBuf.GetPointer(), signValueBuf.GetLength(), outputBuf.GetPointer(), outputBuf.GetSizePointer());
       if (err != 0) return err;
-      o = oBuf.ReadBytes();
+      output = outputBuf.ReadBytes();
       return 0;
     }
     catch (NativeException e)
@@ -979,9 +979,9 @@ public sealed partial class NativeInterop
     }
     finally
     {
-      if (bBuf != null) bBuf.Dispose();
-      if (sBuf != null) sBuf.Dispose();
-      if (oBuf != null) oBuf.Dispose();
+      if (signerBuf != null) signerBuf.Dispose();
+      if (signValueBuf != null) signValueBuf.Dispose();
+      if (outputBuf != null) outputBuf.Dispose();
     }
   }
 
