@@ -1,18 +1,5 @@
 using System;
-using System.Collections.Concurrent;
-using System.Data.SQLite;
-using System.IO.Pipes;
-using System.Net.NetworkInformation;
-using System.Net.Sockets;
-using System.Runtime;
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
-using System.Runtime.Versioning;
-using System.Security;
-using System.Security.Cryptography;
-using System.Security.Principal;
-using System.ServiceProcess;
-using System.Xml.XPath;
 
 public sealed partial class NativeInterop
 {
