@@ -47,10 +47,10 @@ public sealed partial class NativeInterop
 			{
 				outDataBuffer = new NativeBuffer(true);
 			}
-			int num = EUAppendValidationDataToSignerEx(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), extraBuffer.GetPointer(), extraBuffer.GetSize(), index, outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUAppendValidationDataToSignerEx(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), extraBuffer.GetPointer(), extraBuffer.GetSize(), index, outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (outText != null)
 			{
@@ -133,10 +133,10 @@ public sealed partial class NativeInterop
 			{
 				outDataBuffer = new NativeBuffer(true);
 			}
-			int num = EUAppendSignerUnsignedAttribute(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), nameBuffer.GetPointer(), valueBuffer.GetPointer(), valueBuffer.GetSize(), outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUAppendSignerUnsignedAttribute(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), nameBuffer.GetPointer(), valueBuffer.GetPointer(), valueBuffer.GetSize(), outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (outText != null)
 			{
@@ -202,10 +202,10 @@ public sealed partial class NativeInterop
 			NativeBuffer.AllocateArrays(chunks, ref pointers, ref sizes);
 			firstBuffer = new NativeBuffer(true);
 			secondBuffer = new NativeBuffer(true);
-			int num = EUCreateRevocationInfoAttributes(mode, chunks.Length, pointers, sizes, firstBuffer.GetPointer(), firstBuffer.GetSizePointer(), secondBuffer.GetPointer(), secondBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCreateRevocationInfoAttributes(mode, chunks.Length, pointers, sizes, firstBuffer.GetPointer(), firstBuffer.GetSizePointer(), secondBuffer.GetPointer(), secondBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			first = firstBuffer.ToBytes();
 			second = secondBuffer.ToBytes();
@@ -251,10 +251,10 @@ public sealed partial class NativeInterop
 			NativeBuffer.AllocateArrays(chunks, ref pointers, ref sizes);
 			firstBuffer = new NativeBuffer(true);
 			secondBuffer = new NativeBuffer(true);
-			int num = EUCreateCACertificateInfoAttributes(chunks.Length, pointers, sizes, firstBuffer.GetPointer(), firstBuffer.GetSizePointer(), secondBuffer.GetPointer(), secondBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCreateCACertificateInfoAttributes(chunks.Length, pointers, sizes, firstBuffer.GetPointer(), firstBuffer.GetSizePointer(), secondBuffer.GetPointer(), secondBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			first = firstBuffer.ToBytes();
 			second = secondBuffer.ToBytes();
@@ -305,10 +305,10 @@ public sealed partial class NativeInterop
 			// The current handle is stored in a pointer-sized slot, because the native call takes
 			// the address of the handle and may replace it.
 			Marshal.WriteIntPtr(handleBuffer.GetPointer(), handle);
-			int num = EUSignDataContinueCtx(handleBuffer.GetPointer(), inputBuffer.GetPointer(), inputBuffer.GetSize());
-			if (num != 0)
+			int err = EUSignDataContinueCtx(handleBuffer.GetPointer(), inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			// An existing context keeps its handle even if the slot changed; only a newly created
 			// one is read back.
@@ -359,10 +359,10 @@ public sealed partial class NativeInterop
 			{
 				dataBuffer = new NativeBuffer(true);
 			}
-			int num = EUSignDataEndCtx(handle, flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUSignDataEndCtx(handle, flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (text != null)
 			{
@@ -418,10 +418,10 @@ public sealed partial class NativeInterop
 			{
 				dataBuffer = new NativeBuffer(data);
 			}
-			int num = EUVerifyDataBeginCtx(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), handleBuffer.GetPointer());
-			if (num != 0)
+			int err = EUVerifyDataBeginCtx(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), handleBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			handle = handleBuffer.ReadPointer();
 		}
@@ -469,10 +469,10 @@ public sealed partial class NativeInterop
 			{
 				inputBuffer = new NativeBuffer(data);
 			}
-			int num = EUVerifyDataContinueCtx(handle, inputBuffer.GetPointer(), inputBuffer.GetSize());
-			if (num != 0)
+			int err = EUVerifyDataContinueCtx(handle, inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 		}
 		catch (NativeException ex)
@@ -510,10 +510,10 @@ public sealed partial class NativeInterop
 			infoBuffer = new NativeBuffer(164);
 			// Zeroes the first int so the native side sees a cleared record before it fills it in.
 			Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
-			int num = EUVerifyDataEndCtx(handle, infoBuffer.GetPointer());
-			if (num != 0)
+			int err = EUVerifyDataEndCtx(handle, infoBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			result = new NativeResult(infoBuffer);
 			// Ownership passes to result once it holds the buffer. Clearing the local stops
@@ -574,10 +574,10 @@ public sealed partial class NativeInterop
 			{
 				outDataBuffer = new NativeBuffer(true);
 			}
-			int num = EUSignHashRSA(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUSignHashRSA(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (outText != null)
 			{
@@ -647,10 +647,10 @@ public sealed partial class NativeInterop
 			{
 				outDataBuffer = new NativeBuffer(true);
 			}
-			int num = EUSignDataRSA(inputBuffer.GetPointer(), inputBuffer.GetSize(), first ? 1 : 0, second ? 1 : 0, outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUSignDataRSA(inputBuffer.GetPointer(), inputBuffer.GetSize(), first ? 1 : 0, second ? 1 : 0, outTextBuffer.GetPointer(), outDataBuffer.GetPointer(), outDataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (outText != null)
 			{
@@ -705,10 +705,10 @@ public sealed partial class NativeInterop
 			{
 				inputBuffer = new NativeBuffer(data);
 			}
-			int num = EUSignDataRSAContinue(inputBuffer.GetPointer(), inputBuffer.GetSize());
-			if (num != 0)
+			int err = EUSignDataRSAContinue(inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 		}
 		catch (NativeException ex)
@@ -749,10 +749,10 @@ public sealed partial class NativeInterop
 			{
 				dataBuffer = new NativeBuffer(true);
 			}
-			int num = EUSignDataRSAEnd(flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUSignDataRSAEnd(flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (text != null)
 			{
@@ -806,10 +806,10 @@ public sealed partial class NativeInterop
 				inputBuffer = new NativeBuffer(data);
 			}
 			Marshal.WriteIntPtr(handleBuffer.GetPointer(), handle);
-			int num = EUSignDataRSAContinueCtx(handleBuffer.GetPointer(), inputBuffer.GetPointer(), inputBuffer.GetSize());
-			if (num != 0)
+			int err = EUSignDataRSAContinueCtx(handleBuffer.GetPointer(), inputBuffer.GetPointer(), inputBuffer.GetSize());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (handle == IntPtr.Zero)
 			{
@@ -854,10 +854,10 @@ public sealed partial class NativeInterop
 			{
 				dataBuffer = new NativeBuffer(true);
 			}
-			int num = EUSignDataRSAEndCtx(handle, flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUSignDataRSAEndCtx(handle, flag ? 1 : 0, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			if (text != null)
 			{
@@ -902,10 +902,10 @@ public sealed partial class NativeInterop
 		{
 			fileNameBuffer = new NativeBuffer(fileName);
 			outFileNameBuffer = new NativeBuffer(outFileName);
-			int num = EUSignFileRSA(fileNameBuffer.GetPointer(), outFileNameBuffer.GetPointer(), flag ? 1 : 0);
-			if (num != 0)
+			int err = EUSignFileRSA(fileNameBuffer.GetPointer(), outFileNameBuffer.GetPointer(), flag ? 1 : 0);
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 		}
 		catch (NativeException ex)
@@ -954,10 +954,10 @@ public sealed partial class NativeInterop
 				dataBuffer = new NativeBuffer(data);
 			}
 			Marshal.WriteInt32(flagBuffer.GetPointer(), 0);
-			int num = EUIsOldFormatSign(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), flagBuffer.GetPointer());
-			if (num != 0)
+			int err = EUIsOldFormatSign(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSize(), flagBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			value = flagBuffer.ReadBool();
 		}
@@ -1000,10 +1000,10 @@ public sealed partial class NativeInterop
 			fileNameBuffer = new NativeBuffer(fileName);
 			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
 			Marshal.WriteInt32(flagBuffer.GetPointer(), 0);
-			int num = EUIsOldFormatSignFile(fileNameBuffer.GetPointer(), flagBuffer.GetPointer());
-			if (num != 0)
+			int err = EUIsOldFormatSignFile(fileNameBuffer.GetPointer(), flagBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			value = flagBuffer.ReadBool();
 		}
@@ -1044,10 +1044,10 @@ public sealed partial class NativeInterop
 			// Context-bound output buffer: the size pointer is filled in by the native call, and
 			// the bytes are copied out before Dispose in finally.
 			outputBuffer = new NativeBuffer(true, context);
-			int num = EUCtxGetSignValue(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCtxGetSignValue(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1085,10 +1085,10 @@ public sealed partial class NativeInterop
 		{
 			outputBuffer = new NativeBuffer(true, context);
 			// The bool is passed as 1 or 0 because the native parameter is an int.
-			int num = EUCtxSignHash(context, mode, hash, flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCtxSignHash(context, mode, hash, flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1121,25 +1121,25 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (text != null)
 			{
 				// A decoding failure returns ReadData's own code before any native buffer is
 				// created, so the finally block only has nulls to skip.
-				num = ReadData(text, out data);
-				if (num != 0)
+				err = ReadData(text, out data);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			// Data is wrapped directly, even when it is null, unlike the text/data methods that
 			// start from an empty buffer.
 			inputBuffer = new NativeBuffer(data);
 			outputBuffer = new NativeBuffer(true, context);
-			num = EUCtxSignHashValue(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxSignHashValue(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1182,10 +1182,10 @@ public sealed partial class NativeInterop
 				inputBuffer = new NativeBuffer(data);
 			}
 			outputBuffer = new NativeBuffer(true, context);
-			int num = EUCtxSignData(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), first ? 1 : 0, second ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCtxSignData(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), first ? 1 : 0, second ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1223,10 +1223,10 @@ public sealed partial class NativeInterop
 		{
 			fileNameBuffer = new NativeBuffer(fileName);
 			outFileNameBuffer = new NativeBuffer(outFileName);
-			int num = EUCtxSignFile(context, mode, fileNameBuffer.GetPointer(), first ? 1 : 0, second ? 1 : 0, outFileNameBuffer.GetPointer());
-			if (num != 0)
+			int err = EUCtxSignFile(context, mode, fileNameBuffer.GetPointer(), first ? 1 : 0, second ? 1 : 0, outFileNameBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 		}
 		catch (NativeException ex)
@@ -1262,21 +1262,21 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (text != null)
 			{
-				num = ReadData(text, out data);
-				if (num != 0)
+				err = ReadData(text, out data);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			inputBuffer = new NativeBuffer(data);
 			outputBuffer = new NativeBuffer(true, context);
-			num = EUCtxRawSignHash(context, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxRawSignHash(context, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1322,10 +1322,10 @@ public sealed partial class NativeInterop
 				inputBuffer = new NativeBuffer(data);
 			}
 			outputBuffer = new NativeBuffer(true, context);
-			int num = EUCtxRawSignData(context, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCtxRawSignData(context, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1362,23 +1362,23 @@ public sealed partial class NativeInterop
 		value = false;
 		try
 		{
-			int num;
+			int err;
 			if (text != null)
 			{
-				num = ReadData(text, out data);
-				if (num != 0)
+				err = ReadData(text, out data);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			inputBuffer = new NativeBuffer(data);
 			// A DWORD slot receives the native boolean; ReadBool turns it into a bool only after
 			// success.
 			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
-			num = EUCtxIsAlreadySigned(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flagBuffer.GetPointer());
-			if (num != 0)
+			err = EUCtxIsAlreadySigned(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flagBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			value = flagBuffer.ReadBool();
 		}
@@ -1413,10 +1413,10 @@ public sealed partial class NativeInterop
 		{
 			fileNameBuffer = new NativeBuffer(fileName);
 			flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
-			int num = EUCtxIsFileAlreadySigned(context, mode, fileNameBuffer.GetPointer(), flagBuffer.GetPointer());
-			if (num != 0)
+			int err = EUCtxIsFileAlreadySigned(context, mode, fileNameBuffer.GetPointer(), flagBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			value = flagBuffer.ReadBool();
 		}
@@ -1449,21 +1449,21 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (text != null)
 			{
-				num = ReadData(text, out data);
-				if (num != 0)
+				err = ReadData(text, out data);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			inputBuffer = new NativeBuffer(data);
 			outputBuffer = new NativeBuffer(true, context);
-			num = EUCtxAppendSignHash(context, mode, hash, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxAppendSignHash(context, mode, hash, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1501,30 +1501,30 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (hashText != null)
 			{
-				num = ReadData(hashText, out hash);
-				if (num != 0)
+				err = ReadData(hashText, out hash);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			if (signText != null)
 			{
-				num = ReadData(signText, out sign);
-				if (num != 0)
+				err = ReadData(signText, out sign);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			hashBuffer = new NativeBuffer(hash);
 			signBuffer = new NativeBuffer(sign);
 			outputBuffer = new NativeBuffer(true, context);
-			num = EUCtxAppendSignHashValue(context, mode, hashBuffer.GetPointer(), hashBuffer.GetSize(), signBuffer.GetPointer(), signBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxAppendSignHashValue(context, mode, hashBuffer.GetPointer(), hashBuffer.GetSize(), signBuffer.GetPointer(), signBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1566,13 +1566,13 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (signText != null)
 			{
-				num = ReadData(signText, out sign);
-				if (num != 0)
+				err = ReadData(signText, out sign);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			inputBuffer = new NativeBuffer();
@@ -1586,10 +1586,10 @@ public sealed partial class NativeInterop
 			{
 				inputBuffer = new NativeBuffer(data);
 			}
-			num = EUCtxAppendSign(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), signBuffer.GetPointer(), signBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxAppendSign(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), signBuffer.GetPointer(), signBuffer.GetSize(), flag ? 1 : 0, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1637,10 +1637,10 @@ public sealed partial class NativeInterop
 			{
 				fileNameBuffer = new NativeBuffer(fileName);
 			}
-			int num = EUCtxAppendSignFile(context, mode, fileNameBuffer.GetPointer(), signFileNameBuffer.GetPointer(), flag ? 1 : 0, outFileNameBuffer.GetPointer());
-			if (num != 0)
+			int err = EUCtxAppendSignFile(context, mode, fileNameBuffer.GetPointer(), signFileNameBuffer.GetPointer(), flag ? 1 : 0, outFileNameBuffer.GetPointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 		}
 		catch (NativeException ex)
@@ -1692,10 +1692,10 @@ public sealed partial class NativeInterop
 			{
 				inputBuffer = new NativeBuffer(data);
 			}
-			int num = EUCtxCreateEmptySign(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), certificateBuffer.GetPointer(), certificateBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			int err = EUCtxCreateEmptySign(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), certificateBuffer.GetPointer(), certificateBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1735,21 +1735,21 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (text != null)
 			{
-				num = ReadData(text, out data);
-				if (num != 0)
+				err = ReadData(text, out data);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			inputBuffer = new NativeBuffer(data);
 			outputBuffer = new NativeBuffer(true, context);
-			num = EUCtxCreateSigner(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxCreateSigner(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
@@ -1785,21 +1785,21 @@ public sealed partial class NativeInterop
 		output = null;
 		try
 		{
-			int num;
+			int err;
 			if (text != null)
 			{
-				num = ReadData(text, out data);
-				if (num != 0)
+				err = ReadData(text, out data);
+				if (err != 0)
 				{
-					return num;
+					return err;
 				}
 			}
 			inputBuffer = new NativeBuffer(data);
 			outputBuffer = new NativeBuffer(true, context);
-			num = EUCtxCreateSignerEx(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, option, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
-			if (num != 0)
+			err = EUCtxCreateSignerEx(context, mode, inputBuffer.GetPointer(), inputBuffer.GetSize(), flag ? 1 : 0, option, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+			if (err != 0)
 			{
-				return num;
+				return err;
 			}
 			output = outputBuffer.ToBytes();
 		}
