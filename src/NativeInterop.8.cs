@@ -452,8 +452,8 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Feeds more data into an open verification context; text is encoded without the flag-true
-	/// form used for names.
+	/// Feeds more data into an open verification context; text is wrapped without the secret flag,
+	/// so its block is not wiped on release.
 	/// </summary>
 	private static int CloseHandleText(IntPtr handle, string text, byte[] data)
 	{
@@ -1726,7 +1726,7 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Creates a signer from a hash value, with text decoded first as in SignHashValue.
+	/// Creates a signer from a hash value, with text decoded first as in TransformNamedData.
 	/// </summary>
 	private static int ResolveNamedBlock(IntPtr context, int mode, string text, byte[] data, out byte[] output)
 	{
