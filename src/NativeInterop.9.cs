@@ -8,94 +8,94 @@ public sealed partial class NativeInterop {
     /// the code carried by a NativeException, or 0xFFFF for any other exception. Outputs are always
     /// reset first, so a caller sees null or default on any failure.
     /// </summary>
-    private static int ProcessTwoPayloadsToOutput(IntPtr context, int mode, string firstText, byte[] firstData, byte[] secondData, string thirdText, byte[] thirdData, out byte[] output) {
-        NativeBuffer firstBuffer = null, thirdBuffer = null, secondBuffer = null;
+    private static int ProcessTwoPayloadsToOutput(IntPtr context, int mode, string signerText, byte[] signer, byte[] certificate, string signText, byte[] sign, out byte[] output) {
+        NativeBuffer signerBuffer = null, signBuffer = null, certificateBuffer = null;
         NativeBuffer outputBuffer = null;
         output = null;
         try {
             // When a text argument is given, ReadData replaces the byte array passed in, so the
             // text always wins over the bytes. It is read before any native buffer exists, so an
             // early return has nothing to release.
-            if (firstText != null) {
-                int firstTextResult = ReadData(firstText, out firstData);
-                if (firstTextResult != 0) return firstTextResult;
+            if (signerText != null) {
+                int signerTextResult = ReadData(signerText, out signer);
+                if (signerTextResult != 0) return signerTextResult;
             }
-            if (thirdText != null) {
-                int thirdTextResult = ReadData(thirdText, out thirdData);
-                if (thirdTextResult != 0) return thirdTextResult;
+            if (signText != null) {
+                int signTextResult = ReadData(signText, out sign);
+                if (signTextResult != 0) return signTextResult;
             }
             // The buffers are created in the order the finally block is prepared for. Any
             // constructor may throw, which is why each Dispose below is guarded by a null check.
-            firstBuffer = new NativeBuffer(firstData);
-            thirdBuffer = new NativeBuffer(thirdData);
-            secondBuffer = new NativeBuffer();
-            if (secondData != null) secondBuffer = new NativeBuffer(secondData);
+            signerBuffer = new NativeBuffer(signer);
+            signBuffer = new NativeBuffer(sign);
+            certificateBuffer = new NativeBuffer();
+            if (certificate != null) certificateBuffer = new NativeBuffer(certificate);
             // The output buffer is tied to the context, so the memory the library allocates for
             // the result is released through that same context on Dispose.
             outputBuffer = new NativeBuffer(true, context);
-            int result = EUCtxAppendSigner(context, mode, firstBuffer.GetPointer(), firstBuffer.GetLength(), secondBuffer.GetPointer(), secondBuffer.GetLength(), thirdBuffer.GetPointer(),
-                thirdBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int result = EUCtxAppendSigner(context, mode, signerBuffer.GetPointer(), signerBuffer.GetLength(), certificateBuffer.GetPointer(), certificateBuffer.GetLength(), signBuffer.GetPointer(),
+                signBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             // On a non-zero code, output stays null and the code is returned unchanged. Only 0
             // from the library leads to reading the result.
             if (result != 0) return result;
             output = outputBuffer.ReadBytes();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
-            if (firstBuffer != null) firstBuffer.Dispose();
-            if (thirdBuffer != null) thirdBuffer.Dispose();
-            if (secondBuffer != null) secondBuffer.Dispose();
+            if (signerBuffer != null) signerBuffer.Dispose();
+            if (signBuffer != null) signBuffer.Dispose();
+            if (certificateBuffer != null) certificateBuffer.Dispose();
             if (outputBuffer != null) outputBuffer.Dispose();
         }
         return 0;
     }
 
     /// <summary>
-    /// Creates an empty signed file through EUCtxCreateEmptySignFile. The file name and the
-    /// optional text are marshalled as strings with the true flag, and nothing is returned except
-    /// the code.
+    /// Creates an empty signed file through EUCtxCreateEmptySignFile. The signed file name and the
+    /// optional data file name are marshalled as strings with the true flag, and nothing is returned
+    /// except the code.
     /// </summary>
-    private static int ProcessPayloadWithName(IntPtr context, int mode, string text, byte[] data, string name) {
-        NativeBuffer textBuffer = null, dataBuffer = null, nameBuffer = null;
+    private static int ProcessPayloadWithName(IntPtr context, int mode, string dataFileName, byte[] certificate, string signedFileName) {
+        NativeBuffer dataFileNameBuffer = null, certificateBuffer = null, signedFileNameBuffer = null;
         try {
-            textBuffer = new NativeBuffer();
-            dataBuffer = new NativeBuffer(data);
-            nameBuffer = new NativeBuffer(name, true);
-            // A null text leaves the empty buffer in place, so the library receives that empty
-            // buffer's pointer for the text argument.
-            if (text != null) textBuffer = new NativeBuffer(text, true);
-            int result = EUCtxCreateEmptySignFile(context, mode, textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), nameBuffer.GetPointer());
+            dataFileNameBuffer = new NativeBuffer();
+            certificateBuffer = new NativeBuffer(certificate);
+            signedFileNameBuffer = new NativeBuffer(signedFileName, true);
+            // A null data file name leaves the empty buffer in place, so the library receives that
+            // empty buffer's pointer for the data file name argument.
+            if (dataFileName != null) dataFileNameBuffer = new NativeBuffer(dataFileName, true);
+            int result = EUCtxCreateEmptySignFile(context, mode, dataFileNameBuffer.GetPointer(), certificateBuffer.GetPointer(), certificateBuffer.GetLength(), signedFileNameBuffer.GetPointer());
             if (result != 0) return result;
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
-            if (textBuffer != null) textBuffer.Dispose();
-            if (dataBuffer != null) dataBuffer.Dispose();
-            if (nameBuffer != null) nameBuffer.Dispose();
+            if (dataFileNameBuffer != null) dataFileNameBuffer.Dispose();
+            if (certificateBuffer != null) certificateBuffer.Dispose();
+            if (signedFileNameBuffer != null) signedFileNameBuffer.Dispose();
         }
         return 0;
     }
 
     /// <summary>
-    /// Appends a signer to file-based data through EUCtxAppendSignerFile. extraData is optional,
+    /// Appends a signer to file-based data through EUCtxAppendSignerFile. certificate is optional,
     /// and both names are always marshalled, even when null.
     /// </summary>
-    private static int ProcessPayloadsWithNames(IntPtr context, int mode, string text, byte[] data, byte[] extraData, string firstName, string secondName) {
-        NativeBuffer dataBuffer = null, extraBuffer = null;
-        NativeBuffer firstNameBuffer = null, secondNameBuffer = null;
+    private static int ProcessPayloadsWithNames(IntPtr context, int mode, string signerText, byte[] signer, byte[] certificate, string dataFileName, string signedFileName) {
+        NativeBuffer signerBuffer = null, certificateBuffer = null;
+        NativeBuffer dataFileNameBuffer = null, signedFileNameBuffer = null;
         try {
-            if (text != null) {
-                int textResult = ReadData(text, out data);
-                if (textResult != 0) return textResult;
+            if (signerText != null) {
+                int signerTextResult = ReadData(signerText, out signer);
+                if (signerTextResult != 0) return signerTextResult;
             }
-            dataBuffer = new NativeBuffer(data);
-            extraBuffer = new NativeBuffer();
-            firstNameBuffer = new NativeBuffer(firstName, true);
-            secondNameBuffer = new NativeBuffer(secondName, true);
-            if (extraData != null) extraBuffer = new NativeBuffer(extraData);
-            int result = EUCtxAppendSignerFile(context, mode, dataBuffer.GetPointer(), dataBuffer.GetLength(), extraBuffer.GetPointer(), extraBuffer.GetLength(), firstNameBuffer.GetPointer(), secondNameBuffer.GetPointer());
+            signerBuffer = new NativeBuffer(signer);
+            certificateBuffer = new NativeBuffer();
+            dataFileNameBuffer = new NativeBuffer(dataFileName, true);
+            signedFileNameBuffer = new NativeBuffer(signedFileName, true);
+            if (certificate != null) certificateBuffer = new NativeBuffer(certificate);
+            int result = EUCtxAppendSignerFile(context, mode, signerBuffer.GetPointer(), signerBuffer.GetLength(), certificateBuffer.GetPointer(), certificateBuffer.GetLength(), dataFileNameBuffer.GetPointer(), signedFileNameBuffer.GetPointer());
             if (result != 0) return result;
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
-            if (dataBuffer != null) dataBuffer.Dispose();
-            if (extraBuffer != null) extraBuffer.Dispose();
-            if (firstNameBuffer != null) firstNameBuffer.Dispose();
-            if (secondNameBuffer != null) secondNameBuffer.Dispose();
+            if (signerBuffer != null) signerBuffer.Dispose();
+            if (certificateBuffer != null) certificateBuffer.Dispose();
+            if (dataFileNameBuffer != null) dataFileNameBuffer.Dispose();
+            if (signedFileNameBuffer != null) signedFileNameBuffer.Dispose();
         }
         return 0;
     }
@@ -284,7 +284,7 @@ public sealed partial class NativeInterop {
     /// handling.
     /// </summary>
     private static int ProcessNamedPayloadWithInfo(IntPtr context, int index, string fileName, out DetailedRecord info, out byte[] certificate) {
-        NativeBuffer certificateBuffer, nameBuffer = null, infoBuffer = null; certificateBuffer = nameBuffer = null; infoBuffer = null; info = default(DetailedRecord); certificate = null;
+        NativeBuffer certificateBuffer = null, nameBuffer = null, infoBuffer = null; info = default(DetailedRecord); certificate = null;
         try {
             nameBuffer = new NativeBuffer(fileName);
             infoBuffer = new NativeBuffer(Marshal.SizeOf(typeof(IntPtr)));
@@ -511,7 +511,7 @@ public sealed partial class NativeInterop {
     /// Verifies a signed file at index and writes its content to the output file name.
     /// </summary>
     private static int ProcessNamesToContext(IntPtr context, int index, string signedFileName, string outputFileName, out NativeResult info) {
-        NativeBuffer infoBuffer, signedNameBuffer = null, outputNameBuffer = null; infoBuffer = null;
+        NativeBuffer infoBuffer = null, signedNameBuffer = null, outputNameBuffer = null;
         info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
             signedNameBuffer = new NativeBuffer(signedFileName);
@@ -593,7 +593,7 @@ public sealed partial class NativeInterop {
     /// context, to match.
     /// </summary>
     private static int ProcessPayloadToInfoAndOutput(int index, byte[] data, out DetailedRecord info, out byte[] certificate) {
-        NativeBuffer certificateBuffer, dataBuffer = null, infoBuffer = null; certificateBuffer = null;
+        NativeBuffer certificateBuffer = null, dataBuffer = null, infoBuffer = null;
         info = default(DetailedRecord); certificate = null;
         try {
             dataBuffer = new NativeBuffer(data);
@@ -661,7 +661,7 @@ public sealed partial class NativeInterop {
     /// context.
     /// </summary>
     private static int ProcessBufferAndNameToOutput(byte[] data, string name, out byte[] output) {
-        NativeBuffer outputBuffer, dataBuffer = null, nameBuffer = null; outputBuffer = null;
+        NativeBuffer outputBuffer = null, dataBuffer = null, nameBuffer = null;
         output = null;
         try {
             dataBuffer = new NativeBuffer(data);
@@ -706,13 +706,13 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Appends a signature covering the listed names to an existing container, without a context.
     /// </summary>
-    private static int ProcessNameListToOutput(int index, string[] names, byte[] data, out byte[] output) {
-        NativeBuffer outputBuffer, dataBuffer = null, namesBuffer = null; namesBuffer = null; outputBuffer = null; output = null;
+    private static int ProcessNameListToOutput(int level, string[] names, byte[] data, out byte[] output) {
+        NativeBuffer outputBuffer = null, dataBuffer = null, namesBuffer = null; output = null;
         try {
             dataBuffer = new NativeBuffer(data);
             namesBuffer = new NativeBuffer(names);
             outputBuffer = new NativeBuffer(true);
-            int result = EUASiCAppendSign(index, namesBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int result = EUASiCAppendSign(level, namesBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             if (result != 0) return result;
             output = outputBuffer.ReadBytes();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
@@ -750,14 +750,14 @@ public sealed partial class NativeInterop {
     /// The context-bound form of container signing. The output is released through the context, and
     /// the arrays are freed in the finally block just as in the context-free form.
     /// </summary>
-    private static int ProcessAlgorithmsWithPayloads(IntPtr context, int mode, AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
+    private static int ProcessAlgorithmsWithPayloads(IntPtr context, int algorithm, AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
         NativeBuffer outputBuffer = null, namesBuffer = null;
         IntPtr payloadsPointer = IntPtr.Zero, sizesPointer = IntPtr.Zero;
         output = null;
         try {
             namesBuffer = new NativeBuffer(names); NativeBuffer.AllocateArrays(payloads, ref payloadsPointer, ref sizesPointer);
             outputBuffer = new NativeBuffer(true, context);
-            int result = EUCtxASiCSignData(context, mode, (int)containerType, (int)signType, level, namesBuffer.GetPointer(), payloadsPointer, sizesPointer, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int result = EUCtxASiCSignData(context, algorithm, (int)containerType, (int)signType, level, namesBuffer.GetPointer(), payloadsPointer, sizesPointer, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             if (result != 0) return result;
             output = outputBuffer.ReadBytes();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
@@ -771,13 +771,13 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// The context-bound form of appending a signature to a container.
     /// </summary>
-    private static int ProcessIdWithNamesToOutput(IntPtr context, int mode, int index, string[] names, byte[] data, out byte[] output) {
-        NativeBuffer outputBuffer, namesBuffer = null, dataBuffer = null; outputBuffer = dataBuffer = null; output = null;
+    private static int ProcessIdWithNamesToOutput(IntPtr context, int algorithm, int level, string[] names, byte[] data, out byte[] output) {
+        NativeBuffer outputBuffer = null, namesBuffer = null, dataBuffer = null; output = null;
         try {
             namesBuffer = new NativeBuffer(names);
             dataBuffer = new NativeBuffer(data);
             outputBuffer = new NativeBuffer(true, context);
-            int result = EUCtxASiCAppendSign(context, mode, index, namesBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int result = EUCtxASiCAppendSign(context, algorithm, level, namesBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             if (result != 0) return result;
             output = outputBuffer.ReadBytes();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
@@ -793,7 +793,7 @@ public sealed partial class NativeInterop {
     /// ReleaseBuffer rules as the other signer-info methods.
     /// </summary>
     private static int ProcessPayloadToInfoAndBytes(IntPtr context, int index, byte[] data, out DetailedRecord info, out byte[] certificate) {
-        NativeBuffer certificateBuffer, dataBuffer = null, infoBuffer = null; certificateBuffer = null;
+        NativeBuffer certificateBuffer = null, dataBuffer = null, infoBuffer = null;
         info = default(DetailedRecord); certificate = null;
         try {
             dataBuffer = new NativeBuffer(data);
