@@ -750,14 +750,14 @@ public sealed partial class NativeInterop {
     /// The context-bound form of container signing. The output is released through the context, and
     /// the arrays are freed in the finally block just as in the context-free form.
     /// </summary>
-    private static int ProcessAlgorithmsWithPayloads(IntPtr context, int algorithm, AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
+    private static int ProcessAlgorithmsWithPayloads(IntPtr context, int keyAlgorithm, AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
         NativeBuffer outputBuffer = null, namesBuffer = null;
         IntPtr payloadsPointer = IntPtr.Zero, sizesPointer = IntPtr.Zero;
         output = null;
         try {
             namesBuffer = new NativeBuffer(names); NativeBuffer.AllocateArrays(payloads, ref payloadsPointer, ref sizesPointer);
             outputBuffer = new NativeBuffer(true, context);
-            int result = EUCtxASiCSignData(context, algorithm, (int)containerType, (int)signType, level, namesBuffer.GetPointer(), payloadsPointer, sizesPointer, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int result = EUCtxASiCSignData(context, keyAlgorithm, (int)containerType, (int)signType, level, namesBuffer.GetPointer(), payloadsPointer, sizesPointer, outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             if (result != 0) return result;
             output = outputBuffer.ReadBytes();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
@@ -771,13 +771,13 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// The context-bound form of appending a signature to a container.
     /// </summary>
-    private static int ProcessIdWithNamesToOutput(IntPtr context, int algorithm, int level, string[] names, byte[] data, out byte[] output) {
+    private static int ProcessIdWithNamesToOutput(IntPtr context, int keyAlgorithm, int level, string[] names, byte[] data, out byte[] output) {
         NativeBuffer outputBuffer = null, namesBuffer = null, dataBuffer = null; output = null;
         try {
             namesBuffer = new NativeBuffer(names);
             dataBuffer = new NativeBuffer(data);
             outputBuffer = new NativeBuffer(true, context);
-            int result = EUCtxASiCAppendSign(context, algorithm, level, namesBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
+            int result = EUCtxASiCAppendSign(context, keyAlgorithm, level, namesBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetLength(), outputBuffer.GetPointer(), outputBuffer.GetSizePointer());
             if (result != 0) return result;
             output = outputBuffer.ReadBytes();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
