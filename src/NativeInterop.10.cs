@@ -1,8 +1,5 @@
 using System;
-using System.Runtime.ConstrainedExecution;
 using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Security.Permissions;
 
 public sealed partial class NativeInterop
 {
@@ -12,7 +9,7 @@ public sealed partial class NativeInterop
 	/// carried by a NativeException, or 65535 for any other exception. The out values are set
 	/// before the try block, so they are defined on every return path.
 	/// </summary>
-	private static int ImportSessionKey (AlgorithmId2 algorithm, Channel channel, string[] names, byte[][] payloads, out byte[] output)
+	private static int ImportSessionKey (AlgorithmId2 containerType, Channel signType, string[] names, byte[][] payloads, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -31,7 +28,7 @@ public sealed partial class NativeInterop
 
 			outputBuffer = new NativeBuffer (true);
 
-			int error = EUASiCCreateEmptySign ((int) algorithm, (int) channel, namesBuffer.GetPointer (), arrayPointers, arraySizes, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUASiCCreateEmptySign ((int) containerType, (int) signType, namesBuffer.GetPointer (), arrayPointers, arraySizes, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -69,7 +66,7 @@ public sealed partial class NativeInterop
 	/// Starts a signer and returns a name and two byte blocks. Outputs are copied only after a zero
 	/// code, so on failure all three stay null.
 	/// </summary>
-	private static int QueryKeyAndSecrets (int index, AlgorithmId2 algorithm, Channel channel, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
+	private static int QueryKeyAndSecrets (int level, AlgorithmId2 containerType, Channel signType, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -89,7 +86,7 @@ public sealed partial class NativeInterop
 			firstBuffer = new NativeBuffer (true);
 			secondBuffer = new NativeBuffer (true);
 
-			int error = EUASiCCreateSignerBegin (index, (int) algorithm, (int) channel, namesBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
+			int error = EUASiCCreateSignerBegin (level, (int) containerType, (int) signType, namesBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -130,12 +127,12 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Like QueryKeyAndSecrets, but also passes an optional container. A null container goes to the
+	/// Like QueryKeyAndSecrets, but also passes an optional certificate. A null certificate goes to the
 	/// native call as an empty buffer.
 	/// </summary>
-	private static int ExportKeyAndSecrets (byte[] container, int index, AlgorithmId2 algorithm, Channel channel, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
+	private static int ExportKeyAndSecrets (byte[] certificate, int level, AlgorithmId2 containerType, Channel signType, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
 	{
-		NativeBuffer containerBuffer = null;
+		NativeBuffer certificateBuffer = null;
 		NativeBuffer firstBuffer = null;
 		NativeBuffer secondBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -148,10 +145,10 @@ public sealed partial class NativeInterop
 
 		try
 		{
-			containerBuffer = new NativeBuffer ();
+			certificateBuffer = new NativeBuffer ();
 
-			if (container != null)
-				containerBuffer = new NativeBuffer (container);
+			if (certificate != null)
+				certificateBuffer = new NativeBuffer (certificate);
 
 			dataBuffer = new NativeBuffer (data);
 			namesBuffer = new NativeBuffer (names);
@@ -159,7 +156,7 @@ public sealed partial class NativeInterop
 			firstBuffer = new NativeBuffer (true);
 			secondBuffer = new NativeBuffer (true);
 
-			int error = EUASiCCreateSignerBeginEx (containerBuffer.GetPointer (), containerBuffer.GetSize (), index, (int) algorithm, (int) channel, namesBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
+			int error = EUASiCCreateSignerBeginEx (certificateBuffer.GetPointer (), certificateBuffer.GetSize (), level, (int) containerType, (int) signType, namesBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -180,8 +177,8 @@ public sealed partial class NativeInterop
 
 		finally
 		{
-			if (containerBuffer != null)
-				containerBuffer.Dispose ();
+			if (certificateBuffer != null)
+				certificateBuffer.Dispose ();
 
 			if (namesBuffer != null)
 				namesBuffer.Dispose ();
@@ -202,23 +199,23 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int EncryptWithLabel (AlgorithmId2 algorithm, Channel channel, int index, string label, byte[] data, byte[] extra, out byte[] output)
+	private static int EncryptWithLabel (AlgorithmId2 containerType, Channel signType, int level, string name, byte[] state, byte[] sign, out byte[] output)
 	{
-		NativeBuffer extraBuffer = null;
-		NativeBuffer labelBuffer = null;
-		NativeBuffer dataBuffer = null;
+		NativeBuffer signBuffer = null;
+		NativeBuffer nameBuffer = null;
+		NativeBuffer stateBuffer = null;
 		NativeBuffer outputBuffer = null;
 
 		output = null;
 
 		try
 		{
-			extraBuffer = new NativeBuffer (extra);
-			labelBuffer = new NativeBuffer (label);
-			dataBuffer = new NativeBuffer (data);
+			signBuffer = new NativeBuffer (sign);
+			nameBuffer = new NativeBuffer (name);
+			stateBuffer = new NativeBuffer (state);
 			outputBuffer = new NativeBuffer (true);
 
-			int error = EUASiCCreateSignerEnd ((int) algorithm, (int) channel, index, labelBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), extraBuffer.GetPointer (), extraBuffer.GetSize (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUASiCCreateSignerEnd ((int) containerType, (int) signType, level, nameBuffer.GetPointer (), stateBuffer.GetPointer (), stateBuffer.GetSize (), signBuffer.GetPointer (), signBuffer.GetSize (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -237,14 +234,14 @@ public sealed partial class NativeInterop
 
 		finally
 		{
-			if (extraBuffer != null)
-				extraBuffer.Dispose ();
+			if (signBuffer != null)
+				signBuffer.Dispose ();
 
-			if (labelBuffer != null)
-				labelBuffer.Dispose ();
+			if (nameBuffer != null)
+				nameBuffer.Dispose ();
 
-			if (dataBuffer != null)
-				dataBuffer.Dispose ();
+			if (stateBuffer != null)
+				stateBuffer.Dispose ();
 
 			if (outputBuffer != null)
 				outputBuffer.Dispose ();
@@ -633,10 +630,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Signs with a context and key index. The output is allocated and freed against the same
+	/// Signs with a context and key algorithm. The output is allocated and freed against the same
 	/// context.
 	/// </summary>
-	private static int TransformWithAlgorithm (nint context, int index, byte[] data, AlgorithmId algorithm, out byte[] output)
+	private static int TransformWithAlgorithm (nint context, int keyAlgorithm, byte[] data, AlgorithmId algorithm, out byte[] output)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -647,7 +644,7 @@ public sealed partial class NativeInterop
 			dataBuffer = new NativeBuffer (data);
 			outputBuffer = new NativeBuffer (true, context);
 
-			int error = EUCtxPDFSignData (context, index, dataBuffer.GetPointer (), dataBuffer.GetSize (), (int) algorithm, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUCtxPDFSignData (context, keyAlgorithm, dataBuffer.GetPointer (), dataBuffer.GetSize (), (int) algorithm, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -676,7 +673,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ParseNameAndBlobs (int index, byte[] data, out string name, out byte[] first, out byte[] second)
+	private static int ParseNameAndBlobs (int signType, byte[] data, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer nameBuffer = null;
@@ -693,7 +690,7 @@ public sealed partial class NativeInterop
 			firstBuffer = new NativeBuffer (true);
 			secondBuffer = new NativeBuffer (true);
 
-			int error = EUPDFCreateSignerBegin (index, dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
+			int error = EUPDFCreateSignerBegin (signType, dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -730,11 +727,11 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ComputeNamedOutput (byte[] data, AlgorithmId algorithm, string name, byte[] extra, out byte[] output)
+	private static int ComputeNamedOutput (byte[] data, AlgorithmId algorithm, string name, byte[] sign, out byte[] output)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer nameBuffer = null;
-		NativeBuffer extraBuffer = null;
+		NativeBuffer signBuffer = null;
 		NativeBuffer outputBuffer = null;
 		output = null;
 
@@ -742,10 +739,10 @@ public sealed partial class NativeInterop
 		{
 			dataBuffer = new NativeBuffer (data);
 			nameBuffer = new NativeBuffer (name);
-			extraBuffer = new NativeBuffer (extra);
+			signBuffer = new NativeBuffer (sign);
 			outputBuffer = new NativeBuffer (true);
 
-			int error = EUPDFCreateSignerEnd (dataBuffer.GetPointer (), dataBuffer.GetSize (), (int) algorithm, nameBuffer.GetPointer (), extraBuffer.GetPointer (), extraBuffer.GetSize (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUPDFCreateSignerEnd (dataBuffer.GetPointer (), dataBuffer.GetSize (), (int) algorithm, nameBuffer.GetPointer (), signBuffer.GetPointer (), signBuffer.GetSize (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -770,8 +767,8 @@ public sealed partial class NativeInterop
 			if (nameBuffer != null)
 				nameBuffer.Dispose ();
 
-			if (extraBuffer != null)
-				extraBuffer.Dispose ();
+			if (signBuffer != null)
+				signBuffer.Dispose ();
 
 			if (outputBuffer != null)
 				outputBuffer.Dispose ();
@@ -905,22 +902,22 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadKeyKind (int index, byte[] data, out KeyKind kind)
+	private static int ReadKeyKind (int index, byte[] data, out KeyKind level)
 	{
 		NativeBuffer dataBuffer = null;
-		NativeBuffer kindBuffer = null;
-		kind = default (KeyKind);
+		NativeBuffer levelBuffer = null;
+		level = default (KeyKind);
 
 		try
 		{
 			dataBuffer = new NativeBuffer (data);
-			kindBuffer = new NativeBuffer (NativeBuffer.DwordSize);
+			levelBuffer = new NativeBuffer (NativeBuffer.DwordSize);
 
-			int error = EUXAdESGetSignLevel (index, dataBuffer.GetPointer (), dataBuffer.GetSize (), kindBuffer.GetPointer ());
+			int error = EUXAdESGetSignLevel (index, dataBuffer.GetPointer (), dataBuffer.GetSize (), levelBuffer.GetPointer ());
 			if (error != 0)
 				return error;
 
-			kind = (KeyKind) kindBuffer.ReadValue ();
+			level = (KeyKind) levelBuffer.ReadValue ();
 		}
 
 		catch (NativeException exception)
@@ -938,8 +935,8 @@ public sealed partial class NativeInterop
 			if (dataBuffer != null)
 				dataBuffer.Dispose ();
 
-			if (kindBuffer != null)
-				kindBuffer.Dispose ();
+			if (levelBuffer != null)
+				levelBuffer.Dispose ();
 		}
 
 		return 0;
@@ -1078,20 +1075,20 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ComputeWithLabel (byte[] data, string label, out byte[] output)
+	private static int ComputeWithLabel (byte[] data, string name, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer dataBuffer = null;
-		NativeBuffer labelBuffer = null;
+		NativeBuffer nameBuffer = null;
 		output = null;
 
 		try
 		{
 			dataBuffer = new NativeBuffer (data);
-			labelBuffer = new NativeBuffer (label);
+			nameBuffer = new NativeBuffer (name);
 			outputBuffer = new NativeBuffer (true);
 
-			int error = EUXAdESGetReference (dataBuffer.GetPointer (), dataBuffer.GetSize (), labelBuffer.GetPointer (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUXAdESGetReference (dataBuffer.GetPointer (), dataBuffer.GetSize (), nameBuffer.GetPointer (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -1113,8 +1110,8 @@ public sealed partial class NativeInterop
 			if (dataBuffer != null)
 				dataBuffer.Dispose ();
 
-			if (labelBuffer != null)
-				labelBuffer.Dispose ();
+			if (nameBuffer != null)
+				nameBuffer.Dispose ();
 
 			if (outputBuffer != null)
 				outputBuffer.Dispose ();
@@ -1127,7 +1124,7 @@ public sealed partial class NativeInterop
 	/// Creates signed data from parallel name and payload arrays. The two arrays are marshalled
 	/// independently, so callers are expected to keep their entries in matching order.
 	/// </summary>
-	private static int ExportByKindAndKey (Request kind, KeyKind keyKind, string[] names, byte[][] payloads, out byte[] output)
+	private static int ExportByKindAndKey (Request kind, KeyKind level, string[] names, byte[][] payloads, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -1143,7 +1140,7 @@ public sealed partial class NativeInterop
 
 			outputBuffer = new NativeBuffer (true);
 
-			int error = EUXAdESSignData ((int) kind, (int) keyKind, namesBuffer.GetPointer (), arrayPointers, arraySizes, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUXAdESSignData ((int) kind, (int) level, namesBuffer.GetPointer (), arrayPointers, arraySizes, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -1251,7 +1248,7 @@ public sealed partial class NativeInterop
 	/// Context variant of ExportByKindAndKey. The output is allocated and freed against the
 	/// context.
 	/// </summary>
-	private static int TransformByKind (nint context, int index, Request kind, KeyKind keyKind, string[] names, byte[][] payloads, out byte[] output)
+	private static int TransformByKind (nint context, int keyAlgorithm, Request kind, KeyKind level, string[] names, byte[][] payloads, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -1267,7 +1264,7 @@ public sealed partial class NativeInterop
 
 			outputBuffer = new NativeBuffer (true, context);
 
-			int error = EUCtxXAdESSignData (context, index, (int) kind, (int) keyKind, namesBuffer.GetPointer (), arrayPointers, arraySizes, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUCtxXAdESSignData (context, keyAlgorithm, (int) kind, (int) level, namesBuffer.GetPointer (), arrayPointers, arraySizes, outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -1352,14 +1349,14 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Begins an XAdES signer over data, names and payloads. It returns a name and two byte blocks,
-	/// all left null on error.
+	/// Begins an XAdES signer from a certificate, names and payloads. It returns a name and two byte
+	/// blocks, all left null on error.
 	/// </summary>
-	private static int ParseKindedBlobs (byte[] data, int index, Request kind, string[] names, byte[][] payloads, out string name, out byte[] first, out byte[] second)
+	private static int ParseKindedBlobs (byte[] certificate, int level, Request kind, string[] names, byte[][] payloads, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer firstBuffer = null;
 		NativeBuffer secondBuffer = null;
-		NativeBuffer dataBuffer = null;
+		NativeBuffer certificateBuffer = null;
 		NativeBuffer nameBuffer = null;
 		NativeBuffer namesBuffer = null;
 
@@ -1371,7 +1368,7 @@ public sealed partial class NativeInterop
 
 		try
 		{
-			dataBuffer = new NativeBuffer (data);
+			certificateBuffer = new NativeBuffer (certificate);
 			namesBuffer = new NativeBuffer (names);
 			NativeBuffer.AllocateArrays (payloads, ref arrayPointers, ref arraySizes);
 
@@ -1379,7 +1376,7 @@ public sealed partial class NativeInterop
 			firstBuffer = new NativeBuffer (true);
 			secondBuffer = new NativeBuffer (true);
 
-			int error = EUXAdESCreateSignerBegin (dataBuffer.GetPointer (), dataBuffer.GetSize (), index, (int) kind, namesBuffer.GetPointer (), arrayPointers, arraySizes, nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
+			int error = EUXAdESCreateSignerBegin (certificateBuffer.GetPointer (), certificateBuffer.GetSize (), level, (int) kind, namesBuffer.GetPointer (), arrayPointers, arraySizes, nameBuffer.GetPointer (), firstBuffer.GetPointer (), firstBuffer.GetSizePointer (), secondBuffer.GetPointer (), secondBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -1400,8 +1397,8 @@ public sealed partial class NativeInterop
 
 		finally
 		{
-			if (dataBuffer != null)
-				dataBuffer.Dispose ();
+			if (certificateBuffer != null)
+				certificateBuffer.Dispose ();
 
 			if (namesBuffer != null)
 				namesBuffer.Dispose ();
@@ -1422,25 +1419,25 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Finishes a signer started earlier. The label, data and extra bytes are passed as separate
-	/// buffers with explicit sizes.
+	/// Finishes a signer started earlier. The name is passed as a string, the state and sign bytes
+	/// as separate buffers with explicit sizes.
 	/// </summary>
-	private static int ComputeLabeledBlob (int index, string label, byte[] data, byte[] extra, out byte[] output)
+	private static int ComputeLabeledBlob (int level, string name, byte[] state, byte[] sign, out byte[] output)
 	{
-		NativeBuffer extraBuffer = null;
-		NativeBuffer labelBuffer = null;
-		NativeBuffer dataBuffer = null;
+		NativeBuffer signBuffer = null;
+		NativeBuffer nameBuffer = null;
+		NativeBuffer stateBuffer = null;
 		NativeBuffer outputBuffer = null;
 		output = null;
 
 		try
 		{
-			extraBuffer = new NativeBuffer (extra);
-			labelBuffer = new NativeBuffer (label);
-			dataBuffer = new NativeBuffer (data);
+			signBuffer = new NativeBuffer (sign);
+			nameBuffer = new NativeBuffer (name);
+			stateBuffer = new NativeBuffer (state);
 			outputBuffer = new NativeBuffer (true);
 
-			int error = EUXAdESCreateSignerEnd (index, labelBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), extraBuffer.GetPointer (), extraBuffer.GetSize (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+			int error = EUXAdESCreateSignerEnd (level, nameBuffer.GetPointer (), stateBuffer.GetPointer (), stateBuffer.GetSize (), signBuffer.GetPointer (), signBuffer.GetSize (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 			if (error != 0)
 				return error;
 
@@ -1459,14 +1456,14 @@ public sealed partial class NativeInterop
 
 		finally
 		{
-			if (extraBuffer != null)
-				extraBuffer.Dispose ();
+			if (signBuffer != null)
+				signBuffer.Dispose ();
 
-			if (labelBuffer != null)
-				labelBuffer.Dispose ();
+			if (nameBuffer != null)
+				nameBuffer.Dispose ();
 
-			if (dataBuffer != null)
-				dataBuffer.Dispose ();
+			if (stateBuffer != null)
+				stateBuffer.Dispose ();
 
 			if (outputBuffer != null)
 				outputBuffer.Dispose ();
@@ -1568,30 +1565,30 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Reads sender details for a signature over file or in-memory data. With a context, the file
-	/// is read here and passed as bytes. Without one, the file name goes to the native call, and
-	/// data is used only when no name is given. The output bytes are produced only when the caller
-	/// passes a non-null output array in.
+	/// Reads sender details for enveloped data given as text or bytes. With a context, the text is
+	/// decoded here and passed as bytes. Without one, the text goes to the native call, and data is
+	/// used only when no text is given. The output bytes are produced only when the caller passes a
+	/// non-null output array in.
 	/// </summary>
-	private static int OpenWithNameAndHandle (string fileName, byte[] data, byte[] signature, out bool flag, out DetailedRecord record, ref byte[] output, nint context)
+	private static int OpenWithNameAndHandle (string text, byte[] data, byte[] senderCertificate, out bool flag, out DetailedRecord record, ref byte[] output, nint context)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer outputBuffer = null;
 		int error;
-		NativeBuffer signatureBuffer = null;
+		NativeBuffer senderCertificateBuffer = null;
 		NativeBuffer flagBuffer = null;
 		NativeBuffer pointerBuffer = null;
-		NativeBuffer nameBuffer = null;
+		NativeBuffer textBuffer = null;
 
 		record = default (DetailedRecord);
 		flag = false;
 
 		try
 		{
-			nameBuffer = new NativeBuffer ();
+			textBuffer = new NativeBuffer ();
 			dataBuffer = new NativeBuffer ();
 
-			signatureBuffer = new NativeBuffer (signature);
+			senderCertificateBuffer = new NativeBuffer (senderCertificate);
 			flagBuffer = new NativeBuffer (NativeBuffer.DwordSize);
 			pointerBuffer = new NativeBuffer (Marshal.SizeOf (typeof (nint)));
 
@@ -1607,12 +1604,12 @@ public sealed partial class NativeInterop
 
 			if (context != IntPtr.Zero)
 			{
-				// The context variant takes only bytes, so a file name is turned into data first,
-				// replacing any data passed in. A read failure returns its code before any native
+				// The context variant takes only bytes, so the text is decoded into data first,
+				// replacing any data passed in. A decoding failure returns its code before any native
 				// call is made.
-				if (fileName != null)
+				if (text != null)
 				{
-					error = ReadData (fileName, out data);
+					error = ReadData (text, out data);
 					if (error != 0)
 						return error;
 				}
@@ -1620,22 +1617,22 @@ public sealed partial class NativeInterop
 				if (data != null)
 					dataBuffer = new NativeBuffer (data);
 
-				error = EUCtxGetSenderInfo (context, dataBuffer.GetPointer (), dataBuffer.GetSize (), signatureBuffer.GetPointer (), signatureBuffer.GetSize (), flagBuffer.GetPointer (), pointerBuffer.GetPointer (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+				error = EUCtxGetSenderInfo (context, dataBuffer.GetPointer (), dataBuffer.GetSize (), senderCertificateBuffer.GetPointer (), senderCertificateBuffer.GetSize (), flagBuffer.GetPointer (), pointerBuffer.GetPointer (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 				if (error != 0)
 					return error;
 			}
 
 			else
 			{
-				// The file name takes precedence. When both a name and data are given, the data is
-				// ignored on this path.
-				if (fileName != null)
-					nameBuffer = new NativeBuffer (fileName);
+				// The text takes precedence. When both text and data are given, the data is ignored
+				// on this path.
+				if (text != null)
+					textBuffer = new NativeBuffer (text);
 
 				else if (data != null)
 					dataBuffer = new NativeBuffer (data);
 
-				error = EUGetSenderInfo (nameBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), signatureBuffer.GetPointer (), signatureBuffer.GetSize (), flagBuffer.GetPointer (), pointerBuffer.GetPointer (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
+				error = EUGetSenderInfo (textBuffer.GetPointer (), dataBuffer.GetPointer (), dataBuffer.GetSize (), senderCertificateBuffer.GetPointer (), senderCertificateBuffer.GetSize (), flagBuffer.GetPointer (), pointerBuffer.GetPointer (), outputBuffer.GetPointer (), outputBuffer.GetSizePointer ());
 				if (error != 0)
 					return error;
 			}
@@ -1660,14 +1657,14 @@ public sealed partial class NativeInterop
 
 		finally
 		{
-			if (nameBuffer != null)
-				nameBuffer.Dispose ();
+			if (textBuffer != null)
+				textBuffer.Dispose ();
 
 			if (dataBuffer != null)
 				dataBuffer.Dispose ();
 
-			if (signatureBuffer != null)
-				signatureBuffer.Dispose ();
+			if (senderCertificateBuffer != null)
+				senderCertificateBuffer.Dispose ();
 
 			if (flagBuffer != null)
 				flagBuffer.Dispose ();
