@@ -169,10 +169,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Appends recipients to existing enveloped data held in memory. When a certificate file name
-    /// is given, its contents replace any certificate array passed in.
+    /// Appends recipients to existing enveloped data held in memory. When certificate text is
+    /// given, its decoded bytes replace any certificate array passed in.
     /// </summary>
-    private static int ExecuteWithBytes(nint context, string text, byte[] data, byte[] envelopedData, string certificateFileName, byte[] certificate, out byte[] output)
+    private static int ExecuteWithBytes(nint context, string text, byte[] data, byte[] envelopedData, string certificateText, byte[] certificate, out byte[] output)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer envelopedBuffer = null;
@@ -182,11 +182,11 @@ public sealed partial class NativeInterop
         try
         {
             int error;
-            if (certificateFileName != null)
+            if (certificateText != null)
             {
-                // A read failure returns before any native buffer is allocated, so the finally
+                // A decoding failure returns before any native buffer is allocated, so the finally
                 // block only sees nulls.
-                error = ReadData(certificateFileName, out certificate);
+                error = ReadData(certificateText, out certificate);
                 if (error != 0)
                 {
                     return error;
@@ -199,8 +199,8 @@ public sealed partial class NativeInterop
             certificateBuffer = new NativeBuffer(certificate);
             if (text != null)
             {
-                // Text is marshalled with the false flag here, which differs from the
-                // single-argument string constructor used for file names.
+                // Text is marshalled with the false flag here, as not secret, which is what the
+                // single-argument string constructor used for file names does as well.
                 dataBuffer = new NativeBuffer(text, false);
             }
             else if (data != null)
