@@ -15,13 +15,13 @@ public sealed partial class NativeInterop
             nameBuffer = new NativeBuffer(name);
             valueBuffer = new NativeBuffer(32768);
             // The bool is passed as 1 or 0 because the native side takes an integer.
-            int result = EUGetStorageParameter(flag ? 1 : 0, nameBuffer.age(), valueBuffer.age());
+            int result = EUGetStorageParameter(flag ? 1 : 0, nameBuffer.GetPointer(), valueBuffer.GetPointer());
             if (result != 0) { return result; }
-            value = valueBuffer.bax();
+            value = valueBuffer.ReadString();
         } catch (NativeException error) {
             // This catch must precede the general one, or every library exception would collapse
             // into 65535.
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             // 65535 is the catch-all code for managed failures, such as allocation or marshaling
             // errors.
@@ -46,10 +46,10 @@ public sealed partial class NativeInterop
         try {
             nameBuffer = new NativeBuffer(name);
             valueBuffer = new NativeBuffer(value);
-            int result = EUSetStorageParameter(flag ? 1 : 0, nameBuffer.age(), valueBuffer.age());
+            int result = EUSetStorageParameter(flag ? 1 : 0, nameBuffer.GetPointer(), valueBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -67,11 +67,11 @@ public sealed partial class NativeInterop
         enabled = false;
         try {
             buffer = new NativeBuffer(NativeBuffer.DwordSize);
-            int result = EUGetOCSPAccessInfoModeSettings(buffer.age());
+            int result = EUGetOCSPAccessInfoModeSettings(buffer.GetPointer());
             if (result != 0) { return result; }
-            enabled = buffer.bbc();
+            enabled = buffer.ReadBool();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -108,13 +108,13 @@ public sealed partial class NativeInterop
             issuerBuffer = new NativeBuffer(65);
             addressBuffer = new NativeBuffer(257);
             portBuffer = new NativeBuffer(6);
-            int result = EUEnumOCSPAccessInfoSettings(index, issuerBuffer.age(), addressBuffer.age(), portBuffer.age());
+            int result = EUEnumOCSPAccessInfoSettings(index, issuerBuffer.GetPointer(), addressBuffer.GetPointer(), portBuffer.GetPointer());
             if (result != 0) { return result; }
-            issuerName = issuerBuffer.bax();
-            address = addressBuffer.bax();
-            port = portBuffer.bax();
+            issuerName = issuerBuffer.ReadString();
+            address = addressBuffer.ReadString();
+            port = portBuffer.ReadString();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -139,12 +139,12 @@ public sealed partial class NativeInterop
             issuerBuffer = new NativeBuffer(issuerName);
             addressBuffer = new NativeBuffer(257);
             portBuffer = new NativeBuffer(6);
-            int result = EUGetOCSPAccessInfoSettings(issuerBuffer.age(), addressBuffer.age(), portBuffer.age());
+            int result = EUGetOCSPAccessInfoSettings(issuerBuffer.GetPointer(), addressBuffer.GetPointer(), portBuffer.GetPointer());
             if (result != 0) { return result; }
-            address = addressBuffer.bax();
-            port = portBuffer.bax();
+            address = addressBuffer.ReadString();
+            port = portBuffer.ReadString();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -166,10 +166,10 @@ public sealed partial class NativeInterop
             issuerBuffer = new NativeBuffer(issuerName);
             addressBuffer = new NativeBuffer(address);
             portBuffer = new NativeBuffer(port);
-            int result = EUSetOCSPAccessInfoSettings(issuerBuffer.age(), addressBuffer.age(), portBuffer.age());
+            int result = EUSetOCSPAccessInfoSettings(issuerBuffer.GetPointer(), addressBuffer.GetPointer(), portBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -187,10 +187,10 @@ public sealed partial class NativeInterop
         NativeBuffer issuerBuffer = null;
         try {
             issuerBuffer = new NativeBuffer(issuerName);
-            int result = EUDeleteOCSPAccessInfoSettings(issuerBuffer.age());
+            int result = EUDeleteOCSPAccessInfoSettings(issuerBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -245,9 +245,9 @@ public sealed partial class NativeInterop
             certificateBuffer = new NativeBuffer(certificate);
             // No result code is taken from this call, so the method returns 0 unless an exception
             // is thrown.
-            EUShowCertificate(captionBuffer.age(), certificateBuffer.age(), certificateBuffer.bau());
+            EUShowCertificate(captionBuffer.GetPointer(), certificateBuffer.GetPointer(), certificateBuffer.GetSize());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -276,11 +276,11 @@ public sealed partial class NativeInterop
         // failed before assignment.
         if (info == null) { return 0; }
         try {
-            if (info.age() != IntPtr.Zero) {
+            if (info.GetPointer() != IntPtr.Zero) {
                 if (context != IntPtr.Zero) {
-                    EUCtxFreeCertOwnerInfo(context, info.age());
+                    EUCtxFreeCertOwnerInfo(context, info.GetPointer());
                 } else {
-                    EUFreeCertOwnerInfo(info.age());
+                    EUFreeCertOwnerInfo(info.GetPointer());
                 }
             }
         } catch (Exception) {
@@ -296,14 +296,14 @@ public sealed partial class NativeInterop
             buffer = new NativeBuffer(140);
             // The first 32-bit field is zeroed before the call so the 140-byte block starts in a
             // known state even if the library fails before writing it.
-            System.Runtime.InteropServices.Marshal.WriteInt32(buffer.age(), 0);
-            int result = EUSelectCertificateInfo(buffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(buffer.GetPointer(), 0);
+            int result = EUSelectCertificateInfo(buffer.GetPointer());
             if (result != 0) { return result; }
             // This must stay inside the try so it runs before the finally block frees the buffer's
             // native contents.
-            info = new ContextHandle(buffer.age());
+            info = new ContextHandle(buffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -324,11 +324,11 @@ public sealed partial class NativeInterop
         count = 0;
         try {
             countBuffer = new NativeBuffer(NativeBuffer.DwordSize);
-            int result = EUGetCertificatesCount((int)kind, (int)flags, countBuffer.age());
+            int result = EUGetCertificatesCount((int)kind, (int)flags, countBuffer.GetPointer());
             if (result != 0) { return result; }
-            count = countBuffer.bbb();
+            count = countBuffer.ReadInt32();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -346,12 +346,12 @@ public sealed partial class NativeInterop
         info = default(ContextHandle);
         try {
             buffer = new NativeBuffer(140);
-            System.Runtime.InteropServices.Marshal.WriteInt32(buffer.age(), 0);
-            int result = EUEnumCertificates((int)kind, (int)flags, index, buffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(buffer.GetPointer(), 0);
+            int result = EUEnumCertificates((int)kind, (int)flags, index, buffer.GetPointer());
             if (result != 0) { return result; }
-            info = new ContextHandle(buffer.age());
+            info = new ContextHandle(buffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -366,8 +366,8 @@ public sealed partial class NativeInterop
     private static int FreeCertificateInfo(NativeBuffer info) {
         if (info == null) { return 0; }
         try {
-            if (info.age() != IntPtr.Zero) {
-                EUFreeCertificateInfo(info.age());
+            if (info.GetPointer() != IntPtr.Zero) {
+                EUFreeCertificateInfo(info.GetPointer());
             }
         } catch (Exception) {
             return 65535;
@@ -393,12 +393,12 @@ public sealed partial class NativeInterop
             issuerBuffer = new NativeBuffer(issuer);
             serialBuffer = new NativeBuffer(serial);
             infoBuffer = new NativeBuffer(368);
-            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
-            int result = EUGetCertificateInfo(issuerBuffer.age(), serialBuffer.age(), infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+            int result = EUGetCertificateInfo(issuerBuffer.GetPointer(), serialBuffer.GetPointer(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DescriptorInfo(infoBuffer.age());
+            info = new DescriptorInfo(infoBuffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -416,10 +416,10 @@ public sealed partial class NativeInterop
         try {
             // Returning here still runs the finally block, so the buffer is disposed even when
             // there is nothing native to free.
-            if (info.age() == IntPtr.Zero) { return 0; }
+            if (info.GetPointer() == IntPtr.Zero) { return 0; }
             // The pointer stored in the buffer, not the buffer's own address, is what the library
             // frees.
-            nint pointer = info.bbg(false);
+            nint pointer = info.ReadPointer(false);
             // A nonzero context selects the context-bound free. It must match the context used to
             // allocate, which is why ParseCertificateEx passes its context through at line 625.
             if (context != IntPtr.Zero) {
@@ -448,14 +448,14 @@ public sealed partial class NativeInterop
             // The pointer-sized slot is set to null so that, if the library fails without writing
             // it, the release in the finally block reads a null pointer rather than leftover
             // bytes.
-            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
-            int result = EUGetCertificateInfoEx(issuerBuffer.age(), serialBuffer.age(), infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.GetPointer(), IntPtr.Zero);
+            int result = EUGetCertificateInfoEx(issuerBuffer.GetPointer(), serialBuffer.GetPointer(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
             // The record is built from the stored pointer before ReleaseBuffer in the finally
             // block frees it. The same order holds at lines 596, 618 and 741.
-            info = new DetailedRecord(infoBuffer.bbg(false));
+            info = new DetailedRecord(infoBuffer.ReadPointer(false));
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -490,17 +490,17 @@ public sealed partial class NativeInterop
             }
             // The data length pointer is passed alongside the data buffer so the library can
             // report how many bytes it wrote.
-            int result = EUGetCertificate(issuerBuffer.age(), serialBuffer.age(), textBuffer.age(), dataBuffer.age(), dataBuffer.agf());
+            int result = EUGetCertificate(issuerBuffer.GetPointer(), serialBuffer.GetPointer(), textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
             if (result != 0) { return result; }
             // This branch mirrors the choice made at line 395, so the value read back matches the
             // buffer the library filled.
             if (text != null) {
-                text = textBuffer.bax();
+                text = textBuffer.ReadString();
             } else if (data != null) {
-                data = dataBuffer.baw();
+                data = dataBuffer.ReadBytes();
             }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -519,10 +519,10 @@ public sealed partial class NativeInterop
         NativeBuffer certificateBuffer = null;
         try {
             certificateBuffer = new NativeBuffer(certificate);
-            int result = EUCheckCertificate(certificateBuffer.age(), certificateBuffer.bau());
+            int result = EUCheckCertificate(certificateBuffer.GetPointer(), certificateBuffer.GetSize());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -535,10 +535,10 @@ public sealed partial class NativeInterop
         NativeBuffer certificateBuffer = null;
         try {
             certificateBuffer = new NativeBuffer(certificate);
-            int result = EUCheckCertificateByOCSP(certificateBuffer.age(), certificateBuffer.bau());
+            int result = EUCheckCertificateByOCSP(certificateBuffer.GetPointer(), certificateBuffer.GetSize());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -562,11 +562,11 @@ public sealed partial class NativeInterop
             addressBuffer = new NativeBuffer(address);
             portBuffer = new NativeBuffer(port);
             responseBuffer = new NativeBuffer(true);
-            int result = EUGetOCSPResponseByAccessInfo(certificateBuffer.age(), certificateBuffer.bau(), addressBuffer.age(), portBuffer.age(), responseBuffer.age(), responseBuffer.agf());
+            int result = EUGetOCSPResponseByAccessInfo(certificateBuffer.GetPointer(), certificateBuffer.GetSize(), addressBuffer.GetPointer(), portBuffer.GetPointer(), responseBuffer.GetPointer(), responseBuffer.GetSizePointer());
             if (result != 0) { return result; }
-            response = responseBuffer.baw();
+            response = responseBuffer.ReadBytes();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -587,10 +587,10 @@ public sealed partial class NativeInterop
         try {
             responseBuffer = new NativeBuffer(response);
             timeBuffer = new NativeBuffer(time);
-            int result = EUCheckOCSPResponse(responseBuffer.age(), responseBuffer.bau(), timeBuffer.age());
+            int result = EUCheckOCSPResponse(responseBuffer.GetPointer(), responseBuffer.GetSize(), timeBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -611,10 +611,10 @@ public sealed partial class NativeInterop
             certificateBuffer = new NativeBuffer(certificate);
             responseBuffer = new NativeBuffer(response);
             timeBuffer = new NativeBuffer(time);
-            int result = EUCheckCertificateByOCSPResponse(certificateBuffer.age(), certificateBuffer.bau(), responseBuffer.age(), responseBuffer.bau(), timeBuffer.age());
+            int result = EUCheckCertificateByOCSPResponse(certificateBuffer.GetPointer(), certificateBuffer.GetSize(), responseBuffer.GetPointer(), responseBuffer.GetSize(), timeBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -647,22 +647,22 @@ public sealed partial class NativeInterop
             } else if (data != null) {
                 dataBuffer = new NativeBuffer(true);
             }
-            int result = EUCheckCertificateByIssuerAndSerialEx(issuerBuffer.age(), serialBuffer.age(), textBuffer.age(), dataBuffer.age(), dataBuffer.agf(), statusBuffer.age());
+            int result = EUCheckCertificateByIssuerAndSerialEx(issuerBuffer.GetPointer(), serialBuffer.GetPointer(), textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer(), statusBuffer.GetPointer());
             // The status is read even when the call fails, so callers receive both the error code
             // and whatever status the library wrote.
             if (result != 0) {
                 // Without this read, status would stay 0 on failure.
-                status = statusBuffer.bbb();
+                status = statusBuffer.ReadInt32();
                 return result;
             }
-            status = statusBuffer.bbb();
+            status = statusBuffer.ReadInt32();
             if (text != null) {
-                text = textBuffer.bax();
+                text = textBuffer.ReadString();
             } else if (data != null) {
-                data = dataBuffer.baw();
+                data = dataBuffer.ReadBytes();
             }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -686,12 +686,12 @@ public sealed partial class NativeInterop
         try {
             certificateBuffer = new NativeBuffer(certificate);
             infoBuffer = new NativeBuffer(368);
-            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
-            int result = EUParseCertificate(certificateBuffer.age(), certificateBuffer.bau(), infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+            int result = EUParseCertificate(certificateBuffer.GetPointer(), certificateBuffer.GetSize(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DescriptorInfo(infoBuffer.age());
+            info = new DescriptorInfo(infoBuffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -711,12 +711,12 @@ public sealed partial class NativeInterop
         try {
             certificateBuffer = new NativeBuffer(certificate);
             infoBuffer = new NativeBuffer(IntPtr.Size);
-            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
-            int result = EUParseCertificateEx(certificateBuffer.age(), certificateBuffer.bau(), infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.GetPointer(), IntPtr.Zero);
+            int result = EUParseCertificateEx(certificateBuffer.GetPointer(), certificateBuffer.GetSize(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DetailedRecord(infoBuffer.bbg(false));
+            info = new DetailedRecord(infoBuffer.ReadPointer(false));
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -737,12 +737,12 @@ public sealed partial class NativeInterop
         try {
             certificateBuffer = new NativeBuffer(certificate);
             infoBuffer = new NativeBuffer(IntPtr.Size);
-            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
-            int result = EUCtxParseCertificateEx(context, certificateBuffer.age(), certificateBuffer.bau(), infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.GetPointer(), IntPtr.Zero);
+            int result = EUCtxParseCertificateEx(context, certificateBuffer.GetPointer(), certificateBuffer.GetSize(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DetailedRecord(infoBuffer.bbg(false));
+            info = new DetailedRecord(infoBuffer.ReadPointer(false));
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -762,13 +762,13 @@ public sealed partial class NativeInterop
             certificatesBuffer = new NativeBuffer(certificates);
             int result;
             if (several) {
-                result = EUSaveCertificates(certificatesBuffer.age(), certificatesBuffer.bau());
+                result = EUSaveCertificates(certificatesBuffer.GetPointer(), certificatesBuffer.GetSize());
             } else {
-                result = EUSaveCertificate(certificatesBuffer.age(), certificatesBuffer.bau());
+                result = EUSaveCertificate(certificatesBuffer.GetPointer(), certificatesBuffer.GetSize());
             }
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -789,10 +789,10 @@ public sealed partial class NativeInterop
             if (second != null) {
                 secondBuffer = new NativeBuffer(second);
             }
-            int result = EUSaveCertificatesEx(firstBuffer.age(), firstBuffer.bau(), secondBuffer.age(), secondBuffer.bau());
+            int result = EUSaveCertificatesEx(firstBuffer.GetPointer(), firstBuffer.GetSize(), secondBuffer.GetPointer(), secondBuffer.GetSize());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -808,10 +808,10 @@ public sealed partial class NativeInterop
         try {
             issuerBuffer = new NativeBuffer(issuer);
             serialBuffer = new NativeBuffer(serial);
-            int result = EUDeleteCertificate(issuerBuffer.age(), serialBuffer.age());
+            int result = EUDeleteCertificate(issuerBuffer.GetPointer(), serialBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -828,10 +828,10 @@ public sealed partial class NativeInterop
         NativeBuffer dataBuffer = null;
         try {
             dataBuffer = new NativeBuffer(data);
-            int result = EUIsCertificates(dataBuffer.age(), dataBuffer.bau());
+            int result = EUIsCertificates(dataBuffer.GetPointer(), dataBuffer.GetSize());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -844,10 +844,10 @@ public sealed partial class NativeInterop
         NativeBuffer fileNameBuffer = null;
         try {
             fileNameBuffer = new NativeBuffer(fileName);
-            int result = EUIsCertificatesFile(fileNameBuffer.age());
+            int result = EUIsCertificatesFile(fileNameBuffer.GetPointer());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -870,12 +870,12 @@ public sealed partial class NativeInterop
         info = default(DetailedRecord);
         try {
             infoBuffer = new NativeBuffer(IntPtr.Size);
-            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.age(), IntPtr.Zero);
-            int result = EUEnumOwnCertificates(index, infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteIntPtr(infoBuffer.GetPointer(), IntPtr.Zero);
+            int result = EUEnumOwnCertificates(index, infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DetailedRecord(infoBuffer.bbg(false));
+            info = new DetailedRecord(infoBuffer.ReadPointer(false));
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -899,15 +899,15 @@ public sealed partial class NativeInterop
             } else if (data != null) {
                 dataBuffer = new NativeBuffer(true);
             }
-            int result = EUGetOwnCertificate(textBuffer.age(), dataBuffer.age(), dataBuffer.agf());
+            int result = EUGetOwnCertificate(textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
             if (result != 0) { return result; }
             if (text != null) {
-                text = textBuffer.bax();
+                text = textBuffer.ReadString();
             } else if (data != null) {
-                data = dataBuffer.baw();
+                data = dataBuffer.ReadBytes();
             }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -934,11 +934,11 @@ public sealed partial class NativeInterop
         count = 0;
         try {
             countBuffer = new NativeBuffer(NativeBuffer.DwordSize);
-            int result = EUGetCRLsCount(countBuffer.age());
+            int result = EUGetCRLsCount(countBuffer.GetPointer());
             if (result != 0) { return result; }
-            count = countBuffer.bbb();
+            count = countBuffer.ReadInt32();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -950,8 +950,8 @@ public sealed partial class NativeInterop
     private static int FreeCRLInfo(NativeBuffer info) {
         if (info == null) { return 0; }
         try {
-            if (info.age() != IntPtr.Zero) {
-                EUFreeCRLInfo(info.age());
+            if (info.GetPointer() != IntPtr.Zero) {
+                EUFreeCRLInfo(info.GetPointer());
             }
         } catch (Exception) {
             return 65535;
@@ -970,12 +970,12 @@ public sealed partial class NativeInterop
         info = default(LinkInfo);
         try {
             infoBuffer = new NativeBuffer(60);
-            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
-            int result = EUEnumCRLs(index, infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+            int result = EUEnumCRLs(index, infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new LinkInfo(infoBuffer.age());
+            info = new LinkInfo(infoBuffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -987,8 +987,8 @@ public sealed partial class NativeInterop
     private static int FreeCRLDetailedInfo(NativeBuffer info) {
         if (info == null) { return 0; }
         try {
-            if (info.age() != IntPtr.Zero) {
-                EUFreeCRLDetailedInfo(info.age());
+            if (info.GetPointer() != IntPtr.Zero) {
+                EUFreeCRLDetailedInfo(info.GetPointer());
             }
         } catch (Exception) {
             return 65535;
@@ -1009,12 +1009,12 @@ public sealed partial class NativeInterop
         try {
             fileNameBuffer = new NativeBuffer(fileName);
             infoBuffer = new NativeBuffer(84);
-            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
-            int result = EUGetCRLDetailedInfo(fileNameBuffer.age(), index, infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+            int result = EUGetCRLDetailedInfo(fileNameBuffer.GetPointer(), index, infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DeviceRecord(infoBuffer.age());
+            info = new DeviceRecord(infoBuffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1031,10 +1031,10 @@ public sealed partial class NativeInterop
         NativeBuffer crlBuffer = null;
         try {
             crlBuffer = new NativeBuffer(crl);
-            int result = EUSaveCRL(flag ? 1 : 0, crlBuffer.age(), crlBuffer.bau());
+            int result = EUSaveCRL(flag ? 1 : 0, crlBuffer.GetPointer(), crlBuffer.GetSize());
             if (result != 0) { return result; }
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1050,12 +1050,12 @@ public sealed partial class NativeInterop
         try {
             crlBuffer = new NativeBuffer(crl);
             infoBuffer = new NativeBuffer(84);
-            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.age(), 0);
-            int result = EUParseCRL(crlBuffer.age(), crlBuffer.bau(), infoBuffer.age());
+            System.Runtime.InteropServices.Marshal.WriteInt32(infoBuffer.GetPointer(), 0);
+            int result = EUParseCRL(crlBuffer.GetPointer(), crlBuffer.GetSize(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
-            info = new DeviceRecord(infoBuffer.age());
+            info = new DeviceRecord(infoBuffer.GetPointer());
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1081,12 +1081,12 @@ public sealed partial class NativeInterop
             issuerBuffer = new NativeBuffer(1025);
             serialBuffer = new NativeBuffer(65);
             timeBuffer = new NativeBuffer(time);
-            int result = EUGetCertificateByEMail(emailBuffer.age(), keyType, keyUsage, timeBuffer.age(), issuerBuffer.age(), serialBuffer.age());
+            int result = EUGetCertificateByEMail(emailBuffer.GetPointer(), keyType, keyUsage, timeBuffer.GetPointer(), issuerBuffer.GetPointer(), serialBuffer.GetPointer());
             if (result != 0) { return result; }
-            issuer = issuerBuffer.bax();
-            serial = serialBuffer.bax();
+            issuer = issuerBuffer.ReadString();
+            serial = serialBuffer.ReadString();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1113,12 +1113,12 @@ public sealed partial class NativeInterop
             issuerBuffer = new NativeBuffer(1025);
             serialBuffer = new NativeBuffer(65);
             timeBuffer = new NativeBuffer(time);
-            int result = EUGetCertificateByNBUCode(codeBuffer.age(), keyType, keyUsage, timeBuffer.age(), issuerBuffer.age(), serialBuffer.age());
+            int result = EUGetCertificateByNBUCode(codeBuffer.GetPointer(), keyType, keyUsage, timeBuffer.GetPointer(), issuerBuffer.GetPointer(), serialBuffer.GetPointer());
             if (result != 0) { return result; }
-            issuer = issuerBuffer.bax();
-            serial = serialBuffer.bax();
+            issuer = issuerBuffer.ReadString();
+            serial = serialBuffer.ReadString();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1144,11 +1144,11 @@ public sealed partial class NativeInterop
             addressesBuffer = new NativeBuffer(addresses);
             portsBuffer = new NativeBuffer(ports);
             certificatesBuffer = new NativeBuffer(true);
-            int result = EUGetCertificatesByKeyInfo(keyInfoBuffer.age(), keyInfoBuffer.bau(), addressesBuffer.age(), portsBuffer.age(), certificatesBuffer.age(), certificatesBuffer.agf());
+            int result = EUGetCertificatesByKeyInfo(keyInfoBuffer.GetPointer(), keyInfoBuffer.GetSize(), addressesBuffer.GetPointer(), portsBuffer.GetPointer(), certificatesBuffer.GetPointer(), certificatesBuffer.GetSizePointer());
             if (result != 0) { return result; }
-            certificates = certificatesBuffer.baw();
+            certificates = certificatesBuffer.ReadBytes();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1174,11 +1174,11 @@ public sealed partial class NativeInterop
             addressesBuffer = new NativeBuffer(addresses);
             portsBuffer = new NativeBuffer(ports);
             certificatesBuffer = new NativeBuffer(true);
-            int result = EUGetCertificatesFromLDAPByEDRPOUCode(codeBuffer.age(), keyType, keyUsage, addressesBuffer.age(), portsBuffer.age(), certificatesBuffer.age(), certificatesBuffer.agf());
+            int result = EUGetCertificatesFromLDAPByEDRPOUCode(codeBuffer.GetPointer(), keyType, keyUsage, addressesBuffer.GetPointer(), portsBuffer.GetPointer(), certificatesBuffer.GetPointer(), certificatesBuffer.GetSizePointer());
             if (result != 0) { return result; }
-            certificates = certificatesBuffer.baw();
+            certificates = certificatesBuffer.ReadBytes();
         } catch (NativeException error) {
-            return error.aiy();
+            return error.GetErrorCode();
         } catch (Exception) {
             return 65535;
         } finally {
@@ -1197,8 +1197,8 @@ public sealed partial class NativeInterop
     private static int FreeCRInfo(NativeBuffer info, nint context) {
         if (info == null) { return 0; }
         try {
-            if (info.age() == IntPtr.Zero) { return 0; }
-            nint pointer = info.bbg(false);
+            if (info.GetPointer() == IntPtr.Zero) { return 0; }
+            nint pointer = info.ReadPointer(false);
             if (context != IntPtr.Zero) {
                 EUCtxFreeCRInfo(context, pointer);
             } else {
