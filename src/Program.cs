@@ -103,8 +103,8 @@ public sealed partial class NativeInterop
         NativeBuffer portBuffer = null;
         address = port = issuerName = string.Empty;
         try {
-            // Each size is one more than the limit enforced at line 133: 64 + 1 = 65, 256 + 1 =
-            // 257 and 5 + 1 = 6. The extra unit leaves room for the terminator.
+            // Each size is one more than the limit enforced when settings are written: 64 + 1 =
+            // 65, 256 + 1 = 257 and 5 + 1 = 6. The extra unit leaves room for the terminator.
             issuerBuffer = new NativeBuffer(65);
             addressBuffer = new NativeBuffer(257);
             portBuffer = new NativeBuffer(6);
@@ -307,9 +307,9 @@ public sealed partial class NativeInterop
         } catch (Exception) {
             return 65535;
         } finally {
-            // This runs on success as well as on failure. It frees the owner info only after line
-            // 253 has built the ContextHandle from it, so ContextHandle must take what it needs
-            // before this point. Moving the construction below the finally would read freed
+            // This runs on success as well as on failure. It frees the owner info only after the
+            // try block has built the ContextHandle from it, so ContextHandle must take what it
+            // needs before this point. Moving the construction below the finally would read freed
             // memory.
             FreeCertOwnerInfo(buffer, IntPtr.Zero);
         }
@@ -421,7 +421,8 @@ public sealed partial class NativeInterop
             // frees.
             nint pointer = info.ReadPointer(false);
             // A nonzero context selects the context-bound free. It must match the context used to
-            // allocate, which is why ParseCertificateEx passes its context through at line 625.
+            // allocate, which is why the context overload of ParseCertificateEx passes its context
+            // through.
             if (context != IntPtr.Zero) {
                 EUCtxFreeCertificateInfoEx(context, pointer);
             } else {
@@ -452,7 +453,8 @@ public sealed partial class NativeInterop
             int result = EUGetCertificateInfoEx(issuerBuffer.GetPointer(), serialBuffer.GetPointer(), infoBuffer.GetPointer());
             if (result != 0) { return result; }
             // The record is built from the stored pointer before ReleaseBuffer in the finally
-            // block frees it. The same order holds at lines 596, 618 and 741.
+            // block frees it. The same order holds in both ParseCertificateEx overloads and in
+            // EnumOwnCertificates.
             info = new DetailedRecord(infoBuffer.ReadPointer(false));
         } catch (NativeException error) {
             return error.GetErrorCode();
@@ -481,8 +483,8 @@ public sealed partial class NativeInterop
             textBuffer = new NativeBuffer();
             dataBuffer = new NativeBuffer();
             // Only one output form is requested. When both text and data are non-null, text wins
-            // and data is left untouched. When both are null, the two empty buffers from lines 393
-            // and 394 are passed.
+            // and data is left untouched. When both are null, the two empty buffers made just
+            // above are passed.
             if (text != null) {
                 textBuffer = new NativeBuffer(false);
             } else if (data != null) {
@@ -492,8 +494,8 @@ public sealed partial class NativeInterop
             // report how many bytes it wrote.
             int result = EUGetCertificate(issuerBuffer.GetPointer(), serialBuffer.GetPointer(), textBuffer.GetPointer(), dataBuffer.GetPointer(), dataBuffer.GetSizePointer());
             if (result != 0) { return result; }
-            // This branch mirrors the choice made at line 395, so the value read back matches the
-            // buffer the library filled.
+            // This branch mirrors the choice made before the call, so the value read back matches
+            // the buffer the library filled.
             if (text != null) {
                 text = textBuffer.ReadString();
             } else if (data != null) {
@@ -1207,7 +1209,7 @@ public sealed partial class NativeInterop
         } catch (Exception) {
             return 65535;
         } finally {
-            // Dispose runs even after the early return at line 1030.
+            // Dispose runs even after the early return for a zero address.
             info.Dispose();
         }
         return 0;
