@@ -181,7 +181,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same enumeration as ReadHandleText, but the handle is passed by value and never updated.
+    /// Enumerates devices as ReadHandleText does virtual ones, but the handle is passed by value
+    /// and never updated.
     /// </summary>
     private static int ReadText(IntPtr handle, out string text)
     {
@@ -549,8 +550,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Despite the name, this calls the native e-sign activation for the card context rather than
-    /// closing it, and the context stays open afterwards.
+    /// Calls the native e-sign activation for the card context. It does not close the context,
+    /// which stays open afterwards.
     /// </summary>
     private static int Close(IntPtr context)
     {
