@@ -7,41 +7,41 @@ public sealed partial class NativeInterop
     /// Asks the library who sent a file, using the context-bound entry point when a context is
     /// supplied and the global one otherwise. It returns the library's error code, or 0 on success.
     /// On any failure the out values keep their defaults (false and an empty record), and a
-    /// non-null output is left unchanged.
+    /// non-null certificate is left unchanged.
     /// </summary>
-    private static int InvokeWithFlagOutput( string text, byte[] data, out bool flag,
-                                             out DetailedRecord record, ref byte[] output, IntPtr context )
+    private static int InvokeWithFlagOutput( string fileName, byte[] senderCertificate, out bool certificateGiven,
+                                             out DetailedRecord record, ref byte[] certificate, IntPtr context )
     {
-        NativeBuffer outputBuffer, dataBuffer, flagBuffer, recordBuffer;
-        NativeBuffer textBuffer = null;
-        dataBuffer   = null;
-        flagBuffer   = null;
-        recordBuffer = null;
-        outputBuffer = null;
+        NativeBuffer certificateBuffer, senderCertificateBuffer, givenBuffer, recordBuffer;
+        NativeBuffer fileNameBuffer = null;
+        senderCertificateBuffer = null;
+        givenBuffer             = null;
+        recordBuffer            = null;
+        certificateBuffer       = null;
         // The out parameters are set before the try block, so every early return still leaves them
         // assigned.
-        record       = default( DetailedRecord );
-        flag         = false;
+        record           = default( DetailedRecord );
+        certificateGiven = false;
 
         try
         {
-            textBuffer   = new NativeBuffer( text );
-            dataBuffer   = new NativeBuffer( data );
-            flagBuffer   = new NativeBuffer( NativeBuffer.DwordSize );
+            fileNameBuffer          = new NativeBuffer( fileName );
+            senderCertificateBuffer = new NativeBuffer( senderCertificate );
+            givenBuffer             = new NativeBuffer( NativeBuffer.DwordSize );
             // This is a pointer-sized slot that the library fills with the address of its own
             // record. The slot is owned by the library, so it is released through ReleaseBuffer
             // with the same context instead of a plain Dispose.
-            recordBuffer = new NativeBuffer( Marshal.SizeOf( typeof( IntPtr ) ) );
+            recordBuffer            = new NativeBuffer( Marshal.SizeOf( typeof( IntPtr ) ) );
             // The slot is cleared before the call so that, if the library never writes to it,
             // ReadPointer sees IntPtr.Zero rather than leftover memory.
             Marshal.WriteIntPtr( recordBuffer.GetPointer( ), IntPtr.Zero );
-            outputBuffer = new NativeBuffer( );
+            certificateBuffer       = new NativeBuffer( );
 
-            // A non-null output only signals that the caller wants the byte result. Its current
-            // contents are never sent to the library.
-            if ( output != null )
+            // A non-null certificate only signals that the caller wants the byte result. Its
+            // current contents are never sent to the library.
+            if ( certificate != null )
             {
-                outputBuffer = new NativeBuffer( true, context );
+                certificateBuffer = new NativeBuffer( true, context );
             }
 
             int result;
@@ -50,8 +50,8 @@ public sealed partial class NativeInterop
             // context handle.
             if ( context != IntPtr.Zero )
             {
-                result = EUCtxGetFileSenderInfo( context, textBuffer.GetPointer( ), dataBuffer.GetPointer( ), dataBuffer.GetSize( ),
-                            flagBuffer.GetPointer( ), recordBuffer.GetPointer( ), outputBuffer.GetPointer( ), outputBuffer.GetSizePointer( ) );
+                result = EUCtxGetFileSenderInfo( context, fileNameBuffer.GetPointer( ), senderCertificateBuffer.GetPointer( ), senderCertificateBuffer.GetSize( ),
+                            givenBuffer.GetPointer( ), recordBuffer.GetPointer( ), certificateBuffer.GetPointer( ), certificateBuffer.GetSizePointer( ) );
                 // A non-zero result is the library's own error code and is passed up unchanged.
                 // Nothing is read from the buffers in that case.
                 if ( result != 0 )
@@ -59,18 +59,18 @@ public sealed partial class NativeInterop
             }
             else
             {
-                result = EUGetFileSenderInfo( textBuffer.GetPointer( ), dataBuffer.GetPointer( ), dataBuffer.GetSize( ),
-                            flagBuffer.GetPointer( ), recordBuffer.GetPointer( ), outputBuffer.GetPointer( ), outputBuffer.GetSizePointer( ) );
+                result = EUGetFileSenderInfo( fileNameBuffer.GetPointer( ), senderCertificateBuffer.GetPointer( ), senderCertificateBuffer.GetSize( ),
+                            givenBuffer.GetPointer( ), recordBuffer.GetPointer( ), certificateBuffer.GetPointer( ), certificateBuffer.GetSizePointer( ) );
                 if ( result != 0 )
                     return result;
             }
 
-            flag   = flagBuffer.ReadBool( );
-            record = new DetailedRecord( recordBuffer.ReadPointer( false ) );
-            // When the flag is set, output becomes null instead of holding bytes. Callers must
-            // check the flag before using the output.
-            if ( output != null )
-                output = flag ? null : outputBuffer.ReadBytes( );
+            certificateGiven = givenBuffer.ReadBool( );
+            record           = new DetailedRecord( recordBuffer.ReadPointer( false ) );
+            // When certificateGiven is set, certificate becomes null instead of holding bytes.
+            // Callers must check certificateGiven before using the certificate.
+            if ( certificate != null )
+                certificate = certificateGiven ? null : certificateBuffer.ReadBytes( );
         }
         catch ( NativeException error )
         {
@@ -84,17 +84,17 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if ( textBuffer != null )
-                textBuffer.Dispose( );
-            if ( dataBuffer != null )
-                dataBuffer.Dispose( );
-            if ( flagBuffer != null )
-                flagBuffer.Dispose( );
+            if ( fileNameBuffer != null )
+                fileNameBuffer.Dispose( );
+            if ( senderCertificateBuffer != null )
+                senderCertificateBuffer.Dispose( );
+            if ( givenBuffer != null )
+                givenBuffer.Dispose( );
             // The record slot goes back through ReleaseBuffer with the call's context, because
             // that memory came from the library.
             ReleaseBuffer( recordBuffer, context );
-            if ( outputBuffer != null )
-                outputBuffer.Dispose( );
+            if ( certificateBuffer != null )
+                certificateBuffer.Dispose( );
         }
         return 0;
     }
