@@ -90,8 +90,7 @@ public sealed partial class NativeInterop
   {
     // Both contexts are default values here. The true flag tells CompareMaterials to use its
     // default instead of reading either argument.
-    ContextData first = default(ContextData);
-    int result = CompareMaterials(true, first, default(ContextData));
+    int result = CompareMaterials(true, default(ContextData), default(ContextData));
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -629,8 +628,8 @@ public sealed partial class NativeInterop
     // Text is set to null first so the out parameter is assigned even on the early-return path.
     text = null;
     byte[] bytes;
-    // This is a two-step read: raw bytes are fetched first, then ReadText converts them. Both
-    // steps must succeed for text to be set.
+    // This is a two-step read: raw bytes are fetched first, then ReadText encodes them as Base64
+    // text. Both steps must succeed for text to be set.
     int result = ExecuteWithOutputBytes(handle, index, data, name, null, out bytes);
     if (result != 0)
     {

@@ -20,7 +20,7 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Text-returning wrappers run in two steps: the native call fills a byte buffer, then ReadText
-    /// turns it into a string. A failure in either step goes through ThrowIfError, and text stays
+    /// encodes it as Base64 text. A failure in either step goes through ThrowIfError, and text stays
     /// null unless both steps succeed.
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, IntPtr source, bool flag, out string text)
@@ -36,7 +36,7 @@ public sealed partial class NativeInterop
             // Stops here so that ReadText never runs on a buffer from a failed call.
             return error;
         }
-        // The result code is reused for the decoding step, so a decoding failure is reported the
+        // The result code is reused for the encoding step, so an encoding failure is reported the
         // same way as a native failure.
         error = ReadText(data, out text);
         if (error != 0)
@@ -90,7 +90,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Has the same shape as the byte-returning overload above, with the buffer decoded through
+    /// Has the same shape as the byte-returning overload above, with the buffer encoded through
     /// ReadText afterwards.
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, string input, bool firstFlag, bool secondFlag, out string text)
@@ -321,8 +321,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Uses the Secondary variant of the pair call. The argument layout is the same as InvokeText
-    /// with two strings, but it reaches a different native function.
+    /// Uses TransformNamedPairSecondary rather than TransformNamedPair. The argument layout is the
+    /// same as InvokeText with two strings, but it reaches a different native function.
     /// </summary>
     public static int SubmitText(IntPtr handle, int code, string first, string second, bool flag, out string text)
     {
@@ -381,7 +381,7 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Takes the same arguments as the InvokeText overload above but returns the raw bytes, with no
-    /// decoding.
+    /// Base64 encoding.
     /// </summary>
     public static int SubmitBytes(IntPtr handle, int code, string input, byte[] payload, out byte[] output)
     {
@@ -431,13 +431,8 @@ public sealed partial class NativeInterop
         return error;
     }
 
-    /// <summary>
-    /// output is set to null before the call, which keeps it assigned whatever path the wrapper
-    /// takes.
-    /// </summary>
     public static int ReadBytes(IntPtr handle, int code, byte[] input, out byte[] output)
     {
-        output = null;
         int error = ResolveNamedBlock(handle, code, null, input, out output);
         if (error != 0)
             ThrowIfError(error);
@@ -470,7 +465,6 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(IntPtr handle, int code, byte[] input, bool flag, int count, out byte[] output)
     {
-        output = null;
         int error = TransformNamedDataWithCount(handle, code, null, input, flag, count, out output);
         if (error != 0)
             ThrowIfError(error);
@@ -784,7 +778,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Decodes an algorithm value from a buffer with no handle involved, so it depends only on the
+    /// Reads the container type from a buffer with no handle involved, so it depends only on the
     /// bytes given.
     /// </summary>
     public static int SubmitSession(byte[] data, out AlgorithmId2 algorithm)
