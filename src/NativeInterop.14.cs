@@ -38,16 +38,15 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithFlagChecked(bool flag, string text, out string output)
     {
-        int rc;
         // The discarded byte slot starts as null, so the native side receives no buffer for the
         // form this overload does not return.
-        byte[] bytes = null;
+        byte[] unused = null;
         // output is set before the call because a ref argument must be definitely assigned. If the
         // native layer leaves it untouched, the caller gets an empty string rather than null.
         output = string.Empty;
         // The text input goes in its own slot with null for the byte input. Only one input form
         // ever reaches the native side from this overload.
-        rc = CallWithFlagAndOutputs(flag, text, null, ref output, ref bytes);
+        int rc = CallWithFlagAndOutputs(flag, text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -58,12 +57,11 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithFlagChecked(bool flag, string text, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         // A zero-length array, not null, is the value a caller sees if the native layer writes
         // nothing to the byte output.
         output = new byte[0];
-        rc = CallWithFlagAndOutputs(flag, text, null, ref outText, ref output);
+        int rc = CallWithFlagAndOutputs(flag, text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -74,10 +72,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithFlagChecked(bool flag, byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = CallWithFlagAndOutputs(flag, null, data, ref outText, ref output);
+        int rc = CallWithFlagAndOutputs(flag, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -88,12 +85,11 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithFlagChecked(bool flag, byte[] data, out string output)
     {
-        int rc;
         // The unused byte slot here starts as a zero-length array instead of null. The native side
         // therefore receives an empty buffer rather than no buffer in this one overload.
-        byte[] bytes = new byte[0];
+        byte[] unused = new byte[0];
         output = string.Empty;
-        rc = CallWithFlagAndOutputs(flag, null, data, ref output, ref bytes);
+        int rc = CallWithFlagAndOutputs(flag, null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -179,12 +175,11 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ExecuteWithOutputsChecked(string text, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         // The requested output is seeded before the call. When the native layer leaves it
         // unchanged, the caller gets an empty value instead of null.
         output = string.Empty;
-        rc = ExecuteWithOutputs(text, null, ref output, ref bytes);
+        int rc = ExecuteWithOutputs(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -192,10 +187,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteWithOutputsChecked(string text, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ExecuteWithOutputs(text, null, ref outText, ref output);
+        int rc = ExecuteWithOutputs(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -203,10 +197,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteWithOutputsChecked(byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ExecuteWithOutputs(null, data, ref outText, ref output);
+        int rc = ExecuteWithOutputs(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -214,10 +207,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteWithOutputsChecked(byte[] data, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ExecuteWithOutputs(null, data, ref output, ref bytes);
+        int rc = ExecuteWithOutputs(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -270,8 +262,6 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int DispatchWithOptionsChecked(string keyText, int code, string dataText, string name, bool firstFlag, bool secondFlag, out NativeResult result)
     {
-        // The slot order here is key text, key bytes, code, data text, data bytes, then name and
-        // flags. The code sits between the key and data pairs.
         int rc = DispatchWithOptions(keyText, null, code, dataText, null, name, firstFlag, secondFlag, out result);
         if (rc != 0)
             ThrowIfError(rc);
@@ -308,10 +298,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteAndReturnOutputsChecked(string text, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ExecuteAndReturnOutputs(text, null, ref output, ref bytes);
+        int rc = ExecuteAndReturnOutputs(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -319,10 +308,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteAndReturnOutputsChecked(string text, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ExecuteAndReturnOutputs(text, null, ref outText, ref output);
+        int rc = ExecuteAndReturnOutputs(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -330,10 +318,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteAndReturnOutputsChecked(byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ExecuteAndReturnOutputs(null, data, ref outText, ref output);
+        int rc = ExecuteAndReturnOutputs(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -341,10 +328,9 @@ public sealed partial class NativeInterop
 
     public static int ExecuteAndReturnOutputsChecked(byte[] data, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ExecuteAndReturnOutputs(null, data, ref output, ref bytes);
+        int rc = ExecuteAndReturnOutputs(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -425,10 +411,9 @@ public sealed partial class NativeInterop
 
     public static int RunTextOrBytesWithOutputsChecked(string text, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunTextOrBytesWithOutputs(text, null, ref output, ref bytes);
+        int rc = RunTextOrBytesWithOutputs(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -436,10 +421,9 @@ public sealed partial class NativeInterop
 
     public static int RunTextOrBytesWithOutputsChecked(string text, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunTextOrBytesWithOutputs(text, null, ref outText, ref output);
+        int rc = RunTextOrBytesWithOutputs(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -447,10 +431,9 @@ public sealed partial class NativeInterop
 
     public static int RunTextOrBytesWithOutputsChecked(byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunTextOrBytesWithOutputs(null, data, ref outText, ref output);
+        int rc = RunTextOrBytesWithOutputs(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -458,10 +441,9 @@ public sealed partial class NativeInterop
 
     public static int RunTextOrBytesWithOutputsChecked(byte[] data, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunTextOrBytesWithOutputs(null, data, ref output, ref bytes);
+        int rc = RunTextOrBytesWithOutputs(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -568,10 +550,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithOptionalOutputChecked(string keyText, string dataText, ref string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithOptionalOutputs(keyText, null, dataText, null, ref output, ref bytes);
+        int rc = RunWithOptionalOutputs(keyText, null, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -583,10 +564,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithOptionalOutputChecked(string keyText, byte[] data, ref byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithOptionalOutputs(keyText, null, null, data, ref outText, ref output);
+        int rc = RunWithOptionalOutputs(keyText, null, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -597,10 +577,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithOptionalOutputChecked(byte[] key, byte[] data, ref byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithOptionalOutputs(null, key, null, data, ref outText, ref output);
+        int rc = RunWithOptionalOutputs(null, key, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -612,10 +591,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithOptionalOutputChecked(byte[] key, string dataText, ref string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithOptionalOutputs(null, key, dataText, null, ref output, ref bytes);
+        int rc = RunWithOptionalOutputs(null, key, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -638,10 +616,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithFlagAndOutputChecked(bool flag, string text, ref string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithFlagAndOutputs(flag, text, null, ref output, ref bytes);
+        int rc = RunWithFlagAndOutputs(flag, text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -649,10 +626,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithFlagAndOutputChecked(bool flag, string text, ref byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithFlagAndOutputs(flag, text, null, ref outText, ref output);
+        int rc = RunWithFlagAndOutputs(flag, text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -660,10 +636,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithFlagAndOutputChecked(bool flag, byte[] data, ref byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithFlagAndOutputs(flag, null, data, ref outText, ref output);
+        int rc = RunWithFlagAndOutputs(flag, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -671,10 +646,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithFlagAndOutputChecked(bool flag, byte[] data, ref string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithFlagAndOutputs(flag, null, data, ref output, ref bytes);
+        int rc = RunWithFlagAndOutputs(flag, null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -697,10 +671,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithCodeAndOutputChecked(int code, string text, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithCodeAndOutputs(code, text, null, ref output, ref bytes);
+        int rc = RunWithCodeAndOutputs(code, text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -708,10 +681,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithCodeAndOutputChecked(int code, string text, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithCodeAndOutputs(code, text, null, ref outText, ref output);
+        int rc = RunWithCodeAndOutputs(code, text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -719,10 +691,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithCodeAndOutputChecked(int code, byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithCodeAndOutputs(code, null, data, ref outText, ref output);
+        int rc = RunWithCodeAndOutputs(code, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -730,10 +701,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithCodeAndOutputChecked(int code, byte[] data, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithCodeAndOutputs(code, null, data, ref output, ref bytes);
+        int rc = RunWithCodeAndOutputs(code, null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -883,10 +853,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithTextAndBytesOutputChecked(string keyText, string dataText, ref string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithTextAndBytesOutputs(keyText, null, dataText, null, ref output, ref bytes);
+        int rc = RunWithTextAndBytesOutputs(keyText, null, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -894,10 +863,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithTextAndBytesOutputChecked(byte[] key, byte[] data, ref byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithTextAndBytesOutputs(null, key, null, data, ref outText, ref output);
+        int rc = RunWithTextAndBytesOutputs(null, key, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -936,10 +904,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ReadTextAndBytesChecked(byte[] data, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ReadTextAndBytes(data, ref output, ref bytes);
+        int rc = ReadTextAndBytes(data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -947,10 +914,9 @@ public sealed partial class NativeInterop
 
     public static int ReadTextAndBytesChecked(byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ReadTextAndBytes(data, ref outText, ref output);
+        int rc = ReadTextAndBytes(data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -985,10 +951,9 @@ public sealed partial class NativeInterop
 
     public static int RunOnTextOrBytesOutChecked(string text, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunOnTextOrBytesOut(text, null, ref output, ref bytes);
+        int rc = RunOnTextOrBytesOut(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -996,10 +961,9 @@ public sealed partial class NativeInterop
 
     public static int RunOnTextOrBytesOutChecked(byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunOnTextOrBytesOut(null, data, ref outText, ref output);
+        int rc = RunOnTextOrBytesOut(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1010,10 +974,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithFlagCodeOutputsChecked(string text, bool flag, int code, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithFlagCodeOutputs(text, null, flag, code, ref output, ref bytes);
+        int rc = RunWithFlagCodeOutputs(text, null, flag, code, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1021,10 +984,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithFlagCodeOutputsChecked(byte[] data, bool flag, int code, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithFlagCodeOutputs(null, data, flag, code, ref outText, ref output);
+        int rc = RunWithFlagCodeOutputs(null, data, flag, code, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1047,10 +1009,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithFullOutputChecked(string keyText, byte[] extra, string dataText, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithFullOutputs(keyText, null, extra, dataText, null, ref output, ref bytes);
+        int rc = RunWithFullOutputs(keyText, null, extra, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1058,10 +1019,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithFullOutputChecked(byte[] key, byte[] extra, byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithFullOutputs(null, key, extra, null, data, ref outText, ref output);
+        int rc = RunWithFullOutputs(null, key, extra, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1069,10 +1029,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithBytesAndOutputsChecked(string text, byte[] extra, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunWithBytesAndOutputs(text, null, extra, ref output, ref bytes);
+        int rc = RunWithBytesAndOutputs(text, null, extra, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1080,10 +1039,9 @@ public sealed partial class NativeInterop
 
     public static int RunWithBytesAndOutputsChecked(byte[] data, byte[] extra, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunWithBytesAndOutputs(null, data, extra, ref outText, ref output);
+        int rc = RunWithBytesAndOutputs(null, data, extra, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1095,10 +1053,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunCipherTextChecked(string text, byte[] extra, int code, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunCipherText(text, null, extra, code, ref output, ref bytes);
+        int rc = RunCipherText(text, null, extra, code, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1106,10 +1063,9 @@ public sealed partial class NativeInterop
 
     public static int RunCipherTextChecked(byte[] data, byte[] extra, int code, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunCipherText(null, data, extra, code, ref outText, ref output);
+        int rc = RunCipherText(null, data, extra, code, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1121,10 +1077,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunCipherTextPairChecked(byte[] key, string dataText, byte[] extra, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = RunCipherTextPair(null, key, dataText, extra, ref outText, ref output);
+        int rc = RunCipherTextPair(null, key, dataText, extra, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1135,10 +1090,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunCipherTextPairChecked(string keyText, string dataText, byte[] extra, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = RunCipherTextPair(keyText, null, dataText, extra, ref output, ref bytes);
+        int rc = RunCipherTextPair(keyText, null, dataText, extra, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1190,10 +1144,9 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int QueryFlaggedValueChecked(IntPtr handle, bool flag, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = QueryFlaggedValue(handle, flag, ref outText, ref output);
+        int rc = QueryFlaggedValue(handle, flag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1201,10 +1154,9 @@ public sealed partial class NativeInterop
 
     public static int QueryFlaggedValueChecked(IntPtr handle, bool flag, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = QueryFlaggedValue(handle, flag, ref output, ref bytes);
+        int rc = QueryFlaggedValue(handle, flag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1260,10 +1212,9 @@ public sealed partial class NativeInterop
 
     public static int FetchTextChecked(string text, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = FetchText(text, null, ref output, ref bytes);
+        int rc = FetchText(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1271,10 +1222,9 @@ public sealed partial class NativeInterop
 
     public static int FetchTextChecked(string text, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = FetchText(text, null, ref outText, ref output);
+        int rc = FetchText(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1282,10 +1232,9 @@ public sealed partial class NativeInterop
 
     public static int FetchTextChecked(byte[] data, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = FetchText(null, data, ref outText, ref output);
+        int rc = FetchText(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1293,10 +1242,9 @@ public sealed partial class NativeInterop
 
     public static int FetchTextChecked(byte[] data, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = FetchText(null, data, ref output, ref bytes);
+        int rc = FetchText(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1304,10 +1252,9 @@ public sealed partial class NativeInterop
 
     public static int ProcessWithFlagsChecked(string text, bool firstFlag, bool secondFlag, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref output, ref bytes);
+        int rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1315,10 +1262,9 @@ public sealed partial class NativeInterop
 
     public static int ProcessWithFlagsChecked(string text, bool firstFlag, bool secondFlag, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref outText, ref output);
+        int rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1326,10 +1272,9 @@ public sealed partial class NativeInterop
 
     public static int ProcessWithFlagsChecked(byte[] data, bool firstFlag, bool secondFlag, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref outText, ref output);
+        int rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1337,10 +1282,9 @@ public sealed partial class NativeInterop
 
     public static int ProcessWithFlagsChecked(byte[] data, bool firstFlag, bool secondFlag, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref output, ref bytes);
+        int rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1364,10 +1308,9 @@ public sealed partial class NativeInterop
 
     public static int ReadFlaggedPayloadChecked(bool flag, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = ReadFlaggedPayload(flag, ref output, ref bytes);
+        int rc = ReadFlaggedPayload(flag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1375,10 +1318,9 @@ public sealed partial class NativeInterop
 
     public static int ReadFlaggedPayloadChecked(bool flag, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = ReadFlaggedPayload(flag, ref outText, ref output);
+        int rc = ReadFlaggedPayload(flag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1406,10 +1348,9 @@ public sealed partial class NativeInterop
 
     public static int QueryFlaggedPayloadChecked(IntPtr handle, bool flag, out string output)
     {
-        int rc;
-        byte[] bytes = null;
+        byte[] unused = null;
         output = string.Empty;
-        rc = QueryFlaggedPayload(handle, flag, ref output, ref bytes);
+        int rc = QueryFlaggedPayload(handle, flag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1417,10 +1358,9 @@ public sealed partial class NativeInterop
 
     public static int QueryFlaggedPayloadChecked(IntPtr handle, bool flag, out byte[] output)
     {
-        int rc;
-        string outText = null;
+        string unused = null;
         output = new byte[0];
-        rc = QueryFlaggedPayload(handle, flag, ref outText, ref output);
+        int rc = QueryFlaggedPayload(handle, flag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
