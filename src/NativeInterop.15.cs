@@ -20,8 +20,8 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Text-returning wrappers run in two steps: the native call fills a byte buffer, then ReadText
-    /// encodes it as Base64 text. A failure in either step goes through ThrowIfError, and text stays
-    /// null unless both steps succeed.
+    /// encodes it as Base64 text. A failure in either step goes through ThrowIfError, and text
+    /// stays null unless both steps succeed.
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, IntPtr source, bool flag, out string text)
     {
