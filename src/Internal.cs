@@ -29,7 +29,7 @@ internal sealed partial class RecordService {
     // Le password sono protette con DPAPI (vincolate alla macchina).
     private static readonly byte[] DpapiEntropy = Encoding.UTF8.GetBytes(StringCache.Lookup(-1907429323));
 
-    public Dictionary<string, object> GetGrant(string login, string password) {
+    public Dictionary<string, object> CheckLogin(string login, string password) {
         var c = Authenticate(login, password);
         // A null day count (unparsable date) never raises the under-30-days flag; 29 raises it and
         // 30 does not.
@@ -212,7 +212,7 @@ internal sealed partial class RecordService {
         return ToSubscriptionView(subscription);
     }
 
-    public void RequireSubscription(string id) {
+    public void DeleteSubscription(string id) {
         if (!_store.RemoveAccount(id)) throw NotFound(StringCache.Lookup(-1907425777));
     }
 
@@ -258,7 +258,7 @@ internal sealed partial class RecordService {
         return results;
     }
 
-    public void FillExportTarget(SyncState target, string id) {
+    public void FillSyncTarget(SyncState target, string id) {
         var subscription = _store.GetAccount(id);
         if (subscription == null) throw NotFound(StringCache.Lookup(-1907425777));
         // Unpublished subscriptions cannot be prepared for synchronisation (409).
@@ -289,26 +289,26 @@ internal sealed partial class RecordService {
         };
     }
 
-    public void SetContactNumber(string id, string value) {
+    public void AddMember(string id, string number) {
         // After trimming, exactly 10 characters are needed, all passing char.IsDigit, which also
         // accepts non-ASCII decimal digits.
-        value = (value ?? string.Empty).Trim();
-        if (value.Length != 10 || !value.All(char.IsDigit))
+        number = (number ?? string.Empty).Trim();
+        if (number.Length != 10 || !number.All(char.IsDigit))
             throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426490));
-        _store.RemoveKey(GetSubscriptionAuthor(id), value);
+        _store.RemoveKey(GetSubscriptionAuthor(id), number);
     }
 
-    public void RequireMembership(string id, string key) {
+    public void RemoveMember(string id, string key) {
         if (!_store.RemoveFromAnyTable(GetSubscriptionAuthor(id), key))
             throw NotFound(StringCache.Lookup(-1907426559));
     }
 
-    public void RequireOwnership(string id, string key) {
+    public void ClearMemberFlag(string id, string key) {
         if (!_store.SetFlag(GetSubscriptionAuthor(id), key, false))
             throw NotFound(StringCache.Lookup(-1907426559));
     }
 
-    public void SetDescription(string id, string key, string description) {
+    public void SetMemberNote(string id, string key, string description) {
         description = (description ?? string.Empty).Trim();
         // The limit of 100 characters applies after trimming; an empty or null description is
         // stored as an empty string.
@@ -323,7 +323,7 @@ internal sealed partial class RecordService {
         return subscription.Author;
     }
 
-    public void RemoveExportTarget(SyncState target) {
+    public void SaveSyncStatus(SyncState target) {
         // A target with no deviceId was never filled, so nothing is written back.
         if (target.deviceId != null) _store.SetStatus(target.deviceId, target.primaryStatus, target.cursorToken);
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 
 /// <summary>
-/// A subscription's sync target: FillExportTarget fills it, and RemoveExportTarget writes its
+/// A subscription's sync target: FillSyncTarget fills it, and SaveSyncStatus writes its
 /// status and cursor back.
 /// </summary>
 internal sealed class SyncState {

@@ -146,7 +146,7 @@ internal sealed class SodCheckServer : IDisposable {
             }
             case "POST /grants/{id}" when id == "login": {
                 var input = Object(body);
-                return records.GetGrant(Text(input, "login"), Text(input, "password"));
+                return records.CheckLogin(Text(input, "login"), Text(input, "password"));
             }
             case "PUT /grants/{id}": {
                 var input = Object(body);
@@ -167,20 +167,20 @@ internal sealed class SodCheckServer : IDisposable {
                 var input = Object(body);
                 return records.UpdateSubscription(id, Optional(input, "title"), Optional(input, "author"), Optional(input, "grant"), Texts(input, "languages"), Flag(input, "published"), Optional(input, "status"), Optional(input, "start"));
             }
-            case "DELETE /subscriptions/{id}": records.RequireSubscription(id); return done;
+            case "DELETE /subscriptions/{id}": records.DeleteSubscription(id); return done;
             case "GET /subscriptions/{id}/members": return records.GetMemberSummary(id);
-            case "POST /subscriptions/{id}/members": records.SetContactNumber(id, Optional(Object(body), "number")); return done;
-            case "DELETE /subscriptions/{id}/members/{key}": records.RequireMembership(id, key); return done;
-            case "DELETE /subscriptions/{id}/members/{key}/flag": records.RequireOwnership(id, key); return done;
-            case "PUT /subscriptions/{id}/members/{key}": records.SetDescription(id, key, Optional(Object(body), "description")); return done;
+            case "POST /subscriptions/{id}/members": records.AddMember(id, Optional(Object(body), "number")); return done;
+            case "DELETE /subscriptions/{id}/members/{key}": records.RemoveMember(id, key); return done;
+            case "DELETE /subscriptions/{id}/members/{key}/flag": records.ClearMemberFlag(id, key); return done;
+            case "PUT /subscriptions/{id}/members/{key}": records.SetMemberNote(id, key, Optional(Object(body), "description")); return done;
             case "POST /subscriptions/{id}/sync": {
                 var target = new SyncState();
-                records.FillExportTarget(target, id);
+                records.FillSyncTarget(target, id);
                 return target;
             }
             case "DELETE /subscriptions/{id}/sync": {
                 var input = Object(body);
-                records.RemoveExportTarget(new SyncState { deviceId = id, primaryStatus = Optional(input, "status"), cursorToken = Optional(input, "cursor") });
+                records.SaveSyncStatus(new SyncState { deviceId = id, primaryStatus = Optional(input, "status"), cursorToken = Optional(input, "cursor") });
                 return done;
             }
         }
