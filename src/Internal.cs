@@ -46,7 +46,7 @@ internal sealed partial class RecordService {
     // Registra un accesso. Se lo stesso nome esiste già, lo aggiorna al posto del duplicato.
     public Dictionary<string, object> UpsertGrant(string loginName, string password, string description, string title, string author) {
         var report = Authenticate(loginName, password);
-        // Title and author are checked, and the author checked for uniqueness, before SaveItem. A
+        // Title and author are checked, and the author checked for uniqueness, before SaveGrant. A
         // subscription conflict therefore fails before the grant is written; CreateSubscription
         // repeats the checks later.
         var withSubscription = title != null || author != null;
@@ -54,7 +54,7 @@ internal sealed partial class RecordService {
             ValidateTitleAndAuthor(title, author);
             EnsureAuthorFree(author);
         }
-        var existing = _store.FindItemByName(loginName);
+        var existing = _store.FindGrantByName(loginName);
         // When the name already exists, its Id, CreatedAt and Description (if none is given) are
         // kept, so an upsert replaces the secret and report fields without changing the record's
         // identity.
@@ -66,7 +66,7 @@ internal sealed partial class RecordService {
             CreatedAt = existing != null ? existing.CreatedAt : Timestamp()
         };
         ApplyReport(grant, report);
-        _store.SaveItem(grant);
+        _store.SaveGrant(grant);
         var view = ToGrantView(grant);
         view[StringCache.Lookup(-1907425341)] = ToPartnerView(report);
         if (withSubscription)
@@ -108,14 +108,14 @@ internal sealed partial class RecordService {
     }
 
     public List<Dictionary<string, object>> ListGrants() =>
-        _store.GetItems().Select(ToGrantView).ToList();
+        _store.GetGrants().Select(ToGrantView).ToList();
 
     public Dictionary<string, object> UpdateGrant(string id, string loginName, string password, string description) {
-        var grant = _store.GetItem(id);
+        var grant = _store.GetGrant(id);
         if (grant == null) throw NotFound(StringCache.Lookup(-1907425594));
         if (loginName != null || password != null) {
             var name = loginName ?? grant.Name;
-            var other = _store.FindItemByName(name);
+            var other = _store.FindGrantByName(name);
             // The new name must not belong to a different record; keeping one's own name is
             // allowed.
             if (other != null && other.Id != id)
@@ -130,14 +130,14 @@ internal sealed partial class RecordService {
             grant.Secret = Protect(secret);
         }
         if (description != null) grant.Description = description;
-        _store.SaveItem(grant);
+        _store.SaveGrant(grant);
         return ToGrantView(grant);
     }
 
     public void DeleteGrant(string id) {
-        if (_store.GetItem(id) == null) throw NotFound(StringCache.Lookup(-1907425594));
-        if (_store.ItemExists(id)) throw new ServiceException(StringCache.Lookup(-1907425709), 409, StringCache.Lookup(-1907425728));
-        _store.RemoveItem(id);
+        if (_store.GetGrant(id) == null) throw NotFound(StringCache.Lookup(-1907425594));
+        if (_store.IsGrantInUse(id)) throw new ServiceException(StringCache.Lookup(-1907425709), 409, StringCache.Lookup(-1907425728));
+        _store.RemoveGrant(id);
     }
 
     public Dictionary<string, object> CreateSubscription(string title, string author, string publisher, List<string> languages, bool isPublished) {
@@ -147,12 +147,12 @@ internal sealed partial class RecordService {
             Name = NewId(), Title = title, Author = author, Publisher = publisher,
             Language = JsonCodec.Serialize(languages ?? new List<string>()), IsPublished = isPublished
         };
-        _store.SaveAccount(subscription);
+        _store.SaveSubscription(subscription);
         return ToSubscriptionView(subscription);
     }
 
     public List<Dictionary<string, object>> ListSubscriptions() =>
-        _store.GetAccounts().Select(ToSubscriptionView).ToList();
+        _store.GetSubscriptions().Select(ToSubscriptionView).ToList();
 
     public static DateTime EarliestStart() {
         return DateTime.Today.AddYears(-1);
@@ -173,7 +173,7 @@ internal sealed partial class RecordService {
 
     public Dictionary<string, object> UpdateSubscription(string id, string title, string author, string publisher,
             List<string> languages, bool? isPublished, string keywords, string version) {
-        var subscription = _store.GetAccount(id);
+        var subscription = _store.GetSubscription(id);
         if (subscription == null) throw NotFound(StringCache.Lookup(-1907425777));
         if (keywords != null && !StatusValidator.IsKnownStatus(keywords))
             throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907425816));
@@ -205,15 +205,15 @@ internal sealed partial class RecordService {
         ValidateSubscription(subscription.Title, subscription.Author, subscription.Publisher);
         // Author uniqueness ignores this subscription itself, so resaving the same author is
         // allowed.
-        var other = _store.FindAccountByAuthor(subscription.Author);
+        var other = _store.FindSubscriptionByAuthor(subscription.Author);
         if (other != null && other.Name != id)
             throw new ServiceException(StringCache.Lookup(-1907426087), 409, StringCache.Lookup(-1907426122));
-        _store.SaveAccount(subscription);
+        _store.SaveSubscription(subscription);
         return ToSubscriptionView(subscription);
     }
 
     public void DeleteSubscription(string id) {
-        if (!_store.RemoveAccount(id)) throw NotFound(StringCache.Lookup(-1907425777));
+        if (!_store.RemoveSubscription(id)) throw NotFound(StringCache.Lookup(-1907425777));
     }
 
     // Importa in blocco accessi e abbonamenti: un esito per ogni elemento.
@@ -243,7 +243,7 @@ internal sealed partial class RecordService {
                 // An existing subscription with the same author is updated with the new title and
                 // grant instead of being duplicated; a null author goes straight to creation,
                 // which rejects it.
-                var existing = author == null ? null : _store.FindAccountByAuthor(author);
+                var existing = author == null ? null : _store.FindSubscriptionByAuthor(author);
                 var subscription = existing != null
                     ? UpdateSubscription(existing.Name, title, null, grantId, null, null, null, null)
                     : CreateSubscription(title, author, grantId, null, true);
@@ -259,11 +259,11 @@ internal sealed partial class RecordService {
     }
 
     public void FillSyncTarget(SyncState target, string id) {
-        var subscription = _store.GetAccount(id);
+        var subscription = _store.GetSubscription(id);
         if (subscription == null) throw NotFound(StringCache.Lookup(-1907425777));
         // Unpublished subscriptions cannot be prepared for synchronisation (409).
         if (!subscription.IsPublished) throw new ServiceException(StringCache.Lookup(-1907426342), 409, StringCache.Lookup(-1907426359));
-        var grant = _store.GetItem(subscription.Publisher);
+        var grant = _store.GetGrant(subscription.Publisher);
         if (grant == null) throw NotFound(StringCache.Lookup(-1907426426));
         target.deviceId = subscription.Name;
         target.locale = subscription.Title;
@@ -278,7 +278,7 @@ internal sealed partial class RecordService {
 
     public Dictionary<string, object> GetMemberSummary(string id) {
         var summary = new AnyResult();
-        var entries = _store.GetEntries(GetSubscriptionAuthor(id));
+        var entries = _store.GetMembers(GetSubscriptionAuthor(id));
         summary.HasMatch = entries.Any(DelegateCache.Instance.IsMatch);
         var rows = entries.Select(summary.ToEntryView)
             .OrderBy(DelegateCache.Instance.GetFlag)
@@ -295,16 +295,16 @@ internal sealed partial class RecordService {
         number = (number ?? string.Empty).Trim();
         if (number.Length != 10 || !number.All(char.IsDigit))
             throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426490));
-        _store.RemoveKey(GetSubscriptionAuthor(id), number);
+        _store.AddMember(GetSubscriptionAuthor(id), number);
     }
 
     public void RemoveMember(string id, string key) {
-        if (!_store.RemoveFromAnyTable(GetSubscriptionAuthor(id), key))
+        if (!_store.RemoveMember(GetSubscriptionAuthor(id), key))
             throw NotFound(StringCache.Lookup(-1907426559));
     }
 
     public void ClearMemberFlag(string id, string key) {
-        if (!_store.SetFlag(GetSubscriptionAuthor(id), key, false))
+        if (!_store.SetMemberFlag(GetSubscriptionAuthor(id), key, false))
             throw NotFound(StringCache.Lookup(-1907426559));
     }
 
@@ -313,24 +313,24 @@ internal sealed partial class RecordService {
         // The limit of 100 characters applies after trimming; an empty or null description is
         // stored as an empty string.
         if (description.Length > 100) throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426604));
-        if (!_store.UpdateNote(GetSubscriptionAuthor(id), key, description))
+        if (!_store.SetMemberNote(GetSubscriptionAuthor(id), key, description))
             throw NotFound(StringCache.Lookup(-1907426559));
     }
 
     private string GetSubscriptionAuthor(string id) {
-        var subscription = _store.GetAccount(id);
+        var subscription = _store.GetSubscription(id);
         if (subscription == null) throw NotFound(StringCache.Lookup(-1907425777));
         return subscription.Author;
     }
 
     public void SaveSyncStatus(SyncState target) {
         // A target with no deviceId was never filled, so nothing is written back.
-        if (target.deviceId != null) _store.SetStatus(target.deviceId, target.primaryStatus, target.cursorToken);
+        if (target.deviceId != null) _store.SaveSyncStatus(target.deviceId, target.primaryStatus, target.cursorToken);
     }
 
     private void ValidateSubscription(string title, string author, string publisher) {
         ValidateTitleAndAuthor(title, author);
-        if (string.IsNullOrEmpty(publisher) || _store.GetItem(publisher) == null)
+        if (string.IsNullOrEmpty(publisher) || _store.GetGrant(publisher) == null)
             throw NotFound(StringCache.Lookup(-1907425594));
     }
 
@@ -342,7 +342,7 @@ internal sealed partial class RecordService {
     }
 
     private void EnsureAuthorFree(string author) {
-        if (_store.FindAccountByAuthor(author) != null)
+        if (_store.FindSubscriptionByAuthor(author) != null)
             throw new ServiceException(StringCache.Lookup(-1907426087), 409, StringCache.Lookup(-1907426122));
     }
 
@@ -367,12 +367,12 @@ internal sealed partial class RecordService {
     }
 
     private Dictionary<string, object> ToSubscriptionView(Options subscription) {
-        var grant = _store.GetItem(subscription.Publisher);
+        var grant = _store.GetGrant(subscription.Publisher);
         // A subscription whose grant is missing still renders, with null grant fields and the
         // expiry flag false.
         object daysLeft = grant == null ? null : DaysUntil(grant.ExpiresOn);
-        string first, second, third;
-        _store.ReadFirstTriple(subscription.Name, out first, out second, out third);
+        string syncStatus, syncCursor, syncedAt;
+        _store.ReadSyncStatus(subscription.Name, out syncStatus, out syncCursor, out syncedAt);
         return new Dictionary<string, object> {
             [StringCache.Lookup(-1907453380)] = subscription.Name, [StringCache.Lookup(-1907453408)] = subscription.Title,
             [StringCache.Lookup(-1907453417)] = subscription.Author, [StringCache.Lookup(-1907426332)] = subscription.Publisher,
@@ -385,8 +385,8 @@ internal sealed partial class RecordService {
             [StringCache.Lookup(-1907425294)] = grant != null ? grant.ExpiresOn : null,
             [StringCache.Lookup(-1907425308)] = daysLeft, [StringCache.Lookup(-1907425328)] = daysLeft != null && (long) daysLeft < 30L,
             [StringCache.Lookup(-1907426884)] = subscription.Url, [StringCache.Lookup(-1907426899)] = subscription.Path,
-            [StringCache.Lookup(-1907429308)] = subscription.Notes, [StringCache.Lookup(-1907426915)] = first,
-            [StringCache.Lookup(-1907426935)] = second, [StringCache.Lookup(-1907426970)] = third
+            [StringCache.Lookup(-1907429308)] = subscription.Notes, [StringCache.Lookup(-1907426915)] = syncStatus,
+            [StringCache.Lookup(-1907426935)] = syncCursor, [StringCache.Lookup(-1907426970)] = syncedAt
         };
     }
 

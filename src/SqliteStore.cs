@@ -56,7 +56,7 @@ internal sealed class SqliteStore {
         return value is DBNull ? null : Convert.ToString(value, CultureInfo.InvariantCulture);
     }
 
-    private static TokenRecord ReadItem(SQLiteDataReader reader) {
+    private static TokenRecord ReadGrant(SQLiteDataReader reader) {
         return new TokenRecord {
             Id = Text(reader, "id"), Name = Text(reader, "name"),
             Secret = reader["secret"] as byte[], Description = Text(reader, "description"),
@@ -65,7 +65,7 @@ internal sealed class SqliteStore {
         };
     }
 
-    private static Options ReadAccount(SQLiteDataReader reader) {
+    private static Options ReadSubscription(SQLiteDataReader reader) {
         return new Options {
             Name = Text(reader, "name"), Title = Text(reader, "title"), Author = Text(reader, "author"),
             Publisher = Text(reader, "publisher"), Language = Text(reader, "language"),
@@ -75,7 +75,7 @@ internal sealed class SqliteStore {
         };
     }
 
-    private static Transaction ReadEntry(SQLiteDataReader reader) {
+    private static Transaction ReadMember(SQLiteDataReader reader) {
         return new Transaction {
             Owner = Text(reader, "owner"), Code = Text(reader, "code"), Description = Text(reader, "description"),
             IsActive = Convert.ToInt64(reader["is_active"], CultureInfo.InvariantCulture) != 0
@@ -88,50 +88,50 @@ internal sealed class SqliteStore {
 
     // Grants.
 
-    public TokenRecord GetItem(string id) {
-        return First(Query(ReadItem, "SELECT * FROM grants WHERE id = @p0", id));
+    public TokenRecord GetGrant(string id) {
+        return First(Query(ReadGrant, "SELECT * FROM grants WHERE id = @p0", id));
     }
 
-    public TokenRecord FindItemByName(string name) {
-        return First(Query(ReadItem, "SELECT * FROM grants WHERE name = @p0", name));
+    public TokenRecord FindGrantByName(string name) {
+        return First(Query(ReadGrant, "SELECT * FROM grants WHERE name = @p0", name));
     }
 
-    public List<TokenRecord> GetItems() {
-        return Query(ReadItem, "SELECT * FROM grants ORDER BY name");
+    public List<TokenRecord> GetGrants() {
+        return Query(ReadGrant, "SELECT * FROM grants ORDER BY name");
     }
 
-    public void SaveItem(TokenRecord grant) {
+    public void SaveGrant(TokenRecord grant) {
         Execute("INSERT OR REPLACE INTO grants (id, name, secret, description, username, token, contact, scope, expires_on, created_at) "
             + "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
             grant.Id, grant.Name, grant.Secret, grant.Description, grant.Username, grant.Token, grant.Contact, grant.Scope, grant.ExpiresOn, grant.CreatedAt);
     }
 
-    public void RemoveItem(string id) {
+    public void RemoveGrant(string id) {
         Execute("DELETE FROM grants WHERE id = @p0", id);
     }
 
     /// <summary>
     /// Whether a subscription still publishes through the grant.
     /// </summary>
-    public bool ItemExists(string id) {
+    public bool IsGrantInUse(string id) {
         return Query(reader => true, "SELECT 1 FROM subscriptions WHERE publisher = @p0 LIMIT 1", id).Count > 0;
     }
 
     // Subscriptions.
 
-    public Options GetAccount(string name) {
-        return First(Query(ReadAccount, "SELECT * FROM subscriptions WHERE name = @p0", name));
+    public Options GetSubscription(string name) {
+        return First(Query(ReadSubscription, "SELECT * FROM subscriptions WHERE name = @p0", name));
     }
 
-    public Options FindAccountByAuthor(string author) {
-        return First(Query(ReadAccount, "SELECT * FROM subscriptions WHERE author = @p0", author));
+    public Options FindSubscriptionByAuthor(string author) {
+        return First(Query(ReadSubscription, "SELECT * FROM subscriptions WHERE author = @p0", author));
     }
 
-    public List<Options> GetAccounts() {
-        return Query(ReadAccount, "SELECT * FROM subscriptions ORDER BY title, name");
+    public List<Options> GetSubscriptions() {
+        return Query(ReadSubscription, "SELECT * FROM subscriptions ORDER BY title, name");
     }
 
-    public void SaveAccount(Options subscription) {
+    public void SaveSubscription(Options subscription) {
         Execute("INSERT OR REPLACE INTO subscriptions (name, title, author, publisher, language, is_published, url, path, notes, keywords, category, version) "
             + "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
             subscription.Name, subscription.Title, subscription.Author, subscription.Publisher, subscription.Language, subscription.IsPublished ? 1 : 0,
@@ -141,35 +141,35 @@ internal sealed class SqliteStore {
     /// <summary>
     /// False when there was no such subscription.
     /// </summary>
-    public bool RemoveAccount(string name) {
+    public bool RemoveSubscription(string name) {
         return Execute("DELETE FROM subscriptions WHERE name = @p0", name) > 0;
     }
 
     // Members, by the author of their subscription.
 
-    public List<Transaction> GetEntries(string owner) {
-        return Query(ReadEntry, "SELECT * FROM members WHERE owner = @p0", owner);
+    public List<Transaction> GetMembers(string owner) {
+        return Query(ReadMember, "SELECT * FROM members WHERE owner = @p0", owner);
     }
 
     /// <summary>
     /// Adds the key as a member with its flag set; a member already there gets its flag back.
     /// </summary>
-    public void RemoveKey(string owner, string key) {
+    public void AddMember(string owner, string key) {
         Execute("INSERT INTO members (owner, code, is_active) VALUES (@p0, @p1, 1) ON CONFLICT (owner, code) DO UPDATE SET is_active = 1", owner, key);
     }
 
     /// <summary>
     /// Removes the member; false when there was none.
     /// </summary>
-    public bool RemoveFromAnyTable(string owner, string key) {
+    public bool RemoveMember(string owner, string key) {
         return Execute("DELETE FROM members WHERE owner = @p0 AND code = @p1", owner, key) > 0;
     }
 
-    public bool SetFlag(string owner, string key, bool flag) {
+    public bool SetMemberFlag(string owner, string key, bool flag) {
         return Execute("UPDATE members SET is_active = @p2 WHERE owner = @p0 AND code = @p1", owner, key, flag ? 1 : 0) > 0;
     }
 
-    public bool UpdateNote(string owner, string key, string note) {
+    public bool SetMemberNote(string owner, string key, string note) {
         return Execute("UPDATE members SET description = @p2 WHERE owner = @p0 AND code = @p1", owner, key, note) > 0;
     }
 
@@ -178,7 +178,7 @@ internal sealed class SqliteStore {
     /// <summary>
     /// Keeps what the subscription's sync target wrote back, with the time it did.
     /// </summary>
-    public void SetStatus(string subscription, string status, string cursor) {
+    public void SaveSyncStatus(string subscription, string status, string cursor) {
         Execute("INSERT OR REPLACE INTO sync_status (subscription, status, cursor, updated_at) VALUES (@p0, @p1, @p2, @p3)",
             subscription, status, cursor, DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture));
     }
@@ -186,7 +186,7 @@ internal sealed class SqliteStore {
     /// <summary>
     /// The status, cursor and time its sync target last wrote back; nulls when it never did.
     /// </summary>
-    public void ReadFirstTriple(string subscription, out string status, out string cursor, out string updatedAt) {
+    public void ReadSyncStatus(string subscription, out string status, out string cursor, out string updatedAt) {
         var row = First(Query(reader => new[] { Text(reader, "status"), Text(reader, "cursor"), Text(reader, "updated_at") },
             "SELECT status, cursor, updated_at FROM sync_status WHERE subscription = @p0", subscription));
         status = row == null ? null : row[0];

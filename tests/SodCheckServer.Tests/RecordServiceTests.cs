@@ -38,12 +38,12 @@ public class RecordServiceTests : IDisposable {
     /// A grant row for the key, registered through the service so that its secret is protected.
     /// </summary>
     private Dictionary<string, object> Grant(string id, string name, string password = "pw-1") {
-        store.SaveItem(new TokenRecord { Id = id, Name = name });
+        store.SaveGrant(new TokenRecord { Id = id, Name = name });
         return host.Ok("POST", "/grants", Body("login", name, "password", password, "description", "first"));
     }
 
     private void Subscription(string id, string author, string grant, bool published = true) {
-        store.SaveAccount(new Options { Name = id, Title = "Title " + id, Author = author, Publisher = grant, Language = "[\"uk\"]", IsPublished = published });
+        store.SaveSubscription(new Options { Name = id, Title = "Title " + id, Author = author, Publisher = grant, Language = "[\"uk\"]", IsPublished = published });
     }
 
     [Fact]
@@ -70,13 +70,13 @@ public class RecordServiceTests : IDisposable {
         Assert.Equal("second", host.Ok("PUT", "/grants/g-1", Body("description", "second"))[K(-1907426783)]);
         Assert.Equal(409, Status("PUT", "/grants/g-1", Body("login", other)));
         Assert.Equal(400, Status("PUT", "/grants/g-1", Body("password", "wrong")));
-        Assert.Equal("second", store.GetItem("g-1").Description);
+        Assert.Equal("second", store.GetGrant("g-1").Description);
 
         Assert.Equal(404, Status("DELETE", "/grants/g-9"));
         Subscription("s-1", "acme", "g-1");
         Assert.Equal(409, Status("DELETE", "/grants/g-1"));
         host.Ok("DELETE", "/grants/g-2");
-        Assert.Null(store.GetItem("g-2"));
+        Assert.Null(store.GetGrant("g-2"));
     }
 
     [Fact]
@@ -105,7 +105,7 @@ public class RecordServiceTests : IDisposable {
         var results = ((List<object>) answer).Cast<Dictionary<string, object>>().ToList();
         Assert.Equal(new object[] { true, false, false }, results.Select(r => r[K(-1907453918)]).ToArray());
         Assert.Equal(true, results[0][K(-1907426328)]);
-        Assert.Equal("Imported", store.GetAccount("s-1").Title);
+        Assert.Equal("Imported", store.GetSubscription("s-1").Title);
         Assert.Equal(400, Status("POST", "/subscriptions/import", "{}"));
     }
 
@@ -125,7 +125,7 @@ public class RecordServiceTests : IDisposable {
         Assert.Equal(false, host.Ok("GET", "/subscriptions/s-1/members")[K(-1907426473)]);
         host.Ok("PUT", "/subscriptions/s-1/members/0671234567", Body("description", "  night shift  "));
         Assert.Equal(400, Status("PUT", "/subscriptions/s-1/members/0671234567", Body("description", new string('x', 101))));
-        Assert.Equal("night shift", store.GetEntries("acme").Single(e => e.Code == "0671234567").Description);
+        Assert.Equal("night shift", store.GetMembers("acme").Single(e => e.Code == "0671234567").Description);
 
         host.Ok("DELETE", "/subscriptions/s-1/members/0501234567");
         Assert.Equal(404, Status("DELETE", "/subscriptions/s-1/members/0501234567"));
