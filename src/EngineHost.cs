@@ -2,17 +2,17 @@ using System;
 using System.Globalization;
 
 /// <summary>
-/// What the engine reports of a login: Author holds the expiry date and Published the start
-/// date; a null Summary means the login failed.
+/// What the engine reports of a login: the key owner's details and its certificate's validity
+/// dates; a null Subject means the login failed.
 /// </summary>
 internal sealed class ReportRow {
-    public string Code;
-    public string Title;
-    public string Summary;
-    public string Category;
-    public string Link;
-    public string Author;
-    public string Published;
+    public string Serial;
+    public string CommonName;
+    public string Subject;
+    public string Organisation;
+    public string Email;
+    public string ValidTo;
+    public string ValidFrom;
 }
 
 /// <summary>
@@ -24,10 +24,8 @@ internal sealed class EngineHost {
 
     /// <summary>
     /// Reads the named key login with password (its owner) and its own certificate (its validity).
-    /// The owner's serial, common name, subject, organisation and e-mail fill Code, Title, Summary,
-    /// Category and Link.
     /// </summary>
-    public ReportRow ReadFileDetails(string login, string password) {
+    public ReportRow ReadKeyReport(string login, string password) {
         IntPtr key;
         NativeInterop.ContextHandle owner;
         NativeInterop.DetailedRecord certificate;
@@ -39,9 +37,9 @@ internal sealed class EngineHost {
                 return new ReportRow();
         }
         return new ReportRow {
-            Code = owner.Copyright, Title = owner.Comments, Summary = owner.Trademark,
-            Category = owner.FileDescription, Link = owner.Charset,
-            Author = Date(certificate.EndTime), Published = Date(certificate.StartTime)
+            Serial = owner.Copyright, CommonName = owner.Comments, Subject = owner.Trademark,
+            Organisation = owner.FileDescription, Email = owner.Charset,
+            ValidTo = Date(certificate.EndTime), ValidFrom = Date(certificate.StartTime)
         };
     }
 

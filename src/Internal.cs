@@ -30,16 +30,16 @@ internal sealed partial class RecordService {
     private static readonly byte[] DpapiEntropy = Encoding.UTF8.GetBytes(StringCache.Lookup(-1907429323));
 
     public Dictionary<string, object> CheckLogin(string login, string password) {
-        var c = Authenticate(login, password);
+        var report = Authenticate(login, password);
         // A null day count (unparsable date) never raises the under-30-days flag; 29 raises it and
         // 30 does not.
-        var daysLeft = DaysUntil(c.Author);
+        var daysLeft = DaysUntil(report.ValidTo);
         return new Dictionary<string, object> {
-            [StringCache.Lookup(-1907429356)] = c.Code, [StringCache.Lookup(-1907429352)] = c.Summary,
-            [StringCache.Lookup(-1907453417)] = c.Category, [StringCache.Lookup(-1907429363)] = c.Link,
-            [StringCache.Lookup(-1907425294)] = c.Author, [StringCache.Lookup(-1907425308)] = daysLeft,
+            [StringCache.Lookup(-1907429356)] = report.Serial, [StringCache.Lookup(-1907429352)] = report.Subject,
+            [StringCache.Lookup(-1907453417)] = report.Organisation, [StringCache.Lookup(-1907429363)] = report.Email,
+            [StringCache.Lookup(-1907425294)] = report.ValidTo, [StringCache.Lookup(-1907425308)] = daysLeft,
             [StringCache.Lookup(-1907425328)] = daysLeft != null && (long) daysLeft < 30L,
-            [StringCache.Lookup(-1907425341)] = ToPartnerView(c)
+            [StringCache.Lookup(-1907425341)] = ToPartnerView(report)
         };
     }
 
@@ -75,32 +75,31 @@ internal sealed partial class RecordService {
     }
 
     private static Dictionary<string, object> ToPartnerView(ReportRow report) {
-        var name = report.Title ?? report.Code;
-        // The code is prefixed to the title only when the title contains the marker text and does
-        // not already contain the code, case-insensitively.
-        if (report.Code != null && report.Title != null
-                && report.Title.IndexOf(StringCache.Lookup(-1907425372), StringComparison.OrdinalIgnoreCase) >= 0
-                && report.Title.IndexOf(report.Code, StringComparison.OrdinalIgnoreCase) < 0)
-            name = report.Code + StringCache.Lookup(-1907452530) + report.Title;
+        var name = report.CommonName ?? report.Serial;
+        // The serial is prefixed to the common name only when the common name contains the marker
+        // text and does not already contain the serial, case-insensitively.
+        if (report.Serial != null && report.CommonName != null
+                && report.CommonName.IndexOf(StringCache.Lookup(-1907425372), StringComparison.OrdinalIgnoreCase) >= 0
+                && report.CommonName.IndexOf(report.Serial, StringComparison.OrdinalIgnoreCase) < 0)
+            name = report.Serial + StringCache.Lookup(-1907452530) + report.CommonName;
         return new Dictionary<string, object> {
-            [StringCache.Lookup(-1907453408)] = name, [StringCache.Lookup(-1907453417)] = report.Category ?? report.Summary
+            [StringCache.Lookup(-1907453408)] = name, [StringCache.Lookup(-1907453417)] = report.Organisation ?? report.Subject
         };
     }
 
     private ReportRow Authenticate(string login, string password) {
-        var c = _host.ReadFileDetails(login, password);
-        // A null Summary from the engine is the sign that the login failed, so it becomes a 400
+        var report = _host.ReadKeyReport(login, password);
+        // A null Subject from the engine is the sign that the login failed, so it becomes a 400
         // and not a stored record.
-        if (c.Summary == null) throw new ServiceException(StringCache.Lookup(-1907425403), 400, StringCache.Lookup(-1907442823));
-        DateTime expiry;
-        // Author holds the expiry date and Published holds the start date. Credentials that have
-        // expired or are not yet valid are rejected here, before anything is stored. Unparsable
-        // dates skip both checks.
-        if (TryParseDate(c.Author, out expiry) && expiry < DateTime.Now)
-            throw new ServiceException(StringCache.Lookup(-1907425419), 400, StringCache.Lookup(-1907425437) + expiry.ToString(StringCache.Lookup(-1907425476), CultureInfo.InvariantCulture));
-        if (TryParseDate(c.Published, out expiry) && expiry > DateTime.Now)
-            throw new ServiceException(StringCache.Lookup(-1907425419), 400, StringCache.Lookup(-1907425513) + expiry.ToString(StringCache.Lookup(-1907425476), CultureInfo.InvariantCulture));
-        return c;
+        if (report.Subject == null) throw new ServiceException(StringCache.Lookup(-1907425403), 400, StringCache.Lookup(-1907442823));
+        DateTime date;
+        // Credentials that have expired or are not yet valid are rejected here, before anything
+        // is stored. Unparsable dates skip both checks.
+        if (TryParseDate(report.ValidTo, out date) && date < DateTime.Now)
+            throw new ServiceException(StringCache.Lookup(-1907425419), 400, StringCache.Lookup(-1907425437) + date.ToString(StringCache.Lookup(-1907425476), CultureInfo.InvariantCulture));
+        if (TryParseDate(report.ValidFrom, out date) && date > DateTime.Now)
+            throw new ServiceException(StringCache.Lookup(-1907425419), 400, StringCache.Lookup(-1907425513) + date.ToString(StringCache.Lookup(-1907425476), CultureInfo.InvariantCulture));
+        return report;
     }
 
     private static bool TryParseDate(string value, out DateTime date) {
@@ -347,11 +346,11 @@ internal sealed partial class RecordService {
     }
 
     private static void ApplyReport(TokenRecord grant, ReportRow report) {
-        grant.Username = report.Code;
-        grant.Token = report.Summary;
-        grant.Contact = report.Category;
-        grant.Scope = report.Link;
-        grant.ExpiresOn = report.Author;
+        grant.Username = report.Serial;
+        grant.Token = report.Subject;
+        grant.Contact = report.Organisation;
+        grant.Scope = report.Email;
+        grant.ExpiresOn = report.ValidTo;
     }
 
     private static Dictionary<string, object> ToGrantView(TokenRecord grant) {
