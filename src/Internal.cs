@@ -139,11 +139,11 @@ internal sealed partial class RecordService {
         _store.RemoveGrant(id);
     }
 
-    public Dictionary<string, object> CreateSubscription(string title, string author, string publisher, List<string> languages, bool isPublished) {
-        ValidateSubscription(title, author, publisher);
+    public Dictionary<string, object> CreateSubscription(string title, string author, string grantId, List<string> languages, bool isPublished) {
+        ValidateSubscription(title, author, grantId);
         EnsureAuthorFree(author);
         var subscription = new Options {
-            Name = NewId(), Title = title, Author = author, Publisher = publisher,
+            Name = NewId(), Title = title, Author = author, Publisher = grantId,
             Language = JsonCodec.Serialize(languages ?? new List<string>()), IsPublished = isPublished
         };
         _store.SaveSubscription(subscription);
@@ -160,43 +160,43 @@ internal sealed partial class RecordService {
     // Inizio dell'abbonamento: di default il 1° gennaio, mai prima di un anno fa.
     public static string GetSubscriptionStart(Options subscription) {
         DateTime start;
-        // A null subscription, null Version or unparsable Version all fall back to 1 January of
+        // A null subscription, null Start or unparsable Start all fall back to 1 January of
         // the current year.
-        if (subscription == null || !DateTime.TryParseExact(subscription.Version ?? string.Empty, StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture, DateTimeStyles.None, out start))
+        if (subscription == null || !DateTime.TryParseExact(subscription.Start ?? string.Empty, StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture, DateTimeStyles.None, out start))
             start = new DateTime(DateTime.Today.Year, 1, 1);
         // Today minus one year always falls in the previous year, so the 1 January default is
-        // never clamped. Only a stored Version older than a year is raised to EarliestStart.
+        // never clamped. Only a stored Start older than a year is raised to EarliestStart.
         if (start < EarliestStart()) start = EarliestStart();
         return start.ToString(StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture);
     }
 
-    public Dictionary<string, object> UpdateSubscription(string id, string title, string author, string publisher,
-            List<string> languages, bool? isPublished, string keywords, string version) {
+    public Dictionary<string, object> UpdateSubscription(string id, string title, string author, string grantId,
+            List<string> languages, bool? isPublished, string status, string start) {
         var subscription = _store.GetSubscription(id);
         if (subscription == null) throw NotFound(StringCache.Lookup(-1907425777));
-        if (keywords != null && !StatusValidator.IsKnownStatus(keywords))
+        if (status != null && !StatusValidator.IsKnownStatus(status))
             throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907425816));
-        if (version != null) {
+        if (start != null) {
             DateTime parsed;
-            // An empty version clears the stored start, a null version leaves it as is, and any
+            // An empty start clears the stored one, a null start leaves it as is, and any
             // other value must parse in the same format.
-            if (version.Length > 0 && !DateTime.TryParseExact(version, StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed))
+            if (start.Length > 0 && !DateTime.TryParseExact(start, StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture, DateTimeStyles.None, out parsed))
                 throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907425893));
-            if (version.Length > 0) {
-                var start = DateTime.ParseExact(version, StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture);
+            if (start.Length > 0) {
+                var startDate = DateTime.ParseExact(start, StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture);
                 // The accepted range is EarliestStart through today inclusive, so future starts
                 // and starts more than a year back are both rejected.
-                if (start < EarliestStart() || start > DateTime.Today)
+                if (startDate < EarliestStart() || startDate > DateTime.Today)
                     throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907425980)
                         + EarliestStart().ToString(StringCache.Lookup(-1907426019), CultureInfo.InvariantCulture) + StringCache.Lookup(-1907426038));
             }
-            subscription.Version = version.Length == 0 ? null : version;
+            subscription.Start = start.Length == 0 ? null : start;
         }
         // A null argument means "keep the current value"; only non-null arguments overwrite.
-        subscription.Keywords = keywords ?? subscription.Keywords;
+        subscription.Status = status ?? subscription.Status;
         subscription.Title = title ?? subscription.Title;
         subscription.Author = author ?? subscription.Author;
-        subscription.Publisher = publisher ?? subscription.Publisher;
+        subscription.Publisher = grantId ?? subscription.Publisher;
         if (languages != null) subscription.Language = JsonCodec.Serialize(languages);
         if (isPublished.HasValue) subscription.IsPublished = isPublished.Value;
         // Validation runs on the merged values, so a partial update still has to leave a complete
@@ -266,8 +266,8 @@ internal sealed partial class RecordService {
         if (grant == null) throw NotFound(StringCache.Lookup(-1907426426));
         target.deviceId = subscription.Name;
         target.locale = subscription.Title;
-        // A subscription with no Keywords gets the same default shown in ToSubscriptionView.
-        target.timeZone = subscription.Keywords ?? StringCache.Lookup(-1907451033);
+        // A subscription with no Status gets the same default shown in ToSubscriptionView.
+        target.timeZone = subscription.Status ?? StringCache.Lookup(-1907451033);
         target.region = subscription.Author;
         target.userName = grant.Name;
         // The target receives the decrypted secret; decryption failure surfaces as a 409.
@@ -327,9 +327,9 @@ internal sealed partial class RecordService {
         if (target.deviceId != null) _store.SaveSyncStatus(target.deviceId, target.primaryStatus, target.cursorToken);
     }
 
-    private void ValidateSubscription(string title, string author, string publisher) {
+    private void ValidateSubscription(string title, string author, string grantId) {
         ValidateTitleAndAuthor(title, author);
-        if (string.IsNullOrEmpty(publisher) || _store.GetGrant(publisher) == null)
+        if (string.IsNullOrEmpty(grantId) || _store.GetGrant(grantId) == null)
             throw NotFound(StringCache.Lookup(-1907425594));
     }
 
@@ -346,10 +346,10 @@ internal sealed partial class RecordService {
     }
 
     private static void ApplyReport(TokenRecord grant, ReportRow report) {
-        grant.Username = report.Serial;
-        grant.Token = report.Subject;
-        grant.Contact = report.Organisation;
-        grant.Scope = report.Email;
+        grant.Serial = report.Serial;
+        grant.Subject = report.Subject;
+        grant.Organisation = report.Organisation;
+        grant.Email = report.Email;
         grant.ExpiresOn = report.ValidTo;
     }
 
@@ -357,9 +357,9 @@ internal sealed partial class RecordService {
         var daysLeft = DaysUntil(grant.ExpiresOn);
         return new Dictionary<string, object> {
             [StringCache.Lookup(-1907426332)] = grant.Id, [StringCache.Lookup(-1907426232)] = grant.Name,
-            [StringCache.Lookup(-1907426783)] = grant.Description, [StringCache.Lookup(-1907429356)] = grant.Username,
-            [StringCache.Lookup(-1907429352)] = grant.Token, [StringCache.Lookup(-1907453417)] = grant.Contact,
-            [StringCache.Lookup(-1907429363)] = grant.Scope, [StringCache.Lookup(-1907425294)] = grant.ExpiresOn,
+            [StringCache.Lookup(-1907426783)] = grant.Description, [StringCache.Lookup(-1907429356)] = grant.Serial,
+            [StringCache.Lookup(-1907429352)] = grant.Subject, [StringCache.Lookup(-1907453417)] = grant.Organisation,
+            [StringCache.Lookup(-1907429363)] = grant.Email, [StringCache.Lookup(-1907425294)] = grant.ExpiresOn,
             [StringCache.Lookup(-1907425308)] = daysLeft, [StringCache.Lookup(-1907425328)] = daysLeft != null && (long) daysLeft < 30L,
             [StringCache.Lookup(-1907426795)] = CanUnprotect(grant.Secret)
         };
@@ -376,11 +376,11 @@ internal sealed partial class RecordService {
             [StringCache.Lookup(-1907453380)] = subscription.Name, [StringCache.Lookup(-1907453408)] = subscription.Title,
             [StringCache.Lookup(-1907453417)] = subscription.Author, [StringCache.Lookup(-1907426332)] = subscription.Publisher,
             [StringCache.Lookup(-1907445159)] = GetLanguages(subscription), [StringCache.Lookup(-1907453475)] = subscription.IsPublished,
-            [StringCache.Lookup(-1907426814)] = subscription.Keywords ?? StringCache.Lookup(-1907451033),
+            [StringCache.Lookup(-1907426814)] = subscription.Status ?? StringCache.Lookup(-1907451033),
             [StringCache.Lookup(-1907426829)] = subscription.Category != null, [StringCache.Lookup(-1907426848)] = subscription.Category,
             [StringCache.Lookup(-1907426849)] = GetSubscriptionStart(subscription),
             [StringCache.Lookup(-1907426866)] = EarliestStart().ToString(StringCache.Lookup(-1907452546), CultureInfo.InvariantCulture),
-            [StringCache.Lookup(-1907429356)] = grant != null ? grant.Username : null,
+            [StringCache.Lookup(-1907429356)] = grant != null ? grant.Serial : null,
             [StringCache.Lookup(-1907425294)] = grant != null ? grant.ExpiresOn : null,
             [StringCache.Lookup(-1907425308)] = daysLeft, [StringCache.Lookup(-1907425328)] = daysLeft != null && (long) daysLeft < 30L,
             [StringCache.Lookup(-1907426884)] = subscription.Url, [StringCache.Lookup(-1907426899)] = subscription.Path,
@@ -486,10 +486,10 @@ internal sealed class TokenRecord {
     public string Name;
     public byte[] Secret;
     public string Description;
-    public string Username;
-    public string Token;
-    public string Contact;
-    public string Scope;
+    public string Serial;
+    public string Subject;
+    public string Organisation;
+    public string Email;
     public string ExpiresOn;
     public string CreatedAt;
 }

@@ -32,9 +32,9 @@ internal sealed class Options {
     public string Url;
     public string Path;
     public string Notes;
-    public string Keywords;
+    public string Status;
     public string Category;
-    public string Version;
+    public string Start;
 }
 
 internal sealed class Transaction {

@@ -60,8 +60,8 @@ internal sealed class SqliteStore {
         return new TokenRecord {
             Id = Text(reader, "id"), Name = Text(reader, "name"),
             Secret = reader["secret"] as byte[], Description = Text(reader, "description"),
-            Username = Text(reader, "username"), Token = Text(reader, "token"), Contact = Text(reader, "contact"),
-            Scope = Text(reader, "scope"), ExpiresOn = Text(reader, "expires_on"), CreatedAt = Text(reader, "created_at")
+            Serial = Text(reader, "username"), Subject = Text(reader, "token"), Organisation = Text(reader, "contact"),
+            Email = Text(reader, "scope"), ExpiresOn = Text(reader, "expires_on"), CreatedAt = Text(reader, "created_at")
         };
     }
 
@@ -71,7 +71,7 @@ internal sealed class SqliteStore {
             Publisher = Text(reader, "publisher"), Language = Text(reader, "language"),
             IsPublished = Convert.ToInt64(reader["is_published"], CultureInfo.InvariantCulture) != 0,
             Url = Text(reader, "url"), Path = Text(reader, "path"), Notes = Text(reader, "notes"),
-            Keywords = Text(reader, "keywords"), Category = Text(reader, "category"), Version = Text(reader, "version")
+            Status = Text(reader, "keywords"), Category = Text(reader, "category"), Start = Text(reader, "version")
         };
     }
 
@@ -103,7 +103,7 @@ internal sealed class SqliteStore {
     public void SaveGrant(TokenRecord grant) {
         Execute("INSERT OR REPLACE INTO grants (id, name, secret, description, username, token, contact, scope, expires_on, created_at) "
             + "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9)",
-            grant.Id, grant.Name, grant.Secret, grant.Description, grant.Username, grant.Token, grant.Contact, grant.Scope, grant.ExpiresOn, grant.CreatedAt);
+            grant.Id, grant.Name, grant.Secret, grant.Description, grant.Serial, grant.Subject, grant.Organisation, grant.Email, grant.ExpiresOn, grant.CreatedAt);
     }
 
     public void RemoveGrant(string id) {
@@ -135,7 +135,7 @@ internal sealed class SqliteStore {
         Execute("INSERT OR REPLACE INTO subscriptions (name, title, author, publisher, language, is_published, url, path, notes, keywords, category, version) "
             + "VALUES (@p0, @p1, @p2, @p3, @p4, @p5, @p6, @p7, @p8, @p9, @p10, @p11)",
             subscription.Name, subscription.Title, subscription.Author, subscription.Publisher, subscription.Language, subscription.IsPublished ? 1 : 0,
-            subscription.Url, subscription.Path, subscription.Notes, subscription.Keywords, subscription.Category, subscription.Version);
+            subscription.Url, subscription.Path, subscription.Notes, subscription.Status, subscription.Category, subscription.Start);
     }
 
     /// <summary>

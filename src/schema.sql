@@ -1,5 +1,6 @@
 -- The service's database, created on first start at the path the settings name.
--- Grants (TokenRecord): a login with its protected secret and what the engine reported.
+-- Grants (TokenRecord): a login with its protected secret and what the engine reported; username,
+-- token, contact and scope hold the key owner's serial, subject, organisation and e-mail.
 CREATE TABLE IF NOT EXISTS grants (
     id TEXT PRIMARY KEY,
     name TEXT NOT NULL UNIQUE,
@@ -12,7 +13,8 @@ CREATE TABLE IF NOT EXISTS grants (
     expires_on TEXT,
     created_at TEXT
 );
--- Subscriptions (Options), each published through one grant and keyed by a unique author.
+-- Subscriptions (Options), each published through one grant and keyed by a unique author;
+-- keywords holds the status and version the start date.
 CREATE TABLE IF NOT EXISTS subscriptions (
     name TEXT PRIMARY KEY,
     title TEXT,
