@@ -228,7 +228,7 @@ internal sealed partial class RecordService {
             try {
                 var resource = element as Dictionary<string, object>;
                 if (resource == null) throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426203));
-                var login = ReqField(resource, StringCache.Lookup(-1907426232)); var password = ReqField(resource, StringCache.Lookup(-1907426246));
+                var login = OptionalText(resource, StringCache.Lookup(-1907426232)); var password = OptionalText(resource, StringCache.Lookup(-1907426246));
                 if (string.IsNullOrEmpty(login) || string.IsNullOrEmpty(password)) throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426259));
                 // The grant is upserted with no title or author, so no subscription is created
                 // here; that happens below.
@@ -236,8 +236,8 @@ internal sealed partial class RecordService {
                 var partner = (Dictionary<string, object>) grant[StringCache.Lookup(-1907425341)];
                 // An empty or missing title or author in the element falls back to the value taken
                 // from the engine's report.
-                var title = NullIfEmpty(ReqField(resource, StringCache.Lookup(-1907453408))) ?? partner[StringCache.Lookup(-1907453408)] as string;
-                var author = NullIfEmpty(ReqField(resource, StringCache.Lookup(-1907453417))) ?? partner[StringCache.Lookup(-1907453417)] as string;
+                var title = NullIfEmpty(OptionalText(resource, StringCache.Lookup(-1907453408))) ?? partner[StringCache.Lookup(-1907453408)] as string;
+                var author = NullIfEmpty(OptionalText(resource, StringCache.Lookup(-1907453417))) ?? partner[StringCache.Lookup(-1907453417)] as string;
                 var grantId = (string) grant[StringCache.Lookup(-1907426332)];
                 // An existing subscription with the same author is updated with the new title and
                 // grant instead of being duplicated; a null author goes straight to creation,
@@ -276,15 +276,15 @@ internal sealed partial class RecordService {
     }
 
     public Dictionary<string, object> GetMemberSummary(string id) {
-        var summary = new AnyResult();
-        var entries = _store.GetMembers(GetSubscriptionAuthor(id));
-        summary.HasMatch = entries.Any(DelegateCache.Instance.IsMatch);
-        var rows = entries.Select(summary.ToEntryView)
-            .OrderBy(DelegateCache.Instance.GetFlag)
-            .ThenBy(DelegateCache.Instance.GetName, StringComparer.Ordinal)
+        var summary = new MemberSummary();
+        var members = _store.GetMembers(GetSubscriptionAuthor(id));
+        summary.AnyFlagged = members.Any(Rules.Instance.IsFlagged);
+        var rows = members.Select(summary.ToMemberView)
+            .OrderBy(Rules.Instance.GetFlag)
+            .ThenBy(Rules.Instance.GetKey, StringComparer.Ordinal)
             .ToList();
         return new Dictionary<string, object> {
-            [StringCache.Lookup(-1907426473)] = summary.HasMatch, [StringCache.Lookup(-1907445159)] = rows.Cast<object>().ToList()
+            [StringCache.Lookup(-1907426473)] = summary.AnyFlagged, [StringCache.Lookup(-1907445159)] = rows.Cast<object>().ToList()
         };
     }
 
@@ -336,7 +336,7 @@ internal sealed partial class RecordService {
     private static void ValidateTitleAndAuthor(string title, string author) {
         if (string.IsNullOrEmpty(title))
             throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426659));
-        if (string.IsNullOrEmpty(author) || author.Any(DelegateCache.Instance.IsInvalidChar))
+        if (string.IsNullOrEmpty(author) || author.Any(Rules.Instance.IsInvalidChar))
             throw new ServiceException(StringCache.Lookup(-1907451154), 400, StringCache.Lookup(-1907426710));
     }
 
@@ -394,7 +394,7 @@ internal sealed partial class RecordService {
     /// throw.
     /// </summary>
     private static List<string> GetLanguages(Options subscription) {
-        return ((List<object>) JsonCodec.Parse(subscription.Language)).Select(DelegateCache.Instance.ToText).ToList();
+        return ((List<object>) JsonCodec.Parse(subscription.Language)).Select(Rules.Instance.ToText).ToList();
     }
 
     // Giorni mancanti alla scadenza (null se la data non è valida).
@@ -465,15 +465,15 @@ internal sealed partial class RecordService {
     /// Missing keys and null values both give null; other values become text using the invariant
     /// culture.
     /// </summary>
-    private static string ReqField(Dictionary<string, object> o, string k) { object v; return o.TryGetValue(k, out v) && v != null ? Convert.ToString(v, CultureInfo.InvariantCulture) : null; }
-    private static string NullIfEmpty(string v) { return string.IsNullOrEmpty(v) ? null : v; }
+    private static string OptionalText(Dictionary<string, object> input, string name) { object value; return input.TryGetValue(name, out value) && value != null ? Convert.ToString(value, CultureInfo.InvariantCulture) : null; }
+    private static string NullIfEmpty(string value) { return string.IsNullOrEmpty(value) ? null : value; }
 
-    private sealed partial class DelegateCache {
-        public static readonly DelegateCache Instance = new DelegateCache();
+    private sealed partial class Rules {
+        public static readonly Rules Instance = new Rules();
     }
 
-    private sealed partial class AnyResult {
-        public bool HasMatch;
+    private sealed partial class MemberSummary {
+        public bool AnyFlagged;
     }
 }
 

@@ -31,15 +31,15 @@ internal sealed partial class RecordService {
     /// <summary>
     /// The member rules that GetMemberSummary and the validations pass around as delegates.
     /// </summary>
-    private sealed partial class DelegateCache {
+    private sealed partial class Rules {
         /// <summary>
         /// A member whose flag is set.
         /// </summary>
-        public bool IsMatch(Transaction entry) { return entry.IsActive; }
+        public bool IsFlagged(Transaction member) { return member.IsActive; }
 
         public bool GetFlag(Dictionary<string, object> view) { return (bool) view["flag"]; }
 
-        public string GetName(Dictionary<string, object> view) { return (string) view["key"]; }
+        public string GetKey(Dictionary<string, object> view) { return (string) view["key"]; }
 
         public string ToText(object value) { return Convert.ToString(value, CultureInfo.InvariantCulture); }
 
@@ -49,9 +49,9 @@ internal sealed partial class RecordService {
         public bool IsInvalidChar(char c) { return char.IsWhiteSpace(c) || char.IsControl(c); }
     }
 
-    private sealed partial class AnyResult {
-        public Dictionary<string, object> ToEntryView(Transaction entry) {
-            return new Dictionary<string, object> { ["key"] = entry.Code, ["note"] = entry.Description, ["flag"] = entry.IsActive };
+    private sealed partial class MemberSummary {
+        public Dictionary<string, object> ToMemberView(Transaction member) {
+            return new Dictionary<string, object> { ["key"] = member.Code, ["note"] = member.Description, ["flag"] = member.IsActive };
         }
     }
 }
