@@ -116,7 +116,7 @@ internal sealed class SodCheckServer : IDisposable {
                     throttler.Reset(Text(input, "key"));
                     return throttler.GetStatus();
                 case "refresh":
-                    throttler.RefreshBlocks();
+                    throttler.ReleaseLocks();
                     return throttler.GetStatus();
                 case "block":
                     throttler.Block();

@@ -32,22 +32,22 @@ internal sealed partial class Throttler {
     /// Lock-free add: retries the compare-exchange until no other thread has swapped the delegate
     /// in between, so concurrent subscribes are not lost.
     /// </summary>
-    public void Subscribe(Action<string> render) {
+    public void Subscribe(Action<string> listener) {
         Action<string> prior = announce;
         Action<string> seen;
         do {
             seen = prior;
-            var combined = (Action<string>) Delegate.Combine(seen, render);
+            var combined = (Action<string>) Delegate.Combine(seen, listener);
             prior = Interlocked.CompareExchange(ref announce, combined, seen);
         } while(!ReferenceEquals(prior, seen));
     }
 
-    public void Unsubscribe(Action<string> render) {
+    public void Unsubscribe(Action<string> listener) {
         Action<string> prior = announce;
         Action<string> seen;
         do {
             seen = prior;
-            var reduced = (Action<string>) Delegate.Remove(seen, render);
+            var reduced = (Action<string>) Delegate.Remove(seen, listener);
             prior = Interlocked.CompareExchange(ref announce, reduced, seen);
         } while(!ReferenceEquals(prior, seen));
     }
@@ -63,14 +63,14 @@ internal sealed partial class Throttler {
     }
 
     public bool IsKeyLocked(string name) {
-        lock(gate) return StateFor(name).Covered(DateTime.UtcNow);
+        lock(gate) return StateFor(name).IsLockedAt(DateTime.UtcNow);
     }
 
     public bool AnyLocked() {
         lock(gate) {
             var now = DateTime.UtcNow;
             foreach(var state in states.Values) {
-                if(state.Covered(now)) return true;
+                if(state.IsLockedAt(now)) return true;
             }
             return false;
         }
@@ -78,7 +78,7 @@ internal sealed partial class Throttler {
 
     public string Describe() {
         lock(gate) {
-            return Prose(true);
+            return BuildBanner(true);
         }
     }
 
@@ -86,15 +86,15 @@ internal sealed partial class Throttler {
     /// Returns null when no key is currently locked. firstAt is the earliest first failure and
     /// untilAt the soonest expiry among locked keys.
     /// </summary>
-    private string Prose(bool withExpiry) {
-        var clock = DateTime.UtcNow;
+    private string BuildBanner(bool withExpiry) {
+        var now = DateTime.UtcNow;
         var faulted = new List<string>();
         DateTime? firstAt = null, untilAt = null;
         var any = false;
         foreach(var pair in states) {
             var state = pair.Value;
             // A key reset during its lock still holds it, but has no open outage to describe.
-            if(!state.Covered(clock) || !state.FirstAttempt.HasValue) continue;
+            if(!state.IsLockedAt(now) || !state.FirstAttempt.HasValue) continue;
             faulted.Add(StatusMapper.NormalizeStatus(pair.Key));
             if(!firstAt.HasValue || (state.FirstAttempt.HasValue && state.FirstAttempt.Value < firstAt.Value))
                 firstAt = state.FirstAttempt;
@@ -121,13 +121,13 @@ internal sealed partial class Throttler {
             // The first failure of a fresh key only counts; the second starts a lock. Failures
             // during an active lock neither extend nor change it, and once a lock has expired, the
             // next failure relocks at once.
-            if(state.Covered(now) || !expired && state.Attempts < 2) return;
+            if(state.IsLockedAt(now) || !expired && state.Attempts < 2) return;
             // FirstAttempt keeps the start of the outage across relocks until Reset clears it.
             if(!state.FirstAttempt.HasValue) state.FirstAttempt = now;
             state.LockedUntil = now.AddMinutes(LockMinutes);
             state.Source = reason;
             state.IsPermanent = permanent;
-            banner = Prose(true);
+            banner = BuildBanner(true);
         }
         // Logging and notification run outside the lock so listeners cannot deadlock against gate.
         log.Log("Webhook-health: " + StatusMapper.NormalizeStatus(name) + " failed (" + reason + ") - " + banner + ".");
@@ -137,8 +137,8 @@ internal sealed partial class Throttler {
             var fire = announce;
             if(fire != null)
                 fire(banner);
-        } catch(Exception pain) {
-            log.Log("Webhook-health: " + pain.Message);
+        } catch(Exception ex) {
+            log.Log("Webhook-health: " + ex.Message);
         }
     }
 
@@ -156,10 +156,10 @@ internal sealed partial class Throttler {
         log.Log("Webhook-health: " + StatusMapper.NormalizeStatus(name) + " recovered.");
     }
 
-    public void RefreshBlocks() {
+    public void ReleaseLocks() {
         lock(gate) {
             foreach(var state in states.Values) {
-                // Expiring at the current time makes Covered false from now on, while FirstAttempt
+                // Expiring at the current time makes IsLockedAt false from now on, while FirstAttempt
                 // keeps the key listed in GetStatus as expired.
                 if(state.FirstAttempt.HasValue) state.LockedUntil = DateTime.UtcNow;
             }
@@ -179,7 +179,7 @@ internal sealed partial class Throttler {
                 var state = pair.Value;
                 // Only keys with an open outage are reported.
                 if(!state.FirstAttempt.HasValue) continue;
-                var locked = state.Covered(now);
+                var locked = state.IsLockedAt(now);
                 anyLocked |= locked;
                 anyExpired |= !locked;
                 if(locked && (!earliest.HasValue || state.LockedUntil < earliest.Value))
@@ -198,7 +198,7 @@ internal sealed partial class Throttler {
                 ["locked"] = anyLocked,
                 ["expired"] = anyExpired && !anyLocked,
                 ["secondsRemaining"] = !earliest.HasValue ? 0L : (long) Math.Max(0d, Math.Ceiling((earliest.Value - now).TotalSeconds)),
-                ["banner"] = Prose(false),
+                ["banner"] = BuildBanner(false),
                 ["entries"] = items
             };
         }
@@ -248,6 +248,6 @@ internal sealed partial class Throttler {
         /// <summary>
         /// The lock holds until LockedUntil, whatever Reset did to the attempts since.
         /// </summary>
-        public bool Covered(DateTime at) { return at < LockedUntil; }
+        public bool IsLockedAt(DateTime at) { return at < LockedUntil; }
     }
 }

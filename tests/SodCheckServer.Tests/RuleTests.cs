@@ -26,7 +26,7 @@ public class ThrottlerRuleTests {
         var throttler = Make();
         throttler.RecordFailure("a", "x", false);
         throttler.RecordFailure("a", "x", false);
-        throttler.RefreshBlocks();
+        throttler.ReleaseLocks();
         Assert.False(throttler.IsKeyLocked("a"));
         throttler.RecordFailure("a", "y", true);
         Assert.True(throttler.IsKeyLocked("a"));
