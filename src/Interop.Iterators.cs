@@ -4,12 +4,12 @@ using System.Collections.Generic;
 using System.Globalization;
 
 /// <summary>
-/// A range request: Label holds the start date and Source the end date, in DateQueries' format.
+/// A range request: its start and end dates in DateQueries' format.
 /// </summary>
 internal sealed class LookupRequest
 {
-  public string Label;
-  public string Source;
+  public string StartDate;
+  public string EndDate;
   public List<string> Items;
   public string Note;
 }

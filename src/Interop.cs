@@ -1674,38 +1674,37 @@ internal sealed partial class DateQueries
 
     bool IEnumerator.MoveNext()
     {
-    DateTime dateTime;
+    DateTime day;
     switch (state)
     {
       case 0:
           state = -1;
-          // Label holds the range start and Source holds the range end; each emitted request
-          // reuses those same two fields for its own slice.
-          dateTime = ParseDate(request.Label);
-          end = ParseDate(request.Source);
+          // Each emitted request holds its own slice in the same two fields.
+          day = ParseDate(request.StartDate);
+          end = ParseDate(request.EndDate);
           break;
       case 1:
           state = -1;
-          dateTime = sliceEnd.AddDays(1.0);
+          day = sliceEnd.AddDays(1.0);
           break;
       default:
           return false;
     }
 
-    if (!(dateTime <= end)) 
+    if (!(day <= end)) 
     {
       return false;
     }
 
     // Month slicing works as in DateSliceRange: each slice runs to the end of its month or to the
     // range end, whichever comes first.
-    DateTime nextMonth = new DateTime(dateTime.Year, dateTime.Month, 1).AddMonths(1);
+    DateTime nextMonth = new DateTime(day.Year, day.Month, 1).AddMonths(1);
     DateTime monthEnd = nextMonth.AddDays(-1.0);
     sliceEnd = ((monthEnd < end) ? monthEnd : end);
     current = new LookupRequest
     {
-      Label = FormatDate(dateTime),
-      Source = FormatDate(sliceEnd),
+      StartDate = FormatDate(day),
+      EndDate = FormatDate(sliceEnd),
       Items = request.Items,
       Note = request.Note
     };
