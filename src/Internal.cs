@@ -6,7 +6,7 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
-// Errori "attesi" del servizio, con codice e stato HTTP.
+// The service's expected errors, with an error code and an HTTP status.
 internal sealed class ServiceException : Exception {
     private readonly string _errorCode;
     private readonly int _statusCode;
@@ -26,7 +26,7 @@ internal sealed partial class RecordService {
 
     public RecordService(SqliteStore store, EngineHost host) { _store = store; _host = host; }
 
-    // Le password sono protette con DPAPI (vincolate alla macchina).
+    // Passwords are protected with DPAPI, bound to the machine.
     private static readonly byte[] DpapiEntropy = Encoding.UTF8.GetBytes(StringCache.Lookup(-1907429323));
 
     public Dictionary<string, object> CheckLogin(string login, string password) {
@@ -43,7 +43,7 @@ internal sealed partial class RecordService {
         };
     }
 
-    // Registra un accesso. Se lo stesso nome esiste già, lo aggiorna al posto del duplicato.
+    // Registers a grant. When the same name already exists, it is updated instead of duplicated.
     public Dictionary<string, object> UpsertGrant(string loginName, string password, string description, string title, string author) {
         var report = Authenticate(loginName, password);
         // Title and author are checked, and the author checked for uniqueness, before SaveGrant. A
@@ -157,7 +157,7 @@ internal sealed partial class RecordService {
         return DateTime.Today.AddYears(-1);
     }
 
-    // Inizio dell'abbonamento: di default il 1° gennaio, mai prima di un anno fa.
+    // A subscription's start: 1 January by default, never more than a year back.
     public static string GetSubscriptionStart(Options subscription) {
         DateTime start;
         // A null subscription, null Start or unparsable Start all fall back to 1 January of
@@ -215,7 +215,7 @@ internal sealed partial class RecordService {
         if (!_store.RemoveSubscription(id)) throw NotFound(StringCache.Lookup(-1907425777));
     }
 
-    // Importa in blocco accessi e abbonamenti: un esito per ogni elemento.
+    // Imports grants and subscriptions in bulk: one result for each element.
     public List<Dictionary<string, object>> ImportSubscriptions(List<object> resources) {
         var results = new List<Dictionary<string, object>>();
         // Results are numbered from 1 in input order, including elements that fail.
@@ -397,7 +397,7 @@ internal sealed partial class RecordService {
         return ((List<object>) JsonCodec.Parse(subscription.Language)).Select(Rules.Instance.ToText).ToList();
     }
 
-    // Giorni mancanti alla scadenza (null se la data non è valida).
+    // Days left until the expiry date (null when the date does not parse).
     private static object DaysUntil(string value) {
         DateTime date;
         if (!DateTime.TryParseExact(value, StringCache.Lookup(-1907451030), CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
