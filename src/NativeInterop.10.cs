@@ -9,7 +9,7 @@ public sealed partial class NativeInterop
 	/// carried by a NativeException, or 65535 for any other exception. The out values are set
 	/// before the try block, so they are defined on every return path.
 	/// </summary>
-	private static int ImportSessionKey (AlgorithmId2 containerType, Channel signType, string[] names, byte[][] payloads, out byte[] output)
+	private static int ASiCCreateEmptySign (AlgorithmId2 containerType, Channel signType, string[] names, byte[][] payloads, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -66,7 +66,7 @@ public sealed partial class NativeInterop
 	/// Starts a signer and returns a name and two byte blocks. Outputs are copied only after a zero
 	/// code, so on failure all three stay null.
 	/// </summary>
-	private static int QueryKeyAndSecrets (int level, AlgorithmId2 containerType, Channel signType, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
+	private static int ASiCCreateSignerBegin (int level, AlgorithmId2 containerType, Channel signType, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -127,10 +127,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Like QueryKeyAndSecrets, but also passes an optional certificate. A null certificate goes to the
+	/// Like ASiCCreateSignerBegin, but also passes an optional certificate. A null certificate goes to the
 	/// native call as an empty buffer.
 	/// </summary>
-	private static int ExportKeyAndSecrets (byte[] certificate, int level, AlgorithmId2 containerType, Channel signType, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
+	private static int ASiCCreateSignerBeginEx (byte[] certificate, int level, AlgorithmId2 containerType, Channel signType, string[] names, byte[] data, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer certificateBuffer = null;
 		NativeBuffer firstBuffer = null;
@@ -199,7 +199,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int EncryptWithLabel (AlgorithmId2 containerType, Channel signType, int level, string name, byte[] state, byte[] sign, out byte[] output)
+	private static int ASiCCreateSignerEnd (AlgorithmId2 containerType, Channel signType, int level, string name, byte[] state, byte[] sign, out byte[] output)
 	{
 		NativeBuffer signBuffer = null;
 		NativeBuffer nameBuffer = null;
@@ -250,7 +250,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadSmallBlob (int index, byte[] data, out byte[] output)
+	private static int ASiCRemoveSign (int index, byte[] data, out byte[] output)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -290,7 +290,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadAlgorithmId (int index, byte[] data, out AlgorithmId algorithm)
+	private static int PDFGetSignType (int index, byte[] data, out AlgorithmId algorithm)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer valueBuffer = null;
@@ -333,7 +333,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int GetBlobLength (byte[] data, out int count)
+	private static int PDFGetSignsCount (byte[] data, out int count)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer countBuffer = null;
@@ -377,7 +377,7 @@ public sealed partial class NativeInterop
 	/// Returns signer details as a record wrapping a native pointer, plus the certificate bytes.
 	/// This variant uses the global library, so the pointer is released with a null context.
 	/// </summary>
-	private static int CreateHandleWithBlob (int index, byte[] data, out DetailedRecord record, out byte[] output)
+	private static int PDFGetSignerInfo (int index, byte[] data, out DetailedRecord record, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -434,7 +434,7 @@ public sealed partial class NativeInterop
 	/// Returns signing-time details for one signature as a descriptor built from a pointer the
 	/// library writes. The slot is zeroed first for the same reason as in the signer-info calls.
 	/// </summary>
-	private static int CreateObjectHandle (int index, byte[] data, out Descriptor descriptor)
+	private static int PDFGetSignTimeInfo (int index, byte[] data, out Descriptor descriptor)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer pointerBuffer = null;
@@ -469,17 +469,17 @@ public sealed partial class NativeInterop
 			if (dataBuffer != null)
 				dataBuffer.Dispose ();
 
-			ReleaseNativeBuffer (pointerBuffer);
+			FreeTimeInfo (pointerBuffer);
 		}
 
 		return 0;
 	}
 
 	/// <summary>
-	/// Context variant of CreateHandleWithBlob. The output buffer and the final release are both
+	/// Context variant of PDFGetSignerInfo. The output buffer and the final release are both
 	/// tied to the same context, so memory is returned to the context that allocated it.
 	/// </summary>
-	private static int CreateHandleWithContext (nint context, int index, byte[] data, out DetailedRecord record, out byte[] output)
+	private static int CtxPDFGetSignerInfo (nint context, int index, byte[] data, out DetailedRecord record, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -530,7 +530,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ApplyAlgorithmToBlob (byte[] data, AlgorithmId algorithm, out byte[] output)
+	private static int PDFSignData (byte[] data, AlgorithmId algorithm, out byte[] output)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -574,7 +574,7 @@ public sealed partial class NativeInterop
 	/// Verifies signature index in the data and returns the result in a 164-byte native block. That
 	/// block is passed to NativeResult, which may take ownership of it.
 	/// </summary>
-	private static int ReadKeyInfo (int index, byte[] data, out NativeResult result)
+	private static int PDFVerifyData (int index, byte[] data, out NativeResult result)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer resultBuffer = null;
@@ -633,7 +633,7 @@ public sealed partial class NativeInterop
 	/// Signs with a context and key algorithm. The output is allocated and freed against the same
 	/// context.
 	/// </summary>
-	private static int TransformWithAlgorithm (nint context, int keyAlgorithm, byte[] data, AlgorithmId algorithm, out byte[] output)
+	private static int CtxPDFSignData (nint context, int keyAlgorithm, byte[] data, AlgorithmId algorithm, out byte[] output)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -673,7 +673,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ParseNameAndBlobs (int signType, byte[] data, out string name, out byte[] first, out byte[] second)
+	private static int PDFCreateSignerBegin (int signType, byte[] data, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer nameBuffer = null;
@@ -727,7 +727,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ComputeNamedOutput (byte[] data, AlgorithmId algorithm, string name, byte[] sign, out byte[] output)
+	private static int PDFCreateSignerEnd (byte[] data, AlgorithmId algorithm, string name, byte[] sign, out byte[] output)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer nameBuffer = null;
@@ -781,7 +781,7 @@ public sealed partial class NativeInterop
 	/// The native call writes a 32-bit value, which is read back as a boolean. The flag stays false
 	/// whenever a nonzero code is returned.
 	/// </summary>
-	private static int ReadBoolResult (int index, byte[] data, out bool flag)
+	private static int ASiCIsAllContentCovered (int index, byte[] data, out bool flag)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer flagBuffer = null;
@@ -821,7 +821,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadResultKind (byte[] data, out Request kind)
+	private static int XAdESGetType (byte[] data, out Request kind)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer kindBuffer = null;
@@ -836,7 +836,7 @@ public sealed partial class NativeInterop
 			if (error != 0)
 				return error;
 
-			// The kind is read as a raw value and cast without checks, as in ReadAlgorithmId.
+			// The kind is read as a raw value and cast without checks, as in PDFGetSignType.
 			kind = (Request) kindBuffer.ReadValue ();
 		}
 
@@ -862,7 +862,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadBlobSize (byte[] data, out int count)
+	private static int XAdESGetSignsCount (byte[] data, out int count)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer countBuffer = null;
@@ -902,7 +902,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadKeyKind (int index, byte[] data, out KeyKind level)
+	private static int XAdESGetSignLevel (int index, byte[] data, out KeyKind level)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer levelBuffer = null;
@@ -942,7 +942,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int CreateHandleFromBlob (int index, byte[] data, out DetailedRecord record, out byte[] output)
+	private static int XAdESGetSignerInfo (int index, byte[] data, out DetailedRecord record, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -990,7 +990,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int CreateHandleForObject (int index, byte[] data, out Descriptor descriptor)
+	private static int XAdESGetSignTimeInfo (int index, byte[] data, out Descriptor descriptor)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer pointerBuffer = null;
@@ -1025,7 +1025,7 @@ public sealed partial class NativeInterop
 			if (dataBuffer != null)
 				dataBuffer.Dispose ();
 
-			ReleaseNativeBuffer (pointerBuffer);
+			FreeTimeInfo (pointerBuffer);
 		}
 
 		return 0;
@@ -1035,7 +1035,7 @@ public sealed partial class NativeInterop
 	/// Returns the list of names the native call writes for one signature. The list stays null on
 	/// error.
 	/// </summary>
-	private static int ReadStringList (int index, byte[] data, out string[] names)
+	private static int XAdESGetSignReferences (int index, byte[] data, out string[] names)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -1075,7 +1075,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ComputeWithLabel (byte[] data, string name, out byte[] output)
+	private static int XAdESGetReference (byte[] data, string name, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -1124,7 +1124,7 @@ public sealed partial class NativeInterop
 	/// Creates signed data from parallel name and payload arrays. The two arrays are marshalled
 	/// independently, so callers are expected to keep their entries in matching order.
 	/// </summary>
-	private static int ExportByKindAndKey (Request kind, KeyKind level, string[] names, byte[][] payloads, out byte[] output)
+	private static int XAdESSignData (Request kind, KeyKind level, string[] names, byte[][] payloads, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -1172,10 +1172,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Same as ReadKeyInfo, but for XAdES data. Names and payloads are optional, and a null array
+	/// Same as PDFVerifyData, but for XAdES data. Names and payloads are optional, and a null array
 	/// is passed to the native call as a null pointer.
 	/// </summary>
-	private static int ReadKeyInfoFromStrings (string[] names, byte[][] payloads, int index, byte[] data, out NativeResult result)
+	private static int XAdESVerifyData (string[] names, byte[][] payloads, int index, byte[] data, out NativeResult result)
 	{
 		NativeBuffer resultBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -1211,7 +1211,7 @@ public sealed partial class NativeInterop
 				return error;
 
 			result = new NativeResult (resultBuffer);
-			// Ownership of the result block moves to the result here, as in ReadKeyInfo.
+			// Ownership of the result block moves to the result here, as in PDFVerifyData.
 			if (result.Buffer != null)
 				resultBuffer = null;
 		}
@@ -1245,10 +1245,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Context variant of ExportByKindAndKey. The output is allocated and freed against the
+	/// Context variant of XAdESSignData. The output is allocated and freed against the
 	/// context.
 	/// </summary>
-	private static int TransformByKind (nint context, int keyAlgorithm, Request kind, KeyKind level, string[] names, byte[][] payloads, out byte[] output)
+	private static int CtxXAdESSignData (nint context, int keyAlgorithm, Request kind, KeyKind level, string[] names, byte[][] payloads, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer namesBuffer = null;
@@ -1296,10 +1296,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Context variant of CreateHandleFromBlob. The pointer slot is released through the same
+	/// Context variant of XAdESGetSignerInfo. The pointer slot is released through the same
 	/// context.
 	/// </summary>
-	private static int CreateHandleWithSize (nint context, int index, byte[] data, out DetailedRecord record, out byte[] output)
+	private static int CtxXAdESGetSignerInfo (nint context, int index, byte[] data, out DetailedRecord record, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -1352,7 +1352,7 @@ public sealed partial class NativeInterop
 	/// Begins an XAdES signer from a certificate, names and payloads. It returns a name and two byte
 	/// blocks, all left null on error.
 	/// </summary>
-	private static int ParseKindedBlobs (byte[] certificate, int level, Request kind, string[] names, byte[][] payloads, out string name, out byte[] first, out byte[] second)
+	private static int XAdESCreateSignerBegin (byte[] certificate, int level, Request kind, string[] names, byte[][] payloads, out string name, out byte[] first, out byte[] second)
 	{
 		NativeBuffer firstBuffer = null;
 		NativeBuffer secondBuffer = null;
@@ -1422,7 +1422,7 @@ public sealed partial class NativeInterop
 	/// Finishes a signer started earlier. The name is passed as a string, the state and sign bytes
 	/// as separate buffers with explicit sizes.
 	/// </summary>
-	private static int ComputeLabeledBlob (int level, string name, byte[] state, byte[] sign, out byte[] output)
+	private static int XAdESCreateSignerEnd (int level, string name, byte[] state, byte[] sign, out byte[] output)
 	{
 		NativeBuffer signBuffer = null;
 		NativeBuffer nameBuffer = null;
@@ -1476,7 +1476,7 @@ public sealed partial class NativeInterop
 	/// A result that never succeeded holds nothing to pass on, so this returns 0 rather than an
 	/// error. Any exception from the native call becomes the generic code 65535.
 	/// </summary>
-	private static int ReleaseOwnedBuffer (NativeResult2 result)
+	private static int ShowSenderInfo (NativeResult2 result)
 	{
 		try
 		{
@@ -1500,7 +1500,7 @@ public sealed partial class NativeInterop
 	/// swallowed because this runs from cleanup code, where a throw would hide the original return
 	/// value.
 	/// </summary>
-	private static void ReleaseBuffer3 (NativeBuffer buffer, nint context)
+	private static void FreeSenderInfo (NativeBuffer buffer, nint context)
 	{
 		try
 		{
@@ -1529,16 +1529,16 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Shorthand for blocks produced without a context.
 	/// </summary>
-	private static void ReleaseBufferDefault2 (NativeBuffer buffer)
+	private static void FreeSenderInfoNoContext (NativeBuffer buffer)
 	{
-		ReleaseBuffer3 (buffer, IntPtr.Zero);
+		FreeSenderInfo (buffer, IntPtr.Zero);
 	}
 
 	/// <summary>
 	/// Clears the result after its native memory is handed back, so a second call on the same
 	/// result finds Succeeded false and returns 0 without freeing twice.
 	/// </summary>
-	private static int ResetOwnedBuffer (ref NativeResult2 result, nint context)
+	private static int ReleaseSenderInfo (ref NativeResult2 result, nint context)
 	{
 		try
 		{
@@ -1547,7 +1547,7 @@ public sealed partial class NativeInterop
 			if (!result.Succeeded || result.Pointer == IntPtr.Zero)
 				return 0;
 
-			ReleaseBuffer3 (result.Buffer, context);
+			FreeSenderInfo (result.Buffer, context);
 
 			// All three fields are cleared together, so no later call can see a stale pointer or
 			// buffer next to a Succeeded flag.
@@ -1570,7 +1570,7 @@ public sealed partial class NativeInterop
 	/// used only when no text is given. The output bytes are produced only when the caller passes a
 	/// non-null output array in.
 	/// </summary>
-	private static int OpenWithNameAndHandle (string text, byte[] data, byte[] senderCertificate, out bool flag, out DetailedRecord record, ref byte[] output, nint context)
+	private static int GetSenderInfo (string text, byte[] data, byte[] senderCertificate, out bool flag, out DetailedRecord record, ref byte[] output, nint context)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1609,7 +1609,7 @@ public sealed partial class NativeInterop
 				// call is made.
 				if (text != null)
 				{
-					error = ReadData (text, out data);
+					error = Base64Decode (text, out data);
 					if (error != 0)
 						return error;
 				}

@@ -9,7 +9,7 @@ public sealed partial class NativeInterop
     /// success, the native error code, the code from a NativeException, or 65535 for any other
     /// exception.
     /// </summary>
-    private static int ExecuteWithResult(nint context, string text, byte[] data, byte[] certificate, out byte[] output, out NativeResult2 result)
+    private static int CtxDevelopData(nint context, string text, byte[] data, byte[] certificate, out byte[] output, out NativeResult2 result)
     {
         NativeBuffer infoBuffer = null;
         NativeBuffer certificateBuffer = null;
@@ -91,7 +91,7 @@ public sealed partial class NativeInterop
             {
                 // The info block is released through the library with the context rather than by a
                 // plain dispose, because the native call may have attached memory it owns.
-                ReleaseBuffer3(infoBuffer, context);
+                FreeSenderInfo(infoBuffer, context);
             }
             if (outputBuffer != null)
             {
@@ -101,10 +101,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// File-based variant of ExecuteWithResult: the library reads the source file and writes the
+    /// File-based variant of CtxDevelopData: the library reads the source file and writes the
     /// opened content to the target file, so only the info block comes back.
     /// </summary>
-    private static int ExecuteNamedResult(nint context, string sourceFileName, byte[] certificate, string targetFileName, out NativeResult2 result)
+    private static int CtxDevelopFile(nint context, string sourceFileName, byte[] certificate, string targetFileName, out NativeResult2 result)
     {
         NativeBuffer targetBuffer = null;
         NativeBuffer certificateBuffer = null;
@@ -163,7 +163,7 @@ public sealed partial class NativeInterop
             }
             if (infoBuffer != null)
             {
-                ReleaseBuffer3(infoBuffer, context);
+                FreeSenderInfo(infoBuffer, context);
             }
         }
     }
@@ -172,7 +172,7 @@ public sealed partial class NativeInterop
     /// Appends recipients to existing enveloped data held in memory. When certificate text is
     /// given, its decoded bytes replace any certificate array passed in.
     /// </summary>
-    private static int ExecuteWithBytes(nint context, string text, byte[] data, byte[] envelopedData, string certificateText, byte[] certificate, out byte[] output)
+    private static int CtxEnvelopAppendData(nint context, string text, byte[] data, byte[] envelopedData, string certificateText, byte[] certificate, out byte[] output)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer envelopedBuffer = null;
@@ -186,7 +186,7 @@ public sealed partial class NativeInterop
             {
                 // A decoding failure returns before any native buffer is allocated, so the finally
                 // block only sees nulls.
-                error = ReadData(certificateText, out certificate);
+                error = Base64Decode(certificateText, out certificate);
                 if (error != 0)
                 {
                     return error;
@@ -309,7 +309,7 @@ public sealed partial class NativeInterop
     /// Envelops data for several recipients in one call. The certificate arrays are marshalled into
     /// two parallel unmanaged arrays of pointers and sizes, indexed the same way.
     /// </summary>
-    private static int ExecuteBatch(nint context, byte[][] recipientCertificates, CallOptions options, bool sign, bool appendCertificate, string text, byte[] data, out byte[] output)
+    private static int CtxEnvelopDataRSA(nint context, byte[][] recipientCertificates, CallOptions options, bool sign, bool appendCertificate, string text, byte[] data, out byte[] output)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer outputBuffer = null;
@@ -367,7 +367,7 @@ public sealed partial class NativeInterop
     /// Opens password-protected enveloped data without a context, so buffers are context-free and
     /// the info block is released with the default routine.
     /// </summary>
-    private static int ExecuteWithStrings(string text, byte[] data, string recipientText, byte[] recipientData, string password, out byte[] output, out NativeResult2 result)
+    private static int PasswordRecipientDevelopData(string text, byte[] data, string recipientText, byte[] recipientData, string password, out byte[] output, out NativeResult2 result)
     {
         NativeBuffer textBuffer = null;
         NativeBuffer dataBuffer = null;
@@ -456,7 +456,7 @@ public sealed partial class NativeInterop
             if (infoBuffer != null)
             {
                 // Context-free release matching the context-free native call above.
-                ReleaseBufferDefault2(infoBuffer);
+                FreeSenderInfoNoContext(infoBuffer);
             }
             if (outputBuffer != null)
             {
@@ -469,7 +469,7 @@ public sealed partial class NativeInterop
     /// Adds a password recipient to enveloped data; a null certificate is replaced by an empty
     /// buffer before the call.
     /// </summary>
-    private static int ExecuteFromBytes(nint context, byte[] envelopedData, byte[] certificate, string password, out byte[] output)
+    private static int CtxMakePasswordRecipient(nint context, byte[] envelopedData, byte[] certificate, string password, out byte[] output)
     {
         NativeBuffer envelopedBuffer = null;
         NativeBuffer certificateBuffer = null;
@@ -634,7 +634,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Destroys a session; any exception is mapped to 65535 and success always returns 0.
     /// </summary>
-    private static int ReleaseHandle2(nint session)
+    private static int SessionDestroy(nint session)
     {
         try
         {
@@ -651,7 +651,7 @@ public sealed partial class NativeInterop
     /// First client step of session creation. The library writes the new session handle into a
     /// pointer-sized slot and returns the data to send to the server.
     /// </summary>
-    private static int ExecuteAlloc(int expireTime, out nint session, out byte[] output)
+    private static int ClientSessionCreateStep1(int expireTime, out nint session, out byte[] output)
     {
         NativeBuffer sessionBuffer = null;
         NativeBuffer outputBuffer = null;
@@ -696,7 +696,7 @@ public sealed partial class NativeInterop
     /// First server step: consumes the client's data and returns a session handle plus the reply
     /// for the client.
     /// </summary>
-    private static int ExecuteAllocBytes(int expireTime, byte[] clientData, out nint session, out byte[] output)
+    private static int ServerSessionCreateStep1(int expireTime, byte[] clientData, out nint session, out byte[] output)
     {
         NativeBuffer clientBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -743,9 +743,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// As ExecuteAllocBytes, but also passes the kind value to the native call as an int.
+    /// As ServerSessionCreateStep1, but also passes the kind value to the native call as an int.
     /// </summary>
-    private static int ExecuteAllocKind(int expireTime, CallKind kind, byte[] clientData, out nint session, out byte[] output)
+    private static int ServerSessionCreateStep1Ex(int expireTime, CallKind kind, byte[] clientData, out nint session, out byte[] output)
     {
         NativeBuffer clientBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -876,7 +876,7 @@ public sealed partial class NativeInterop
     /// Creates a client session with a dynamic key. Issuer and serial are used only when both are
     /// non-null; otherwise the certificate is used; if none are given, all three buffers are empty.
     /// </summary>
-    private static int ExecuteNamedAlloc(int expireTime, string issuer, string serial, byte[] certificate, out nint session, out byte[] output)
+    private static int ClientDynamicKeySessionCreate(int expireTime, string issuer, string serial, byte[] certificate, out nint session, out byte[] output)
     {
         NativeBuffer issuerBuffer = null;
         NativeBuffer serialBuffer = null;
@@ -946,7 +946,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Server side of the dynamic-key session; it returns only the handle.
     /// </summary>
-    private static int ExecuteAllocOut(int expireTime, byte[] clientData, out nint session)
+    private static int ServerDynamicKeySessionCreate(int expireTime, byte[] clientData, out nint session)
     {
         NativeBuffer clientBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -987,7 +987,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Context-bound version of the first client step; the output memory is tied to the context.
     /// </summary>
-    private static int ExecuteIntAlloc(nint context, int expireTime, out nint session, out byte[] output)
+    private static int CtxClientSessionCreateStep1(nint context, int expireTime, out nint session, out byte[] output)
     {
         NativeBuffer sessionBuffer = null;
         NativeBuffer outputBuffer = null;
@@ -1030,7 +1030,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Context-bound version of the first server step.
     /// </summary>
-    private static int ExecuteIntBytesAlloc(nint context, int expireTime, byte[] clientData, out nint session, out byte[] output)
+    private static int CtxServerSessionCreateStep1(nint context, int expireTime, byte[] clientData, out nint session, out byte[] output)
     {
         NativeBuffer clientBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -1079,7 +1079,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Context-bound server dynamic-key session; it returns only the handle.
     /// </summary>
-    private static int ExecuteIntBytes(nint context, int expireTime, byte[] clientData, out nint session)
+    private static int CtxServerDynamicKeySessionCreate(nint context, int expireTime, byte[] clientData, out nint session)
     {
         NativeBuffer clientBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -1135,8 +1135,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Serializes a session to bytes so it can later be restored by AllocFromBytes or
-    /// ExecuteBytesAlloc.
+    /// Serializes a session to bytes so it can later be restored by SessionLoad or
+    /// CtxSessionLoad.
     /// </summary>
     private static int ReadBuffer(nint session, out byte[] data)
     {
@@ -1172,9 +1172,9 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Restores a session from bytes produced by ReadBuffer; the new handle belongs to the caller
-    /// and is destroyed with ReleaseHandle2.
+    /// and is destroyed with SessionDestroy.
     /// </summary>
-    private static int AllocFromBytes(byte[] data, out nint session)
+    private static int SessionLoad(byte[] data, out nint session)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -1212,7 +1212,7 @@ public sealed partial class NativeInterop
         }
     }
 
-    private static int ExecuteBytesAlloc(nint context, byte[] data, out nint session)
+    private static int CtxSessionLoad(nint context, byte[] data, out nint session)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer sessionBuffer = null;
@@ -1253,7 +1253,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Returns the native status code directly, so 0 means the certificate check passed.
     /// </summary>
-    private static int ReturnStatus(nint session)
+    private static int SessionCheckCertificates(nint session)
     {
         try
         {
@@ -1268,7 +1268,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// One-shot encrypt or decrypt, chosen by the flag; the output length is set by the library.
     /// </summary>
-    private static int ExecuteFlagged(nint session, bool encrypt, byte[] data, out byte[] output)
+    private static int SessionEncryptDecrypt(nint session, bool encrypt, byte[] data, out byte[] output)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer outputBuffer = null;
@@ -1318,7 +1318,7 @@ public sealed partial class NativeInterop
     /// Streaming encrypt or decrypt that keeps the data length, which is why the result fits back
     /// into the same array.
     /// </summary>
-    private static int ExecuteFlaggedInPlace(nint session, bool encrypt, ref byte[] data)
+    private static int SessionEncryptDecryptContinue(nint session, bool encrypt, ref byte[] data)
     {
         NativeBuffer dataBuffer = null;
         try
@@ -1360,7 +1360,7 @@ public sealed partial class NativeInterop
         }
     }
 
-    private static int OpenInfo(nint session, out DescriptorInfo info)
+    private static int SessionGetPeerCertificateInfo(nint session, out DescriptorInfo info)
     {
         NativeBuffer infoBuffer = null;
         info = default(DescriptorInfo);
@@ -1395,9 +1395,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Creates a library context; the caller owns it and must free it with FreeHandle.
+    /// Creates a library context; the caller owns it and must free it with CtxFree.
     /// </summary>
-    private static int AllocHandle(out nint context)
+    private static int CtxCreate(out nint context)
     {
         NativeBuffer contextBuffer = null;
         context = IntPtr.Zero;
@@ -1429,7 +1429,7 @@ public sealed partial class NativeInterop
         }
     }
 
-    private static int FreeHandle(nint context)
+    private static int CtxFree(nint context)
     {
         try
         {
@@ -1446,7 +1446,7 @@ public sealed partial class NativeInterop
     /// Sets a named context parameter. A bool is sent as a 32-bit 1 or 0, an int as a 32-bit value,
     /// a string as a string buffer; any other type returns 2 without calling the library.
     /// </summary>
-    private static int ExecuteObject(nint context, string name, object value)
+    private static int CtxSetParameter(nint context, string name, object value)
     {
         NativeBuffer nameBuffer = null;
         NativeBuffer valueBuffer = null;
@@ -1505,7 +1505,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The library writes a 32-bit flag that is read back as a bool.
     /// </summary>
-    private static int QueryBool(out bool running)
+    private static int SCClientIsRunning(out bool running)
     {
         NativeBuffer flagBuffer = null;
         running = false;
@@ -1537,7 +1537,7 @@ public sealed partial class NativeInterop
         }
     }
 
-    private static int GetStatus()
+    private static int SCClientStart()
     {
         try
         {
@@ -1552,7 +1552,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Stop errors are swallowed, so shutdown never throws from here.
     /// </summary>
-    private static void Cleanup()
+    private static void SCClientStop()
     {
         try
         {
@@ -1566,7 +1566,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Adds a gate; user and password are optional and become empty buffers when null.
     /// </summary>
-    private static int ExecuteShort(string address, short port, string remoteAddress, short remotePort, string user, string password)
+    private static int SCClientAddGate(string address, short port, string remoteAddress, short remotePort, string user, string password)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer remoteAddressBuffer = null;
@@ -1617,7 +1617,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Removes the gate registered on the given local port.
     /// </summary>
-    private static int ValidateShort(short port)
+    private static int SCClientRemoveGate(short port)
     {
         try
         {
@@ -1640,9 +1640,9 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// The library returns a pointer to statistics in a pointer-sized slot; it is wrapped, then
-    /// freed in finally through CloseBuffer.
+    /// freed in finally through FreeCertificateInfoEx.
     /// </summary>
-    private static int OpenPointer(out MemoryStatus statistic)
+    private static int SCClientGetStatistic(out MemoryStatus statistic)
     {
         NativeBuffer statisticBuffer = null;
         statistic = default(MemoryStatus);
@@ -1667,7 +1667,7 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            CloseBuffer(statisticBuffer);
+            FreeCertificateInfoEx(statisticBuffer);
         }
     }
 
@@ -1675,7 +1675,7 @@ public sealed partial class NativeInterop
     /// Frees the structure whose pointer is stored in the buffer, not the buffer itself; a null
     /// buffer or a zero buffer pointer is a no-op returning 0.
     /// </summary>
-    private static int CloseBuffer(NativeBuffer buffer)
+    private static int FreeCertificateInfoEx(NativeBuffer buffer)
     {
         if (buffer == null)
         {
@@ -1700,7 +1700,7 @@ public sealed partial class NativeInterop
     /// Wraps data in a transport header; each of the three strings is optional and becomes an empty
     /// buffer when null.
     /// </summary>
-    private static int ExecuteTwoBuffers(string firstText, string secondText, string thirdText, byte[] header, byte[] data, out byte[] output)
+    private static int AppendTransportHeader(string firstText, string secondText, string thirdText, byte[] header, byte[] data, out byte[] output)
     {
         NativeBuffer outputBuffer;
         NativeBuffer firstBuffer = new NativeBuffer();

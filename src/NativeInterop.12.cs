@@ -8,7 +8,7 @@ public sealed partial class NativeInterop
     /// it. Returns 0 on success, the native result code when it is nonzero, or 65535 for any
     /// managed exception; info stays default on every failure path.
     /// </summary>
-    private static int ReadInfo(byte[] data, out BinaryBlob info)
+    private static int ParseTransportHeader(byte[] data, out BinaryBlob info)
     {
         NativeBuffer input = null;
         NativeBuffer length = null;
@@ -54,7 +54,7 @@ public sealed partial class NativeInterop
     /// Wraps data in a crypto header labelled with name and mode. A null name is passed as an empty
     /// NativeBuffer, so the header can be built without a name.
     /// </summary>
-    private static int RunWithMode(string name, ConnectionMode mode, byte[] data, out byte[] output)
+    private static int AppendCryptoHeader(string name, ConnectionMode mode, byte[] data, out byte[] output)
     {
         NativeBuffer nameBuffer = null;
         NativeBuffer input = null;
@@ -93,7 +93,7 @@ public sealed partial class NativeInterop
     /// Parses a crypto header and splits it into name, connection mode, size and payload. Returns 0
     /// on success or an error code as in the other wrappers.
     /// </summary>
-    private static int ReadDetails(byte[] data, out DetailsResult details)
+    private static int ParseCryptoHeader(byte[] data, out DetailsResult details)
     {
         NativeBuffer input = null;
         NativeBuffer name = null;
@@ -232,7 +232,7 @@ public sealed partial class NativeInterop
     /// Opens an ID card device context. On success context holds the native handle, which has to be
     /// released later through Release; on failure it stays IntPtr.Zero.
     /// </summary>
-    private static int OpenHandle(string typeName, string deviceName, string password, int flags, out IntPtr context)
+    private static int OpenIDCard(string typeName, string deviceName, string password, int flags, out IntPtr context)
     {
         NativeBuffer typeBuffer = null;
         NativeBuffer deviceBuffer = null;
@@ -273,7 +273,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Passes both password strings to the native card password change for an open context.
     /// </summary>
-    private static int SetText(IntPtr context, string firstPassword, string secondPassword)
+    private static int ChangeIDCardPasswords(IntPtr context, string firstPassword, string secondPassword)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
@@ -304,7 +304,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Authenticates to the card in an open context using the two passwords.
     /// </summary>
-    private static int SetTextEx(IntPtr context, string firstPassword, string secondPassword)
+    private static int AuthenticateIDCard(IntPtr context, string firstPassword, string secondPassword)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
@@ -337,7 +337,7 @@ public sealed partial class NativeInterop
     /// not caught separately here, so a thrown NativeException is reported as 65535 rather than by
     /// its own code.
     /// </summary>
-    private static int Apply(IntPtr context, byte dataType)
+    private static int VerifyIDCardData(IntPtr context, byte dataType)
     {
         try
         {
@@ -356,7 +356,7 @@ public sealed partial class NativeInterop
     /// Writes data to the card under dataType, with key passed through unchanged as a native
     /// handle.
     /// </summary>
-    private static int WriteBuffer(IntPtr context, IntPtr key, byte dataType, byte[] data)
+    private static int UpdateIDCardData(IntPtr context, IntPtr key, byte dataType, byte[] data)
     {
         NativeBuffer input = null;
         try
@@ -415,7 +415,7 @@ public sealed partial class NativeInterop
     /// Reads the change date of the card data item at index. The native side fills a buffer shaped
     /// as SYSTEMTIME, which is then marshalled back into the managed struct.
     /// </summary>
-    private static int ReadTime(IntPtr context, byte dataType, int index, out SYSTEMTIME changeDate)
+    private static int EnumIDCardDataChangeDate(IntPtr context, byte dataType, int index, out SYSTEMTIME changeDate)
     {
         NativeBuffer timeBuffer = null;
         changeDate = default(SYSTEMTIME);
@@ -445,7 +445,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Verifies a security object document held as a string against the open card context.
     /// </summary>
-    private static int SetName(IntPtr context, string document)
+    private static int VerifyIDCardSecurityObjectDocument(IntPtr context, string document)
     {
         NativeBuffer documentBuffer = null;
         try
@@ -474,7 +474,7 @@ public sealed partial class NativeInterop
     /// Runs internal card authentication with a set of byte arrays, a data block and a name. items
     /// must not be null: items.Length is read both in the call and in the finally block.
     /// </summary>
-    private static int Initialize(IntPtr context, byte[][] items, byte[] data, string name)
+    private static int InternalAuthenticateIDCard(IntPtr context, byte[][] items, byte[] data, string name)
     {
         NativeBuffer input = null;
         NativeBuffer nameBuffer = null;
@@ -510,10 +510,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Like OpenHandle, but passes three extra integer parameters through to the extended native
+    /// Like OpenIDCard, but passes three extra integer parameters through to the extended native
     /// open call.
     /// </summary>
-    private static int CreateHandle(string typeName, string deviceName, string password, int first, int second, int third, out IntPtr context)
+    private static int OpenIDCardEx(string typeName, string deviceName, string password, int first, int second, int third, out IntPtr context)
     {
         NativeBuffer typeBuffer = null;
         NativeBuffer deviceBuffer = null;
@@ -553,7 +553,7 @@ public sealed partial class NativeInterop
     /// Calls the native e-sign activation for the card context. It does not close the context,
     /// which stays open afterwards.
     /// </summary>
-    private static int Close(IntPtr context)
+    private static int ActivateIDCardESign(IntPtr context)
     {
         try
         {
@@ -575,7 +575,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Reads the card version from an open context into version; version stays 0 on failure.
     /// </summary>
-    private static int GetInt(IntPtr context, out int version)
+    private static int GetIDCardVersion(IntPtr context, out int version)
     {
         NativeBuffer versionBuffer = null;
         version = 0;
@@ -640,10 +640,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same as Initialize, but also passes extraData and extraName to the native call that ignores
-    /// a key. items must not be null, for the same reason as in Initialize.
+    /// Same as InternalAuthenticateIDCard, but also passes extraData and extraName to the native call that ignores
+    /// a key. items must not be null, for the same reason as in InternalAuthenticateIDCard.
     /// </summary>
-    private static int BindBuffers(IntPtr context, byte[][] items, byte[] data, string name, byte[] extraData, string extraName)
+    private static int InternalAuthenticateIDCardWithIgnoringKey(IntPtr context, byte[][] items, byte[] data, string name, byte[] extraData, string extraName)
     {
         NativeBuffer input = null;
         NativeBuffer nameBuffer = null;
@@ -684,7 +684,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Opens a context on a virtual ID card identified only by device name.
     /// </summary>
-    private static int ResolvePointer(string deviceName, out IntPtr context)
+    private static int OpenIDCardVirtual(string deviceName, out IntPtr context)
     {
         NativeBuffer deviceBuffer = null;
         NativeBuffer contextBuffer = null;
@@ -762,7 +762,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Asks the signing server to reset the given operation for this user.
     /// </summary>
-    private static int ExecuteQuery(string address, string port, string userId, string operationId)
+    private static int ResetServerOperation(string address, string port, string userId, string operationId)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -800,7 +800,7 @@ public sealed partial class NativeInterop
     /// Starts an asynchronous hash signing on the server and returns the operation id as a string.
     /// text takes priority over data: when text is non-null, data is not sent at all.
     /// </summary>
-    private static int Transform(string address, string port, string userId, string first, string second, string text, byte[] data, string name, out string result)
+    private static int SignHashAsync(string address, string port, string userId, string first, string second, string text, byte[] data, string name, out string result)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -860,7 +860,7 @@ public sealed partial class NativeInterop
     /// non-null selects the result type, with text taking priority. Either one comes back null when
     /// the server has not produced that value.
     /// </summary>
-    private static int ExchangeValues(string address, string port, string userId, string operationId, ref string text, ref byte[] data)
+    private static int CheckSignHashStatus(string address, string port, string userId, string operationId, ref string text, ref byte[] data)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -911,7 +911,7 @@ public sealed partial class NativeInterop
     /// arrays; items are marshalled only when values is null, so string values take priority over
     /// raw item bytes.
     /// </summary>
-    private static int ConfigureSession(string address, string port, string userId, string first, string second, string[] names, string[] values, byte[][] items, string name, out string result)
+    private static int SignHashesAsync(string address, string port, string userId, string first, string second, string[] names, string[] values, byte[][] items, string name, out string result)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -976,7 +976,7 @@ public sealed partial class NativeInterop
     /// Polls the status of a multi-hash signing and returns one entry per hash. entries starts as
     /// an empty array and becomes null when the server returns no list.
     /// </summary>
-    private static int QueryEntries(string address, string port, string userId, string operationId, out EntryInfo[] entries)
+    private static int CheckSignHashesStatus(string address, string port, string userId, string operationId, out EntryInfo[] entries)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -1028,7 +1028,7 @@ public sealed partial class NativeInterop
     /// sent as 1 or 0 because the native side takes an int flag; null strings go across as empty
     /// buffers.
     /// </summary>
-    private static int ExecuteCommand(string address, string port, string userId, string first, string second, string third, int kind, bool enabled, int length, string text, int options, out string result)
+    private static int GeneratePrivateKeyAsync(string address, string port, string userId, string first, string second, string third, int kind, bool enabled, int length, string text, int options, out string result)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -1080,7 +1080,7 @@ public sealed partial class NativeInterop
     /// Polls key generation and returns up to three byte and text pairs. Each output is filled only
     /// when its buffer is non-null after the call, so unused slots stay null.
     /// </summary>
-    private static int ReadRecord(string address, string port, string userId, string operationId, out byte[] firstData, out string firstText, out byte[] secondData, out string secondText, out byte[] thirdData, out string thirdText)
+    private static int CheckGeneratePrivateKeyStatus(string address, string port, string userId, string operationId, out byte[] firstData, out string firstText, out byte[] secondData, out string secondText, out byte[] thirdData, out string thirdText)
     {
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -1156,9 +1156,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Opens a client-list context from three strings; it has to be released with Shutdown.
+    /// Opens a client-list context from three strings; it has to be released with CloseClientsContext.
     /// </summary>
-    private static int OpenSession(string first, string second, string third, out IntPtr context)
+    private static int OpenClientsContext(string first, string second, string third, out IntPtr context)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
@@ -1197,7 +1197,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Closes a client-list context. The native return value is ignored, as in Release.
     /// </summary>
-    private static int Shutdown(IntPtr context)
+    private static int CloseClientsContext(IntPtr context)
     {
         try
         {
@@ -1214,7 +1214,7 @@ public sealed partial class NativeInterop
     /// Reads the client record at index. The fixed buffer sizes (64, 32, 64, 16 bytes) cap each
     /// returned string at that many bytes, terminator included.
     /// </summary>
-    private static int QueryProperties(IntPtr context, int index, out string first, out string second, out int number, out string third, out string fourth)
+    private static int EnumClients(IntPtr context, int index, out string first, out string second, out int number, out string third, out string fourth)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;

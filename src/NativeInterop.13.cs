@@ -18,7 +18,7 @@ public sealed partial class NativeInterop
     output = new byte[0];
     // The two false arguments pick the call's default behaviour for the options this overload does
     // not expose.
-    int result = ConfigureWithRange(false, context, data, name, mode, kind, useFlag, flags, label, first, second, path, false, context, extra, ref output);
+    int result = MakeNewCertificate(false, context, data, name, mode, kind, useFlag, flags, label, first, second, path, false, context, extra, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -28,7 +28,7 @@ public sealed partial class NativeInterop
   {
     // Both boolean selectors are fixed to false. Only the context, secondContext and option
     // strings supplied by the caller reach the native call.
-    int result = ConfigureHandle(handle, false, context, name, password, data, label, mode, kind, useFlag, flags, text, first, second, path, false, secondContext, option1, option2, option3, ref output);
+    int result = CtxMakeNewNamedCertificate(handle, false, context, name, password, data, label, mode, kind, useFlag, flags, text, first, second, path, false, secondContext, option1, option2, option3, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -46,7 +46,7 @@ public sealed partial class NativeInterop
   {
     // The true flag asks for the default context, so the ContextData passed alongside it is an
     // all-default placeholder. ReleaseContext below passes false with a real context.
-    int result = ApplyRangeFlag(true, default(ContextData));
+    int result = SetKeyMediaPassword(true, default(ContextData));
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -54,7 +54,7 @@ public sealed partial class NativeInterop
 
   public static int ReleaseContext(ContextData context)
   {
-    int result = ApplyRangeFlag(false, context);
+    int result = SetKeyMediaPassword(false, context);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -64,7 +64,7 @@ public sealed partial class NativeInterop
   {
     // The same pattern as ReleaseDefaultContext, except that the name is also null when the
     // default is selected.
-    int result = ApplyNamedRange(true, default(ContextData), null);
+    int result = ChangePrivateKeyPassword(true, default(ContextData), null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -72,7 +72,7 @@ public sealed partial class NativeInterop
 
   public static int ReleaseNamedContext(ContextData context, string name)
   {
-    int result = ApplyNamedRange(false, context, name);
+    int result = ChangePrivateKeyPassword(false, context, name);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -80,7 +80,7 @@ public sealed partial class NativeInterop
 
   public static int ReadNamedBytes(byte[] data, string name, string password, out byte[] output)
   {
-    int result = ReadNamedBuffer(data, name, password, out output);
+    int result = ChangeSoftwarePrivateKeyPassword(data, name, password, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -88,9 +88,9 @@ public sealed partial class NativeInterop
 
   public static int ReleaseDefaultSession()
   {
-    // Both contexts are default values here. The true flag tells CompareMaterials to use its
+    // Both contexts are default values here. The true flag tells BackupPrivateKey to use its
     // default instead of reading either argument.
-    int result = CompareMaterials(true, default(ContextData), default(ContextData));
+    int result = BackupPrivateKey(true, default(ContextData), default(ContextData));
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -100,7 +100,7 @@ public sealed partial class NativeInterop
   {
     // With false, both caller contexts are used. Argument order matters because the parameters are
     // positional (first, second).
-    int result = CompareMaterials(false, first, second);
+    int result = BackupPrivateKey(false, first, second);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -110,7 +110,7 @@ public sealed partial class NativeInterop
   {
     // The default-selector pattern again: true together with a default ContextData. ReleaseHandle
     // passes false with the caller's context.
-    int result = CheckMaterial(true, default(ContextData));
+    int result = DestroyPrivateKey(true, default(ContextData));
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -118,7 +118,7 @@ public sealed partial class NativeInterop
 
   public static int ReleaseHandle(ContextData context)
   {
-    int result = CheckMaterial(false, context);
+    int result = DestroyPrivateKey(false, context);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -126,7 +126,7 @@ public sealed partial class NativeInterop
 
   public static int FetchHandleBytes(ContextData context, out byte[] output)
   {
-    int result = ExportBlob(context, out output);
+    int result = GetKeyInfo(context, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -134,7 +134,7 @@ public sealed partial class NativeInterop
 
   public static int FetchNamedBytes(byte[] data, string password, out byte[] output)
   {
-    int result = ProtectWithPassword(data, password, out output);
+    int result = GetKeyInfoBinary(data, password, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -142,7 +142,7 @@ public sealed partial class NativeInterop
 
   public static int FetchTextBytes(string text, string password, out byte[] output)
   {
-    int result = ProtectTextWithPassword(text, password, out output);
+    int result = GetKeyInfoFile(text, password, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -150,7 +150,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIndexedText(byte[] data, int index, out string text)
   {
-    int result = DecodeToText(data, index, out text);
+    int result = EnumJKSPrivateKeys(data, index, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -158,7 +158,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIndexedString(string value, int index, out string text)
   {
-    int result = ReadTextAt(value, index, out text);
+    int result = EnumJKSPrivateKeysFile(value, index, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -166,7 +166,7 @@ public sealed partial class NativeInterop
 
   public static int FetchByteArrays(byte[] data, string password, out byte[] output, out byte[][] items)
   {
-    int result = ProtectWithPasswordAndList(data, password, out output, out items);
+    int result = GetJKSPrivateKey(data, password, out output, out items);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -174,7 +174,7 @@ public sealed partial class NativeInterop
 
   public static int FetchStringArrays(string text, string password, out byte[] output, out byte[][] items)
   {
-    int result = ProtectTextWithPasswordAndList(text, password, out output, out items);
+    int result = GetJKSPrivateKeyFile(text, password, out output, out items);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -182,7 +182,7 @@ public sealed partial class NativeInterop
 
   public static int FetchInfo(ContextData context, out InfoBlock info)
   {
-    int result = OpenOutputHandle(context, out info);
+    int result = GetKeyMediaDeviceInfo(context, out info);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -191,7 +191,7 @@ public sealed partial class NativeInterop
   public static int FetchBlockWithSize(IntPtr handle, int index, int size, out DetailedRecord record, out byte[] output)
   {
     // Unlike FetchBlockPair, this overload also passes an explicit size for the output buffer.
-    int result = CallWithBufferAndResult(handle, index, size, out record, out output);
+    int result = CtxGetOwnCertificate(handle, index, size, out record, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -199,7 +199,7 @@ public sealed partial class NativeInterop
 
   public static int FetchBlockPair(IntPtr handle, int index, out DetailedRecord record, out byte[] output)
   {
-    int result = CallWithResultHandle(handle, index, out record, out output);
+    int result = CtxEnumOwnCertificates(handle, index, out record, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -207,7 +207,7 @@ public sealed partial class NativeInterop
 
   public static int FetchItem(IntPtr handle, int index, out ArgumentList item)
   {
-    int result = QueryResultInfo(handle, index, out item);
+    int result = CtxEnumPrivateKeyInfo(handle, index, out item);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -215,7 +215,7 @@ public sealed partial class NativeInterop
 
   public static int FetchNamedPayload(IntPtr handle, string name, string value, out byte[] output)
   {
-    int result = ExecuteTextWithOutput(handle, name, value, out output);
+    int result = CtxExportPrivateKeyContainer(handle, name, value, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -223,7 +223,7 @@ public sealed partial class NativeInterop
 
   public static int FetchFlaggedPayload(IntPtr handle, string name, bool enabled, bool[] flags, string[] values, out byte[] output)
   {
-    int result = ExecuteFlaggedWithOutput(handle, name, enabled, flags, values, out output);
+    int result = CtxExportPrivateKeyPFXContainer(handle, name, enabled, flags, values, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -231,7 +231,7 @@ public sealed partial class NativeInterop
 
   public static int SetNamedPair(IntPtr handle, string name, string first, string second)
   {
-    int result = ExecuteTextTriple(handle, name, first, second);
+    int result = CtxExportPrivateKeyContainerFile(handle, name, first, second);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -239,7 +239,7 @@ public sealed partial class NativeInterop
 
   public static int SetFlaggedValue(IntPtr handle, string name, bool enabled, bool[] flags, string[] values, string value)
   {
-    int result = ExecuteFlaggedWithText(handle, name, enabled, flags, values, value);
+    int result = CtxExportPrivateKeyPFXContainerFile(handle, name, enabled, flags, values, value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -247,7 +247,7 @@ public sealed partial class NativeInterop
 
   public static int FetchNamedBlock(IntPtr handle, string name, out DetailedRecord record, out byte[] output)
   {
-    int result = ExecuteWithResultHandle(handle, name, out record, out output);
+    int result = CtxGetCertificateFromPrivateKey(handle, name, out record, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -255,7 +255,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyIntPair2(int first, int second)
   {
-    int result = ReleaseCodes(first, second);
+    int result = ChangeOwnCertificatesStatus(first, second);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -263,7 +263,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyIndexed(IntPtr handle, int first, int second)
   {
-    int result = InvokeWithCodes(handle, first, second);
+    int result = CtxChangeOwnCertificatesStatus(handle, first, second);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -271,7 +271,7 @@ public sealed partial class NativeInterop
 
   public static int TryFetchFlag(IntPtr handle, ContextData context, string name, string password, out bool flag)
   {
-    int result = TestMaterialFlag(handle, context, name, password, out flag);
+    int result = CtxIsNamedPrivateKeyExists(handle, context, name, password, out flag);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -287,7 +287,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyByteQuad(IntPtr handle, byte[] first, byte[] second, byte[] third, byte[] fourth)
   {
-    int result = ProcessFourBlobs(handle, first, second, third, fourth);
+    int result = CtxMakeNewOwnCertificateWithCR(handle, first, second, third, fourth);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -295,10 +295,10 @@ public sealed partial class NativeInterop
 
   public static int ExecuteRefSet(IntPtr handle, ContextData context, string name, string password, int mode, int kind, int flags, string label, int first, int second, string path, ref byte[] output1, ref string text1, ref byte[] output2, ref string text2, ref byte[] output3, ref string text3)
   {
-    // The non-option form of ProcessWithOutputs. It passes false with a default DataBlock and a
+    // The non-option form of CtxGenerateNamedPrivateKeyEx. It passes false with a default DataBlock and a
     // null option, so the call ignores both. ExecuteWithOptions differs only in passing true
     // together with the caller's block and option.
-    int result = ProcessWithOutputs(handle, context, name, password, mode, kind, flags, label, first, second, path, false, default(DataBlock), null, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3);
+    int result = CtxGenerateNamedPrivateKeyEx(handle, context, name, password, mode, kind, flags, label, first, second, path, false, default(DataBlock), null, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -308,7 +308,7 @@ public sealed partial class NativeInterop
   {
     // The true flag makes the call use block and option. The three ref output/text pairs are
     // filled in the same order in both overloads.
-    int result = ProcessWithOutputs(handle, context, name, password, mode, kind, flags, label, first, second, path, true, block, option, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3);
+    int result = CtxGenerateNamedPrivateKeyEx(handle, context, name, password, mode, kind, flags, label, first, second, path, true, block, option, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -318,7 +318,7 @@ public sealed partial class NativeInterop
   {
     // Mirrors ExecuteRefSet: false, a default DataBlock and a null option disable the optional
     // block. The outputHandle and four output/text pairs come back by ref.
-    int result = ProcessWithHandleOutputs(handle, context, name, password, useFlag, mode, kind, flags, label, first, second, path, count, extra, false, default(DataBlock), null, ref outputHandle, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3, ref output4, ref text4);
+    int result = CtxGenerateNamedPrivateKey2Ex(handle, context, name, password, useFlag, mode, kind, flags, label, first, second, path, count, extra, false, default(DataBlock), null, ref outputHandle, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3, ref output4, ref text4);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -327,7 +327,7 @@ public sealed partial class NativeInterop
   public static int ExecuteHandleChainWithOptions(IntPtr handle, ContextData context, string name, string password, bool useFlag, int mode, int kind, int flags, string label, int first, int second, string path, int count, string extra, DataBlock block, string option, ref IntPtr outputHandle, ref byte[] output1, ref string text1, ref byte[] output2, ref string text2, ref byte[] output3, ref string text3, ref byte[] output4, ref string text4)
   {
     // Same as ExecuteHandleChain except that the block and option are enabled with true.
-    int result = ProcessWithHandleOutputs(handle, context, name, password, useFlag, mode, kind, flags, label, first, second, path, count, extra, true, block, option, ref outputHandle, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3, ref output4, ref text4);
+    int result = CtxGenerateNamedPrivateKey2Ex(handle, context, name, password, useFlag, mode, kind, flags, label, first, second, path, count, extra, true, block, option, ref outputHandle, ref output1, ref text1, ref output2, ref text2, ref output3, ref text3, ref output4, ref text4);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -343,7 +343,7 @@ public sealed partial class NativeInterop
 
   public static int FetchHandle(IntPtr handle, ContextData context, out IntPtr output)
   {
-    int result = ReadHandle(handle, context, out output);
+    int result = CtxOpenPrivateKey(handle, context, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -351,7 +351,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyNamedBytes(IntPtr handle, string name, string value, byte[] data)
   {
-    int result = ExecuteTextWithBlob(handle, name, value, data);
+    int result = CtxPrepareNamedPrivateKey(handle, name, value, data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -359,7 +359,7 @@ public sealed partial class NativeInterop
 
   public static int FetchHandleAndSession(IntPtr handle, ContextData context, string name, string password, out IntPtr output, out ContextHandle session)
   {
-    int result = OpenContextHandle(handle, context, name, password, out output, out session);
+    int result = CtxReadNamedPrivateKey(handle, context, name, password, out output, out session);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -367,7 +367,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyContextPair(IntPtr handle, ContextData context, string name, string password)
   {
-    int result = ExecuteWithMaterial(handle, context, name, password);
+    int result = CtxDestroyNamedPrivateKey(handle, context, name, password);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -375,7 +375,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyContextTriple(IntPtr handle, ContextData context, string name, string password, string value)
   {
-    int result = CallWithSourceAndStrings(handle, context, name, password, value);
+    int result = CtxChangeNamedPrivateKeyPassword(handle, context, name, password, value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -383,7 +383,7 @@ public sealed partial class NativeInterop
 
   public static int FetchContextPayload(IntPtr handle, ContextData context, string name, string password, out byte[] output)
   {
-    int result = CallWithSourceAndOutBytes(handle, context, name, password, out output);
+    int result = CtxGetNamedPrivateKeyInfo(handle, context, name, password, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -391,7 +391,7 @@ public sealed partial class NativeInterop
 
   public static int FetchContextText(IntPtr handle, ContextData context, int index, out string text)
   {
-    int result = CallWithSourceAndOutString(handle, context, index, out text);
+    int result = CtxEnumNamedPrivateKeys(handle, context, index, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -399,14 +399,14 @@ public sealed partial class NativeInterop
 
   public static int ReadStringValue(string name, out string value)
   {
-    // CallWithOptionalBuffers takes a string input or a byte input, and a string output or a byte
+    // HashData takes a string input or a byte input, and a string output or a byte
     // output. This wrapper sets name in and string out. The unused byte buffer is null so the call
     // can tell which output is wanted.
     byte[] unused = null;
     // The string output is primed to empty rather than null because it is passed by ref. The
     // byte-output siblings prime with new byte[0] in the same way.
     value = string.Empty;
-    int result = CallWithOptionalBuffers(name, null, ref value, ref unused);
+    int result = HashData(name, null, ref value, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -417,7 +417,7 @@ public sealed partial class NativeInterop
     string unused = null;
     data = new byte[0];
     // String in, bytes out: the string-output slot is left null to mark it unused.
-    int result = CallWithOptionalBuffers(text, null, ref unused, ref data);
+    int result = HashData(text, null, ref unused, ref data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -428,7 +428,7 @@ public sealed partial class NativeInterop
     string unused = null;
     output = new byte[0];
     // Bytes in, bytes out: the text input is null so that only input is read.
-    int result = CallWithOptionalBuffers(null, input, ref unused, ref output);
+    int result = HashData(null, input, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -439,7 +439,7 @@ public sealed partial class NativeInterop
     byte[] unused = null;
     text = string.Empty;
     // Bytes in, text out.
-    int result = CallWithOptionalBuffers(null, input, ref text, ref unused);
+    int result = HashData(null, input, ref text, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -448,7 +448,7 @@ public sealed partial class NativeInterop
   public static int ApplyString(string text)
   {
     // Exactly one of the two inputs is non-null. ApplyBytes below passes the reverse.
-    int result = ProbeStringOrBytes(text, null);
+    int result = HashDataContinue(text, null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -456,7 +456,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyBytes(byte[] data)
   {
-    int result = ProbeStringOrBytes(null, data);
+    int result = HashDataContinue(null, data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -467,7 +467,7 @@ public sealed partial class NativeInterop
     byte[] unused = null;
     text = string.Empty;
     // Only the output slot left non-null is the one expected back. Here that is the text.
-    int result = ProbeRefStringOrBytes(ref text, ref unused);
+    int result = HashDataEnd(ref text, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -477,7 +477,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     data = new byte[0];
-    int result = ProbeRefStringOrBytes(ref unused, ref data);
+    int result = HashDataEnd(ref unused, ref data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -488,7 +488,7 @@ public sealed partial class NativeInterop
     byte[] unused = null;
     text = string.Empty;
     // Reads a text result for name. The byte slot is null as the unused marker.
-    int result = ReadStringAndBytes(name, ref text, ref unused);
+    int result = HashFile(name, ref text, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -498,7 +498,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     data = new byte[0];
-    int result = ReadStringAndBytes(name, ref unused, ref data);
+    int result = HashFile(name, ref unused, ref data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -508,7 +508,7 @@ public sealed partial class NativeInterop
   {
     // The caller controls both ref outputs. Either one may be null to signal that it is unused,
     // following the same convention as the wrappers below.
-    int result = ExchangeBytesAndStrings(data, name, extra, ref text, ref output);
+    int result = HashDataWithParams(data, name, extra, ref text, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -520,14 +520,14 @@ public sealed partial class NativeInterop
     text = string.Empty;
     // Unlike most wrappers here, this one and the next three return the code directly without
     // calling ThrowIfError. A nonzero result reaches the caller as a value, not an exception.
-    return ExchangeBytesAndStrings(data, name, null, ref text, ref unused);
+    return HashDataWithParams(data, name, null, ref text, ref unused);
   }
 
   public static int ReadBytesFrom(byte[] data, string name, out byte[] output)
   {
     string unused = null;
     output = new byte[0];
-    return ExchangeBytesAndStrings(data, name, null, ref unused, ref output);
+    return HashDataWithParams(data, name, null, ref unused, ref output);
   }
 
   public static int ReadBytesPair(byte[] first, byte[] second, out byte[] output)
@@ -536,19 +536,19 @@ public sealed partial class NativeInterop
     output = new byte[0];
     // The second byte array goes in the extra slot and the name is null. ReadTextPair below is the
     // text-output counterpart.
-    return ExchangeBytesAndStrings(first, null, second, ref unused, ref output);
+    return HashDataWithParams(first, null, second, ref unused, ref output);
   }
 
   public static int ReadTextPair(byte[] first, byte[] second, out string text)
   {
     byte[] unused = null;
     text = string.Empty;
-    return ExchangeBytesAndStrings(first, null, second, ref text, ref unused);
+    return HashDataWithParams(first, null, second, ref text, ref unused);
   }
 
   public static int ApplyBytesAlone(byte[] data)
   {
-    int result = ValidateBytes(data);
+    int result = HashDataBeginWithParams(data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -560,7 +560,7 @@ public sealed partial class NativeInterop
     // The incoming value of ref text is discarded: it is reset to empty before the call, so
     // callers cannot pass a seed value through.
     text = string.Empty;
-    int result = ExchangeBytesWithString(data, name, ref text, ref unused);
+    int result = HashFileWithParams(data, name, ref text, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -571,7 +571,7 @@ public sealed partial class NativeInterop
     string unused = null;
     // As with UpdateText, the caller's buffer is replaced by an empty array before the call.
     output = new byte[0];
-    int result = ExchangeBytesWithString(data, name, ref unused, ref output);
+    int result = HashFileWithParams(data, name, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -579,7 +579,7 @@ public sealed partial class NativeInterop
 
   public static int ReadHandleFromBytes(byte[] data, out IntPtr handle)
   {
-    int result = GetPointerFromBytes(data, out handle);
+    int result = HashDataBeginWithParamsCtx(data, out handle);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -589,7 +589,7 @@ public sealed partial class NativeInterop
   {
     // The handle is passed by ref, so the native call may replace it. Callers must use the updated
     // value afterwards.
-    int result = UpdatePointerHandle(ref handle, data, null);
+    int result = HashDataContinueCtx(ref handle, data, null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -597,7 +597,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyHandleText(ref IntPtr handle, string text)
   {
-    int result = UpdatePointerHandle(ref handle, null, text);
+    int result = HashDataContinueCtx(ref handle, null, text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -607,7 +607,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     data = new byte[0];
-    int result = ReadHandleStringAndBytes(handle, ref unused, ref data);
+    int result = HashDataEndCtx(handle, ref unused, ref data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -617,7 +617,7 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     text = string.Empty;
-    int result = ReadHandleStringAndBytes(handle, ref text, ref unused);
+    int result = HashDataEndCtx(handle, ref text, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -630,7 +630,7 @@ public sealed partial class NativeInterop
     byte[] bytes;
     // This is a two-step read: raw bytes are fetched first, then ReadText encodes them as Base64
     // text. Both steps must succeed for text to be set.
-    int result = ExecuteWithOutputBytes(handle, index, data, name, null, out bytes);
+    int result = CtxHashData(handle, index, data, name, null, out bytes);
     if (result != 0)
     {
       // The return after ThrowIfError only takes effect if ThrowIfError does not throw for this
@@ -646,7 +646,7 @@ public sealed partial class NativeInterop
 
   public static int ReadBlockBytes(IntPtr handle, int index, byte[] data, string name, out byte[] output)
   {
-    int result = ExecuteWithOutputBytes(handle, index, data, name, null, out output);
+    int result = CtxHashData(handle, index, data, name, null, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -655,7 +655,7 @@ public sealed partial class NativeInterop
   public static int ReadBlockByBytes(IntPtr handle, int index, byte[] data, byte[] extra, out byte[] output)
   {
     // Bytes-keyed variant: name is null and extra carries the second input.
-    int result = ExecuteWithOutputBytes(handle, index, data, null, extra, out output);
+    int result = CtxHashData(handle, index, data, null, extra, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -665,7 +665,7 @@ public sealed partial class NativeInterop
   {
     text = null;
     byte[] bytes;
-    int result = ExecuteWithOutputBytes(handle, index, data, null, extra, out bytes);
+    int result = CtxHashData(handle, index, data, null, extra, out bytes);
     if (result != 0)
     {
       ThrowIfError(result);
@@ -682,8 +682,8 @@ public sealed partial class NativeInterop
     text = null;
     byte[] bytes;
     // Same two-step pattern as ReadBlockText, but the first step uses
-    // ExecuteWithSingleOutputBytes, which takes no extra buffer.
-    int result = ExecuteWithSingleOutputBytes(handle, index, data, name, out bytes);
+    // CtxHashFile, which takes no extra buffer.
+    int result = CtxHashFile(handle, index, data, name, out bytes);
     if (result != 0)
     {
       ThrowIfError(result);
@@ -697,7 +697,7 @@ public sealed partial class NativeInterop
 
   public static int ReadBlockBytesChecked(IntPtr handle, int index, byte[] data, string name, out byte[] output)
   {
-    int result = ExecuteWithSingleOutputBytes(handle, index, data, name, out output);
+    int result = CtxHashFile(handle, index, data, name, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -705,7 +705,7 @@ public sealed partial class NativeInterop
 
   public static int ReadBlockHandle(IntPtr handle, int index, byte[] data, out IntPtr output)
   {
-    int result = ExecuteWithOutPointer(handle, index, data, out output);
+    int result = CtxHashDataBegin(handle, index, data, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -713,7 +713,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyHandleName(IntPtr handle, string name)
   {
-    int result = ApplyHandleStringBytes(handle, name, null);
+    int result = CtxHashDataContinue(handle, name, null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -721,7 +721,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyHandleData(IntPtr handle, byte[] data)
   {
-    int result = ApplyHandleStringBytes(handle, null, data);
+    int result = CtxHashDataContinue(handle, null, data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -757,14 +757,14 @@ public sealed partial class NativeInterop
   {
     // This close method and the stream closes below return nothing. Failure is reported only
     // through ThrowIfError.
-    int result = ReleaseHandleCode(handle);
+    int result = CtxFreeHash(handle);
     if (result != 0)
       ThrowIfError(result);
   }
 
   public static void CloseStream(NativeResult stream)
   {
-    int result = ReleaseState(stream);
+    int result = ShowSignInfo(stream);
     if (result != 0)
       ThrowIfError(result);
   }
@@ -772,15 +772,15 @@ public sealed partial class NativeInterop
   public static void CloseStreamRef(ref NativeResult stream)
   {
     // IntPtr.Zero is passed as the handle when none is given. CloseStreamPair passes the caller's
-    // handle to the same ResetState call.
-    int result = ResetState(ref stream, IntPtr.Zero);
+    // handle to the same ReleaseSignInfo call.
+    int result = ReleaseSignInfo(ref stream, IntPtr.Zero);
     if (result != 0)
       ThrowIfError(result);
   }
 
   public static void CloseStreamPair(IntPtr handle, ref NativeResult stream)
   {
-    int result = ResetState(ref stream, handle);
+    int result = ReleaseSignInfo(ref stream, handle);
     if (result != 0)
       ThrowIfError(result);
   }
@@ -799,7 +799,7 @@ public sealed partial class NativeInterop
   public static bool TestTextFlag(string text)
   {
     bool flag;
-    int result = TestStringFlag(text, out flag);
+    int result = IsSignedFile(text, out flag);
     if (result != 0)
       ThrowIfError(result);
     return flag;
@@ -807,9 +807,9 @@ public sealed partial class NativeInterop
 
   public static int ReadIntFromText(int code, string text, out int value)
   {
-    // QueryIntWithBytes takes text or data. Exactly one is passed and the other is null, as in
+    // GetSignType takes text or data. Exactly one is passed and the other is null, as in
     // ReadIntFromBytes.
-    int result = QueryIntWithBytes(code, text, null, out value);
+    int result = GetSignType(code, text, null, out value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -817,7 +817,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntFromBytes(int code, byte[] data, out int value)
   {
-    int result = QueryIntWithBytes(code, null, data, out value);
+    int result = GetSignType(code, null, data, out value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -825,7 +825,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntWithText(int code, string text, out int value)
   {
-    int result = QueryIntFromString(code, text, out value);
+    int result = GetFileSignType(code, text, out value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -833,7 +833,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntFromString(string text, out int value)
   {
-    int result = QueryIntFromStringOrBytes(text, null, out value);
+    int result = GetSignsCount(text, null, out value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -841,7 +841,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntFromBytesOnly(byte[] data, out int value)
   {
-    int result = QueryIntFromStringOrBytes(null, data, out value);
+    int result = GetSignsCount(null, data, out value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -851,7 +851,7 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     output = string.Empty;
-    int result = ExchangeIntStringAndBytes(code, text, null, ref output, ref unused);
+    int result = GetSigner(code, text, null, ref output, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -861,7 +861,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     output = new byte[0];
-    int result = ExchangeIntStringAndBytes(code, null, data, ref unused, ref output);
+    int result = GetSigner(code, null, data, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -871,7 +871,7 @@ public sealed partial class NativeInterop
   {
     // Both text and data are forwarded and either may be null. The Ref and Bytes variants below
     // fix one of them to null.
-    int result = CreateValueHandleWithBytes(code, text, data, out record, ref output);
+    int result = GetSignerInfo(code, text, data, out record, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -879,7 +879,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyIntBlockRef(int code, string text, out DetailedRecord record, ref byte[] output)
   {
-    int result = CreateValueHandleWithBytes(code, text, null, out record, ref output);
+    int result = GetSignerInfo(code, text, null, out record, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -887,7 +887,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyIntBlockBytes(int code, byte[] data, out DetailedRecord record, ref byte[] output)
   {
-    int result = CreateValueHandleWithBytes(code, null, data, out record, ref output);
+    int result = GetSignerInfo(code, null, data, out record, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -897,7 +897,7 @@ public sealed partial class NativeInterop
   {
     // Out-bytes form: unlike ApplyIntBlock, the output is produced fresh rather than passed in by
     // ref.
-    int result = CreateValueHandleOutBytes(code, text, null, out record, out output);
+    int result = GetCertificateFromSignedData(code, text, null, out record, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -905,7 +905,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntBlockBytes(int code, byte[] data, out DetailedRecord record, out byte[] output)
   {
-    int result = CreateValueHandleOutBytes(code, null, data, out record, out output);
+    int result = GetCertificateFromSignedData(code, null, data, out record, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -913,7 +913,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntValue(int code, string text, byte[] data, out Descriptor descriptor)
   {
-    int result = CreateIntHandle(code, text, data, out descriptor);
+    int result = GetSignTimeInfo(code, text, data, out descriptor);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -921,7 +921,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntValueSimple(int code, string text, out Descriptor descriptor)
   {
-    int result = CreateIntHandle(code, text, null, out descriptor);
+    int result = GetSignTimeInfo(code, text, null, out descriptor);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -929,7 +929,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntValueBytes(int code, byte[] data, out Descriptor descriptor)
   {
-    int result = CreateIntHandle(code, null, data, out descriptor);
+    int result = GetSignTimeInfo(code, null, data, out descriptor);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -937,7 +937,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntFromTextOut(string text, out int value)
   {
-    int result = QueryIntByString(text, out value);
+    int result = GetFileSignsCount(text, out value);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -947,7 +947,7 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     output = string.Empty;
-    int result = ExchangeStringAndBytesWithCode(code, text, ref output, ref unused);
+    int result = GetFileSigner(code, text, ref output, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -957,7 +957,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     output = new byte[0];
-    int result = ExchangeStringAndBytesWithCode(code, text, ref unused, ref output);
+    int result = GetFileSigner(code, text, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -965,7 +965,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntBlockRef(int code, string text, out DetailedRecord record, ref byte[] output)
   {
-    int result = CreateValueHandleRefBytes(code, text, out record, ref output);
+    int result = GetFileSignerInfo(code, text, out record, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -973,7 +973,7 @@ public sealed partial class NativeInterop
 
   public static int ReadIntValueOnly(int code, string text, out Descriptor descriptor)
   {
-    int result = CreateIntHandleByString(code, text, out descriptor);
+    int result = GetFileSignTimeInfo(code, text, out descriptor);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -983,7 +983,7 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     output = string.Empty;
-    int result = ProbeStringAndBytesWithCode(code, text, null, ref output, ref unused);
+    int result = GetDataHashFromSignedData(code, text, null, ref output, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -993,7 +993,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     output = new byte[0];
-    int result = ProbeStringAndBytesWithCode(code, null, data, ref unused, ref output);
+    int result = GetDataHashFromSignedData(code, null, data, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1003,7 +1003,7 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     output = string.Empty;
-    int result = ProbeStringRefBytesWithCode(code, text, ref output, ref unused);
+    int result = GetDataHashFromSignedFile(code, text, ref output, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1013,7 +1013,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     output = new byte[0];
-    int result = ProbeStringRefBytesWithCode(code, text, ref unused, ref output);
+    int result = GetDataHashFromSignedFile(code, text, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1023,9 +1023,9 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     output = string.Empty;
-    // TransformStringOrBytes follows the same one-input, one-output null convention. These four
+    // SignData follows the same one-input, one-output null convention. These four
     // wrappers cover every in/out combination of string and bytes.
-    int result = TransformStringOrBytes(text, null, ref output, ref unused);
+    int result = SignData(text, null, ref output, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1035,7 +1035,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     output = new byte[0];
-    int result = TransformStringOrBytes(text, null, ref unused, ref output);
+    int result = SignData(text, null, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1045,7 +1045,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     output = new byte[0];
-    int result = TransformStringOrBytes(null, data, ref unused, ref output);
+    int result = SignData(null, data, ref unused, ref output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1055,7 +1055,7 @@ public sealed partial class NativeInterop
   {
     byte[] unused = null;
     output = string.Empty;
-    int result = TransformStringOrBytes(null, data, ref output, ref unused);
+    int result = SignData(null, data, ref output, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1063,9 +1063,9 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamNamed(string key, string text, out NativeResult stream)
   {
-    // InvokeWithKeyAndData takes the key as a string or as bytes, and the data as text or as
+    // VerifyData takes the key as a string or as bytes, and the data as text or as
     // bytes. Each OpenStream overload sets one of each and nulls the other.
-    int result = InvokeWithKeyAndData(key, null, text, null, out stream);
+    int result = VerifyData(key, null, text, null, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1073,7 +1073,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamBytes(string key, byte[] data, out NativeResult stream)
   {
-    int result = InvokeWithKeyAndData(key, null, null, data, out stream);
+    int result = VerifyData(key, null, null, data, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1081,7 +1081,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamBytePair(byte[] key, byte[] data, out NativeResult stream)
   {
-    int result = InvokeWithKeyAndData(null, key, null, data, out stream);
+    int result = VerifyData(null, key, null, data, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1089,7 +1089,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamByteText(byte[] key, string text, out NativeResult stream)
   {
-    int result = InvokeWithKeyAndData(null, key, text, null, out stream);
+    int result = VerifyData(null, key, text, null, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1133,7 +1133,7 @@ public sealed partial class NativeInterop
   {
     // extra is only meaningful together with useExtra. Both are forwarded as given, so a non-null
     // extra with useExtra false is left for the native call to handle.
-    int result = InvokeWithOptionsAndExtra(key, null, code, text, null, label, first, second, extra, useExtra, out stream);
+    int result = VerifyDataWithParams(key, null, code, text, null, label, first, second, extra, useExtra, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1141,7 +1141,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamBytesWithData(string key, int code, byte[] data, string label, bool first, bool second, byte[] extra, bool useExtra, out NativeResult stream)
   {
-    int result = InvokeWithOptionsAndExtra(key, null, code, null, data, label, first, second, extra, useExtra, out stream);
+    int result = VerifyDataWithParams(key, null, code, null, data, label, first, second, extra, useExtra, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1149,7 +1149,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamBytePairWithData(byte[] key, int code, byte[] data, string label, bool first, bool second, byte[] extra, bool useExtra, out NativeResult stream)
   {
-    int result = InvokeWithOptionsAndExtra(null, key, code, null, data, label, first, second, extra, useExtra, out stream);
+    int result = VerifyDataWithParams(null, key, code, null, data, label, first, second, extra, useExtra, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1157,7 +1157,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamByteTextWithData(byte[] key, int code, string text, string label, bool first, bool second, byte[] extra, bool useExtra, out NativeResult stream)
   {
-    int result = InvokeWithOptionsAndExtra(null, key, code, text, null, label, first, second, extra, useExtra, out stream);
+    int result = VerifyDataWithParams(null, key, code, text, null, label, first, second, extra, useExtra, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1165,7 +1165,7 @@ public sealed partial class NativeInterop
 
   public static int ReadTextRaw(string text)
   {
-    int result = ExecuteFromInput(text, null);
+    int result = SignDataContinue(text, null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1173,7 +1173,7 @@ public sealed partial class NativeInterop
 
   public static int ReadBytesRaw(byte[] data)
   {
-    int result = ExecuteFromInput(null, data);
+    int result = SignDataContinue(null, data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1202,7 +1202,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyTextOnly(string text)
   {
-    int result = ExecuteChecked(text, null);
+    int result = VerifyDataBegin(text, null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1210,7 +1210,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyBytesOnly(byte[] data)
   {
-    int result = ExecuteChecked(null, data);
+    int result = VerifyDataBegin(null, data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1218,7 +1218,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyIntTextFlags(int code, string text, string label, bool first, bool second)
   {
-    int result = RunWithFlags(code, text, null, label, first, second);
+    int result = VerifyDataOnTimeBeginEx(code, text, null, label, first, second);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1226,7 +1226,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyIntBytesFlags(int code, byte[] data, string label, bool first, bool second)
   {
-    int result = RunWithFlags(code, null, data, label, first, second);
+    int result = VerifyDataOnTimeBeginEx(code, null, data, label, first, second);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1250,9 +1250,9 @@ public sealed partial class NativeInterop
 
   public static int ReleaseStreamOut(out NativeResult stream)
   {
-    // AllocateResult produces the stream through out. On a nonzero code, ThrowIfError runs before
+    // VerifyDataEnd produces the stream through out. On a nonzero code, ThrowIfError runs before
     // the stream is used.
-    int result = AllocateResult(out stream);
+    int result = VerifyDataEnd(out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1260,7 +1260,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyNamedFlag(string name, string value, bool flag)
   {
-    int result = CallWithTwoStrings(name, value, flag);
+    int result = SignFile(name, value, flag);
     if (result != 0)
       ThrowIfError(result);
     return result;

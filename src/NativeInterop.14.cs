@@ -12,7 +12,7 @@ public sealed partial class NativeInterop
     {
         // The native call assigns result because it is an out parameter. The wrapper does not
         // reset it, so on failure it holds whatever the native layer wrote.
-        int rc = CallWithStringsOut(first, second, out result);
+        int rc = VerifyFile(first, second, out result);
         // Zero is the only value treated as success. Any other code, negative or positive, goes to
         // ThrowIfError.
         if (rc != 0)
@@ -26,7 +26,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithTimestampChecked(int code, string first, string second, string third, bool firstFlag, bool secondFlag, out NativeResult result)
     {
-        int rc = CallWithTimestamp(code, first, second, third, firstFlag, secondFlag, out result);
+        int rc = VerifyFileOnTimeEx(code, first, second, third, firstFlag, secondFlag, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -46,7 +46,7 @@ public sealed partial class NativeInterop
         output = string.Empty;
         // The text input goes in its own slot with null for the byte input. Only one input form
         // ever reaches the native side from this overload.
-        int rc = CallWithFlagAndOutputs(flag, text, null, ref output, ref unused);
+        int rc = SignDataInternal(flag, text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -61,7 +61,7 @@ public sealed partial class NativeInterop
         // A zero-length array, not null, is the value a caller sees if the native layer writes
         // nothing to the byte output.
         output = new byte[0];
-        int rc = CallWithFlagAndOutputs(flag, text, null, ref unused, ref output);
+        int rc = SignDataInternal(flag, text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -74,7 +74,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = CallWithFlagAndOutputs(flag, null, data, ref unused, ref output);
+        int rc = SignDataInternal(flag, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -89,7 +89,7 @@ public sealed partial class NativeInterop
         // therefore receives an empty buffer rather than no buffer in this one overload.
         byte[] unused = new byte[0];
         output = string.Empty;
-        int rc = CallWithFlagAndOutputs(flag, null, data, ref output, ref unused);
+        int rc = SignDataInternal(flag, null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -103,7 +103,7 @@ public sealed partial class NativeInterop
     {
         // output and result are both out parameters filled by the native call. Neither is preset
         // here.
-        int rc = CallWithBytesOut(text, null, out output, out result);
+        int rc = VerifyDataInternal(text, null, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -114,7 +114,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithBytesOutChecked(byte[] data, out byte[] output, out NativeResult result)
     {
-        int rc = CallWithBytesOut(null, data, out output, out result);
+        int rc = VerifyDataInternal(null, data, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -126,7 +126,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithFullOutputChecked(int code, string text, string name, bool firstFlag, bool secondFlag, out byte[] output, out NativeResult result)
     {
-        int rc = CallWithFullOutput(code, text, null, name, firstFlag, secondFlag, out output, out result);
+        int rc = VerifyDataInternalOnTimeEx(code, text, null, name, firstFlag, secondFlag, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -138,7 +138,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithFullOutputChecked(int code, byte[] data, string name, bool firstFlag, bool secondFlag, out byte[] output, out NativeResult result)
     {
-        int rc = CallWithFullOutput(code, null, data, name, firstFlag, secondFlag, out output, out result);
+        int rc = VerifyDataInternalOnTimeEx(code, null, data, name, firstFlag, secondFlag, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -150,7 +150,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithExtendedOutputChecked(int code, string text, string name, bool firstFlag, bool secondFlag, byte[] extra, bool extraFlag, out byte[] output, out NativeResult result)
     {
-        int rc = CallWithExtendedOutput(code, text, null, name, firstFlag, secondFlag, extra, extraFlag, out output, out result);
+        int rc = VerifyDataInternalWithParams(code, text, null, name, firstFlag, secondFlag, extra, extraFlag, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -161,14 +161,14 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CallWithExtendedOutputChecked(int code, byte[] data, string name, bool firstFlag, bool secondFlag, byte[] extra, bool extraFlag, out byte[] output, out NativeResult result)
     {
-        int rc = CallWithExtendedOutput(code, null, data, name, firstFlag, secondFlag, extra, extraFlag, out output, out result);
+        int rc = VerifyDataInternalWithParams(code, null, data, name, firstFlag, secondFlag, extra, extraFlag, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
     }
 
     /// <summary>
-    /// The Execute, ExecuteAndReturn, RunTextOrBytes, RunOnTextOrBytes and FetchText families share
+    /// The Execute, ExecuteAndReturn, RunTextOrBytes, RunOnTextOrBytes and SignHashRSA families share
     /// one shape. Each has an input and an output, both either text or bytes. The input goes into
     /// its matching slot with null in the other, and the output form not requested is a throwaway
     /// local.
@@ -179,7 +179,7 @@ public sealed partial class NativeInterop
         // The requested output is seeded before the call. When the native layer leaves it
         // unchanged, the caller gets an empty value instead of null.
         output = string.Empty;
-        int rc = ExecuteWithOutputs(text, null, ref output, ref unused);
+        int rc = SignHash(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -189,7 +189,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ExecuteWithOutputs(text, null, ref unused, ref output);
+        int rc = SignHash(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -199,7 +199,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ExecuteWithOutputs(null, data, ref unused, ref output);
+        int rc = SignHash(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -209,7 +209,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ExecuteWithOutputs(null, data, ref output, ref unused);
+        int rc = SignHash(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -223,7 +223,7 @@ public sealed partial class NativeInterop
     {
         // The slot order is key text, key bytes, data text, data bytes. Swapping two nulls
         // compiles silently but sends input to the wrong slot.
-        int rc = DispatchWithKeyAndData(keyText, null, dataText, null, out result);
+        int rc = VerifyHash(keyText, null, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -232,7 +232,7 @@ public sealed partial class NativeInterop
     public static int DispatchWithKeyAndDataChecked(string keyText, byte[] data, out NativeResult result)
     {
         // This passes a text key with byte data.
-        int rc = DispatchWithKeyAndData(keyText, null, null, data, out result);
+        int rc = VerifyHash(keyText, null, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -241,7 +241,7 @@ public sealed partial class NativeInterop
     public static int DispatchWithKeyAndDataChecked(byte[] key, byte[] data, out NativeResult result)
     {
         // This passes a byte key with byte data. Both text slots are null.
-        int rc = DispatchWithKeyAndData(null, key, null, data, out result);
+        int rc = VerifyHash(null, key, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -250,7 +250,7 @@ public sealed partial class NativeInterop
     public static int DispatchWithKeyAndDataChecked(byte[] key, string dataText, out NativeResult result)
     {
         // This passes a byte key with text data.
-        int rc = DispatchWithKeyAndData(null, key, dataText, null, out result);
+        int rc = VerifyHash(null, key, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -262,7 +262,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int DispatchWithOptionsChecked(string keyText, int code, string dataText, string name, bool firstFlag, bool secondFlag, out NativeResult result)
     {
-        int rc = DispatchWithOptions(keyText, null, code, dataText, null, name, firstFlag, secondFlag, out result);
+        int rc = VerifyHashOnTimeEx(keyText, null, code, dataText, null, name, firstFlag, secondFlag, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -272,7 +272,7 @@ public sealed partial class NativeInterop
     {
         // This passes a text key with byte data. Only the data slots differ from the overload
         // above.
-        int rc = DispatchWithOptions(keyText, null, code, null, data, name, firstFlag, secondFlag, out result);
+        int rc = VerifyHashOnTimeEx(keyText, null, code, null, data, name, firstFlag, secondFlag, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -281,7 +281,7 @@ public sealed partial class NativeInterop
     public static int DispatchWithOptionsChecked(byte[] key, int code, byte[] data, string name, bool firstFlag, bool secondFlag, out NativeResult result)
     {
         // This passes a byte key with byte data.
-        int rc = DispatchWithOptions(null, key, code, null, data, name, firstFlag, secondFlag, out result);
+        int rc = VerifyHashOnTimeEx(null, key, code, null, data, name, firstFlag, secondFlag, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -290,7 +290,7 @@ public sealed partial class NativeInterop
     public static int DispatchWithOptionsChecked(byte[] key, int code, string dataText, string name, bool firstFlag, bool secondFlag, out NativeResult result)
     {
         // This passes a byte key with text data.
-        int rc = DispatchWithOptions(null, key, code, dataText, null, name, firstFlag, secondFlag, out result);
+        int rc = VerifyHashOnTimeEx(null, key, code, dataText, null, name, firstFlag, secondFlag, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -300,7 +300,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ExecuteAndReturnOutputs(text, null, ref output, ref unused);
+        int rc = RawSignData(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -310,7 +310,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ExecuteAndReturnOutputs(text, null, ref unused, ref output);
+        int rc = RawSignData(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -320,7 +320,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ExecuteAndReturnOutputs(null, data, ref unused, ref output);
+        int rc = RawSignData(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -330,7 +330,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ExecuteAndReturnOutputs(null, data, ref output, ref unused);
+        int rc = RawSignData(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -342,7 +342,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ExecuteWithKeyAndDataChecked(string keyText, string dataText, out NativeResult result)
     {
-        int rc = ExecuteWithKeyAndData(keyText, null, dataText, null, out result);
+        int rc = RawVerifyData(keyText, null, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -350,7 +350,7 @@ public sealed partial class NativeInterop
 
     public static int ExecuteWithKeyAndDataChecked(string keyText, byte[] data, out NativeResult result)
     {
-        int rc = ExecuteWithKeyAndData(keyText, null, null, data, out result);
+        int rc = RawVerifyData(keyText, null, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -358,7 +358,7 @@ public sealed partial class NativeInterop
 
     public static int ExecuteWithKeyAndDataChecked(byte[] key, byte[] data, out NativeResult result)
     {
-        int rc = ExecuteWithKeyAndData(null, key, null, data, out result);
+        int rc = RawVerifyData(null, key, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -366,7 +366,7 @@ public sealed partial class NativeInterop
 
     public static int ExecuteWithKeyAndDataChecked(byte[] key, string dataText, out NativeResult result)
     {
-        int rc = ExecuteWithKeyAndData(null, key, dataText, null, out result);
+        int rc = RawVerifyData(null, key, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -379,7 +379,7 @@ public sealed partial class NativeInterop
     public static int CallWithByteArraysChecked(byte[] source, string keyText, string dataText, out NativeResult result)
     {
         // The slot order here is source, key text, key bytes, data text, data bytes.
-        int rc = CallWithByteArrays(source, keyText, null, dataText, null, out result);
+        int rc = RawVerifyDataEx(source, keyText, null, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -387,7 +387,7 @@ public sealed partial class NativeInterop
 
     public static int CallWithByteArraysChecked(byte[] source, string keyText, byte[] data, out NativeResult result)
     {
-        int rc = CallWithByteArrays(source, keyText, null, null, data, out result);
+        int rc = RawVerifyDataEx(source, keyText, null, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -395,7 +395,7 @@ public sealed partial class NativeInterop
 
     public static int CallWithByteArraysChecked(byte[] source, byte[] key, byte[] data, out NativeResult result)
     {
-        int rc = CallWithByteArrays(source, null, key, null, data, out result);
+        int rc = RawVerifyDataEx(source, null, key, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -403,7 +403,7 @@ public sealed partial class NativeInterop
 
     public static int CallWithByteArraysChecked(byte[] source, byte[] key, string dataText, out NativeResult result)
     {
-        int rc = CallWithByteArrays(source, null, key, dataText, null, out result);
+        int rc = RawVerifyDataEx(source, null, key, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -413,7 +413,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunTextOrBytesWithOutputs(text, null, ref output, ref unused);
+        int rc = RawSignHash(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -423,7 +423,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunTextOrBytesWithOutputs(text, null, ref unused, ref output);
+        int rc = RawSignHash(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -433,7 +433,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunTextOrBytesWithOutputs(null, data, ref unused, ref output);
+        int rc = RawSignHash(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -443,7 +443,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunTextOrBytesWithOutputs(null, data, ref output, ref unused);
+        int rc = RawSignHash(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -490,7 +490,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ValidateTextPairChecked(string first, string second)
     {
-        int rc = ValidateTextPair(first, second);
+        int rc = RawSignFile(first, second);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -498,7 +498,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultFromTextsChecked(string first, string second, out NativeResult result)
     {
-        int rc = CreateResultFromTexts(first, second, out result);
+        int rc = RawVerifyFile(first, second, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -510,7 +510,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ReadFlagFromTextOrBytesChecked(string text, out bool flag)
     {
-        int rc = ReadFlagFromTextOrBytes(text, null, out flag);
+        int rc = IsAlreadySigned(text, null, out flag);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -518,7 +518,7 @@ public sealed partial class NativeInterop
 
     public static int ReadFlagFromTextOrBytesChecked(byte[] data, out bool flag)
     {
-        int rc = ReadFlagFromTextOrBytes(null, data, out flag);
+        int rc = IsAlreadySigned(null, data, out flag);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -526,7 +526,7 @@ public sealed partial class NativeInterop
 
     public static int ReadFlagFromTextChecked(string text, out bool flag)
     {
-        int rc = ReadFlagFromText(text, out flag);
+        int rc = IsFileAlreadySigned(text, out flag);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -538,7 +538,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithOptionalOutputsChecked(string keyText, byte[] key, string dataText, byte[] data, ref string outputText, ref byte[] output)
     {
-        int rc = RunWithOptionalOutputs(keyText, key, dataText, data, ref outputText, ref output);
+        int rc = AppendSign(keyText, key, dataText, data, ref outputText, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -552,7 +552,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithOptionalOutputs(keyText, null, dataText, null, ref output, ref unused);
+        int rc = AppendSign(keyText, null, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -566,7 +566,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithOptionalOutputs(keyText, null, null, data, ref unused, ref output);
+        int rc = AppendSign(keyText, null, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -579,7 +579,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithOptionalOutputs(null, key, null, data, ref unused, ref output);
+        int rc = AppendSign(null, key, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -593,7 +593,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithOptionalOutputs(null, key, dataText, null, ref output, ref unused);
+        int rc = AppendSign(null, key, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -605,7 +605,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithFlagAndOutputsChecked(bool flag, string text, byte[] data, ref string outputText, ref byte[] output)
     {
-        int rc = RunWithFlagAndOutputs(flag, text, data, ref outputText, ref output);
+        int rc = AppendSignInternal(flag, text, data, ref outputText, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -618,7 +618,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithFlagAndOutputs(flag, text, null, ref output, ref unused);
+        int rc = AppendSignInternal(flag, text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -628,7 +628,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithFlagAndOutputs(flag, text, null, ref unused, ref output);
+        int rc = AppendSignInternal(flag, text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -638,7 +638,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithFlagAndOutputs(flag, null, data, ref unused, ref output);
+        int rc = AppendSignInternal(flag, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -648,7 +648,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithFlagAndOutputs(flag, null, data, ref output, ref unused);
+        int rc = AppendSignInternal(flag, null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -660,7 +660,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithCodeAndOutputsChecked(int code, string text, byte[] data, ref string outputText, ref byte[] output)
     {
-        int rc = RunWithCodeAndOutputs(code, text, data, ref outputText, ref output);
+        int rc = RemoveSign(code, text, data, ref outputText, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -673,7 +673,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithCodeAndOutputs(code, text, null, ref output, ref unused);
+        int rc = RemoveSign(code, text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -683,7 +683,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithCodeAndOutputs(code, text, null, ref unused, ref output);
+        int rc = RemoveSign(code, text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -693,7 +693,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithCodeAndOutputs(code, null, data, ref unused, ref output);
+        int rc = RemoveSign(code, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -703,7 +703,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithCodeAndOutputs(code, null, data, ref output, ref unused);
+        int rc = RemoveSign(code, null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -711,7 +711,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateWithCodeChecked(int code, string first, string second)
     {
-        int rc = ValidateWithCode(code, first, second);
+        int rc = RemoveSignFile(code, first, second);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -723,7 +723,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CreateResultWithCodeChecked(string keyText, byte[] key, int code, string dataText, byte[] data, out NativeResult result)
     {
-        int rc = CreateResultWithCode(keyText, key, code, dataText, data, out result);
+        int rc = VerifyDataSpecific(keyText, key, code, dataText, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -731,7 +731,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultWithCodeChecked(string keyText, int code, string dataText, out NativeResult result)
     {
-        int rc = CreateResultWithCode(keyText, null, code, dataText, null, out result);
+        int rc = VerifyDataSpecific(keyText, null, code, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -739,7 +739,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultWithCodeChecked(string keyText, int code, byte[] data, out NativeResult result)
     {
-        int rc = CreateResultWithCode(keyText, null, code, null, data, out result);
+        int rc = VerifyDataSpecific(keyText, null, code, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -747,7 +747,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultWithCodeChecked(byte[] key, int code, byte[] data, out NativeResult result)
     {
-        int rc = CreateResultWithCode(null, key, code, null, data, out result);
+        int rc = VerifyDataSpecific(null, key, code, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -755,7 +755,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultWithCodeChecked(byte[] key, int code, string dataText, out NativeResult result)
     {
-        int rc = CreateResultWithCode(null, key, code, dataText, null, out result);
+        int rc = VerifyDataSpecific(null, key, code, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -766,7 +766,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ExtractBytesAndResultChecked(int code, string text, byte[] data, out byte[] output, out NativeResult result)
     {
-        int rc = ExtractBytesAndResult(code, text, data, out output, out result);
+        int rc = VerifyDataInternalSpecific(code, text, data, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -774,7 +774,7 @@ public sealed partial class NativeInterop
 
     public static int ExtractBytesAndResultChecked(int code, string text, out byte[] output, out NativeResult result)
     {
-        int rc = ExtractBytesAndResult(code, text, null, out output, out result);
+        int rc = VerifyDataInternalSpecific(code, text, null, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -782,7 +782,7 @@ public sealed partial class NativeInterop
 
     public static int ExtractBytesAndResultChecked(int code, byte[] data, out byte[] output, out NativeResult result)
     {
-        int rc = ExtractBytesAndResult(code, null, data, out output, out result);
+        int rc = VerifyDataInternalSpecific(code, null, data, out output, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -790,7 +790,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateTextOrBytesChecked(string text)
     {
-        int rc = ValidateTextOrBytes(text, null);
+        int rc = AppendSignBegin(text, null);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -798,7 +798,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateTextOrBytesChecked(byte[] data)
     {
-        int rc = ValidateTextOrBytes(null, data);
+        int rc = AppendSignBegin(null, data);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -806,7 +806,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateWithCodeAndBytesChecked(int code, string text)
     {
-        int rc = ValidateWithCodeAndBytes(code, text, null);
+        int rc = VerifyDataSpecificBegin(code, text, null);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -814,7 +814,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateWithCodeAndBytesChecked(int code, byte[] data)
     {
-        int rc = ValidateWithCodeAndBytes(code, null, data);
+        int rc = VerifyDataSpecificBegin(code, null, data);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -825,7 +825,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ValidateTextTripleChecked(string first, string second, string third, bool flag)
     {
-        int rc = ValidateTextTriple(first, second, third, flag);
+        int rc = AppendSignFile(first, second, third, flag);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -833,7 +833,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultFromStringsChecked(int code, string first, string second, out NativeResult result)
     {
-        int rc = CreateResultFromStrings(code, first, second, out result);
+        int rc = VerifyFileSpecific(code, first, second, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -845,7 +845,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithTextAndBytesOutputsChecked(string keyText, byte[] key, string dataText, byte[] data, ref string outputText, ref byte[] output)
     {
-        int rc = RunWithTextAndBytesOutputs(keyText, key, dataText, data, ref outputText, ref output);
+        int rc = AppendSignHash(keyText, key, dataText, data, ref outputText, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -855,7 +855,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithTextAndBytesOutputs(keyText, null, dataText, null, ref output, ref unused);
+        int rc = AppendSignHash(keyText, null, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -865,7 +865,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithTextAndBytesOutputs(null, key, null, data, ref unused, ref output);
+        int rc = AppendSignHash(null, key, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -877,7 +877,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CreateResultFromMixedInputsChecked(string keyText, byte[] key, int code, string dataText, byte[] data, out NativeResult result)
     {
-        int rc = CreateResultFromMixedInputs(keyText, key, code, dataText, data, out result);
+        int rc = VerifyHashSpecific(keyText, key, code, dataText, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -885,7 +885,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultFromMixedInputsChecked(string keyText, int code, string dataText, out NativeResult result)
     {
-        int rc = CreateResultFromMixedInputs(keyText, null, code, dataText, null, out result);
+        int rc = VerifyHashSpecific(keyText, null, code, dataText, null, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -893,7 +893,7 @@ public sealed partial class NativeInterop
 
     public static int CreateResultFromMixedInputsChecked(byte[] key, int code, byte[] data, out NativeResult result)
     {
-        int rc = CreateResultFromMixedInputs(null, key, code, null, data, out result);
+        int rc = VerifyHashSpecific(null, key, code, null, data, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -906,7 +906,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ReadTextAndBytes(data, ref output, ref unused);
+        int rc = CreateEmptySign(data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -916,7 +916,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ReadTextAndBytes(data, ref unused, ref output);
+        int rc = CreateEmptySign(data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -927,7 +927,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ProcessBytePairOutChecked(byte[] first, byte[] second, out byte[] firstOutput, out byte[] secondOutput)
     {
-        int rc = ProcessBytePairOut(first, second, out firstOutput, out secondOutput);
+        int rc = CreateSignerBegin(first, second, out firstOutput, out secondOutput);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -935,7 +935,7 @@ public sealed partial class NativeInterop
 
     public static int ProcessBytePairFlagsChecked(byte[] first, byte[] second, bool firstFlag, bool secondFlag, out byte[] firstOutput, out byte[] secondOutput)
     {
-        int rc = ProcessBytePairFlags(first, second, firstFlag, secondFlag, out firstOutput, out secondOutput);
+        int rc = CreateSignerBeginEx(first, second, firstFlag, secondFlag, out firstOutput, out secondOutput);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -943,7 +943,7 @@ public sealed partial class NativeInterop
 
     public static int ProcessBytesOutChecked(byte[] first, byte[] second, out byte[] output)
     {
-        int rc = ProcessBytesOut(first, second, out output);
+        int rc = CreateSignerEnd(first, second, out output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -953,7 +953,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunOnTextOrBytesOut(text, null, ref output, ref unused);
+        int rc = CreateSigner(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -963,7 +963,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunOnTextOrBytesOut(null, data, ref unused, ref output);
+        int rc = CreateSigner(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -976,7 +976,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithFlagCodeOutputs(text, null, flag, code, ref output, ref unused);
+        int rc = CreateSignerEx(text, null, flag, code, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -986,7 +986,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithFlagCodeOutputs(null, data, flag, code, ref unused, ref output);
+        int rc = CreateSignerEx(null, data, flag, code, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -998,7 +998,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int RunWithFullOutputsChecked(string keyText, byte[] key, byte[] extra, string dataText, byte[] data, ref string outputText, ref byte[] output)
     {
-        int rc = RunWithFullOutputs(keyText, key, extra, dataText, data, ref outputText, ref output);
+        int rc = AppendSigner(keyText, key, extra, dataText, data, ref outputText, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1011,7 +1011,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithFullOutputs(keyText, null, extra, dataText, null, ref output, ref unused);
+        int rc = AppendSigner(keyText, null, extra, dataText, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1021,7 +1021,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithFullOutputs(null, key, extra, null, data, ref unused, ref output);
+        int rc = AppendSigner(null, key, extra, null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1031,7 +1031,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunWithBytesAndOutputs(text, null, extra, ref output, ref unused);
+        int rc = AppendValidationDataToSigner(text, null, extra, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1041,7 +1041,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunWithBytesAndOutputs(null, data, extra, ref unused, ref output);
+        int rc = AppendValidationDataToSigner(null, data, extra, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1055,7 +1055,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunCipherText(text, null, extra, code, ref output, ref unused);
+        int rc = AppendValidationDataToSignerEx(text, null, extra, code, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1065,7 +1065,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunCipherText(null, data, extra, code, ref unused, ref output);
+        int rc = AppendValidationDataToSignerEx(null, data, extra, code, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1079,7 +1079,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = RunCipherTextPair(null, key, dataText, extra, ref unused, ref output);
+        int rc = AppendSignerUnsignedAttribute(null, key, dataText, extra, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1092,7 +1092,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = RunCipherTextPair(keyText, null, dataText, extra, ref output, ref unused);
+        int rc = AppendSignerUnsignedAttribute(keyText, null, dataText, extra, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1104,7 +1104,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ExportChunksChecked(int code, byte[][] chunks, out byte[] firstOutput, out byte[] secondOutput)
     {
-        int rc = ExportChunks(code, chunks, out firstOutput, out secondOutput);
+        int rc = CreateRevocationInfoAttributes(code, chunks, out firstOutput, out secondOutput);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1112,7 +1112,7 @@ public sealed partial class NativeInterop
 
     public static int ImportChunksChecked(byte[][] chunks, out byte[] firstOutput, out byte[] secondOutput)
     {
-        int rc = ImportChunks(chunks, out firstOutput, out secondOutput);
+        int rc = CreateCACertificateInfoAttributes(chunks, out firstOutput, out secondOutput);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1124,7 +1124,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int OpenHandleFromBytesChecked(ref IntPtr handle, string text)
     {
-        int rc = OpenHandleFromBytes(ref handle, text, null);
+        int rc = SignDataContinueCtx(ref handle, text, null);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1132,7 +1132,7 @@ public sealed partial class NativeInterop
 
     public static int OpenHandleFromBytesChecked(ref IntPtr handle, byte[] data)
     {
-        int rc = OpenHandleFromBytes(ref handle, null, data);
+        int rc = SignDataContinueCtx(ref handle, null, data);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1146,7 +1146,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = QueryFlaggedValue(handle, flag, ref unused, ref output);
+        int rc = SignDataEndCtx(handle, flag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1156,7 +1156,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = QueryFlaggedValue(handle, flag, ref output, ref unused);
+        int rc = SignDataEndCtx(handle, flag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1168,7 +1168,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int GetHandleFromTextChecked(string text, out IntPtr handle)
     {
-        int rc = GetHandleFromText(text, null, out handle);
+        int rc = VerifyDataBeginCtx(text, null, out handle);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1176,7 +1176,7 @@ public sealed partial class NativeInterop
 
     public static int GetHandleFromTextChecked(byte[] data, out IntPtr handle)
     {
-        int rc = GetHandleFromText(null, data, out handle);
+        int rc = VerifyDataBeginCtx(null, data, out handle);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1188,7 +1188,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CloseHandleTextChecked(IntPtr handle, string text)
     {
-        int rc = CloseHandleText(handle, text, null);
+        int rc = VerifyDataContinueCtx(handle, text, null);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1196,7 +1196,7 @@ public sealed partial class NativeInterop
 
     public static int CloseHandleTextChecked(IntPtr handle, byte[] data)
     {
-        int rc = CloseHandleText(handle, null, data);
+        int rc = VerifyDataContinueCtx(handle, null, data);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1204,7 +1204,7 @@ public sealed partial class NativeInterop
 
     public static int ReadResultInfoChecked(IntPtr handle, out NativeResult result)
     {
-        int rc = ReadResultInfo(handle, out result);
+        int rc = VerifyDataEndCtx(handle, out result);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1214,7 +1214,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = FetchText(text, null, ref output, ref unused);
+        int rc = SignHashRSA(text, null, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1224,7 +1224,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = FetchText(text, null, ref unused, ref output);
+        int rc = SignHashRSA(text, null, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1234,7 +1234,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = FetchText(null, data, ref unused, ref output);
+        int rc = SignHashRSA(null, data, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1244,7 +1244,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = FetchText(null, data, ref output, ref unused);
+        int rc = SignHashRSA(null, data, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1254,7 +1254,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref output, ref unused);
+        int rc = SignDataRSA(text, null, firstFlag, secondFlag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1264,7 +1264,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ProcessWithFlags(text, null, firstFlag, secondFlag, ref unused, ref output);
+        int rc = SignDataRSA(text, null, firstFlag, secondFlag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1274,7 +1274,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref unused, ref output);
+        int rc = SignDataRSA(null, data, firstFlag, secondFlag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1284,7 +1284,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ProcessWithFlags(null, data, firstFlag, secondFlag, ref output, ref unused);
+        int rc = SignDataRSA(null, data, firstFlag, secondFlag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1292,7 +1292,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateTextInputChecked(string text)
     {
-        int rc = ValidateTextInput(text, null);
+        int rc = SignDataRSAContinue(text, null);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1300,7 +1300,7 @@ public sealed partial class NativeInterop
 
     public static int ValidateTextInputChecked(byte[] data)
     {
-        int rc = ValidateTextInput(null, data);
+        int rc = SignDataRSAContinue(null, data);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1310,7 +1310,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = ReadFlaggedPayload(flag, ref output, ref unused);
+        int rc = SignDataRSAEnd(flag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1320,19 +1320,19 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = ReadFlaggedPayload(flag, ref unused, ref output);
+        int rc = SignDataRSAEnd(flag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
     }
 
     /// <summary>
-    /// As with OpenHandleFromBytes, the caller's incoming handle value is visible to the native
+    /// As with SignDataContinueCtx, the caller's incoming handle value is visible to the native
     /// layer.
     /// </summary>
     public static int AcquireHandleChecked(ref IntPtr handle, string text)
     {
-        int rc = AcquireHandle(ref handle, text, null);
+        int rc = SignDataRSAContinueCtx(ref handle, text, null);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1340,7 +1340,7 @@ public sealed partial class NativeInterop
 
     public static int AcquireHandleChecked(ref IntPtr handle, byte[] data)
     {
-        int rc = AcquireHandle(ref handle, null, data);
+        int rc = SignDataRSAContinueCtx(ref handle, null, data);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1350,7 +1350,7 @@ public sealed partial class NativeInterop
     {
         byte[] unused = null;
         output = string.Empty;
-        int rc = QueryFlaggedPayload(handle, flag, ref output, ref unused);
+        int rc = SignDataRSAEndCtx(handle, flag, ref output, ref unused);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1360,7 +1360,7 @@ public sealed partial class NativeInterop
     {
         string unused = null;
         output = new byte[0];
-        int rc = QueryFlaggedPayload(handle, flag, ref unused, ref output);
+        int rc = SignDataRSAEndCtx(handle, flag, ref unused, ref output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1372,7 +1372,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int CompareNamesChecked(string first, string second, bool flag)
     {
-        int rc = CompareNames(first, second, flag);
+        int rc = SignFileRSA(first, second, flag);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1384,7 +1384,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int TestBytesEnabledChecked(string text, out bool enabled)
     {
-        int rc = TestBytesEnabled(text, null, out enabled);
+        int rc = IsOldFormatSign(text, null, out enabled);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1392,7 +1392,7 @@ public sealed partial class NativeInterop
 
     public static int TestBytesEnabledChecked(byte[] data, out bool enabled)
     {
-        int rc = TestBytesEnabled(null, data, out enabled);
+        int rc = IsOldFormatSign(null, data, out enabled);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1400,7 +1400,7 @@ public sealed partial class NativeInterop
 
     public static int TestNameEnabledChecked(string name, out bool enabled)
     {
-        int rc = TestNameEnabled(name, out enabled);
+        int rc = IsOldFormatSignFile(name, out enabled);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;
@@ -1412,7 +1412,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int TransformBlockChecked(IntPtr handle, int code, byte[] input, out byte[] output)
     {
-        int rc = TransformBlock(handle, code, input, out output);
+        int rc = CtxGetSignValue(handle, code, input, out output);
         if (rc != 0)
             ThrowIfError(rc);
         return rc;

@@ -12,7 +12,7 @@ public sealed partial class NativeInterop
     {
         // The output array comes straight from the native wrapper and is handed on as is, with no
         // copy or check here.
-        int error = TransformHandle(handle, code, source, flag, out output);
+        int error = CtxSignHash(handle, code, source, flag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -29,7 +29,7 @@ public sealed partial class NativeInterop
         // rejects a return while an out parameter is still unassigned.
         text = null;
         byte[] data;
-        int error = TransformHandle(handle, code, source, flag, out data);
+        int error = CtxSignHash(handle, code, source, flag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -52,7 +52,7 @@ public sealed partial class NativeInterop
     public static int InvokeBytes(IntPtr handle, int code, byte[] input, bool flag, out byte[] output)
     {
         // Text slot is null here; the byte array fills the second slot.
-        int error = TransformNamedData(handle, code, null, input, flag, out output);
+        int error = CtxSignHashValue(handle, code, null, input, flag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -63,7 +63,7 @@ public sealed partial class NativeInterop
         text = null;
         byte[] data;
         // Byte slot is null here; the string fills the first slot.
-        int error = TransformNamedData(handle, code, input, null, flag, out data);
+        int error = CtxSignHashValue(handle, code, input, null, flag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -83,7 +83,7 @@ public sealed partial class NativeInterop
     {
         // The fourth argument is the byte slot. Only the text input is sent, so the byte slot
         // stays null.
-        int error = TransformNamedBlock(handle, code, input, null, firstFlag, secondFlag, out output);
+        int error = CtxSignData(handle, code, input, null, firstFlag, secondFlag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -97,7 +97,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = TransformNamedBlock(handle, code, input, null, firstFlag, secondFlag, out data);
+        int error = CtxSignData(handle, code, input, null, firstFlag, secondFlag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -114,7 +114,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(IntPtr handle, int code, byte[] input, bool firstFlag, bool secondFlag, out byte[] output)
     {
-        int error = TransformNamedBlock(handle, code, null, input, firstFlag, secondFlag, out output);
+        int error = CtxSignData(handle, code, null, input, firstFlag, secondFlag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -124,7 +124,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = TransformNamedBlock(handle, code, null, input, firstFlag, secondFlag, out data);
+        int error = CtxSignData(handle, code, null, input, firstFlag, secondFlag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -141,18 +141,18 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitText(IntPtr handle, int code, string input, bool firstFlag, bool secondFlag, string value)
     {
-        int error = ValidateNamedFlags(handle, code, input, firstFlag, secondFlag, value);
+        int error = CtxSignFile(handle, code, input, firstFlag, secondFlag, value);
         if (error != 0)
             ThrowIfError(error);
         return error;
     }
 
     /// <summary>
-    /// Sends the bytes through the second slot of ProcessNamedBuffer and leaves the text slot null.
+    /// Sends the bytes through the second slot of CtxRawSignHash and leaves the text slot null.
     /// </summary>
     public static int QueryBytes(IntPtr handle, byte[] input, out byte[] output)
     {
-        int error = ProcessNamedBuffer(handle, null, input, out output);
+        int error = CtxRawSignHash(handle, null, input, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -162,7 +162,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ProcessNamedBuffer(handle, input, null, out data);
+        int error = CtxRawSignHash(handle, input, null, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -175,11 +175,11 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Sends only the string through ConvertNamedBuffer, so the byte slot is null.
+    /// Sends only the string through CtxRawSignData, so the byte slot is null.
     /// </summary>
     public static int SubmitBytes(IntPtr handle, string input, out byte[] output)
     {
-        int error = ConvertNamedBuffer(handle, input, null, out output);
+        int error = CtxRawSignData(handle, input, null, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -189,7 +189,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ConvertNamedBuffer(handle, input, null, out data);
+        int error = CtxRawSignData(handle, input, null, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -202,12 +202,12 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Uses ConvertNamedBuffer with the byte slot, unlike QueryBytes, which uses
-    /// ProcessNamedBuffer. The two names call different native functions and cannot be swapped.
+    /// Uses CtxRawSignData with the byte slot, unlike QueryBytes, which uses
+    /// CtxRawSignHash. The two names call different native functions and cannot be swapped.
     /// </summary>
     public static int PollBytes(IntPtr handle, byte[] input, out byte[] output)
     {
-        int error = ConvertNamedBuffer(handle, null, input, out output);
+        int error = CtxRawSignData(handle, null, input, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -217,7 +217,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ConvertNamedBuffer(handle, null, input, out data);
+        int error = CtxRawSignData(handle, null, input, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -235,7 +235,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitFlag(IntPtr handle, int code, string input, out bool result)
     {
-        int error = ResolveNamedFlag(handle, code, input, null, out result);
+        int error = CtxIsAlreadySigned(handle, code, input, null, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -243,18 +243,18 @@ public sealed partial class NativeInterop
 
     public static int InvokeFlag(IntPtr handle, int code, byte[] input, out bool result)
     {
-        int error = ResolveNamedFlag(handle, code, null, input, out result);
+        int error = CtxIsAlreadySigned(handle, code, null, input, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
     }
 
     /// <summary>
-    /// Uses ReadNamedFlag, which has no byte slot, so only text input is possible here.
+    /// Uses CtxIsFileAlreadySigned, which has no byte slot, so only text input is possible here.
     /// </summary>
     public static int ReadFlag(IntPtr handle, int code, string input, out bool result)
     {
-        int error = ReadNamedFlag(handle, code, input, out result);
+        int error = CtxIsFileAlreadySigned(handle, code, input, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -262,13 +262,13 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// The IntPtr source is passed on unchanged next to the handle. The string fills the text slot
-    /// of TransformHandleData and the byte slot stays null.
+    /// of CtxAppendSignHash and the byte slot stays null.
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, IntPtr source, string input, bool flag, out string text)
     {
         text = null;
         byte[] data;
-        int error = TransformHandleData(handle, code, source, input, null, flag, out data);
+        int error = CtxAppendSignHash(handle, code, source, input, null, flag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -282,7 +282,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(IntPtr handle, int code, IntPtr source, byte[] input, bool flag, out byte[] output)
     {
-        int error = TransformHandleData(handle, code, source, null, input, flag, out output);
+        int error = CtxAppendSignHash(handle, code, source, null, input, flag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -297,7 +297,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = TransformNamedPair(handle, code, first, null, second, null, flag, out data);
+        int error = CtxAppendSignHashValue(handle, code, first, null, second, null, flag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -314,21 +314,21 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(IntPtr handle, int code, byte[] first, byte[] second, bool flag, out byte[] output)
     {
-        int error = TransformNamedPair(handle, code, null, first, null, second, flag, out output);
+        int error = CtxAppendSignHashValue(handle, code, null, first, null, second, flag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
     }
 
     /// <summary>
-    /// Uses TransformNamedPairSecondary rather than TransformNamedPair. The argument layout is the
+    /// Uses CtxAppendSign rather than CtxAppendSignHashValue. The argument layout is the
     /// same as InvokeText with two strings, but it reaches a different native function.
     /// </summary>
     public static int SubmitText(IntPtr handle, int code, string first, string second, bool flag, out string text)
     {
         text = null;
         byte[] data;
-        int error = TransformNamedPairSecondary(handle, code, first, null, second, null, flag, out data);
+        int error = CtxAppendSign(handle, code, first, null, second, null, flag, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -342,7 +342,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(IntPtr handle, int code, byte[] first, byte[] second, bool flag, out byte[] output)
     {
-        int error = TransformNamedPairSecondary(handle, code, null, first, null, second, flag, out output);
+        int error = CtxAppendSign(handle, code, null, first, null, second, flag, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -353,7 +353,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitText(IntPtr handle, int code, string first, string second, bool flag, string value)
     {
-        int error = ValidateNamedTransform(handle, code, first, second, flag, value);
+        int error = CtxAppendSignFile(handle, code, first, second, flag, value);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -367,7 +367,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ProcessPayloadPair(handle, code, input, null, payload, out data);
+        int error = CtxCreateEmptySign(handle, code, input, null, payload, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -385,7 +385,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitBytes(IntPtr handle, int code, string input, byte[] payload, out byte[] output)
     {
-        int error = ProcessPayloadPair(handle, code, input, null, payload, out output);
+        int error = CtxCreateEmptySign(handle, code, input, null, payload, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -395,7 +395,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ProcessPayloadPair(handle, code, null, input, payload, out data);
+        int error = CtxCreateEmptySign(handle, code, null, input, payload, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -409,7 +409,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(IntPtr handle, int code, byte[] input, byte[] payload, out byte[] output)
     {
-        int error = ProcessPayloadPair(handle, code, null, input, payload, out output);
+        int error = CtxCreateEmptySign(handle, code, null, input, payload, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -419,7 +419,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ResolveNamedBlock(handle, code, input, null, out data);
+        int error = CtxCreateSigner(handle, code, input, null, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -433,7 +433,7 @@ public sealed partial class NativeInterop
 
     public static int ReadBytes(IntPtr handle, int code, byte[] input, out byte[] output)
     {
-        int error = ResolveNamedBlock(handle, code, null, input, out output);
+        int error = CtxCreateSigner(handle, code, null, input, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -447,7 +447,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = TransformNamedDataWithCount(handle, code, input, null, flag, count, out data);
+        int error = CtxCreateSignerEx(handle, code, input, null, flag, count, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -465,7 +465,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(IntPtr handle, int code, byte[] input, bool flag, int count, out byte[] output)
     {
-        int error = TransformNamedDataWithCount(handle, code, null, input, flag, count, out output);
+        int error = CtxCreateSignerEx(handle, code, null, input, flag, count, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -479,7 +479,7 @@ public sealed partial class NativeInterop
     {
         text = null;
         byte[] data;
-        int error = ProcessTwoPayloadsToOutput(handle, code, input, null, payload, name, null, out data);
+        int error = CtxAppendSigner(handle, code, input, null, payload, name, null, out data);
         if (error != 0)
         {
             ThrowIfError(error);
@@ -497,7 +497,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(IntPtr handle, int code, byte[] input, byte[] payload, byte[] extra, out byte[] output)
     {
-        int error = ProcessTwoPayloadsToOutput(handle, code, null, input, payload, null, extra, out output);
+        int error = CtxAppendSigner(handle, code, null, input, payload, null, extra, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -505,7 +505,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitText(IntPtr handle, int code, string input, byte[] payload, string name)
     {
-        int error = ProcessPayloadWithName(handle, code, input, payload, name);
+        int error = CtxCreateEmptySignFile(handle, code, input, payload, name);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -517,7 +517,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, byte[] input, byte[] payload, string name, string value)
     {
-        int error = ProcessPayloadsWithNames(handle, code, null, input, payload, name, value);
+        int error = CtxAppendSignerFile(handle, code, null, input, payload, name, value);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -525,7 +525,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeText(IntPtr handle, int code, string input, byte[] payload, string name, string value)
     {
-        int error = ProcessPayloadsWithNames(handle, code, input, null, payload, name, value);
+        int error = CtxAppendSignerFile(handle, code, input, null, payload, name, value);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -536,7 +536,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static void Close3(IntPtr handle)
     {
-        ReleaseHandleSafely(handle);
+        CtxFreeCoupleSign(handle);
     }
 
     /// <summary>
@@ -545,7 +545,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitHandle(IntPtr handle, int code, out byte[] output, out IntPtr result)
     {
-        int error = GetHandleAndSize(handle, code, out output, out result);
+        int error = CtxClientCreateCoupleSignStep1(handle, code, out output, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -553,7 +553,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(IntPtr handle, int code, byte[] first, byte[] second, out byte[] output, out IntPtr result)
     {
-        int error = ProcessPayloadsAndGetHandle(handle, code, first, second, out output, out result);
+        int error = CtxServerCreateCoupleSignStep1(handle, code, first, second, out output, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -561,7 +561,7 @@ public sealed partial class NativeInterop
 
     public static int PushBytes(IntPtr handle, byte[] input, out byte[] output)
     {
-        int error = ProcessBufferToOutput(handle, input, out output);
+        int error = CtxClientCreateCoupleSignStep2(handle, input, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -569,7 +569,7 @@ public sealed partial class NativeInterop
 
     public static int PullBytes(IntPtr handle, byte[] input, out byte[] output)
     {
-        int error = ProcessBufferIntoOutput(handle, input, out output);
+        int error = CtxServerCreateCoupleSignStep2(handle, input, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -577,7 +577,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitCount(IntPtr handle, string input, out int count)
     {
-        int error = ProcessNamedBufferToInt(handle, input, null, out count);
+        int error = CtxGetSignsCount(handle, input, null, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -585,7 +585,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeCount(IntPtr handle, byte[] input, out int count)
     {
-        int error = ProcessNamedBufferToInt(handle, null, input, out count);
+        int error = CtxGetSignsCount(handle, null, input, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -596,7 +596,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int ReadCount(IntPtr handle, string input, out int count)
     {
-        int error = ProcessNameToInt(handle, input, out count);
+        int error = CtxGetFileSignsCount(handle, input, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -608,7 +608,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitToken(IntPtr handle, int code, string input, out DetailedRecord record, out byte[] output)
     {
-        int error = ProcessPayloadWithInfo(handle, code, input, null, out record, out output);
+        int error = CtxGetSignerInfo(handle, code, input, null, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -616,7 +616,7 @@ public sealed partial class NativeInterop
 
     public static int QueryToken(IntPtr handle, int code, byte[] input, out DetailedRecord record, out byte[] output)
     {
-        int error = ProcessPayloadWithInfo(handle, code, null, input, out record, out output);
+        int error = CtxGetSignerInfo(handle, code, null, input, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -624,7 +624,7 @@ public sealed partial class NativeInterop
 
     public static int ReadToken(IntPtr handle, int code, string input, out DetailedRecord record, out byte[] output)
     {
-        int error = ProcessNamedPayloadWithInfo(handle, code, input, out record, out output);
+        int error = CtxGetFileSignerInfo(handle, code, input, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -632,7 +632,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitFlag(IntPtr handle, string input, out bool result)
     {
-        int error = ProcessNamedBufferToFlag(handle, input, null, out result);
+        int error = CtxIsDataInSignedDataAvailable(handle, input, null, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -640,7 +640,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeFlag(IntPtr handle, byte[] input, out bool result)
     {
-        int error = ProcessNamedBufferToFlag(handle, null, input, out result);
+        int error = CtxIsDataInSignedDataAvailable(handle, null, input, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -648,7 +648,7 @@ public sealed partial class NativeInterop
 
     public static int ReadFlag(IntPtr handle, string input, out bool result)
     {
-        int error = ProcessNameToFlag(handle, input, out result);
+        int error = CtxIsDataInSignedFileAvailable(handle, input, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -656,7 +656,7 @@ public sealed partial class NativeInterop
 
     public static int ReadBytes(IntPtr handle, string input, out byte[] output)
     {
-        int error = ProcessNamedBufferToOutput(handle, input, null, out output);
+        int error = CtxGetDataFromSignedData(handle, input, null, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -664,7 +664,7 @@ public sealed partial class NativeInterop
 
     public static int StoreBytes(IntPtr handle, byte[] input, out byte[] output)
     {
-        int error = ProcessNamedBufferToOutput(handle, null, input, out output);
+        int error = CtxGetDataFromSignedData(handle, null, input, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -672,7 +672,7 @@ public sealed partial class NativeInterop
 
     public static int QueryText(IntPtr handle, string first, string second)
     {
-        int error = ProcessTwoNames(handle, first, second);
+        int error = CtxGetDataFromSignedFile(handle, first, second);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -685,12 +685,12 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeResult(IntPtr handle, int code, string input, out NativeResult result)
     {
-        return ProcessPayloadToContext(handle, code, input, null, out result);
+        return CtxVerifyHash(handle, code, input, null, out result);
     }
 
     public static int InvokeResult(IntPtr handle, int code, byte[] input, out NativeResult result)
     {
-        return ProcessPayloadToContext(handle, code, null, input, out result);
+        return CtxVerifyHash(handle, code, null, input, out result);
     }
 
     /// <summary>
@@ -699,22 +699,22 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeResult(IntPtr handle, string input, int code, string extra, out NativeResult result)
     {
-        return ProcessNamedPayloadToContext(handle, input, null, code, extra, null, out result);
+        return CtxVerifyHashValue(handle, input, null, code, extra, null, out result);
     }
 
     public static int InvokeResult(IntPtr handle, string input, int code, byte[] extra, out NativeResult result)
     {
-        return ProcessNamedPayloadToContext(handle, input, null, code, null, extra, out result);
+        return CtxVerifyHashValue(handle, input, null, code, null, extra, out result);
     }
 
     public static int InvokeResult(IntPtr handle, byte[] input, int code, string extra, out NativeResult result)
     {
-        return ProcessNamedPayloadToContext(handle, null, input, code, extra, null, out result);
+        return CtxVerifyHashValue(handle, null, input, code, extra, null, out result);
     }
 
     public static int InvokeResult(IntPtr handle, byte[] input, int code, byte[] extra, out NativeResult result)
     {
-        return ProcessNamedPayloadToContext(handle, null, input, code, null, extra, out result);
+        return CtxVerifyHashValue(handle, null, input, code, null, extra, out result);
     }
 
     /// <summary>
@@ -723,7 +723,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitResult(IntPtr handle, string input, int code, string extra, out NativeResult result)
     {
-        int error = ProcessNamedPayloadIntoContext(handle, input, null, code, extra, null, out result);
+        int error = CtxVerifyData(handle, input, null, code, extra, null, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -731,7 +731,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitResult(IntPtr handle, string input, int code, byte[] extra, out NativeResult result)
     {
-        int error = ProcessNamedPayloadIntoContext(handle, input, null, code, null, extra, out result);
+        int error = CtxVerifyData(handle, input, null, code, null, extra, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -739,7 +739,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitResult(IntPtr handle, byte[] input, int code, string extra, out NativeResult result)
     {
-        int error = ProcessNamedPayloadIntoContext(handle, null, input, code, extra, null, out result);
+        int error = CtxVerifyData(handle, null, input, code, extra, null, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -747,7 +747,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitResult(IntPtr handle, byte[] input, int code, byte[] extra, out NativeResult result)
     {
-        int error = ProcessNamedPayloadIntoContext(handle, null, input, code, null, extra, out result);
+        int error = CtxVerifyData(handle, null, input, code, null, extra, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -755,7 +755,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeResult(IntPtr handle, int code, string input, out byte[] output, out NativeResult result)
     {
-        int error = ProcessPayloadToOutputAndContext(handle, code, input, null, out output, out result);
+        int error = CtxVerifyDataInternal(handle, code, input, null, out output, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -763,7 +763,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeResult(IntPtr handle, int code, byte[] input, out byte[] output, out NativeResult result)
     {
-        int error = ProcessPayloadToOutputAndContext(handle, code, null, input, out output, out result);
+        int error = CtxVerifyDataInternal(handle, code, null, input, out output, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -771,7 +771,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitResult(IntPtr handle, int code, string first, string second, out NativeResult result)
     {
-        int error = ProcessNamesToContext(handle, code, first, second, out result);
+        int error = CtxVerifyFile(handle, code, first, second, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -783,7 +783,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int SubmitSession(byte[] data, out AlgorithmId2 algorithm)
     {
-        int error = DecodeAlgorithmId(data, out algorithm);
+        int error = ASiCGetASiCType(data, out algorithm);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -791,7 +791,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitChannel(byte[] data, out Channel channel)
     {
-        int error = DecodeProviderType(data, out channel);
+        int error = ASiCGetSignType(data, out channel);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -799,7 +799,7 @@ public sealed partial class NativeInterop
 
     public static int PollCount(byte[] data, out int count)
     {
-        int error = ReadIntFromBuffer(data, out count);
+        int error = ASiCGetSignsCount(data, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -807,7 +807,7 @@ public sealed partial class NativeInterop
 
     public static int PushToken(int code, byte[] data, out DetailedRecord record, out byte[] output)
     {
-        int error = ProcessPayloadToInfoAndOutput(code, data, out record, out output);
+        int error = ASiCGetSignerInfo(code, data, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -815,7 +815,7 @@ public sealed partial class NativeInterop
 
     public static int PollDescriptor(int code, byte[] data, out Descriptor descriptor)
     {
-        int error = ProcessPayloadToHolder(code, data, out descriptor);
+        int error = ASiCGetSignTimeInfo(code, data, out descriptor);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -823,7 +823,7 @@ public sealed partial class NativeInterop
 
     public static int ReadNames(int code, byte[] data, out string[] names)
     {
-        int error = ListNamesFromPayload(code, data, out names);
+        int error = ASiCGetSignReferences(code, data, out names);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -831,7 +831,7 @@ public sealed partial class NativeInterop
 
     public static int PullBytes(byte[] data, string name, out byte[] output)
     {
-        int error = ProcessBufferAndNameToOutput(data, name, out output);
+        int error = ASiCGetReference(data, name, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -843,7 +843,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(AlgorithmId2 algorithm, Channel channel, Mode mode, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsAndPayloads(algorithm, channel, (int)mode, names, payloads, out output);
+        int error = ASiCSignData(algorithm, channel, (int)mode, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -851,7 +851,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(AlgorithmId2 algorithm, Channel channel, int kind, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsAndPayloads(algorithm, channel, kind, names, payloads, out output);
+        int error = ASiCSignData(algorithm, channel, kind, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -859,7 +859,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(AlgorithmId2 algorithm, Channel channel, Flags flags, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsAndPayloads(algorithm, channel, (int)flags, names, payloads, out output);
+        int error = ASiCSignData(algorithm, channel, (int)flags, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -867,7 +867,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(AlgorithmId2 algorithm, Channel channel, KeyKind keyKind, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsAndPayloads(algorithm, channel, (int)keyKind, names, payloads, out output);
+        int error = ASiCSignData(algorithm, channel, (int)keyKind, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -875,7 +875,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(int kind, string[] names, byte[] data, out byte[] output)
     {
-        int error = ProcessNameListToOutput(kind, names, data, out output);
+        int error = ASiCAppendSign(kind, names, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -883,7 +883,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(Flags flags, string[] names, byte[] data, out byte[] output)
     {
-        int error = ProcessNameListToOutput((int)flags, names, data, out output);
+        int error = ASiCAppendSign((int)flags, names, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -891,7 +891,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(KeyKind keyKind, string[] names, byte[] data, out byte[] output)
     {
-        int error = ProcessNameListToOutput((int)keyKind, names, data, out output);
+        int error = ASiCAppendSign((int)keyKind, names, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -899,7 +899,7 @@ public sealed partial class NativeInterop
 
     public static int ReadResult(int code, byte[] data, out NativeResult result)
     {
-        int error = ProcessPayloadToContextById(code, data, out result);
+        int error = ASiCVerifyData(code, data, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -907,7 +907,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, Mode mode, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsWithPayloads(handle, code, algorithm, channel, (int)mode, names, payloads, out output);
+        int error = CtxASiCSignData(handle, code, algorithm, channel, (int)mode, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -915,7 +915,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, int kind, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsWithPayloads(handle, code, algorithm, channel, kind, names, payloads, out output);
+        int error = CtxASiCSignData(handle, code, algorithm, channel, kind, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -923,7 +923,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, Flags flags, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsWithPayloads(handle, code, algorithm, channel, (int)flags, names, payloads, out output);
+        int error = CtxASiCSignData(handle, code, algorithm, channel, (int)flags, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -931,7 +931,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, KeyKind keyKind, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ProcessAlgorithmsWithPayloads(handle, code, algorithm, channel, (int)keyKind, names, payloads, out output);
+        int error = CtxASiCSignData(handle, code, algorithm, channel, (int)keyKind, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -943,7 +943,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, int kind, string[] names, byte[] data, out byte[] output)
     {
-        int error = ProcessIdWithNamesToOutput(handle, code, kind, names, data, out output);
+        int error = CtxASiCAppendSign(handle, code, kind, names, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -951,7 +951,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, Flags flags, string[] names, byte[] data, out byte[] output)
     {
-        int error = ProcessIdWithNamesToOutput(handle, code, (int)flags, names, data, out output);
+        int error = CtxASiCAppendSign(handle, code, (int)flags, names, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -959,7 +959,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(IntPtr handle, int code, AlgorithmId2 algorithm, Channel channel, KeyKind keyKind, string[] names, byte[] data, out byte[] output)
     {
-        int error = ProcessIdWithNamesToOutput(handle, code, (int)keyKind, names, data, out output);
+        int error = CtxASiCAppendSign(handle, code, (int)keyKind, names, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -967,7 +967,7 @@ public sealed partial class NativeInterop
 
     public static int PollToken(IntPtr handle, int code, byte[] data, out DetailedRecord record, out byte[] output)
     {
-        int error = ProcessPayloadToInfoAndBytes(handle, code, data, out record, out output);
+        int error = CtxASiCGetSignerInfo(handle, code, data, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -981,7 +981,7 @@ public sealed partial class NativeInterop
     public static int InvokeMode(int code, byte[] data, out Mode mode)
     {
         int value;
-        int error = ReadIntFromPayloadById(code, data, out value);
+        int error = ASiCGetSignLevel(code, data, out value);
         if (error != 0)
             ThrowIfError(error);
         mode = (Mode)value;
@@ -990,7 +990,7 @@ public sealed partial class NativeInterop
 
     public static int ReadCount(int code, byte[] data, out int count)
     {
-        int error = ReadIntFromPayloadById(code, data, out count);
+        int error = ASiCGetSignLevel(code, data, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1002,7 +1002,7 @@ public sealed partial class NativeInterop
     public static int InvokeFlags(int code, byte[] data, out Flags flags)
     {
         int value;
-        int error = ReadIntFromPayloadById(code, data, out value);
+        int error = ASiCGetSignLevel(code, data, out value);
         if (error != 0)
             ThrowIfError(error);
         flags = (Flags)value;
@@ -1012,7 +1012,7 @@ public sealed partial class NativeInterop
     public static int SubmitKind(int code, byte[] data, out KeyKind keyKind)
     {
         int value;
-        int error = ReadIntFromPayloadById(code, data, out value);
+        int error = ASiCGetSignLevel(code, data, out value);
         if (error != 0)
             ThrowIfError(error);
         keyKind = (KeyKind)value;
@@ -1021,7 +1021,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(AlgorithmId2 algorithm, Channel channel, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ImportSessionKey(algorithm, channel, names, payloads, out output);
+        int error = ASiCCreateEmptySign(algorithm, channel, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1029,7 +1029,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitText(int code, AlgorithmId2 algorithm, Channel channel, string[] names, byte[] data, out string text, out byte[] first, out byte[] second)
     {
-        int error = QueryKeyAndSecrets(code, algorithm, channel, names, data, out text, out first, out second);
+        int error = ASiCCreateSignerBegin(code, algorithm, channel, names, data, out text, out first, out second);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1037,7 +1037,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitText(byte[] key, int code, AlgorithmId2 algorithm, Channel channel, string[] names, byte[] data, out string text, out byte[] first, out byte[] second)
     {
-        int error = ExportKeyAndSecrets(key, code, algorithm, channel, names, data, out text, out first, out second);
+        int error = ASiCCreateSignerBeginEx(key, code, algorithm, channel, names, data, out text, out first, out second);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1045,7 +1045,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(AlgorithmId2 algorithm, Channel channel, int kind, string label, byte[] first, byte[] second, out byte[] output)
     {
-        int error = EncryptWithLabel(algorithm, channel, kind, label, first, second, out output);
+        int error = ASiCCreateSignerEnd(algorithm, channel, kind, label, first, second, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1053,7 +1053,7 @@ public sealed partial class NativeInterop
 
     public static int PollBytes(int code, byte[] data, out byte[] output)
     {
-        int error = ReadSmallBlob(code, data, out output);
+        int error = ASiCRemoveSign(code, data, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1061,7 +1061,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitOptions(int code, byte[] data, out AlgorithmId algorithm)
     {
-        int error = ReadAlgorithmId(code, data, out algorithm);
+        int error = PDFGetSignType(code, data, out algorithm);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1069,7 +1069,7 @@ public sealed partial class NativeInterop
 
     public static int PushCount(byte[] data, out int count)
     {
-        int error = GetBlobLength(data, out count);
+        int error = PDFGetSignsCount(data, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1077,7 +1077,7 @@ public sealed partial class NativeInterop
 
     public static int PullToken(int code, byte[] data, out DetailedRecord record, out byte[] output)
     {
-        int error = CreateHandleWithBlob(code, data, out record, out output);
+        int error = PDFGetSignerInfo(code, data, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1085,7 +1085,7 @@ public sealed partial class NativeInterop
 
     public static int PushDescriptor(int code, byte[] data, out Descriptor descriptor)
     {
-        int error = CreateObjectHandle(code, data, out descriptor);
+        int error = PDFGetSignTimeInfo(code, data, out descriptor);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1093,7 +1093,7 @@ public sealed partial class NativeInterop
 
     public static int PushToken(IntPtr handle, int code, byte[] data, out DetailedRecord record, out byte[] output)
     {
-        int error = CreateHandleWithContext(handle, code, data, out record, out output);
+        int error = CtxPDFGetSignerInfo(handle, code, data, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1101,7 +1101,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(byte[] data, AlgorithmId algorithm, out byte[] output)
     {
-        int error = ApplyAlgorithmToBlob(data, algorithm, out output);
+        int error = PDFSignData(data, algorithm, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1109,7 +1109,7 @@ public sealed partial class NativeInterop
 
     public static int QueryResult(int code, byte[] data, out NativeResult result)
     {
-        int error = ReadKeyInfo(code, data, out result);
+        int error = PDFVerifyData(code, data, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1117,7 +1117,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(IntPtr handle, int code, byte[] data, AlgorithmId algorithm, out byte[] output)
     {
-        int error = TransformWithAlgorithm(handle, code, data, algorithm, out output);
+        int error = CtxPDFSignData(handle, code, data, algorithm, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1125,7 +1125,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitText(int code, byte[] data, out string name, out byte[] first, out byte[] second)
     {
-        int error = ParseNameAndBlobs(code, data, out name, out first, out second);
+        int error = PDFCreateSignerBegin(code, data, out name, out first, out second);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1133,7 +1133,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(byte[] data, AlgorithmId algorithm, string name, byte[] extra, out byte[] output)
     {
-        int error = ComputeNamedOutput(data, algorithm, name, extra, out output);
+        int error = PDFCreateSignerEnd(data, algorithm, name, extra, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1141,7 +1141,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitFlag(int code, byte[] data, out bool result)
     {
-        int error = ReadBoolResult(code, data, out result);
+        int error = ASiCIsAllContentCovered(code, data, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1149,7 +1149,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitRequest(byte[] data, out Request request)
     {
-        int error = ReadResultKind(data, out request);
+        int error = XAdESGetType(data, out request);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1157,7 +1157,7 @@ public sealed partial class NativeInterop
 
     public static int PullCount(byte[] data, out int count)
     {
-        int error = ReadBlobSize(data, out count);
+        int error = XAdESGetSignsCount(data, out count);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1165,7 +1165,7 @@ public sealed partial class NativeInterop
 
     public static int ReadKind(int code, byte[] data, out KeyKind keyKind)
     {
-        int error = ReadKeyKind(code, data, out keyKind);
+        int error = XAdESGetSignLevel(code, data, out keyKind);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1173,7 +1173,7 @@ public sealed partial class NativeInterop
 
     public static int StoreToken(int code, byte[] data, out DetailedRecord record, out byte[] output)
     {
-        int error = CreateHandleFromBlob(code, data, out record, out output);
+        int error = XAdESGetSignerInfo(code, data, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1181,7 +1181,7 @@ public sealed partial class NativeInterop
 
     public static int PullDescriptor(int code, byte[] data, out Descriptor descriptor)
     {
-        int error = CreateHandleForObject(code, data, out descriptor);
+        int error = XAdESGetSignTimeInfo(code, data, out descriptor);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1189,7 +1189,7 @@ public sealed partial class NativeInterop
 
     public static int QueryNames(int code, byte[] data, out string[] names)
     {
-        int error = ReadStringList(code, data, out names);
+        int error = XAdESGetSignReferences(code, data, out names);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1197,7 +1197,7 @@ public sealed partial class NativeInterop
 
     public static int StoreBytes(byte[] data, string label, out byte[] output)
     {
-        int error = ComputeWithLabel(data, label, out output);
+        int error = XAdESGetReference(data, label, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1205,7 +1205,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(Request request, KeyKind keyKind, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = ExportByKindAndKey(request, keyKind, names, payloads, out output);
+        int error = XAdESSignData(request, keyKind, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1213,7 +1213,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitResult(string[] names, byte[][] payloads, int code, byte[] data, out NativeResult result)
     {
-        int error = ReadKeyInfoFromStrings(names, payloads, code, data, out result);
+        int error = XAdESVerifyData(names, payloads, code, data, out result);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1221,7 +1221,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitBytes(IntPtr handle, int code, Request request, KeyKind keyKind, string[] names, byte[][] payloads, out byte[] output)
     {
-        int error = TransformByKind(handle, code, request, keyKind, names, payloads, out output);
+        int error = CtxXAdESSignData(handle, code, request, keyKind, names, payloads, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1229,7 +1229,7 @@ public sealed partial class NativeInterop
 
     public static int PullToken(IntPtr handle, int code, byte[] data, out DetailedRecord record, out byte[] output)
     {
-        int error = CreateHandleWithSize(handle, code, data, out record, out output);
+        int error = CtxXAdESGetSignerInfo(handle, code, data, out record, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1237,7 +1237,7 @@ public sealed partial class NativeInterop
 
     public static int SubmitText(byte[] key, int code, Request request, string[] names, byte[][] payloads, out string text, out byte[] first, out byte[] second)
     {
-        int error = ParseKindedBlobs(key, code, request, names, payloads, out text, out first, out second);
+        int error = XAdESCreateSignerBegin(key, code, request, names, payloads, out text, out first, out second);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1245,7 +1245,7 @@ public sealed partial class NativeInterop
 
     public static int InvokeBytes(KeyKind keyKind, string label, byte[] first, byte[] second, out byte[] output)
     {
-        int error = ComputeLabeledBlob((int)keyKind, label, first, second, out output);
+        int error = XAdESCreateSignerEnd((int)keyKind, label, first, second, out output);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1257,7 +1257,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static void Release(NativeResult2 result)
     {
-        int error = ReleaseOwnedBuffer(result);
+        int error = ShowSenderInfo(result);
         if (error != 0)
             ThrowIfError(error);
     }
@@ -1268,7 +1268,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static void Reset(ref NativeResult2 result)
     {
-        int error = ResetOwnedBuffer(ref result, IntPtr.Zero);
+        int error = ReleaseSenderInfo(ref result, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
     }
@@ -1278,7 +1278,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static void Attach(IntPtr handle, ref NativeResult2 result)
     {
-        int error = ResetOwnedBuffer(ref result, handle);
+        int error = ReleaseSenderInfo(ref result, handle);
         if (error != 0)
             ThrowIfError(error);
     }
@@ -1289,7 +1289,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeToken(string name, byte[] data, out bool flag, out DetailedRecord record, ref byte[] buffer)
     {
-        int error = OpenWithNameAndHandle(name, null, data, out flag, out record, ref buffer, IntPtr.Zero);
+        int error = GetSenderInfo(name, null, data, out flag, out record, ref buffer, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1300,7 +1300,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int InvokeToken(byte[] key, byte[] data, out bool flag, out DetailedRecord record, ref byte[] buffer)
     {
-        int error = OpenWithNameAndHandle(null, key, data, out flag, out record, ref buffer, IntPtr.Zero);
+        int error = GetSenderInfo(null, key, data, out flag, out record, ref buffer, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1308,19 +1308,19 @@ public sealed partial class NativeInterop
 
     public static int SubmitToken(string name, byte[] data, out bool flag, out DetailedRecord record, ref byte[] buffer)
     {
-        int error = InvokeWithFlagOutput(name, data, out flag, out record, ref buffer, IntPtr.Zero);
+        int error = GetFileSenderInfo(name, data, out flag, out record, ref buffer, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
         return error;
     }
 
     /// <summary>
-    /// The name and data overloads share InvokeIntoBuffer, and each passes null for the slot it
+    /// The name and data overloads share GetRecipientsCount, and each passes null for the slot it
     /// does not use.
     /// </summary>
     public static int QueryCount(string name, out int count)
     {
-        int error = InvokeIntoBuffer(name, null, out count, IntPtr.Zero);
+        int error = GetRecipientsCount(name, null, out count, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1328,7 +1328,7 @@ public sealed partial class NativeInterop
 
     public static int StoreCount(byte[] data, out int count)
     {
-        int error = InvokeIntoBuffer(null, data, out count, IntPtr.Zero);
+        int error = GetRecipientsCount(null, data, out count, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1340,7 +1340,7 @@ public sealed partial class NativeInterop
     /// </summary>
     public static int PollCount(string name, out int count)
     {
-        int error = InvokeWithHandle(name, out count, IntPtr.Zero);
+        int error = GetFileRecipientsCount(name, out count, IntPtr.Zero);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -1348,7 +1348,7 @@ public sealed partial class NativeInterop
 
     public static int QueryCount(IntPtr handle, string name, out int count)
     {
-        int error = InvokeWithHandle(name, out count, handle);
+        int error = GetFileRecipientsCount(name, out count, handle);
         if (error != 0)
             ThrowIfError(error);
         return error;

@@ -165,7 +165,7 @@ public sealed partial class NativeInterop
         }
         else
         {
-            sMsg = GetMessageForCategory(Result, context);
+            sMsg = GetErrorLangMessage(Result, context);
         }
 
         // This is reached only when the layer is initialized and Result is nonzero.
@@ -178,7 +178,7 @@ public sealed partial class NativeInterop
     /// call, for example a missing DLL or entry point. Any other nonzero value is passed through
     /// unchanged from the library. That lets callers tell the two kinds of failure apart.
     /// </summary>
-    static Int32 QueryStatusSafe()
+    static Int32 TryInitialize()
     {
         try
         {
@@ -193,7 +193,7 @@ public sealed partial class NativeInterop
     }
 
 
-    static Int32 RunSafe()
+    static Int32 TryFinalize()
     {
         try
         {
@@ -210,7 +210,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetFlag(out Boolean bInitialized)
+    static Int32 TryIsInitialized(out Boolean bInitialized)
     {
         // The flag is cleared first so it reads false on the error path.
         bInitialized = false;
@@ -240,7 +240,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryReleasePointer(IntPtr operationContext)
+    static Int32 TryResetOperationCtx(IntPtr operationContext)
     {
         try
         {
@@ -274,7 +274,7 @@ public sealed partial class NativeInterop
 
     }
 
-    static String GetMessageForCategory(Int32 iResult, Context language)
+    static String GetErrorLangMessage(Int32 iResult, Context language)
     {
         try
         {
@@ -337,7 +337,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 ReadData(string text, out byte[] data)
+    static Int32 Base64Decode(string text, out byte[] data)
     {
         NativeBuffer phText = null;
         NativeBuffer phData = null;
@@ -393,7 +393,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryCombineToBytes(String fileUrl, String fileName, out Byte[] data)
+    static Int32 TryDownloadFileViaHTTP(String fileUrl, String fileName, out Byte[] data)
     {
 
 
@@ -440,7 +440,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryFillBuffer(ref byte[] buffer)
+    static Int32 TryGeneratePRNGSequence(ref byte[] buffer)
     {
         NativeBuffer phBuffer = null;
 
@@ -480,7 +480,7 @@ public sealed partial class NativeInterop
     /// This returns a bool, not a status code. Any exception, or a library result of 0, gives
     /// false.
     /// </summary>
-    static Boolean TryVerifyStrings(String title, String text, String dialog)
+    static Boolean TryShowSecureConfirmDialog(String title, String text, String dialog)
     {
 
         NativeBuffer phTitle = null;
@@ -523,7 +523,7 @@ public sealed partial class NativeInterop
         }
     }
 
-    static Int32 TryGetString(out String text)
+    static Int32 TryGetHostInfo(out String text)
     {
         NativeBuffer phText = null;
         text = null;
@@ -557,7 +557,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetFlagFromHandle(out Boolean value)
+    static Int32 TryIsRemotelyControlled(out Boolean value)
     {
         NativeBuffer phValue = null;
         value = false;
@@ -592,7 +592,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetActiveState(out Boolean value)
+    static Int32 TryDoesNeedSetSettings(out Boolean value)
     {
         // This starts as true, so an exception reports the setting as needed along with 0xFFFF.
         value = true;
@@ -609,7 +609,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryStop()
+    static Int32 TrySetSettings()
     {
         try
         {
@@ -623,7 +623,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryOpen(String path)
+    static Int32 TrySetSettingsFilePath(String path)
     {
         NativeBuffer phPath = null;
 
@@ -654,7 +654,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetValue(String path, Int32 mode, String password)
+    static Int32 TrySetSettingsFilePathEx(String path, Int32 mode, String password)
     {
         NativeBuffer phPath = null;
         NativeBuffer phPassword = null;
@@ -694,7 +694,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetOption(Int32 code, String path)
+    static Int32 TrySetSettingsRegPath(Int32 code, String path)
     {
         NativeBuffer phPath = null;
 
@@ -729,7 +729,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetEnabled(Boolean bEnabled)
+    static Int32 TrySetUIMode(Boolean bEnabled)
     {
 
         try
@@ -745,7 +745,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetEnabled(out Boolean value)
+    static Int32 TryGetModeSettings(out Boolean value)
     {
         NativeBuffer phValue = null;
         value = false;
@@ -779,7 +779,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryApplyFlag(Boolean flag)
+    static Int32 TrySetModeSettings(Boolean flag)
     {
         try
         {
@@ -797,7 +797,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetRecordSet(out String path, out Boolean checkCRLs, out Boolean autoRefresh, out Boolean ownCRLsOnly,
+    static Int32 TryGetFileStoreSettings(out String path, out Boolean checkCRLs, out Boolean autoRefresh, out Boolean ownCRLsOnly,
                                  out Boolean fullAndDeltaCRLs, out Boolean autoDownloadCRLs, out Boolean saveLoadedCerts, out Int32 expireTime)
     {
         NativeBuffer phPath = null;
@@ -816,7 +816,7 @@ public sealed partial class NativeInterop
         try
         {
             // 1041 bytes hold up to 1040 characters plus the terminator, matching the check in
-            // TrySetRecord.
+            // TrySetFileStoreSettings.
             phPath = new NativeBuffer(1041);
             phCheckCRLs = new NativeBuffer(NativeBuffer.DwordSize);
             phAutoRefresh = new NativeBuffer(NativeBuffer.DwordSize);
@@ -877,12 +877,12 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetRecord(String path, Boolean checkCRLs, Boolean autoRefresh, Boolean ownCRLsOnly,
+    static Int32 TrySetFileStoreSettings(String path, Boolean checkCRLs, Boolean autoRefresh, Boolean ownCRLsOnly,
                               Boolean fullAndDeltaCRLs, Boolean autoDownloadCRLs, Boolean saveLoadedCerts, Int32 expireTime)
     {
         // The length limit is checked before any native buffer is allocated, so an overlong path
         // returns 2 without calling the library. The 1040 characters match the 1041-byte read
-        // buffer in TryGetRecordSet, which leaves one byte for the terminating zero. A null path
+        // buffer in TryGetFileStoreSettings, which leaves one byte for the terminating zero. A null path
         // throws here, outside the try block, so the exception reaches the caller instead of
         // becoming 0xFFFF.
         if (path.Length > 1040)
@@ -918,7 +918,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetConfiguration(out Boolean useProxy, out Boolean anonymous, out String address, out String port,
+    static Int32 TryGetProxySettings(out Boolean useProxy, out Boolean anonymous, out String address, out String port,
                                      out String user, out String password, out Boolean savePassword)
     {
         NativeBuffer phUseProxy = null;
@@ -937,7 +937,7 @@ public sealed partial class NativeInterop
         {
             phUseProxy = new NativeBuffer(NativeBuffer.DwordSize);
             phAnonymous = new NativeBuffer(NativeBuffer.DwordSize);
-            // The sizes 257, 6, 65 and 65 are the limits in TrySetConfiguration plus one
+            // The sizes 257, 6, 65 and 65 are the limits in TrySetProxySettings plus one
             // terminator byte each.
             phAddress = new NativeBuffer(257);
             phPort = new NativeBuffer(6);
@@ -989,10 +989,10 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetConfiguration(Boolean useProxy, Boolean anonymous, String address, String port,
+    static Int32 TrySetProxySettings(Boolean useProxy, Boolean anonymous, String address, String port,
                                      String user, String password, Boolean savePassword)
     {
-        // Each limit is one less than the matching read buffer in TryGetConfiguration (257, 6, 65,
+        // Each limit is one less than the matching read buffer in TryGetProxySettings (257, 6, 65,
         // 65), so any value accepted here fits when read back with its terminator. For example, a
         // five-character port fits in six bytes. These checks run outside the try block, so a null
         // argument throws rather than returning a code.
@@ -1041,7 +1041,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetPair(out Boolean useOCSP, out Boolean beforeStore, out String address, out String port)
+    static Int32 TryGetOCSPSettings(out Boolean useOCSP, out Boolean beforeStore, out String address, out String port)
     {
         NativeBuffer phUseOCSP = null;
         NativeBuffer phBeforeStore = null;
@@ -1092,9 +1092,9 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetPair(Boolean useOCSP, Boolean beforeStore, String address, String port)
+    static Int32 TrySetOCSPSettings(Boolean useOCSP, Boolean beforeStore, String address, String port)
     {
-        // The limits match the 257- and 6-byte buffers TryGetPair reads into. A null argument
+        // The limits match the 257- and 6-byte buffers TryGetOCSPSettings reads into. A null argument
         // throws here, outside the try block.
         if (address.Length > 256 || port.Length > 5)
             return 2;
@@ -1132,7 +1132,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetTextPair(out Boolean getStamps, out String address, out String port)
+    static Int32 TryGetTSPSettings(out Boolean getStamps, out String address, out String port)
     {
         NativeBuffer phGetStamps = null;
         NativeBuffer phAddress = null;
@@ -1178,9 +1178,9 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetTextPair(Boolean getStamps, String address, String port)
+    static Int32 TrySetTSPSettings(Boolean getStamps, String address, String port)
     {
-        // The limits match the 257- and 6-byte buffers TryGetTextPair reads into. A null argument
+        // The limits match the 257- and 6-byte buffers TryGetTSPSettings reads into. A null argument
         // throws here, outside the try block.
         if (address.Length > 256 || port.Length > 5)
             return 2;
@@ -1218,7 +1218,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetMixedSet(out Boolean flag1, out String address, out String port,
+    static Int32 TryGetLDAPSettings(out Boolean flag1, out String address, out String port,
                                 out Boolean flag2, out String user, out String password)
     {
         NativeBuffer phFlag1 = null;
@@ -1281,10 +1281,10 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetMixedSet(Boolean flag1, String address, String port,
+    static Int32 TrySetLDAPSettings(Boolean flag1, String address, String port,
                                 Boolean flag2, String user, String password)
     {
-        // The limits match the buffers TryGetMixedSet reads into (257, 6, 65, 65). A null argument
+        // The limits match the buffers TryGetLDAPSettings reads into (257, 6, 65, 65). A null argument
         // throws here, outside the try block.
         if (address.Length > 256 || port.Length > 5 || user.Length > 64 || password.Length > 64)
             return 2;
@@ -1331,7 +1331,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetTriple(out Boolean useCMP, out String address, out String port, out String name)
+    static Int32 TryGetCMPSettings(out Boolean useCMP, out String address, out String port, out String name)
     {
         useCMP = false;
         address = port = name = String.Empty;
@@ -1382,9 +1382,9 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetTriple(Boolean useCMP, String address, String port, String name)
+    static Int32 TrySetCMPSettings(Boolean useCMP, String address, String port, String name)
     {
-        // The limits match the 257-, 6- and 65-byte buffers TryGetTriple reads into. A null
+        // The limits match the 257-, 6- and 65-byte buffers TryGetCMPSettings reads into. A null
         // argument throws here, outside the try block.
         if (address.Length > 256 || port.Length > 5 || name.Length > 64)
             return 2;
@@ -1426,7 +1426,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetExtended(out Boolean flag1, out Boolean flag2, out String address, out String port, out Boolean flag3)
+    static Int32 TryGetLogSettings(out Boolean flag1, out Boolean flag2, out String address, out String port, out Boolean flag3)
     {
         flag1 = false;
         flag2 = false;
@@ -1486,9 +1486,9 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetExtended(Boolean flag1, Boolean flag2, String address, String port, Boolean flag3)
+    static Int32 TrySetLogSettings(Boolean flag1, Boolean flag2, String address, String port, Boolean flag3)
     {
-        // The limits match the 257- and 6-byte buffers TryGetExtended reads into. A null argument
+        // The limits match the 257- and 6-byte buffers TryGetLogSettings reads into. A null argument
         // throws here, outside the try block.
         if (address.Length > 256 || port.Length > 5)
             return 2;
@@ -1526,7 +1526,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetSimple(out Boolean useTSL, out Boolean useHTTP, out String address)
+    static Int32 TryGetTSLSettings(out Boolean useTSL, out Boolean useHTTP, out String address)
     {
         useTSL = false;
         useHTTP = false;
@@ -1540,7 +1540,7 @@ public sealed partial class NativeInterop
         {
             phUseTSL = new NativeBuffer(NativeBuffer.DwordSize);
             phUseHTTP = new NativeBuffer(NativeBuffer.DwordSize);
-            // 2561 bytes allow 2560 characters plus the terminator, matching TrySetSimple.
+            // 2561 bytes allow 2560 characters plus the terminator, matching TrySetTSLSettings.
             phAddress = new NativeBuffer(2561);
 
             Int32 result = EUGetTSLSettings(phUseTSL.GetHandle(), phUseHTTP.GetHandle(), phAddress.GetHandle());
@@ -1574,9 +1574,9 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetSimple(Boolean useTSL, Boolean useHTTP, String address)
+    static Int32 TrySetTSLSettings(Boolean useTSL, Boolean useHTTP, String address)
     {
-        // The 2560-character limit matches the 2561-byte buffer TryGetSimple reads into, leaving
+        // The 2560-character limit matches the 2561-byte buffer TryGetTSLSettings reads into, leaving
         // one byte for the terminator.
         if (address.Length > 2560)
             return 2;
@@ -1610,7 +1610,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetStrings(out String first, out String second)
+    static Int32 TrySelectCMPServer(out String first, out String second)
     {
         NativeBuffer phFirst = null;
         NativeBuffer phSecond = null;
@@ -1651,7 +1651,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TryGetKindInfo(out ResultKind kind, out Boolean flag, out Int32 first, out Int32 second, out String name)
+    static Int32 TryGetPrivateKeyMediaSettings(out ResultKind kind, out Boolean flag, out Int32 first, out Int32 second, out String name)
     {
         NativeBuffer phKind = null;
         NativeBuffer phFlag = null;
@@ -1712,10 +1712,10 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetKindInfo(ResultKind kind, Boolean flag, Int32 first, Int32 second, String name)
+    static Int32 TrySetPrivateKeyMediaSettings(ResultKind kind, Boolean flag, Int32 first, Int32 second, String name)
     {
         // Negative counts and overlong names are rejected with 2 before the library is called. The
-        // 64-character name limit matches the 65-byte buffer used by TryGetKindInfo.
+        // 64-character name limit matches the 65-byte buffer used by TryGetPrivateKeyMediaSettings.
         if (name.Length > 64 || first < 0 || second < 0)
             return 2;
 
@@ -1748,7 +1748,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    static Int32 TrySetValueObject(String name, Object value)
+    static Int32 TrySetRuntimeParameter(String name, Object value)
     {
 
         NativeBuffer phName = null;

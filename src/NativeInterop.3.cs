@@ -58,7 +58,7 @@ public sealed partial class NativeInterop
     /// Context-scoped form of ReadBlob. Result handling is the same; the info is freed through the
     /// context that made it.
     /// </summary>
-    private static int ReadBlobFromHandle(IntPtr context, byte[] data, out CodeInfo info)
+    private static int CtxGetCRInfo(IntPtr context, byte[] data, out CodeInfo info)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer pointerBuffer = null;
@@ -103,7 +103,7 @@ public sealed partial class NativeInterop
     /// Gets the certificate chain of the certificate in data as an array of encoded certificates.
     /// The registration holds the library's item, length and count slots and its free routine.
     /// </summary>
-    private static int ReadArrays(byte[] data, out byte[][] items)
+    private static int GetCertificateChain(byte[] data, out byte[][] items)
     {
         NativeBuffer dataBuffer = null;
         CallbackRegistration registration = null;
@@ -224,7 +224,7 @@ public sealed partial class NativeInterop
     /// Same precedence as ExecuteBlob: text wins over key, and when neither is given both go as
     /// empty buffers. Only the return code carries the outcome.
     /// </summary>
-    private static int ProcessWithKey(byte[] data, int code, string text, byte[] key)
+    private static int CheckTSP(byte[] data, int code, string text, byte[] key)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer textBuffer = null;
@@ -283,7 +283,7 @@ public sealed partial class NativeInterop
     /// Two inputs produce two outputs. Both outputs are set only on success and remain null on any
     /// failure.
     /// </summary>
-    private static int ProcessPairOfBuffers(byte[] first, byte[] second, out byte[] firstOutput, out byte[] secondOutput)
+    private static int CreateCoupleCRBegin(byte[] first, byte[] second, out byte[] firstOutput, out byte[] secondOutput)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
@@ -341,9 +341,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Single-output counterpart of ProcessPairOfBuffers, with the same null-on-failure rule.
+    /// Single-output counterpart of CreateCoupleCRBegin, with the same null-on-failure rule.
     /// </summary>
-    private static int ProcessBuffers(byte[] first, byte[] second, out byte[] output)
+    private static int CreateCREnd(byte[] first, byte[] second, out byte[] output)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
@@ -396,7 +396,7 @@ public sealed partial class NativeInterop
     /// Fills a media descriptor from the library. keyMedia starts as (-1, -1, null) so that a
     /// success call that leaves the fields untouched can be detected.
     /// </summary>
-    private static int ReadRange(out ContextData keyMedia)
+    private static int GetPrivateKeyMedia(out ContextData keyMedia)
     {
         NativeBuffer keyMediaBuffer = null;
         keyMedia = new ContextData(-1, -1, null);
@@ -436,9 +436,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Like ReadRange, but driven by text, with the same -1/-1 check for an untouched result.
+    /// Like GetPrivateKeyMedia, but driven by text, with the same -1/-1 check for an untouched result.
     /// </summary>
-    private static int ParseRange(string text, out ContextData keyMedia)
+    private static int GetPrivateKeyMediaEx(string text, out ContextData keyMedia)
     {
         NativeBuffer textBuffer = null;
         NativeBuffer keyMediaBuffer = null;
@@ -485,7 +485,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// id selects an entry. The fixed 257-byte buffer bounds the returned text.
     /// </summary>
-    private static int GetStringById(int id, out string text)
+    private static int EnumKeyMediaTypes(int id, out string text)
     {
         NativeBuffer textBuffer = null;
         text = null;
@@ -523,9 +523,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same as GetStringById with a second selector, using the same 257-byte limit.
+    /// Same as EnumKeyMediaTypes with a second selector, using the same 257-byte limit.
     /// </summary>
-    private static int GetStringByIdAndCode(int id, int code, out string text)
+    private static int EnumKeyMediaDevices(int id, int code, out string text)
     {
         NativeBuffer textBuffer = null;
         text = null;
@@ -565,7 +565,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Any non-zero native value counts as true. value stays false if the call throws.
     /// </summary>
-    private static int ReadBoolFlag(out bool value)
+    private static int IsPrivateKeyReaded(out bool value)
     {
         value = false;
         try
@@ -583,7 +583,7 @@ public sealed partial class NativeInterop
     /// Only an exception gives a non-zero result here, since the native call returns nothing
     /// checked.
     /// </summary>
-    private static int ApplyDefaultFlag()
+    private static int ResetPrivateKey()
     {
         try
         {
@@ -601,7 +601,7 @@ public sealed partial class NativeInterop
     /// FreeCertOwnerInfo runs in finally on every path, with IntPtr.Zero because there is no
     /// context.
     /// </summary>
-    private static int ReadResultFromRange(ContextData keyMedia, out ContextHandle info)
+    private static int ReadPrivateKey(ContextData keyMedia, out ContextHandle info)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer infoBuffer = null;
@@ -646,9 +646,9 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Reads a key from bytes plus a password, with the same 140-byte info buffer and release rule
-    /// as ReadResultFromRange.
+    /// as ReadPrivateKey.
     /// </summary>
-    private static int ReadResultFromBytesAndName(byte[] data, string password, out ContextHandle info)
+    private static int ReadPrivateKeyBinary(byte[] data, string password, out ContextHandle info)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer infoBuffer = null;
@@ -698,7 +698,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Reads a key from a path plus a password, with the same info buffer handling.
     /// </summary>
-    private static int ReadResultFromNames(string path, string password, out ContextHandle info)
+    private static int ReadPrivateKeyFile(string path, string password, out ContextHandle info)
     {
         NativeBuffer infoBuffer = null;
         NativeBuffer pathBuffer = null;
@@ -748,7 +748,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Passes a null descriptor so the library picks its default source.
     /// </summary>
-    private static int ReadDefaultResult(out ContextHandle info)
+    private static int ReadDefaultPrivateKey(out ContextHandle info)
     {
         NativeBuffer infoBuffer = null;
         info = default(ContextHandle);
@@ -804,7 +804,7 @@ public sealed partial class NativeInterop
     /// Context-scoped read that also returns a key handle. The info buffer is released with the
     /// same context that filled it.
     /// </summary>
-    private static int OpenHandleWithRange(IntPtr context, ContextData keyMedia, out IntPtr keyHandle, out ContextHandle info)
+    private static int CtxReadPrivateKey(IntPtr context, ContextData keyMedia, out IntPtr keyHandle, out ContextHandle info)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer handleBuffer = null;
@@ -856,10 +856,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Byte-based form of OpenHandleWithRange, with the same keyHandle ownership and context-bound
+    /// Byte-based form of CtxReadPrivateKey, with the same keyHandle ownership and context-bound
     /// release.
     /// </summary>
-    private static int OpenHandleWithBytes(IntPtr context, byte[] data, string password, out IntPtr keyHandle, out ContextHandle info)
+    private static int CtxReadPrivateKeyBinary(IntPtr context, byte[] data, string password, out IntPtr keyHandle, out ContextHandle info)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -915,9 +915,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Path-based form of OpenHandleWithRange, with the same ownership and release rules.
+    /// Path-based form of CtxReadPrivateKey, with the same ownership and release rules.
     /// </summary>
-    private static int OpenHandleWithNames(IntPtr context, string path, string password, out IntPtr keyHandle, out ContextHandle info)
+    private static int CtxReadPrivateKeyFile(IntPtr context, string path, string password, out IntPtr keyHandle, out ContextHandle info)
     {
         NativeBuffer pathBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -976,7 +976,7 @@ public sealed partial class NativeInterop
     /// useDefault sends an empty descriptor and ignores keyMedia. The answer is read from a
     /// DWORD-sized buffer.
     /// </summary>
-    private static int CheckFlag(bool useDefault, ContextData keyMedia, out bool value)
+    private static int IsHardwareKeyMedia(bool useDefault, ContextData keyMedia, out bool value)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer flagBuffer = null;
@@ -1027,9 +1027,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same shape as CheckFlag, asking the other native query.
+    /// Same shape as IsHardwareKeyMedia, asking the other native query.
     /// </summary>
-    private static int CheckOptionalFlag(bool useDefault, ContextData keyMedia, out bool value)
+    private static int IsPrivateKeyExists(bool useDefault, ContextData keyMedia, out bool value)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer flagBuffer = null;
@@ -1084,7 +1084,7 @@ public sealed partial class NativeInterop
     /// library to fill it. A null one gets an empty buffer and stays null. The caller's incoming
     /// value is replaced on success and never read.
     /// </summary>
-    private static int ConfigureWithOptions(bool useDefault, bool flag, ContextData keyMedia, int first, int second, int third, string firstText, int fourth, int fifth, string secondText, bool hasBlock, DataBlock block, string extraText, ref byte[] firstOutput, ref byte[] secondOutput, ref byte[] thirdOutput, ref string firstOutputText, ref byte[] fourthOutput, ref string secondOutputText, ref byte[] fifthOutput, ref string thirdOutputText)
+    private static int GeneratePrivateKeyEx(bool useDefault, bool flag, ContextData keyMedia, int first, int second, int third, string firstText, int fourth, int fifth, string secondText, bool hasBlock, DataBlock block, string extraText, ref byte[] firstOutput, ref byte[] secondOutput, ref byte[] thirdOutput, ref string firstOutputText, ref byte[] fourthOutput, ref string secondOutputText, ref byte[] fifthOutput, ref string thirdOutputText)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer firstOutputTextBuffer = null;
@@ -1281,7 +1281,7 @@ public sealed partial class NativeInterop
     /// protected by secondPassword. Otherwise it is written to secondKeyMedia. skipSecond passes
     /// neither.
     /// </summary>
-    private static int ConfigureWithRange(bool useDefault, ContextData keyMedia, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondKeyMedia, string secondPassword, ref byte[] output)
+    private static int MakeNewCertificate(bool useDefault, ContextData keyMedia, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondKeyMedia, string secondPassword, ref byte[] output)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyBuffer = null;
@@ -1392,10 +1392,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same as ConfigureWithRange, but scoped to a context and with optional name pairs for the
+    /// Same as MakeNewCertificate, but scoped to a context and with optional name pairs for the
     /// media on each side. A name pair is used only on the key-media path, not the keyData path.
     /// </summary>
-    private static int ConfigureHandle(IntPtr context, bool useDefault, ContextData keyMedia, string firstName, string secondName, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondKeyMedia, string secondFirstName, string secondSecondName, string secondPassword, ref byte[] output)
+    private static int CtxMakeNewNamedCertificate(IntPtr context, bool useDefault, ContextData keyMedia, string firstName, string secondName, byte[] keyData, string password, int first, int second, bool flag, int third, string firstText, int fourth, int fifth, string secondText, bool skipSecond, ContextData secondKeyMedia, string secondFirstName, string secondSecondName, string secondPassword, ref byte[] output)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer firstNameBuffer = null;
@@ -1700,7 +1700,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// useDefault sends an empty descriptor instead of keyMedia.
     /// </summary>
-    private static int ApplyRangeFlag(bool useDefault, ContextData keyMedia)
+    private static int SetKeyMediaPassword(bool useDefault, ContextData keyMedia)
     {
         NativeBuffer keyMediaBuffer = null;
         int result;
@@ -1745,7 +1745,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// With useDefault, both keyMedia and password go as empty buffers, so password is ignored.
     /// </summary>
-    private static int ApplyNamedRange(bool useDefault, ContextData keyMedia, string password)
+    private static int ChangePrivateKeyPassword(bool useDefault, ContextData keyMedia, string password)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -1795,7 +1795,7 @@ public sealed partial class NativeInterop
     /// data is re-protected from the old password to the new one. The result comes back as new
     /// bytes, and data itself is not modified here.
     /// </summary>
-    private static int ReadNamedBuffer(byte[] data, string oldPassword, string newPassword, out byte[] output)
+    private static int ChangeSoftwarePrivateKeyPassword(byte[] data, string oldPassword, string newPassword, out byte[] output)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer oldPasswordBuffer = null;

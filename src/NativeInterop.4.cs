@@ -9,7 +9,7 @@ public sealed partial class NativeInterop
     /// failure, the code carried by a NativeException, or 65535 for any other exception. It never
     /// throws.
     /// </summary>
-    private static int CompareMaterials(bool useDefault, ContextData source, ContextData target)
+    private static int BackupPrivateKey(bool useDefault, ContextData source, ContextData target)
     {
         NativeBuffer sourceBuffer = null;
         NativeBuffer targetBuffer = null;
@@ -58,7 +58,7 @@ public sealed partial class NativeInterop
     /// Runs the native private-key destroy on one key. When useDefault is true, the argument-less
     /// buffer is passed and keyMedia is ignored.
     /// </summary>
-    private static int CheckMaterial(bool useDefault, ContextData keyMedia)
+    private static int DestroyPrivateKey(bool useDefault, ContextData keyMedia)
     {
         NativeBuffer keyMediaBuffer = null;
         try
@@ -95,7 +95,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Fetches key info for the key described by keyMedia. keyInfo stays null on any failure.
     /// </summary>
-    private static int ExportBlob(ContextData keyMedia, out byte[] keyInfo)
+    private static int GetKeyInfo(ContextData keyMedia, out byte[] keyInfo)
     {
         NativeBuffer outputBuffer = null;
         NativeBuffer keyMediaBuffer = null;
@@ -139,7 +139,7 @@ public sealed partial class NativeInterop
     /// Gets key info from a private key held in memory, opened with password. keyInfo stays null on
     /// any failure.
     /// </summary>
-    private static int ProtectWithPassword(byte[] privateKey, string password, out byte[] keyInfo)
+    private static int GetKeyInfoBinary(byte[] privateKey, string password, out byte[] keyInfo)
     {
         NativeBuffer keyBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -186,9 +186,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same as ProtectWithPassword, but the private key is read from the file named by fileName.
+    /// Same as GetKeyInfoBinary, but the private key is read from the file named by fileName.
     /// </summary>
-    private static int ProtectTextWithPassword(string fileName, string password, out byte[] keyInfo)
+    private static int GetKeyInfoFile(string fileName, string password, out byte[] keyInfo)
     {
         NativeBuffer fileNameBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -236,7 +236,7 @@ public sealed partial class NativeInterop
     /// Reads the alias of the key-store private-key entry at index from an in-memory container.
     /// alias is the empty string, not null, when the call fails.
     /// </summary>
-    private static int DecodeToText(byte[] container, int index, out string alias)
+    private static int EnumJKSPrivateKeys(byte[] container, int index, out string alias)
     {
         NativeBuffer containerBuffer = null;
         NativeBuffer aliasBuffer = null;
@@ -277,9 +277,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// File-based variant of DecodeToText. It reads the alias at index from the key-store file.
+    /// File-based variant of EnumJKSPrivateKeys. It reads the alias at index from the key-store file.
     /// </summary>
-    private static int ReadTextAt(string fileName, int index, out string alias)
+    private static int EnumJKSPrivateKeysFile(string fileName, int index, out string alias)
     {
         NativeBuffer fileNameBuffer = null;
         NativeBuffer aliasBuffer = null;
@@ -321,7 +321,7 @@ public sealed partial class NativeInterop
     /// Extracts the private key stored under alias in an in-memory key-store container, together
     /// with its certificate chain. Both outputs stay null on failure.
     /// </summary>
-    private static int ProtectWithPasswordAndList(byte[] container, string alias, out byte[] privateKey, out byte[][] certificates)
+    private static int GetJKSPrivateKey(byte[] container, string alias, out byte[] privateKey, out byte[][] certificates)
     {
         NativeBuffer containerBuffer = null;
         NativeBuffer aliasBuffer = null;
@@ -381,10 +381,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// File-based variant of ProtectWithPasswordAndList. It takes the same outputs and handles the
+    /// File-based variant of GetJKSPrivateKey. It takes the same outputs and handles the
     /// certificate array the same way.
     /// </summary>
-    private static int ProtectTextWithPasswordAndList(string fileName, string alias, out byte[] privateKey, out byte[][] certificates)
+    private static int GetJKSPrivateKeyFile(string fileName, string alias, out byte[] privateKey, out byte[][] certificates)
     {
         NativeBuffer fileNameBuffer = null;
         NativeBuffer aliasBuffer = null;
@@ -473,7 +473,7 @@ public sealed partial class NativeInterop
     /// Gets device info for the key media described by keyMedia. The returned structure is freed in
     /// finally.
     /// </summary>
-    private static int OpenOutputHandle(ContextData keyMedia, out InfoBlock info)
+    private static int GetKeyMediaDeviceInfo(ContextData keyMedia, out InfoBlock info)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer infoBuffer = null;
@@ -520,7 +520,7 @@ public sealed partial class NativeInterop
     /// Gets the context's own certificate at index for keyType. It returns both the parsed info
     /// record and the encoded certificate bytes. Both outputs keep their defaults on failure.
     /// </summary>
-    private static int CallWithBufferAndResult(IntPtr context, int index, int keyType, out DetailedRecord info, out byte[] certificate)
+    private static int CtxGetOwnCertificate(IntPtr context, int index, int keyType, out DetailedRecord info, out byte[] certificate)
     {
         NativeBuffer infoBuffer = null;
         NativeBuffer certificateBuffer = null;
@@ -566,9 +566,9 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Enumerates the context's own certificates one index at a time. It has the same output and
-    /// release rules as CallWithBufferAndResult, but without a key-type filter.
+    /// release rules as CtxGetOwnCertificate, but without a key-type filter.
     /// </summary>
-    private static int CallWithResultHandle(IntPtr context, int index, out DetailedRecord info, out byte[] certificate)
+    private static int CtxEnumOwnCertificates(IntPtr context, int index, out DetailedRecord info, out byte[] certificate)
     {
         NativeBuffer infoBuffer = null;
         NativeBuffer certificateBuffer = null;
@@ -609,7 +609,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Enumerates private-key info at index. This gives two DWORD values plus a list of names.
     /// </summary>
-    private static int QueryResultInfo(IntPtr context, int index, out ArgumentList info)
+    private static int CtxEnumPrivateKeyInfo(IntPtr context, int index, out ArgumentList info)
     {
         NativeBuffer firstValueBuffer = null;
         NativeBuffer secondValueBuffer = null;
@@ -671,7 +671,7 @@ public sealed partial class NativeInterop
     /// Exports the context's private-key container, protected by containerPassword after opening
     /// with password. container stays null on failure.
     /// </summary>
-    private static int ExecuteTextWithOutput(IntPtr context, string password, string containerPassword, out byte[] container)
+    private static int CtxExportPrivateKeyContainer(IntPtr context, string password, string containerPassword, out byte[] container)
     {
         NativeBuffer passwordBuffer = null;
         NativeBuffer containerPasswordBuffer = null;
@@ -719,7 +719,7 @@ public sealed partial class NativeInterop
     /// Exports the private key as a PFX container. flags[i] pairs with names[i], and names.Length
     /// is passed as the entry count.
     /// </summary>
-    private static int ExecuteFlaggedWithOutput(IntPtr context, string password, bool flag, bool[] flags, string[] names, out byte[] container)
+    private static int CtxExportPrivateKeyPFXContainer(IntPtr context, string password, bool flag, bool[] flags, string[] names, out byte[] container)
     {
         NativeBuffer passwordBuffer = null;
         NativeBuffer flagsBuffer = null;
@@ -778,10 +778,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// File variant of ExecuteTextWithOutput. It writes the container to fileName and has no output
+    /// File variant of CtxExportPrivateKeyContainer. It writes the container to fileName and has no output
     /// buffer.
     /// </summary>
-    private static int ExecuteTextTriple(IntPtr context, string fileName, string password, string containerPassword)
+    private static int CtxExportPrivateKeyContainerFile(IntPtr context, string fileName, string password, string containerPassword)
     {
         NativeBuffer fileNameBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -824,10 +824,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// File variant of ExecuteFlaggedWithOutput. It has the same pairing rule and the same pre-try
+    /// File variant of CtxExportPrivateKeyPFXContainer. It has the same pairing rule and the same pre-try
     /// length check, which returns 2.
     /// </summary>
-    private static int ExecuteFlaggedWithText(IntPtr context, string password, bool flag, bool[] flags, string[] names, string fileName)
+    private static int CtxExportPrivateKeyPFXContainerFile(IntPtr context, string password, bool flag, bool[] flags, string[] names, string fileName)
     {
         NativeBuffer passwordBuffer = null;
         NativeBuffer flagsBuffer = null;
@@ -881,9 +881,9 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Opens the context's private key with password and reads the certificate that matches it. It
-    /// has the same output and release rules as CallWithBufferAndResult.
+    /// has the same output and release rules as CtxGetOwnCertificate.
     /// </summary>
-    private static int ExecuteWithResultHandle(IntPtr context, string password, out DetailedRecord info, out byte[] certificate)
+    private static int CtxGetCertificateFromPrivateKey(IntPtr context, string password, out DetailedRecord info, out byte[] certificate)
     {
         NativeBuffer passwordBuffer = null;
         NativeBuffer infoBuffer = null;
@@ -931,7 +931,7 @@ public sealed partial class NativeInterop
     /// Changes the status of the own certificates of keyType. Only a general catch is present here,
     /// so any exception, NativeException included, maps to 65535.
     /// </summary>
-    private static int ReleaseCodes(int keyType, int status)
+    private static int ChangeOwnCertificatesStatus(int keyType, int status)
     {
         try
         {
@@ -949,10 +949,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Context-bound variant of ReleaseCodes. Exceptions of every kind map to 65535 in the same
+    /// Context-bound variant of ChangeOwnCertificatesStatus. Exceptions of every kind map to 65535 in the same
     /// way.
     /// </summary>
-    private static int InvokeWithCodes(IntPtr context, int keyType, int status)
+    private static int CtxChangeOwnCertificatesStatus(IntPtr context, int keyType, int status)
     {
         try
         {
@@ -973,7 +973,7 @@ public sealed partial class NativeInterop
     /// Asks whether a named private key exists on the given media. exists stays false on any
     /// failure, so a false result must be read together with the return code.
     /// </summary>
-    private static int TestMaterialFlag(IntPtr context, ContextData keyMedia, string keyName, string password, out bool exists)
+    private static int CtxIsNamedPrivateKeyExists(IntPtr context, ContextData keyMedia, string keyName, string password, out bool exists)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
@@ -1071,7 +1071,7 @@ public sealed partial class NativeInterop
     /// Submits up to four prebuilt requests. A null request leaves the argument-less buffer in
     /// place, and that buffer's pointer and length are passed in its slot.
     /// </summary>
-    private static int ProcessFourBlobs(IntPtr context, byte[] firstRequest, byte[] secondRequest, byte[] thirdRequest, byte[] fourthRequest)
+    private static int CtxMakeNewOwnCertificateWithCR(IntPtr context, byte[] firstRequest, byte[] secondRequest, byte[] thirdRequest, byte[] fourthRequest)
     {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
@@ -1141,7 +1141,7 @@ public sealed partial class NativeInterop
     /// requested nor touched. Outputs are overwritten only on success. On failure, every ref
     /// argument keeps the caller's value.
     /// </summary>
-    private static int ProcessWithOutputs(IntPtr context, ContextData keyMedia, string keyName, string password, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, bool useData, DataBlock data, string label, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName)
+    private static int CtxGenerateNamedPrivateKeyEx(IntPtr context, ContextData keyMedia, string keyName, string password, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, bool useData, DataBlock data, string label, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
@@ -1306,11 +1306,11 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Extended variant of ProcessWithOutputs. It adds a flag, an option code with text, a fourth
+    /// Extended variant of CtxGenerateNamedPrivateKeyEx. It adds a flag, an option code with text, a fourth
     /// request and name, and a handle returned through handle. It follows the same ref-as-switch
     /// rule, and handle is assigned only on success.
     /// </summary>
-    private static int ProcessWithHandleOutputs(IntPtr context, ContextData keyMedia, string keyName, string password, bool flag, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, int option, string optionText, bool useData, DataBlock data, string label, ref IntPtr handle, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName, ref byte[] fourthRequest, ref string fourthRequestName)
+    private static int CtxGenerateNamedPrivateKey2Ex(IntPtr context, ContextData keyMedia, string keyName, string password, bool flag, int keyType, int keyLength, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath, int option, string optionText, bool useData, DataBlock data, string label, ref IntPtr handle, ref byte[] firstRequest, ref string firstRequestName, ref byte[] secondRequest, ref string secondRequestName, ref byte[] thirdRequest, ref string thirdRequestName, ref byte[] fourthRequest, ref string fourthRequestName)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
@@ -1552,7 +1552,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Opens the private key described by keyMedia in context. handle stays IntPtr.Zero on failure.
     /// </summary>
-    private static int ReadHandle(IntPtr context, ContextData keyMedia, out IntPtr handle)
+    private static int CtxOpenPrivateKey(IntPtr context, ContextData keyMedia, out IntPtr handle)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer handleBuffer = null;
@@ -1593,7 +1593,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Prepares a named private key from the data blob, which is passed with its explicit length.
     /// </summary>
-    private static int ExecuteTextWithBlob(IntPtr context, string keyName, string password, byte[] data)
+    private static int CtxPrepareNamedPrivateKey(IntPtr context, string keyName, string password, byte[] data)
     {
         NativeBuffer keyNameBuffer = null;
         NativeBuffer passwordBuffer = null;
@@ -1638,7 +1638,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Reads a named private key and returns its handle plus an info record.
     /// </summary>
-    private static int OpenContextHandle(IntPtr context, ContextData keyMedia, string keyName, string password, out IntPtr handle, out ContextHandle info)
+    private static int CtxReadNamedPrivateKey(IntPtr context, ContextData keyMedia, string keyName, string password, out IntPtr handle, out ContextHandle info)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;
@@ -1701,7 +1701,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Destroys the named private key on the given media, opened with keyName and password.
     /// </summary>
-    private static int ExecuteWithMaterial(IntPtr context, ContextData keyMedia, string keyName, string password)
+    private static int CtxDestroyNamedPrivateKey(IntPtr context, ContextData keyMedia, string keyName, string password)
     {
         NativeBuffer keyMediaBuffer = null;
         NativeBuffer keyNameBuffer = null;

@@ -7,7 +7,7 @@ public sealed partial class NativeInterop {
   /// Changes the password of a named private key on the given media. Returns 0 on success,
   /// otherwise the library's code. 65535 is the single code for any non-library exception.
   /// </summary>
-  private static int CallWithSourceAndStrings(IntPtr context, ContextData key_media, string key_name, string old_password, string new_password) {
+  private static int CtxChangeNamedPrivateKeyPassword(IntPtr context, ContextData key_media, string key_name, string old_password, string new_password) {
     NativeBuffer media_buffer = null;
     NativeBuffer name_buffer = null;
     NativeBuffer old_password_buffer = null;
@@ -45,7 +45,7 @@ public sealed partial class NativeInterop {
   /// Reads the details of a named private key. key_info starts as an empty array, so a caller never
   /// sees null, even on failure.
   /// </summary>
-  private static int CallWithSourceAndOutBytes(IntPtr context, ContextData key_media, string key_name, string password, out byte[] key_info) {
+  private static int CtxGetNamedPrivateKeyInfo(IntPtr context, ContextData key_media, string key_name, string password, out byte[] key_info) {
     NativeBuffer media_buffer = null;
     NativeBuffer name_buffer = null;
     NativeBuffer password_buffer = null;
@@ -84,7 +84,7 @@ public sealed partial class NativeInterop {
   /// Returns the key name at the given index on the media. The caller steps index upward and stops
   /// on a non-zero code.
   /// </summary>
-  private static int CallWithSourceAndOutString(IntPtr context, ContextData key_media, int index, out string key_name) {
+  private static int CtxEnumNamedPrivateKeys(IntPtr context, ContextData key_media, int index, out string key_name) {
     NativeBuffer media_buffer = null;
     NativeBuffer name_buffer = null;
     key_name = string.Empty;
@@ -115,7 +115,7 @@ public sealed partial class NativeInterop {
   /// caller: non-null hash_text asks for a string, otherwise non-null hash asks for bytes, and if
   /// both are null nothing is read back.
   /// </summary>
-  private static int CallWithOptionalBuffers(string text, byte[] data, ref string hash_text, ref byte[] hash) {
+  private static int HashData(string text, byte[] data, ref string hash_text, ref byte[] hash) {
     NativeBuffer input_buffer = null;
     NativeBuffer text_out_buffer = null;
     NativeBuffer bytes_out_buffer = null;
@@ -167,9 +167,9 @@ public sealed partial class NativeInterop {
 
   /// <summary>
   /// Adds a block of text or bytes to the library's own pending hash, with no handle. The first
-  /// block starts the hash unless a begin call already did; ProbeRefStringOrBytes ends it.
+  /// block starts the hash unless a begin call already did; HashDataEnd ends it.
   /// </summary>
-  private static int ProbeStringOrBytes(string text, byte[] data) {
+  private static int HashDataContinue(string text, byte[] data) {
     NativeBuffer input_buffer = null;
 
     try {
@@ -197,7 +197,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Ends the pending non-context hash and returns the result in the form the caller chose.
   /// </summary>
-  private static int ProbeRefStringOrBytes(ref string hash_text, ref byte[] hash) {
+  private static int HashDataEnd(ref string hash_text, ref byte[] hash) {
     NativeBuffer text_out_buffer = null;
     NativeBuffer bytes_out_buffer = null;
 
@@ -236,7 +236,7 @@ public sealed partial class NativeInterop {
   /// Hashes a file by name. The output form follows the same rule as the data hash: string if
   /// hash_text is non-null, otherwise bytes.
   /// </summary>
-  private static int ReadStringAndBytes(string file_name, ref string hash_text, ref byte[] hash) {
+  private static int HashFile(string file_name, ref string hash_text, ref byte[] hash) {
     NativeBuffer file_buffer = null;
     NativeBuffer text_out_buffer = null;
     NativeBuffer bytes_out_buffer = null;
@@ -278,7 +278,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// One-shot hash of text or bytes using parameters taken from the given certificate.
   /// </summary>
-  private static int ExchangeBytesAndStrings(byte[] certificate, string text, byte[] data, ref string hash_text, ref byte[] hash) {
+  private static int HashDataWithParams(byte[] certificate, string text, byte[] data, ref string hash_text, ref byte[] hash) {
     NativeBuffer input_buffer = null;
     NativeBuffer certificate_buffer = null;
     NativeBuffer text_out_buffer = null;
@@ -330,9 +330,9 @@ public sealed partial class NativeInterop {
 
   /// <summary>
   /// Starts a pending non-context hash with certificate parameters. Data is added with
-  /// ProbeStringOrBytes and the result is collected with ProbeRefStringOrBytes.
+  /// HashDataContinue and the result is collected with HashDataEnd.
   /// </summary>
-  private static int ValidateBytes(byte[] certificate) {
+  private static int HashDataBeginWithParams(byte[] certificate) {
     NativeBuffer certificate_buffer = null;
 
     try {
@@ -355,7 +355,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Hashes a file by name using certificate parameters.
   /// </summary>
-  private static int ExchangeBytesWithString(byte[] certificate, string file_name, ref string hash_text, ref byte[] hash) {
+  private static int HashFileWithParams(byte[] certificate, string file_name, ref string hash_text, ref byte[] hash) {
     NativeBuffer certificate_buffer = null;
     NativeBuffer file_buffer = null;
     NativeBuffer text_out_buffer = null;
@@ -402,7 +402,7 @@ public sealed partial class NativeInterop {
   /// handle into a pointer-sized slot, which is read only on success, so a failure leaves
   /// IntPtr.Zero.
   /// </summary>
-  private static int GetPointerFromBytes(byte[] certificate, out IntPtr hash_context) {
+  private static int HashDataBeginWithParamsCtx(byte[] certificate, out IntPtr hash_context) {
     NativeBuffer certificate_buffer = null;
     NativeBuffer context_buffer = null;
     hash_context = IntPtr.Zero;
@@ -430,7 +430,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Adds data to the hash identified by hash_context.
   /// </summary>
-  private static int UpdatePointerHandle(ref IntPtr hash_context, byte[] data, string text) {
+  private static int HashDataContinueCtx(ref IntPtr hash_context, byte[] data, string text) {
     NativeBuffer input_buffer = null;
     NativeBuffer context_buffer = null;
 
@@ -473,7 +473,7 @@ public sealed partial class NativeInterop {
   /// Finishes the hash for the handle and returns the result in the chosen form. Freeing the handle
   /// is left to the caller.
   /// </summary>
-  private static int ReadHandleStringAndBytes(IntPtr hash_context, ref string hash_text, ref byte[] hash) {
+  private static int HashDataEndCtx(IntPtr hash_context, ref string hash_text, ref byte[] hash) {
     NativeBuffer text_out_buffer = null;
     NativeBuffer bytes_out_buffer = null;
 
@@ -513,7 +513,7 @@ public sealed partial class NativeInterop {
   /// One-shot hash in a library context with the given algorithm. The certificate is optional: if
   /// it is null, the placeholder buffer is passed instead. Text wins over data.
   /// </summary>
-  private static int ExecuteWithOutputBytes(IntPtr context, int algorithm, byte[] certificate, string text, byte[] data, out byte[] hash) {
+  private static int CtxHashData(IntPtr context, int algorithm, byte[] certificate, string text, byte[] data, out byte[] hash) {
     NativeBuffer certificate_buffer = null;
     NativeBuffer input_buffer = null;
     NativeBuffer output_buffer = null;
@@ -554,9 +554,9 @@ public sealed partial class NativeInterop {
   }
 
   /// <summary>
-  /// Same as ExecuteWithOutputBytes, but the input is a file name.
+  /// Same as CtxHashData, but the input is a file name.
   /// </summary>
-  private static int ExecuteWithSingleOutputBytes(IntPtr context, int algorithm, byte[] certificate, string file_name, out byte[] hash) {
+  private static int CtxHashFile(IntPtr context, int algorithm, byte[] certificate, string file_name, out byte[] hash) {
     NativeBuffer certificate_buffer = null;
     NativeBuffer output_buffer = null;
     NativeBuffer file_buffer = null;
@@ -594,9 +594,9 @@ public sealed partial class NativeInterop {
 
   /// <summary>
   /// Starts a context hash and returns its handle through a pointer-sized slot. The sequence is
-  /// begin, then continue any number of times, then end, then ReleaseHandleCode.
+  /// begin, then continue any number of times, then end, then CtxFreeHash.
   /// </summary>
-  private static int ExecuteWithOutPointer(IntPtr context, int algorithm, byte[] certificate, out IntPtr hash_context) {
+  private static int CtxHashDataBegin(IntPtr context, int algorithm, byte[] certificate, out IntPtr hash_context) {
     NativeBuffer certificate_buffer = null;
     NativeBuffer context_buffer = null;
     hash_context = IntPtr.Zero;
@@ -628,7 +628,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Adds text or bytes to a context hash. If both are null, the placeholder buffer is passed.
   /// </summary>
-  private static int ApplyHandleStringBytes(IntPtr hash_context, string text, byte[] data) {
+  private static int CtxHashDataContinue(IntPtr hash_context, string text, byte[] data) {
     NativeBuffer input_buffer = null;
 
     try {
@@ -683,7 +683,7 @@ public sealed partial class NativeInterop {
   /// Frees a context hash handle. Any exception becomes 65535, with no separate NativeException
   /// branch.
   /// </summary>
-  private static int ReleaseHandleCode(IntPtr hash_context) {
+  private static int CtxFreeHash(IntPtr hash_context) {
     try {
       int error_code = EUCtxFreeHash(hash_context);
       if (error_code != 0) {
@@ -699,7 +699,7 @@ public sealed partial class NativeInterop {
   /// Returns 0 without a call when the result did not succeed. Otherwise it passes the handle to
   /// the library's show routine.
   /// </summary>
-  private static int ReleaseState(NativeResult result) {
+  private static int ShowSignInfo(NativeResult result) {
     try {
       if (!result.Succeeded) {
         return 0;
@@ -716,7 +716,7 @@ public sealed partial class NativeInterop {
   /// through the global routine, and then disposes the wrapper. All exceptions are swallowed,
   /// because this runs inside finally blocks.
   /// </summary>
-  private static void ReleaseBuffer2(NativeBuffer buffer, IntPtr context) {
+  private static void FreeSignInfo(NativeBuffer buffer, IntPtr context) {
     try {
       // A buffer with no pointer is left alone and is not disposed.
       if (buffer.GetPointer() == IntPtr.Zero) {
@@ -737,20 +737,20 @@ public sealed partial class NativeInterop {
   /// Frees a sign-info buffer through the global free routine, with no context.
   /// </summary>
   private static void ReleaseBufferDefault(NativeBuffer buffer) {
-    ReleaseBuffer2(buffer, IntPtr.Zero);
+    FreeSignInfo(buffer, IntPtr.Zero);
   }
 
   /// <summary>
   /// Releases the result's buffer once and clears all three fields, so a second call returns early
   /// at the guard.
   /// </summary>
-  private static int ResetState(ref NativeResult result, IntPtr context) {
+  private static int ReleaseSignInfo(ref NativeResult result, IntPtr context) {
     try {
       if (!result.Succeeded || result.Handle == IntPtr.Zero) {
         return 0;
       }
 
-      ReleaseBuffer2(result.Buffer, context);
+      FreeSignInfo(result.Buffer, context);
       result.Succeeded = false;
       result.Handle = IntPtr.Zero;
       result.Buffer = null;
@@ -785,7 +785,7 @@ public sealed partial class NativeInterop {
   /// File version of TestBytesFlag. It follows the same rule: the flag comes from the call's return
   /// value, and the method returns 0 unless an exception occurs.
   /// </summary>
-  private static int TestStringFlag(string file_name, out bool is_signed) {
+  private static int IsSignedFile(string file_name, out bool is_signed) {
     NativeBuffer file_buffer = null;
     is_signed = false;
 
@@ -805,7 +805,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Gets the sign type at sign_index from text or bytes, with text winning.
   /// </summary>
-  private static int QueryIntWithBytes(int sign_index, string text, byte[] data, out int sign_type) {
+  private static int GetSignType(int sign_index, string text, byte[] data, out int sign_type) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer type_buffer = null;
@@ -846,7 +846,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Gets the sign type at sign_index from a signed file.
   /// </summary>
-  private static int QueryIntFromString(int sign_index, string file_name, out int sign_type) {
+  private static int GetFileSignType(int sign_index, string file_name, out int sign_type) {
     NativeBuffer file_buffer = null;
     NativeBuffer type_buffer = null;
     sign_type = 0;
@@ -874,7 +874,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Counts the signatures in text or bytes. count stays 0 on failure.
   /// </summary>
-  private static int QueryIntFromStringOrBytes(string text, byte[] data, out int count) {
+  private static int GetSignsCount(string text, byte[] data, out int count) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer count_buffer = null;
@@ -912,7 +912,7 @@ public sealed partial class NativeInterop {
   /// Gets the signer certificate at sign_index. Non-null certificate_text asks for a string,
   /// otherwise non-null certificate asks for bytes.
   /// </summary>
-  private static int ExchangeIntStringAndBytes(int sign_index, string text, byte[] data, ref string certificate_text, ref byte[] certificate) {
+  private static int GetSigner(int sign_index, string text, byte[] data, ref string certificate_text, ref byte[] certificate) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer text_out_buffer = null;
@@ -963,7 +963,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Gets the signer details, plus the certificate bytes when certificate is non-null.
   /// </summary>
-  private static int CreateValueHandleWithBytes(int sign_index, string text, byte[] data, out DetailedRecord signer_info, ref byte[] certificate) {
+  private static int GetSignerInfo(int sign_index, string text, byte[] data, out DetailedRecord signer_info, ref byte[] certificate) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer info_buffer = null;
@@ -1020,7 +1020,7 @@ public sealed partial class NativeInterop {
   /// Gets the certificate details and bytes at sign_index. certificate is always requested here,
   /// unlike the optional form above.
   /// </summary>
-  private static int CreateValueHandleOutBytes(int sign_index, string text, byte[] data, out DetailedRecord certificate_info, out byte[] certificate) {
+  private static int GetCertificateFromSignedData(int sign_index, string text, byte[] data, out DetailedRecord certificate_info, out byte[] certificate) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer info_buffer = null;
@@ -1066,7 +1066,7 @@ public sealed partial class NativeInterop {
   /// Frees time info through the library, using the pointer stored in the buffer's slot, then
   /// disposes the wrapper. A null buffer or a buffer with no pointer returns 0.
   /// </summary>
-  private static int ReleaseNativeBuffer(NativeBuffer buffer) {
+  private static int FreeTimeInfo(NativeBuffer buffer) {
     if (buffer == null) {
       return 0;
     }
@@ -1087,7 +1087,7 @@ public sealed partial class NativeInterop {
   /// Gets the signing time details at sign_index from text or bytes. The native time info is freed
   /// in the finally block after the Descriptor has been built.
   /// </summary>
-  private static int CreateIntHandle(int sign_index, string text, byte[] data, out Descriptor time_info) {
+  private static int GetSignTimeInfo(int sign_index, string text, byte[] data, out Descriptor time_info) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer info_buffer = null;
@@ -1118,14 +1118,14 @@ public sealed partial class NativeInterop {
     } finally {
       if (text_buffer != null) text_buffer.Dispose();
       if (data_buffer != null) data_buffer.Dispose();
-      ReleaseNativeBuffer(info_buffer);
+      FreeTimeInfo(info_buffer);
     }
   }
 
   /// <summary>
   /// Counts the signatures in a signed file.
   /// </summary>
-  private static int QueryIntByString(string file_name, out int count) {
+  private static int GetFileSignsCount(string file_name, out int count) {
     NativeBuffer file_buffer = null;
     NativeBuffer count_buffer = null;
     count = 0;
@@ -1153,7 +1153,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Gets the signer certificate at sign_index from a signed file, in the form the caller chose.
   /// </summary>
-  private static int ExchangeStringAndBytesWithCode(int sign_index, string file_name, ref string certificate_text, ref byte[] certificate) {
+  private static int GetFileSigner(int sign_index, string file_name, ref string certificate_text, ref byte[] certificate) {
     NativeBuffer file_buffer = null;
     NativeBuffer text_out_buffer = null;
     NativeBuffer bytes_out_buffer = null;
@@ -1196,7 +1196,7 @@ public sealed partial class NativeInterop {
   /// Gets the signer details from a file, plus the certificate bytes only if certificate is
   /// non-null.
   /// </summary>
-  private static int CreateValueHandleRefBytes(int sign_index, string file_name, out DetailedRecord signer_info, ref byte[] certificate) {
+  private static int GetFileSignerInfo(int sign_index, string file_name, out DetailedRecord signer_info, ref byte[] certificate) {
     NativeBuffer file_buffer = null;
     NativeBuffer info_buffer = null;
     NativeBuffer certificate_buffer = null;
@@ -1237,7 +1237,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Gets the signing time details at sign_index from a signed file.
   /// </summary>
-  private static int CreateIntHandleByString(int sign_index, string file_name, out Descriptor time_info) {
+  private static int GetFileSignTimeInfo(int sign_index, string file_name, out Descriptor time_info) {
     NativeBuffer file_buffer = null;
     NativeBuffer info_buffer = null;
     time_info = default(Descriptor);
@@ -1259,7 +1259,7 @@ public sealed partial class NativeInterop {
       return 65535;
     } finally {
       if (file_buffer != null) file_buffer.Dispose();
-      ReleaseNativeBuffer(info_buffer);
+      FreeTimeInfo(info_buffer);
     }
   }
 
@@ -1267,7 +1267,7 @@ public sealed partial class NativeInterop {
   /// Reads the data hash stored in the signature at sign_index, from text or bytes, in the form the
   /// caller chose.
   /// </summary>
-  private static int ProbeStringAndBytesWithCode(int sign_index, string text, byte[] data, ref string hash_text, ref byte[] hash) {
+  private static int GetDataHashFromSignedData(int sign_index, string text, byte[] data, ref string hash_text, ref byte[] hash) {
     NativeBuffer text_buffer = null;
     NativeBuffer data_buffer = null;
     NativeBuffer text_out_buffer = null;
@@ -1318,7 +1318,7 @@ public sealed partial class NativeInterop {
   /// <summary>
   /// Reads the data hash stored in the signature at sign_index of a signed file.
   /// </summary>
-  private static int ProbeStringRefBytesWithCode(int sign_index, string file_name, ref string hash_text, ref byte[] hash) {
+  private static int GetDataHashFromSignedFile(int sign_index, string file_name, ref string hash_text, ref byte[] hash) {
     NativeBuffer file_buffer = null;
     NativeBuffer text_out_buffer = null;
     NativeBuffer bytes_out_buffer = null;

@@ -9,7 +9,7 @@ public sealed partial class NativeInterop
 	/// signature is produced into empty buffers and nothing is returned. Returns 0 on success, the
 	/// library code on failure, or 65535 for any other exception.
 	/// </summary>
-	private static int TransformStringOrBytes(string dataText, byte[] dataBytes, ref string signText, ref byte[] signBytes)
+	private static int SignData(string dataText, byte[] dataBytes, ref string signText, ref byte[] signBytes)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer signBytesBuffer;
@@ -92,7 +92,7 @@ public sealed partial class NativeInterop
 	/// Verifies a signature over data given as text or bytes. signerInfo stays default with
 	/// Succeeded false and a zero Handle unless the library returns 0.
 	/// </summary>
-	private static int InvokeWithKeyAndData(string dataText, byte[] dataBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
+	private static int VerifyData(string dataText, byte[] dataBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
 	{
 		NativeBuffer signTextBuffer = null;
 		NativeBuffer signBytesBuffer = null;
@@ -279,7 +279,7 @@ public sealed partial class NativeInterop
 	/// Same as InvokeWithOptions, with an optional additional byte block and flag also passed to
 	/// the library; a null additionalData sends an empty buffer of length zero.
 	/// </summary>
-	private static int InvokeWithOptionsAndExtra(string dataText, byte[] dataBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, byte[] additionalData, bool additionalFlag, out NativeResult signerInfo)
+	private static int VerifyDataWithParams(string dataText, byte[] dataBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, byte[] additionalData, bool additionalFlag, out NativeResult signerInfo)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer infoBuffer, signBytesBuffer, additionalBuffer;
@@ -387,7 +387,7 @@ public sealed partial class NativeInterop
 	/// Feeds one chunk of data into the library's chunked signing session; the first chunk opens the
 	/// session and ExecuteInPlace finishes it.
 	/// </summary>
-	private static int ExecuteFromInput(string dataText, byte[] dataBytes)
+	private static int SignDataContinue(string dataText, byte[] dataBytes)
 	{
 		NativeBuffer dataBuffer = null;
 		try
@@ -483,9 +483,9 @@ public sealed partial class NativeInterop
 
 	/// <summary>
 	/// Opens a chunked verification session for the given signature. The data then goes through
-	/// ExecuteSimple, and AllocateResult reads the outcome.
+	/// ExecuteSimple, and VerifyDataEnd reads the outcome.
 	/// </summary>
-	private static int ExecuteChecked(string signText, byte[] signBytes)
+	private static int VerifyDataBegin(string signText, byte[] signBytes)
 	{
 		NativeBuffer signTextBuffer = null;
 		NativeBuffer signBytesBuffer = null;
@@ -533,7 +533,7 @@ public sealed partial class NativeInterop
 	/// Opens a chunked verification of signer signIndex as of an optional time; a time string that
 	/// will not parse returns 2 and opens nothing.
 	/// </summary>
-	private static int RunWithFlags(int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck)
+	private static int VerifyDataOnTimeBeginEx(int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck)
 	{
 		NativeBuffer signBytesBuffer;
 		NativeBuffer signTextBuffer = null;
@@ -598,8 +598,8 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Feeds one chunk of data into the verification session opened by ExecuteChecked or
-	/// RunWithFlags.
+	/// Feeds one chunk of data into the verification session opened by VerifyDataBegin or
+	/// VerifyDataOnTimeBeginEx.
 	/// </summary>
 	private static int ExecuteSimple(string dataText, byte[] dataBytes)
 	{
@@ -641,9 +641,9 @@ public sealed partial class NativeInterop
 
 	/// <summary>
 	/// Closes the chunked verification and fills signerInfo; it must be the last step of a session
-	/// opened by ExecuteChecked or RunWithFlags.
+	/// opened by VerifyDataBegin or VerifyDataOnTimeBeginEx.
 	/// </summary>
-	private static int AllocateResult(out NativeResult signerInfo)
+	private static int VerifyDataEnd(out NativeResult signerInfo)
 	{
 		NativeBuffer infoBuffer = null;
 		signerInfo = default(NativeResult);
@@ -690,7 +690,7 @@ public sealed partial class NativeInterop
 	/// 0. Both names are marshalled without a null check, so a null name reaches the library as a
 	/// null pointer and comes back as the library's return code.
 	/// </summary>
-	private static int CallWithTwoStrings(string fileName, string signedFileName, bool external)
+	private static int SignFile(string fileName, string signedFileName, bool external)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer signedFileNameBuffer = null;
@@ -729,7 +729,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Verifies the signed file against fileName and returns signer information.
 	/// </summary>
-	private static int CallWithStringsOut(string fileName, string signedFileName, out NativeResult signerInfo)
+	private static int VerifyFile(string fileName, string signedFileName, out NativeResult signerInfo)
 	{
 		NativeBuffer infoBuffer;
 		NativeBuffer fileNameBuffer = null;
@@ -786,7 +786,7 @@ public sealed partial class NativeInterop
 	/// File verification for signer signIndex as of an optional time; an unparseable time returns 2
 	/// before either file name is marshalled.
 	/// </summary>
-	private static int CallWithTimestamp(int signIndex, string fileName, string signedFileName, string time, bool offline, bool noRevocationCheck, out NativeResult signerInfo)
+	private static int VerifyFileOnTimeEx(int signIndex, string fileName, string signedFileName, string time, bool offline, bool noRevocationCheck, out NativeResult signerInfo)
 	{
 		NativeBuffer infoBuffer, timeBuffer;
 		NativeBuffer fileNameBuffer = null;
@@ -861,9 +861,9 @@ public sealed partial class NativeInterop
 
 	/// <summary>
 	/// Signing with an external switch: external is passed to the library as 1 or 0, and the output
-	/// form follows the non-null ref argument as in TransformStringOrBytes.
+	/// form follows the non-null ref argument as in SignData.
 	/// </summary>
-	private static int CallWithFlagAndOutputs(bool external, string dataText, byte[] dataBytes, ref string signText, ref byte[] signBytes)
+	private static int SignDataInternal(bool external, string dataText, byte[] dataBytes, ref string signText, ref byte[] signBytes)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer signBytesBuffer;
@@ -937,7 +937,7 @@ public sealed partial class NativeInterop
 	/// Verifies a signature that carries its own data and returns that data as well as signerInfo.
 	/// data stays null on any failure.
 	/// </summary>
-	private static int CallWithBytesOut(string signText, byte[] signBytes, out byte[] data, out NativeResult signerInfo)
+	private static int VerifyDataInternal(string signText, byte[] signBytes, out byte[] data, out NativeResult signerInfo)
 	{
 		NativeBuffer signTextBuffer = null;
 		NativeBuffer signBytesBuffer = null;
@@ -1011,7 +1011,7 @@ public sealed partial class NativeInterop
 	/// Internal-signature verification for signer signIndex as of an optional time, returning the
 	/// embedded data.
 	/// </summary>
-	private static int CallWithFullOutput(int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, out byte[] data, out NativeResult signerInfo)
+	private static int VerifyDataInternalOnTimeEx(int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, out byte[] data, out NativeResult signerInfo)
 	{
 		NativeBuffer infoBuffer, signBytesBuffer, dataBuffer;
 		NativeBuffer signTextBuffer = null;
@@ -1100,10 +1100,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Same as CallWithFullOutput, with an optional additional byte block and flag also passed to
+	/// Same as VerifyDataInternalOnTimeEx, with an optional additional byte block and flag also passed to
 	/// the library.
 	/// </summary>
-	private static int CallWithExtendedOutput(int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, byte[] additionalData, bool additionalFlag, out byte[] data, out NativeResult signerInfo)
+	private static int VerifyDataInternalWithParams(int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, byte[] additionalData, bool additionalFlag, out byte[] data, out NativeResult signerInfo)
 	{
 		NativeBuffer infoBuffer, signBytesBuffer, additionalBuffer, dataBuffer;
 		NativeBuffer signTextBuffer = null;
@@ -1206,7 +1206,7 @@ public sealed partial class NativeInterop
 	/// Signs a precomputed hash given as text or bytes; hash text goes through the single-argument
 	/// constructor, unlike data text, which passes false.
 	/// </summary>
-	private static int ExecuteWithOutputs(string hashText, byte[] hashBytes, ref string signText, ref byte[] signBytes)
+	private static int SignHash(string hashText, byte[] hashBytes, ref string signText, ref byte[] signBytes)
 	{
 		NativeBuffer hashTextBuffer = null;
 		NativeBuffer hashBytesBuffer = null;
@@ -1282,7 +1282,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Verifies a signature against a precomputed hash rather than the data itself.
 	/// </summary>
-	private static int DispatchWithKeyAndData(string hashText, byte[] hashBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
+	private static int VerifyHash(string hashText, byte[] hashBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
 	{
 		NativeBuffer hashTextBuffer = null;
 		NativeBuffer hashBytesBuffer = null;
@@ -1366,7 +1366,7 @@ public sealed partial class NativeInterop
 	/// Hash verification for signer signIndex as of an optional time; an unparseable time returns
 	/// 2.
 	/// </summary>
-	private static int DispatchWithOptions(string hashText, byte[] hashBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, out NativeResult signerInfo)
+	private static int VerifyHashOnTimeEx(string hashText, byte[] hashBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, out NativeResult signerInfo)
 	{
 		NativeBuffer hashTextBuffer = null;
 		NativeBuffer hashBytesBuffer = null;
@@ -1468,7 +1468,7 @@ public sealed partial class NativeInterop
 	/// Raw signing of data, with the output form chosen by whichever ref argument is non-null on
 	/// entry.
 	/// </summary>
-	private static int ExecuteAndReturnOutputs(string dataText, byte[] dataBytes, ref string signText, ref byte[] signBytes)
+	private static int RawSignData(string dataText, byte[] dataBytes, ref string signText, ref byte[] signBytes)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer signTextBuffer = null;
@@ -1537,7 +1537,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Raw verification of a signature over data, returning signer information.
 	/// </summary>
-	private static int ExecuteWithKeyAndData(string dataText, byte[] dataBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
+	private static int RawVerifyData(string dataText, byte[] dataBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
 	{
 		NativeBuffer signTextBuffer = null;
 		NativeBuffer signBytesBuffer = null;
@@ -1616,7 +1616,7 @@ public sealed partial class NativeInterop
 	/// unconditionally, so it must not be null, or the call returns an error code instead of
 	/// verifying.
 	/// </summary>
-	private static int CallWithByteArrays(byte[] certificate, string dataText, byte[] dataBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
+	private static int RawVerifyDataEx(byte[] certificate, string dataText, byte[] dataBytes, string signText, byte[] signBytes, out NativeResult signerInfo)
 	{
 		NativeBuffer dataBuffer, infoBuffer;
 		NativeBuffer certificateBuffer = null;

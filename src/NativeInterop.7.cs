@@ -10,7 +10,7 @@ public sealed partial class NativeInterop
   /// The result is 0 on success, the native error code on failure, or 65535 for any other
   /// exception. On failure the ref outputs keep the values the caller passed in.
   /// </summary>
-  private static int RunTextOrBytesWithOutputs(string text, byte[] data, ref string outText, ref byte[] outData)
+  private static int RawSignHash(string text, byte[] data, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -133,7 +133,7 @@ public sealed partial class NativeInterop
   /// Signs the file named by fileIn and writes the signed output to the file named by fileOut. Both
   /// names are required, because no empty placeholder is used here.
   /// </summary>
-  private static int ValidateTextPair(string fileIn, string fileOut)
+  private static int RawSignFile(string fileIn, string fileOut)
   {
     NativeBuffer inBuf = null;
     NativeBuffer outBuf = null;
@@ -164,7 +164,7 @@ public sealed partial class NativeInterop
   /// Verifies a signed file and returns the signer details. It follows the same info-block
   /// ownership rules as ProcessWithResult.
   /// </summary>
-  private static int CreateResultFromTexts(string first, string second, out NativeResult result)
+  private static int RawVerifyFile(string first, string second, out NativeResult result)
   {
     NativeBuffer firstBuf = null;
     NativeBuffer secondBuf = null;
@@ -205,7 +205,7 @@ public sealed partial class NativeInterop
   /// Asks the native side whether the given text or bytes already carry a signature. flag stays
   /// false unless the call returns 0.
   /// </summary>
-  private static int ReadFlagFromTextOrBytes(string text, byte[] data, out bool flag)
+  private static int IsAlreadySigned(string text, byte[] data, out bool flag)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -245,7 +245,7 @@ public sealed partial class NativeInterop
   /// <summary>
   /// File-name variant of the already-signed check. flag stays false on any error.
   /// </summary>
-  private static int ReadFlagFromText(string fileName, out bool flag)
+  private static int IsFileAlreadySigned(string fileName, out bool flag)
   {
     NativeBuffer nameBuf = null;
     NativeBuffer flagBuf = null;
@@ -278,7 +278,7 @@ public sealed partial class NativeInterop
   /// Appends a signature to existing signed data and returns the combined signature as text or
   /// bytes.
   /// </summary>
-  private static int RunWithOptionalOutputs(string text, byte[] data, string signText, byte[] signData, ref string outText, ref byte[] outData)
+  private static int AppendSign(string text, byte[] data, string signText, byte[] signData, ref string outText, ref byte[] outData)
   {
     NativeBuffer dataBuf = new NativeBuffer();
     NativeBuffer signTextBuf = new NativeBuffer();
@@ -336,7 +336,7 @@ public sealed partial class NativeInterop
   /// The bool is passed as 1 or 0 because the native entry point takes an int. Input and output
   /// selection follow the same text-first rules.
   /// </summary>
-  private static int RunWithFlagAndOutputs(bool flag, string text, byte[] data, ref string outText, ref byte[] outData)
+  private static int AppendSignInternal(bool flag, string text, byte[] data, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -385,7 +385,7 @@ public sealed partial class NativeInterop
   /// Removes a signature selected by code from the given signature and returns the rest as text or
   /// bytes. code is passed through without any range check.
   /// </summary>
-  private static int RunWithCodeAndOutputs(int code, string text, byte[] data, ref string outText, ref byte[] outData)
+  private static int RemoveSign(int code, string text, byte[] data, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -433,7 +433,7 @@ public sealed partial class NativeInterop
   /// <summary>
   /// File variant of signature removal. It writes the result to the file named by fileOut.
   /// </summary>
-  private static int ValidateWithCode(int code, string fileIn, string fileOut)
+  private static int RemoveSignFile(int code, string fileIn, string fileOut)
   {
     NativeBuffer inBuf = null;
     NativeBuffer outBuf = null;
@@ -462,9 +462,9 @@ public sealed partial class NativeInterop
 
   /// <summary>
   /// Verifies the signer at position index over the given data and returns its details. As in
-  /// RunWithOptionalOutputs, text is passed through the data pointer and length.
+  /// AppendSign, text is passed through the data pointer and length.
   /// </summary>
-  private static int CreateResultWithCode(string text, byte[] data, int index, string signText, byte[] signData, out NativeResult result)
+  private static int VerifyDataSpecific(string text, byte[] data, int index, string signText, byte[] signData, out NativeResult result)
   {
     NativeBuffer dataBuf = null;
     NativeBuffer signTextBuf = null;
@@ -516,7 +516,7 @@ public sealed partial class NativeInterop
   /// Verifies the signer at index in a signature that contains its own data, and returns both that
   /// data and the signer details.
   /// </summary>
-  private static int ExtractBytesAndResult(int index, string signText, byte[] signData, out byte[] data, out NativeResult result)
+  private static int VerifyDataInternalSpecific(int index, string signText, byte[] signData, out byte[] data, out NativeResult result)
   {
     NativeBuffer signTextBuf = null;
     NativeBuffer signDataBuf = null;
@@ -570,7 +570,7 @@ public sealed partial class NativeInterop
   /// This begins an append operation on the given signature. It only returns an error code and
   /// produces no output.
   /// </summary>
-  private static int ValidateTextOrBytes(string text, byte[] data)
+  private static int AppendSignBegin(string text, byte[] data)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -605,7 +605,7 @@ public sealed partial class NativeInterop
   /// Starts a verification of the signer at index for the given signature. The result is only an
   /// error code.
   /// </summary>
-  private static int ValidateWithCodeAndBytes(int index, string text, byte[] data)
+  private static int VerifyDataSpecificBegin(int index, string text, byte[] data)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -640,7 +640,7 @@ public sealed partial class NativeInterop
   /// Appends the signature from the sign file to the source file and writes the result to the
   /// target file. The bool is sent as 1 or 0.
   /// </summary>
-  private static int ValidateTextTriple(string source, string sign, string target, bool flag)
+  private static int AppendSignFile(string source, string sign, string target, bool flag)
   {
     NativeBuffer sourceBuf = null;
     NativeBuffer signBuf = null;
@@ -674,7 +674,7 @@ public sealed partial class NativeInterop
   /// File variant of verifying one signer: it verifies the signer at index and returns its details
   /// under the same ownership rules.
   /// </summary>
-  private static int CreateResultFromStrings(int index, string first, string second, out NativeResult result)
+  private static int VerifyFileSpecific(int index, string first, string second, out NativeResult result)
   {
     NativeBuffer firstBuf = null;
     NativeBuffer secondBuf = null;
@@ -715,7 +715,7 @@ public sealed partial class NativeInterop
   /// Appends a signature over a hash. The hash, the existing signature and the output may each be
   /// text or bytes, with text taking precedence in every pair.
   /// </summary>
-  private static int RunWithTextAndBytesOutputs(string text, byte[] data, string signText, byte[] signData, ref string outText, ref byte[] outData)
+  private static int AppendSignHash(string text, byte[] data, string signText, byte[] signData, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -773,7 +773,7 @@ public sealed partial class NativeInterop
   /// <summary>
   /// Verifies the signer at index over a hash given as text or bytes, and returns its details.
   /// </summary>
-  private static int CreateResultFromMixedInputs(string text, byte[] data, int index, string signText, byte[] signData, out NativeResult result)
+  private static int VerifyHashSpecific(string text, byte[] data, int index, string signText, byte[] signData, out NativeResult result)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -828,7 +828,7 @@ public sealed partial class NativeInterop
   /// Creates a signature with no signers. Optional bytes are sent when given, or the empty buffer's
   /// pointer and length otherwise. Output follows the same outText/outData request rule.
   /// </summary>
-  private static int ReadTextAndBytes(byte[] data, ref string outText, ref byte[] outData)
+  private static int CreateEmptySign(byte[] data, ref string outText, ref byte[] outData)
   {
     NativeBuffer dataBuf = null;
     NativeBuffer outTextBuf = null;
@@ -872,7 +872,7 @@ public sealed partial class NativeInterop
   /// Begins creating a signer from a certificate and a hash. The signer and the bytes its signature
   /// must cover are always returned as bytes, and both out arrays stay null on failure.
   /// </summary>
-  private static int ProcessBytePairOut(byte[] certificate, byte[] hash, out byte[] signer, out byte[] toSign)
+  private static int CreateSignerBegin(byte[] certificate, byte[] hash, out byte[] signer, out byte[] toSign)
   {
     NativeBuffer certificateBuf = null;
     NativeBuffer hashBuf = null;
@@ -910,9 +910,9 @@ public sealed partial class NativeInterop
   }
 
   /// <summary>
-  /// Like ProcessBytePairOut, but with two extra switches, each passed as 1 or 0.
+  /// Like CreateSignerBegin, but with two extra switches, each passed as 1 or 0.
   /// </summary>
-  private static int ProcessBytePairFlags(byte[] certificate, byte[] input, bool hashGiven, bool addCertificate, out byte[] signer, out byte[] toSign)
+  private static int CreateSignerBeginEx(byte[] certificate, byte[] input, bool hashGiven, bool addCertificate, out byte[] signer, out byte[] toSign)
   {
     NativeBuffer certificateBuf = null;
     NativeBuffer inputBuf = null;
@@ -950,10 +950,10 @@ public sealed partial class NativeInterop
   }
 
   /// <summary>
-  /// Finishes a signer begun by ProcessBytePairOut with its sign value and returns the finished
+  /// Finishes a signer begun by CreateSignerBegin with its sign value and returns the finished
   /// signer as bytes. output stays null on error.
   /// </summary>
-  private static int ProcessBytesOut(byte[] signer, byte[] signValue, out byte[] output)
+  private static int CreateSignerEnd(byte[] signer, byte[] signValue, out byte[] output)
   {
     NativeBuffer signerBuf = null;
     NativeBuffer signValueBuf = null;
@@ -988,7 +988,7 @@ public sealed partial class NativeInterop
   /// <summary>
   /// Creates a signer from a signature given as text or bytes, and returns it as text or bytes.
   /// </summary>
-  private static int RunOnTextOrBytesOut(string text, byte[] data, ref string outText, ref byte[] outData)
+  private static int CreateSigner(string text, byte[] data, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -1036,7 +1036,7 @@ public sealed partial class NativeInterop
   /// <summary>
   /// Signer creation with a flag and a code, both passed straight to the native call.
   /// </summary>
-  private static int RunWithFlagCodeOutputs(string text, byte[] data, bool flag, int code, ref string outText, ref byte[] outData)
+  private static int CreateSignerEx(string text, byte[] data, bool flag, int code, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -1085,7 +1085,7 @@ public sealed partial class NativeInterop
   /// Adds a signer to a signature. The optional extra bytes go through the empty buffer when they
   /// are null, so the native side sees a valid pointer and length either way.
   /// </summary>
-  private static int RunWithFullOutputs(string text, byte[] data, byte[] extra, string signText, byte[] signData, ref string outText, ref byte[] outData)
+  private static int AppendSigner(string text, byte[] data, byte[] extra, string signText, byte[] signData, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;
@@ -1149,7 +1149,7 @@ public sealed partial class NativeInterop
   /// Adds validation data from extra to a signer given as text or bytes, and returns the updated
   /// signer.
   /// </summary>
-  private static int RunWithBytesAndOutputs(string text, byte[] data, byte[] extra, ref string outText, ref byte[] outData)
+  private static int AppendValidationDataToSigner(string text, byte[] data, byte[] extra, ref string outText, ref byte[] outData)
   {
     NativeBuffer textBuf = null;
     NativeBuffer dataBuf = null;

@@ -8,7 +8,7 @@ public sealed partial class NativeInterop
 	/// input is used, with text preferred. The output form follows whichever ref argument is
 	/// non-null on entry, with outText checked first.
 	/// </summary>
-	private static int RunCipherText(string text, byte[] data, byte[] extra, int index, ref string outText, ref byte[] outData)
+	private static int AppendValidationDataToSignerEx(string text, byte[] data, byte[] extra, int index, ref string outText, ref byte[] outData)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -101,7 +101,7 @@ public sealed partial class NativeInterop
 	/// Adds an unsigned attribute to a signer. Name and value are always wrapped, so a null name or
 	/// value reaches NativeBuffer's constructors as is.
 	/// </summary>
-	private static int RunCipherTextPair(string text, byte[] data, string name, byte[] value, ref string outText, ref byte[] outData)
+	private static int AppendSignerUnsignedAttribute(string text, byte[] data, string name, byte[] value, ref string outText, ref byte[] outData)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -189,7 +189,7 @@ public sealed partial class NativeInterop
 	/// Builds two revocation attribute blobs from an array of chunks. The pointer and size arrays
 	/// are allocated to match chunks.Length and are freed with that same count.
 	/// </summary>
-	private static int ExportChunks(int mode, byte[][] chunks, out byte[] first, out byte[] second)
+	private static int CreateRevocationInfoAttributes(int mode, byte[][] chunks, out byte[] first, out byte[] second)
 	{
 		NativeBuffer firstBuffer = null;
 		NativeBuffer secondBuffer = null;
@@ -236,9 +236,9 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Same marshaling as ExportChunks, for CA certificate info attributes, with no mode argument.
+	/// Same marshaling as CreateRevocationInfoAttributes, for CA certificate info attributes, with no mode argument.
 	/// </summary>
-	private static int ImportChunks(byte[][] chunks, out byte[] first, out byte[] second)
+	private static int CreateCACertificateInfoAttributes(byte[][] chunks, out byte[] first, out byte[] second)
 	{
 		NativeBuffer firstBuffer = null;
 		NativeBuffer secondBuffer = null;
@@ -286,7 +286,7 @@ public sealed partial class NativeInterop
 	/// Continues a signing context. A zero handle asks the library to create a context, and the new
 	/// handle is written back only in that case. A nonzero handle is passed through unchanged.
 	/// </summary>
-	private static int OpenHandleFromBytes(ref IntPtr handle, string text, byte[] data)
+	private static int SignDataContinueCtx(ref IntPtr handle, string text, byte[] data)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer handleBuffer = null;
@@ -343,7 +343,7 @@ public sealed partial class NativeInterop
 	/// Ends a context-based signing operation and returns the signature in the form picked by the
 	/// non-null ref argument.
 	/// </summary>
-	private static int QueryFlaggedValue(IntPtr handle, bool flag, ref string text, ref byte[] data)
+	private static int SignDataEndCtx(IntPtr handle, bool flag, ref string text, ref byte[] data)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -399,7 +399,7 @@ public sealed partial class NativeInterop
 	/// Starts a verification context from a signature given as text or bytes; handle stays zero
 	/// unless the call succeeds.
 	/// </summary>
-	private static int GetHandleFromText(string text, byte[] data, out IntPtr handle)
+	private static int VerifyDataBeginCtx(string text, byte[] data, out IntPtr handle)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -455,7 +455,7 @@ public sealed partial class NativeInterop
 	/// Feeds more data into an open verification context; text is wrapped without the secret flag,
 	/// so its block is not wiped on release.
 	/// </summary>
-	private static int CloseHandleText(IntPtr handle, string text, byte[] data)
+	private static int VerifyDataContinueCtx(IntPtr handle, string text, byte[] data)
 	{
 		NativeBuffer inputBuffer = null;
 		try
@@ -497,7 +497,7 @@ public sealed partial class NativeInterop
 	/// Ends a verification context and reads a 164-byte result record. On success the NativeResult
 	/// may take over the buffer, and then it must not be freed here.
 	/// </summary>
-	private static int ReadResultInfo(IntPtr handle, out NativeResult result)
+	private static int VerifyDataEndCtx(IntPtr handle, out NativeResult result)
 	{
 		NativeBuffer infoBuffer = null;
 		result = default(NativeResult);
@@ -544,9 +544,9 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Signs a hash with RSA; the input and output selection rules match RunCipherText.
+	/// Signs a hash with RSA; the input and output selection rules match AppendValidationDataToSignerEx.
 	/// </summary>
-	private static int FetchText(string text, byte[] data, ref string outText, ref byte[] outData)
+	private static int SignHashRSA(string text, byte[] data, ref string outText, ref byte[] outData)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -621,7 +621,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// One-shot RSA data signing. Only one input buffer is used, and text wins over data.
 	/// </summary>
-	private static int ProcessWithFlags(string text, byte[] data, bool first, bool second, ref string outText, ref byte[] outData)
+	private static int SignDataRSA(string text, byte[] data, bool first, bool second, ref string outText, ref byte[] outData)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outTextBuffer = null;
@@ -691,7 +691,7 @@ public sealed partial class NativeInterop
 	/// Feeds one more piece of input into the global RSA signing stream. Pieces must come in order
 	/// between the start and end calls.
 	/// </summary>
-	private static int ValidateTextInput(string text, byte[] data)
+	private static int SignDataRSAContinue(string text, byte[] data)
 	{
 		NativeBuffer inputBuffer = null;
 		try
@@ -730,10 +730,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Ends the non-context RSA signing stream started through ValidateTextInput. The flag is
+	/// Ends the non-context RSA signing stream started through SignDataRSAContinue. The flag is
 	/// passed to the native call as 1 or 0.
 	/// </summary>
-	private static int ReadFlaggedPayload(bool flag, ref string text, ref byte[] data)
+	private static int SignDataRSAEnd(bool flag, ref string text, ref byte[] data)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -786,10 +786,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Works the same way as OpenHandleFromBytes but for the RSA signing context: a zero handle is
+	/// Works the same way as SignDataContinueCtx but for the RSA signing context: a zero handle is
 	/// created and returned, and a nonzero one is reused.
 	/// </summary>
-	private static int AcquireHandle(ref IntPtr handle, string text, byte[] data)
+	private static int SignDataRSAContinueCtx(ref IntPtr handle, string text, byte[] data)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer handleBuffer = null;
@@ -838,7 +838,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int QueryFlaggedPayload(IntPtr handle, bool flag, ref string text, ref byte[] data)
+	private static int SignDataRSAEndCtx(IntPtr handle, bool flag, ref string text, ref byte[] data)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -894,7 +894,7 @@ public sealed partial class NativeInterop
 	/// Signs a file into an output file; both names are required, and only the error code comes
 	/// back.
 	/// </summary>
-	private static int CompareNames(string fileName, string outFileName, bool flag)
+	private static int SignFileRSA(string fileName, string outFileName, bool flag)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer outFileNameBuffer = null;
@@ -934,7 +934,7 @@ public sealed partial class NativeInterop
 	/// Reports whether a signature is in the old format. The flag slot is zeroed first so a call
 	/// that writes nothing reads back as false.
 	/// </summary>
-	private static int TestBytesEnabled(string text, byte[] data, out bool value)
+	private static int IsOldFormatSign(string text, byte[] data, out bool value)
 	{
 		NativeBuffer textBuffer = null;
 		NativeBuffer dataBuffer = null;
@@ -988,9 +988,9 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// File version of TestBytesEnabled; value is false unless the call succeeds.
+	/// File version of IsOldFormatSign; value is false unless the call succeeds.
 	/// </summary>
-	private static int TestNameEnabled(string fileName, out bool value)
+	private static int IsOldFormatSignFile(string fileName, out bool value)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer flagBuffer = null;
@@ -1033,7 +1033,7 @@ public sealed partial class NativeInterop
 	/// Gets a signature value from data under a context and mode; the output is read only when the
 	/// native call returns 0, so output stays null on any failure.
 	/// </summary>
-	private static int TransformBlock(IntPtr context, int mode, byte[] data, out byte[] output)
+	private static int CtxGetSignValue(IntPtr context, int mode, byte[] data, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1077,7 +1077,7 @@ public sealed partial class NativeInterop
 	/// Signs an existing hash handle under the context; the output buffer is tied to the context,
 	/// so the native side allocates it against that context.
 	/// </summary>
-	private static int TransformHandle(IntPtr context, int mode, IntPtr hash, bool flag, out byte[] output)
+	private static int CtxSignHash(IntPtr context, int mode, IntPtr hash, bool flag, out byte[] output)
 	{
 		NativeBuffer outputBuffer = null;
 		output = null;
@@ -1111,10 +1111,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Signs a precomputed hash value. When text is given it is decoded by ReadData and replaces
+	/// Signs a precomputed hash value. When text is given it is decoded by Base64Decode and replaces
 	/// any data argument, so text takes priority over data.
 	/// </summary>
-	private static int TransformNamedData(IntPtr context, int mode, string text, byte[] data, bool flag, out byte[] output)
+	private static int CtxSignHashValue(IntPtr context, int mode, string text, byte[] data, bool flag, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1124,9 +1124,9 @@ public sealed partial class NativeInterop
 			int err;
 			if (text != null)
 			{
-				// A decoding failure returns ReadData's own code before any native buffer is
+				// A decoding failure returns Base64Decode's own code before any native buffer is
 				// created, so the finally block only has nulls to skip.
-				err = ReadData(text, out data);
+				err = Base64Decode(text, out data);
 				if (err != 0)
 				{
 					return err;
@@ -1165,7 +1165,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int TransformNamedBlock(IntPtr context, int mode, string text, byte[] data, bool first, bool second, out byte[] output)
+	private static int CtxSignData(IntPtr context, int mode, string text, byte[] data, bool first, bool second, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1215,7 +1215,7 @@ public sealed partial class NativeInterop
 	/// Context form of file signing; the two bools become 1 or 0 in the same order as in the native
 	/// signature.
 	/// </summary>
-	private static int ValidateNamedFlags(IntPtr context, int mode, string fileName, bool first, bool second, string outFileName)
+	private static int CtxSignFile(IntPtr context, int mode, string fileName, bool first, bool second, string outFileName)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer outFileNameBuffer = null;
@@ -1252,10 +1252,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Raw-signs a hash; text is decoded into bytes first, and a decoding error returns ReadData's
+	/// Raw-signs a hash; text is decoded into bytes first, and a decoding error returns Base64Decode's
 	/// code.
 	/// </summary>
-	private static int ProcessNamedBuffer(IntPtr context, string text, byte[] data, out byte[] output)
+	private static int CtxRawSignHash(IntPtr context, string text, byte[] data, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1265,7 +1265,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (text != null)
 			{
-				err = ReadData(text, out data);
+				err = Base64Decode(text, out data);
 				if (err != 0)
 				{
 					return err;
@@ -1305,7 +1305,7 @@ public sealed partial class NativeInterop
 	/// <summary>
 	/// Raw-signs data given as text or bytes. Text is encoded directly rather than decoded.
 	/// </summary>
-	private static int ConvertNamedBuffer(IntPtr context, string text, byte[] data, out byte[] output)
+	private static int CtxRawSignData(IntPtr context, string text, byte[] data, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1352,10 +1352,10 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Asks whether the data is already signed under the context. Text is decoded with ReadData
+	/// Asks whether the data is already signed under the context. Text is decoded with Base64Decode
 	/// first and takes priority over data.
 	/// </summary>
-	private static int ResolveNamedFlag(IntPtr context, int mode, string text, byte[] data, out bool value)
+	private static int CtxIsAlreadySigned(IntPtr context, int mode, string text, byte[] data, out bool value)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer flagBuffer = null;
@@ -1365,7 +1365,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (text != null)
 			{
-				err = ReadData(text, out data);
+				err = Base64Decode(text, out data);
 				if (err != 0)
 				{
 					return err;
@@ -1404,7 +1404,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int ReadNamedFlag(IntPtr context, int mode, string fileName, out bool value)
+	private static int CtxIsFileAlreadySigned(IntPtr context, int mode, string fileName, out bool value)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer flagBuffer = null;
@@ -1442,7 +1442,7 @@ public sealed partial class NativeInterop
 		return 0;
 	}
 
-	private static int TransformHandleData(IntPtr context, int mode, IntPtr hash, string text, byte[] data, bool flag, out byte[] output)
+	private static int CtxAppendSignHash(IntPtr context, int mode, IntPtr hash, string text, byte[] data, bool flag, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1452,7 +1452,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (text != null)
 			{
-				err = ReadData(text, out data);
+				err = Base64Decode(text, out data);
 				if (err != 0)
 				{
 					return err;
@@ -1493,7 +1493,7 @@ public sealed partial class NativeInterop
 	/// Appends a signature built from a hash and a signature value. Either may come as text, which
 	/// is decoded first, and the first decoding failure returns at once.
 	/// </summary>
-	private static int TransformNamedPair(IntPtr context, int mode, string hashText, byte[] hash, string signText, byte[] sign, bool flag, out byte[] output)
+	private static int CtxAppendSignHashValue(IntPtr context, int mode, string hashText, byte[] hash, string signText, byte[] sign, bool flag, out byte[] output)
 	{
 		NativeBuffer hashBuffer = null;
 		NativeBuffer signBuffer = null;
@@ -1504,7 +1504,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (hashText != null)
 			{
-				err = ReadData(hashText, out hash);
+				err = Base64Decode(hashText, out hash);
 				if (err != 0)
 				{
 					return err;
@@ -1512,7 +1512,7 @@ public sealed partial class NativeInterop
 			}
 			if (signText != null)
 			{
-				err = ReadData(signText, out sign);
+				err = Base64Decode(signText, out sign);
 				if (err != 0)
 				{
 					return err;
@@ -1558,7 +1558,7 @@ public sealed partial class NativeInterop
 	/// Appends to an existing signature, given as text or bytes. The signed data is raw text or
 	/// bytes, not decoded, while the signature text is decoded.
 	/// </summary>
-	private static int TransformNamedPairSecondary(IntPtr context, int mode, string text, byte[] data, string signText, byte[] sign, bool flag, out byte[] output)
+	private static int CtxAppendSign(IntPtr context, int mode, string text, byte[] data, string signText, byte[] sign, bool flag, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer signBuffer = null;
@@ -1569,7 +1569,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (signText != null)
 			{
-				err = ReadData(signText, out sign);
+				err = Base64Decode(signText, out sign);
 				if (err != 0)
 				{
 					return err;
@@ -1623,7 +1623,7 @@ public sealed partial class NativeInterop
 	/// A null fileName leaves an empty buffer, so the native call gets a null-equivalent data path.
 	/// The signature and output names are always required.
 	/// </summary>
-	private static int ValidateNamedTransform(IntPtr context, int mode, string fileName, string signFileName, bool flag, string outFileName)
+	private static int CtxAppendSignFile(IntPtr context, int mode, string fileName, string signFileName, bool flag, string outFileName)
 	{
 		NativeBuffer fileNameBuffer = null;
 		NativeBuffer signFileNameBuffer = null;
@@ -1673,7 +1673,7 @@ public sealed partial class NativeInterop
 	/// Creates a signature with no signer for the data and certificate. The certificate is always
 	/// wrapped, even when it is null.
 	/// </summary>
-	private static int ProcessPayloadPair(IntPtr context, int mode, string text, byte[] data, byte[] certificate, out byte[] output)
+	private static int CtxCreateEmptySign(IntPtr context, int mode, string text, byte[] data, byte[] certificate, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer certificateBuffer = null;
@@ -1726,9 +1726,9 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Creates a signer from a hash value, with text decoded first as in TransformNamedData.
+	/// Creates a signer from a hash value, with text decoded first as in CtxSignHashValue.
 	/// </summary>
-	private static int ResolveNamedBlock(IntPtr context, int mode, string text, byte[] data, out byte[] output)
+	private static int CtxCreateSigner(IntPtr context, int mode, string text, byte[] data, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1738,7 +1738,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (text != null)
 			{
-				err = ReadData(text, out data);
+				err = Base64Decode(text, out data);
 				if (err != 0)
 				{
 					return err;
@@ -1776,9 +1776,9 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Like ResolveNamedBlock, plus a flag and an integer option passed through unchanged.
+	/// Like CtxCreateSigner, plus a flag and an integer option passed through unchanged.
 	/// </summary>
-	private static int TransformNamedDataWithCount(IntPtr context, int mode, string text, byte[] data, bool flag, int option, out byte[] output)
+	private static int CtxCreateSignerEx(IntPtr context, int mode, string text, byte[] data, bool flag, int option, out byte[] output)
 	{
 		NativeBuffer inputBuffer = null;
 		NativeBuffer outputBuffer = null;
@@ -1788,7 +1788,7 @@ public sealed partial class NativeInterop
 			int err;
 			if (text != null)
 			{
-				err = ReadData(text, out data);
+				err = Base64Decode(text, out data);
 				if (err != 0)
 				{
 					return err;

@@ -8,20 +8,20 @@ public sealed partial class NativeInterop {
     /// the code carried by a NativeException, or 0xFFFF for any other exception. Outputs are always
     /// reset first, so a caller sees null or default on any failure.
     /// </summary>
-    private static int ProcessTwoPayloadsToOutput(IntPtr context, int mode, string signerText, byte[] signer, byte[] certificate, string signText, byte[] sign, out byte[] output) {
+    private static int CtxAppendSigner(IntPtr context, int mode, string signerText, byte[] signer, byte[] certificate, string signText, byte[] sign, out byte[] output) {
         NativeBuffer signerBuffer = null, signBuffer = null, certificateBuffer = null;
         NativeBuffer outputBuffer = null;
         output = null;
         try {
-            // When a text argument is given, ReadData replaces the byte array passed in, so the
+            // When a text argument is given, Base64Decode replaces the byte array passed in, so the
             // text always wins over the bytes. It is read before any native buffer exists, so an
             // early return has nothing to release.
             if (signerText != null) {
-                int signerTextResult = ReadData(signerText, out signer);
+                int signerTextResult = Base64Decode(signerText, out signer);
                 if (signerTextResult != 0) return signerTextResult;
             }
             if (signText != null) {
-                int signTextResult = ReadData(signText, out sign);
+                int signTextResult = Base64Decode(signText, out sign);
                 if (signTextResult != 0) return signTextResult;
             }
             // The buffers are created in the order the finally block is prepared for. Any
@@ -53,7 +53,7 @@ public sealed partial class NativeInterop {
     /// optional data file name are marshalled as strings with the true flag, and nothing is returned
     /// except the code.
     /// </summary>
-    private static int ProcessPayloadWithName(IntPtr context, int mode, string dataFileName, byte[] certificate, string signedFileName) {
+    private static int CtxCreateEmptySignFile(IntPtr context, int mode, string dataFileName, byte[] certificate, string signedFileName) {
         NativeBuffer dataFileNameBuffer = null, certificateBuffer = null, signedFileNameBuffer = null;
         try {
             dataFileNameBuffer = new NativeBuffer();
@@ -76,12 +76,12 @@ public sealed partial class NativeInterop {
     /// Appends a signer to file-based data through EUCtxAppendSignerFile. certificate is optional,
     /// and both names are always marshalled, even when null.
     /// </summary>
-    private static int ProcessPayloadsWithNames(IntPtr context, int mode, string signerText, byte[] signer, byte[] certificate, string dataFileName, string signedFileName) {
+    private static int CtxAppendSignerFile(IntPtr context, int mode, string signerText, byte[] signer, byte[] certificate, string dataFileName, string signedFileName) {
         NativeBuffer signerBuffer = null, certificateBuffer = null;
         NativeBuffer dataFileNameBuffer = null, signedFileNameBuffer = null;
         try {
             if (signerText != null) {
-                int signerTextResult = ReadData(signerText, out signer);
+                int signerTextResult = Base64Decode(signerText, out signer);
                 if (signerTextResult != 0) return signerTextResult;
             }
             signerBuffer = new NativeBuffer(signer);
@@ -104,13 +104,13 @@ public sealed partial class NativeInterop {
     /// Frees a couple-sign handle and swallows any exception, so it can be called from cleanup
     /// paths without masking an earlier error code.
     /// </summary>
-    private static void ReleaseHandleSafely(IntPtr handle) { try { EUCtxFreeCoupleSign(handle); } catch (Exception) { } }
+    private static void CtxFreeCoupleSign(IntPtr handle) { try { EUCtxFreeCoupleSign(handle); } catch (Exception) { } }
 
     /// <summary>
     /// First client step of a couple signature. It returns the step data and a native handle; the
     /// handle is set only when the call returns 0 and otherwise stays IntPtr.Zero.
     /// </summary>
-    private static int GetHandleAndSize(IntPtr context, int mode, out byte[] data, out IntPtr handle) {
+    private static int CtxClientCreateCoupleSignStep1(IntPtr context, int mode, out byte[] data, out IntPtr handle) {
         NativeBuffer dataBuffer = null, handleBuffer = null;
         data = null; handle = IntPtr.Zero;
         try {
@@ -123,7 +123,7 @@ public sealed partial class NativeInterop {
             data = dataBuffer.ReadBytes();
             // The handle is copied out before handleBuffer is disposed. Disposing the buffer frees
             // only the slot, not the handle it held, which can be released through
-            // ReleaseHandleSafely.
+            // CtxFreeCoupleSign.
             handle = handleBuffer.ReadIntPtr();
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (dataBuffer != null) dataBuffer.Dispose();
@@ -136,7 +136,7 @@ public sealed partial class NativeInterop {
     /// First server step of a couple signature. It takes two inputs and returns the step output
     /// together with a handle, following the same handle rules as the client step.
     /// </summary>
-    private static int ProcessPayloadsAndGetHandle(IntPtr context, int mode, byte[] firstData, byte[] secondData, out byte[] output, out IntPtr handle) {
+    private static int CtxServerCreateCoupleSignStep1(IntPtr context, int mode, byte[] firstData, byte[] secondData, out byte[] output, out IntPtr handle) {
         NativeBuffer firstBuffer = null, secondBuffer = null, outputBuffer = null, handleBuffer = null;
         output = null; handle = IntPtr.Zero;
         try {
@@ -162,7 +162,7 @@ public sealed partial class NativeInterop {
     /// Second client step of a couple signature. The input is the data from the other side's step,
     /// and the output buffer is context-bound.
     /// </summary>
-    private static int ProcessBufferToOutput(IntPtr context, byte[] data, out byte[] output) {
+    private static int CtxClientCreateCoupleSignStep2(IntPtr context, byte[] data, out byte[] output) {
         NativeBuffer dataBuffer = null, outputBuffer = null;
         output = null;
         try {
@@ -182,7 +182,7 @@ public sealed partial class NativeInterop {
     /// Second server step of a couple signature. It has the same shape as the client step but calls
     /// the server entry point.
     /// </summary>
-    private static int ProcessBufferIntoOutput(IntPtr context, byte[] data, out byte[] output) {
+    private static int CtxServerCreateCoupleSignStep2(IntPtr context, byte[] data, out byte[] output) {
         NativeBuffer dataBuffer = null, outputBuffer = null;
         output = null;
         try {
@@ -202,12 +202,12 @@ public sealed partial class NativeInterop {
     /// Counts the signatures in in-memory signed data. count stays 0 on any failure, so callers
     /// must check the returned code rather than treat 0 as an empty container.
     /// </summary>
-    private static int ProcessNamedBufferToInt(IntPtr context, string text, byte[] data, out int count) {
+    private static int CtxGetSignsCount(IntPtr context, string text, byte[] data, out int count) {
         NativeBuffer dataBuffer = null, countBuffer = null;
         count = 0;
         try {
             if (text != null) {
-                int textResult = ReadData(text, out data);
+                int textResult = Base64Decode(text, out data);
                 if (textResult != 0) return textResult;
             }
             dataBuffer = new NativeBuffer(data);
@@ -227,7 +227,7 @@ public sealed partial class NativeInterop {
     /// Counts the signatures in a signed file identified by name. A failure leaves count at 0, the
     /// same as for the in-memory variant.
     /// </summary>
-    private static int ProcessNameToInt(IntPtr context, string fileName, out int count) {
+    private static int CtxGetFileSignsCount(IntPtr context, string fileName, out int count) {
         NativeBuffer nameBuffer = null, countBuffer = null;
         count = 0;
         try {
@@ -247,12 +247,12 @@ public sealed partial class NativeInterop {
     /// Reads the signer details and certificate for the signature at index. The details arrive as a
     /// native pointer to a block that the library allocated.
     /// </summary>
-    private static int ProcessPayloadWithInfo(IntPtr context, int index, string text, byte[] data, out DetailedRecord info, out byte[] certificate) {
+    private static int CtxGetSignerInfo(IntPtr context, int index, string text, byte[] data, out DetailedRecord info, out byte[] certificate) {
         NativeBuffer dataBuffer = null, infoBuffer = null, certificateBuffer = null;
         info = default(DetailedRecord); certificate = null;
         try {
             if (text != null) {
-                int textResult = ReadData(text, out data);
+                int textResult = Base64Decode(text, out data);
                 if (textResult != 0) return textResult;
             }
             dataBuffer = new NativeBuffer(data);
@@ -283,7 +283,7 @@ public sealed partial class NativeInterop {
     /// The file-name counterpart of the signer-info call, with the same pointer-slot and release
     /// handling.
     /// </summary>
-    private static int ProcessNamedPayloadWithInfo(IntPtr context, int index, string fileName, out DetailedRecord info, out byte[] certificate) {
+    private static int CtxGetFileSignerInfo(IntPtr context, int index, string fileName, out DetailedRecord info, out byte[] certificate) {
         NativeBuffer certificateBuffer = null, nameBuffer = null, infoBuffer = null; info = default(DetailedRecord); certificate = null;
         try {
             nameBuffer = new NativeBuffer(fileName);
@@ -306,12 +306,12 @@ public sealed partial class NativeInterop {
     /// Reports whether the signed data carries its content inside it. available is false both on
     /// failure and on a genuine "no", so the returned code tells the two apart.
     /// </summary>
-    private static int ProcessNamedBufferToFlag(IntPtr context, string text, byte[] data, out bool available) {
+    private static int CtxIsDataInSignedDataAvailable(IntPtr context, string text, byte[] data, out bool available) {
         NativeBuffer flagBuffer = null, dataBuffer = null;
         available = false;
         try {
             if (text != null) {
-                int textResult = ReadData(text, out data);
+                int textResult = Base64Decode(text, out data);
                 if (textResult != 0) return textResult;
             }
             flagBuffer = new NativeBuffer(NativeBuffer.DwordSize);
@@ -330,7 +330,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// The file-name variant of the content-presence check.
     /// </summary>
-    private static int ProcessNameToFlag(IntPtr context, string fileName, out bool available) {
+    private static int CtxIsDataInSignedFileAvailable(IntPtr context, string fileName, out bool available) {
         NativeBuffer nameBuffer = null, flagBuffer = null;
         available = false;
         try {
@@ -349,12 +349,12 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Extracts the signed content from in-memory signed data into a context-bound output buffer.
     /// </summary>
-    private static int ProcessNamedBufferToOutput(IntPtr context, string text, byte[] data, out byte[] output) {
+    private static int CtxGetDataFromSignedData(IntPtr context, string text, byte[] data, out byte[] output) {
         NativeBuffer dataBuffer = null, outputBuffer = null;
         output = null;
         try {
             if (text != null) {
-                int textResult = ReadData(text, out data);
+                int textResult = Base64Decode(text, out data);
                 if (textResult != 0) return textResult;
             }
             dataBuffer = new NativeBuffer(data);
@@ -373,7 +373,7 @@ public sealed partial class NativeInterop {
     /// Extracts the content of a signed file into another file. Both names are passed through, and
     /// only the code comes back.
     /// </summary>
-    private static int ProcessTwoNames(IntPtr context, string signedFileName, string outputFileName) {
+    private static int CtxGetDataFromSignedFile(IntPtr context, string signedFileName, string outputFileName) {
         NativeBuffer signedNameBuffer = null, outputNameBuffer = null;
         try {
             signedNameBuffer = new NativeBuffer(signedFileName);
@@ -391,12 +391,12 @@ public sealed partial class NativeInterop {
     /// Verifies the signature at index over a hash. On any failure the result reports Succeeded
     /// false and a zero Handle.
     /// </summary>
-    private static int ProcessPayloadToContext(IntPtr context, int index, string text, byte[] data, out NativeResult info) {
+    private static int CtxVerifyHash(IntPtr context, int index, string text, byte[] data, out NativeResult info) {
         NativeBuffer dataBuffer = null, infoBuffer = null;
         info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
             if (text != null) {
-                int textResult = ReadData(text, out data);
+                int textResult = Base64Decode(text, out data);
                 if (textResult != 0) return textResult;
             }
             dataBuffer = new NativeBuffer(data);
@@ -408,11 +408,11 @@ public sealed partial class NativeInterop {
             info = new NativeResult(infoBuffer);
             // When NativeResult keeps the block, it takes ownership and the local is cleared so
             // the finally block does not release it a second time. Otherwise the finally block
-            // still releases it through ReleaseBuffer2 with the same context.
+            // still releases it through FreeSignInfo with the same context.
             if (info.Buffer != null) infoBuffer = null;
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (dataBuffer != null) dataBuffer.Dispose();
-            if (infoBuffer != null) ReleaseBuffer2(infoBuffer, context);
+            if (infoBuffer != null) FreeSignInfo(infoBuffer, context);
         }
         return 0;
     }
@@ -421,15 +421,15 @@ public sealed partial class NativeInterop {
     /// Verifies detached signature bytes against a hash value. Either input can be supplied as
     /// text, and each text is read before anything is allocated.
     /// </summary>
-    private static int ProcessNamedPayloadToContext(IntPtr context, string hashText, byte[] hash, int index, string signText, byte[] signature, out NativeResult info) {
+    private static int CtxVerifyHashValue(IntPtr context, string hashText, byte[] hash, int index, string signText, byte[] signature, out NativeResult info) {
         NativeBuffer hashBuffer = null, signatureBuffer = null, infoBuffer = null; info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
             if (hashText != null) {
-                int hashTextResult = ReadData(hashText, out hash);
+                int hashTextResult = Base64Decode(hashText, out hash);
                 if (hashTextResult != 0) return hashTextResult;
             }
             if (signText != null) {
-                int signTextResult = ReadData(signText, out signature);
+                int signTextResult = Base64Decode(signText, out signature);
                 if (signTextResult != 0) return signTextResult;
             }
             hashBuffer = new NativeBuffer(hash);
@@ -442,7 +442,7 @@ public sealed partial class NativeInterop {
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (hashBuffer != null) hashBuffer.Dispose();
             if (signatureBuffer != null) signatureBuffer.Dispose();
-            if (infoBuffer != null) ReleaseBuffer2(infoBuffer, context);
+            if (infoBuffer != null) FreeSignInfo(infoBuffer, context);
         }
         return 0;
     }
@@ -451,11 +451,11 @@ public sealed partial class NativeInterop {
     /// Verifies detached signature bytes against data. dataText takes precedence over data; if both
     /// are null, the empty buffer is passed to the library.
     /// </summary>
-    private static int ProcessNamedPayloadIntoContext(IntPtr context, string dataText, byte[] data, int index, string signText, byte[] signature, out NativeResult info) {
+    private static int CtxVerifyData(IntPtr context, string dataText, byte[] data, int index, string signText, byte[] signature, out NativeResult info) {
         NativeBuffer dataBuffer = null, signatureBuffer = null, infoBuffer = null; info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
             if (signText != null) {
-                int signTextResult = ReadData(signText, out signature);
+                int signTextResult = Base64Decode(signText, out signature);
                 if (signTextResult != 0) return signTextResult;
             }
             dataBuffer = new NativeBuffer();
@@ -472,7 +472,7 @@ public sealed partial class NativeInterop {
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (dataBuffer != null) dataBuffer.Dispose();
             if (signatureBuffer != null) signatureBuffer.Dispose();
-            if (infoBuffer != null) ReleaseBuffer2(infoBuffer, context);
+            if (infoBuffer != null) FreeSignInfo(infoBuffer, context);
         }
         return 0;
     }
@@ -481,12 +481,12 @@ public sealed partial class NativeInterop {
     /// Verifies signed data at index, returning both the embedded content and the verification
     /// result.
     /// </summary>
-    private static int ProcessPayloadToOutputAndContext(IntPtr context, int index, string text, byte[] data, out byte[] output, out NativeResult info) {
+    private static int CtxVerifyDataInternal(IntPtr context, int index, string text, byte[] data, out byte[] output, out NativeResult info) {
         NativeBuffer dataBuffer = null, outputBuffer = null, infoBuffer = null;
         output = null; info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
             if (text != null) {
-                int textResult = ReadData(text, out data);
+                int textResult = Base64Decode(text, out data);
                 if (textResult != 0) return textResult;
             }
             dataBuffer = new NativeBuffer(data);
@@ -502,7 +502,7 @@ public sealed partial class NativeInterop {
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (dataBuffer != null) dataBuffer.Dispose();
             if (outputBuffer != null) outputBuffer.Dispose();
-            if (infoBuffer != null) ReleaseBuffer2(infoBuffer, context);
+            if (infoBuffer != null) FreeSignInfo(infoBuffer, context);
         }
         return 0;
     }
@@ -510,7 +510,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Verifies a signed file at index and writes its content to the output file name.
     /// </summary>
-    private static int ProcessNamesToContext(IntPtr context, int index, string signedFileName, string outputFileName, out NativeResult info) {
+    private static int CtxVerifyFile(IntPtr context, int index, string signedFileName, string outputFileName, out NativeResult info) {
         NativeBuffer infoBuffer = null, signedNameBuffer = null, outputNameBuffer = null;
         info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
@@ -524,7 +524,7 @@ public sealed partial class NativeInterop {
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (signedNameBuffer != null) signedNameBuffer.Dispose();
             if (outputNameBuffer != null) outputNameBuffer.Dispose();
-            if (infoBuffer != null) ReleaseBuffer2(infoBuffer, context);
+            if (infoBuffer != null) FreeSignInfo(infoBuffer, context);
         }
         return 0;
     }
@@ -533,7 +533,7 @@ public sealed partial class NativeInterop {
     /// Reads the container type as a 32-bit value and casts it to AlgorithmId2. A cast to an enum
     /// never checks the range, so a value the enum does not declare passes through unchanged.
     /// </summary>
-    private static int DecodeAlgorithmId(byte[] data, out AlgorithmId2 algorithm) {
+    private static int ASiCGetASiCType(byte[] data, out AlgorithmId2 algorithm) {
         NativeBuffer dataBuffer = null, valueBuffer = null;
         algorithm = default(AlgorithmId2);
         try {
@@ -553,7 +553,7 @@ public sealed partial class NativeInterop {
     /// Reads the signature type and casts it to Channel, with the same unchecked enum cast as
     /// above.
     /// </summary>
-    private static int DecodeProviderType(byte[] data, out Channel channel) {
+    private static int ASiCGetSignType(byte[] data, out Channel channel) {
         NativeBuffer dataBuffer = null, valueBuffer = null;
         channel = default(Channel);
         try {
@@ -572,7 +572,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Counts the signatures in a container without a context.
     /// </summary>
-    private static int ReadIntFromBuffer(byte[] data, out int count) {
+    private static int ASiCGetSignsCount(byte[] data, out int count) {
         NativeBuffer dataBuffer = null, countBuffer = null;
         count = 0;
         try {
@@ -592,7 +592,7 @@ public sealed partial class NativeInterop {
     /// Context-free signer info for a container. The certificate buffer is created without a
     /// context, to match.
     /// </summary>
-    private static int ProcessPayloadToInfoAndOutput(int index, byte[] data, out DetailedRecord info, out byte[] certificate) {
+    private static int ASiCGetSignerInfo(int index, byte[] data, out DetailedRecord info, out byte[] certificate) {
         NativeBuffer certificateBuffer = null, dataBuffer = null, infoBuffer = null;
         info = default(DetailedRecord); certificate = null;
         try {
@@ -617,7 +617,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Reads the signing-time details for the signature at index into a Descriptor.
     /// </summary>
-    private static int ProcessPayloadToHolder(int index, byte[] data, out Descriptor timeInfo) {
+    private static int ASiCGetSignTimeInfo(int index, byte[] data, out Descriptor timeInfo) {
         NativeBuffer dataBuffer = null, infoBuffer = null;
         timeInfo = default(Descriptor);
         try {
@@ -630,8 +630,8 @@ public sealed partial class NativeInterop {
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (dataBuffer != null) dataBuffer.Dispose();
             // Unlike the signer-info variants, this time-info block is released through
-            // ReleaseNativeBuffer, not ReleaseBuffer.
-            ReleaseNativeBuffer(infoBuffer);
+            // FreeTimeInfo, not ReleaseBuffer.
+            FreeTimeInfo(infoBuffer);
         }
         return 0;
     }
@@ -640,7 +640,7 @@ public sealed partial class NativeInterop {
     /// Lists the names referenced by the signature at index. The names are returned as a string
     /// array read from a native buffer created with the false flag.
     /// </summary>
-    private static int ListNamesFromPayload(int index, byte[] data, out string[] names) {
+    private static int ASiCGetSignReferences(int index, byte[] data, out string[] names) {
         NativeBuffer dataBuffer = null, namesBuffer = null;
         names = null;
         try {
@@ -660,7 +660,7 @@ public sealed partial class NativeInterop {
     /// Extracts the content stored under name in a container into an output buffer that has no
     /// context.
     /// </summary>
-    private static int ProcessBufferAndNameToOutput(byte[] data, string name, out byte[] output) {
+    private static int ASiCGetReference(byte[] data, string name, out byte[] output) {
         NativeBuffer outputBuffer = null, dataBuffer = null, nameBuffer = null;
         output = null;
         try {
@@ -683,7 +683,7 @@ public sealed partial class NativeInterop {
     /// correspond by position. The container type and signature type are passed as their integer
     /// values.
     /// </summary>
-    private static int ProcessAlgorithmsAndPayloads(AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
+    private static int ASiCSignData(AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
         NativeBuffer outputBuffer = null, namesBuffer = null;
         IntPtr payloadsPointer = IntPtr.Zero, sizesPointer = IntPtr.Zero;
         output = null;
@@ -706,7 +706,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Appends a signature covering the listed names to an existing container, without a context.
     /// </summary>
-    private static int ProcessNameListToOutput(int level, string[] names, byte[] data, out byte[] output) {
+    private static int ASiCAppendSign(int level, string[] names, byte[] data, out byte[] output) {
         NativeBuffer outputBuffer = null, dataBuffer = null, namesBuffer = null; output = null;
         try {
             dataBuffer = new NativeBuffer(data);
@@ -727,7 +727,7 @@ public sealed partial class NativeInterop {
     /// Verifies the signature at index in a container without a context. The info block is
     /// allocated before the data buffer, but the cleanup does not depend on that order.
     /// </summary>
-    private static int ProcessPayloadToContextById(int index, byte[] data, out NativeResult info) {
+    private static int ASiCVerifyData(int index, byte[] data, out NativeResult info) {
         NativeBuffer dataBuffer = null, infoBuffer = null;
         info = default(NativeResult); info.Succeeded = false; info.Handle = IntPtr.Zero;
         try {
@@ -740,7 +740,7 @@ public sealed partial class NativeInterop {
         } catch (NativeException e) { return e.GetErrorCode(); } catch (Exception) { return 0xFFFF; } finally {
             if (dataBuffer != null) dataBuffer.Dispose();
             // With no context available, an info block that NativeResult did not keep is released
-            // through ReleaseBufferDefault rather than ReleaseBuffer2.
+            // through ReleaseBufferDefault rather than FreeSignInfo.
             if (infoBuffer != null) ReleaseBufferDefault(infoBuffer);
         }
         return 0;
@@ -750,7 +750,7 @@ public sealed partial class NativeInterop {
     /// The context-bound form of container signing. The output is released through the context, and
     /// the arrays are freed in the finally block just as in the context-free form.
     /// </summary>
-    private static int ProcessAlgorithmsWithPayloads(IntPtr context, int keyAlgorithm, AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
+    private static int CtxASiCSignData(IntPtr context, int keyAlgorithm, AlgorithmId2 containerType, Channel signType, int level, string[] names, byte[][] payloads, out byte[] output) {
         NativeBuffer outputBuffer = null, namesBuffer = null;
         IntPtr payloadsPointer = IntPtr.Zero, sizesPointer = IntPtr.Zero;
         output = null;
@@ -771,7 +771,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// The context-bound form of appending a signature to a container.
     /// </summary>
-    private static int ProcessIdWithNamesToOutput(IntPtr context, int keyAlgorithm, int level, string[] names, byte[] data, out byte[] output) {
+    private static int CtxASiCAppendSign(IntPtr context, int keyAlgorithm, int level, string[] names, byte[] data, out byte[] output) {
         NativeBuffer outputBuffer = null, namesBuffer = null, dataBuffer = null; output = null;
         try {
             namesBuffer = new NativeBuffer(names);
@@ -792,7 +792,7 @@ public sealed partial class NativeInterop {
     /// Context-bound signer info for a container. It follows the same pointer-slot and
     /// ReleaseBuffer rules as the other signer-info methods.
     /// </summary>
-    private static int ProcessPayloadToInfoAndBytes(IntPtr context, int index, byte[] data, out DetailedRecord info, out byte[] certificate) {
+    private static int CtxASiCGetSignerInfo(IntPtr context, int index, byte[] data, out DetailedRecord info, out byte[] certificate) {
         NativeBuffer certificateBuffer = null, dataBuffer = null, infoBuffer = null;
         info = default(DetailedRecord); certificate = null;
         try {
@@ -815,7 +815,7 @@ public sealed partial class NativeInterop {
     /// <summary>
     /// Reads the signature level at index as a 32-bit value. level stays 0 on failure.
     /// </summary>
-    private static int ReadIntFromPayloadById(int index, byte[] data, out int level) {
+    private static int ASiCGetSignLevel(int index, byte[] data, out int level) {
         NativeBuffer dataBuffer = null, levelBuffer = null;
         level = 0;
         try {

@@ -34,7 +34,7 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// The language context of the library's error texts, as ThrowIfError and
-    /// GetMessageForCategory pass it on.
+    /// GetErrorLangMessage pass it on.
     /// </summary>
     public enum Context { }
 }

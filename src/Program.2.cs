@@ -9,7 +9,7 @@ public sealed partial class NativeInterop
     /// On any failure the out values keep their defaults (false and an empty record), and a
     /// non-null certificate is left unchanged.
     /// </summary>
-    private static int InvokeWithFlagOutput( string fileName, byte[] senderCertificate, out bool certificateGiven,
+    private static int GetFileSenderInfo( string fileName, byte[] senderCertificate, out bool certificateGiven,
                                              out DetailedRecord record, ref byte[] certificate, IntPtr context )
     {
         NativeBuffer certificateBuffer, senderCertificateBuffer, givenBuffer, recordBuffer;
@@ -103,7 +103,7 @@ public sealed partial class NativeInterop
     /// Counts the recipients of enveloped data and returns 0 or an error code. If text is non-null
     /// it takes precedence over data. On any failure, count stays 0.
     /// </summary>
-    private static int InvokeIntoBuffer( string text, byte[] data, out int count, IntPtr context )
+    private static int GetRecipientsCount( string text, byte[] data, out int count, IntPtr context )
     {
         NativeBuffer textBuffer  = null;
         NativeBuffer dataBuffer  = null;
@@ -123,11 +123,11 @@ public sealed partial class NativeInterop
             if ( context != IntPtr.Zero )
             {
                 // On the context path, text is never passed to the library directly. It is first
-                // turned into bytes by ReadData, and that replaces any data the caller supplied.
+                // turned into bytes by Base64Decode, and that replaces any data the caller supplied.
                 if ( text != null )
                 {
-                    // A ReadData error is returned as is, before the library is called.
-                    result = ReadData( text, out data );
+                    // A Base64Decode error is returned as is, before the library is called.
+                    result = Base64Decode( text, out data );
                     if ( result != 0 )
                         return result;
                 }
@@ -174,7 +174,7 @@ public sealed partial class NativeInterop
     /// Counts the recipients of an enveloped file given by its name. Returns 0 or an error code,
     /// and count stays 0 on failure.
     /// </summary>
-    private static int InvokeWithHandle( string fileName, out int count, IntPtr context )
+    private static int GetFileRecipientsCount( string fileName, out int count, IntPtr context )
     {
         NativeBuffer fileNameBuffer = null, countBuffer = null;
         count = 0;
@@ -223,9 +223,9 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Reads the details of the recipient at index from enveloped data. The type and the three
     /// strings are set only on success; otherwise they stay 0 and null. Text precedence follows the
-    /// same rules as InvokeIntoBuffer.
+    /// same rules as GetRecipientsCount.
     /// </summary>
-    private static int InvokeWithStringOutputs( int index, string text, byte[] data, out int infoType,
+    private static int GetRecipientInfo( int index, string text, byte[] data, out int infoType,
                                                 out string firstValue, out string secondValue, out string thirdValue, IntPtr context )
     {
         NativeBuffer dataBuffer;
@@ -258,9 +258,9 @@ public sealed partial class NativeInterop
             {
                 if ( text != null )
                 {
-                    // As in the count call, ReadData replaces data when text is given and a
+                    // As in the count call, Base64Decode replaces data when text is given and a
                     // context is used.
-                    result = ReadData( text, out data );
+                    result = Base64Decode( text, out data );
                     if ( result != 0 ) return result;
                 }
 
@@ -309,10 +309,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the file-name form of InvokeWithStringOutputs. It has the same index rule, outputs
+    /// This is the file-name form of GetRecipientInfo. It has the same index rule, outputs
     /// and error handling, but no text or data choice.
     /// </summary>
-    private static int InvokeWithStringOutputsByHandle( int index, string fileName, out int infoType, out string firstValue,
+    private static int GetFileRecipientInfo( int index, string fileName, out int infoType, out string firstValue,
                                                         out string secondValue, out string thirdValue, IntPtr context )
     {
         NativeBuffer fileNameBuffer = null;
@@ -383,7 +383,7 @@ public sealed partial class NativeInterop
     /// otherwise as bytes if outputData is non-null. If both refs are null, nothing is returned
     /// beyond the code.
     /// </summary>
-    private static int ExecuteStringPair( string text, byte[] data, string secondText, byte[] secondData,
+    private static int AppendRecipient( string text, byte[] data, string secondText, byte[] secondData,
                                           ref string outputText, ref byte[] outputData )
     {
         NativeBuffer outputDataBuffer, dataBuffer, secondDataBuffer, outputTextBuffer;
@@ -456,7 +456,7 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Calls EUGetRecipient with the input chosen as text or bytes plus the extra bytes. The output
-    /// form and precedence rules are the same as in ExecuteStringPair.
+    /// form and precedence rules are the same as in AppendRecipient.
     /// </summary>
     private static int ExecuteBlob( string text, byte[] data, byte[] extra, ref string outputText,
                                     ref byte[] outputData )
@@ -525,7 +525,7 @@ public sealed partial class NativeInterop
     /// This mirrors ExecuteBlob but calls EURemoveRecipient. The inputs, output selection and error
     /// codes follow the same rules.
     /// </summary>
-    private static int ExecuteBlobRef( string text, byte[] data, byte[] extra, ref string outputText,
+    private static int RemoveRecipient( string text, byte[] data, byte[] extra, ref string outputText,
                                        ref byte[] outputData )
     {
         NativeBuffer outputDataBuffer, dataBuffer, outputTextBuffer;
@@ -590,7 +590,7 @@ public sealed partial class NativeInterop
     /// Envelopes data for one recipient named by firstName and secondName. The input is text if
     /// non-null, otherwise bytes. The output form follows which ref is non-null.
     /// </summary>
-    private static int ExecuteTwoStrings( string firstName, string secondName, bool flag, string text,
+    private static int EnvelopData( string firstName, string secondName, bool flag, string text,
                                           byte[] data, ref string outputText, ref byte[] outputData )
     {
         NativeBuffer inputBuffer, outputDataBuffer, outputTextBuffer;
@@ -654,10 +654,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the same as ExecuteTwoStrings, but it also passes four boolean options to
+    /// This is the same as EnvelopData, but it also passes four boolean options to
     /// EUEnvelopDataWithSettings.
     /// </summary>
-    private static int ExecuteWithFlags( string firstName, string secondName, bool flag, string text,
+    private static int EnvelopDataWithSettings( string firstName, string secondName, bool flag, string text,
                                          byte[] data, bool firstOption, bool secondOption, bool thirdOption, bool fourthOption,
                                          ref string outputText, ref byte[] outputData )
     {
@@ -721,10 +721,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the same as ExecuteTwoStrings, but it calls EUEnvelopDataRSA and passes the options
+    /// This is the same as EnvelopData, but it calls EUEnvelopDataRSA and passes the options
     /// first.
     /// </summary>
-    private static int ExecuteWithKind( CallOptions options, string firstName, string secondName,
+    private static int EnvelopDataRSA( CallOptions options, string firstName, string secondName,
                                         bool flag, string text, byte[] data, ref string outputText,
                                         ref byte[] outputData )
     {
@@ -790,7 +790,7 @@ public sealed partial class NativeInterop
     /// Opens enveloped data given as text or bytes. It returns the plain bytes in output and sender
     /// details in info. On failure, output stays null and info keeps its cleared defaults.
     /// </summary>
-    private static int ReadBytesAndInfo( string text, byte[] data, out byte[] output,
+    private static int DevelopData( string text, byte[] data, out byte[] output,
                                          out NativeResult2 info )
     {
         NativeBuffer textBuffer   = null;
@@ -852,9 +852,9 @@ public sealed partial class NativeInterop
         {
             if ( textBuffer   != null ) textBuffer.Dispose( );
             if ( dataBuffer   != null ) dataBuffer.Dispose( );
-            // The info block is released through ReleaseBufferDefault2 rather than Dispose,
+            // The info block is released through FreeSenderInfoNoContext rather than Dispose,
             // because the library may have placed its own data inside it.
-            if ( infoBuffer   != null ) ReleaseBufferDefault2( infoBuffer );
+            if ( infoBuffer   != null ) FreeSenderInfoNoContext( infoBuffer );
             if ( outputBuffer != null ) outputBuffer.Dispose( );
         }
         return 0;
@@ -906,9 +906,9 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// This is the options-carrying form of ExecuteStrings and calls EUEnvelopFileRSA. The cast
-    /// rule for options is the same as in ExecuteWithKind.
+    /// rule for options is the same as in EnvelopDataRSA.
     /// </summary>
-    private static int ExecuteStringsWithKind( CallOptions options, string firstName, string secondName,
+    private static int EnvelopFileRSA( CallOptions options, string firstName, string secondName,
                                                bool flag, string inputFile, string outputFile )
     {
         NativeBuffer firstNameBuffer  = null;
@@ -950,10 +950,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the file form of ReadBytesAndInfo. The plain content goes to outputFile and only
+    /// This is the file form of DevelopData. The plain content goes to outputFile and only
     /// info is returned. The buffer ownership rule is the same.
     /// </summary>
-    private static int GetInfoFromStrings( string inputFile, string outputFile, out NativeResult2 info )
+    private static int DevelopFile( string inputFile, string outputFile, out NativeResult2 info )
     {
         NativeBuffer infoBuffer;
         NativeBuffer outputFileBuffer = null;
@@ -981,7 +981,7 @@ public sealed partial class NativeInterop
                 return result;
 
             // When info.Buffer is set, info takes over the block and the finally skips
-            // ReleaseBufferDefault2.
+            // FreeSenderInfoNoContext.
             info = new NativeResult2( infoBuffer );
             if ( info.Buffer != null )
                 infoBuffer = null;
@@ -1001,7 +1001,7 @@ public sealed partial class NativeInterop
             if ( inputFileBuffer != null )
                 inputFileBuffer.Dispose( );
             if ( infoBuffer != null )
-                ReleaseBufferDefault2( infoBuffer );
+                FreeSenderInfoNoContext( infoBuffer );
         }
         return 0;
     }
@@ -1010,7 +1010,7 @@ public sealed partial class NativeInterop
     /// Envelopes raw data to a certificate, which is given as text if non-null and otherwise as
     /// bytes. The output form follows which ref is non-null.
     /// </summary>
-    private static int ExecuteBlobFirst( byte[] data, string certificateText, byte[] certificateData,
+    private static int RawEnvelopData( byte[] data, string certificateText, byte[] certificateData,
                                          ref string outputText, ref byte[] outputData )
     {
         NativeBuffer dataBuffer        = null;
@@ -1067,10 +1067,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This mirrors ReadBytesAndInfo but calls EURawDevelopData. The output, info ownership and
+    /// This mirrors DevelopData but calls EURawDevelopData. The output, info ownership and
     /// failure defaults are the same.
     /// </summary>
-    private static int ReadBlobAndInfo( string text, byte[] data, out byte[] output,
+    private static int RawDevelopData( string text, byte[] data, out byte[] output,
                                         out NativeResult2 info )
     {
         NativeBuffer textBuffer   = null;
@@ -1122,7 +1122,7 @@ public sealed partial class NativeInterop
         {
             if ( textBuffer   != null ) textBuffer.Dispose( );
             if ( dataBuffer   != null ) dataBuffer.Dispose( );
-            if ( infoBuffer   != null ) ReleaseBufferDefault2( infoBuffer );
+            if ( infoBuffer   != null ) FreeSenderInfoNoContext( infoBuffer );
             if ( outputBuffer != null ) outputBuffer.Dispose( );
         }
         return 0;
@@ -1132,7 +1132,7 @@ public sealed partial class NativeInterop
     /// Reports whether the bytes look like enveloped data. The native return value is read as a yes
     /// or no answer, not as an error code, so 0 means not enveloped rather than success.
     /// </summary>
-    private static int CheckBlobFlag( byte[] data, out bool isEnveloped )
+    private static int IsEnvelopedData( byte[] data, out bool isEnveloped )
     {
         NativeBuffer dataBuffer = null;
         isEnveloped = false;
@@ -1163,10 +1163,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the file-name form of CheckBlobFlag, with the same reading of the native return
+    /// This is the file-name form of IsEnvelopedData, with the same reading of the native return
     /// value.
     /// </summary>
-    private static int CheckStringFlag( string fileName, out bool isEnveloped )
+    private static int IsEnvelopedFile( string fileName, out bool isEnveloped )
     {
         NativeBuffer fileNameBuffer = null;
         isEnveloped = false;
@@ -1197,7 +1197,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Hands the certificate list held in the slot back to the library, then disposes the slot.
     /// </summary>
-    private static void FreeAndDispose( NativeBuffer buffer )
+    private static void FreeReceiversCertificates( NativeBuffer buffer )
     {
         try
         {
@@ -1226,7 +1226,7 @@ public sealed partial class NativeInterop
         try
         {
             listBuffer = new NativeBuffer( Marshal.SizeOf( typeof( IntPtr ) ) );
-            // The slot is cleared so that FreeAndDispose can tell whether the library stored a
+            // The slot is cleared so that FreeReceiversCertificates can tell whether the library stored a
             // list.
             Marshal.WriteIntPtr( listBuffer.GetPointer( ), IntPtr.Zero );
 
@@ -1249,9 +1249,9 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            // The slot goes through FreeAndDispose even after a failed call, because the library
+            // The slot goes through FreeReceiversCertificates even after a failed call, because the library
             // may have stored a list before failing.
-            if ( listBuffer != null ) FreeAndDispose( listBuffer );
+            if ( listBuffer != null ) FreeReceiversCertificates( listBuffer );
         }
         return 0;
     }
@@ -1260,7 +1260,7 @@ public sealed partial class NativeInterop
     /// This is the same as ReadItems but uses EUGetReceiversCertificatesRSA. The native list is
     /// freed the same way.
     /// </summary>
-    private static int ReadItemsAlt( out DetailedRecord[] records )
+    private static int GetReceiversCertificatesRSA( out DetailedRecord[] records )
     {
         NativeBuffer listBuffer = null;
         records = new DetailedRecord[0];
@@ -1287,7 +1287,7 @@ public sealed partial class NativeInterop
         }
         finally
         {
-            if ( listBuffer != null ) FreeAndDispose( listBuffer );
+            if ( listBuffer != null ) FreeReceiversCertificates( listBuffer );
         }
         return 0;
     }
@@ -1295,9 +1295,9 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Envelopes data for several recipients. The two name arrays are passed side by side, so entry
     /// i of each describes the same recipient. The input and output choices are the same as in
-    /// ExecuteTwoStrings.
+    /// EnvelopData.
     /// </summary>
-    private static int ExecuteStringArrays( string[] firstNames, string[] secondNames, bool flag,
+    private static int EnvelopDataEx( string[] firstNames, string[] secondNames, bool flag,
                                             string text, byte[] data, ref string outputText,
                                             ref byte[] outputData )
     {
@@ -1363,10 +1363,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the options-carrying form of ExecuteStringArrays and calls EUEnvelopDataRSAEx.
+    /// This is the options-carrying form of EnvelopDataEx and calls EUEnvelopDataRSAEx.
     /// options is cast to int as in the single-recipient forms.
     /// </summary>
-    private static int ExecuteStringArraysWithKind( CallOptions options, string[] firstNames, string[] secondNames,
+    private static int EnvelopDataRSAEx( CallOptions options, string[] firstNames, string[] secondNames,
                                                     bool flag, string text, byte[] data,
                                                     ref string outputText, ref byte[] outputData )
     {
@@ -1433,7 +1433,7 @@ public sealed partial class NativeInterop
     /// Envelopes inputFile into outputFile for the recipients in the paired name arrays. Only the
     /// result code is returned.
     /// </summary>
-    private static int ExecuteStringArraysSimple( string[] firstNames, string[] secondNames, bool flag,
+    private static int EnvelopFileEx( string[] firstNames, string[] secondNames, bool flag,
                                                   string inputFile, string outputFile )
     {
         NativeBuffer firstNamesBuffer  = null;
@@ -1474,10 +1474,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the options-carrying form of ExecuteStringArraysSimple and calls EUEnvelopFileRSAEx.
+    /// This is the options-carrying form of EnvelopFileEx and calls EUEnvelopFileRSAEx.
     /// Nothing is read back, and a non-zero result is the library's code.
     /// </summary>
-    private static int ExecuteStringArraysWithKindSimple( CallOptions options, string[] firstNames, string[] secondNames,
+    private static int EnvelopFileRSAEx( CallOptions options, string[] firstNames, string[] secondNames,
                                                           bool flag, string inputFile, string outputFile )
     {
         NativeBuffer firstNamesBuffer  = null;

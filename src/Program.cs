@@ -7,7 +7,7 @@ public sealed partial class NativeInterop
     /// code on failure, the exception's code for NativeException, and 65535 for any other
     /// exception. On failure the value stays empty.
     /// </summary>
-    private static int ExecuteFlaggedOutput(bool flag, string name, out string value) {
+    private static int GetStorageParameter(bool flag, string name, out string value) {
         NativeBuffer nameBuffer = null;
         NativeBuffer valueBuffer = null;
         value = string.Empty;
@@ -37,8 +37,8 @@ public sealed partial class NativeInterop
     /// Writes one storage parameter. The length check runs before allocation, so an oversize value
     /// costs no native memory.
     /// </summary>
-    private static int ExecuteFlaggedPair(bool flag, string name, string value) {
-        // The bound keeps a stored value below the 32768-unit buffer that ExecuteFlaggedOutput
+    private static int SetStorageParameter(bool flag, string name, string value) {
+        // The bound keeps a stored value below the 32768-unit buffer that GetStorageParameter
         // reads into. Too-long input returns 2 before any native memory is allocated.
         if (value.Length >= 32767) { return 2; }
         NativeBuffer nameBuffer = null;
@@ -83,7 +83,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Only a general catch is present, so any exception from this call yields 65535.
     /// </summary>
-    private static int ApplyFlag(bool enabled) {
+    private static int SetOCSPAccessInfoModeSettings(bool enabled) {
         try {
             int result = EUSetOCSPAccessInfoModeSettings(enabled ? 1 : 0);
             if (result != 0) { return result; }
@@ -97,7 +97,7 @@ public sealed partial class NativeInterop
     /// Reads the entry at the given index. On failure all three outputs stay empty because they are
     /// set before the try.
     /// </summary>
-    private static int ReadThreeStrings(int index, out string issuerName, out string address, out string port) {
+    private static int EnumOCSPAccessInfoSettings(int index, out string issuerName, out string address, out string port) {
         NativeBuffer issuerBuffer = null;
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -125,7 +125,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ReadTwoStrings(string issuerName, out string address, out string port) {
+    private static int GetOCSPAccessInfoSettings(string issuerName, out string address, out string port) {
         NativeBuffer addressBuffer;
         NativeBuffer portBuffer;
         NativeBuffer issuerBuffer = null;
@@ -155,7 +155,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ExecuteTripleArguments(string issuerName, string address, string port) {
+    private static int SetOCSPAccessInfoSettings(string issuerName, string address, string port) {
         // All three lengths are checked before any allocation. Exceeding any one returns 2, and
         // nothing is sent to the library.
         if (issuerName.Length > 64 || address.Length > 256 || port.Length > 5) { return 2; }
@@ -180,7 +180,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ExecuteNamed(string issuerName) {
+    private static int DeleteOCSPAccessInfoSettings(string issuerName) {
         // Uses the same 64-character issuer limit as the get and set paths, so a name that could
         // be stored can also be deleted.
         if (issuerName.Length > 64) { return 2; }
@@ -202,7 +202,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The expire time is passed through unchecked. The library's code is returned as is.
     /// </summary>
-    private static int ApplyCode(int expireTime) {
+    private static int SetOCSPResponseExpireTime(int expireTime) {
         try {
             int result = EUSetOCSPResponseExpireTime(expireTime);
             if (result != 0) { return result; }
@@ -216,7 +216,7 @@ public sealed partial class NativeInterop
     /// Both integers go to the library unvalidated. Any range rules are enforced only by the
     /// nonzero code it returns.
     /// </summary>
-    private static int ApplyIntPair(int first, int second) {
+    private static int InitializeCertificateStatusCache(int first, int second) {
         try {
             int result = EUInitializeCertificateStatusCache(first, second);
             if (result != 0) { return result; }
@@ -226,7 +226,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ApplyBoolFlag(bool reload) {
+    private static int RefreshFileStore(bool reload) {
         try {
             int result = EURefreshFileStore(reload ? 1 : 0);
             if (result != 0) { return result; }
@@ -257,7 +257,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int RunDefault() {
+    private static int ShowCertificates() {
         try {
             // No result code is checked here, so 0 only means no exception was thrown.
             EUShowCertificates();
@@ -472,7 +472,7 @@ public sealed partial class NativeInterop
     /// The ref parameters act as selectors: a non-null text or data requests that form and receives
     /// the result. Null leaves the value unchanged.
     /// </summary>
-    private static int ExchangeText(string issuer, string serial, ref string text, ref byte[] data) {
+    private static int GetCertificate(string issuer, string serial, ref string text, ref byte[] data) {
         NativeBuffer issuerBuffer = null;
         NativeBuffer serialBuffer = null;
         NativeBuffer textBuffer = null;
@@ -517,7 +517,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Returns 0 only when the library reports success for the encoded certificate.
     /// </summary>
-    private static int ApplyEncodedBytes(byte[] certificate) {
+    private static int CheckCertificate(byte[] certificate) {
         NativeBuffer certificateBuffer = null;
         try {
             certificateBuffer = new NativeBuffer(certificate);
@@ -533,7 +533,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ApplyByteBlock(byte[] certificate) {
+    private static int CheckCertificateByOCSP(byte[] certificate) {
         NativeBuffer certificateBuffer = null;
         try {
             certificateBuffer = new NativeBuffer(certificate);
@@ -553,7 +553,7 @@ public sealed partial class NativeInterop
     /// response stays null on any failure. Address and port are passed without the length limits
     /// applied to stored settings.
     /// </summary>
-    private static int ExchangeBytes(byte[] certificate, string address, string port, out byte[] response) {
+    private static int GetOCSPResponseByAccessInfo(byte[] certificate, string address, string port, out byte[] response) {
         NativeBuffer certificateBuffer = null;
         NativeBuffer addressBuffer = null;
         NativeBuffer portBuffer = null;
@@ -583,7 +583,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The time is copied into native memory for the duration of the call and released in finally.
     /// </summary>
-    private static int ApplyTimestamp(byte[] response, SYSTEMTIME time) {
+    private static int CheckOCSPResponse(byte[] response, SYSTEMTIME time) {
         NativeBuffer responseBuffer = null;
         NativeBuffer timeBuffer = null;
         try {
@@ -605,7 +605,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// All three buffers are disposed in finally, whichever of them was created before a failure.
     /// </summary>
-    private static int ApplyTimestampPair(byte[] certificate, byte[] response, SYSTEMTIME time) {
+    private static int CheckCertificateByOCSPResponse(byte[] certificate, byte[] response, SYSTEMTIME time) {
         NativeBuffer certificateBuffer = null;
         NativeBuffer responseBuffer = null;
         NativeBuffer timeBuffer = null;
@@ -630,7 +630,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// status starts at 0 and is overwritten only after the native call returns a result.
     /// </summary>
-    private static int ExchangeTextWithCode(string issuer, string serial, ref string text, ref byte[] data, out int status) {
+    private static int CheckCertificateByIssuerAndSerialEx(string issuer, string serial, ref string text, ref byte[] data, out int status) {
         NativeBuffer dataBuffer, statusBuffer, textBuffer;
         NativeBuffer issuerBuffer = null;
         NativeBuffer serialBuffer = null;
@@ -758,7 +758,7 @@ public sealed partial class NativeInterop
     /// The flag chooses between the multi-certificate and single-certificate save. The same bytes
     /// are passed either way.
     /// </summary>
-    private static int ApplyModeBytes(byte[] certificates, bool several) {
+    private static int SaveCertificates(byte[] certificates, bool several) {
         NativeBuffer certificatesBuffer = null;
         try {
             certificatesBuffer = new NativeBuffer(certificates);
@@ -779,7 +779,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ApplyPairBytes(byte[] first, byte[] second) {
+    private static int SaveCertificatesEx(byte[] first, byte[] second) {
         NativeBuffer firstBuffer = null;
         NativeBuffer secondBuffer = null;
         try {
@@ -804,7 +804,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ApplyTextPair(string issuer, string serial) {
+    private static int DeleteCertificate(string issuer, string serial) {
         NativeBuffer issuerBuffer = null;
         NativeBuffer serialBuffer = null;
         try {
@@ -826,7 +826,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The result code is the answer itself: 0 means the library accepted the data.
     /// </summary>
-    private static int ApplyByteSlice(byte[] data) {
+    private static int IsCertificates(byte[] data) {
         NativeBuffer dataBuffer = null;
         try {
             dataBuffer = new NativeBuffer(data);
@@ -842,7 +842,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ApplyText(string fileName) {
+    private static int IsCertificatesFile(string fileName) {
         NativeBuffer fileNameBuffer = null;
         try {
             fileNameBuffer = new NativeBuffer(fileName);
@@ -858,7 +858,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int RunNoArguments() {
+    private static int ShowOwnCertificate() {
         try {
             EUShowOwnCertificate();
         } catch (Exception) {
@@ -887,10 +887,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Follows the same selector rule as ExchangeText: text has priority, and neither being set
+    /// Follows the same selector rule as GetCertificate: text has priority, and neither being set
     /// requests nothing.
     /// </summary>
-    private static int ExchangeOptionalData(ref string text, ref byte[] data) {
+    private static int GetOwnCertificate(ref string text, ref byte[] data) {
         NativeBuffer textBuffer = null;
         NativeBuffer dataBuffer = null;
         try {
@@ -919,7 +919,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int RunDefaultAlternate() {
+    private static int ShowCRLs() {
         try {
             EUShowCRLs();
         } catch (Exception) {
@@ -931,7 +931,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// count stays 0 unless the library call succeeds.
     /// </summary>
-    private static int QueryInt(out int count) {
+    private static int GetCRLsCount(out int count) {
         NativeBuffer countBuffer = null;
         count = 0;
         try {
@@ -1029,7 +1029,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The bool is passed as 1 or 0 alongside the raw CRL bytes.
     /// </summary>
-    private static int ApplyFlaggedBytes(bool flag, byte[] crl) {
+    private static int SaveCRL(bool flag, byte[] crl) {
         NativeBuffer crlBuffer = null;
         try {
             crlBuffer = new NativeBuffer(crl);
@@ -1071,7 +1071,7 @@ public sealed partial class NativeInterop
     /// The issuer buffer is 1025 units and the serial buffer 65. Both outputs stay null, not empty,
     /// on failure, unlike the settings readers.
     /// </summary>
-    private static int ExchangeTimedText(string email, int keyType, int keyUsage, SYSTEMTIME time, out string issuer, out string serial) {
+    private static int GetCertificateByEMail(string email, int keyType, int keyUsage, SYSTEMTIME time, out string issuer, out string serial) {
         NativeBuffer emailBuffer = null;
         NativeBuffer issuerBuffer = null;
         NativeBuffer serialBuffer = null;
@@ -1101,9 +1101,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same buffers and null-on-failure rule as ExchangeTimedText. Only the lookup key differs.
+    /// Same buffers and null-on-failure rule as GetCertificateByEMail. Only the lookup key differs.
     /// </summary>
-    private static int ExchangeTimedTextAlternate(string code, int keyType, int keyUsage, SYSTEMTIME time, out string issuer, out string serial) {
+    private static int GetCertificateByNBUCode(string code, int keyType, int keyUsage, SYSTEMTIME time, out string issuer, out string serial) {
         NativeBuffer codeBuffer = null;
         NativeBuffer issuerBuffer = null;
         NativeBuffer serialBuffer = null;
@@ -1135,7 +1135,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The string arrays are marshaled as whole buffers. certificates stays null on any failure.
     /// </summary>
-    private static int ExchangeArrays(byte[] keyInfo, string[] addresses, string[] ports, out byte[] certificates) {
+    private static int GetCertificatesByKeyInfo(byte[] keyInfo, string[] addresses, string[] ports, out byte[] certificates) {
         NativeBuffer keyInfoBuffer = null;
         NativeBuffer addressesBuffer = null;
         NativeBuffer portsBuffer = null;
@@ -1163,9 +1163,9 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same output rules as ExchangeArrays. The certificates output is filled only on success.
+    /// Same output rules as GetCertificatesByKeyInfo. The certificates output is filled only on success.
     /// </summary>
-    private static int ExchangeArraysWithKey(string code, int keyType, int keyUsage, string[] addresses, string[] ports, out byte[] certificates) {
+    private static int GetCertificatesFromLDAPByEDRPOUCode(string code, int keyType, int keyUsage, string[] addresses, string[] ports, out byte[] certificates) {
         NativeBuffer codeBuffer = null;
         NativeBuffer addressesBuffer = null;
         NativeBuffer portsBuffer = null;
