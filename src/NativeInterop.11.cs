@@ -253,7 +253,7 @@ public sealed partial class NativeInterop
     /// Appends recipients to an enveloped file and writes the result to the output file; only the
     /// certificate may be null.
     /// </summary>
-    private static int ExecuteStrings(nint context, string fileName, byte[] certificate, string envelopedFileName, string outputFileName)
+    private static int CtxEnvelopAppendFile(nint context, string fileName, byte[] certificate, string envelopedFileName, string outputFileName)
     {
         NativeBuffer certificateBuffer = null;
         NativeBuffer fileNameBuffer = null;
@@ -530,7 +530,7 @@ public sealed partial class NativeInterop
     /// Adds a recipient identified by a certificate to enveloped data. Both arrays are wrapped
     /// without null checks.
     /// </summary>
-    private static int ExecuteSimple(nint context, byte[] envelopedData, byte[] certificate, out byte[] output)
+    private static int CtxMakeOtherRecipient(nint context, byte[] envelopedData, byte[] certificate, out byte[] output)
     {
         NativeBuffer envelopedBuffer = null;
         NativeBuffer certificateBuffer = null;
@@ -795,7 +795,7 @@ public sealed partial class NativeInterop
     /// Second client step. Output is produced only when the caller passes a non-null array; a null
     /// array sends an empty buffer and stays null afterwards.
     /// </summary>
-    private static int ExecuteInPlace(nint session, byte[] serverData, ref byte[] output)
+    private static int ClientSessionCreateStep2(nint session, byte[] serverData, ref byte[] output)
     {
         NativeBuffer serverBuffer = null;
         NativeBuffer outputBuffer = null;
@@ -842,7 +842,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Second server step; it only consumes the client's data and returns no output.
     /// </summary>
-    private static int ExecuteBytes(nint session, byte[] clientData)
+    private static int ServerSessionCreateStep2(nint session, byte[] clientData)
     {
         NativeBuffer clientBuffer = null;
         try
@@ -1120,7 +1120,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// The native flag is an integer; any nonzero value counts as initialized.
     /// </summary>
-    private static int QueryFlag(nint session, out bool initialized)
+    private static int SessionIsInitialized(nint session, out bool initialized)
     {
         initialized = false;
         try
@@ -1138,7 +1138,7 @@ public sealed partial class NativeInterop
     /// Serializes a session to bytes so it can later be restored by SessionLoad or
     /// CtxSessionLoad.
     /// </summary>
-    private static int ReadBuffer(nint session, out byte[] data)
+    private static int SessionSave(nint session, out byte[] data)
     {
         NativeBuffer dataBuffer = null;
         data = null;
@@ -1171,7 +1171,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Restores a session from bytes produced by ReadBuffer; the new handle belongs to the caller
+    /// Restores a session from bytes produced by SessionSave; the new handle belongs to the caller
     /// and is destroyed with SessionDestroy.
     /// </summary>
     private static int SessionLoad(byte[] data, out nint session)

@@ -143,7 +143,7 @@ public sealed partial class NativeInterop
     /// Enumerates virtual devices, carrying the enumeration handle between calls through ref
     /// handle. The handle goes in through a pointer-sized buffer so the native side can update it.
     /// </summary>
-    private static int ReadHandleText(ref IntPtr handle, out string text)
+    private static int DevCtxEnumVirtual(ref IntPtr handle, out string text)
     {
         NativeBuffer textBuffer = null;
         NativeBuffer handleBuffer = null;
@@ -181,10 +181,10 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Enumerates devices as ReadHandleText does virtual ones, but the handle is passed by value
+    /// Enumerates devices as DevCtxEnumVirtual does virtual ones, but the handle is passed by value
     /// and never updated.
     /// </summary>
-    private static int ReadText(IntPtr handle, out string text)
+    private static int DevCtxEnum(IntPtr handle, out string text)
     {
         NativeBuffer textBuffer = null;
         text = null;
@@ -385,7 +385,7 @@ public sealed partial class NativeInterop
     /// Reads the card data item at index for dataType. data is written only on success; on failure
     /// the caller's existing array is left as it was, because it is passed by ref.
     /// </summary>
-    private static int ReadBuffer(IntPtr context, byte dataType, int index, ref byte[] data)
+    private static int DevCtxEnumIDCardData(IntPtr context, byte dataType, int index, ref byte[] data)
     {
         NativeBuffer output = null;
         try
@@ -606,7 +606,7 @@ public sealed partial class NativeInterop
     /// Reads the card version directly from a device by type and name, without first opening a
     /// context.
     /// </summary>
-    private static int QueryCount(string typeName, string deviceName, out int version)
+    private static int DevCtxGetIDCardVersionFromDevice(string typeName, string deviceName, out int version)
     {
         NativeBuffer typeBuffer = null;
         NativeBuffer deviceBuffer = null;

@@ -279,7 +279,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyFullOptions(IntPtr handle, int mode, int kind, bool useFlag, int flags, string label, int first, int second, string path)
   {
-    int result = InvokeWithOptions(handle, mode, kind, useFlag, flags, label, first, second, path);
+    int result = CtxMakeNewOwnCertificate(handle, mode, kind, useFlag, flags, label, first, second, path);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -335,7 +335,7 @@ public sealed partial class NativeInterop
 
   public static int FetchRawBytes(IntPtr handle, out byte[] output)
   {
-    int result = ReadBlob(handle, out output);
+    int result = CtxGetPrivateKeyInfo(handle, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -628,17 +628,17 @@ public sealed partial class NativeInterop
     // Text is set to null first so the out parameter is assigned even on the early-return path.
     text = null;
     byte[] bytes;
-    // This is a two-step read: raw bytes are fetched first, then ReadText encodes them as Base64
+    // This is a two-step read: raw bytes are fetched first, then Base64Encode turns them into Base64
     // text. Both steps must succeed for text to be set.
     int result = CtxHashData(handle, index, data, name, null, out bytes);
     if (result != 0)
     {
       // The return after ThrowIfError only takes effect if ThrowIfError does not throw for this
-      // code. In that case ReadText is skipped and text stays null.
+      // code. In that case Base64Encode is skipped and text stays null.
       ThrowIfError(result);
       return result;
     }
-    result = ReadText(bytes, out text);
+    result = Base64Encode(bytes, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -671,7 +671,7 @@ public sealed partial class NativeInterop
       ThrowIfError(result);
       return result;
     }
-    result = ReadText(bytes, out text);
+    result = Base64Encode(bytes, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -689,7 +689,7 @@ public sealed partial class NativeInterop
       ThrowIfError(result);
       return result;
     }
-    result = ReadText(bytes, out text);
+    result = Base64Encode(bytes, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -731,15 +731,13 @@ public sealed partial class NativeInterop
   {
     text = null;
     byte[] bytes;
-    // This calls the IntPtr overload of FetchHandleBytes, a different method from the public
-    // FetchHandleBytes(ContextData, out byte[]) above.
-    int result = FetchHandleBytes(handle, out bytes);
+    int result = CtxHashDataEnd(handle, out bytes);
     if (result != 0)
     {
       ThrowIfError(result);
       return result;
     }
-    result = ReadText(bytes, out text);
+    result = Base64Encode(bytes, out text);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -747,7 +745,7 @@ public sealed partial class NativeInterop
 
   public static int ReadHandleBytesChain(IntPtr handle, out byte[] output)
   {
-    int result = FetchHandleBytes(handle, out output);
+    int result = CtxHashDataEnd(handle, out output);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -788,9 +786,8 @@ public sealed partial class NativeInterop
   public static bool TestBytesFlag(byte[] data)
   {
     bool flag;
-    // This resolves to a different TestBytesFlag overload, the one with an out bool. The flag is
-    // returned instead of the result code.
-    int result = TestBytesFlag(data, out flag);
+    // The flag is returned instead of the result code.
+    int result = IsSignedData(data, out flag);
     if (result != 0)
       ThrowIfError(result);
     return flag;
@@ -1099,7 +1096,7 @@ public sealed partial class NativeInterop
   {
     // Same key and data selection as the plain OpenStream overloads, with code, label and the two
     // booleans passed through unchanged.
-    int result = InvokeWithOptions(key, null, code, text, null, label, first, second, out stream);
+    int result = VerifyDataOnTimeEx(key, null, code, text, null, label, first, second, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1107,7 +1104,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamBytesFlags(string key, int code, byte[] data, string label, bool first, bool second, out NativeResult stream)
   {
-    int result = InvokeWithOptions(key, null, code, null, data, label, first, second, out stream);
+    int result = VerifyDataOnTimeEx(key, null, code, null, data, label, first, second, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1115,7 +1112,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamBytePairFlags(byte[] key, int code, byte[] data, string label, bool first, bool second, out NativeResult stream)
   {
-    int result = InvokeWithOptions(null, key, code, null, data, label, first, second, out stream);
+    int result = VerifyDataOnTimeEx(null, key, code, null, data, label, first, second, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1123,7 +1120,7 @@ public sealed partial class NativeInterop
 
   public static int OpenStreamByteTextFlags(byte[] key, int code, string text, string label, bool first, bool second, out NativeResult stream)
   {
-    int result = InvokeWithOptions(null, key, code, text, null, label, first, second, out stream);
+    int result = VerifyDataOnTimeEx(null, key, code, text, null, label, first, second, out stream);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1184,7 +1181,7 @@ public sealed partial class NativeInterop
     byte[] unused = null;
     text = string.Empty;
     // Output is primed and the other slot is null, the same convention as ReadEmptyText.
-    int result = ExecuteInPlace(ref text, ref unused);
+    int result = SignDataEnd(ref text, ref unused);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1194,7 +1191,7 @@ public sealed partial class NativeInterop
   {
     string unused = null;
     data = new byte[0];
-    int result = ExecuteInPlace(ref unused, ref data);
+    int result = SignDataEnd(ref unused, ref data);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1234,7 +1231,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyTextMode(string text)
   {
-    int result = ExecuteSimple(text, null);
+    int result = VerifyDataContinue(text, null);
     if (result != 0)
       ThrowIfError(result);
     return result;
@@ -1242,7 +1239,7 @@ public sealed partial class NativeInterop
 
   public static int ApplyBytesMode(byte[] data)
   {
-    int result = ExecuteSimple(null, data);
+    int result = VerifyDataContinue(null, data);
     if (result != 0)
       ThrowIfError(result);
     return result;

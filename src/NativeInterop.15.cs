@@ -19,8 +19,8 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Text-returning wrappers run in two steps: the native call fills a byte buffer, then ReadText
-    /// encodes it as Base64 text. A failure in either step goes through ThrowIfError, and text
+    /// Text-returning wrappers run in two steps: the native call fills a byte buffer, then Base64Encode
+    /// turns it into Base64 text. A failure in either step goes through ThrowIfError, and text
     /// stays null unless both steps succeed.
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, IntPtr source, bool flag, out string text)
@@ -33,12 +33,12 @@ public sealed partial class NativeInterop
         if (error != 0)
         {
             ThrowIfError(error);
-            // Stops here so that ReadText never runs on a buffer from a failed call.
+            // Stops here so that Base64Encode never runs on a buffer from a failed call.
             return error;
         }
         // The result code is reused for the encoding step, so an encoding failure is reported the
         // same way as a native failure.
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -69,7 +69,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -91,7 +91,7 @@ public sealed partial class NativeInterop
 
     /// <summary>
     /// Has the same shape as the byte-returning overload above, with the buffer encoded through
-    /// ReadText afterwards.
+    /// Base64Encode afterwards.
     /// </summary>
     public static int InvokeText(IntPtr handle, int code, string input, bool firstFlag, bool secondFlag, out string text)
     {
@@ -103,7 +103,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -130,7 +130,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -168,7 +168,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -195,7 +195,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -223,7 +223,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -274,7 +274,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -303,7 +303,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -334,7 +334,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -373,7 +373,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -401,7 +401,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -425,7 +425,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -453,7 +453,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;
@@ -485,7 +485,7 @@ public sealed partial class NativeInterop
             ThrowIfError(error);
             return error;
         }
-        error = ReadText(data, out text);
+        error = Base64Encode(data, out text);
         if (error != 0)
             ThrowIfError(error);
         return error;

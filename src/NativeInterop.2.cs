@@ -292,7 +292,7 @@ public sealed partial class NativeInterop
 
     }
 
-    static Int32 ReadText(byte[] data, out String text)
+    static Int32 Base64Encode(byte[] data, out String text)
     {
         NativeBuffer phData = null;
         NativeBuffer phText = null;

@@ -8,7 +8,7 @@ public sealed partial class NativeInterop
     /// pointerBuffer. Every wrapper here returns the library code, the code carried by a
     /// NativeException, or 65535 for any other exception.
     /// </summary>
-    private static int ReadBlob(byte[] data, out CodeInfo info)
+    private static int GetCRInfo(byte[] data, out CodeInfo info)
     {
         NativeBuffer dataBuffer = null;
         NativeBuffer pointerBuffer = null;
@@ -55,7 +55,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Context-scoped form of ReadBlob. Result handling is the same; the info is freed through the
+    /// Context-scoped form of GetCRInfo. Result handling is the same; the info is freed through the
     /// context that made it.
     /// </summary>
     private static int CtxGetCRInfo(IntPtr context, byte[] data, out CodeInfo info)
@@ -151,7 +151,7 @@ public sealed partial class NativeInterop
     /// text takes precedence over data. If both are null, the library gets empty buffers for both,
     /// and the output stays null unless the call succeeds.
     /// </summary>
-    private static int ExecuteBlob(int code, string text, byte[] data, string firstText, string secondText, out byte[] output)
+    private static int GetTSPByAccessInfo(int code, string text, byte[] data, string firstText, string secondText, out byte[] output)
     {
         NativeBuffer textBuffer = null;
         NativeBuffer dataBuffer = null;
@@ -221,7 +221,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// Same precedence as ExecuteBlob: text wins over key, and when neither is given both go as
+    /// Same precedence as GetTSPByAccessInfo: text wins over key, and when neither is given both go as
     /// empty buffers. Only the return code carries the outcome.
     /// </summary>
     private static int CheckTSP(byte[] data, int code, string text, byte[] key)
@@ -787,7 +787,7 @@ public sealed partial class NativeInterop
     /// Errors from the native call itself are not visible here; only a thrown exception yields
     /// 65535.
     /// </summary>
-    private static int ReleaseHandle(IntPtr handle)
+    private static int CtxFreePrivateKey(IntPtr handle)
     {
         try
         {
@@ -826,7 +826,7 @@ public sealed partial class NativeInterop
             else
             {
                 // keyHandle is set only on success and is IntPtr.Zero otherwise. Whoever receives
-                // it owns it, and ReleaseHandle is the shown way to free it.
+                // it owns it, and CtxFreePrivateKey is the shown way to free it.
                 keyHandle = handleBuffer.ReadIntPtr();
                 info = new ContextHandle(infoBuffer.Address());
                 result = 0;

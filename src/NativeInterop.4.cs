@@ -1031,7 +1031,7 @@ public sealed partial class NativeInterop
     /// Generates a new own key and certificate. It takes an optional second key set up by
     /// secondKeyType, secondKeyLength and secondParameterPath.
     /// </summary>
-    private static int InvokeWithOptions(IntPtr context, int keyType, int keyLength, bool flag, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath)
+    private static int CtxMakeNewOwnCertificate(IntPtr context, int keyType, int keyLength, bool flag, int keyParameter, string parameterPath, int secondKeyType, int secondKeyLength, string secondParameterPath)
     {
         NativeBuffer parameterPathBuffer = null;
         NativeBuffer secondParameterPathBuffer = null;
@@ -1517,7 +1517,7 @@ public sealed partial class NativeInterop
     /// Reads the context's private-key info. Unlike the other readers, keyInfo starts as an empty
     /// array, so it is never null even on failure.
     /// </summary>
-    private static int ReadBlob(IntPtr context, out byte[] keyInfo)
+    private static int CtxGetPrivateKeyInfo(IntPtr context, out byte[] keyInfo)
     {
         NativeBuffer outputBuffer = null;
         keyInfo = new byte[0];

@@ -657,7 +657,7 @@ public sealed partial class NativeInterop {
   /// Ends a context hash. The output buffer is tied to the hash handle rather than to the library
   /// context.
   /// </summary>
-  private static int FetchHandleBytes(IntPtr hash_context, out byte[] hash) {
+  private static int CtxHashDataEnd(IntPtr hash_context, out byte[] hash) {
     NativeBuffer output_buffer = null;
     hash = null;
 
@@ -764,7 +764,7 @@ public sealed partial class NativeInterop {
   /// Reports whether data is signed. A non-zero library answer means true. The return value is not
   /// an error code, so this returns 0 unless an exception occurs.
   /// </summary>
-  private static int TestBytesFlag(byte[] data, out bool is_signed) {
+  private static int IsSignedData(byte[] data, out bool is_signed) {
     NativeBuffer data_buffer = null;
     is_signed = false;
 
@@ -782,7 +782,7 @@ public sealed partial class NativeInterop {
   }
 
   /// <summary>
-  /// File version of TestBytesFlag. It follows the same rule: the flag comes from the call's return
+  /// File version of IsSignedData. It follows the same rule: the flag comes from the call's return
   /// value, and the method returns 0 unless an exception occurs.
   /// </summary>
   private static int IsSignedFile(string file_name, out bool is_signed) {

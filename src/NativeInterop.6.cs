@@ -178,7 +178,7 @@ public sealed partial class NativeInterop
 	/// returns 2 before any native memory is allocated; a null time passes an empty buffer, leaving
 	/// the time choice to the library.
 	/// </summary>
-	private static int InvokeWithOptions(string dataText, byte[] dataBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, out NativeResult signerInfo)
+	private static int VerifyDataOnTimeEx(string dataText, byte[] dataBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, out NativeResult signerInfo)
 	{
 		NativeBuffer dataBuffer = null;
 		NativeBuffer infoBuffer, signBytesBuffer;
@@ -276,7 +276,7 @@ public sealed partial class NativeInterop
 	}
 
 	/// <summary>
-	/// Same as InvokeWithOptions, with an optional additional byte block and flag also passed to
+	/// Same as VerifyDataOnTimeEx, with an optional additional byte block and flag also passed to
 	/// the library; a null additionalData sends an empty buffer of length zero.
 	/// </summary>
 	private static int VerifyDataWithParams(string dataText, byte[] dataBytes, int signIndex, string signText, byte[] signBytes, string time, bool offline, bool noRevocationCheck, byte[] additionalData, bool additionalFlag, out NativeResult signerInfo)
@@ -385,7 +385,7 @@ public sealed partial class NativeInterop
 
 	/// <summary>
 	/// Feeds one chunk of data into the library's chunked signing session; the first chunk opens the
-	/// session and ExecuteInPlace finishes it.
+	/// session and SignDataEnd finishes it.
 	/// </summary>
 	private static int SignDataContinue(string dataText, byte[] dataBytes)
 	{
@@ -429,7 +429,7 @@ public sealed partial class NativeInterop
 	/// Ends the chunked signing session and returns the signature as text or bytes, depending on
 	/// which ref argument is non-null on entry.
 	/// </summary>
-	private static int ExecuteInPlace(ref string signText, ref byte[] signBytes)
+	private static int SignDataEnd(ref string signText, ref byte[] signBytes)
 	{
 		NativeBuffer signTextBuffer = null;
 		NativeBuffer signBytesBuffer = null;
@@ -483,7 +483,7 @@ public sealed partial class NativeInterop
 
 	/// <summary>
 	/// Opens a chunked verification session for the given signature. The data then goes through
-	/// ExecuteSimple, and VerifyDataEnd reads the outcome.
+	/// VerifyDataContinue, and VerifyDataEnd reads the outcome.
 	/// </summary>
 	private static int VerifyDataBegin(string signText, byte[] signBytes)
 	{
@@ -601,7 +601,7 @@ public sealed partial class NativeInterop
 	/// Feeds one chunk of data into the verification session opened by VerifyDataBegin or
 	/// VerifyDataOnTimeBeginEx.
 	/// </summary>
-	private static int ExecuteSimple(string dataText, byte[] dataBytes)
+	private static int VerifyDataContinue(string dataText, byte[] dataBytes)
 	{
 		NativeBuffer dataBuffer = null;
 		try

@@ -458,7 +458,7 @@ public sealed partial class NativeInterop
     /// Calls EUGetRecipient with the input chosen as text or bytes plus the extra bytes. The output
     /// form and precedence rules are the same as in AppendRecipient.
     /// </summary>
-    private static int ExecuteBlob( string text, byte[] data, byte[] extra, ref string outputText,
+    private static int GetRecipient( string text, byte[] data, byte[] extra, ref string outputText,
                                     ref byte[] outputData )
     {
         NativeBuffer outputDataBuffer, dataBuffer, outputTextBuffer;
@@ -522,7 +522,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This mirrors ExecuteBlob but calls EURemoveRecipient. The inputs, output selection and error
+    /// This mirrors GetRecipient but calls EURemoveRecipient. The inputs, output selection and error
     /// codes follow the same rules.
     /// </summary>
     private static int RemoveRecipient( string text, byte[] data, byte[] extra, ref string outputText,
@@ -864,7 +864,7 @@ public sealed partial class NativeInterop
     /// Envelopes inputFile into outputFile for one recipient. Nothing is read back, so success is
     /// shown only by the 0 result.
     /// </summary>
-    private static int ExecuteStrings( string firstName, string secondName, bool flag,
+    private static int EnvelopFile( string firstName, string secondName, bool flag,
                                        string inputFile, string outputFile )
     {
         NativeBuffer firstNameBuffer  = null;
@@ -905,7 +905,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the options-carrying form of ExecuteStrings and calls EUEnvelopFileRSA. The cast
+    /// This is the options-carrying form of EnvelopFile and calls EUEnvelopFileRSA. The cast
     /// rule for options is the same as in EnvelopDataRSA.
     /// </summary>
     private static int EnvelopFileRSA( CallOptions options, string firstName, string secondName,
@@ -1218,7 +1218,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// Lists the receiver certificates. On failure, records stays an empty array rather than null.
     /// </summary>
-    private static int ReadItems( out DetailedRecord[] records )
+    private static int GetReceiversCertificates( out DetailedRecord[] records )
     {
         NativeBuffer listBuffer = null;
         records = new DetailedRecord[0];
@@ -1257,7 +1257,7 @@ public sealed partial class NativeInterop
     }
 
     /// <summary>
-    /// This is the same as ReadItems but uses EUGetReceiversCertificatesRSA. The native list is
+    /// This is the same as GetReceiversCertificates but uses EUGetReceiversCertificatesRSA. The native list is
     /// freed the same way.
     /// </summary>
     private static int GetReceiversCertificatesRSA( out DetailedRecord[] records )

@@ -62,7 +62,7 @@ public sealed partial class NativeInterop
     /// <summary>
     /// On any failure, enabled stays false because it is set before the try.
     /// </summary>
-    private static int QueryFlag(out bool enabled) {
+    private static int GetOCSPAccessInfoModeSettings(out bool enabled) {
         NativeBuffer buffer = null;
         enabled = false;
         try {
@@ -236,7 +236,7 @@ public sealed partial class NativeInterop
         return 0;
     }
 
-    private static int ApplyBytes(string caption, byte[] certificate) {
+    private static int ShowCertificate(string caption, byte[] certificate) {
         NativeBuffer captionBuffer = null;
         NativeBuffer certificateBuffer = null;
         try {
