@@ -144,7 +144,6 @@ public sealed partial class NativeInterop
     }
 
     public IntPtr Address() { return GetPointer(); }
-    public IntPtr age() { return GetPointer(); }
     public IntPtr GetHandle() { return GetPointer(); }
 
     /// <summary>
@@ -158,7 +157,6 @@ public sealed partial class NativeInterop
 
     public int GetLength() { return GetSize(); }
     public int Length() { return GetSize(); }
-    public int bau() { return GetSize(); }
 
     public IntPtr GetSizePointer()
     {
@@ -167,7 +165,6 @@ public sealed partial class NativeInterop
 
     public IntPtr GetLengthPointer() { return GetSizePointer(); }
     public IntPtr LengthAddress() { return GetSizePointer(); }
-    public IntPtr agf() { return GetSizePointer(); }
 
     public int ReadInt32()
     {
@@ -180,7 +177,6 @@ public sealed partial class NativeInterop
     public int ReadDword() { return ReadInt32(); }
     public int ReadValue() { return ReadInt32(); }
     public int ReadLongValue() { return ReadInt32(); }
-    public int bbb() { return ReadInt32(); }
 
     public bool ReadBool()
     {
@@ -190,7 +186,6 @@ public sealed partial class NativeInterop
     public bool GetBool() { return ReadBool(); }
     public bool ReadBoolean() { return ReadBool(); }
     public bool ToBoolean() { return ReadBool(); }
-    public bool bbc() { return ReadBool(); }
 
     public IntPtr ReadIntPtr()
     {
@@ -211,7 +206,6 @@ public sealed partial class NativeInterop
     public IntPtr ReadPointer() { return ReadIntPtr(); }
     public IntPtr ToIntPtr() { return ReadIntPtr(); }
     public IntPtr ReadStoredPointer(bool clear) { return ReadPointer(clear); }
-    public IntPtr bbg(bool clear) { return ReadPointer(clear); }
 
     public bool IsNull()
     {
@@ -234,7 +228,6 @@ public sealed partial class NativeInterop
     public byte[] ReadBytes() { return ToBytes(); }
     public byte[] ToByteArray() { return ToBytes(); }
     public byte[] GetBytes() { return ToBytes(); }
-    public byte[] baw() { return ToBytes(); }
 
     /// <summary>
     /// The text the library wrote: through the pointer slot of an output, or inline in a block of
@@ -247,7 +240,6 @@ public sealed partial class NativeInterop
 
     public string ReadString() { return ToText(); }
     public string GetStr() { return ToText(); }
-    public string bax() { return ToText(); }
 
     /// <summary>
     /// The list of strings the library wrote through the pointer slot.

@@ -458,11 +458,6 @@ public sealed partial class NativeInterop
     {
     return errorCode;
     }
-
-    public int aiy()
-    {
-    return errorCode;
-    }
   }
 
   public struct ContextHandle
