@@ -63,7 +63,7 @@ public sealed partial class NativeInterop
     [DllImport(EUSignCP_DLL)]
     private static extern IntPtr EUGetErrorLangDesc(int nErrorCode, /* EU_LANGUAGES */ int nLangID);
     [DllImport(EUSignCP_DLL)]
-    private static extern int EUSignData(IntPtr pData, int nDataLength, IntPtr pSignedData, IntPtr pSignedDataLength, IntPtr pnError);
+    private static extern int EUSignData(IntPtr pData, int nDataLength, IntPtr ppszSign, IntPtr ppSign, IntPtr pnSignLength);
     [DllImport(EUSignCP_DLL)]
     private static extern int EUVerifyData(IntPtr pSignedData, int nSignedDataLength, IntPtr pData, 
         IntPtr pDataLength, int nInternal, IntPtr pnError);
@@ -72,7 +72,7 @@ public sealed partial class NativeInterop
     [DllImport(EUSignCP_DLL)]
     private static extern int EUSignDataEnd(IntPtr pSignedData, IntPtr pSignedDataLength, IntPtr pnError);
     [DllImport(EUSignCP_DLL)]
-    private static extern int EUVerifyDataBegin(IntPtr pSignedData, IntPtr pnError, int nInternal);
+    private static extern int EUVerifyDataBegin(IntPtr pszSign, IntPtr pSign, int nSignLength);
     [DllImport(EUSignCP_DLL)]
     private static extern int EUVerifyDataContinue(IntPtr pData, int nDataLength);
     [DllImport(EUSignCP_DLL)]
